@@ -1,0 +1,149 @@
+using System;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using NGettext.Wpf;
+
+namespace CommonLib.HelperCode
+{
+    public class RunWith
+    {
+        /// <summary>
+        /// Run with a Cancellation Token
+        /// </summary>
+        /// <typeparam name="T">Return type from Lambda</typeparam>
+        /// <param name="action">Lambda</param>
+        /// <param name="cancellationToken">Cancellation</param>
+        /// <returns></returns>
+        public static T CancellationToken<T>(Func<T> action, CancellationToken cancellationToken)
+        {
+            if (action == null) throw new ArgumentNullException(nameof(action));
+            try
+            {
+                var task = Task.Run(() =>
+                {
+                    using (cancellationToken.Register(Thread.CurrentThread.Abort))
+                    {
+                        return action();
+                    }
+                }, cancellationToken);
+                task.Wait();
+
+                return task.Result;
+            }
+            catch (Exception ex) when ((ex is OperationCanceledException || ex is ThreadAbortException
+                                                                         || ex.InnerException is OperationCanceledException 
+                                                                         || ex.InnerException is ThreadAbortException))
+            {
+                // Ignored
+            }
+            throw new OperationCanceledException(cancellationToken);
+        }
+
+        /// <summary>
+        /// Run and abort running thread if compete before cancellation or aborted async
+        /// Uses Thread.Abort which is not ideal as we have no control of where any unwanted side effects may occur
+        /// any cancelling should be support throughout all lambda/task operations accepting a CancellationToken Argument
+        /// </summary>
+        /// <param name="action">Lambda</param>
+        /// <param name="cancellationToken">CancellationToken</param>
+        public static void ThreadAbortingCancellation(Action action, CancellationToken cancellationToken)
+        {
+            ExceptionHelper.ThrowIfArgNull(action, nameof(action));
+            try
+            {
+                var task = Task.Run(() =>
+                {
+                    using (cancellationToken.Register(Thread.CurrentThread.Abort))
+                    {
+                        action();
+                    }
+                }, cancellationToken);
+                task.Wait();
+            }
+            catch (Exception ex) when ((ex is OperationCanceledException || ex is ThreadAbortException
+                                                                               || ex.InnerException is OperationCanceledException
+                                                                               || ex.InnerException is ThreadAbortException))
+            {
+                throw new OperationCanceledException(cancellationToken);
+            }
+        }
+
+        /// <summary>
+        /// Invoke action - and if out of memory retry with Garbage Collection in between
+        /// </summary>
+        /// <param name="action">Lambda Func</param>
+        public static void RetryIfRunsOutOfMemory(Action action)
+        {
+            if (action == null) throw new ArgumentNullException(nameof(action));
+            try
+            {
+                action();
+            }
+            catch (Exception ex) when (ex is OutOfMemoryException
+                                       || ex is COMException
+                                       || ex.Message == "Insufficient memory to continue the execution of the program.")
+            {
+                Telemetry.Info("RetryIfRunsOutOfMemory: Running Garbage collection as we ran out of memory");
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                GC.Collect();
+                action();
+            }
+        }
+
+        /// <summary>
+        /// Invoke action - and if out of memory retry with Garbage Collection in between and return result
+        /// </summary>
+        /// <typeparam name="T">Return Type</typeparam>
+        /// <param name="action">Lambda Func</param>
+        /// <returns></returns>
+        /// <exception cref="ArgumentNullException"></exception>
+        public static T RetryIfRunsOutOfMemory<T>(Func<T> action)
+        {
+            if (action == null) throw new ArgumentNullException(nameof(action));
+            try
+            {
+                return action();
+            }
+            catch (Exception ex) when (ex is OutOfMemoryException
+                                       || ex is COMException
+                                       || ex.Message == "Insufficient memory to continue the execution of the program.")
+            {
+                Telemetry.Info("RetryIfRunsOutOfMemory: Running Garbage collection as we ran out of memory");
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                GC.Collect();
+                return action();
+            }
+        }
+
+        /// <summary>
+        /// Retry on TException with a cool down. Default retry with X attempts, default = 3 
+        /// </summary>
+        /// <typeparam name="TResult">Return type from lambda</typeparam>
+        /// <typeparam name="TException">Exception to target</typeparam>
+        /// <param name="lambda">Lambda</param>
+        /// <param name="coolDownMillis">Cool down time in milliseconds</param>
+        /// <param name="maxAttempts">Max attempts</param>
+        /// <returns></returns>
+        public static async Task<TResult> RetryOnAsync<TResult, TException>(Func<Task<TResult>> lambda, int coolDownMillis, uint maxAttempts = 3) where TException : Exception
+        {
+            var attempts = 1u;
+            while (true)
+            {
+                try
+                {
+                    return await lambda();
+                }
+                catch (TException e) when (attempts < maxAttempts)
+                {
+                    Telemetry.Error(e, $"RetryOn: attempt {attempts} of {maxAttempts} of {typeof(TException)}  :(");
+                    ++attempts;
+                    await Task.Delay(coolDownMillis);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Globalization;
+using System.Windows.Data;
+using CommonLib.HelperCode;
+
+namespace WelveRix.Helpers
+{
+    [ValueConversion(typeof(object), typeof(double))]
+    public class TractorElevationPlotMaxWidth : IValueConverter
+    {
+        public static TractorElevationPlotMaxWidth Converter { get; } = new TractorElevationPlotMaxWidth();
+
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => TrueIf.EqualTo.Convert(value, parameter) ? 800 : 0;
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotImplementedException();
+    }
+}

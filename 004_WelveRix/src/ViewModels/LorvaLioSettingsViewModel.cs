@@ -1,0 +1,55 @@
+/*
+ * Holds user-editable values for two wizards: the zero cut-fill range, and the calibration X, Y
+ * and Z offsets with their nudge increment. Each value is a double behind a property whose setter
+ * goes through setValue. The backing fields are marked Obsolete, so any direct use of them is
+ * flagged and code goes through the properties.
+ */
+using System;
+using static NGettext.Wpf.Translation;
+using WelveRix.Helpers;
+using static CommonLib.Telemetry;
+using MvvmLib.ViewModels;
+using CommonLib.HelperCode;
+using WelveRix.Views.Windows.ViewProject;
+using static JdEicHelpers.ShiftCodeUtils;
+using static JdEicHelpers.EicFileType;
+using static JdEicHelpers.MiscUtils;
+using static WelveRix.FileInformation;
+using WelveRix.Models;
+
+namespace WelveRix.ViewModels
+{
+    public class LorvaLioSettingsViewModel : LorvaLioWizardBaseViewModel
+    {
+        #region Zero Cut Fill Wizard
+        /// <summary>
+        /// All values start at 0 until they are set; no defaults or range checks are applied here.
+        /// </summary>
+        [Obsolete("Backer property, do not use")]
+        private double _zeroCutFillRangeZeroRange;
+        public double ZeroCutFillRangeZeroRange { get => _zeroCutFillRangeZeroRange; set => setValue(ref _zeroCutFillRangeZeroRange, value); }
+
+        #endregion Zero Cut Fill Wizard
+        #region Calibration Wizard
+        [Obsolete("Backer property, do not use")]
+        private double _yOffset;
+        [Obsolete("Backer property, do not use")]
+        private double _xOffset;
+        [Obsolete("Backer property, do not use")]
+        private double _zOffset;
+        [Obsolete("Backer property, do not use")]
+        private double _nudgeIncrement;
+
+        public double YOffset { get => _yOffset; set => setValue(ref _yOffset, value); }
+        public double XOffset { get => _xOffset; set => setValue(ref _xOffset, value); }
+        public double ZOffset { get => _zOffset; set => setValue(ref _zOffset, value); }
+        public double NudgeIncrement { get => _nudgeIncrement; set => setValue(ref _nudgeIncrement, value); }
+
+
+        #endregion Calibration Wizard
+        public LorvaLioSettingsViewModel() : base()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,46 @@
+/*
+ * Each time the DataContext becomes a multiplane import with a nonzero MasterBenchOffset, asks
+ * whether that value is the actual benchmark height rather than an offset. The question does not
+ * block; only Yes sets the offset to zero, and any other answer keeps it.
+ */
+using System.Windows;
+using System.Windows.Controls;
+using CommonLib.HelperCode;
+using ImportExportLib;
+using NGettext.Wpf;
+using static NGettext.Wpf.Translation;
+
+namespace WelveRix.Views.Windows.ImportSubcontrols
+{
+    /// <summary>
+    /// Interaction logic for Multiplane_Import_Options_Vellezo.xaml
+    /// </summary>
+    public partial class Multiplane_Import_Options_Vellezo : UserControl
+    {
+        public Multiplane_Import_Options_Vellezo()
+        {
+            InitializeComponent();
+            DataContextChanged += multiplane_Import_Options_Vellezo_DataContextChanged;
+        }
+
+        private void multiplane_Import_Options_Vellezo_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            var d = DataContext;
+            if (d is Multiplane_Import import)
+			{
+                // A zero offset needs no question, so files without one import without a prompt.
+                if (import.MasterBenchOffset != 0)
+                {
+                    MessageBoxHelper.ShowNonblockingWithCallback(_("This file has a height offset of " + CommonLib.HelperCode.Units.FormatAsChosenLengthUnits(import.MasterBenchOffset) + ". Is this the actual height at the benchmark rather than an offset?  (Press 'No' if unsure)"), _("Benchmark"), MessageBoxButton.YesNo, callback: r =>
+                    {
+                        if (r == MessageBoxResult.Yes)
+                        {
+                            import.MasterBenchOffset = 0;
+                        }
+                    });
+                }
+            }
+
+        }
+    }
+}

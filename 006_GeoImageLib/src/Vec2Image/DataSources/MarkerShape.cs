@@ -1,0 +1,8 @@
+namespace GeoImageLib.Vec2Image.DataSources;
+
+public enum MarkerShape
+{
+	Circle,
+	Square,
+	Triangle
+}

@@ -1,0 +1,10 @@
+namespace GeoImageLib.Vec2Image;
+
+public enum ImageFormat
+{
+	TIFF,
+	PNG,
+	GIF,
+	JPEG,
+	BMP
+}

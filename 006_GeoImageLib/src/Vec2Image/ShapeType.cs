@@ -1,0 +1,9 @@
+namespace GeoImageLib.Vec2Image;
+
+public enum ShapeType
+{
+	Point,
+	Line,
+	Polygon,
+	Multiple
+}

@@ -1,0 +1,8 @@
+namespace ImportExportLib
+{
+    public enum CoordinateSystemTypeEnum
+    {
+        Geographic = 1,
+        Projected = 2,
+    }
+}

@@ -1,0 +1,8 @@
+namespace ImportExportLib
+{
+    public enum FieldLevelIITypes
+    {
+        FMX = 0,
+        TMX = 1,
+    }
+}

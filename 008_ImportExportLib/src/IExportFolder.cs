@@ -1,0 +1,7 @@
+namespace ImportExportLib
+{
+    public interface IExportFolder : IExport
+    {
+        string FolderDialogDescription { get; }
+    }
+}

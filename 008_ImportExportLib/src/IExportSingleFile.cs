@@ -1,0 +1,8 @@
+namespace ImportExportLib
+{
+    public interface IExportSingleFile : IExport
+    {
+        string Extension { get; }
+        string FileDialogFilter { get; }
+    }
+}

@@ -1,0 +1,10 @@
+using SharpKml.Dom;
+using System.Collections.Generic;
+
+namespace ImportExportLib
+{
+    public interface IExportToKml
+    {
+        Folder GetKmlFeatures(int startId, out List<Style> styles);
+    }
+}

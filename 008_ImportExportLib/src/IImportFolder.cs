@@ -1,0 +1,7 @@
+namespace ImportExportLib
+{
+    public interface IImportFolder : IImport
+    {
+        string FolderDialogDescription { get; }
+    }
+}

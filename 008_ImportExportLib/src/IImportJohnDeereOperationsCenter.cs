@@ -1,0 +1,9 @@
+using ImportExportLib.JDAdaptHelpers.jdCalls;
+
+namespace ImportExportLib
+{
+    public interface IImportJohnDeereOperationsCenter : IImport
+    {
+        JdApiCalls JDApi { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace ImportExportLib
+{
+    public interface IImportSingleFile : IImport
+    {
+        string Extension { get; }
+        string FileDialogFilter { get; }
+    }
+}

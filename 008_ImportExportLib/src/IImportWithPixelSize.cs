@@ -1,0 +1,7 @@
+namespace ImportExportLib
+{
+    public interface IImportWithPixelSize : IImport, IImportNeedsUserInput
+    {
+        double PixelSize { get; set; }
+    }
+}

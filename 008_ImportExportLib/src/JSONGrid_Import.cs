@@ -1,0 +1,96 @@
+using ImportExportLib.JsonGrid;
+using ImportExportLib.JsonGrid.Structures;
+using ImportExportLib.DotSpatial;
+using MapLib;
+using System;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Linq;
+using NGettext.Wpf;
+
+using static ImportExportLib.ImportExportHelper;
+using System.ComponentModel;
+using System.Threading.Tasks;
+using System.Threading;
+using CommonLib;
+using CommonLib.HelperCode;
+using CommonLib.WPF;
+
+namespace ImportExportLib
+{
+    public partial class JSONGrid_Import : ImportBase, IImportSingleFile
+    {
+        public static string DefaultExtension = ".jsongrid";
+        public static string DefaultFileDialogFilter = "JSONGrid Format (*.jsongrid)|*.jsongrid";
+
+        public JSONGrid_Import() : base(
+                name: () => Translation._("JSONGrid"),
+                fileDialogExtensions: "JSONGrid",
+                importsSoils: false,
+                importsLabels: true,
+                importsMap: false,
+                importsSurvey: false)
+        {
+        }
+
+        public string Extension => DefaultExtension;
+        public string FileDialogFilter => DefaultFileDialogFilter;
+        public override string Description => Translation._("Imports a single surface.");
+
+        internal override async Task<ImportResults> ImportInternal(
+            string path,
+            Tracker tracker,
+            ProgressChangedEventHandler progressChanged = null,
+            CancellationToken cancellationToken = default)
+        {
+            var rasters = new[] {
+                await ImportRasterAsync(path) };
+
+            if (!UtmManager.SetUTMZoneIfRequired(rasters.First().UTMZone, rasters.First().UTMNS))
+                return ImportResults.Error(Translation._("Can't import the grid, it's too far away from current data"));
+
+            DotSpatialHelpers.ReprojectRaster(rasters.First(), UtmManager.UTMZone, UtmManager.UTMNS);
+
+            return new ImportResults()
+            {
+                Rasters = rasters.Select(r => new ImportRasterLayer(r)).ToArray(),
+            };
+        }
+
+        public static async Task<RasterStoreFast> ImportRasterAsync(string filename)
+            => ParseJson(await FileHelpers.ReadAllTextAsync(filename));
+
+        private static RasterDataTypes getRasterDataType(string jsonGridDataType)
+        {
+            switch ((JsonGridDataTypes)Enum.Parse(typeof(JsonGridDataTypes), jsonGridDataType, true))
+            {
+                case JsonGridDataTypes.@bool:
+                    return RasterDataTypes.bool_;
+                case JsonGridDataTypes.@sbyte:
+                    return RasterDataTypes.sbyte_;
+                case JsonGridDataTypes.@byte:
+                    return RasterDataTypes.byte_;
+                case JsonGridDataTypes.int16:
+                    return RasterDataTypes.int16;
+                case JsonGridDataTypes.uint16:
+                    return RasterDataTypes.uint16;
+                case JsonGridDataTypes.int32:
+                    return RasterDataTypes.int32;
+                case JsonGridDataTypes.uint32:
+                    return RasterDataTypes.uint32;
+                case JsonGridDataTypes.int64:
+                    return RasterDataTypes.int64;
+                case JsonGridDataTypes.uint64:
+                    return RasterDataTypes.uint64;
+                case JsonGridDataTypes.@float:
+                    return RasterDataTypes.float_;
+                case JsonGridDataTypes.@double:
+                    return RasterDataTypes.double_;
+                case JsonGridDataTypes.ARGB:
+                    return RasterDataTypes.ARGB;
+                default:
+                    throw new Exception("The json grid had a data type of '" + jsonGridDataType + "'. This is not supported.");
+            }
+        }
+    }
+}

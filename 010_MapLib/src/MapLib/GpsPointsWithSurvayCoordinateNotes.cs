@@ -1,0 +1,8 @@
+using CommonLib.HelperCode;
+using Newtonsoft.Json;
+using System.Security.Policy;
+using System.Windows;
+
+namespace MapLib
+{
+}
