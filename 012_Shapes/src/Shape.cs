@@ -39,6 +39,38 @@ namespace Shapes
         event EventHandler BoundingBoxChanged;
     }
 
+    public abstract class Shape : IShape
+    {
+        public int Id { get; set; }
+
+        public String ShapeName { get; set; }
+
+        public List<Tuple<string, string>> Attributes { get; set; } = new List<Tuple<string, string>>();
+
+        public bool DisplayLabel { get; set; }
+
+        public double MinX => BoundingBox.Left;
+
+        public double MinY => BoundingBox.Top;
+
+        public double MaxX => BoundingBox.Right;
+
+        public double MaxY => BoundingBox.Bottom;
+
+        public virtual Rect BoundingBox
+        {
+            get { return Rect.Empty; }
+            protected set { }
+        }
+
+        public event EventHandler BoundingBoxChanged;
+
+        protected void RaiseBoundsChanged()
+        {
+            BoundingBoxChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
 	public enum Direction
 	{
         NW = 0, 

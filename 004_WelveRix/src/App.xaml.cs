@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WelveRix
+{
+    public partial class App : Application
+    {
+    }
+}

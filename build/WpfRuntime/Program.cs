@@ -1,0 +1,62 @@
+// Makes the Windows build of Microsoft.WindowsDesktop.App loadable on Linux, as ../../README.md says:
+// each assembly is rewritten as plain IL, PresentationCore's module initialiser (DirectWrite) is emptied,
+// and the framework is written to <dotnet root>/shared/Microsoft.WindowsDesktop.App/<version>/.
+// Usage: WpfRuntime <package folder> <dotnet root> <version>
+using System.Text.Json.Nodes;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+
+var (package, dotnetRoot, version) = (args[0], args[1], args[2]);
+var source = Path.Combine(package, "runtimes", "win-x64", "lib", "net10.0");
+var target = Path.Combine(dotnetRoot, "shared", "Microsoft.WindowsDesktop.App", version);
+var staging = target + ".tmp";
+Directory.CreateDirectory(staging);
+
+var resolver = new DefaultAssemblyResolver();
+resolver.AddSearchDirectory(source);
+foreach (var file in Directory.GetFiles(source, "*.dll"))
+{
+    var output = Path.Combine(staging, Path.GetFileName(file));
+    try
+    {
+        using var module = ModuleDefinition.ReadModule(file, new ReaderParameters { AssemblyResolver = resolver });
+        module.Attributes = ModuleAttributes.ILOnly;
+        module.Architecture = TargetArchitecture.I386;
+        if (Path.GetFileName(file) == "PresentationCore.dll")
+        {
+            var cctor = module.GetType("<Module>").Methods.FirstOrDefault(m => m.Name == ".cctor");
+            if (cctor != null)
+            {
+                cctor.Body.Instructions.Clear();
+                cctor.Body.ExceptionHandlers.Clear();
+                cctor.Body.Variables.Clear();
+                cctor.Body.Instructions.Add(Instruction.Create(OpCodes.Ret));
+            }
+        }
+        module.Write(output);
+    }
+    catch (BadImageFormatException)
+    {
+        File.Copy(file, output, true); // a native library: copied as it is, never loaded here
+    }
+}
+
+var name = "Microsoft.WindowsDesktop.App";
+File.Copy(Path.Combine(source, name + ".runtimeconfig.json"), Path.Combine(staging, name + ".runtimeconfig.json"), true);
+var deps = JsonNode.Parse(File.ReadAllText(Path.Combine(source, name + ".deps.json")))!.AsObject();
+const string netcore = ".NETCoreApp,Version=v10.0";
+deps["runtimeTarget"]!["name"] = netcore;
+var targets = deps["targets"]!.AsObject();
+var only = targets.First(t => t.Value!.AsObject().Count > 0);
+var libraries = only.Value!.AsObject();
+foreach (var key in targets.Select(t => t.Key).ToList())
+    targets.Remove(key);
+foreach (var library in libraries)
+    library.Value!.AsObject().Remove("native");
+targets[netcore] = libraries;
+File.WriteAllText(Path.Combine(staging, name + ".deps.json"), deps.ToJsonString(new() { WriteIndented = true }));
+
+if (Directory.Exists(target))
+    Directory.Delete(target, true);
+Directory.Move(staging, target);
+Console.WriteLine($"WPF runtime {version} installed in {target}");
