@@ -12,6 +12,19 @@ namespace CommonLib
     internal enum Direction { dRightToLeft, dLeftToRight };
     [Flags] internal enum EdgeSide { esNeither = 0, esLeft = 1, esRight = 2, esBoth = esLeft | esRight };
 
+    /// <summary> A boundary point in whole units (e.g. centimeters), as the polygon offsetting works on integers. </summary>
+    public struct IntBoundaryPoint
+    {
+        public long X;
+        public long Y;
+
+        public IntBoundaryPoint(long x, long y)
+        {
+            X = x;
+            Y = y;
+        }
+    }
+
     public struct ExPolygon
     {
         public List<IntBoundaryPoint> outer;

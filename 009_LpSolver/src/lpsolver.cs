@@ -43,7 +43,7 @@ namespace LpSolver
         /// </summary>
         static lpsolver()
         {
-            string assyPath = System.IO.Path.GetDirectoryName(new Uri((typeof(lpsolver).Assembly.CodeBase)).LocalPath);
+            string assyPath = System.IO.Path.GetDirectoryName(typeof(lpsolver).Assembly.Location);
 
 
             // need to specify the dll explicitly 'cos just loading it as a dependency bypasses my x86 & 64 directories, and
@@ -54,7 +54,8 @@ namespace LpSolver
             if (!System.IO.File.Exists(fullDllPath))
                 throw new System.IO.FileNotFoundException("Could not locate optimization engine");
 
-            DLL_POINTER = LoadLibrary(fullDllPath);
+            DLL_POINTER = NativeLibrary.Load(fullDllPath);
+            NativeLibrary.SetDllImportResolver(typeof(LpSolver.lpsolve55.lpsolve).Assembly, (name, assembly, searchPath) => DLL_POINTER);
         }
 
         /// <summary>

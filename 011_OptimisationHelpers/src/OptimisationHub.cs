@@ -46,7 +46,13 @@ namespace OptimisationHelpers
 		[Description("Minimum Drain Depth")]
 		MinimumDepth = 0b1000000000000000000,
 		[Description("Optimum Drain Depth")]
-		OptimumDepth = 0b10000000000000000000
+		OptimumDepth = 0b10000000000000000000,
+		CutFreeInRegion = MaxCut,
+		FillFreeInRegion = MaxFill,
+		RegionCutFree = HeightLB,
+		RegionFillFree = HeightUB,
+		RegionCutFreeDesign = DesignLB,
+		RegionFillFreeDesign = DesignUB
 	}
 
 	public interface IOptimiser
@@ -65,6 +71,15 @@ namespace OptimisationHelpers
 
 	public enum OmniVarType
 	{
-		Cut, Fill, Left, Top, Right, Bottom
+		Cut, Fill, Left, Top, Right, Bottom,
+		Max = Left, DirChangeUp = Top, DirChangeDown = Right, Fixed = Bottom
+	}
+
+	public static class OptimisationHub
+	{
+		public static bool NearlyEqual(double a, double b, double epsilon) => a == b || Math.Abs(a - b) <= epsilon;
+
+		/// <summary>The letter that starts an LP column name for a variable of this type.</summary>
+		public static char VarInitial(OmniVarType type) => "CFLTRB"[(int) type];
 	}
 }

@@ -186,7 +186,7 @@ namespace CommonLib.Comms
                     break;
 
                 case NmeaAttitude att:
-                    if (GPSConfig.GPSType == GpsType.Unknown)
+                    if (GPSConfig.GPSType == GpsType.Auto)
                     {
                         GPSConfig.GPSType = GpsType.iGrade2;
                     }
@@ -216,7 +216,7 @@ namespace CommonLib.Comms
                         GPSConfig.ControllerSoftwareVersion = jdVer.SoftwareVersion;
                     }
 
-                    if (GPSConfig.GPSType == GpsType.Unknown)
+                    if (GPSConfig.GPSType == GpsType.Auto)
                     {
                         sender.OnDataReceived -= port_OnDataReceivedDetectStarfire;
                         sender.OnDataReceived += port_OnDataReceivedDetectStarfire;
@@ -305,7 +305,7 @@ namespace CommonLib.Comms
 
         private void port_OnDataReceivedDetectStarfire(SerialPortReader sender, byte[] bytes, string line)
         {
-            if (line.StartsWith("StarFire ") && GPSConfig.GPSType == GpsType.Unknown)
+            if (line.StartsWith("StarFire ") && GPSConfig.GPSType == GpsType.Auto)
             {
                 GPSConfig.GPSType = GpsType.ThirdParty;
             }
@@ -379,7 +379,7 @@ namespace CommonLib.Comms
 
         private void tryUpdateGPSType(IHasImplementIndex read)
         {
-            if (GPSConfig.GPSType == GpsType.Unknown && read.ImplementIndex == Implement.Implement1)
+            if (GPSConfig.GPSType == GpsType.Auto && read.ImplementIndex == Implement.Implement1)
             {
                 //if we see iGrade's yaw sentence, set our gps type to iGrade2
                 GPSConfig.GPSType = GpsType.iGrade2;

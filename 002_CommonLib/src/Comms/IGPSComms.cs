@@ -89,6 +89,7 @@ namespace CommonLib.Comms
         [Description("Single")] Single = 1,
         [Description("Dual implements"), XmlEnum("Inline")] Inline2 = 20,
         [Description("Two receivers on one implement")] Parallel = 21,
+        [Description("Cut and fill implements")] CutAndFill = 22,
         [Description("Triple implements")]Inline3 = 30
     }
 

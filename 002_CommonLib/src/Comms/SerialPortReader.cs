@@ -362,7 +362,7 @@ namespace CommonLib.Comms
 						charBuffer = new char[_blockLimit];
 					}
 				}
-				catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException)
+				catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException || e is ObjectDisposedException)
 				{
 					Telemetry.TrackException(e, true);
 				}
@@ -677,7 +677,7 @@ namespace CommonLib.Comms
 									??  NmeaJdiGradeStatus.TryParse(v)
 									??  NmeaSDDPT.TryParse(v)
 									??  NmeaDualEmPdlm.TryParse(v)
-									??  WelveRix.TryParse(v)
+									??  NmeaDualEmPdlmA.TryParse(v)
 									??  NmeaDualEmPdlmB.TryParse(v)
 									??  NmeaDualEmPdlmB.TryParse(v)
 									;

@@ -8,7 +8,6 @@ using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
-using static CommonLib.HelperCode.MessageOrShortcutHelper;
 using static CommonLib.HelperCode.WebHelpers;
 using IO = System.IO;
 using static System.Environment;
@@ -30,7 +29,7 @@ namespace CommonLib.HelperCode {
 				catch (Exception) {
 
 				}
-				var procFile = IO.Directory.Exists(_anydeskPath) ? IO.Directory.GetFiles(_anydeskPath, "*.exe").FirstOrDefault() : null;
+				var procFile = System.IO.Directory.Exists(_anydeskPath) ? System.IO.Directory.GetFiles(_anydeskPath, "*.exe").FirstOrDefault() : null;
 				return procFile ?? _anydeskExe_;
 			}
 		}
@@ -45,12 +44,12 @@ namespace CommonLib.HelperCode {
 			using var client = new WebClient();
 
 			var url = "https://get.anydesk.com/YOUR_CLIENT_ID/SOLRORA_Customer_Support.exe";
-			var downloadDir = IO.Path.Combine(IO.Path.GetTempPath(), IO.Path.GetRandomFileName());
-			IO.Directory.CreateDirectory(downloadDir);
-			var downloadFile = IO.Path.Combine(downloadDir, "SOLRORA_Customer_Support.exe");
+			var downloadDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
+			System.IO.Directory.CreateDirectory(downloadDir);
+			var downloadFile = System.IO.Path.Combine(downloadDir, "SOLRORA_Customer_Support.exe");
 			await client.DownloadFileTaskAsync(url, downloadFile);
 
-			if (!IO.File.Exists(downloadFile))
+			if (!System.IO.File.Exists(downloadFile))
 				throw new ExceptionTelemetryIgnored("There was an error setting up remote support. Please try again.");
 
 			var exitCode = -1;
@@ -65,8 +64,8 @@ namespace CommonLib.HelperCode {
 			if (exitCode != 0)
 				throw new ExceptionTelemetryIgnored("There was an error setting up remote support. Error code: " + exitCode);
 
-			IO.File.Delete(downloadFile);
-			IO.Directory.Delete(downloadDir);
+			System.IO.File.Delete(downloadFile);
+			System.IO.Directory.Delete(downloadDir);
 		}
 
 		public static string GetAnyDeskID() {
@@ -94,7 +93,7 @@ namespace CommonLib.HelperCode {
 
 		public static (bool online, string state) GetAnyDeskOnlineStatus() {
 			string onlineState = null;
-			if (IO.File.Exists(_anydeskExe)) {
+			if (System.IO.File.Exists(_anydeskExe)) {
 
 				var process = new Process {
 					StartInfo = {
@@ -112,7 +111,7 @@ namespace CommonLib.HelperCode {
 				process.BeginErrorReadLine();
 				process.WaitForExit();
 			}
-			return (onlineState == "online", onlineState ?? (!IO.File.Exists(_anydeskExe) ? "Not installed" : "error determining state"));
+			return (onlineState == "online", onlineState ?? (!System.IO.File.Exists(_anydeskExe) ? "Not installed" : "error determining state"));
 		}
 	}
 }

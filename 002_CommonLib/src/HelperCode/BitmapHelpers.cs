@@ -140,10 +140,10 @@ namespace CommonLib.HelperCode
                     else if (mask == 0)
                         colorGrid[x, y] = new ByteColor(0, 0, 0, 0);
                     else
-                        colorGrid[x, y] = new ByteColor(alpha: 255,
-                                                        red: (byte)(mask >> 16),
-                                                        green: (byte)(mask >> 8),
-                                                        blue:  (byte)mask);
+                        colorGrid[x, y] = new ByteColor(a: 255,
+                                                        r: (byte)(mask >> 16),
+                                                        g: (byte)(mask >> 8),
+                                                        b:  (byte)mask);
                 }
             });
             return createBitmapFromByteColorGrid(colorGrid, freeze);

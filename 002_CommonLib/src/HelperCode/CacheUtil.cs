@@ -16,7 +16,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Security.Principal;
 using System.Windows.Media;
-using FileHelpers;
+using static CommonLib.HelperCode.FileHelpers;
 using CommonLib;
 using Newtonsoft.Json;
 using NGettext.Wpf;

@@ -1,6 +1,5 @@
 using System;
 using System.Management;
-using static CommonLib.HelperCode.MessageOrShortcutHelper;
 
 namespace CommonLib.HelperCode {
 	public static class DeviceHelper {

@@ -211,7 +211,7 @@ namespace CommonLib.HelperCode
         /// </summary>
         /// <param name="number">Number to round.</param>
         /// <returns>The closest value with one significant digit.</returns>
-        public static double GetNicelyRounded(double number)
+        public static double GetNicelyRounded(this double number)
         {
             if (number == 0)
                 return 0;

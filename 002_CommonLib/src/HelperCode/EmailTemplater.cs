@@ -8,11 +8,6 @@ namespace CommonLib.HelperCode
     {
         private readonly string _rootDirectory;
 
-        public EmailTemplater(System.Web.HttpContext context)
-            : this(context.Server.MapPath("/")) //get the static assets folder
-        {
-        }
-
         public EmailTemplater(string pathToExecutingExe)
         {
             _rootDirectory = pathToExecutingExe;

@@ -112,7 +112,7 @@ namespace CommonLib.HelperCode
         {
             return startPoint.MovePoint(headingDegrees, distance);
         }
-        public static Vector HeadingVector(double degrees, double length)
+        public static Vector HeadingVector(double degrees, double length = 1)
         {
             return new Vector { X = length * Math.Sin((degrees) * 0.017453292519943295), Y = length * Math.Cos((degrees) * 0.017453292519943295) };
         }

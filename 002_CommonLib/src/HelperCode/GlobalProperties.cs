@@ -17,6 +17,7 @@ namespace CommonLib.HelperCode
         public const string DotNetDownloadPageUrl = @"https://dotnet.microsoft.com/download/thank-you/net48";
         public const string DotNetDownloadUrl = @"https://go.microsoft.com/fwlink/?linkid=2088631";
         public const string JohnDeereFileLink = @"https://files.deere.com";
+        public const double DEG2RAD = Math.PI / 180;
         public const string JohnDeereFieldAnalyzerLink = "https://field-analyzer.deere.com/#/field-analyzer";
 
         public string LastGrower { get; set; } = string.Empty;
@@ -114,7 +115,7 @@ namespace CommonLib.HelperCode
             if (IsSquirrel)
                 return System.Reflection.Assembly.GetEntryAssembly().Location;
 
-            string productFolder = product.Description() + (product == SolroraSoftwareNames.iDitch ? string.Empty : " 2"); 
+            string productFolder = product.Description() + (product == SolroraSoftwareNames.iDITCH ? string.Empty : " 2"); 
 
             return Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\SOLRORA\\" + productFolder + "\\" + product.Description() + ".exe";
         }

@@ -39,5 +39,37 @@ namespace CommonLib.HelperCode
 
             return success;
         }
+
+        public static void AddAll<T>(this ICollection<T> target, IEnumerable<T> items)
+        {
+            if (items == null)
+                return;
+            if (target is List<T> list)
+            {
+                list.AddRange(items);
+                return;
+            }
+            foreach (var item in items)
+                target.Add(item);
+        }
+
+        /// <summary> Adds the item and returns it, so it can be added and used in one expression. </summary>
+        public static TItem AddR<T, TItem>(this ICollection<T> target, TItem item) where TItem : T
+        {
+            target.Add(item);
+            return item;
+        }
+
+        /// <summary> Removes the given items; they may be a query over the target itself, as they are read before removing. </summary>
+        public static void RemoveAll<T, TItem>(this ICollection<T> target, IEnumerable<TItem> items) where TItem : T
+        {
+            foreach (var item in items.ToList())
+                target.Remove(item);
+        }
+
+        public static void Upsert<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
+        {
+            dictionary[key] = value;
+        }
     }
 }

@@ -1,5 +1,3 @@
-using CommonLib.Comms;
-using CommonLib.Comms.GPSModels;
 using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
@@ -232,6 +230,9 @@ namespace CommonLib.HelperCode
     public enum LockEnum { [Description("▼")] LesserThan = 0, [Description("▲")] GreaterThan = 1, [Description("=")] EqualTo = 2 }
     public enum LockableEnum { [Description("Free")] Unlocked = 0, [Description("At or below")] LesserThan = 1, [Description("At or above")] GreaterThan = 2, [Description("Equal")] EqualTo = 3 }
 
+    public enum LorvaLioCutFillColorSchemesV2 : byte { [Description("Default")] Default = 0, [Description("Bi-aspect")] BiAspect = 10 }
+    public enum LorvaLioSurfaceColorSchemesV2 : byte { [Description("Thermal")] Thermal = 0, [Description("Reversed thermal")] Reversed_Thermal = 10 }
+
     public enum MyJdTaskWindowTypes : byte { [Description("Import Layer")]ImportLayer = 10, [Description("Download Overlay Images")] ImportOverlay = 20, [Description("Upload Layer")] UploadLayer = 30, [Description("Upload RCD")] UploadCurve = 40, [Description("Upload Shapefile")] UploadShapefile = 50, [Description("Upload Shapefile Prescription")] UploadShapefilePrescription = 55, [Description("Layer Deleter")] LayerDeleter = 60 }
 
     public enum OrientationTypes { Horizontal, Vertical }
@@ -247,6 +248,69 @@ namespace CommonLib.HelperCode
         [Description("High")] High = 100000
     }
     public enum RedrawableLineTypes { StopLine = 10, Region = 20, ManualDrain = 30, Profile=40 }
+    public enum SlopeDisplayTypes : byte { [Description("Percent")] Percent = 0, [Description("Ratio")] Ratio = 10 }
+    public enum SolidVolumeTypes : byte { [Description("Cubic Meters")] CubicMeters = 10, [Description("Cubic Yards")] CubicYards = 20, [Description("Cubic Feet")] CubicFeet = 30 }
+
+    /// <summary> The products; each value is the letter that starts the product's unlock codes. </summary>
+    public enum SolroraSoftwareNames : byte
+    {
+        [Description("Other")] Other = (byte)'O',
+        [Description("WelveRix")] WelveRix = (byte)'W',
+        [Description("WelveRix")] WELVERIX2 = (byte)'X',
+        [Description("Vellezo")] Vellezo = (byte)'V',
+        [Description("SOLRORA Vellezo")] SOLRORAVellezo2 = (byte)'Z',
+        [Description("SOLRORA Vellezo Desktop")] SOLRORAVellezoDesktop = (byte)'K',
+        [Description("SOLRORA Vellezo Plus")] SOLRORAVellezoPlus = (byte)'Q',
+        [Description("SOLRORA Design")] SOLRORADesign1 = (byte)'D',
+        [Description("SOLRORA Design")] SOLRORADesign2 = (byte)'E',
+        [Description("SOLRORA Design Plus")] SOLRORADesignPlus = (byte)'P',
+        [Description("iDitch")] iDITCH = (byte)'I',
+        [Description("Control LorvaLio")] CONTROL_LORVALIO = (byte)'L',
+        [Description("Control Flow")] ControlFlow = (byte)'F',
+        [Description("Control Vellezo HD")] ControlVellezoHD = (byte)'H',
+        [Description("LorvaLio Cab")] LorvaLioCab = (byte)'C',
+        [Description("Arcadia")] ARCADIA = (byte)'A',
+        [Description("Headwaters")] HEADWATERS = (byte)'B',
+        [Description("Imaging")] Imaging = (byte)'G',
+        [Description("Seeding")] Seeding = (byte)'J',
+        [Description("Soil")] SOIL = (byte)'N',
+        [Description("Surface")] Surface = (byte)'R',
+        [Description("T3")] T3 = (byte)'T',
+        [Description("T3 Arc")] T3ARC = (byte)'U',
+        [Description("T3D")] T3D = (byte)'Y',
+        [Description("T3 Drain")] T3_DRAIN = (byte)'S',
+        [Description("T3 Mobile")] T3_MOBILE = (byte)'a',
+        [Description("T3 Serene")] T3_SERENE = (byte)'b',
+        [Description("T3 Smore")] T3_SMORE = (byte)'c',
+        [Description("TerraMapper")] TerraMapperApp = (byte)'d',
+        [Description("WotC")] WotC = (byte)'e',
+    }
+
+    /// <summary> EPSG codes of the WGS 84 UTM zones (e.g. WGS 84 UTM zone 11N is 32611). </summary>
+    public enum SRIDCode
+    {
+        UTM_ZONE_1N = 32601, UTM_ZONE_2N, UTM_ZONE_3N, UTM_ZONE_4N, UTM_ZONE_5N, UTM_ZONE_6N, UTM_ZONE_7N, UTM_ZONE_8N, UTM_ZONE_9N, UTM_ZONE_10N,
+        UTM_ZONE_11N, UTM_ZONE_12N, UTM_ZONE_13N, UTM_ZONE_14N, UTM_ZONE_15N, UTM_ZONE_16N, UTM_ZONE_17N, UTM_ZONE_18N, UTM_ZONE_19N, UTM_ZONE_20N,
+        UTM_ZONE_21N, UTM_ZONE_22N, UTM_ZONE_23N, UTM_ZONE_24N, UTM_ZONE_25N, UTM_ZONE_26N, UTM_ZONE_27N, UTM_ZONE_28N, UTM_ZONE_29N, UTM_ZONE_30N,
+        UTM_ZONE_31N, UTM_ZONE_32N, UTM_ZONE_33N, UTM_ZONE_34N, UTM_ZONE_35N, UTM_ZONE_36N, UTM_ZONE_37N, UTM_ZONE_38N, UTM_ZONE_39N, UTM_ZONE_40N,
+        UTM_ZONE_41N, UTM_ZONE_42N, UTM_ZONE_43N, UTM_ZONE_44N, UTM_ZONE_45N, UTM_ZONE_46N, UTM_ZONE_47N, UTM_ZONE_48N, UTM_ZONE_49N, UTM_ZONE_50N,
+        UTM_ZONE_51N, UTM_ZONE_52N, UTM_ZONE_53N, UTM_ZONE_54N, UTM_ZONE_55N, UTM_ZONE_56N, UTM_ZONE_57N, UTM_ZONE_58N, UTM_ZONE_59N, UTM_ZONE_60N,
+        UTM_ZONE_1S = 32701, UTM_ZONE_2S, UTM_ZONE_3S, UTM_ZONE_4S, UTM_ZONE_5S, UTM_ZONE_6S, UTM_ZONE_7S, UTM_ZONE_8S, UTM_ZONE_9S, UTM_ZONE_10S,
+        UTM_ZONE_11S, UTM_ZONE_12S, UTM_ZONE_13S, UTM_ZONE_14S, UTM_ZONE_15S, UTM_ZONE_16S, UTM_ZONE_17S, UTM_ZONE_18S, UTM_ZONE_19S, UTM_ZONE_20S,
+        UTM_ZONE_21S, UTM_ZONE_22S, UTM_ZONE_23S, UTM_ZONE_24S, UTM_ZONE_25S, UTM_ZONE_26S, UTM_ZONE_27S, UTM_ZONE_28S, UTM_ZONE_29S, UTM_ZONE_30S,
+        UTM_ZONE_31S, UTM_ZONE_32S, UTM_ZONE_33S, UTM_ZONE_34S, UTM_ZONE_35S, UTM_ZONE_36S, UTM_ZONE_37S, UTM_ZONE_38S, UTM_ZONE_39S, UTM_ZONE_40S,
+        UTM_ZONE_41S, UTM_ZONE_42S, UTM_ZONE_43S, UTM_ZONE_44S, UTM_ZONE_45S, UTM_ZONE_46S, UTM_ZONE_47S, UTM_ZONE_48S, UTM_ZONE_49S, UTM_ZONE_50S,
+        UTM_ZONE_51S, UTM_ZONE_52S, UTM_ZONE_53S, UTM_ZONE_54S, UTM_ZONE_55S, UTM_ZONE_56S, UTM_ZONE_57S, UTM_ZONE_58S, UTM_ZONE_59S, UTM_ZONE_60S,
+    }
+
+    public enum StatsFormat { HumanReadable, Comma, Tab }
+    public enum TravelDirections { NoDirection, Forward, Reverse, NotMoving, Unsure, Backward = Reverse }
+    public enum UndoRedoHistoryEventArg { Init, CurrentChanged, ListChangedButCurrentIsSame, CurrentPropertyChanged }
+    public enum VelocityUnitTypes : byte
+    {
+        [Description("m/s")] MetersPerSecond = 10, [Description("ft/s")] FeetPerSecond = 20, [Description("m/min")] MetersPerMinute = 30, [Description("ft/min")] FeetPerMinute = 40,
+        [Description("m/h")] MetersPerHour = 50, [Description("km/h")] KilometersPerHour = 60, [Description("mph")] MilesPerHour = 70
+    }
     [StructLayout(LayoutKind.Sequential)]
     struct SID_AND_ATTRIBUTES
     {

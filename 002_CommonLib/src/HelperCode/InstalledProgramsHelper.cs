@@ -26,8 +26,8 @@ namespace CommonLib.HelperCode
                 @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall"
             };
 
-            FindInstalls(Registry.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64), keys, installedSoftware);
-            FindInstalls(Registry.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64), keys, installedSoftware);
+            FindInstalls(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64), keys, installedSoftware);
+            FindInstalls(RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64), keys, installedSoftware);
             installedSoftware = installedSoftware.Where(s => !string.IsNullOrWhiteSpace(s)).Distinct().ToList();// as it is a registry find its quite possible that there will be duplicates
             installedSoftware.Sort();
             return installedSoftware;
@@ -108,9 +108,9 @@ namespace CommonLib.HelperCode
                 @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall"
             };
 
-            if (!tryUninstall(Registry.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64), keys))
+            if (!tryUninstall(RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64), keys))
             {
-                tryUninstall(Registry.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64), keys);
+                tryUninstall(RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64), keys);
             }
 
             bool tryUninstall(RegistryKey regKey, List<string> keys)

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using CommonLib.HelperCode.Extensions;
 using System.Linq;
 using System.Collections.Generic;
 using System.Windows;

@@ -195,8 +195,8 @@ namespace CommonLib.HelperCode
         {
             return new Point()
             {
-                X = startPoint.X + distance * Math.Sin(headingDegrees * CommonGlobalProperties.DEG2RAD),
-                Y = startPoint.Y + distance * Math.Cos(headingDegrees * CommonGlobalProperties.DEG2RAD)
+                X = startPoint.X + distance * Math.Sin(headingDegrees * GlobalProperties.DEG2RAD),
+                Y = startPoint.Y + distance * Math.Cos(headingDegrees * GlobalProperties.DEG2RAD)
             };
         }
 

@@ -6,12 +6,12 @@ using System.Windows.Media.Media3D;
 
 using ClipperLib;
 
-using CommonLib.Function;
+using CommonLib.HelperCode;
 using CommonLib.MatrixMath;
 
-using static CommonLib.Function.AngleCalcs;
-using static CommonLib.Function.GeoCalcs;
-using static CommonLib.Function.UnitConversions;
+using static CommonLib.HelperCode.AngleCalcs;
+using static CommonLib.HelperCode.GeoCalcs;
+using static CommonLib.HelperCode.UnitConversions;
 
 namespace CommonLib.HelperCode
 {
@@ -1817,7 +1817,7 @@ namespace CommonLib.HelperCode
             clip.Execute(
               difference ? ClipType.ctDifference : ClipType.ctIntersection,
               polyTree,
-              PolyFillType.pftEvenOdd);
+              ClipperLib.PolyFillType.pftEvenOdd);
             Clipper.OpenPathsFromPolyTree(polyTree).ForEach(line =>
             {
                 List<Point> newLine = new();
@@ -2232,7 +2232,7 @@ namespace CommonLib.HelperCode
         /// <param name="end2"></param>
         /// <param name="endPointsConsideredPartOfLineSegment">Are the end points of segments considered part of the segments themselves that to match an end point would be considered an overlap?</param>
         /// <returns></returns>
-        public static Point? FindIntersectionOfLineSegmentWithLineSegment(Point start1, Point end1, Point start2, Point end2, bool endPointsConsideredPartOfLineSegment)
+        public static Point? FindIntersectionOfLineSegmentWithLineSegment(Point start1, Point end1, Point start2, Point end2, bool endPointsConsideredPartOfLineSegment = true)
         {
             var deltaX21 = end1.X - start1.X;
             var deltaY21 = end1.Y - start1.Y;

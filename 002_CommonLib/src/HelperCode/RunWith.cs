@@ -122,6 +122,35 @@ namespace CommonLib.HelperCode
         /// <summary>
         /// Retry on TException with a cool down. Default retry with X attempts, default = 3 
         /// </summary>
+        public static void RetryOn<TException>(Action lambda, int coolDownMillis = 100, uint maxAttempts = 3) where TException : Exception
+        {
+            RetryOn<bool, TException>(() => { lambda(); return true; }, coolDownMillis, maxAttempts);
+        }
+
+        /// <summary>
+        /// Retry on TException with a cool down. Default retry with X attempts, default = 3 
+        /// </summary>
+        public static TResult RetryOn<TResult, TException>(Func<TResult> lambda, int coolDownMillis = 100, uint maxAttempts = 3) where TException : Exception
+        {
+            var attempts = 1u;
+            while (true)
+            {
+                try
+                {
+                    return lambda();
+                }
+                catch (TException e) when (attempts < maxAttempts)
+                {
+                    Telemetry.Error($"RetryOn: attempt {attempts} of {maxAttempts} of {typeof(TException)}  :(", ("exception", e));
+                    ++attempts;
+                    Thread.Sleep(coolDownMillis);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Retry on TException with a cool down. Default retry with X attempts, default = 3 
+        /// </summary>
         /// <typeparam name="TResult">Return type from lambda</typeparam>
         /// <typeparam name="TException">Exception to target</typeparam>
         /// <param name="lambda">Lambda</param>
@@ -139,7 +168,7 @@ namespace CommonLib.HelperCode
                 }
                 catch (TException e) when (attempts < maxAttempts)
                 {
-                    Telemetry.Error(e, $"RetryOn: attempt {attempts} of {maxAttempts} of {typeof(TException)}  :(");
+                    Telemetry.Error($"RetryOn: attempt {attempts} of {maxAttempts} of {typeof(TException)}  :(", ("exception", e));
                     ++attempts;
                     await Task.Delay(coolDownMillis);
                 }

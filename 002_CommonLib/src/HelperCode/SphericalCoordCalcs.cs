@@ -75,7 +75,7 @@ namespace CommonLib.HelperCode
         }
 
 
-        public static Point HaversineRotatePointAroundPoint(Point point, Point rotationPoint, double rotation)
+        public static Point HaversineRotatePointAroundPoint(this Point point, Point rotationPoint, double rotation)
         {
             var distance = HaversineDistance(rotationPoint.X, rotationPoint.Y, point.X, point.Y);
             var absoluteCoursePointToApproach =

@@ -108,6 +108,12 @@ namespace CommonLib.HelperCode
             return sentence;
         }
 
+        /// <summary> A digit, or (when includeDecimalSeparators) a '.' or ',' as found inside numbers. </summary>
+        public static bool IsNumeric(this char c, bool includeDecimalSeparators = false)
+        {
+            return char.IsDigit(c) || (includeDecimalSeparators && (c == '.' || c == ','));
+        }
+
         public static string Repeat(this string value, int count)
         {
             return string.Concat(Enumerable.Repeat(value, count));

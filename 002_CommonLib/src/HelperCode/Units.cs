@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
-using CommonLib.HelperCode.Extensions;
-using CommonLib.Resources;
+using CommonLib.Properties;
 
 namespace CommonLib.HelperCode
 {

@@ -10,7 +10,7 @@ using System.Web;
 using System.Net;
 using Microsoft.ApplicationInsights.DataContracts;
 using Newtonsoft.Json;
-using Telemetry = CommonLib.HelperCode.Telemetry;
+using Telemetry = CommonLib.Telemetry;
 
 namespace CommonLib.HelperCode
 {

@@ -41,6 +41,14 @@ namespace CommonLib.HelperCode.IO
 
 		public static bool IsLoggingActive { get; set; } = true;
 
+		/// <summary> Records a failure of the logger itself in the trace output; alsoSendTelemetry sends it on as well. </summary>
+		private static void TrackException(this Exception ex, bool alsoSendTelemetry)
+		{
+			System.Diagnostics.Trace.WriteLine(ex);
+			if (alsoSendTelemetry)
+				Telemetry.TrackException(ex, true);
+		}
+
 		public static Task LogProcessingThread;
 
 		public static void Setup(string logDirectory, string applicationName = null, string fileName = null)
