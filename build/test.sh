@@ -1,14 +1,14 @@
 #!/usr/bin/env bash
 # Builds the whole solution and runs every test project. Installs first what the machine lacks:
-# Debian's lp_solve library and the WPF runtime for Linux (build/WpfRuntime).
+# Debian's lp_solve library, socat (a serial-port pair for the GPS receiver stand-in) and the WPF runtime for Linux (build/WpfRuntime).
 # Its last line is "N passed, N failed"; it exits non-zero when the build or a test fails.
 set -uo pipefail
 cd "$(dirname "$0")/.."
 
 if [ "$(uname)" = Linux ]; then
-    if [ ! -f /usr/lib/lp_solve/liblpsolve55.so ]; then
-        (apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq lp-solve liblpsolve55-dev) >/dev/null 2>&1 \
-            || { echo "could not install lp_solve"; echo "0 passed, 1 failed"; exit 1; }
+    if [ ! -f /usr/lib/lp_solve/liblpsolve55.so ] || ! command -v socat >/dev/null; then
+        (apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq lp-solve liblpsolve55-dev socat) >/dev/null 2>&1 \
+            || { echo "could not install lp_solve and socat"; echo "0 passed, 1 failed"; exit 1; }
     fi
     version=$(dotnet --list-runtimes | awk '/^Microsoft.NETCore.App /{print $2}' | sort -V | tail -n 1)
     root=$(dirname "$(readlink -f "$(command -v dotnet)")")

@@ -1124,11 +1124,11 @@ namespace ThreeD
             bool threeDLines = ReferenceGridLines3d;
 
             IEnumerable<GeometryModel3D> referencePlaneModels = Utility3D.CreateXYLineGrid(
-                minX: _extent.MinX, maxX: _extent.MaxX, minY: _extent.MinY, maxY: _extent.MaxY, zPos: z,
-                lineWidth: _referenceLinesWidth, lineSpacingDChosenLen: GridLinesSpacing, letterSize: _referenceLetterSize,  sizeDesc: gridLinesSizeStr,
-                lines3d: threeDLines, gridColor: ReferenceGridLinesColor, centerColor: CENTER_LINES_COLOR,
-                gridMinX: out _gridMinX, gridMinY: out _gridMinY, gridMaxX: out _gridMaxX, gridMaxY: out _gridMaxY, gridTextColor: ReferenceGridTextColor,
-                gridPlaneBackgroundColor: XY_GRID_PLANE_BACKGROUND_COLOR);
+                minX: _extent.MinX, maxX: _extent.MaxX, minY: _extent.MinY, maxY: _extent.MaxY, z: z,
+                lineWidth: _referenceLinesWidth, spacing: GridLinesSpacing, letterHeight: _referenceLetterSize,  cellInfoText: gridLinesSizeStr,
+                doubleSided: threeDLines, color: ReferenceGridLinesColor, centerLinesColor: CENTER_LINES_COLOR,
+                gridMinX: out _gridMinX, gridMinY: out _gridMinY, gridMaxX: out _gridMaxX, gridMaxY: out _gridMaxY, lettersColor: ReferenceGridTextColor,
+                lettersBackgroundColor: XY_GRID_PLANE_BACKGROUND_COLOR);
 
             GeometryModel3D? centerOfRotationLinesModel = null;
             int refPlaneIndex = 0;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace CommonLib
 {
     public enum PolyFillType { pftEvenOdd, pftNonZero, pftPositive, pftNegative };
-    public enum JoinBoundaryType { jtSquare, jtRound, jtMiter };
+    public enum JoinBoundaryType { jtSquare, jtRound, jtMiter, Miter = jtMiter };
     public enum Clip_Type { ctIntersection, ctUnion, ctDifference, ctXor };
     public enum Poly_Type { ptSubject, ptClip };
     [Flags] internal enum Protects { ipNone = 0, ipLeft = 1, ipRight = 2, ipBoth = ipLeft | ipRight };

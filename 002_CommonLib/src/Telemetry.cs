@@ -392,7 +392,7 @@ namespace CommonLib
         /// </summary>
         /// <param name="ex">Exception that occured</param>
         /// <param name="isHandled">Did you handle the exception, usually done in a Crash handler</param>
-        public static void TrackException(this Exception ex, bool isHandled = false, params ValueTuple<string, object>[] properties)
+        public static void TrackException(Exception ex, bool isHandled = false, params ValueTuple<string, object>[] properties)
         {
             if (ex is ExceptionTelemetryIgnored)
                 isHandled = true;

@@ -80,7 +80,7 @@ namespace TopoLib
             //https://en.wikipedia.org/wiki/Gradient
             Point origin = new Point(0, 0);
             Point endpoint = new Point(-coefficients[1], -coefficients[0]);
-            return origin.Points2Bearing(endpoint);
+            return GeoCalcs.Points2Bearing(origin, endpoint);
         }
 
         public static double CalculateDirectionOfMaxPositiveSlope(PlaneParameters planeParameters)
@@ -89,7 +89,7 @@ namespace TopoLib
             List<double> vectorComponents = new List<double>() { -1 * planeParameters.A / planeParameters.C, -1 * planeParameters.B / planeParameters.C };
             Point origin = new Point(0, 0);
             Point endpoint = new Point(vectorComponents[0], vectorComponents[1]);
-            return origin.Points2Bearing(endpoint);
+            return GeoCalcs.Points2Bearing(origin, endpoint);
         }
 
         public static double[] CalculatePlaneCoefficientsFromThreePoints(Point p1, Point p2, Point p3, double z1, double z2, double z3)

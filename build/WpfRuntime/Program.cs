@@ -1,5 +1,6 @@
 // Makes the Windows build of Microsoft.WindowsDesktop.App loadable on Linux, as ../../README.md says:
 // each assembly is rewritten as plain IL, PresentationCore's module initialiser (DirectWrite) is emptied,
+// WindowsBase does not ask Windows whether to trace,
 // and the framework is written to <dotnet root>/shared/Microsoft.WindowsDesktop.App/<version>/.
 // Usage: WpfRuntime <package folder> <dotnet root> <version>
 using System.Text.Json.Nodes;
@@ -32,6 +33,16 @@ foreach (var file in Directory.GetFiles(source, "*.dll"))
                 cctor.Body.Variables.Clear();
                 cctor.Body.Instructions.Add(Instruction.Create(OpCodes.Ret));
             }
+        }
+        if (Path.GetFileName(file) == "WindowsBase.dll")
+        {
+            // WPF asks the Windows registry and debugger whether to trace; Linux has neither: tracing stays off.
+            var traceCheck = module.GetType("MS.Internal.AvTrace").Methods.First(m => m.Name == "ShouldCreateTraceSources");
+            traceCheck.Body.Instructions.Clear();
+            traceCheck.Body.ExceptionHandlers.Clear();
+            traceCheck.Body.Variables.Clear();
+            traceCheck.Body.Instructions.Add(Instruction.Create(OpCodes.Ldc_I4_0));
+            traceCheck.Body.Instructions.Add(Instruction.Create(OpCodes.Ret));
         }
         module.Write(output);
     }

@@ -62,8 +62,6 @@ namespace LASzip.Net
                 h.min_x = reader.ReadDouble();
                 h.max_y = reader.ReadDouble();
                 h.min_y = reader.ReadDouble();
-                h.max_z = reader.ReadDouble();
-                h.min_z = reader.ReadDouble();
                 ulong evlrStart = 0;
                 uint evlrCount = 0;
                 if (h.version_major == 1 && h.version_minor >= 4 && h.header_size >= 375)
@@ -196,8 +194,6 @@ namespace LASzip.Net
         internal double x_offset;
         internal double y_offset;
         internal double z_offset;
-        internal double max_z;
-        internal double min_z;
 
         public double min_x;
         public double max_x;

@@ -242,6 +242,8 @@ namespace g3
         public int edge_other_t(int eID, int tid)
         {
             var e = _edges[eID];
+            if (tid < 0)
+                return InvalidID;
             if (e.c == tid)
                 return e.d;
             if (e.d == tid)

@@ -31,10 +31,12 @@ namespace g3
 
         /// <summary>
         /// True when every vertex of <paramref name="other"/> lies strictly inside this polygon and no
-        /// edges cross; a polygon touching this one's outline (itself, for one) is not contained.
+        /// edges cross; a polygon touching this one's outline (itself, for one) is not contained, nor is null.
         /// </summary>
         public bool Contains(Polygon2d other)
         {
+            if (other == null)
+                return false;
             foreach (var p in other._vertices)
                 if (!containsStrictly(p))
                     return false;

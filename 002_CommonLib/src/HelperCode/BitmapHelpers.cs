@@ -122,7 +122,7 @@ namespace CommonLib.HelperCode
         /// <param name="nullValue"></param>
         /// <param name="freeze"></param>
         /// <returns></returns>
-        public static WriteableBitmap CreateBitmapFromARGBByteValues(double[,] zValueArray, double nullValue, bool freeze = true)
+        public static WriteableBitmap CreateBitmapFromARGBByteValues(this double[,] zValueArray, double nullValue, bool freeze = true)
         {
             int xSize = zValueArray.GetLength(0);
             int ySize = zValueArray.GetLength(1);
@@ -419,7 +419,7 @@ namespace CommonLib.HelperCode
                rawStride), destExtentUtm);
         }
 
-        public static PixelColor[] GetPixels(BitmapSource bitmap)
+        public static PixelColor[] GetPixels(this BitmapSource bitmap)
         {
             if (bitmap.Format == PixelFormats.Gray32Float)
             {
@@ -456,7 +456,7 @@ namespace CommonLib.HelperCode
         /// This will get the intensity pixel values of all of the bands within the source and
         /// copy them to a results array.  This allows the Z values to be read to numbers in the system.
         /// </summary>
-        public static double[,] GetPixelsAsNumbers(BitmapSource bitmapSource)
+        public static double[,] GetPixelsAsNumbers(this BitmapSource bitmapSource)
         {
             if (bitmapSource.Format != PixelFormats.Gray32Float && bitmapSource.Format != PixelFormats.Gray8)
             {

@@ -51,6 +51,24 @@ namespace CommonLib.HelperCode
             SumOfSquares += value * value;
         }
 
+        /// <summary>
+        /// Updates the statistics for one grid cell changing from oldValue to newValue (either may be the null value).
+        /// The extremes only widen: a removed extreme value stays the extreme until the statistics are made anew.
+        /// </summary>
+        public void UpdateSingleValue(int column, int row, double nullValue, double oldValue, double newValue)
+        {
+            if (double.IsNaN(oldValue) || oldValue == nullValue)
+                NullCount--;
+            else
+            {
+                Count--;
+                Sum -= oldValue;
+                SumOfSquares -= oldValue * oldValue;
+            }
+            _standardDeviation = double.NaN;
+            add(newValue, nullValue);
+        }
+
         public int Count { get; set; }
         public int NullCount { get; set; }
         public double Maximum { get; set; } = double.NaN;

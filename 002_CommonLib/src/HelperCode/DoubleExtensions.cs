@@ -8,6 +8,9 @@ namespace CommonLib.HelperCode
     /// </summary>
     public static class DoubleExtensions
     {
+        /// <summary> An angle in radians as degrees. </summary>
+        public static double ToDegrees(this double radians) => GeoCalcs.Rad2Deg(radians);
+
         #region Rounding
         /// <summary>
         /// Rounds a double-precision floating-point value to a specified nearest increment. Rounds up to nearest (i.e. 1.6 -> 2)

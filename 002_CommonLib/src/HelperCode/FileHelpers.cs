@@ -104,7 +104,7 @@ namespace CommonLib.HelperCode
 
         #region Names and folders
         /// <summary> Replaces the characters a Windows file name can't hold with '_'. </summary>
-        public static string MakeValidFileName(string name)
+        public static string MakeValidFileName(this string name)
         {
             var result = new StringBuilder(name.Length);
             foreach (char c in name)

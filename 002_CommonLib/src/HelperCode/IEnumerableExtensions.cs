@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 
 namespace CommonLib.HelperCode
@@ -27,6 +28,8 @@ namespace CommonLib.HelperCode
         public static bool CountIsGreaterOrEqualTo<T>(this IEnumerable<T> source, int count) => countUpTo(source, count) >= count;
 
         public static bool CountIsLesserThan<T>(this IEnumerable<T> source, int count) => countUpTo(source, count) < count;
+
+        public static ObservableCollection<T> ToObservable<T>(this IEnumerable<T> source) => new ObservableCollection<T>(source);
 
         public static IEnumerable<T> OrEmptyIfNull<T>(this IEnumerable<T> source) => source ?? Enumerable.Empty<T>();
     }

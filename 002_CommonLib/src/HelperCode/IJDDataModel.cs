@@ -18,6 +18,8 @@ namespace CommonLib.HelperCode
         [Description("Drain Paths")] DrainPaths = 60,
         [Description("Watershed")] Watershed = 70,
         [Description("Depressions")] WaterDepression = 80,
+        Depression = WaterDepression,
+        [Description("Satellite Imagery")] SatelliteImagery = 90,
     }
 
     public enum AreaTypes : byte { [Description("Hectares and Square Meters")] Hectares, [Description("Acres and Square Feet")] Acres }
@@ -31,6 +33,13 @@ namespace CommonLib.HelperCode
         [Description("Track right")]TrackRight=4,
         [Description("Single point")] SinglePoint=5,
         [Description("Classic")] Classic = 6,
+        [Description("Plow Mk2.3")] PLowMk2_3 = 7,
+        [Description("Most passive Mk2")] MostPassiveBastardMk2 = 8,
+        [Description("Brodie Mk2")] BrodieMk2 = 9,
+        [Description("Brodie Mk1")] BrodieMk1 = 10,
+        [Description("Experimental 2")] Experimental2 = 11,
+        [Description("Cross slope only")] CrossSlopeOnly = 12,
+        [Description("Surface only")] SurfaceOnly = 13,
     }
 
     public enum ButtonShortcutType
@@ -46,13 +55,32 @@ namespace CommonLib.HelperCode
         [Description("Drain")] Drain = 20,
         [Description("Marker")] Marker = 40
     }
-    public enum Direction { East, North, West, South }
+    public enum Direction { East, North, West, South, Right = East, Up = North, Left = West, Down = South }
+
+    /// <summary> A pixel edge passed while tracing the outline of a clump of grid cells. </summary>
+    public struct DirectionalEdge
+    {
+        public DirectionalEdge(Point<int> pixelCenter, Edge pixelEdge, Direction travelDirection)
+        {
+            PixelCenter = pixelCenter;
+            PixelEdge = pixelEdge;
+            TravelDirection = travelDirection;
+        }
+
+        public Point<int> PixelCenter { get; }
+        public Edge PixelEdge { get; }
+        public Direction TravelDirection { get; }
+    }
+
     
     public enum DirectionalBestFitMethods
     {
         AutoFit = 0,
         ManualSlope = 1,
-        ManualSlopeRange = 2
+        ManualSlopeRange = 2,
+        DirectionalBestFit = 3,
+        FindBest = AutoFit,
+        BestFitLinePitch = DirectionalBestFit
     }
 
     public enum DirtBalancing
@@ -61,18 +89,22 @@ namespace CommonLib.HelperCode
         DepthOffset=1,
         [Description("Vertical Shift")] VerticalShift=2,
         Volumetric =3,
-        [Description("Calculate cuts only")]CutsOnly=4
+        [Description("Calculate cuts only")]CutsOnly=4,
+        Both = Volumetric
 
     }
 
-    public enum DisplayThemes { Day, Night, HighContrast }
+    public enum DisplayThemes { Day, Night, HighContrast, Light = Day, Dark = Night, TalreRenDark = HighContrast }
     public enum Edge { East, North, West, South }
 
     public enum ElevationsGridValueMode
     {
         Elevation = 0,
         OffsetFromMeanElevation = 1,
-        OffsetFromCenterElevation = 2
+        OffsetFromCenterElevation = 2,
+        AbsoluteElevation = Elevation,
+        ElevationFromMean = OffsetFromMeanElevation,
+        DemMean = OffsetFromMeanElevation
     }
 
 
@@ -81,7 +113,13 @@ namespace CommonLib.HelperCode
         [Description("Bucket Scraper")] Scraper = 0,
         [Description("Ripper (NEW)")] Ripper = 1,
         [Description("Bulldozer (BETA)")] Bulldozer = 2,
-        [Description("Pull grader (BETA)")] Grader = 3
+        [Description("Pull grader (BETA)")] Grader = 3,
+        [Description("Motor grader")] MotorGrader = 4,
+        [Description("Dozer (Kino)")] DozerKino = 5,
+        [Description("Ripping bucket")] RippingBucket = 6,
+        [Description("Road header")] RoadHeader = 7,
+        Flat = Scraper,
+        Dozer = Bulldozer
     }
 
     public enum GeometryValidityErrors {
@@ -113,10 +151,11 @@ namespace CommonLib.HelperCode
     public enum GuidanceTypes
     {
         [Description("Point A + Point B")] AB = 0,
-        [Description("Point A + Heading")] Heading = 1
+        [Description("Point A + Heading")] Heading = 1,
+        [Description("Guidance line pattern")] GuidanceLinePattern = 2
     }
 
-    public enum Handedness { Both, Left, Right }
+    public enum Handedness { Both, Left, Right, CENTERED = Both, LEFT = Left, RIGHT = Right }
 
     public interface IBusyWindow
     {
@@ -190,7 +229,8 @@ namespace CommonLib.HelperCode
         [Description("None")] None=0,
         [Description("Low")]Low=1,
         [Description("Medium")]Medium=2,
-        [Description("High")] High=3
+        [Description("High")] High=3,
+        Off = None
     }
 
     public enum InteropLengthUnits : byte
@@ -208,7 +248,13 @@ namespace CommonLib.HelperCode
         [Description("US Survey Feet")]
         UsSurveyFeet = 203,
         [Description("US Survey Mile")]
-        UsSurveyMiles = 204
+        UsSurveyMiles = 204,
+        [Description("Decimeters")]
+        DECIMETER = 50,
+
+        METER = Meters, METERS = Meters, CENTIMETER = Centimeters, CENTIMETERS = Centimeters, MILLIMETER = Millimeters, MILLIMETERS = Millimeters,
+        KILOMETER = Kilometers, KILOMETERS = Kilometers, INCHES = Inches, MILES = Miles, DECIMALFOOT = Feet,
+        INTL_FOOT = InternationalFeet, INTL_FOOT_WHIST = InternationalFeet, FEET_INTERNATIONAL = InternationalFeet, USSURVEYFOOT = UsSurveyFeet, FEET_US = UsSurveyFeet
 
     }
 
@@ -217,29 +263,41 @@ namespace CommonLib.HelperCode
         None=0,
         NearestNeighbor=1,
         BilinearQuadrilateral=2,
-        ClosestTriangle=3
+        ClosestTriangle=3,
+        Bilinear = BilinearQuadrilateral
     }
 
 
    
 
     enum JdFieldOperationTypes { application = 0, harvest = 1, seeding = 2, tillage = 3 } //https://developer.JohnDeere.com/java/versions/1.3/com/deere/jdapi/JdFieldOperation.OperationType.html
-    public enum LengthTypes : byte { Millimeters = 1, Centimeters = 10, Meters = 100, Inches = 150, Feet = 200 }
+    public enum LengthTypes : byte
+    {
+        Millimeters = 1, Centimeters = 10, Meters = 100, Inches = 150, Feet = 200,
+        [Description("Decimal degrees")] LONGITUDE_DECIMAL_DEG = 250, [Description("Other")] other = 255,
+        meter = Meters, meters = Meters, metres = Meters, Meters2 = Meters, feet = Feet, FEET = Feet, inch = Inches, inches2 = Inches
+    }
     public enum LiquidVolumeTypes : byte { [Description("Megaliters")] MegaLiters = 10, Liters = 20, [Description("US Gallons")] USGallons = 120, [Description("Acre Feet")] AcreFeet = 220 }
 
-    public enum LockEnum { [Description("▼")] LesserThan = 0, [Description("▲")] GreaterThan = 1, [Description("=")] EqualTo = 2 }
+    public enum LockEnum { [Description("▼")] LesserThan = 0, [Description("▲")] GreaterThan = 1, [Description("=")] EqualTo = 2, Max = LesserThan, Min = GreaterThan, Fixed = EqualTo }
     public enum LockableEnum { [Description("Free")] Unlocked = 0, [Description("At or below")] LesserThan = 1, [Description("At or above")] GreaterThan = 2, [Description("Equal")] EqualTo = 3 }
 
     public enum LorvaLioCutFillColorSchemesV2 : byte { [Description("Default")] Default = 0, [Description("Bi-aspect")] BiAspect = 10 }
     public enum LorvaLioSurfaceColorSchemesV2 : byte { [Description("Thermal")] Thermal = 0, [Description("Reversed thermal")] Reversed_Thermal = 10 }
 
-    public enum MyJdTaskWindowTypes : byte { [Description("Import Layer")]ImportLayer = 10, [Description("Download Overlay Images")] ImportOverlay = 20, [Description("Upload Layer")] UploadLayer = 30, [Description("Upload RCD")] UploadCurve = 40, [Description("Upload Shapefile")] UploadShapefile = 50, [Description("Upload Shapefile Prescription")] UploadShapefilePrescription = 55, [Description("Layer Deleter")] LayerDeleter = 60 }
+    public enum MyJdTaskWindowTypes : byte { [Description("Import Layer")]ImportLayer = 10, [Description("Download Overlay Images")] ImportOverlay = 20, [Description("Upload Layer")] UploadLayer = 30, [Description("Upload RCD")] UploadCurve = 40, [Description("Upload Shapefile")] UploadShapefile = 50, [Description("Upload Shapefile Prescription")] UploadShapefilePrescription = 55, [Description("Layer Deleter")] LayerDeleter = 60,
+        [Description("Download ADAPT Map")] ReadAdaptMap = 70, [Description("Download Field Operation")] ReadFieldOperation = 80, [Description("Download Shapefile")] ReadShapefile = 90,
+        ReadImage = ImportLayer, UploadFile = UploadCurve, UploadJDShapefile = UploadShapefile }
 
     public enum OrientationTypes { Horizontal, Vertical }
 
-    public enum Permission : byte { Hidden = 50, Disabled = 100, Enabled = 255 }
+    public enum Permission : byte
+    {
+        Hidden = 50, Disabled = 100, Enabled = 255,
+        Limited = Hidden, Forbidden = Disabled, Reduced = Disabled, Full = Enabled, Allow = Enabled, Allowed = Enabled, Show = Enabled
+    }
     public enum PivotZoneTypes { Outline, Rings, Wedges, RingsAndWedges }
-    public enum PlayStates { Stop,Start,Pause }
+    public enum PlayStates { Stop,Start,Pause, Play = Start }
     public enum Quality
     {
         [Description("Power Saving")] PowerSaving = 4000,
@@ -248,6 +306,15 @@ namespace CommonLib.HelperCode
         [Description("High")] High = 100000
     }
     public enum RedrawableLineTypes { StopLine = 10, Region = 20, ManualDrain = 30, Profile=40 }
+    /// <summary> What a survey logs besides positions: nothing extra, or the readings of one sensor. </summary>
+    public enum SensorLoggingMode
+    {
+        None = 0, Standard = 1, EICToolbar = 2, NothingNoGPS = 3, NothingGPS = 4,
+        DualEM1S = 10, DualEM1HS = 11, DualEM21S = 12, DualEM421S = 13, GeonicsEM38MK2 = 20, Depth_Sounder = 30,
+        SW_EM38B = 40, SW_EM38DD = 41, SW_EM31 = 42, SW_EM31_RTK = 43, SW_TDA_RTK = 44, SW_SBA_IV_RTK = 45,
+        Off = None, ElevationMode = Standard, DualEm1S = DualEM1S, DualEm1HS = DualEM1HS, DualEm21S = DualEM21S, DualEm421S = DualEM421S
+    }
+
     public enum SlopeDisplayTypes : byte { [Description("Percent")] Percent = 0, [Description("Ratio")] Ratio = 10 }
     public enum SolidVolumeTypes : byte { [Description("Cubic Meters")] CubicMeters = 10, [Description("Cubic Yards")] CubicYards = 20, [Description("Cubic Feet")] CubicFeet = 30 }
 
@@ -304,6 +371,7 @@ namespace CommonLib.HelperCode
     }
 
     public enum StatsFormat { HumanReadable, Comma, Tab }
+    public enum TurnDirection { Forward, Left, Right, Straight, Clockwise, CounterClockwise }
     public enum TravelDirections { NoDirection, Forward, Reverse, NotMoving, Unsure, Backward = Reverse }
     public enum UndoRedoHistoryEventArg { Init, CurrentChanged, ListChangedButCurrentIsSame, CurrentPropertyChanged }
     public enum VelocityUnitTypes : byte

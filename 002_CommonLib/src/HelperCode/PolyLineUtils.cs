@@ -23,7 +23,7 @@ namespace CommonLib.HelperCode
         [Obsolete("Use Interpolate instead. Simpler and clearer name")]
         public static Point3D GetPointPartWayBetweenPoints(Point3D a, Point3D b, double proportion) => Interpolate(a, b, proportion);
 
-        public static Point Interpolate(Point a, Point b, double proportion)
+        public static Point Interpolate(this Point a, Point b, double proportion)
         {
             double x = a.X + proportion * (b.X - a.X);
             double y = a.Y + proportion * (b.Y - a.Y);
@@ -56,7 +56,7 @@ namespace CommonLib.HelperCode
         public static double Length(this IEnumerable<Point3D> points) => LengthOfPolyline(points);
         public static double Length(this IEnumerable<Point> points) => LengthOfPolyline(points);
         public static double Length(this IEnumerable<XYZPoint> points) => LengthOfPolyline(points);
-        public static double LengthOfPolyline(IEnumerable<Point> points)
+        public static double LengthOfPolyline(this IEnumerable<Point> points)
         {
             if (points is null || !points.Any())
                 return 0;
@@ -70,7 +70,7 @@ namespace CommonLib.HelperCode
             return sum;
         }
 
-        public static double LengthOfPolyline(IEnumerable<XYZPoint> points)
+        public static double LengthOfPolyline(this IEnumerable<XYZPoint> points)
         {
             if (points is null || !points.Any())
                 return 0;
@@ -856,7 +856,7 @@ namespace CommonLib.HelperCode
             var rad = Math.Atan2(pointB.Y - pointA.Y, dX);
             return NormalizeAngle0To360(90 - rad * 180 / Math.PI);
         }
-        public static List<XYZPoint> SmoothPointsTwoDirectional(IEnumerable<XYZPoint> points, double smoothness, double? startDirDeg = null, double? endDirDeg = null, int startRampCount = 5)
+        public static List<XYZPoint> SmoothPointsTwoDirectional(this IEnumerable<XYZPoint> points, double smoothness, double? startDirDeg = null, double? endDirDeg = null, int startRampCount = 5)
         {
             List<XYZPoint> lst = new();
             var pairPoints = points.Select(v => v.ToPoint()).ToArray();
@@ -1354,7 +1354,7 @@ namespace CommonLib.HelperCode
             points[points.Length - 1] = points[0];
         }
 
-        public static double DistanceToLine(IEnumerable<Point> linePoints, Point point)
+        public static double DistanceToLine(this IEnumerable<Point> linePoints, Point point)
         {
             var result = double.MaxValue;
             var previousPoint = linePoints.FirstOrDefault();
@@ -1728,7 +1728,7 @@ namespace CommonLib.HelperCode
             return distance;
         }
 
-        public static double DistanceOfPointToLine(XYZPoint pointA, XYZPoint pointB, Point measuredPoint, bool isSegment)
+        public static double DistanceOfPointToLine(this XYZPoint pointA, XYZPoint pointB, Point measuredPoint, bool isSegment)
         {
             // For a segment, a point beyond either end is measured to that end point instead
             if (isSegment)
@@ -2481,7 +2481,7 @@ namespace CommonLib.HelperCode
         /// </summary>
         /// <param name="line"></param>
         /// <returns></returns>
-        public static Rect BoundingBox(IEnumerable<Point> line)
+        public static Rect BoundingBox(this IEnumerable<Point> line)
         {
             Rect boundbox = default;
             if (line != null)
@@ -2803,7 +2803,7 @@ namespace CommonLib.HelperCode
 
         #region Blade Position
         public static (double position, double slopePercent) GetBladePosition(
-            IList<Point> design,
+            this IList<Point> design,
             BladePositionAlgorithm crossSlopeMethod,
             double defaultCrossSlopePercentage = 0,
             bool forceSlope = false,

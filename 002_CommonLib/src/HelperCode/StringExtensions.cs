@@ -108,12 +108,6 @@ namespace CommonLib.HelperCode
             return sentence;
         }
 
-        /// <summary> A digit, or (when includeDecimalSeparators) a '.' or ',' as found inside numbers. </summary>
-        public static bool IsNumeric(this char c, bool includeDecimalSeparators = false)
-        {
-            return char.IsDigit(c) || (includeDecimalSeparators && (c == '.' || c == ','));
-        }
-
         public static string Repeat(this string value, int count)
         {
             return string.Concat(Enumerable.Repeat(value, count));
@@ -206,7 +200,7 @@ namespace CommonLib.HelperCode
         /// <param name="maxLineCount">Maximum number of lines. Whichever is higher - '\r' or '\n' - will be used to test the limit</param>
         /// <returns></returns>
         /// <exception cref="ArgumentException">Buffer cannot be null</exception>
-        public static string ConcatAndLimitLength(string buffer, string readIn, int maxChar = 1000, int maxLineCount = 100)
+        public static string ConcatAndLimitLength(this string buffer, string readIn, int maxChar = 1000, int maxLineCount = 100)
         {
             if (buffer == null)
             {
@@ -310,7 +304,7 @@ namespace CommonLib.HelperCode
         /// <summary>
         /// Normalizes and removes any non printable characters from a string
         /// </summary>
-        public static string RemoveNonPrintableCharacters(string objectData)
+        public static string RemoveNonPrintableCharacters(this string objectData)
         {
             var pattern = @"(?![\t\n\r\u0020-\u007E])."; // remove anything that is not an ASCII printable character
             var rgx = new System.Text.RegularExpressions.Regex(pattern, System.Text.RegularExpressions.RegexOptions.Compiled);

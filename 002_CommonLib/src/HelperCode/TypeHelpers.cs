@@ -3,9 +3,9 @@ using System.Globalization;
 
 namespace CommonLib.HelperCode
 {
-    public class TypeHelpers
+    public static class TypeHelpers
     {
-        public static bool IsNumeric(object obj, bool allowInfinityOrNaNs = true)
+        public static bool IsNumeric(this object obj, bool allowInfinityOrNaNs = true)
         {
             if (obj == null || obj is DateTime || obj is bool) return false;
             if (obj is short) { short x = (short)obj; }

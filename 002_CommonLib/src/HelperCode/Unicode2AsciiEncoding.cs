@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace CommonLib.HelperCode
 {
-    public class Unicode2AsciiEncoding
+    public static class Unicode2AsciiEncoding
     {
         public static string Encode(string unicode)
         {
@@ -26,7 +26,7 @@ namespace CommonLib.HelperCode
             return buffer.ToString();
         }
 
-        public static string Decode(string encodedAscii)
+        public static string Decode(this string encodedAscii)
         {
             string randomTemporaryString = "_Qƞ⚒ČÛ☐bxȟ´©<⚖😽♭😒Ǹ¹IZ😙ĿĦȘÕ";
             encodedAscii = encodedAscii.Replace("\\\\", randomTemporaryString);
@@ -39,7 +39,7 @@ namespace CommonLib.HelperCode
                                                 .Replace(randomTemporaryString, "\\");
         }
 
-        public static string Decode_Old(string encodedAscii)
+        public static string Decode_Old(this string encodedAscii)
         {
             while (encodedAscii.Contains(@"\\"))
                 encodedAscii = encodedAscii.Replace(@"\\", @"\");

@@ -64,6 +64,9 @@ namespace CommonLib.HelperCode
             return new DecimalDegrees(negative ? -result : result);
         }
 
+        /// <summary> Reads "D:M:S" (e.g. "-27:28:12.5"); a minus on any part makes it negative. </summary>
+        public static double ColonSeparatedDMS2DD(string degreesMinutesSeconds) => DMS2DD(degreesMinutesSeconds.Replace(':', ' '));
+
         public static DegreesMinutes DD2DM(double decimalDegrees)
         {
             int degrees = (int)Math.Truncate(decimalDegrees);
@@ -101,9 +104,9 @@ namespace CommonLib.HelperCode
         /// <summary> A percent slope as the N of a 1-in-N ratio, e.g. 0.05% is 1 in 2000. </summary>
         public static double Percent2Ratio(double percent) => 100 / percent;
 
-        public static double Percent2Deg(double percent) => Rad2Deg(Math.Atan(percent / 100));
+        public static double Percent2Deg(this double percent) => Rad2Deg(Math.Atan(percent / 100));
 
-        public static double Deg2Percent(double degrees) => Math.Tan(Deg2Rad(degrees)) * 100;
+        public static double Deg2Percent(this double degrees) => Math.Tan(Deg2Rad(degrees)) * 100;
         #endregion
 
         #region Vectors

@@ -135,7 +135,7 @@ namespace CommonLib.HelperCode
       /// <summary>
       /// Formats the passed-in length in string terms with the unit abbreviation in MeasurementSettings appended to the end.
       /// </summary>
-      public static String FormatAsChosenLengthUnits(double meters, string stringFormat = "F2", NumberFormatInfo numberFormat = null)
+      public static String FormatAsChosenLengthUnits(this double meters, string stringFormat = "F2", NumberFormatInfo numberFormat = null)
       {
          return Meters2ChosenLengthUnits(meters).ToString(stringFormat, numberFormat) + Units.CurrentLengthUnitAbbreviation();
       }
@@ -143,7 +143,7 @@ namespace CommonLib.HelperCode
       /// <summary>
       /// Formats the passed-in volume in string terms with the unit abbreviation in MeasurementSettings appended to the end.
       /// </summary>
-      public static String FormatAsChosenVolumeUnits(double cubicMeters, string stringFormat = "F2", NumberFormatInfo numberFormat = null)
+      public static String FormatAsChosenVolumeUnits(this double cubicMeters, string stringFormat = "F2", NumberFormatInfo numberFormat = null)
       {
          return CubicMeters2ChosenVolumeUnits(cubicMeters).ToString(stringFormat, numberFormat) + Units.CurrentSolidVolumeUnitAbbreviation();
       }
@@ -250,7 +250,7 @@ namespace CommonLib.HelperCode
          }
       }
 
-      public static double Meters2ChosenLengthUnits(double value)
+      public static double Meters2ChosenLengthUnits(this double value)
       {
          return Meters2(MeasurementSettings.Instance.LengthType, value);
       }
@@ -414,7 +414,7 @@ namespace CommonLib.HelperCode
 
 
 
-      public static double SquareMeters2ChosenAreaUnits(double value)
+      public static double SquareMeters2ChosenAreaUnits(this double value)
       {
          return SquareMeters2(MeasurementSettings.Instance.AreaType, value, false);
       }
@@ -473,7 +473,7 @@ namespace CommonLib.HelperCode
       }
 
 
-      public static double CubicMeters2ChosenVolumeUnits(double value)
+      public static double CubicMeters2ChosenVolumeUnits(this double value)
       {
          return CubicMeters2(MeasurementSettings.Instance.SolidVolumeType, value);
       }
@@ -637,6 +637,7 @@ namespace CommonLib.HelperCode
             case InteropLengthUnits.InternationalFeet: return FEET_TO_METERS_MULTIPLIER;
             case InteropLengthUnits.UsSurveyFeet: return 0.304800609601219;
             case InteropLengthUnits.Centimeters: return 0.01;
+            case InteropLengthUnits.DECIMETER: return 0.1;
             case InteropLengthUnits.Millimeters: return 0.001;
             case InteropLengthUnits.Kilometers: return 1000;
             case InteropLengthUnits.Inches: return 0.0254000000259080;
@@ -654,6 +655,7 @@ namespace CommonLib.HelperCode
             case InteropLengthUnits.InternationalFeet: return "ft";
             case InteropLengthUnits.UsSurveyFeet: return "us-ft";
             case InteropLengthUnits.Centimeters: return "cm";
+            case InteropLengthUnits.DECIMETER: return "dm";
             case InteropLengthUnits.Millimeters: return "mm";
             case InteropLengthUnits.Kilometers: return "km";
             case InteropLengthUnits.Inches: return "in";

@@ -439,7 +439,7 @@ namespace CommonLib.HelperCode
     {
         #region Enumerables
 
-        public static string XYZPointsToString<T>(this IEnumerable<XYZPoint<T>> xYZPoints) where T : struct, IComparable
+        public static string XYZPointsToString<T>(IEnumerable<XYZPoint<T>> xYZPoints) where T : struct, IComparable
         {
             var xyzStringBuilder = new StringBuilder();
 
@@ -493,6 +493,8 @@ namespace CommonLib.HelperCode
 
             return pointList;
         }
+
+        public static Point3D ToMedia3D(this XYZPoint point) => (Point3D)point;
 
         public static List<Point> To2dPoints<T>(this IEnumerable<XYZPoint<T>> points) where T : struct, IComparable
         {

@@ -24,7 +24,7 @@ using System.Windows;
 using System.Windows.Input;
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.HelperCode.FileHelpers;
+using static CommonLib.HelperCode.FileHelpers;
 using CommonLib.HelperCode.IO;
 using CommonWindows.HelperCode;
 using Ionic.Zip;

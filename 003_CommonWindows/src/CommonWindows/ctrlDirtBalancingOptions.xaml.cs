@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using CommonLib.HelperCode;
+using Mapper.HelperCode;
 
 namespace CommonWindows
 {

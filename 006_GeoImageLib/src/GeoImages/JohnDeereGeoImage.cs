@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using System.Windows.Media.Imaging;
 using CommonLib.HelperCode;
 using CommonLib.Models;
+using JohnDeereInterface;
 
 namespace GeoImageLib.GeoImages
 {

@@ -25,7 +25,7 @@ public class SatelliteImagery : GeoImage
 
 	protected int Y { get; set; }
 	protected int X { get; set; }
-	public string Url => $"https://atlas.microsoft.com/map/tile?api-version=2.1&tilesetId=microsoft.imagery&zoom={Zoom}&x={X}&y={Y}&{DEVOPSKEY}";
+	public string Url => $"{SatelliteTiles.TileServer.Root}/map/tile?api-version=2.1&tilesetId=microsoft.imagery&zoom={Zoom}&x={X}&y={Y}&{DEVOPSKEY}";
 
 	public static async Task<SatelliteImagery[]> Get(Rect extentUTM, int utmZone, string utmNS, string name = null, bool useCache = true, int zoom = 17, System.Threading.CancellationToken token = default(System.Threading.CancellationToken))
 	{

@@ -1,8 +1,7 @@
 using CommonLib.Models;
 using System.Windows;
-using GeoAPI;
 using ProjNet.CoordinateSystems;
-using ProjNet.Converters.WellKnownText;
+using ProjNet.IO.CoordinateSystems;
 using NGettext.Wpf;
 using CommonLib.HelperCode;
 

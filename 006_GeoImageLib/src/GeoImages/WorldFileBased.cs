@@ -3,9 +3,8 @@ using CommonLib.Models;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using GeoAPI;
 using ProjNet.CoordinateSystems;
-using ProjNet.Converters.WellKnownText;
+using ProjNet.IO.CoordinateSystems;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using NGettext.Wpf;
@@ -83,7 +82,7 @@ internal class WorldFileBased : GeoImage
 				else if (projectedCoordinateSystem.Authority == "")
 				{
 					worldFileBased.UtmNS = ((projectedCoordinateSystem.Projection.GetParameter("false_northing").Value == 10000000.0) ? "S" : "N");
-					GeoAPI.CoordinateSystems.ProjectionParameter projectionParameter = projectedCoordinateSystem.Projection.GetParameter("central_meridian");
+					ProjectionParameter projectionParameter = projectedCoordinateSystem.Projection.GetParameter("central_meridian");
 					worldFileBased.UtmZone = ((projectionParameter.Value > 0.0) ? (30 + (int)Math.Round(projectionParameter.Value / 6.0, 0, MidpointRounding.AwayFromZero)) : (31 + (int)Math.Round(projectionParameter.Value / 6.0, 0, MidpointRounding.AwayFromZero)));
 				}
 				else

@@ -14,7 +14,7 @@ namespace GeoImageLib.Vec2Image
         /// <summary>
         /// Scans the installed encoders and returns null when none matches the format's Guid.
         /// </summary>
-        public static ImageCodecInfo GetEncoder(ImageFormat format)
+        public static ImageCodecInfo GetEncoder(System.Drawing.Imaging.ImageFormat format)
         {
             foreach (var codec in ImageCodecInfo.GetImageEncoders())
             {

@@ -95,7 +95,7 @@ namespace UnlockLib
 
             // The first character is the product letter and is not checked against the alphabet.
             if (unlockCode.Skip(1).Any(c => !AllowableUnlockCharacters.Contains(c)))
-                return Translation._("Invalid letter(s) ({0})", new string(unlockCode.Where(c => !AllowableUnlockCharacters.Contains(c)).ToArray()));
+                return Translation._("Invalid letter(s) ({0})", new string(unlockCode.Skip(1).Where(c => !AllowableUnlockCharacters.Contains(c)).ToArray()));
 
             if (unlockCode.Length < 8)
                 return Translation._("Unlock code too short");

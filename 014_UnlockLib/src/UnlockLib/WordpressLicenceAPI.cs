@@ -29,6 +29,23 @@ namespace UnlockLib
         internal static Func<HttpClient> httpClientGetter = () => new HttpClient();
 
         /// <summary>
+        /// The environment variable that points the licence server at another address, e.g. a server on this machine.
+        /// </summary>
+        public const string ServerRootVariable = "WELVERIX_LICENCE_SERVER";
+
+        private static string serverRoot;
+
+        /// <summary>
+        /// The licence server's address: set here, else the environment variable WELVERIX_LICENCE_SERVER, else
+        /// https://solrora.com.
+        /// </summary>
+        public static string ServerRoot
+        {
+            get { return serverRoot ?? Environment.GetEnvironmentVariable(ServerRootVariable) ?? "https://solrora.com"; }
+            set { serverRoot = value; }
+        }
+
+        /// <summary>
         /// customerInfo is sent as the domain parameter; an empty licence makes callAsync throw
         /// ArgumentException before any request, because that check sits outside its try block.
         /// </summary>
@@ -88,7 +105,7 @@ namespace UnlockLib
             try
             {
                 var root = UseLiveOrDebug(
-                        solroraLive:   "https://solrora.com",
+                        solroraLive:   ServerRoot,
 					    debug:    "http://localhost",
                         liveInDebug: true
                         );

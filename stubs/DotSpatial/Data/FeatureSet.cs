@@ -315,9 +315,9 @@ namespace DotSpatial.Data
                     {
                         shapefile.Projection = ProjectionInfo.FromEsriString(reader.Projection);
                     }
-                    catch (Exception e) when (e is NotSupportedException || e is ArgumentException || e is InvalidOperationException || e is FormatException)
+                    catch (Exception)
                     {
-                        shapefile.Projection = null; // an unknown .prj: the coordinates can't be reprojected
+                        shapefile.Projection = null; // a .prj that can't be read: the coordinates can't be reprojected
                     }
                 }
 

@@ -79,6 +79,10 @@ namespace SharpKml.Base
                         {
                             container.AddFeature(inner);
                         }
+                        else if (readStyleSelector(e) is StyleSelector style)
+                        {
+                            container.AddStyle(style);
+                        }
                     }
                     feature = container;
                     break;
@@ -132,12 +136,15 @@ namespace SharpKml.Base
             {
                 feature.AtomAuthor = new Dom.Atom.Author { Name = author.Element(Element.AtomNs + "name")?.Value };
             }
-            foreach (var e in x.Elements().Where(isKml))
+            if (!(feature is Container))
             {
-                var style = readStyleSelector(e);
-                if (style != null)
+                foreach (var e in x.Elements().Where(isKml))
                 {
-                    feature.AddStyle(style);
+                    var style = readStyleSelector(e);
+                    if (style != null)
+                    {
+                        feature.AddStyle(style);
+                    }
                 }
             }
             return feature;

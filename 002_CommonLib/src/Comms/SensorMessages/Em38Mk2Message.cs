@@ -17,11 +17,6 @@ namespace CommonLib.Comms
         {
         }
 
-        public double Conductivity1m => Values[0];
-        public double InPhase1m => Values[1];
-        public double Conductivity05m => Values[2];
-        public double InPhase05m => Values[3];
-
         /// <summary>
         /// Every complete reading in the data: each end mark preceded by a payload with the marker and a right checksum.
         /// </summary>

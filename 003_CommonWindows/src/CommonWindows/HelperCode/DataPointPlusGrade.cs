@@ -1,7 +1,6 @@
 using OxyPlot;
 
 using OxyPlot.Series;
-using ExtensionMethods_Temp;
 using OxyPlot.Axes;
 namespace CommonWindows.HelperCode
 {

@@ -19,7 +19,7 @@ namespace CommonWindows.HelperCode {
         public event NotifyCollectionChangedEventHandler? CollectionChanged;
         public string WatchedPath => _watcher?.Path;
         public FolderWatcher(string path) {
-            ExceptionHelper.ThrowIfArgNull(path);
+            ExceptionHelper.ThrowIfArgNull(path, nameof(path));
             if(Directory.Exists(path) == false) {
                 Directory.CreateDirectory(path);
             }

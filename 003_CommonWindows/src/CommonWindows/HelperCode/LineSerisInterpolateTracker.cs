@@ -3,7 +3,6 @@ using System.Linq;
 using OxyPlot;
 
 using OxyPlot.Series;
-using ExtensionMethods_Temp;
 using OxyPlot.Axes;
 
 namespace CommonWindows.HelperCode

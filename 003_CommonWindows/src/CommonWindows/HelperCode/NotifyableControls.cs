@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Xml.Serialization;
 
-using CommonWindows.ExtensionMethods;
 using Newtonsoft.Json;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;

@@ -17,8 +17,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using Microsoft.Win32;
 using NGettext.Wpf;
-using CommonLib.Interface;
-using CommonLib.Extensions;
 using System.Windows.Input;
 using System.Windows.Threading;
 

@@ -50,7 +50,7 @@ namespace GeoImageLib.Vec2Image.CoordinateTransform
             }
 
             cCon.UTMZone = UtmZone;
-            CommonLib.HelperCode.CoordsConvert.ConvertLlToUtm(y, x, ref outX, ref outY, UtmZone);
+            CommonLib.HelperCode.CoordsConvert.ConvertLlToUtm(y, x, out outX, out outY, UtmZone);
             
             if (Hemisphere == Hemisphere.Unknown)
             {

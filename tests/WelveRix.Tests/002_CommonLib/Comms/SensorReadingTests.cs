@@ -47,7 +47,7 @@ namespace WelveRix.Tests.Comms
             sensor2.AddDataPrimary(frame);
             var em = Assert.IsType<Em38Mk2Message>(em38Manager.Implement1.AggregateAndAverageLastSensorData(false));
             Assert.Equal(30.0, em.Reading1, 9);
-            Assert.Equal(-0.05, em.InPhase05m, 9);
+            Assert.Equal(-0.05, (double)em.ToColumns().Single(c => c.Name == "75cmInPhase").Value, 9);
         }
     }
 }
