@@ -8,19 +8,20 @@ using System.Security.Principal;
 using System.Threading;
 using System.Xml.Serialization;
 using CommonLib;
-using CommonLib.Annotations;
+using JetBrains.Annotations;
 using CommonLib.HelperCode;
 using MapLib;
 using static NGettext.Wpf.Translation;
 
 namespace ImportExportLib{
-    internal partial class BrirorenEarthworks_Export : INotifyPropertyChanged, IExportSingleFile
+    public partial class BrirorenEarthworks_Export : INotifyPropertyChanged, IExportSingleFile
     {
         public static string DefaultFileDialogFilter => "BRIROREN Earthworks grid (*.BrirorenEarthworksGrid)|*.BrirorenEarthworksGrid";
         public static string DefaultExtension => ".BrirorenEarthworksGrid";
         public string Extension => DefaultExtension;
         public string FileDialogFilter => DefaultFileDialogFilter;
         public bool SupportsRasters { get; } = true;
+        public IEnumerable<SurfaceLayerTypesV2> SupportedRasters => new[] { SurfaceLayerTypesV2.WorkingDataElevation, SurfaceLayerTypesV2.WorkingDataPlaneOfBestFit, SurfaceLayerTypesV2.WorkingDataCutFill };
         public bool SupportsLinework { get ; }
         public bool SupportsMarkers { get; }
         public bool SupportsGuideLines { get ; }

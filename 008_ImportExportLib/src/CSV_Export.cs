@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows;
+using T = NGettext.Wpf.Translation;
 
 namespace ImportExportLib
 {

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using CommonLib;
 using CommonLib.HelperCode;
-using ImportExportHelper;
 using MapLib;
 using Shapes2DHelper;
 

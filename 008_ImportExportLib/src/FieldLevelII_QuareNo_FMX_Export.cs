@@ -10,7 +10,6 @@
 namespace ImportExportLib
 {
     using CommonLib;
-    using CommonLib.Extensions;
     using CommonLib.HelperCode;
     using ImportExportLib.QuareNo.HelperCode;
     using JohnDeere.EIC.SpatialTools;
@@ -67,7 +66,7 @@ namespace ImportExportLib
                 }
 
                 this._PixelSize = value;
-                this.RaisePropertyChanged(nameof(this.PixelSize));
+                this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(this.PixelSize)));
             }
         }
 

@@ -484,6 +484,85 @@ namespace ImportExportLib
     }
 
     /// <summary>
+    /// Checks the export has what a Field Level II file needs: one design and one cut/fill surface,
+    /// and a master bench.
+    /// </summary>
+    public virtual string InvalidMessage(IEnumerable<RasterStoreFast> rastersOrImages, IEnumerable<PointLabel> pointLabels, IEnumerable<LineworkPath> linework, IEnumerable<LineworkPath> guidanceLines, IEnumerable<XYZPoint> surveyPoints, int utmZone, string utmNS)
+    {
+      var sanityCheck = IExportHelpers.IsValidSanityCheck(this, rastersOrImages, pointLabels, linework, guidanceLines, surveyPoints, utmZone);
+      if (sanityCheck != null)
+      {
+        return sanityCheck;
+      }
+
+      if (rastersOrImages?.Count(r => r.LayerType == SurfaceLayerTypesV2.DesignSurface) != 1 || rastersOrImages.Count(r => r.LayerType == SurfaceLayerTypesV2.CutFillSurface) != 1)
+      {
+        return NGettext.Wpf.Translation._("Requires 1 cut/fill surface and 1 design surface.");
+      }
+
+      if ((this.MasterBenchMark ?? this.GetComputedMasterBench(pointLabels)) == null)
+      {
+        return NGettext.Wpf.Translation._("Requires a master bench (marker named MB).");
+      }
+
+      return null;
+    }
+
+    /// <summary>
+    /// Samples the surface on the grid of the specs around the master bench, in the metric units of
+    /// a Field Level II grid: positions in 0.25 m from the master bench along the rotated axes,
+    /// heights in 2.5 mm above the master bench (design) or as fill (cut/fill, stored negated).
+    /// Rows go from the south (first) to the north, columns from the west.
+    /// </summary>
+    /// <returns>The grid's header, the master bench (longitude, latitude, altitude) and the grid's values.</returns>
+    public static (TrimbleGrid grid, XYZPoint masterBench, short[] data) GetQuareNoGridFromUtmGrid(RasterStoreFast utmGrid, QuareNoGridSpecs gridSpecs, bool isCutFill = false)
+    {
+      const double coordinateUnitMeters = 0.25;
+      const double valueUnitMeters = 0.0025;
+      const short noValue = -32768;
+
+      ushort precision = (ushort)Math.Max(1, Math.Round(gridSpecs.cellSize / coordinateUnitMeters));
+      double originX = Math.Floor(gridSpecs.minX / coordinateUnitMeters);
+      double originY = Math.Floor(gridSpecs.minY / coordinateUnitMeters);
+      int columns = (int)Math.Ceiling((gridSpecs.maxX / coordinateUnitMeters - originX) / precision) + 1;
+      int rows = (int)Math.Ceiling((gridSpecs.maxY / coordinateUnitMeters - originY) / precision) + 1;
+      double sizeX = originX + (columns - 1) * precision;
+      double sizeY = originY + (rows - 1) * precision;
+      if (originX < short.MinValue || originY < short.MinValue || sizeX > short.MaxValue || sizeY > short.MaxValue)
+      {
+        throw new MasterBenchDistanceException(NGettext.Wpf.Translation._("The surface is too far from the master bench. A Field Level II grid can only reach about 8 km from it."));
+      }
+
+      XYZPoint masterBench = gridSpecs.masterBenchLocation;
+      var masterBench2d = new Point(masterBench.X, masterBench.Y);
+      var data = new short[columns * rows];
+      for (int row = 0; row < rows; row++)
+      {
+        for (int column = 0; column < columns; column++)
+        {
+          var latLon = SphericalCoordCalcs.VincentyOffsetPoint(masterBench2d, (originX + column * precision) * coordinateUnitMeters, (originY + row * precision) * coordinateUnitMeters, gridSpecs.rowDirectionDegrees);
+          double? z = utmGrid.GetElevation(CoordsConvert.ConvertLlToUtm(latLon, utmGrid.UTMZone, utmGrid.UTMNS));
+          data[row * columns + column] = z == null
+            ? noValue
+            : (short)Math.Max(-short.MaxValue, Math.Min(short.MaxValue, Math.Round((isCutFill ? -z.Value : z.Value - masterBench.Z) / valueUnitMeters)));
+        }
+      }
+
+      var values = data.Where(d => d != noValue).ToList();
+      var grid = new TrimbleGrid
+      {
+        origin = new Real_2D_Point { x = (short)originX, y = (short)originY },
+        size = new Real_2D_Point { x = (short)sizeX, y = (short)sizeY },
+        precision = precision,
+        compressed = 0,
+        smallest = new Real_1D_Point { z = values.Any() ? values.Min() : (short)0 },
+        num_points = (uint)data.Length
+      };
+
+      return (grid, new XYZPoint(masterBench.X, masterBench.Y, masterBench.Z), data);
+    }
+
+    /// <summary>
     /// Find a grid that encloses the whole design
     /// </summary>
     /// <param name="design">Design data with original source resolution</param>

@@ -1,7 +1,19 @@
 using System.ComponentModel;
+using System.Globalization;
 
 namespace ImportExportLib
 {
+    public static class ImportExportHelper
+    {
+        /// <summary>Whether the text is a number (a whole number when integerOnly), in the invariant culture.</summary>
+        public static bool isNumeric(string text, bool integerOnly)
+        {
+            return integerOnly
+                ? int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out _)
+                : double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
+        }
+    }
+
     public enum LocalProjectionTypes { Orthographic, LambertAzimuthalEqualArea, TranverseMercator };
     public enum SaveQuareNoFileResults { Success, FailedDueToSizeConstraints, Failed };
 

@@ -7,8 +7,12 @@ using PropertyChanged;
 namespace ImportExportLib
 {
   [AddINotifyPropertyChangedInterface]
-  public abstract class ImportLayer
+  public abstract class ImportLayer : INotifyPropertyChanged
   {
+    public event PropertyChangedEventHandler PropertyChanged;
+
+    protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
     protected ImportLayer() { }
 
     protected ImportLayer(string name)

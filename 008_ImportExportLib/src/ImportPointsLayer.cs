@@ -74,6 +74,11 @@ namespace ImportExportLib
                     return PointsSimplified;
                 return _rawPoints;
             }
+            set
+            {
+                _rawPoints = value;
+                _pointsSimplified = null;
+            }
         }
 
         public int TotalPointsCount => Points?.SelectMany(p => p)?.Count() ?? 0;

@@ -1,7 +1,7 @@
 using ImportExportLib.JDAdaptHelpers.jdCalls;
 using JohnDeereInterface;
 using JohnDeereInterface.Jd.JdStructures;
-using JohnDeereInterface.Resources;
+using static JohnDeereInterface.Resources;
 using CommonLib;
 using static NGettext.Wpf.Translation;
 using MessageBoxException = CommonLib.HelperCode.MessageBoxException;

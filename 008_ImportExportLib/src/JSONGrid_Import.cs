@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using System.Threading;
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.WPF;
 
 namespace ImportExportLib
 {
@@ -25,11 +24,11 @@ namespace ImportExportLib
 
         public JSONGrid_Import() : base(
                 name: () => Translation._("JSONGrid"),
-                fileDialogExtensions: "JSONGrid",
-                importsSoils: false,
-                importsLabels: true,
-                importsMap: false,
-                importsSurvey: false)
+                telemetryName: "JSONGrid",
+                supportsCancellation: false,
+                supportsRasters: true,
+                supportsMarkers: false,
+                supportsPoints: false)
         {
         }
 

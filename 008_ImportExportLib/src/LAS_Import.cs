@@ -19,13 +19,13 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using static ImportExportLib.ReprojectionHelpers;
+using ImportExportLib.ReprojectionHelpers;
 using static NGettext.Wpf.Translation;
 using Window = System.Windows.Window;
 
 namespace ImportExportLib;
 
-public class LAS_Import : ImportBase, IImportSingleFile, INotifyPropertyChanged, IImportWithReprojection
+public class LAS_Import : ImportBase, IImportSingleFile, INotifyPropertyChanged, IImportWithReprojection, ICanScan
 {
     private SelectProjectionData _projection = ImportFactory.GetProjectionSingleton();
     private List<LasClass> _classes;
@@ -40,7 +40,7 @@ public class LAS_Import : ImportBase, IImportSingleFile, INotifyPropertyChanged,
     #endregion
 
     public string Extension => DefaultExtension;
-    public static string DefaultExtension = "*.las";
+    public static string DefaultExtension = ".las";
     public string FileDialogFilter => DefaultFileDialogFilter;
     public static string DefaultFileDialogFilter = "LASer file format (*.las/z)|*.las;*.laz";
     public override string Description => _("Brings in laser/lidar data. Supports resampling to avoid system slowdowns when working with massive datasets.");

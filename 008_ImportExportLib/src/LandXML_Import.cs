@@ -9,7 +9,7 @@ using ImportExportLib.LandXML;
 using ImportExportLib.LandXML.LandXMLSubClasses;
 using ImportExportLib.Models;
 using MapLib;
-using MapLib.Events;
+using JetBrains.Annotations;
 using Newtonsoft.Json;
 using Shapes2DHelper;
 using System;
@@ -30,7 +30,7 @@ using ImportExportLib.Helpers;
 
 namespace ImportExportLib
 {
-    public class LandXml_Import : ImportBase, INotifyPropertyChanged, IImportSingleFile, IImportNeedsUserInput, IImportWithReprojection, IImportWithPixelSize
+    public class LandXml_Import : ImportBase, INotifyPropertyChanged, IImportSingleFile, IImportNeedsUserInput, IImportWithReprojection, IImportWithPixelSize, ICanScan
     {
         public static string DefaultExtension = ".xml";
         public static string DefaultFileDialogFilter = "LandXml files (*" + DefaultExtension + ")|*" + DefaultExtension;
@@ -198,7 +198,7 @@ namespace ImportExportLib
                         }
 
                         k = 0;
-                        foreach (var breakline in surface.SourceData.Breaklines.Breakline.Where((s) => !s.State.ShouldBeIncluded()))
+                        foreach (var breakline in surface.SourceData.Breaklines.Breakline.Where((s) => s.State.ShouldBeIncluded()))
                         {
                             var pl = layers.AddR(new ImportPointsLayer() { LineType = ImportPointsType.Linework });
                             pl.Name = breakline.Name ?? breakline.Desc ?? "Breakline".Translate() + " " + k++;

@@ -11,6 +11,8 @@ using CommonLib.HelperCode;
 using CommonLib.Models;
 using ImportExportLib.QuareNo.Multiplane;
 using NGettext.Wpf;
+using CommonLib;
+using static NGettext.Wpf.Translation;
 using static CommonLib.HelperCode.Units;
 using static CommonLib.HelperCode.UnitConversions;
 using static ImportExportLib.ImportExportHelper;

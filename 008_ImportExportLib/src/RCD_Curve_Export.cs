@@ -72,18 +72,18 @@ namespace ImportExportLib
 
         public RcdModelFactory RcdModelFactory { get; set; }
 
-        [Cache(defaultValue: "Unnamed client", expires: Int32.MaxValue)]
+        [Cache(defaultValue: "Unnamed client", order: Int32.MaxValue)]
         public string Client { get; set; }
-        [Cache(defaultValue: "Unnamed farm", expires: Int32.MaxValue)]
+        [Cache(defaultValue: "Unnamed farm", order: Int32.MaxValue)]
         public string Farm { get; set; }
-        [Cache(defaultValue: "Unnamed field", expires: Int32.MaxValue)]
+        [Cache(defaultValue: "Unnamed field", order: Int32.MaxValue)]
         public string Field { get; set; }
         [Cache]
         public string Profile { get; set; }
-        [Cache(defaultValue: SystemType.GS4, expires: Int32.MaxValue)]
+        [Cache(defaultValue: SystemType.GS4, order: Int32.MaxValue)]
         public SystemType SystemType { get; set; }
         public IEnumerable<CurveTypes> AllowedCurveTypes { get; set; }
-        [Cache(defaultValue: CurveTypes.CurvedTrackLine, expires: Int32.MaxValue)]
+        [Cache(defaultValue: CurveTypes.CurvedTrackLine, order: Int32.MaxValue)]
         public CurveTypes CurveType { get; set; }
 
         /// <inheritdoc/>

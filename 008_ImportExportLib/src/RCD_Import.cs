@@ -40,7 +40,7 @@ namespace ImportExportLib
             public event PropertyChangedEventHandler PropertyChanged;
         }
 
-        public RCD_Import() : base(() => _("RCD Folder"), "RCD", true, hasUIToSetup: true, isFolder: true) { }
+        public RCD_Import() : base(() => _("RCD Folder"), "RCD", true, supportsMarkers: true, supportsPoints: true) { }
 
         public event PropertyChangedEventHandler PropertyChanged;
 

@@ -25,7 +25,6 @@ using XYZPoint = CommonLib.HelperCode.XYZPoint;
 
 namespace ImportExportLib
 {
-    using static Shapes2DHelper.Shapes2DHelper;
 
     public class Shapefile_Import_EGIS : INotifyPropertyChanged
     {

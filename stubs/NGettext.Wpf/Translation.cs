@@ -56,6 +56,11 @@ namespace NGettext.Wpf
             return Localizer == null ? string.Format(msgId, args) : Localizer.Catalog.GetString(msgId, args);
         }
 
+        public static string __(this string msgId, params object[] args)
+        {
+            return args.Length == 0 ? _(msgId) : _(msgId, args);
+        }
+
         public static string Noop(string msgId)
         {
             return msgId;

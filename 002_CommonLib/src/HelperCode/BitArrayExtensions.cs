@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 
 namespace CommonLib.HelperCode
@@ -12,22 +11,20 @@ namespace CommonLib.HelperCode
    /// </summary>
    public static class BitArrayExtensions
    {
-      static readonly FieldInfo INTERNALARRAYGETTER = getInternalArrayGetter();
-
-      static FieldInfo getInternalArrayGetter()
-      {
-         return typeof(BitArray).GetField("m_array", BindingFlags.Instance | BindingFlags.NonPublic);
-      }
-
+      // The bits as 32-bit words, lowest bit first (BitArray's own layout), through its public API.
       static int[] getInternalArray(BitArray array)
       {
-         var ret = (int[])INTERNALARRAYGETTER.GetValue(array);
+         var ret = new int[(array.Length + 31) / 32];
+         array.CopyTo(ret, 0);
          return ret;
       }
 
+      // Replaces every bit; the array keeps its length (bits past intArray become false).
       static void setInternalArray(BitArray bitArray, int[] intArray)
       {
-         INTERNALARRAYGETTER.SetValue(bitArray, intArray);
+         var source = new BitArray(intArray) { Length = bitArray.Length };
+         bitArray.SetAll(false);
+         bitArray.Or(source);
       }
 
       public static IEnumerable<int> GetInternalValues(this BitArray array)

@@ -218,7 +218,7 @@ namespace CommonLib.HelperCode
         /// <param name="progress">Progress after</param>
         /// <param name="isIndeterminate">If set to <c>true</c> sets this status to Indeterminate until progress happens.</param>
         /// <returns>A IDisposable object to indicate end of activity</returns>
-        public IDisposable Start(string text, bool allowCancel, TimeSpan? displayAfter = null, int progress = 0, bool isIndeterminate = false)
+        public IDisposable Start(string text, bool allowCancel = false, TimeSpan? displayAfter = null, int progress = 0, bool isIndeterminate = false)
         {
             // A null displayAfter becomes 200 ms, so the TimeSpan.Zero branch below runs only when
             // zero is passed explicitly.

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Windows;
 
 namespace CommonLib.HelperCode
 {
@@ -43,7 +44,7 @@ namespace CommonLib.HelperCode
             return Math.Round(val, roundtoSignificantPrecision);
         }
 
-        public static int RoundToNearest(this double passednumber, int roundto)
+        public static int RoundToNearest(this double passednumber, int roundto = 1)
         {
             if (double.IsNaN(passednumber) || double.IsInfinity(passednumber))
             {
@@ -267,6 +268,19 @@ namespace CommonLib.HelperCode
         public static double AtLeast(this double number, double lowerBound)
         {
             return Math.Max(number, lowerBound);
+        }
+
+        public static bool IsEven(this int value) => value % 2 == 0;
+
+        /// <summary>
+        /// A profile vector (X across, Y up) of the given length at a percent grade, measured outward: toward +X when
+        /// left, else toward -X. VectorExtensions.VectorToGrade gives the grade back.
+        /// </summary>
+        public static Vector GradeToVector(this double gradePercent, double length, bool left)
+        {
+            var direction = new Vector(left ? 1 : -1, gradePercent / 100);
+            direction.Normalize();
+            return direction * length;
         }
     }
 }

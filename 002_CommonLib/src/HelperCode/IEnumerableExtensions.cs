@@ -1,11 +1,14 @@
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace CommonLib.HelperCode
 {
     /// <summary>
-    /// Count tests that stop enumerating as soon as the answer is known, and a null-safe enumeration.
+    /// Count tests that stop enumerating as soon as the answer is known, a null-safe enumeration, and a throttled async for-each.
     /// </summary>
     public static class IEnumerableExtensions
     {
@@ -32,5 +35,19 @@ namespace CommonLib.HelperCode
         public static ObservableCollection<T> ToObservable<T>(this IEnumerable<T> source) => new ObservableCollection<T>(source);
 
         public static IEnumerable<T> OrEmptyIfNull<T>(this IEnumerable<T> source) => source ?? Enumerable.Empty<T>();
+
+        /// <summary> Runs body for every item, at most maxDegreeOfParallelism at once; completes when all have. </summary>
+        public static async Task ParallelForEachAsync<T>(this IEnumerable<T> source, Func<T, Task> body, int maxDegreeOfParallelism)
+        {
+            using (var throttle = new SemaphoreSlim(maxDegreeOfParallelism))
+            {
+                await Task.WhenAll(source.Select(async item =>
+                {
+                    await throttle.WaitAsync();
+                    try { await body(item); }
+                    finally { throttle.Release(); }
+                }));
+            }
+        }
     }
 }

@@ -1,3 +1,4 @@
+using NGettext.Wpf;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -42,6 +43,9 @@ namespace CommonLib.HelperCode
 
             return false;
         }
+
+        /// <summary> The text in the user's language (formatted with args when given). </summary>
+        public static string Translate(this string text, params object[] args) => text.__(args);
 
         public static string ToTitleCase(this string text)
         {

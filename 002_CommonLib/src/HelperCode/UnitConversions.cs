@@ -101,8 +101,8 @@ namespace CommonLib.HelperCode
         /// <summary> A 1-in-N ratio as a percent slope, e.g. 1 in 2000 is 0.05%. </summary>
         public static double Ratio2Percent(double ratio) => 100 / ratio;
 
-        /// <summary> A percent slope as the N of a 1-in-N ratio, e.g. 0.05% is 1 in 2000. </summary>
-        public static double Percent2Ratio(double percent) => 100 / percent;
+        /// <summary> A percent slope as the N of a 1-in-N ratio, e.g. 0.05% is 1 in 2000; rounded to decimals when given. </summary>
+        public static double Percent2Ratio(double percent, int decimals = -1) => decimals < 0 ? 100 / percent : Math.Round(100 / percent, decimals);
 
         public static double Percent2Deg(this double percent) => Rad2Deg(Math.Atan(percent / 100));
 

@@ -30,6 +30,8 @@ namespace CommonLib.HelperCode
         {
             return Math.Atan2(vector.X, vector.Y);
         }
+        /// <summary> The percent grade of a profile vector (X across, Y up) in the direction it points: rising is positive either way. </summary>
+        public static double VectorToGrade(this Vector vector) => 100 * vector.Y / Math.Abs(vector.X);
         public static Point ToPoint(this Vector vector)
         {
             return new Point(vector.X,vector.Y);

@@ -99,7 +99,7 @@ namespace WelveRix.Models
 		{
 			try
 			{
-				if (Permissions.LeveeDesignEnabled != EnabledReason.Enabled)
+				if (Permissions.LeveeDesignEnabled != Permission.Enabled)
 				{
 					MessageBoxHelper.ShowNonblocking(Translation._("Sorry, you can't create levees"));
 					return;

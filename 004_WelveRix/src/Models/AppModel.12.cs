@@ -34,15 +34,9 @@ namespace WelveRix.Models
 {
     public partial class AppModel : NotifyPropertyChanged
     {
-        private bool? _languageTranslationFilesExists;
-        private GPSManager _gPSManager;
 
-        public Permissions Permissions { get; }
-        public LorvaLioProjectVariablesV2 ProjectVariables { get; set; }
-        public LorvaLioSettings ApplicationSettings { get; }
 
         
-        public BusyStatus BusyIndicationStatus { get; }
 
 
 

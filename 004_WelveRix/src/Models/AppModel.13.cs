@@ -21,9 +21,7 @@ namespace WelveRix.Models
         #region Static Stuff
 
         public static AppModel Instance { get; private set; } = new AppModel();
-        [XmlIgnore] public static readonly ObservableCollection<LorvaLioProjectVariablesV2> ProjectVariablesList = new ObservableCollection<LorvaLioProjectVariablesV2>();
         public static readonly string DefaultProjectExtension = ".tci";
-        private static string _settingsPath = string.Empty;
         #endregion
 
         public bool SetupModelPriorToShowingMapperScreen(bool isHotSwap)

@@ -101,7 +101,7 @@ namespace WelveRix.Models
 					}
 				}
 
-				if (Permissions.DesignDrains_MutlifitSlopes_Enabled != PermissionLevel.Full)
+				if (Permissions.DesignDrains_MutlifitSlopes_Enabled != Permission.Full)
 					drain.CreateMethod = DrainCreateMethod.Analytical;
 
 				// check for any roads with positive offsets, or drains with negative offsets

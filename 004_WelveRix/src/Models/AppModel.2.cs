@@ -138,7 +138,7 @@ namespace WelveRix.Models
 		{
 			if (ProjectVariables.Temp.CurrentWizardStep == LorvaLioWizardSteps.SurveyWork &&
 				!ProjectVariables.IsZeroSet &&
-				Permissions.CanOutputControlStrings == GenericElementAction.Enabled)
+				Permissions.CanOutputControlStrings == Permission.Enabled)
 			{
 				if (ProjectVariables.ElevationPointsBeingCollected?.Any()!=true && 
 					ProjectVariables.DrainsBeingCollected?.Any()!=true &&
@@ -395,7 +395,7 @@ namespace WelveRix.Models
 
 		public void OutputElevations(IDictionary<GPSModels.Implement, double> desiredElevations, DateTime? receiveTime)
 		{
-			if (Permissions.CanOutputControlStrings != GenericElementAction.Enabled)
+			if (Permissions.CanOutputControlStrings != Permission.Enabled)
 				return;
 
 			//Our Grade and Lighting device expect elevation commands for all three implements. The max implement-index for our devices is two and there will be a forth arrow implement-index.
@@ -440,7 +440,7 @@ namespace WelveRix.Models
 
 		public void OutputCrossSlopeCommand(IDictionary<GPSModels.Implement, double> desiredCrossSlopes)
 		{
-			if (Permissions.CanOutputControlStrings != GenericElementAction.Enabled)
+			if (Permissions.CanOutputControlStrings != Permission.Enabled)
 				return;
 
 			if (ApplicationSettings.Implement.OutputCrossSlopeCommands == false)

@@ -95,8 +95,6 @@ namespace WelveRix.Models
 		private bool _gpsRtkRequired = true;
 		private double _lagSeconds = 0;
 
-		public Permissions Permissions { get; }
-		public LorvaLioProjectVariablesV2 ProjectVariables { get; set; }
 
 		private void setImplementProfile(ImplementProfile implementFromSettings, ImplementProfile implementFromLoadedProject)
 		{
@@ -423,13 +421,13 @@ namespace WelveRix.Models
 		{
 			switch (e.PropertyName)
 			{
-				case nameof(BestFitParameters.SlopeDirection):
+				case nameof(PlaneOfBestFitParameters.SlopeDirection):
 					slopeDirectionUpdated(ProjectVariables.Temp.BestFitParameters.SlopeDirection);
 					break;
-				case nameof(BestFitParameters.PrimaryBestFitMethod):
+				case nameof(PlaneOfBestFitParameters.PrimaryBestFitMethod):
 					bestFitMethodChanged();
 					break;
-				case nameof(BestFitParameters.SecondaryBestFitMethod):
+				case nameof(PlaneOfBestFitParameters.SecondaryBestFitMethod):
 					bestFitMethodChanged();
 					break;
 			}
@@ -439,7 +437,7 @@ namespace WelveRix.Models
 
 		void onMultiFitSlopeDirectionChanged(object sender, EventArgs args)
 		{
-			CommunicationsHub.FireOnMultiFitParameterChangedEvent(sender, new PropertyChangedEventArgs(nameof(BestFitParameters.SlopeDirection)));
+			CommunicationsHub.FireOnMultiFitParameterChangedEvent(sender, new PropertyChangedEventArgs(nameof(PlaneOfBestFitParameters.SlopeDirection)));
 		}
 
 		public void ResetAppliedOffSets()

@@ -272,7 +272,7 @@ namespace WelveRix.Models
                 if (((ProjectVariables.DrainsBeingCollected?.Any() ?? false) && ProjectVariables.DrainsBeingCollectedHasChanged == true ||
                      (ProjectVariables.ElevationPointsBeingCollected?.Any() ?? false) && ProjectVariables.ElevationPointsBeingCollectedHasChanged == true ||
                     (ProjectVariables.BoundariesBeingCollected?.Any() ?? false) && ProjectVariables.BoundariesBeingCollectedHasChanged == true) &&
-                    Permissions.IsCollectionEnabled == LicChk.Purchased &&
+                    Permissions.IsCollectionEnabled == Permission.Enabled &&
                     (Instance.ProjectVariables.Temp.CurrentWizardStep != LorvaLioWizardSteps.CollectEquipmentSetup))
                 {
                     Action action = () =>

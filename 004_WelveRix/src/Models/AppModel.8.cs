@@ -27,15 +27,10 @@ namespace WelveRix.Models
     public partial class AppModel : NotifyPropertyChanged
     {
         // Settings
-        public double CrossSlope { get; set; } // degree
 
-        public LorvaLioProjectVariablesV2 ProjectVariables { get; set; }
 
-        public LorvaLioSettings ApplicationSettings { get; }
 
-        public BusyStatus BusyIndicationStatus { get; }
 
-        public bool IsCrossSlopeControlEngaged { get; set; }
 
         /// <summary>
         /// This method is used to create a surface of constrained slope.  The StripParameters object contains the information needed to create the surface.

@@ -75,7 +75,7 @@ public partial class AppModel : NotifyPropertyChanged
         // Early exits
         if (ProjectVariables.Temp.MachineControlIsActive == false 
             || ApplicationSettings.EnableAsApplied == false 
-            || Permissions.IsAsAppliedEnabled != OptionalPermissionStates.Enabled)
+            || Permissions.IsAsAppliedEnabled != Permission.Enabled)
         {
             // Clear any stored points
             _previousAsAppliedPoints.Clear();
@@ -424,7 +424,7 @@ public partial class AppModel : NotifyPropertyChanged
 
     public void GeneratePDFOutputAsync()
     {
-        if (Permissions.CanGenerateReport != OptionalPermissionStates.Enabled)
+        if (Permissions.CanGenerateReport != Permission.Enabled)
         {
             MessageBoxHelper.ShowNonblocking(Translation._("Sorry, this function is not available in this Mode."), string.Empty);
             return;

@@ -14,7 +14,6 @@ namespace WelveRix.Models
 {
     public partial class AppModel : NotifyPropertyChanged
     {
-        private readonly DispatcherTimer _outputNmeaStringIfNotMovingTimer = new DispatcherTimer(TimeSpan.FromSeconds(10), DispatcherPriority.Normal, outputNmeaStringIfNotMoving, Application.Current.Dispatcher);
 
         private GPSErrorOrWarningMessage _gpsCurrentErrorsOrWarning = null;
         private bool _allowRecordGpsStart;
@@ -22,14 +21,9 @@ namespace WelveRix.Models
         private bool _allowRecordGpsStop;
         private string _graderDiagnostics;
 
-        [XmlIgnore]
-        private LorvaLioSettings _applicationSettings;
 
         private GPSManager _gPSManager;
 
-        public ObservableDictionary<Implement, double> TargetElevations { get; }
-        public ObservableDictionary<Implement, Limits> LimitsApplied { get; }
-        public ObservableDictionary<Implement, double> DesiredCrossSlopes { get; }
         public double CrossSlope { get => DesiredCrossSlopes.ContainsKey(Implement.Implement1) ? DesiredCrossSlopes[Implement.Implement1] : 0;
             set 
             {
@@ -47,21 +41,13 @@ namespace WelveRix.Models
 
         private LorvaLioProjectVariablesV2 _projectVariables;
 
-        private double _distanceFromGuideline;
-        private double _distanceRateFromGuideline;
-        private GuideLine _selectedGuideLine;
-        private bool _isRightSideOfGuideline;
-        private bool _isCrossSlopeControlEngaged;
-        private double _lagSeconds;
         private LorvaLioProjects _projectFiles;
         private bool _hasWarnedAboutDistance;
         private bool _keepAllData;
         private bool _hasInitalisediGradeConfig;
-        private bool _surfacingInProgress;
         private bool? _languageTranslationFilesExists;
         private bool _setFitsToAutoFlag;
         private Point3DAndHeading? _utmPointPreviousPassCount = null;
-        private DisplayThemes _displayTheme;
 
         internal void gpsChanged(GPSManager manager, GPSState implement)
         {

@@ -527,7 +527,7 @@ namespace WelveRix.Models
 
             var app = AppModel.Instance;
             var project = this;
-            if (app.Permissions.CanSave != SavePermission.Always)
+            if (app.Permissions.CanSave != Permission.Enabled)
             {
                 if (!isAutosave)
                 {
@@ -922,7 +922,7 @@ namespace WelveRix.Models
             set
             {
                 // If there is no permission for sensor logging, force it to none
-                if (AppModel.Instance.Permissions.SupportsSensorLogging != SavePermission.Always)
+                if (AppModel.Instance.Permissions.SupportsSensorLogging != Permission.Enabled)
                 {
                     value = SensorLoggingMode.None;
                 }

@@ -662,7 +662,7 @@ namespace WelveRix.Models
         private bool _useDrainsImport;
         private double _verticalOffset;
         private ConstrainedSlopeVariables _slopeVariables;
-        private SelectionMode? _selectionInProgress;
+        private System.Windows.Controls.SelectionMode? _selectionInProgress;
         private Limits _limitApplied;
         private LorvaLioModes _lorvaLioMode;
         public bool _hasNewDesign = false;
@@ -809,7 +809,7 @@ namespace WelveRix.Models
             }
         }
 
-        public SelectionMode? SelectionInProgress
+        public System.Windows.Controls.SelectionMode? SelectionInProgress
         {
             get { return _selectionInProgress; }
             set

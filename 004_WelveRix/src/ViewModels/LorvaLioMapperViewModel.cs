@@ -323,7 +323,7 @@ namespace WelveRix.ViewModels
                             // type name, a colon and the property name. When it differs from the
                             // live flag, the flag takes the cached value and a water depression
                             // redraw is requested.
-                            var newVal = CacheUtil.GetCachedValue<bool>((AppModel.ProjectVariables.Temp?.GetType() + ":" + nameof(DesignTempModel.SkipDrawingWaterDepression)));
+                            var newVal = CacheUtil.GetCachedValue<bool>((AppModel.ProjectVariables.Temp?.GetType() + ":" + nameof(TempProjectVariables.SkipDrawingWaterDepression)));
                             if (newVal != AppModel.ProjectVariables.Temp.SkipDrawingWaterDepression){
                                 AppModel.ProjectVariables.Temp.SkipDrawingWaterDepression = newVal;
                                 Singleton.CommunicationsHub.RequestWaterDepressionRedraw();

@@ -8,7 +8,6 @@ using System;
 using static NGettext.Wpf.Translation;
 using WelveRix.Helpers;
 using static CommonLib.Telemetry;
-using MvvmLib.ViewModels;
 using CommonLib.HelperCode;
 using WelveRix.Views.Windows.ViewProject;
 using static JdEicHelpers.ShiftCodeUtils;

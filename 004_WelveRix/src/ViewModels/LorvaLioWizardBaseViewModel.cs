@@ -7,7 +7,6 @@ using CommonLib;
 using CommonLib.HelperCode;
 using CommonLib.Observable.Synchronized;
 using WelveRix.Models;
-using MvvmLib.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
 

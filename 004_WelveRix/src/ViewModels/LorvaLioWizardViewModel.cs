@@ -105,7 +105,7 @@ namespace WelveRix.ViewModels
 
             // Does this employee have permission to save (runtime only). A terminal needs explicit permission, while a manager has it by default.
             // Permissions.CanSave is only used as a permisssion check. Changes are discarded if the user does not have save permission or refuses to save.
-            if (AppModel.Permissions.CanSave == OptionalBool.True)
+            if (AppModel.Permissions.CanSave == Permission.Enabled)
             {
                 if (AppModel?.ProjectVariables?.Temp.HasChanged == true)
                 {
@@ -367,7 +367,7 @@ namespace WelveRix.ViewModels
         #region Command Methods
         private void collectElevationPointsExecute()
         {
-            if (AppModel.Permissions.SupportsSensorLogging == OptionalBool.True 
+            if (AppModel.Permissions.SupportsSensorLogging == Permission.Enabled 
                  && AppModel.ProjectVariables.SensorLoggingMode == SensorLoggingMode.None )
                 {
                 LoggerSensorPicker_Vellezo picker = new(){AppModel = AppModel};
@@ -397,19 +397,19 @@ namespace WelveRix.ViewModels
         {
             EquipmentType equipmentType = AppModel.ApplicationSettings.Implement.TypeOfEquipment;
 
-            if (equipmentType == EquipmentType.RippingBucket && AppModel.Permissions.RippingEnabled != OptionalBool.True)
+            if (equipmentType == EquipmentType.RippingBucket && AppModel.Permissions.RippingEnabled != Permission.Enabled)
             {
                 MessageBox.Show(_("Sorry, You don't have ripping mode permission."), "",MessageBoxButton.OK);
                 return;
             }
 
-            if (equipmentType == EquipmentType.Grader && AppModel.Permissions.PullGraderEnabled != OptionalBool.True)
+            if (equipmentType == EquipmentType.Grader && AppModel.Permissions.PullGraderEnabled != Permission.Enabled)
             {
                 MessageBox.Show(_("Sorry, You don't have grader mode permission."), "", MessageBoxButton.OK);
                 return;
             }
 
-            if (AppModel.Permissions.CanOutputControlStrings == OptionalBool.True && !this.HasShownDisclaimerThisRun)
+            if (AppModel.Permissions.CanOutputControlStrings == Permission.Enabled && !this.HasShownDisclaimerThisRun)
             {
                 if (MessageBox.Show(
                         _("Caution! Implementation of an inappropriate design may require extensive and expensive remedial action.")
@@ -645,7 +645,7 @@ namespace WelveRix.ViewModels
 
         private bool canSaveProject()
         {
-            return AppModel.Permissions.CanSave == OptionalBool.True;
+            return AppModel.Permissions.CanSave == Permission.Enabled;
         }
         #endregion
     }

@@ -38,7 +38,7 @@ namespace ImportExportLib.DotSpatial
 {
     public static class DotSpatialHelpers
     {
-        public static Point Reproject(Point point, ProjectionInfo startProjection, ProjectionInfo endProjection)
+        public static Point Reproject(this Point point, ProjectionInfo startProjection, ProjectionInfo endProjection)
         {
             if (startProjection == endProjection)
             {
@@ -63,7 +63,7 @@ namespace ImportExportLib.DotSpatial
             return new Point(xyArray[0], xyArray[1]);
         }
 
-        public static XYZPoint Reproject(XYZPoint point, ProjectionInfo startProjection, ProjectionInfo endProjection)
+        public static XYZPoint Reproject(this XYZPoint point, ProjectionInfo startProjection, ProjectionInfo endProjection)
         {
             if (startProjection == endProjection)
             {
@@ -115,7 +115,7 @@ namespace ImportExportLib.DotSpatial
             Reproject(ref xyArray, ref zArray, startProjection, endProjection);
         }
 
-        public static Rect Reproject(Rect rect, ProjectionInfo startProjection, ProjectionInfo endProjection)
+        public static Rect Reproject(this Rect rect, ProjectionInfo startProjection, ProjectionInfo endProjection)
         {
             if (startProjection == null)
             {
@@ -137,7 +137,7 @@ namespace ImportExportLib.DotSpatial
             return new Rect(newPoints.Min(p => p.X), newPoints.Min(p => p.Y), newPoints.Max(p => p.X) - newPoints.Min(p => p.X), newPoints.Max(p => p.Y) - newPoints.Min(p => p.Y));
         }
 
-        public static void ReprojectRaster(RasterStoreFast rasterInUTM, int targetUTMZone, string targetUTMNS)
+        public static void ReprojectRaster(this RasterStoreFast rasterInUTM, int targetUTMZone, string targetUTMNS)
         {
             Reproject(rasterInUTM, targetUTMZone, targetUTMNS);
         }
@@ -207,7 +207,7 @@ namespace ImportExportLib.DotSpatial
             return Reproject(points, startProjection, GetUTMProjectionInfo(utmManagerTarget.UTMZone, utmManagerTarget.UTMNS));
         }
 
-        public static XYZPoint[] Reproject(IList<XYZPoint> points, global::DotSpatial.Projections.ProjectionInfo startProjection, global::DotSpatial.Projections.ProjectionInfo endProjection)
+        public static XYZPoint[] Reproject(this IList<XYZPoint> points, global::DotSpatial.Projections.ProjectionInfo startProjection, global::DotSpatial.Projections.ProjectionInfo endProjection)
         {
             if (points == null || !points.Any())
             {
@@ -281,7 +281,7 @@ namespace ImportExportLib.DotSpatial
             ProjectionInfo endProjection = GetUTMProjectionInfo(utmManagerTarget.UTMZone, utmManagerTarget.UTMNS);
             return Reproject(points, startProjection, endProjection);
         }
-        public static IEnumerable<XYZPoint> Reproject(IEnumerable<XYZPoint> points, global::DotSpatial.Projections.ProjectionInfo startProjection, global::DotSpatial.Projections.ProjectionInfo endProjection)
+        public static IEnumerable<XYZPoint> Reproject(this IEnumerable<XYZPoint> points, global::DotSpatial.Projections.ProjectionInfo startProjection, global::DotSpatial.Projections.ProjectionInfo endProjection)
         {
             if (startProjection == endProjection)
             {

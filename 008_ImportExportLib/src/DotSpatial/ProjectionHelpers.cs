@@ -50,6 +50,11 @@ namespace ImportExportLib.DotSpatial
             return val + zone;
         }
 
+        public static int GetWgs84UtmZoneNumber(double longitude)
+        {
+            return (int)Math.Floor((longitude + 180) / 6d) + 1;
+        }
+
         public static ProjectionInfo GetProjection(int zone, string hemisphere = "")
         {
             return ProjectionInfo.FromEpsgCode(GetWgs84UtmEpgsNumberFromZoneAndHemisphere(zone, hemisphere));

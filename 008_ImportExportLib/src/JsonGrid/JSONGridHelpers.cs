@@ -40,5 +40,37 @@ namespace ImportExportLib.JsonGrid
 
             return nonNullMaskBuilder.ToString();
         }
+
+        /// <summary>
+        /// Flattens the grid row by row, in the order of <see cref="GetNonNullBitmaskFromGrid"/>:
+        /// only the non-null values, or every cell (nulls as outputNullValue) when includeNulls.
+        /// </summary>
+        /// <param name="precision">Decimals to round to; negative keeps the values as they are.</param>
+        public static double[] FlattenGrid(double[,] grid, double nullValue, int precision, bool includeNulls, double outputNullValue)
+        {
+            int numberCols = grid.GetLength(0);
+            int numberRows = grid.GetLength(1);
+            var values = new System.Collections.Generic.List<double>(numberCols * numberRows);
+            for (int rowIndex = 0; rowIndex < numberRows; rowIndex++)
+            {
+                for (int colIndex = 0; colIndex < numberCols; colIndex++)
+                {
+                    double value = grid[colIndex, rowIndex];
+                    if (value == nullValue)
+                    {
+                        if (includeNulls)
+                        {
+                            values.Add(outputNullValue);
+                        }
+                    }
+                    else
+                    {
+                        values.Add(precision < 0 ? value : System.Math.Round(value, precision));
+                    }
+                }
+            }
+
+            return values.ToArray();
+        }
     }
 }

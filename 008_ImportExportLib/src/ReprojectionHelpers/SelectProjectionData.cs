@@ -9,7 +9,7 @@ namespace ImportExportLib.ReprojectionHelpers {
 
     using CommonLib.HelperCode;
 
-    using DotSpatial.Projections;
+    using global::DotSpatial.Projections;
 
     using NGettext.Wpf;
 

@@ -19,6 +19,8 @@ namespace ImportExportLib.ReprojectionHelpers
     /// </summary>
     public class SelectProjectionData_WithInbuiltLalLonConversion : SelectProjectionData
     {
+        private void onPropertyChanged(string propertyName) => OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+
         [Cache(0, int.MaxValue)]
         public int LatitudeDegrees
         {

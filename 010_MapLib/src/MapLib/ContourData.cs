@@ -203,7 +203,7 @@ namespace MapLib
                     var p = contourPoints[i];
                     if (exportLatLon)
                     {
-                        CoordsConvert.IUTM2LatLon(p.Y, p.X, zone, out lat, out lon);
+                        CoordsConvert.IUTM2LatLon(p.Y, p.X, zone, ref lat, ref lon);
                         p.X = lon;
                         p.Y = lat;
                     }

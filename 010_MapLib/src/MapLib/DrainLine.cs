@@ -1,5 +1,4 @@
 using CommonLib.HelperCode;
-using geometry3Sharp;
 using Newtonsoft.Json;
 using NGettext.Wpf;
 using OptimisationHelpers;
@@ -722,13 +721,13 @@ namespace MapLib
                 double tmpdistance = PolyLineUtils.LengthOfPolyline(setOfPoints.Take(iSetOfPointsIndex + 1));
                 if (tmpdistance > splitDistance)
                 {
-                    ptOnPolyline = setOfPointsA[Math.Max(0, iSetOfPointsIndex - 1)];
+                    ptOnPolyline = setOfPoints[Math.Max(0, iSetOfPointsIndex - 1)];
                     break;
                 }
             }
             if (ptOnPolyline == new Point3D())
             {
-                MessageBoxHelper.ShowNonblocking("Unable to split the drain due to an error. Please contact support".Translate(), "", showYesNo: MessageBoxButton.OK, image: MessageBoxImage.None);
+                MessageBoxHelper.ShowNonblocking("Unable to split the drain due to an error. Please contact support".Translate(), "", button: MessageBoxButton.OK, icon: MessageBoxImage.None);
                 return null;
             }
 
@@ -857,7 +856,7 @@ namespace MapLib
                     {
                         if (multiFitMessageAlarm)
                         {
-                            MessageBoxHelper.ShowNonblocking("Couldn’t create a drain design for '{0}'.".Translate(Name ?? backupName) + Environment.NewLine + "Reason: ".Translate() + resultMessage.Translate(), "Multi fit design alert".Translate(), showYesNo: MessageBoxButton.OK, image: MessageBoxImage.None);
+                            MessageBoxHelper.ShowNonblocking("Couldn’t create a drain design for '{0}'.".Translate(Name ?? backupName) + Environment.NewLine + "Reason: ".Translate() + resultMessage.Translate(), "Multi fit design alert".Translate(), button: MessageBoxButton.OK, icon: MessageBoxImage.None);
                         }
                     }
                     break;
@@ -972,7 +971,7 @@ namespace MapLib
 
                 if (offsetPointsTemp.Count == 0)
                 {
-                    MessageBoxHelper.ShowNonblocking("Drain Bottom Width is too small.".Translate() + Environment.NewLine + "Please use bigger Drain Bottom Width.".Translate(), "Error".Translate(), showYesNo: MessageBoxButton.OK, image: MessageBoxImage.None);
+                    MessageBoxHelper.ShowNonblocking("Drain Bottom Width is too small.".Translate() + Environment.NewLine + "Please use bigger Drain Bottom Width.".Translate(), "Error".Translate(), button: MessageBoxButton.OK, icon: MessageBoxImage.None);
                     throw new OperationCanceledException();
                 }
 
@@ -1157,7 +1156,7 @@ namespace MapLib
                 double[] edit;
 
                 edit = new double[uniquePoints.Count];
-                edit = getBalanceDrainmodel.BalanceDrain(noduleHeights, param, ref result, (number, message) => cancellationToken.IsCancellationRequested);
+                edit = getBalanceDrainmodel.BalanceDrain(noduleHeights, param, out result, (number, message) => cancellationToken.IsCancellationRequested);
 
                 // now put output back into appropriate place in the original set of points.
                 int pointNumber = 0;
@@ -1245,7 +1244,7 @@ namespace MapLib
 
             LpSolver.lpsolver getOptimalModel = new LpSolver.lpsolver();
 
-            double[] edit = getOptimalModel.OptimizeDrain(uniquePoints, param, ref isOptimal, (number, message) => cancellationToken.IsCancellationRequested);
+            double[] edit = getOptimalModel.OptimizeDrain(uniquePoints, param, out isOptimal, (number, message) => cancellationToken.IsCancellationRequested);
 
             // now put output back into appropriate place in the original set of points.
             int pointNumber = 0;
@@ -1274,7 +1273,7 @@ namespace MapLib
                 var xA = lastCalcStation - distanceToEndDepth;
                 //get point n closer to start
                 int throwReturnNumber = 0;
-                var valueToUseAsMax = PolyLineUtils.InterpolateForY(returnValue, xA, ref throwReturnNumber);
+                var valueToUseAsMax = PolyLineUtils.InterpolateForY(returnValue, xA, out throwReturnNumber);
                 var deltaToMove = lastCalcValue - valueToUseAsMax;
                 for (int i = existingProfileList.Count - 1; (i >= 0) && (existingProfileList[i].X > xA); i--)
                 {

@@ -14,7 +14,100 @@ namespace MapLib
         ElevationAsApplied = 4,
         CutAndFillAsApplied = 5,
         WaterSim = 6,
-        PathCount = 7
+        PathCount = 7,
+        // Layers that are kept apart from the ones above.
+        BatterLock,
+        LocalFilled,
+        OriginalSurface,
+        PresetSsmLayer,
+        CutFillZones,
+        CutFillZonesPrimary,
+        Drains,
+        DrainsIntersByType,
+        FinalResult,
+        ResultingGrade,
+        File_ResultingGrade,
+        ElevationsWithRemoves,
+        Slope,
+        ExistingSlope,
+        AsAppliedSlope,
+        GroundObject,
+        ThematicMap,
+        ActualMachine,
+        WorkingIndex,
+        Hybrid,
+        RGB,
+        // Other names the callers use for the layers above.
+        None = Empty,
+        ElevationSurface = Elevation,
+        Elevations = Elevation,
+        ExistingElevation = Elevation,
+        TerrainElevation = Elevation,
+        Original = Elevation,
+        Primary = Elevation,
+        Source = Elevation,
+        Prev = Elevation,
+        Base = Elevation,
+        CurrentSurface = Elevation,
+        CurrentSurfaceOld = Elevation,
+        UnCollected = Elevation,
+        DesignSrc = Elevation,
+        File_Original = Elevation,
+        Topography = Elevation,
+        EditedDemGrid = Elevation,
+        WorkingDataElevation = Elevation,
+        NRCSRegularElevation = Elevation,
+        IsoscratchSource = Elevation,
+        DesignSurface = Design,
+        DesignElevation = Design,
+        DesignTare = Design,
+        DesignPlan = Design,
+        Designed = Design,
+        DesignAlternate = Design,
+        DesignNoShoulders = Design,
+        DesignShiftedWithoutVolumeTreatments = Design,
+        OriginalDesign = Design,
+        LevelDesign = Design,
+        FinalDesign = Design,
+        MachineDesign = Design,
+        FinalApply = Design,
+        Current = Design,
+        Corrected = Design,
+        Target = Design,
+        Targets = Design,
+        Smoothed = Design,
+        Proposed = Design,
+        Plan = Design,
+        WorkingDataPlaneOfBestFit = Design,
+        IsoscratchTarget = Design,
+        CutFill = CutAndFill,
+        CutFillMap = CutAndFill,
+        CutFillNoFilter = CutAndFill,
+        CutFillSurface = CutAndFill,
+        Cut = CutAndFill,
+        Fill = CutAndFill,
+        Cuts = CutAndFill,
+        Fills = CutAndFill,
+        DifferenceFill = CutAndFill,
+        ElevationDifference = CutAndFill,
+        DesignChangedAre = CutAndFill,
+        Earthworks = CutAndFill,
+        ImportedCutFill = CutAndFill,
+        ElevationCutFill = CutAndFill,
+        WorkingDataCutFill = CutAndFill,
+        AsApplied = ElevationAsApplied,
+        AsAppliedElevation = ElevationAsApplied,
+        AsAppliedDesign = ElevationAsApplied,
+        ElevationAsAppliedState = ElevationAsApplied,
+        FinalAsApplied = ElevationAsApplied,
+        CutFillAsApplied = CutAndFillAsApplied,
+        CutFillNoFilterAsApplied = CutAndFillAsApplied,
+        ProcessedAsApplied = CutAndFillAsApplied,
+        Depression = WaterSim,
+        Depth = WaterSim,
+        WaterDepth = WaterSim,
+        PassCount = PathCount,
+        PassFilter = PathCount
     }
 
     [Serializable()]
@@ -33,14 +126,29 @@ namespace MapLib
         UInt32 = 10,
         Int64 = 11,
         UInt64 = 12,
-        ARGBByte = 13
+        ARGBByte = 13,
+        bool_ = Boolean,
+        byte_ = Byte,
+        sbyte_ = SByte,
+        int16 = Int16,
+        uint16 = UInt16,
+        int32 = Int32,
+        uint32 = UInt32,
+        int64 = Int64,
+        uint64 = UInt64,
+        float_ = Single,
+        double_ = Double,
+        doubleType = Double,
+        ARGB = ARGBByte,
+        Image = ARGBByte
     }
 
     public enum SimplificationMethods
     {
         None = 0,
         Colinear = 1,
-        DouglasPeucker = 2
+        DouglasPeucker = 2,
+        RamerDouglasPeucker = DouglasPeucker
     }
 
     public enum ContourStopReason
@@ -65,10 +173,85 @@ namespace MapLib
         MultiFit = 3,
         [Description("Optimum Depth")]
         OptimumDepth = 4,
-        Manual = 10
+        Manual = 10,
+        Optimum = 11,
+        Tile = 12,
+        Analytical = Linear,
+        LinearTwoPoint = Linear,
+        ThreePointMultiPass = MultiFit,
+        BEST_FIT = BestFit,
+        LINEAR = Linear,
+        OPTIMIZED = OptimumDepth,
+        OPTIMUM = Optimum,
+        TILE = Tile
     }
 
-    public interface IExportAsMarkers : IHasUtmZoneUtmNs
+    /// <summary>How strongly an optimised drain's slope changes are limited.</summary>
+    public enum SmoothingIntensity
+    {
+        Off,
+        Min,
+        Max,
+        Higher
+    }
+
+    /// <summary>Discrete colour schemes for a region's cut/fill map.</summary>
+    public enum LorvaLioCutFillColorSchemes
+    {
+        DefaultColors,
+        Trimble1StandardDevitationColors,
+        Trimble2StandardDevitationColors,
+        Trimble3StandardDevitationColors
+    }
+
+    /// <summary>The steps of the program's wizard.</summary>
+    public enum LorvaLioWizardSteps
+    {
+        WelcomeScreen,
+        None,
+        Start,
+        New,
+        NewSurface,
+        Collect,
+        Collection,
+        CollectData,
+        CollectRawMapData,
+        CollectElevationPoints,
+        CollectDrains,
+        CollectCropMap,
+        CollectEquipmentSetup,
+        Boundary,
+        ChooseBoundaryPoints,
+        ImportFieldBoundary,
+        TreatFieldBoundary,
+        ImportSurvey,
+        ImportSurveyAppend,
+        ImportRawMapData,
+        SurveyWork,
+        Elevation,
+        SurfaceCreationStep,
+        Mapping,
+        CropSoilMapping,
+        Analysis,
+        Design,
+        DesignStep,
+        DesignSurface,
+        SelectSurfaceAndDesignGuidelines,
+        WarpToLayout,
+        GuidanceLines,
+        Step4,
+        Implementation,
+        ImplementMode,
+        Grading,
+        PerformCut,
+        VerificationMachineControl,
+        StartAsBuilt,
+        Review,
+        ImproveOutput,
+        SaveAsTaskDocumentationPdf
+    }
+
+    public interface IExportAsMarkers : IHasUtmZoneUtmNS
     {
         System.Collections.Generic.IEnumerable<PointLabel> ExportMarkers();
     }

@@ -20,7 +20,7 @@ namespace MapLib
             return ToMesh(gridLayer.Grid, gridLayer.Envelope, gridLayer.NullValue);
         }
 
-        public static (DMesh3 mesh, Point meshOffset) ToMesh(RasterStoreFast raster)
+        public static (DMesh3 mesh, Point meshOffset) ToMesh(this RasterStoreFast raster)
         {
             return ToMesh(raster.Grid, raster.Envelope, raster.NullValue);
         }
@@ -107,7 +107,7 @@ namespace MapLib
         private const double PERPENDICULAR_DISTANCE2_EPSILON = 1e-20;
 
 
-        public static void CloseSolid(DMesh3 mesh, double clearance = 1)
+        public static void CloseSolid(this DMesh3 mesh, double clearance = 1)
         {
             double bottom = double.PositiveInfinity;
             foreach (var point in mesh.Vertices())
@@ -370,7 +370,7 @@ namespace MapLib
             return Vector.CrossProduct(ab, bc) > 0;
         }
 
-        public static DMesh3 SimplifyMeshByTrianglePercentage(DMesh3 mesh, double qualityPercent, ProgressChangedEventHandler progressChanged = null, CancellationToken canceller = default)
+        public static DMesh3 SimplifyMeshByTrianglePercentage(this DMesh3 mesh, double qualityPercent, ProgressChangedEventHandler progressChanged = null, CancellationToken canceller = default)
         {
             int targetTriangleCount = (int)(qualityPercent * .01 * mesh.TriangleCount);
             return SimplifyMeshByTriangleCount(mesh, targetTriangleCount, progressChanged, canceller);
@@ -680,12 +680,12 @@ namespace MapLib
 
 
 
-        public static double AverageDiffFromGridLayer(DMesh3 mesh, System.Windows.Point offset, SerializableGridLayer referenceGridLayer, ProgressChangedEventHandler progressChanged = null, CancellationToken canceller = default)
+        public static double AverageDiffFromGridLayer(this DMesh3 mesh, System.Windows.Point offset, SerializableGridLayer referenceGridLayer, ProgressChangedEventHandler progressChanged = null, CancellationToken canceller = default)
         {
             return MeshHelpers.AverageDiffBetweenMeshAndGrid(mesh, offset, referenceGridLayer.Grid, referenceGridLayer.Envelope, referenceGridLayer.NullValue, progressChanged: progressChanged, canceller: canceller);
         }
 
-        public static double AverageDiffFromGridLayer(DMesh3 mesh, System.Windows.Point offset, RasterStoreFast referenceRaster, ProgressChangedEventHandler progressChanged = null, CancellationToken canceller = default)
+        public static double AverageDiffFromGridLayer(this DMesh3 mesh, System.Windows.Point offset, RasterStoreFast referenceRaster, ProgressChangedEventHandler progressChanged = null, CancellationToken canceller = default)
         {
             return MeshHelpers.AverageDiffBetweenMeshAndGrid(mesh, offset, referenceRaster.Grid, referenceRaster.Envelope, referenceRaster.NullValue, progressChanged: progressChanged, canceller: canceller);
         }

@@ -396,14 +396,14 @@ namespace MapLib
 						if ((boundary[i] - lastPoint).Length > raster.CellHeight * 4)
 						{
 							//break the loop
-							yield return boundary.Slice(start, i).ToList();
+							yield return boundary.Skip(start).Take(i - start).ToList();
 							start = i + 1;
 						}
 					}
 					//what's left over
 					if (start != boundary.Count)
 					{
-						yield return boundary.Slice(start).ToList();
+						yield return boundary.Skip(start).ToList();
 					}
 				}
 			}

@@ -236,7 +236,7 @@ namespace MapLib
                     }
                     else
                     {
-                        (wb, colorArrayRowByteCount, colorArray, rect, _) =
+                        (wb, colorArrayRowByteCount, colorArray, rect, var _) =
                             generateBitmapToDrawOn(columnCount, rowCount, PixelFormats.Pbgra32);
 
                         var stats_Minimum = minimum;
@@ -390,7 +390,7 @@ namespace MapLib
         }
 
         public static WriteableBitmap ToBitmap(this RasterStoreFast rasterStore, bool freeze = true) => Raster2Bitmap(rasterStore, freeze);
-        public static WriteableBitmap Raster2Bitmap(RasterStoreFast rasterStore, bool freeze = true)
+        public static WriteableBitmap Raster2Bitmap(this RasterStoreFast rasterStore, bool freeze = true)
         {
             var bmp = (rasterStore.DiscreteColorTablesAreValid()) ? 
                 CreateBitmapUsingThematicColors(rasterStore, false) : 
@@ -404,7 +404,7 @@ namespace MapLib
             return bmp;
         }
 
-        public static WriteableBitmap DrawGridLines(RasterStoreFast rasterStore,WriteableBitmap bmp,double gridLinesSpacing = 0,bool drawText = true,bool freeze = true)
+        public static WriteableBitmap DrawGridLines(this RasterStoreFast rasterStore,WriteableBitmap bmp,double gridLinesSpacing = 0,bool drawText = true,bool freeze = true)
         {
             if (gridLinesSpacing > 0)
             {
@@ -526,7 +526,7 @@ namespace MapLib
         /// <param name="filename"></param>
         public static void SaveImageOfRasterStore(RasterStoreFast raster, string filename)
         {
-            SaveImageOfRasterStore(raster, filename, -1, -1, out _, out _, out _);
+            SaveImageOfRasterStore(raster, filename, -1, -1, out var _, out var _, out var _);
         }
 
         public static void SaveImageOfRasterStore(RasterStoreFast rasterStore, string filename, int minWidth, int minHeight, out int width, out int height, out System.Windows.Media.Imaging.BitmapSource outputBitmap)
@@ -534,7 +534,7 @@ namespace MapLib
             Raster2Bitmap(rasterStore).SaveImage(filename, minWidth, minHeight, out width, out height, out outputBitmap);
         }
 
-        public static MemoryStream GetLlBitmapFromRasterStore<T>(T rasterStore, out double north, out double south, out double west, out double east)
+        public static MemoryStream GetLlBitmapFromRasterStore<T>(this T rasterStore, out double north, out double south, out double west, out double east)
             where T : RasterStore, new()
         {
             var grid = new UtmGrid2LlGridNew();

@@ -12,10 +12,8 @@ using System.Windows.Media.Media3D;
 using ClipperLib;
 using CommonLib;
 using CommonLib.HelperCode;
-using MapDraw;
 using NGettext.Wpf;
 using Shapes2DHelper;
-using Utt.Layers;
 using PoInt = CommonLib.HelperCode.PoInt;
 
 namespace MapLib
@@ -125,7 +123,7 @@ namespace MapLib
         /// <param name="raster">RasterStore</param>
         /// <param name="location">Location in UTM</param>
         /// <returns>double value at x,y location wrapped in a nullable struct.</returns>
-        public static double? GetRasterValue<T>(T raster, Point location) where T : RasterStore, new()
+        public static double? GetRasterValue<T>(this T raster, Point location) where T : RasterStore, new()
         {
             return GetRasterValue(raster, location.X, location.Y);
         }
@@ -352,7 +350,7 @@ namespace MapLib
         ///     finds the raster value based on an extended orthogonal projection of that edge.
         ///     See MapLib.tests/EdgeInterpolationMath.bmp
         /// </summary>
-        public static double GetRasterValueWithEdgeExtrapolation(RasterStoreFast rasterStore, Point utmPoint,
+        public static double GetRasterValueWithEdgeExtrapolation(this RasterStoreFast rasterStore, Point utmPoint,
             DictionaryQueue<Point<int>, double?> overrideValues = null)
         {
             var v = GetRasterValueClosestTriangle(rasterStore, utmPoint.X, utmPoint.Y, overrideValues);
@@ -630,29 +628,29 @@ namespace MapLib
                 getGridValueOrOverrideValue(grid, p2.X, p2.Y, overrideValues));
         }
 
-        public static double GetRasterValueClosestQuad(RasterStoreFast raster, XYZPoint pointUtm)
+        public static double GetRasterValueClosestQuad(this RasterStoreFast raster, XYZPoint pointUtm)
         {
             return GetRasterValueClosestQuad(raster, pointUtm.X, pointUtm.Y);
         }
 
-        public static double GetRasterValueClosestQuad(RasterStoreFast raster, Point3D pointUtm)
+        public static double GetRasterValueClosestQuad(this RasterStoreFast raster, Point3D pointUtm)
         {
             return GetRasterValueClosestQuad(raster, pointUtm.X, pointUtm.Y);
         }
 
-        public static double GetRasterValueClosestQuad(RasterStoreFast raster, Point pointUtm)
+        public static double GetRasterValueClosestQuad(this RasterStoreFast raster, Point pointUtm)
         {
             return GetRasterValueClosestQuad(raster, pointUtm.X, pointUtm.Y);
         }
 
-        public static double GetRasterValueClosestQuad(RasterStoreFast raster, double x_utm, double y_utm,
+        public static double GetRasterValueClosestQuad(this RasterStoreFast raster, double x_utm, double y_utm,
             bool extraQuarterPixelExtrapolation = false)
         {
             return GetRasterValueClosestQuad(raster.Grid, raster.Envelope, raster.NullValue, x_utm, y_utm,
                 extraQuarterPixelExtrapolation);
         }
 
-        public static double GetRasterValueClosestQuad(double[,] grid, Rect envelope,
+        public static double GetRasterValueClosestQuad(this double[,] grid, Rect envelope,
             double nullValue, double x_utm, double y_utm, bool extraQuarterPixelExtrapolation = false)
         {
             double? GetZ(Point<int> location)
@@ -1187,7 +1185,7 @@ namespace MapLib
             return new LinearBestFitParams(locationElevationPairs, 0).Intercept;
         }
 
-        public static Point<int> UTM2GridPoint_Obsolete(RasterStoreFast raster, Point utmPoint)
+        public static Point<int> UTM2GridPoint_Obsolete(this RasterStoreFast raster, Point utmPoint)
         {
             if (raster == null)
             {
@@ -1213,19 +1211,19 @@ namespace MapLib
             return GridHelpers.GetGridLocation(raster.Envelope, raster.CellWidth, point.ToPoint());
         }
 
-        public static Point GridPoint2UTM<T>(T rasterStore, PoInt point)
+        public static Point GridPoint2UTM<T>(this T rasterStore, PoInt point)
             where T : RasterStore, new()
         {
             return GridPoint2UTM(rasterStore, point.X, point.Y);
         }
 
-        public static Point GridPoint2UTM<T>(T rasterStore, Point<int> point)
+        public static Point GridPoint2UTM<T>(this T rasterStore, Point<int> point)
             where T : RasterStore, new()
         {
             return GridPoint2UTM(rasterStore, point.X, point.Y);
         }
 
-        public static Point GridPoint2UTM<T>(T rasterStore, int x, int y)
+        public static Point GridPoint2UTM<T>(this T rasterStore, int x, int y)
             where T : RasterStore, new()
         {
             var deltaCellWidth = rasterStore.CellWidth;
@@ -1354,7 +1352,7 @@ namespace MapLib
         /// <typeparam name="T"></typeparam>
         /// <param name="rasterStore"></param>
         /// <returns></returns>
-        public static T TrimNullValues<T>(T rasterStore) where T : RasterStore, new()
+        public static T TrimNullValues<T>(this T rasterStore) where T : RasterStore, new()
         {
             return TrimNullValuesRight(TrimNullValuesLeft(TrimNullValuesBottom(TrimNullValuesTop(rasterStore))));
         }
@@ -2048,7 +2046,7 @@ namespace MapLib
                 else
                 {
                     //get intersection envelope
-                    var tempRect = rasterStore1.Envelope.Intersect(rasterStore2.Envelope);
+                    var tempRect = Rect.Intersect(rasterStore1.Envelope, rasterStore2.Envelope);
                     var minCellSize = Math.Min(rasterStore1.CellWidth, rasterStore2.CellWidth);
                     var columnCount = (int)Math.Round(tempRect.Width / minCellSize, 0);
                     var rowCount = (int)Math.Round(tempRect.Height / minCellSize, 0);
@@ -2161,7 +2159,7 @@ namespace MapLib
                 else
                 {
                     //get intersection envelope
-                    var intersectedEnvelope = sourceRaster.Envelope.Intersect(maskRaster.Envelope);
+                    var intersectedEnvelope = Rect.Intersect(sourceRaster.Envelope, maskRaster.Envelope);
                     var minCellSize = sourceRaster.CellWidth;
                     var resultColumns = (int)Math.Round(intersectedEnvelope.Width / minCellSize, 0);
                     var resultRows = (int)Math.Round(intersectedEnvelope.Height / minCellSize, 0);
@@ -2285,7 +2283,7 @@ namespace MapLib
                     else
                     {
                         //get intersection envelope
-                        var tempRect = rasterStore1.Envelope.Intersect(rasterStore2.Envelope);
+                        var tempRect = Rect.Intersect(rasterStore1.Envelope, rasterStore2.Envelope);
                         var minCellSize = Math.Min(rasterStore1.CellWidth, rasterStore2.CellWidth);
                         var columnCount = (int)Math.Round(tempRect.Width / minCellSize, 0);
                         var rowCount = (int)Math.Round(tempRect.Height / minCellSize, 0);
@@ -2889,7 +2887,7 @@ namespace MapLib
             return locations;
         }
 
-        public static IEnumerable<Point<int>> GridPointsInPolygonByScanLineOblique<T>(T
+        public static IEnumerable<Point<int>> GridPointsInPolygonByScanLineOblique<T>(this T
             rasterStore,
             List<Point> boundaryPoints,
             CancellationToken cancellationToken = default) where T : RasterStore, new()
@@ -3231,20 +3229,20 @@ namespace MapLib
         }
 
         public static RasterStoreFast CreateDifferenceMap(RasterStoreFast rasterStore1,
-            RasterStoreFast rasterStore2, double zeroCutFillRange, LorvaLioCutFillColorSchemesV2? cutFillColorScheme, string rasterName)  
+            RasterStoreFast rasterStore2, double zeroCutFillRange, LorvaLioCutFillColorSchemesV2? cutFillColorScheme = null, string colorTableName = null)  
         {
             ExceptionHelper.ThrowIfArgNull(rasterStore1, nameof(rasterStore1));
             ExceptionHelper.ThrowIfArgNull(rasterStore2, nameof(rasterStore2));
             rasterStore1.SanityCheck();
             rasterStore2.SanityCheck();
             var rasterStoreDifference = rasterStore1.Clone();
-            rasterStoreDifference.RasterName = rasterName;
+            rasterStoreDifference.RasterName = colorTableName;
             if (!rasterStoreDifference.Envelope.IntersectsWith(rasterStore2.Envelope))
             {
                 throw new InvalidOperationException("Unable to calculate cut/fill due to an error with the RasterStores");
             }
 
-            rasterStoreDifference.Envelope = rasterStoreDifference.Envelope.Intersect(rasterStore2.Envelope);
+            rasterStoreDifference.Envelope = Rect.Intersect(rasterStoreDifference.Envelope, rasterStore2.Envelope);
             var grid1 = GridHelpers.GetGridSubset(rasterStore1, rasterStoreDifference.Envelope);
             var grid2 = GridHelpers.GetGridSubset(rasterStore2, rasterStoreDifference.Envelope);
             var max1 = grid1.GetLength(0);

@@ -18,7 +18,7 @@ namespace MapLib
     }
     #endregion
 
-    public class RasterStore : CommonLib.Models.IHasUTMZoneUTMNS
+    public class RasterStore : CommonLib.Models.IHasUtmZoneUtmNS
     {
         #region -data members
 
@@ -95,12 +95,12 @@ namespace MapLib
         [Newtonsoft.Json.JsonIgnore]
         public int SRID
         {
-            get => this.UTMZone.GetWGS84UtmSRID(this.UTMNS);
+            get => CoordsConvert.GetWGS84UtmSRID(this.UTMZone, this.UTMNS);
             set
             {
                 this._sRID = value;
-                this.UTMZone = this._sRID.GetUtmZoneFromSRID();
-                this.UTMNS = this._sRID.GetUtmNSFromSRID();
+                this.UTMZone = CoordsConvert.GetUtmZoneFromSRID(this._sRID);
+                this.UTMNS = CoordsConvert.GetUtmNSFromSRID(this._sRID);
             }
         }
 

@@ -7,7 +7,6 @@
  * carry the grid together with its name, UTM zone, units and colour tables.
  */
 using CommonLib.HelperCode;
-using geometry3Sharp;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Xml.Serialization;
 using CommonLib.HelperCode;
-using static CommonLib.HelperCode.StringsAndThings;
 
 namespace MapLib
 {

@@ -6,7 +6,7 @@ using System.Windows;
 namespace MapLib {
 	public static class TCI
 	{
-		public static bool SurfaceLayerTypeIsElevationModel(SurfaceLayerTypesV2 type)
+		public static bool SurfaceLayerTypeIsElevationModel(this SurfaceLayerTypesV2 type)
 		{
 			switch (type)
 			{

@@ -1,5 +1,4 @@
 using CommonLib.HelperCode;
-using CommonLib.Serializers;
 using System;
 using System.Collections.ObjectModel;
 using System.IO;

@@ -1,5 +1,4 @@
 using CommonLib.HelperCode;
-using CommonLib.Serializers;
 using System.Xml.Serialization;
 using NGettext;
 using System;

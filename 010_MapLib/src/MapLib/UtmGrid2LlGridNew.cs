@@ -125,7 +125,7 @@ namespace MapLib
                 {
                     var lat = extents.Item2.Y - (i * pixelNSLlSize) - (pixelNSLlSize / 2);
                     var lon = extents.Item1.X + (j * pixelWELlSize) + (pixelWELlSize / 2);
-                    CoordsConvert.ConvertLlToUtm(lat, lon, ref utmX, ref utmY);
+                    CoordsConvert.ConvertLlToUtm(lat, lon, out utmX, out utmY);
                     if (interpolation == InterpolationMethods.Bilinear)
                         value = RasterMorphs.GetRasterValueClosestQuad(utmGrid, envelope, nullValue, utmX, utmY);
                     else

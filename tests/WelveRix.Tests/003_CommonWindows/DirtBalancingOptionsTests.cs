@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using CommonLib.HelperCode;
 using CommonWindows.HelperCode;
 using Xunit;
@@ -49,6 +51,36 @@ namespace WelveRix.Tests.CommonWindows
 
             options.CompactionRatio = 0;
             Assert.Equal(0.01, options.CompactionRatio);
+        }
+
+        [Fact]
+        public void BalancingShiftsTheDesignToTheChosenRatio()
+        {
+            const double nul = -9999;
+            var original = new double[4, 4];
+            var design = new double[4, 4];
+            for (int x = 0; x < 4; x++)
+                for (int y = 0; y < 4; y++)
+                {
+                    original[x, y] = 10;
+                    design[x, y] = x < 2 ? 10.5 : 10.1;
+                }
+            design[0, 0] = nul;
+
+            var shifted = (double[,])design.Clone();
+            new DirtBalancingOptions(DirtBalancing.VerticalShift) { VerticalShiftMeters = -0.1 }.BalanceGrid(original, ref shifted, nul, 2);
+            Assert.Equal(10.4, shifted[1, 0], 9);
+            Assert.Equal(nul, shifted[0, 0]);
+
+            var balanced = (double[,])design.Clone();
+            new DirtBalancingOptions(DirtBalancing.Both) { CompactionRatio = 1 }.BalanceGrid(original, ref balanced, nul, 2);
+            var cutFill = balanced.Cast<double>().Zip(original.Cast<double>(), (d, o) => d == nul ? 0 : d - o).ToList();
+            Assert.Equal(cutFill.Where(v => v > 0).Sum(), -cutFill.Where(v => v < 0).Sum(), 2);
+            Assert.Equal(nul, balanced[0, 0]);
+
+            var small = new double[2, 2];
+            Assert.Throws<ArgumentException>(() => new DirtBalancingOptions().BalanceGrid(original, ref small, nul, 2));
+            Assert.Throws<ArgumentOutOfRangeException>(() => new DirtBalancingOptions().BalanceGrid(original, ref balanced, nul, 0));
         }
     }
 }

@@ -67,6 +67,7 @@ namespace WelveRix.Views.Windows {
 
         public PointLabelPage_Vellezo() {
             InitializeComponent();
+            ctrlTextBox.TextChanged = ctrlTextBoxTextChanged;
         }
 
         public void Show(AppModel appModel, PointLabel pointLabel) {

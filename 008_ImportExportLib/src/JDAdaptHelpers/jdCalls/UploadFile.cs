@@ -9,7 +9,6 @@ using JohnDeereInterface;
 using System;
 using System.ComponentModel;
 using System.IO;
-using static ImportExportLib.ShapefileProcessTask;
 
 namespace ImportExportLib.JDAdaptHelpers.jdCalls
 {

@@ -1,8 +1,6 @@
 using CommonLib;
 using CommonLib.HelperCode;
-using geometry3Sharp;
 using Newtonsoft.Json;
-using OrHelpers;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -204,8 +202,8 @@ namespace MapLib.Design_Tools
             CancellationToken cancellationToken = default)
         {
             //Check inputs
-            outputRaster.ThrowIfArgNull(nameof(outputRaster));
-            lines.ThrowIfArgNull(nameof(lines));
+            ExceptionHelper.ThrowIfArgNull(outputRaster, nameof(outputRaster));
+            ExceptionHelper.ThrowIfArgNull(lines, nameof(lines));
             if (!lines.Any())
                 return new SweepDesignResult[] { };
 

@@ -702,7 +702,7 @@ namespace MapLib.Design_Tools
             var isRightSideOfLine = PolyLineUtils.IsRightSideOfLine(utmPoint, path, segmentIndex);
             if(!distanceFromLine.HasValue)
             {
-                distanceFromLine = PolyLineUtils.DistanceOfPointToLine(segment.pt1, segment.pt2, utmPoint) *
+                distanceFromLine = PolyLineUtils.DistanceOfPointToLine(segment.From, segment.To, utmPoint, false) *
                                    (isRightSideOfLine ? 1 : -1);
             }
 

@@ -1,4 +1,4 @@
-using CommonLib.Function;
+using CommonLib.HelperCode;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -126,8 +126,8 @@ namespace MapLib.Design_Tools
                 if (e.PropertyName == nameof(CurveLeft) || e.PropertyName == nameof(CurveRight))
                 {
                     var newVi = e.PropertyName == nameof(CurveLeft) ? CurveLeft : CurveRight;
-                    curvePropertyChanged(newVi, new System.ComponentModel.PropertyChangedEventArgs(nameof(ISweepCurve.HandleLeftSlope)));
-                    curvePropertyChanged(newVi, new System.ComponentModel.PropertyChangedEventArgs(nameof(ISweepCurve.HandleRightSlope)));
+                    curvePropertyChanged(newVi, new System.ComponentModel.PropertyChangedEventArgs(nameof(BezierCurveConstrained.HandleLeftSlope)));
+                    curvePropertyChanged(newVi, new System.ComponentModel.PropertyChangedEventArgs(nameof(BezierCurveConstrained.HandleRightSlope)));
                 }
             };
         }
@@ -141,7 +141,7 @@ namespace MapLib.Design_Tools
         {
             if (CurveLink == CurveLink.Smooth)
             {
-                if (e.PropertyName == nameof(ISweepCurve.HandleLeftSlope) || e.PropertyName == nameof(ISweepCurve.HandleRightSlope))
+                if (e.PropertyName == nameof(BezierCurveConstrained.HandleLeftSlope) || e.PropertyName == nameof(BezierCurveConstrained.HandleRightSlope))
                 {
                     if (sender is BezierCurveConstrained bObj)
                     {

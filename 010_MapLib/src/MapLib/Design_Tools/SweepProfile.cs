@@ -404,7 +404,7 @@ namespace MapLib.Design_Tools
 			return newProfile;
 		}
 
-        public (double? elevation, double? left, double? right) GetElevation(double distanceFromCenterOfLine, Pose anchorPose = default, RasterStoreFast? forFloating = null)
+        public (double? force, double? cut, double? fill) GetElevation(double distanceFromCenterOfLine, Pose anchorPose = default, RasterStoreFast? forFloating = null)
         {
             ExceptionHelper.ThrowIfArgNull(anchorPose, nameof(anchorPose));
             if (double.IsNaN(distanceFromCenterOfLine))

@@ -4,12 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using Quavara.JGridLib;
-using static MapLib.DesignTools.CutFillOverlayFactory;
-using static MapLib.MapHelpers;
 using static CommonLib.Telemetry;
 using static NGettext.Wpf.Translation;
-using CL = CommonLib.LocalLib;
 
 namespace MapLib.Models
 {

@@ -652,22 +652,22 @@ namespace VelroRa.HelperCode
                         data[i] = dataArray[(i * byteSize)];
                         break;
                     case PctiDataTypes.Int16:
-                        data[i] = (double)PctiByteHelpers.GetInt16(dataArray, (i * byteSize));
+                        data[i] = (double)PctiByteHelpers.GetInt16(dataArray, (i * byteSize), byteSize);
                         break;
                     case PctiDataTypes.Uint16:
-                        data[i] = (double)PctiByteHelpers.GetUInt16(dataArray, (i * byteSize));
+                        data[i] = (double)PctiByteHelpers.GetUInt16(dataArray, (i * byteSize), byteSize);
                         break;
                     case PctiDataTypes.Int32:
-                        data[i] = (double)PctiByteHelpers.GetInt32(dataArray, (i * byteSize));
+                        data[i] = (double)PctiByteHelpers.GetInt32(dataArray, (i * byteSize), byteSize);
                         break;
                     case PctiDataTypes.Float:
-                        data[i] = (double)PctiByteHelpers.GetSingle(dataArray, (i * byteSize));
+                        data[i] = (double)PctiByteHelpers.GetSingle(dataArray, (i * byteSize), byteSize);
                         break;
                     case PctiDataTypes.Double:
                         data[i] = PctiByteHelpers.GetDouble(dataArray, (i * byteSize));
                         break;
                     case PctiDataTypes.ARGB32bit:
-                        data[i] = (double)PctiByteHelpers.GetInt32(dataArray, (i * byteSize));
+                        data[i] = (double)PctiByteHelpers.GetInt32(dataArray, (i * byteSize), byteSize);
                         break;
                     default:
                         throw new NotImplementedException();

@@ -282,7 +282,7 @@ namespace VelroRa.HelperCode
         /// <param name="customXml">An XML document stored as a string in the layer CustomXml part of the PCTI file format.</param>
         /// <param name="dataDisplayPrecision">Display precision stored with the layer.</param>
         public static PctiLayerInfo GetPctiLayerInfoFromRasterStore<T>(T rasterStore, string layerName, List<string> layerTags, string dataUnit,
-            DataDerivativeTypes dataDerivatives, PctiSeason pctiSeason, List<PctiExtendedData> customData, string customXml, int dataDisplayPrecision) where T : RasterStore, new()
+            DataDerivativeTypes dataDerivatives, PctiSeason pctiSeason, List<PctiExtendedData> customData, string customXml, int dataDisplayPrecision = 0) where T : RasterStore, new()
         {
             var pctiDataTypeInfo = new PctiLayerInfo(ConvertRasterDataTypeToPctiDataType(rasterStore.RasterDataType))
             {

@@ -6,14 +6,16 @@ namespace VelroRa.HelperCode.FileComponents
         Surfaced = 1,
         SurfacedAndZoned = 2,
         Imagery = 3,
-        Area = 4
+        Area = 4,
+        Documented = Surfaced
     }
 
     public enum IndexTypes
     {
         None = 0,
         Single = 1,
-        Multiple = 2
+        Multiple = 2,
+        NoIndex = None
     }
 
     public enum LayerCombinations
@@ -27,7 +29,10 @@ namespace VelroRa.HelperCode.FileComponents
     public enum PctiCompressionMethods
     {
         None = 0,
-        GZipStream = 1
+        GZipStream = 1,
+        NotSpecified = None,
+        NoCompression = None,
+        InlineGzipper = GZipStream
     }
 
     public enum PctiContinuousColorTableProjections
