@@ -4,7 +4,7 @@ using WelveRix.Helpers;
 using WelveRix.Models;
 using MapLib;
 using NGettext.Wpf;
-using ObservableDictionary;
+using System.Collections.ObjectModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;

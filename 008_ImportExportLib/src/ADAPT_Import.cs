@@ -7,8 +7,6 @@ using System.ComponentModel;
 using AgGateway.ADAPT.ApplicationDataModel.ADM;
 using AgGateway.ADAPT.ApplicationDataModel.LoggedData;
 using CommonLib;
-using CommonLib.Extensions;
-using CommonLib.Global;
 using CommonLib.HelperCode;
 using static CommonLib.Telemetry;
 using NGettext.Wpf;

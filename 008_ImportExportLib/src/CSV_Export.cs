@@ -205,7 +205,7 @@ namespace ImportExportLib
         protected virtual string getLine(IEnumerable<string> columnHeadings, XYZPoint point3d, int utmZone, string utmNS)
         {
             //Convert UTM to Make up Lat-Long coordinates use a extend method
-            var dlatLong = setPointDecimal(point3d.ConvertUtmToLl(utmZone, utmNS));
+            var dlatLong = setPointDecimal(CoordsConvert.ConvertUtmToLl(point3d, utmZone, utmNS));
             var result = new List<string>()
                 {
                     dlatLong.X.ToStringInvariant(),

@@ -16,6 +16,8 @@ using System.Threading;
 [AddINotifyPropertyChangedInterface]
 public class CSV_Grid_Export : IExportSingleFileOrFolder, ICacheable
 {
+    public event PropertyChangedEventHandler PropertyChanged;
+
     public CSV_Grid_Export()
     {
         CacheUtil.RestoreFromCache(this);
@@ -94,8 +96,8 @@ public class CSV_Grid_Export : IExportSingleFileOrFolder, ICacheable
         if (rastersOrImages != null && rastersOrImages.Any())
         {
             var single = rastersOrImages.Single();
-            _ = single.Envelope;
-            var csv = single.Grid.MultiplyGridByValueToNewGrid(single.NullValue, Units.Meters2(LengthType)).ToCsv(single.NullValue, ',');
+            var envelope = single.Envelope;
+            var csv = single.Grid.MultiplyGridByValueToNewGrid(single.NullValue, Units.Meters2(LengthType, 1)).ToCsv(single.NullValue, ',');
             File.WriteAllText(outputPath, csv);
             return true;
         }

@@ -68,7 +68,7 @@ namespace ImportExportLib
             char separator = lines[0].Contains('\t') ? '\t' : lines[0].Contains(';') && !lines[0].Contains(',') ? ';' : ',';
             var first = lines[0].Split(separator).Select(c => c.Trim().Trim('"').ToLowerInvariant()).ToArray();
             int xCol = 0, yCol = 1, zCol = 2;
-            bool hasHeader = !double.TryParse(first[0], NumberStyles.Float, CultureInfo.InvariantCulture, out _);
+            bool hasHeader = !double.TryParse(first[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double _);
             if (hasHeader)
             {
                 xCol = Array.FindIndex(first, c => c.StartsWith("lon") || c.StartsWith("east") || c == "x");

@@ -2,6 +2,7 @@ namespace ImportExportLib
 {
     public enum CoordinateSystemTypeEnum
     {
+        Unknown = 0,
         Geographic = 1,
         Projected = 2,
     }

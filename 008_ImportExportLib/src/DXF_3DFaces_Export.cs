@@ -14,6 +14,8 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 
+using Point = System.Windows.Point;
+
 namespace ImportExportLib
 {
     /// <summary>
@@ -116,6 +118,8 @@ namespace ImportExportLib
         /// </summary>
         [Cache]
         public double TriangulationQuality { get; set; } = 100;
+
+        public IEnumerable<SurfaceLayerTypesV2> SupportedRasters => IExportHelpers.AllRasterTypes;
 
         /// <summary>
         /// If initialized, this is the mesh we'll use to export. It is not converted to UTM.

@@ -199,7 +199,7 @@ namespace ImportExportLib
 			{
 				var center = DotSpatialHelpers.Reproject(arc.Center.X, arc.Center.Y, arc.Center.Z, existingProjection,
 					pEnd);
-				arc.Center = new Vector3(center.x, center.y, center.z);
+				arc.Center = new Vector3(center.X, center.Y, center.Z);
 
 				var units = existingProjection.Unit == null ? 1 : existingProjection.Unit.Meters;
 				arc.Radius *= units;
@@ -220,7 +220,7 @@ namespace ImportExportLib
 			foreach (var circle in dxfDoc.Circles)
 			{
 				var center = DotSpatialHelpers.Reproject(circle.Center.X, circle.Center.Y, circle.Center.Z, existingProjection, pEnd);
-				circle.Center = new Vector3(center.x, center.y, center.z);
+				circle.Center = new Vector3(center.X, center.Y, center.Z);
 
 				var units = existingProjection.Unit == null ? 1 : existingProjection.Unit.Meters;
 				circle.Radius *= units;
@@ -239,7 +239,7 @@ namespace ImportExportLib
 			foreach (var circle in dxfDoc.Ellipses)
 			{
 				var center = DotSpatialHelpers.Reproject(circle.Center.X, circle.Center.Y, circle.Center.Z, existingProjection, pEnd);
-				circle.Center = new Vector3(center.x, center.y, center.z);
+				circle.Center = new Vector3(center.X, center.Y, center.Z);
 
 				var pLine = circle.ToPolyline(5000);
 

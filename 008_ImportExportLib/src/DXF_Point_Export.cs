@@ -14,7 +14,6 @@ using System.Windows;
 using System.Windows.Media.Media3D;
 using Point = netDxf.Entities.Point;
 using g3;
-using CommonLib.Math;
 using global::DotSpatial.Projections;
 using System.Runtime.CompilerServices;
 using Projection = ImportExportLib.ReprojectionHelpers.SelectProjectionData;
@@ -102,7 +101,7 @@ namespace ImportExportLib
                 return Translation._("Requires either a design surface, survey points, linework or markers");
             }
 
-            if (!utmZone.IsUtmZone())
+            if (!CoordsConvert.IsUtmZone(utmZone))
             {
                 return Translation._("Somehow no UTM zone was set. This is likely a developer error.");
             }

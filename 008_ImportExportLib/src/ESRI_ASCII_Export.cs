@@ -220,7 +220,7 @@ namespace ImportExportLib
                 else
                     await outputFileWriter.WriteAsync(rowBuilder.ToString());
                 rowBuilder.Clear();
-                progressChanged?.ReportWithDebouncing(sender: this, index: j, step: raster.RowCount);
+                progressChanged?.ReportWithDebouncing(this, j, raster.RowCount, (object)null);
                 token.ThrowIfCancellationRequested();
 
             }

@@ -444,7 +444,7 @@ namespace ImportExportLib{
             Field field = gridHelper.Field;
             TrimbleGrid grid = gridHelper.Grid;
 
-            RasterStoreFast returnRaster = new RasterStoreFast(RasterDataTypes.doubleType, name);
+            RasterStoreFast returnRaster = new RasterStoreFast(RasterDataTypes.Double, name);
 
             bool FieldIsMetric = gridHelper.Field.IsMetric;
             double BenchmarkTotalAltitude = field.BenchmarkTotalAltitude;
@@ -555,7 +555,7 @@ namespace ImportExportLib{
             Field field = gridHelper.Field;
             TrimbleGrid grid = gridHelper.Grid;
 
-            RasterStoreFast returnRaster = new RasterStoreFast(RasterDataTypes.doubleType, name);
+            RasterStoreFast returnRaster = new RasterStoreFast(RasterDataTypes.Double, name);
 
             bool FieldIsMetric = gridHelper.Field.IsMetric;
             double BenchmarkTotalAltitude = field.BenchmarkTotalAltitude;

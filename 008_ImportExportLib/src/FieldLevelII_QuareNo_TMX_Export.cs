@@ -296,7 +296,7 @@ namespace ImportExportLib
 
         RasterStoreFast designSurface = rastersOrImages.First(r => r.LayerType == SurfaceLayerTypesV2.DesignSurface);
         RasterStoreFast cutFillSurface = rastersOrImages.First(r => r.LayerType == SurfaceLayerTypesV2.CutFillSurface);
-        var masterBenchLl = new XYZPoint(MasterBenchMark.Position.ConvertUtmToLl(utmZone, utmNS), MasterBenchMark.Position.Z);
+        var masterBenchLl = new XYZPoint(CoordsConvert.ConvertUtmToLl(MasterBenchMark.Position, utmZone, utmNS), MasterBenchMark.Position.Z);
 
         var result = this.exportInner(
             outputPath,
@@ -447,13 +447,13 @@ namespace ImportExportLib
           // The legacy/CAB/depreciated code required that sections by counter-clockwise and wouldn't save if it wasn't
           // The dll allows clockwise, but it just decides to save it as counter-clockwise, making holes into fills and vice-versa. 
           // I am manually reversing to get around this.
-          if (section.IsClosed() && section.IsClockwise())
+          if (section.IsClosed() && PolygonUtils.IsClockwise(section))
           {
             section.Reverse();
           }
         }
 
-        storage.setSections(this.getSectionsFromSectionLines(linework.Select(s => s.Select(p => p.ConvertUtmToLl(utmZone, utmNs)).ToList()).ToList(), masterBenchLocationLL), false);
+        storage.setSections(this.getSectionsFromSectionLines(linework.Select(s => s.Select(p => CoordsConvert.ConvertUtmToLl(p, utmZone, utmNs)).ToList()).ToList(), masterBenchLocationLL), false);
       }
 
       // Old versions of pcm cards and receivers only worked up to 80mb or so, the TMX format supports more.

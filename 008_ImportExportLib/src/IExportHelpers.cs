@@ -46,7 +46,7 @@ namespace ImportExportLib
         return _("This export doesn't support linework");
       if (!export.SupportsGuideLines && guidanceLines != null && guidanceLines.Any())
         return _("This export doesn't support guidance lines");
-      if (!export.SupportsImages && rastersOrImages != null && rastersOrImages.Any(r => r.RasterDataType == RasterDataTypes.Image))
+      if (!export.SupportsImages && rastersOrImages != null && rastersOrImages.Any(r => r.RasterDataType == RasterDataTypes.ARGBByte))
         return _("This export doesn't support images");
       if (!export.SupportsSurvey && surveyPoints != null && surveyPoints.Any())
         return _("This export doesn't support survey data");
@@ -71,7 +71,7 @@ namespace ImportExportLib
       {
         if (iExportWithReprojection.Projection == null)
           throw new System.InvalidOperationException("Somehow the Projection was null. This is a developer error");
-        if (iExportWithReprojection.Projection.CoordinateSystemType == GenericCoordinateSystemTypes.UTM && !utmZone.IsUtmZone())
+        if (iExportWithReprojection.Projection.CoordinateSystemType == GenericCoordinateSystemTypes.UTM && !CoordsConvert.IsUtmZone(utmZone))
           return _("Somehow no UTM zone was set. This is likely a developer error.");
       }
 

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using CommonLib;
 using CommonLib.HelperCode;
 using ImportExportLib.Models;
+using MapLib;
 using NGettext.Wpf;
 
 namespace ImportExportLib

@@ -24,7 +24,18 @@ namespace ImportExportLib
             if (filePath.ToLower().EndsWith("jd-data"))
                 return new ADAPT_Import();
 
-            return ALLIMPORTS.Result.OfType<IImportSingleFile>().FirstOrDefault(import => string.Equals(import.Extension, Path.GetExtension(filePath), System.StringComparison.InvariantCultureIgnoreCase));
+            var imports = ALLIMPORTS.Result.OfType<IImportSingleFile>().Where(import => string.Equals(import.Extension, Path.GetExtension(filePath), System.StringComparison.InvariantCultureIgnoreCase)).ToList();
+            if (imports.Count > 1 && File.Exists(filePath))
+            {
+                // Field Level XML and LandXML both read .xml files: the file's root element tells them apart.
+                using (var reader = System.Xml.XmlReader.Create(new StreamReader(filePath), new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Ignore }))
+                {
+                    bool isFieldLevel = reader.MoveToContent() == System.Xml.XmlNodeType.Element && reader.LocalName == nameof(QuareNo.FieldLevelXml.field_level);
+                    return imports.FirstOrDefault(import => import is FieldLevelXML_Import == isFieldLevel) ?? imports.First();
+                }
+            }
+
+            return imports.FirstOrDefault();
         }
         public static IImportSingleFile GetImportByExtension(string extension)
         {

@@ -9,7 +9,6 @@ using System.Xml.Linq;
 using CommonLib;
 
 using CommonLib.HelperCode;
-using CommonLib.Memory;
 using DotSpatial.Data;
 using DotSpatial.Projections;
 using ImportExportLib.DotSpatial;

@@ -88,7 +88,7 @@ namespace ImportExportLib
 
         internal virtual IList<IList<XYZPoint>> PointsSimplified
         {
-            get { return _pointsSimplified ?? (_pointsSimplified = _rawPoints.SimplifySurvey(500000)); }
+            get { return _pointsSimplified ?? (_pointsSimplified = RasterMorphs.SimplifySurvey(_rawPoints, 500000)); }
         }
 
         public ImportPointsType LineType

@@ -27,7 +27,7 @@ namespace ImportExportLib
     public IEnumerable<ImportRasterLayer> Rasters { get; set; }
     public IEnumerable<ImportLayer> AllLayers =>
       Rasters.OrEmptyIfNull()
-      .Concat(Markers.OrEmptyIfNull())
+      .Concat<ImportLayer>(Markers.OrEmptyIfNull())
       .Concat(PointLayers.OrEmptyIfNull());
 
     ///<summary>Did the import have anything in it</summary>

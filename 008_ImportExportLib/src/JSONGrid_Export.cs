@@ -8,6 +8,7 @@ using Newtonsoft.Json.Bson;
 using CommonLib.HelperCode;
 using ImportExportLib.JsonGrid;
 using ImportExportLib.JsonGrid.Structures;
+using Range = ImportExportLib.JsonGrid.Structures.Range;
 using MapLib;
 using NGettext.Wpf;
 using System.Collections.Generic;
@@ -182,7 +183,7 @@ namespace ImportExportLib
                     }
                 },
                 Name = gridStore.RasterName,
-                DataType = gridStore.RasterDataType == RasterDataTypes.ARGB ? JsonGridDataTypes.ARGB.ToString() : gridStore.RasterDataType.ToString(),
+                DataType = gridStore.RasterDataType == RasterDataTypes.ARGBByte ? JsonGridDataTypes.ARGB.ToString() : gridStore.RasterDataType.ToString(),
                 NullValue = double.NaN,
                 Units = "Meters",
                 Type = JsonGridLayerTypes.Value.ToString()
@@ -191,7 +192,7 @@ namespace ImportExportLib
             layer.Values = JsonGridHelpers.FlattenGrid(gridStore.GetGrid(), gridStore.NullValue, precision, !useMask, layer.NullValue);
             layer.Mask = useMask ? JsonGridHelpers.GetNonNullBitmaskFromGrid(gridStore.GetGrid(), gridStore.NullValue) : null;
 
-            if (gridStore.RasterDataType != RasterDataTypes.ARGB)
+            if (gridStore.RasterDataType != RasterDataTypes.ARGBByte)
             {
                 if (gridStore.ColorTableList != null && gridStore.ColorTableList.Count > 0)
                 {

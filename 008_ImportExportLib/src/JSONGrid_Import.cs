@@ -64,29 +64,29 @@ namespace ImportExportLib
             switch ((JsonGridDataTypes)Enum.Parse(typeof(JsonGridDataTypes), jsonGridDataType, true))
             {
                 case JsonGridDataTypes.@bool:
-                    return RasterDataTypes.bool_;
+                    return RasterDataTypes.Boolean;
                 case JsonGridDataTypes.@sbyte:
-                    return RasterDataTypes.sbyte_;
+                    return RasterDataTypes.SByte;
                 case JsonGridDataTypes.@byte:
-                    return RasterDataTypes.byte_;
+                    return RasterDataTypes.Byte;
                 case JsonGridDataTypes.int16:
-                    return RasterDataTypes.int16;
+                    return RasterDataTypes.Int16;
                 case JsonGridDataTypes.uint16:
-                    return RasterDataTypes.uint16;
+                    return RasterDataTypes.UInt16;
                 case JsonGridDataTypes.int32:
-                    return RasterDataTypes.int32;
+                    return RasterDataTypes.Int32;
                 case JsonGridDataTypes.uint32:
-                    return RasterDataTypes.uint32;
+                    return RasterDataTypes.UInt32;
                 case JsonGridDataTypes.int64:
-                    return RasterDataTypes.int64;
+                    return RasterDataTypes.Int64;
                 case JsonGridDataTypes.uint64:
-                    return RasterDataTypes.uint64;
+                    return RasterDataTypes.UInt64;
                 case JsonGridDataTypes.@float:
-                    return RasterDataTypes.float_;
+                    return RasterDataTypes.Single;
                 case JsonGridDataTypes.@double:
-                    return RasterDataTypes.double_;
+                    return RasterDataTypes.Double;
                 case JsonGridDataTypes.ARGB:
-                    return RasterDataTypes.ARGB;
+                    return RasterDataTypes.ARGBByte;
                 default:
                     throw new Exception("The json grid had a data type of '" + jsonGridDataType + "'. This is not supported.");
             }

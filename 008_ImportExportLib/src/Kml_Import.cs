@@ -1,6 +1,5 @@
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.Mvvm;
 using Ionic.Zip;
 using NGettext.Wpf;
 using SharpKml.Base;
@@ -28,7 +27,7 @@ namespace ImportExportLib
         public string Extension { get { return DefaultExtension; } }
         public string FileDialogFilter { get { return DefaultFileDialogFilter; } }
         public override string Description=>NGettext.Wpf.Translation._("Supports bringing in markers, lines and polygons.") + Environment.NewLine
-            +(Telemetry.ApplicationName == HelperCode.SolroraSoftwareNames.Surface? 
+            +(Telemetry.ApplicationName == CommonLib.HelperCode.SolroraSoftwareNames.Surface? 
                     NGettext.Wpf.Translation._("NOTE: To upload an overlay image of your surface, go to the Surface tab step and click [Overlay image]-[Open overlay images] to load the image.") :
                     NGettext.Wpf.Translation._("NOTE: To upload a georeferenced background image of your surface, go to the Collect or Surface step and use the View tool to load the image."));
 

@@ -1,7 +1,6 @@
 using CommonLib;
 using CommonLib.HelperCode;
 using CommonLib.Models;
-using CommonLib.Units;
 using MapLib;
 using Newtonsoft.Json;
 using NGettext.Wpf;

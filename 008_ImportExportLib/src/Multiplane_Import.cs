@@ -13,6 +13,7 @@ using ImportExportLib.QuareNo.Multiplane;
 using NGettext.Wpf;
 using CommonLib;
 using static NGettext.Wpf.Translation;
+using PropertyChanged;
 using static CommonLib.HelperCode.Units;
 using static CommonLib.HelperCode.UnitConversions;
 using static ImportExportLib.ImportExportHelper;

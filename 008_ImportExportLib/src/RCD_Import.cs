@@ -65,7 +65,7 @@ namespace ImportExportLib
         /// <returns>Null if it is readable. An error message if it has problems.</returns>
         public Task<string> Scan(string path, CancellationToken cancellationToken = default(CancellationToken))
         {
-            using (Telemetry.TrackFunction(TelemetryName, cancellationToken: cancellationToken))
+            using (Telemetry.TrackFunction(TelemetryName, cancellationToken))
             {
                 if (!Directory.Exists(path))
                 {

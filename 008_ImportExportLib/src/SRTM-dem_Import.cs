@@ -7,9 +7,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using CommonLib;
+using CommonLib.HelperCode;
 using MapLib;
 using ImportExportLib.Helpers;
-using MapLib.Layers;
 using static NGettext.Wpf.Translation;
 
 namespace ImportExportLib

@@ -1,5 +1,4 @@
 using CommonLib.HelperCode;
-using CommonLib.Math;
 using MapLib;
 using g3;
 using NGettext.Wpf;
@@ -11,6 +10,7 @@ using System.Windows;
 
 namespace ImportExportLib
 {
+    [PropertyChanged.DoNotNotify]
     public class STL_Export : NotifyPropertyChanged, IExportSingleFile
     {
         public static string DefaultFileDialogFilter => "Stereolithography files (*.stl)|*.stl";

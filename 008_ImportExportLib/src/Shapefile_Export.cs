@@ -1,10 +1,7 @@
 using AgGateway.ADAPT.ApplicationDataModel.ADM;
 using AgGateway.ADAPT.ApplicationDataModel.Representations;
 using AgGateway.ADAPT.PluginManager;
-using CommonLib.EventTracking;
 using CommonLib.HelperCode;
-using CommonLib.WorkAndRest;
-using CommonLib.WorkAndRest.Nmea2000;
 using DotSpatial.Data;
 using DotSpatial.Topology;
 using DotSpatial.Topology.Utilities;
@@ -156,7 +153,7 @@ namespace ImportExportLib
 
                 fs.DataTable.Columns.Add(new DataColumn("Layer", typeof(string)));
                 fs.Projection = ImportExportLib.DotSpatial.ProjectionHelpers.GetLLProjection();
-                fs.CoordinateType = CoordinateType.Regular;
+                fs.CoordinateType = global::DotSpatial.Data.CoordinateType.Regular;
                 List<Coordinate> coordinates;
                 var polygonsForMulti = new List<Polygon>();
                 var linesForMulti = new List<LineString>();

@@ -164,7 +164,7 @@ namespace ImportExportLib
             var polygonString = shapefile.Name + " " + Translation._("Polygons");
             Parallel.ForEach(shapefile.Features, new ParallelOptions { CancellationToken = cancellationToken }, (feature, body, index) =>
             {
-                var additionalData = feature.GetFeatureAttributes();
+                var additionalData = ShapefileAdditionalData.GetFeatureAttributes(feature);
 
                 cancellationToken.ThrowIfCancellationRequested();
                 var basicGeometries = new List<IBasicGeometry>();
@@ -431,7 +431,7 @@ namespace ImportExportLib
             }
             foreach (var feature in shapefile.Features)
             {
-                foreach (var data in feature.GetFeatureAttributes())
+                foreach (var data in ShapefileAdditionalData.GetFeatureAttributes(feature))
                 {
                     if (!columns.ContainsKey(data.Name))
                     {

@@ -1,8 +1,5 @@
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.LegacyHelpers;
-using CommonLib.Platform;
-using CommonLib.Shared.HelperCode;
 using DotSpatial.Projections;
 using EGIS.ShapeFileLib;
 using ImportExportLib.Models;
@@ -17,10 +14,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using static CommonLib.HelperCode.PolygonExtensions;
 using static ImportExportLib.ImportHelpers;
 using static NGettext.Wpf.Translation;
-using MapElement = CommonLib.HelperCode.MapElement;
 using XYZPoint = CommonLib.HelperCode.XYZPoint;
 
 namespace ImportExportLib
@@ -144,7 +139,7 @@ namespace ImportExportLib
 
         private static IEnumerable<XYZPoint> processPointsWithSameTime(IList<(XYZPoint p, PointTag rec)> pointsWithSameTime)
         {
-            pointsWithSameTime.ThrowIfArgNull(nameof(pointsWithSameTime));
+            ExceptionHelper.ThrowIfArgNull(pointsWithSameTime, nameof(pointsWithSameTime));
 
             if (!pointsWithSameTime.Any())
             {

@@ -15,6 +15,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Media;
 using static MapLib.GridHelpers;
+using Range = MapLib.GridHelpers.Range;
 
 namespace ImportExportLib
 {
@@ -236,7 +237,7 @@ ProgressChangedEventHandler progressChanged = null, CancellationToken token = ne
 			featureSet.DataTable.Columns.Add(new DataColumn("Area", typeof(string)));
 			featureSet.DataTable.Columns.Add(new DataColumn("Color", typeof(string)));
             featureSet.DataTable.Columns.Add(new DataColumn("zone_color", typeof(string)));
-            featureSet.CoordinateType = CoordinateType.Regular;
+            featureSet.CoordinateType = global::DotSpatial.Data.CoordinateType.Regular;
             featureSet.Projection = global::DotSpatial.Projections.KnownCoordinateSystems.Projected.UtmWgs1984.GetProjection("WGS1984UTMZone" + utmZone.ToString() + utmNS);
 			for (int i = 0; i < polygons.Count; i++)
 			{

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading;
-using static CommonLib.LorvaLioMath;
 using static NGettext.Wpf.Translation;
 
 namespace ImportExportLib
@@ -82,7 +81,7 @@ namespace ImportExportLib
                 {
                     var design = rastersOrImages.Single(r => r.LayerType == SurfaceLayerTypesV2.MachineDesign);
                     var cutFill = rastersOrImages.Single(r => r.LayerType == SurfaceLayerTypesV2.CutFill);
-                    elevation = RasterMorphs.AddOrSubtractRasterStores(design.Clone(),cutFill,true); //already made copy of the raster so do subtraction inline
+                    elevation = RasterMorphs.AddOrSubtractRasterStores(design.Clone(),cutFill,true,false); //already made copy of the raster so do subtraction inline
                 }
 
                 //Make sure layers have Z (if not set to closest quad)

@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.DataInterface;
-using ImportExportLib.MapDrawable;
 using ImportExportLib.Models;
 using ImportExportLib.TCISaveFormat;
 using MapLib;

@@ -68,7 +68,7 @@ namespace ImportExportLib {
                 return ImportResults.Error(_("The points are too far from the current data."));
             }
             byte uTMZone = UtmManager.UTMZone;
-            char uTMNS = UtmManager.UTMNS;
+            string uTMNS = UtmManager.UTMNS;
             for (int i = 0; i < ll.Count; i++) {
                 Point pt = CoordsConvert.ConvertLlToUtm(new Point(ll[i].X, ll[i].Y), uTMZone);
                 ll[i] = new(pt.X, pt.Y, new List<double> { ll[i].Z[0], ll[i].Z[1], ll[i].Z[2] });

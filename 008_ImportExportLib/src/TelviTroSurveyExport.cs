@@ -18,6 +18,8 @@ namespace ImportExportLib;
 [AddINotifyPropertyChangedInterface]
 public class TelviTroSurveyExport : IExportSingleFile
 {
+    public event PropertyChangedEventHandler PropertyChanged;
+
     public static string DefaultExtension = ".ags";
     public static string DefaultFileDialogFilter => $"AGPS Survey File (*{DefaultExtension})|*{DefaultExtension}";
     public string Extension => DefaultExtension;

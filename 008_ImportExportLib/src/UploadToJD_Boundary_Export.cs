@@ -26,7 +26,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace ImportExportLib
 {
-public class UploadToJD_Boundary_Export : IExportJohnDeereOperationsCenter
+public class UploadToJD_Boundary_Export : IExportJohnDeereOperationsCenter, ICacheable
 {
 	//IExportJohnDeereOperationsCenter
 	public JdApiCalls JDApi { get; set; }
@@ -120,7 +120,7 @@ public class UploadToJD_Boundary_Export : IExportJohnDeereOperationsCenter
 		var fs = new FeatureSet(FeatureType.Polygon);
 		fs.DataTable.Columns.Add(new DataColumn("Layer", typeof(string)));
 		fs.Projection = ProjectionHelpers.GetLLProjection();
-		fs.CoordinateType = CoordinateType.Regular;
+		fs.CoordinateType = global::DotSpatial.Data.CoordinateType.Regular;
 		var polys = new List<Polygon>();
 		foreach (var ring in boundary)
 		{

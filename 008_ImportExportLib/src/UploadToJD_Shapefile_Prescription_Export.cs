@@ -1,6 +1,5 @@
 using AgGateway.ADAPT.ApplicationDataModel.ADM;
 using CommonLib.HelperCode;
-using CommonLib.WorkAndRest;
 using ImportExportLib.DotSpatial;
 using ImportExportLib.JDApiHelper;
 using JohnDeereInterface;

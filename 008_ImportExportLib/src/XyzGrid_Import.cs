@@ -1,6 +1,5 @@
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.WindowsGeometryHelper;
 using ImportExportLib.DotSpatial;
 using ImportExportLib.ReprojectionHelpers;
 using MapLib;

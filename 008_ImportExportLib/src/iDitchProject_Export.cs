@@ -86,7 +86,7 @@ namespace ImportExportLib
             }
 
             
-            if (!utmZone.IsUtmZone())
+            if (!CoordsConvert.IsUtmZone(utmZone))
                 return Translation._("Somehow no UTM zone was set. This is likely a developer error.");
 
 

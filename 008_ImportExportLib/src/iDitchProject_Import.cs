@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.HelperCode.MiscStructs;
 using ImportExportLib.DotSpatial;
 using ImportExportLib.Models;
 using MapLib;

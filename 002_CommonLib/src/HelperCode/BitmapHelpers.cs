@@ -613,6 +613,16 @@ namespace CommonLib.HelperCode
             }
         }
 
+        /// <summary> The bitmap as the bytes of a PNG file. </summary>
+        public static byte[] ToByteArray(this Bitmap bitmap)
+        {
+            using (var ms = new MemoryStream())
+            {
+                bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                return ms.ToArray();
+            }
+        }
+
         public static ImageSource BitmapFromUri(Uri source)
         {
             var bitmap = new BitmapImage();

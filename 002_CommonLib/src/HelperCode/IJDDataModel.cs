@@ -294,7 +294,7 @@ namespace CommonLib.HelperCode
     public enum Permission : byte
     {
         Hidden = 50, Disabled = 100, Enabled = 255,
-        Limited = Hidden, Forbidden = Disabled, Reduced = Disabled, Full = Enabled, Allow = Enabled, Allowed = Enabled, Show = Enabled
+        Limited = Disabled, Forbidden = Disabled, Reduced = Hidden, Full = Enabled, Allow = Enabled, Allowed = Enabled, Show = Enabled
     }
     public enum PivotZoneTypes { Outline, Rings, Wedges, RingsAndWedges }
     public enum PlayStates { Stop,Start,Pause, Play = Start }

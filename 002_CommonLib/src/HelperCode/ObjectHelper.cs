@@ -11,7 +11,7 @@ namespace CommonLib.HelperCode
 {
     public static class ObjectHelper
     {
-        public static bool CopyPropertiesTo<T, TU>(T source, TU dest)
+        public static bool CopyPropertiesTo<T, TU>(this T source, TU dest)
         {
             bool retVal = false;
             var sourceProps = typeof(T).GetProperties().Where(x => x.CanRead).ToList();
@@ -69,7 +69,7 @@ namespace CommonLib.HelperCode
         /// <typeparam name="T">object to copy; ensure sufficient high-level to copy class-type</typeparam>
         /// <param name="objectToCopy">object to copy</param>
         /// <returns>copied object of same class as input</returns>
-        public static T DeepCopyBySerializing<T>(T objectToCopy) where T : ISerializable
+        public static T DeepCopyBySerializing<T>(this T objectToCopy) where T : ISerializable
         {
             if (objectToCopy == null)
                 throw new ArgumentNullException("objectToCopy");
@@ -86,6 +86,8 @@ namespace CommonLib.HelperCode
         /// <returns>copied object of same class as input</returns>
         private static object deepCopyBySerializing(object objectToCopy)
         {
+            // .NET 10 has BinaryFormatter only from the System.Runtime.Serialization.Formatters package, and only with this switch on.
+            AppContext.SetSwitch("System.Runtime.Serialization.EnableUnsafeBinaryFormatterSerialization", true);
             using (MemoryStream outputMemoryStream = new MemoryStream())
             {
                 BinaryFormatter binaryFormatter = new BinaryFormatter();

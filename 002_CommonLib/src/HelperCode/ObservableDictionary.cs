@@ -94,16 +94,20 @@ namespace System.Collections.ObjectModel
             _transactionDepth++;
         }
 
-        public void EndTransaction()
+        /// <returns>True when the outermost transaction ends with changes, which were then announced.</returns>
+        public bool EndTransaction()
         {
             if (_transactionDepth == 0)
                 throw new InvalidOperationException("EndTransaction was called without a BeginTransaction.");
-            if (--_transactionDepth == 0 && _changedDuringTransaction)
-            {
-                _changedDuringTransaction = false;
-                base.OnChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
-            }
+            if (--_transactionDepth != 0 || !_changedDuringTransaction)
+                return false;
+            _changedDuringTransaction = false;
+            HasChanged();
+            return true;
         }
+
+        /// <summary> Announces the whole content as changed (a reset); held back like any change during a transaction. </summary>
+        public void HasChanged() => OnChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
 
         protected override void OnChanged(NotifyCollectionChangedEventArgs e)
         {

@@ -1582,7 +1582,7 @@ namespace CommonLib.HelperCode
             var (lineSegmentStart, lineSegmentEnd) = GetNearestSegmentOfLine(linePoints, point, out var index);
             return (GetNearestPointOnLineSegment(lineSegmentStart, lineSegmentEnd, point), (lineSegmentStart, lineSegmentEnd));
         }
-        public static (Point NearestPoint, (Point From, Point To) Segment) GetNearestPointAndSegmentOnLine(IEnumerable<Point> linePoints, Point point)
+        public static (Point NearestPoint, (Point segFrom, Point segTo) Segment) GetNearestPointAndSegmentOnLine(IEnumerable<Point> linePoints, Point point)
         {
             var (lineSegmentStart, lineSegmentEnd) = GetNearestSegmentOfLine(linePoints, point, out var index);
             return (GetNearestPointOnLineSegment(lineSegmentStart, lineSegmentEnd, point), (lineSegmentStart, lineSegmentEnd));

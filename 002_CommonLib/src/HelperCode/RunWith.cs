@@ -21,14 +21,9 @@ namespace CommonLib.HelperCode
             if (action == null) throw new ArgumentNullException(nameof(action));
             try
             {
-                var task = Task.Run(() =>
-                {
-                    using (cancellationToken.Register(Thread.CurrentThread.Abort))
-                    {
-                        return action();
-                    }
-                }, cancellationToken);
-                task.Wait();
+                // .NET 10 cannot abort a thread: on cancellation stop waiting and leave the work to finish unseen.
+                var task = Task.Run(action, cancellationToken);
+                task.Wait(cancellationToken);
 
                 return task.Result;
             }
@@ -42,8 +37,7 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
-        /// Run and abort running thread if compete before cancellation or aborted async
-        /// Uses Thread.Abort which is not ideal as we have no control of where any unwanted side effects may occur
+        /// Run, and on cancellation stop waiting for it (.NET 10 cannot abort the thread, so the lambda runs on unseen)
         /// any cancelling should be support throughout all lambda/task operations accepting a CancellationToken Argument
         /// </summary>
         /// <param name="action">Lambda</param>
@@ -53,14 +47,8 @@ namespace CommonLib.HelperCode
             ExceptionHelper.ThrowIfArgNull(action, nameof(action));
             try
             {
-                var task = Task.Run(() =>
-                {
-                    using (cancellationToken.Register(Thread.CurrentThread.Abort))
-                    {
-                        action();
-                    }
-                }, cancellationToken);
-                task.Wait();
+                var task = Task.Run(action, cancellationToken);
+                task.Wait(cancellationToken);
             }
             catch (Exception ex) when ((ex is OperationCanceledException || ex is ThreadAbortException
                                                                                || ex.InnerException is OperationCanceledException

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using CommonLib.HelperCode;
-using CropMonHelper;
 using MapLib;
 using System;
 using System.Globalization;

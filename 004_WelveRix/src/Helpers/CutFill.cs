@@ -19,7 +19,6 @@ using System.Windows.Threading;
 using CommonLib;
 using CommonLib.HelperCode;
 using WelveRix.Models;
-using WelveRix.ViewModels.MapsV2.DesktopMapV2ViewModels;
 using MapLib;
 using MapLib.Models;
 using NGettext.Wpf;
@@ -234,7 +233,7 @@ namespace WelveRix.Helpers
         }
 
 
-        public static (double ratio, double cutBias) ApplyCutFillRatioAndImportVolume(RasterStoreFast sourceRaster, RasterStoreFast targetRaster, double cutFillRatio, double importVolume, double allowableErrorMargin = 0.01)
+        public static (double cutFillRatio, double verticalOffset) ApplyCutFillRatioAndImportVolume(RasterStoreFast sourceRaster, RasterStoreFast targetRaster, double cutFillRatio, double importVolume, double allowableErrorMargin = 0.01)
         {
             if (sourceRaster == null)
             {
@@ -253,7 +252,7 @@ namespace WelveRix.Helpers
             return ApplyCutFillRatioAndImportVolume(sourceRaster.Grid, targetRaster.Grid, targetRaster.NullValue, targetRaster.Envelope, cutFillRatio, importVolume, allowableErrorMargin);
         }
 
-        public static (double ratio, double cutBias) ApplyCutFillRatioAndImportVolume(double[,] rawGrid, double[,] targetGrid, double nullValue, Rect envelope, double cutFillRatio, double importVolume, double allowableErrorMargin = 0.01)
+        public static (double cutFillRatio, double verticalOffset) ApplyCutFillRatioAndImportVolume(double[,] rawGrid, double[,] targetGrid, double nullValue, Rect envelope, double cutFillRatio, double importVolume, double allowableErrorMargin = 0.01)
         {
             // set knobs
             if (cutFillRatio <= 0)

@@ -19,7 +19,6 @@ using Newtonsoft.Json;
 using ImportExportLib.JDAdaptHelpers.APIModels.DB;
 using CommonLib;
 using CommonLib.Comms;
-using static MapLib.Models.ExternalSourceCommon;
 using static MapLib.TCI;
 
 namespace WelveRix.Helpers

@@ -7,6 +7,7 @@ using Microsoft.Win32;
 using NGettext.Wpf;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Data;
-using WelveRix.ViewModels.MapsV2.DesktopMapV2ViewModels;
 using System.Collections.ObjectModel;
 using System.Windows;
 using MapLib;

@@ -6,7 +6,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Collections.Generic;
 using CommonLib.HelperCode;
-using CropMonHelper;
 using MapLib;
 
 namespace WelveRix.Helpers

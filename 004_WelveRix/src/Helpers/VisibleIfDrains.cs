@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Data;
 using System.Collections.Generic;
 using CommonLib.HelperCode;
-using CropMonHelper;
 using MapLib;
 
 namespace WelveRix.Helpers

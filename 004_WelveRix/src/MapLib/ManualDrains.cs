@@ -10,7 +10,7 @@ namespace MapLib
             CommonLib.HelperCode.CacheUtil.RestoreFromCache(this);
             this.PropertyChanged += (s, e) =>
             {
-                WelveRix.WelveRix.Singleton.CommunicationsHub.RequestRedrawManualDrainCopies();
+                WelveRix.Singleton.CommunicationsHub.RequestRedrawManualDrainCopies();
             };
         }
 

@@ -26,7 +26,7 @@ namespace MapLib
             CacheUtil.RestoreFromCache(this);
             this.PropertyChanged += (s, e) =>
             {
-                WelveRix.WelveRix.Singleton.CommunicationsHub.RequestRedrawPatternDrainCopies();
+                WelveRix.Singleton.CommunicationsHub.RequestRedrawPatternDrainCopies();
             };
             var temp = CopyOffsetOrigin;
             CopyOffsetOrigin = 0;

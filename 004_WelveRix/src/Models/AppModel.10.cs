@@ -1,10 +1,7 @@
 using CommonLib;
 using CommonLib.Comms;
 using CommonLib.HelperCode;
-using WelveRix.Controllers;
 using MapLib;
-using MapLib.Converters;
-using MapLib.HelperCode;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using NGettext.Wpf;
@@ -26,7 +23,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using static MapLib.RasterStorePolyMerge;
 
 namespace WelveRix.Models
 {
@@ -181,7 +177,7 @@ namespace WelveRix.Models
 						var contours = ContoursCreationModel.CreateContours(model, rasterstore, smoothed,
 						true, (double lengthPercent) =>
 						{
-							status.LongPercentCallback(lengthPercent);
+							BusyIndicationStatus.BusyIndicatorProgressValue = (int)lengthPercent;
 						}, userContours, regionId: regionId, (v) => addedContourCount = v);
 
 						var contourCollection = new ContourCollection(contours.Select((o, i) => new ContourData(o, i == 0 ? model : null)));

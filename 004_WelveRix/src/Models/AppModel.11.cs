@@ -25,7 +25,7 @@ namespace WelveRix.Models
         {
             bool isRegionSmooth = ProjectVariables.Temp.SmoothParameters.UseMaxSlopeSmooth == true;
 
-            BusyIndicationStatus.Start(Translation._("Applying smoothing"), allowCancel: true, minLifetime: TimeSpan.Zero, cancelCurrent: 0, delayShow: !isRegionSmooth);
+            BusyIndicationStatus.Start(Translation._("Applying smoothing"), allowCancel: true, displayAfter: isRegionSmooth ? TimeSpan.Zero : null);
 
             try
             {
@@ -145,7 +145,7 @@ namespace WelveRix.Models
                 // *** Calculate new Design in Cut or Fill, Zmin, Zmax, Cut Volume, Fill Volume
                 CutFill.Calculate(this);
 
-                Telemetry.Obsolete_TrackRequest("[Apply]Smooth_Region", stopwatch);
+                Telemetry.Obsolete_TrackRequest("[Apply]Smooth_Region", stopwatch, true);
 
                 CacheUtil.CacheValues(ProjectVariables.Temp.SmoothParameters);
                 DesignStatsCalculator.GenerateAndLogStats(this);
@@ -216,7 +216,7 @@ namespace WelveRix.Models
             CutFill.Calculate(this);
             ProjectVariables.SurfaceRasterStoresHistory.EndTransaction();
 
-            Telemetry.Obsolete_TrackRequest("[Apply]Smooth_General", stopwatch);
+            Telemetry.Obsolete_TrackRequest("[Apply]Smooth_General", stopwatch, true);
 
             CacheUtil.CacheValues(parameters);
             DesignStatsCalculator.GenerateAndLogStats(this);
@@ -282,7 +282,7 @@ namespace WelveRix.Models
                 ProjectVariables.SurfaceRasterStoresHistory.EndTransaction();
 
                 BusyIndicationStatus.ShowBusyIndicator = false;
-                Telemetry.Obsolete_TrackRequest("[Apply]Surface Offset", stopwatch);
+                Telemetry.Obsolete_TrackRequest("[Apply]Surface Offset", stopwatch, true);
             }));
         }
 

@@ -1,4 +1,3 @@
-using CommonLib.SerialCommunication;
 using WelveRix.ViewModels;
 using Hardcodet.Wpf.GenericTreeView;
 using MapLib;
@@ -9,7 +8,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using CommonLib.Comms;
-using WelveRix.Views.Pages;
 using System.Windows;
 using ImportExportLib;
 using System.IO;
@@ -17,18 +15,11 @@ using Newtonsoft.Json;
 using System.Security.Principal;
 using CommonLib.HelperCode;
 using CommonLib.HelperCode.IO;
-using CommonLib.RunGuard;
-using static CommonLib.HelperCode.IO.DateTimeFunctions;
-using CommonLib.HelperCode.FileHelpers;
+using static CommonLib.HelperCode.FileHelpers;
 using HelixToolkit.Wpf;
 using WelveRix.Helpers;
-using WelveRix.Structs;
-using CommonLib.Update;
-using WelveRix.Edit;
 
-using MapLib.SorterFeatures;
 
-using MapLib.ConnectionsBetweenEdges;
 
 namespace WelveRix.Models
 {
@@ -429,7 +420,7 @@ namespace WelveRix.Models
 
         public LorvaLioProjectVariablesV2 CreateNewProjectVariablesFromSettings(LorvaLioSettings ApplicationSettings)
         {
-            var NewProjectVariables = new LorvaLioProjectVariablesV2(TCISaveFormat.LorvaLioProjectVariablesV2_JustWhatsSerialised.CurrentVersionNumber);
+            var NewProjectVariables = new LorvaLioProjectVariablesV2(ImportExportLib.TCISaveFormat.LorvaLioProjectVariablesV2_JustWhatsSerialised.CurrentVersionNumber);
 
             if (NewProjectVariables.PointLabels != null)
                 NewProjectVariables.PointLabels.Clear();

@@ -1,4 +1,4 @@
-using CommonLib.BaseClasses;
+using Mapper.HelperCode;
 using CommonLib.HelperCode;
 using CommonWindows;
 using WelveRix.Helpers;
@@ -59,7 +59,7 @@ namespace WelveRix.Models
                     {
                         pvs.Temp.CollectionMode = RawDataModes.Elevations;
                     }
-                    else if (ProjectVariables.DrainsBeingCollectedHasChanged && Permissions.DrainCollectionEnabled)
+                    else if (ProjectVariables.DrainsBeingCollectedHasChanged && Permissions.DrainCollectionEnabled == Permission.Enabled)
                     {
                         pvs.Temp.CollectionMode = RawDataModes.DrainPaths;
                     }
@@ -102,7 +102,7 @@ namespace WelveRix.Models
                     if (!(GetCombinedElevationPoints()?.Any() ?? false) &&
                         !(pvs.SurfaceRasterStoresHistory?.Current.Keys.Contains(SurfaceLayerTypesV2.Design) ?? false))
                     {
-                        if (Permissions.IsMachineRelatedUiShown)
+                        if (Permissions.IsMachineRelatedUiShown == Permission.Enabled)
                         {
                             MessageBoxHelper.ShowNonblocking(Translation._("Returning to the wizard as there aren't any elevation points to surface"));
                             pvs.Temp.CurrentWizardStep = pvs.SurfaceRasterStoresHistory?.Current?.Any() ?? false
@@ -154,7 +154,7 @@ namespace WelveRix.Models
                             break;
 
                         case LorvaLioDesignTypes.Terraces:
-                            if (!Permissions.TerraceDesignEnabled)
+                            if (Permissions.TerraceDesignEnabled != Permission.Enabled)
                             {
                                 MessageBoxHelper.ShowNonblocking(Translation._("Sorry, you can't create terraces"));
                                 return false;
@@ -166,7 +166,7 @@ namespace WelveRix.Models
                             break;
 
                         case LorvaLioDesignTypes.Levees:
-                            if (!Permissions.LeveeDesignEnabled)
+                            if (Permissions.LeveeDesignEnabled != Permission.Enabled)
                             {
                                 MessageBoxHelper.ShowNonblocking(Translation._("Sorry, you can't create levees"));
                                 return false;
@@ -259,7 +259,7 @@ namespace WelveRix.Models
             if (!Instance.ProjectVariables.Temp.HasAlertedPixelSizeTooSmall &&
                 ApplicationSettings.Implement.Implement1Width != 0 &&
                 ApplicationSettings.EnableAsApplied &&
-                Permissions.IsAsAppliedEnabled &&
+                Permissions.IsAsAppliedEnabled == Permission.Enabled &&
                 (ProjectVariables?.SurfaceRasterStoresHistory?.Current?.FirstOrDefault())?.Value is { } r &&
                     r.CellWidth * 2.5 > ApplicationSettings.Implement.Implement1Width)
             {

@@ -1,13 +1,9 @@
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.LineWorkObjects;
-using CommonLib.Shapes3D;
 using WelveRix.Views.Windows;
-using ImportExportHelper;
 using JohnDeereInterface;
 using MapLib;
 using NGettext.Wpf;
-using Shapes3D;
 using SharpKml.Base;
 using SurfaceLib;
 using System;

@@ -1,9 +1,9 @@
 using CommonLib.Comms;
 using CommonLib.Comms.GPSModels;
+using GPSModels = CommonLib.Comms.GPSModels;
 using CommonLib.HelperCode;
 using CommonLib.HelperCode.IO;
 using WelveRix.Helpers;
-using WelveRix.Services;
 using MapLib;
 using NGettext.Wpf;
 using System;
@@ -15,12 +15,8 @@ using System.Windows;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using System.Xml.Serialization;
-using static CommonLib.HelperCode.IO.ThrottledActionTimer;
-using static CommonLib.HelperCode.MinMax;
-using static CommonLib.HelperCode.OperatingDirectory;
 using static NGettext.Wpf.Translation;
 using AgGateway.ADAPT.ApplicationDataModel.ADM;
-using static WelveRix.Helpers.OperatorFeedbackMessages;
 
 using AgProduction = AgGateway.ADAPT.ApplicationDataModel.Production;
 using AgLogistics = AgGateway.ADAPT.ApplicationDataModel.Logistics;
@@ -393,7 +389,7 @@ namespace WelveRix.Models
 			set { setValue(ref _graderDiagnostics, value); }
 		}
 
-		public void OutputElevations(IDictionary<GPSModels.Implement, double> desiredElevations, DateTime? receiveTime)
+		public void OutputElevations(IDictionary<GPSModels.Implement, double> desiredElevations, DateTime? receiveTime = null)
 		{
 			if (Permissions.CanOutputControlStrings != Permission.Enabled)
 				return;

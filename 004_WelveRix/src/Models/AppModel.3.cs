@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using System.Xml.Serialization;
-using ControlTrackMap3D;
 using CommonLib.Comms;
 using CommonLib.Comms.GPSModels;
 using CommonLib.HelperCode;

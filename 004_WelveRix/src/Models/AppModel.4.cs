@@ -1,31 +1,18 @@
-using WelveRix.Exports;
 using WelveRix.Helpers;
-using WelveRix.Map;
 using WelveRix.Properties;
 using AgGateway.ADAPT.ApplicationDataModel.ADM;
 using AgGateway.ADAPT.ApplicationDataModel.Products;
 using CommonLib;
 using CommonLib.Comms;
+using GPSModels = CommonLib.Comms.GPSModels;
 using CommonLib.HelperCode;
 using CommonLib.Models;
-using CommonLib.Notifications;
-using CommonLib.Updater;
-using CommonLib.VectorShape;
-using CommonWindows.Dialogs;
-using ImportExportHelper;
-using ImportExportHelper.Services;
-using JdEicHelpers.Models;
-using JdEicHelpers.Models.DataAggregationRequests;
 using MapLib;
-using MapLib.Helpers;
-using MapLib.Shapes;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using NGettext.Wpf;
 using Ookii.Dialogs.Wpf;
-using RSL;
 using Shapes;
-using Shapes.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -37,13 +24,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using ImportExportHelper.Helpers;
 using JdEicHelpers;
 using Point = System.Windows.Point;
 using DataGrid = AgGateway.ADAPT.ApplicationDataModel.LoggedData.DataGrid;
 using System.Web;
 using System.Windows.Resources;
-using MessageBox = MapLib.Helpers.MessageBox;
 using TJson = Newtonsoft.Json.JsonConvert;
 using static NGettext.Wpf.Translation;
 
@@ -109,7 +94,7 @@ namespace WelveRix.Models
                     Title = _("Reset Design")
                 });
 
-            Telemetry.Obsolete_TrackRequest("Reset Design", stopwatch);
+            Telemetry.Obsolete_TrackRequest("Reset Design", stopwatch, true);
             Singleton.CommunicationsHub.RequestMapRedraw();
         }
 
@@ -509,7 +494,7 @@ namespace WelveRix.Models
                     (byte)ProjectVariables.Temp.SelectedContinuousColorTable.ColorTableGreen[val], (byte)ProjectVariables.Temp.SelectedContinuousColorTable.ColorTableBlue[val]));
             }
             brush.Freeze();
-            return new ShapeCircle(new Point(utmPoint.X, utmPoint.Y), radius, brush, name);
+            return new ShapeCircle(new Point(utmPoint.X, utmPoint.Y), radius, (SolidColorBrush)brush, name);
         }
     }
 }

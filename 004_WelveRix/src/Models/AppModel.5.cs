@@ -128,7 +128,7 @@ namespace WelveRix.Models
                     }
                     else
                     {
-                        Telemetry.Error("Either Node was null or node.point was null", ("node", node?.ToString() ?? "null"), ("node.Point", node?.Point?.ToString() ?? "null"));
+                        Telemetry.Error("Either Node was null or node.point was null", ("node", node?.ToString() ?? "null"), ("node.Point", node?.Point.ToString() ?? "null"));
                     }
                 }
 

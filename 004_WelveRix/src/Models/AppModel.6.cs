@@ -234,9 +234,9 @@ namespace WelveRix.Models
                     }
 
                     brush = new SolidColorBrush(Color.FromArgb(255,
-                                                               selectedContinuousColorTables.ColorTableRed[colorIndex],
-                                                               selectedContinuousColorTables.ColorTableGreen[colorIndex],
-                                                               selectedContinuousColorTables.ColorTableBlue[colorIndex]));
+                                                               (byte)selectedContinuousColorTables.ColorTableRed[colorIndex],
+                                                               (byte)selectedContinuousColorTables.ColorTableGreen[colorIndex],
+                                                               (byte)selectedContinuousColorTables.ColorTableBlue[colorIndex]));
                 }
                 else
                 {

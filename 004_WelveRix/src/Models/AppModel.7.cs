@@ -127,7 +127,7 @@ public partial class AppModel : CommonLib.HelperCode.NotifyPropertyChanged
             // Process
             double[]? coefficients = null;
             double[,]? tempGrid = await Task.Run(() => {
-                TopoLib.RegressionLib.FitMultiLinear2DPlane(grid, nullValue, out coefficients);
+                grid = TopoLib.FitPlaneToGrid.GetPlaneOfBestFit(grid, out coefficients, nullValue);
 
                 return grid;
             });
@@ -242,7 +242,7 @@ public partial class AppModel : CommonLib.HelperCode.NotifyPropertyChanged
                     ProjectVariables.SurfaceRasterStoresHistory.Current.EndTransaction();
                 }
 
-                Telemetry.Obsolete_TrackRequest("[Apply]Best Fit", stopwatch);
+                Telemetry.Obsolete_TrackRequest("[Apply]Best Fit", stopwatch, true);
 
                 CacheUtil.CacheValues(ProjectVariables.Temp.BestFitParameters);
             }
@@ -370,7 +370,7 @@ public partial class AppModel : CommonLib.HelperCode.NotifyPropertyChanged
 
                             DesignStatsCalculator.GenerateAndLogStats(this,null);
 
-                            Telemetry.Obsolete_TrackRequest("[Apply]Best Fit_Directional", stopwatch);
+                            Telemetry.Obsolete_TrackRequest("[Apply]Best Fit_Directional", stopwatch, true);
                         }
                     }
                     catch (GridSizeException e) {

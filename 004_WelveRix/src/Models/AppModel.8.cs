@@ -1,7 +1,6 @@
 using CommonLib.Comms;
 using CommonLib.HelperCode;
 using CommonLib.HelperCode.IO;
-using ImportExportHelper.ImportFiles.HelperCode;
 using JdEicHelpers;
 using MapLib;
 using NGettext.Wpf;
@@ -19,7 +18,9 @@ using WelveRix.Helpers;
 using WelveRix.Properties;
 using SurfaceLib.HelperCode;
 using TwoDTree.Double;
-using static CommonLib.HelperCode.Enums;
+using static CommonLib.HelperCode.UnitConversions;
+using static NGettext.Wpf.Translation;
+using CommonLib;
 using CultureInfo = System.Globalization.CultureInfo;
 
 namespace WelveRix.Models
@@ -577,7 +578,7 @@ namespace WelveRix.Models
             // Also avoid absurdly high numbers since that may have a negative impact on performance after a point.
             // 0.5 multiples to do left and right from center.
             int cellsUnderBlade = Math.Max(3, Math.Min(31, (int)Math.Round(0.5 * implementWidth / raster.CellWidth))); // 0.5 * 19'/0.016163793103 = 589 => 31
-            Vector offset = new Vector(Math.Cos(Deg2Rad * headingDegrees), -Math.Sin(Deg2Rad * headingDegrees)); // [ 0.99999905429475425, -0.0013799345329167185 ]
+            Vector offset = new Vector(Math.Cos(Deg2Rad(headingDegrees)), -Math.Sin(Deg2Rad(headingDegrees))); // [ 0.99999905429475425, -0.0013799345329167185 ]
             double cellSpacing = 0.5 * implementWidth / cellsUnderBlade; // 0.5 * 19' / 31 = 0.31 => 0.2061
             offset *= cellSpacing; // [ 0.31 / 0.0162 = 19.13, -0.0214 ] => [ 0.2061 * 0.99999905429475425 = 0.2061, -0.2061 * 0.0013799345329167185 = 0.000284 ]
             List<Point> targetElevationsUnderBlade = new List<Point>();

@@ -194,9 +194,9 @@ public partial class AppModel : NotifyPropertyChanged
                 ApplicationSettings.Implement.BladeControlDistance,
                 ApplicationSettings.OffMapDistanceInMeters,
                 implementWidth,
-                implement2: null,
-                previousAsAppliedPointImplement2: null,
-                maxTotalFill: maxFillLimit,
+                currentUtmPoint2ndReceiver: null,
+                previousUtmPoint2ndReceiver: null,
+                fillLimitPercentage: maxFillLimit,
                 ApplicationSettings.Implement.TypeOfEquipment == EquipmentType.Grader,
                 GPSManager.TractorQueue
             );
@@ -217,9 +217,9 @@ public partial class AppModel : NotifyPropertyChanged
                 ApplicationSettings.Implement.BladeControlDistance,
                 ApplicationSettings.OffMapDistanceInMeters,
                 implementWidth,
-                implement2: GPSManager.Implement2,
-                previousAsAppliedPointImplement2: _previousAsAppliedPoints[Implement.Two],
-                maxTotalFill: maxFillLimit,
+                currentUtmPoint2ndReceiver: GPSManager.Implement2,
+                previousUtmPoint2ndReceiver: _previousAsAppliedPoints[Implement.Two],
+                fillLimitPercentage: maxFillLimit,
                 false,
                 null
             );
@@ -261,7 +261,7 @@ public partial class AppModel : NotifyPropertyChanged
             return null;
         }
 
-        var trailingHeight = _trailingPoints.ReturnValue(UTM2GridPoint_Obsolete(rasterStoreAsApplied, pt));
+        var trailingHeight = _trailingPoints.ReturnValue(rasterStoreAsApplied.UTM2GridPoint_Obsolete(pt));
         var currentHeight = rasterStoreAsApplied.GetElevation(pt);
 
         if (trailingHeight.HasValue && currentHeight.HasValue)
@@ -551,7 +551,7 @@ public partial class AppModel : NotifyPropertyChanged
         }
 
         int maxCutDepthExceeded = 0;
-        if (!ProjectVariables.MaxCutDepth.IsNaN() && ProjectVariables.MaxCutDepth > 0)
+        if (!double.IsNaN(ProjectVariables.MaxCutDepth) && ProjectVariables.MaxCutDepth > 0)
         {
             var gridElev = rasterStoreElev.Grid;
             var columns = rasterStoreElev.ColumnCount;

@@ -1,6 +1,5 @@
 using CommonLib;
 using CommonLib.HelperCode;
-using WelveRix.Surfaces;
 using MapLib;
 using NGettext.Wpf;
 using System;

@@ -1,6 +1,5 @@
 using CommonLib;
 using CommonLib.HelperCode;
-using WelveRix.Surfaces;
 using MapLib;
 using NGettext.Wpf;
 using System;
@@ -24,11 +23,11 @@ namespace WelveRix.Models
                 CheckIfChangesToCollectedPointsShouldBePersisted();
             }
 
-            using (this.BusyIndicationStatus.Start(Translation._("Surfacing..."), progressReportingIndication: true))
+            using (this.BusyIndicationStatus.Start(Translation._("Surfacing..."), isIndeterminate: false))
             {
                 string reason = string.Empty;
                 using (var op = Telemetry.TrackFunction("Surfacing",
-                                   CancellationToken: this.BusyIndicationStatus.CancellationToken,
+                                   token: this.BusyIndicationStatus.CancellationToken,
                                    ("Elevation Points", this.ProjectVariables.CurrentElevationPoints),
                                    ("Boundary count", this.ProjectVariables.CurrentBoundaries.Select(c => c.Points)))
                               )

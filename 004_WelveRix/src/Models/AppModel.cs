@@ -447,7 +447,7 @@ namespace WelveRix.Models
                 return false;
             }
 
-            IO.DiagnosticsLogger.Log($"# Not moving ({speed:N2})km/h, not controlling");
+            CommonLib.HelperCode.IO.DiagnosticsLogger.Log($"# Not moving ({speed:N2})km/h, not controlling");
 
             if (speed < GPSManager.Config.iGrade2MinControlSpeed)
             {

@@ -17,7 +17,7 @@ using System.Threading;
 namespace WelveRix.Models
 {
     [Serializable]
-    public class ContoursCreationModel : NotifyPropertyChanged, ICacheable
+    public class ContoursCreationModel : NotifyPropertyChanged, ICacheable, IContourCreationSettings
     {
         private bool _isSelectingStartElevation;
         private bool _reverseNumbering;
@@ -83,6 +83,25 @@ namespace WelveRix.Models
 
         [Cache]
         public bool ReverseNumbering { get => _reverseNumbering; set => setValue(ref _reverseNumbering, value); }
+
+        /// <summary>
+        /// Levees of one region: the contours of the region's smoothed surface (of <paramref name="raster"/> when there is
+        /// none), tagged with the region's id, after the contours the project already holds for the other regions.
+        /// </summary>
+        public static IEnumerable<ContourData> CreateContours(ContoursCreationModel model, RasterStoreFast raster, RasterStoreFast smoothed, bool smoothLines,
+            Action<double> lengthPercentCallback, ContourCollection existingContours, int regionId, Action<int> addedContourCountCallback, CancellationToken cancellationToken = default)
+        {
+            var created = model.CreateContours(smoothed ?? raster, !smoothLines, null, cancellationToken)?.Contours ?? new List<ContourData>();
+            foreach (var contour in created)
+            {
+                contour.RegionId = regionId;
+            }
+
+            lengthPercentCallback?.Invoke(100);
+            addedContourCountCallback?.Invoke(created.Count);
+            var kept = existingContours?.Contours?.Where(c => c.RegionId != regionId) ?? Enumerable.Empty<ContourData>();
+            return kept.Concat(created).ToList();
+        }
 
         public ContourCollection CreateContours(RasterStoreFast raster, bool skipSmoothing = false, double? smoothStrengthPercentage = null, CancellationToken cancellationToken = default)
         {

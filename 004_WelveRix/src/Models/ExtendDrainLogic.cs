@@ -61,13 +61,13 @@ namespace WelveRix.Models
             if (IsPointA)
             {
                 Point = Drain.RealPoints.FirstOrDefault();
-                vector = Point.ToPoint3D() - Drain.RealPoints.Skip(1).FirstOrDefault();
+                vector = Point - Drain.RealPoints.Skip(1).FirstOrDefault();
             }
             else
             {
                 var ps = Drain.RealPoints.ToList();
                 Point = ps[ps.Count - 1];
-                vector = Point.ToPoint3D() - ps[ps.Count - 2];
+                vector = Point - ps[ps.Count - 2];
             }
 
             Angle = Vector.AngleBetween(vector.To2D(), new Vector(0, 1));
@@ -84,7 +84,7 @@ namespace WelveRix.Models
 
         public double Distance { get => _distance; set => setValue(ref _distance, value); }
 
-        public double Angle { get => _angle; set => setValue(ref _angle, value.NormalizeAngle0To360()); }
+        public double Angle { get => _angle; set => setValue(ref _angle, AngleCalcs.NormalizeAngle0To360(value)); }
 
         public double Height
         {

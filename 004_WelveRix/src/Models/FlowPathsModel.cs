@@ -54,7 +54,7 @@ namespace WelveRix.Models
 				{
 					cancellationToken.ThrowIfCancellationRequested();
 
-					SlopeAndHeading? s = GetSlopeAndHeadingAtPoint(raster, point, kernelWidth);
+					SlopeAndHeading? s = raster.GetSlopeAndHeadingAtPoint(point, kernelWidth);
 
 					if (s != null)
 					{

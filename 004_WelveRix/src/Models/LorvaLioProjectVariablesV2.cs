@@ -8,7 +8,6 @@ using NGettext.Wpf;
 using VelroRa.HelperCode;
 using VelroRa.HelperCode.FileComponents;
 using Shapes2DHelper;
-using SurfaceLib.Models;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -217,7 +216,7 @@ namespace WelveRix.Models
                 string reason = null;
                 foreach (PctiLayerPreviewInfo pctiLayerPreviewInfo in layerList)
                 {
-                    RasterStoreFast rasterStore = PctiRead.GetRasterStoreFromPcti(filename, pctiLayerPreviewInfo.LayerIndex, pctiLayerPreviewInfo.CompressionMethod, ref reason);
+                    RasterStoreFast rasterStore = PctiRead.GetRasterStoreFromPcti(filename, pctiLayerPreviewInfo.LayerIndex, pctiLayerPreviewInfo.CompressionMethod, out reason);
 
                     if (!string.IsNullOrWhiteSpace(reason))
                     {
@@ -1404,7 +1403,7 @@ namespace WelveRix.Models
         public double AbProfileDegrees
         {
             get => _abProfileDegrees;
-            set => setValue(ref _abProfileDegrees, value.NormalizeAngle0To360());
+            set => setValue(ref _abProfileDegrees, AngleCalcs.NormalizeAngle0To360(value));
         }
 
         #region backing fields
@@ -1477,6 +1476,50 @@ namespace WelveRix.Models
             {
                 Telemetry.TrackException(e);
             }
+        }
+
+        /// <summary>Reference points placed on the map; edit mode deletes them.</summary>
+        [XmlIgnore, Newtonsoft.Json.JsonIgnore]
+        public List<ReferencePoint> ReferencePoints { get; set; } = new List<ReferencePoint>();
+
+        /// <summary>The region-tagged levee contours, pruned when a region is deleted.</summary>
+        [XmlIgnore, Newtonsoft.Json.JsonIgnore]
+        public RegionContourSets BoundariesTrianglesIndices => new RegionContourSets
+        {
+            SelectedContourCollectionSci3d = Temp.ContourCollection,
+            UnselectedContours3d = Temp.RawContourCollection
+        };
+
+        /// <summary>The region a cut-and-flatten area belongs to.</summary>
+        [XmlIgnore, Newtonsoft.Json.JsonIgnore]
+        public CutFlattenArea CutFlattenAreaRegion { get; set; }
+
+        /// <summary>Drops the levee contours of regions that no longer exist.</summary>
+        public Task RemoveOldSci3dContour()
+        {
+            var regionIds = new HashSet<int>(PolyRegions?.Select(r => r.Id) ?? Enumerable.Empty<int>());
+            foreach (var contours in new[] { Temp.ContourCollection, Temp.RawContourCollection })
+            {
+                if (contours?.Contours != null)
+                {
+                    contours.Contours = contours.Contours.Where(c => c.RegionId == null || regionIds.Contains(c.RegionId.Value)).ToList();
+                }
+            }
+
+            return Task.CompletedTask;
+        }
+
+        /// <summary>Redraws the regions and the earthworks on the map.</summary>
+        public void RedrawWorkingEarthwork()
+        {
+            Singleton.CommunicationsHub.FireRegionsChangedEvent(this);
+            Singleton.CommunicationsHub.RequestMapRedraw();
+        }
+
+        /// <summary>Marks the project as changed now, so it is saved and autosaved.</summary>
+        public void TimeStampNow()
+        {
+            Temp.HasChanged = true;
         }
     }
 

@@ -11,8 +11,7 @@
 using CommonLib;
 using CommonLib.Comms;
 using CommonLib.HelperCode;
-using CommonLib.HelperCode.Extensions;
-using CommonLib.HelperCode.FileHelpers;
+using static CommonLib.HelperCode.FileHelpers;
 using CommonLib.HelperCode.IO;
 
 using WelveRix.Helpers;
@@ -22,6 +21,7 @@ using NGettext.Wpf;
 
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Dynamic;
 using System.Globalization;

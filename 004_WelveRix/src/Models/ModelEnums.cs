@@ -61,4 +61,14 @@ namespace WelveRix.Models
     {
         public static EnvironmentNames Name => EnvironmentNames.Production;
     }
+
+    /// <summary>
+    /// The end of the surface split line that is selected.
+    /// </summary>
+    public enum LineNodes
+    {
+        None = 0,
+        A,
+        B
+    }
 }

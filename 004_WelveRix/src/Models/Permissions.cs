@@ -6,15 +6,10 @@ using System.Windows;
 using CommonLib;
 using CommonLib.HelperCode;
 using CommonWindows;
-using CommonWindows.ControlLib;
 using WelveRix.Views.Windows;
-using CoreImplement;
-using ImportExportHelper;
 using MapLib;
 using NGettext.Wpf;
-using OemConfigCode;
 using UnlockLib;
-using IDataStore = CoreImplement.IDataStore;
 
 namespace WelveRix.Models
 {

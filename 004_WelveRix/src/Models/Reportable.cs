@@ -22,7 +22,6 @@ using MapLib;
 using FileMode = System.IO.FileMode;
 using AgGateway.ADAPT.Representation.UnitSystem;
 using SkiaSharp;
-using NuGet;
 using CommonWindows.Extensions;
 using System.Windows.Media.Imaging;
 using IContainer = QuestPDF.Infrastructure.IContainer;
@@ -78,7 +77,7 @@ namespace WelveRix.Models
       }
     }
 
-    public string Name { get => _name; set => setValue(ref _name, value, new string[] { "Description" }); }
+    public string Name { get => _name; set => setValue(ref _name, value, dependents: new string[] { "Description" }); }
   } // Reportable
 
   [Serializable]
@@ -91,7 +90,7 @@ namespace WelveRix.Models
       System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_cachePath));
       Annotations.CollectionChanged += annotations_CollectionChanged;
       Statististics.CollectionChanged += statistics_CollectionChanged;
-      Annotations.AddRange(MapAnnotation.PossibleAnnotations(RasterType));
+      Annotations.AddAll(MapAnnotation.PossibleAnnotations(RasterType));
     }
 
     private void annotations_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
@@ -103,7 +102,7 @@ namespace WelveRix.Models
         foreach (MapAnnotation item in e.NewItems)
           item.PropertyChanged += annotation_PropertyChanged;
       Statististics.Clear();
-      Statististics.AddRange(TextAnnotation2.PossibleAnnotations(Annotations));
+      Statististics.AddAll(TextAnnotation2.PossibleAnnotations(Annotations));
 
       onPropertyChanged(nameof(Annotations), nameof(Description));
     }
@@ -155,7 +154,7 @@ namespace WelveRix.Models
       get => _rasterType;
       set
       {
-        if (setValue(ref _rasterType, value, new string[] { "Description" }))
+        if (setValue(ref _rasterType, value, dependents: new string[] { "Description" }))
         {
           if (_project is not null)
           {
@@ -177,14 +176,14 @@ namespace WelveRix.Models
     public ObservableCollection<MapAnnotation> Annotations
     {
       get => _annotations;
-      set => setValue(ref _annotations, value, new string[] { "Description" });
+      set => setValue(ref _annotations, value, dependents: new string[] { "Description" });
     }
 
     private ObservableCollection<TextAnnotation2> _statististics = new ObservableCollection<TextAnnotation2>();
     public ObservableCollection<TextAnnotation2> Statististics
     {
       get => _statististics;
-      set => setValue(ref _statististics, value, new string[] { "Description" });
+      set => setValue(ref _statististics, value, dependents: new string[] { "Description" });
     }
 
     private double _sharedMin = double.NaN;

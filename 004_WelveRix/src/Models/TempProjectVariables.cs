@@ -11,9 +11,7 @@ using System.Xml.Serialization;
 using CommonLib;
 using CommonLib.HelperCode;
 using CommonLib.HelperCode.IO;
-using CommonLib.ImportExportUtils;
 using WelveRix.Helpers;
-using WelveRix.Services;
 using WelveRix.Views.Windows.MapperBlades;
 using MapLib;
 using MapLib.Models;
@@ -21,7 +19,6 @@ using MvvmLib;
 using NGettext.Wpf;
 using Shapes;
 using TrackMap3D;
-using XmlHelper;
 
 namespace WelveRix.Models
 {
@@ -1072,6 +1069,14 @@ namespace WelveRix.Models
             get { return _surfaceSplitSelectedNode; }
             set { setValue(ref _surfaceSplitSelectedNode, value); }
         }
+
+        /// <summary>Flipped after each deletion on the map, so the delete button is redrawn.</summary>
+        public bool RedrawDeleteButtonFlag
+        {
+            get { return _redrawDeleteButtonFlag; }
+            set { setValue(ref _redrawDeleteButtonFlag, value); }
+        }
+        private bool _redrawDeleteButtonFlag;
 
         public ObservableCollection<OverlayImage> Images
         {

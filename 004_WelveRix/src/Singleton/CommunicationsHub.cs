@@ -3,6 +3,7 @@ using WelveRix.Helpers;
 using WelveRix.Models;
 using WelveRix.Properties;
 using GeoImageLib;
+using MapLib;
 using Newtonsoft.Json;
 using Shapes;
 using System;
@@ -307,7 +308,7 @@ namespace WelveRix.Singleton
 
         public delegate void ShowCalculatorEventHandler(object sender, double increment, double min, double max, double elevationValue, Action callback);
         public static event ShowCalculatorEventHandler ShowCalculatorEvent;
-        internal static void ShowCalculator(object sender, double increment, double min = Double.MinValue, double max = Double.MaxValue, double elevationValue = double.NaN, Action callback = null)
+        internal static void ShowCalculator(object sender, double increment = 0.01, double min = Double.MinValue, double max = Double.MaxValue, double elevationValue = double.NaN, Action callback = null)
         {
             if (ShowCalculatorInImportEvent != null)
                 ShowCalculatorInImport(sender, increment, min, max, elevationValue, callback);
@@ -316,7 +317,7 @@ namespace WelveRix.Singleton
         }
 
         public static event ShowCalculatorEventHandler ShowCalculatorInImportEvent;
-        internal static void ShowCalculatorInImport(object sender, double increment, double min = Double.MinValue, double max = Double.MaxValue, double elevationValue = double.NaN, Action callback = null)
+        internal static void ShowCalculatorInImport(object sender, double increment = 0.01, double min = Double.MinValue, double max = Double.MaxValue, double elevationValue = double.NaN, Action callback = null)
         {
             ShowCalculatorInImportEvent?.Invoke(sender, increment, min, max, elevationValue, callback);
         }

@@ -10,7 +10,6 @@
 using System;
 using System.Linq;
 using WelveRix.Controller;
-using static WelveRix.DesignHelper;
 using CommonLib;
 using CommonLib.HelperCode;
 using System.Windows;

@@ -9,11 +9,6 @@ using static NGettext.Wpf.Translation;
 using WelveRix.Helpers;
 using static CommonLib.Telemetry;
 using CommonLib.HelperCode;
-using WelveRix.Views.Windows.ViewProject;
-using static JdEicHelpers.ShiftCodeUtils;
-using static JdEicHelpers.EicFileType;
-using static JdEicHelpers.MiscUtils;
-using static WelveRix.FileInformation;
 using WelveRix.Models;
 
 namespace WelveRix.ViewModels

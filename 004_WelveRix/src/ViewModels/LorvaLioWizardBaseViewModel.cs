@@ -5,7 +5,6 @@
  */
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.Observable.Synchronized;
 using WelveRix.Models;
 using System.Windows;
 using System.Windows.Controls;

@@ -11,15 +11,12 @@ using CommonLib.HelperCode;
 using DotSpatial.Data;
 using DotSpatial.Projections;
 using ImportExportLib.Models;
-using ImportExportLib.Shapefile;
 using JohnDeere.EIC.Models.Representations;
 using MapLib;
 using CoordinateSystem = AgGateway.ADAPT.ApplicationDataModel.Representations.CoordinateSystem;
 using Point = System.Windows.Point;
 using System.Windows.Media.Media3D;
-using ImportExportLib.QuareNo.Topcon;
 using Shapes = AgGateway.ADAPT.ApplicationDataModel.Shapes;
-using ImportExportLib.QuareNo.JohnDeere;
 using System.Windows.Media;
 using netDxf.Header;
 using netDxf;
@@ -27,11 +24,8 @@ using netDxf.Entities;
 using netDxf.Collections;
 using netDxf.Tables;
 using System.Text.RegularExpressions;
-using geometry3Sharp.Generators;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ImportExportLib.Models.Sokkia;
-using ImportExportLib.QuareNo.Trimble.FromTrimble;
 using System.Runtime.CompilerServices;
 
 namespace ImportExportLib.DotSpatial
@@ -78,7 +72,7 @@ namespace ImportExportLib.DotSpatial
         }
 
 
-        public static XYZPoint Reproject(XYZPoint point, UTMManager utmManagerSource, UTMManager utmManagerTarget)
+        public static XYZPoint Reproject(this XYZPoint point, UTMManager utmManagerSource, UTMManager utmManagerTarget)
         {
             ProjectionInfo startProjection = GetUTMProjectionInfo(utmManagerSource.UTMZone, utmManagerSource.UTMNS);
             ProjectionInfo endProjection = GetUTMProjectionInfo(utmManagerTarget.UTMZone, utmManagerTarget.UTMNS);
@@ -202,7 +196,7 @@ namespace ImportExportLib.DotSpatial
             return returnPoints;
         }
 
-        public static XYZPoint[] Reproject(IList<XYZPoint> points, ProjectionInfo startProjection, UTMManager utmManagerTarget)
+        public static XYZPoint[] Reproject(this IList<XYZPoint> points, ProjectionInfo startProjection, UTMManager utmManagerTarget)
         {
             return Reproject(points, startProjection, GetUTMProjectionInfo(utmManagerTarget.UTMZone, utmManagerTarget.UTMNS));
         }
@@ -349,7 +343,7 @@ namespace ImportExportLib.DotSpatial
             yield return newPoint;
 
             var text = new Text(markerLabel, newPoint.Position, newPoint.Position.Z)
-            { Alignment = TextAlignment.BottomCenter };
+            { Alignment = netDxf.Entities.TextAlignment.BottomCenter };
             text.Color = AciColor.Default;
             text.Height = 5;
             text.Width = 1;

@@ -1,8 +1,6 @@
 using CommonLib;
 using CommonLib.HelperCode;
-using CommonLib.JDOC_CSBridge;
 using Ionic.Zip;
-using ImportExportLib.Interface;
 using ImportExportLib.JDAdaptHelpers.jdCalls;
 using JohnDeereInterface;
 using JohnDeereInterface.Jd.JdStructures;
@@ -18,6 +16,7 @@ using System.Windows;
 using System.Windows.Threading;
 using System.IO;
 using System.Reflection;
+using FieldInfo = ImportExportLib.JDAdaptHelpers.jdCalls.FieldInfo;
 
 namespace ImportExportLib.JDApiHelper
 {

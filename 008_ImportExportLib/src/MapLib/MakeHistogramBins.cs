@@ -40,6 +40,34 @@ namespace MapLib
             return bins;
         }
 
+        /// <summary>Bins of the raster's non-null values, coloured by its colour tables.</summary>
+        public static ObservableCollection<HistogramBin> MakeBins(RasterStore rasterStore, int numBins, bool binCountCanVary = true)
+        {
+            return MakeBins(nonNullValues(rasterStore), rasterStore.ZStatistics, rasterStore.ContinuousColorTable,
+                rasterStore.ColorTableList, rasterStore.CellArea, numBins, binCountCanVary);
+        }
+
+        /// <summary>One bin per entry of the discrete colour table.</summary>
+        public static ObservableCollection<HistogramBin> MakeBins(RasterStore rasterStore, List<DiscreteColorTableEntry> colorTableList)
+        {
+            return MakeBins(nonNullValues(rasterStore), rasterStore.ZStatistics, rasterStore.ContinuousColorTable,
+                colorTableList, rasterStore.CellArea, colorTableList.Count, false);
+        }
+
+        private static List<double> nonNullValues(RasterStore rasterStore)
+        {
+            var values = new List<double>();
+            foreach (double value in rasterStore.GetGrid())
+            {
+                if (value != rasterStore.NullValue)
+                {
+                    values.Add(value);
+                }
+            }
+
+            return values;
+        }
+
         public static ObservableCollection<HistogramBin> MakeBins(List<double> values,
             DataStatistics stats, ContinuousColorTables continuousColorTables,
             List<DiscreteColorTableEntry> colortableList, double pixelArea, int numBins,

@@ -84,7 +84,7 @@ namespace ImportExportLib.Models
 
             public bool SetUTMZoneIfRequired(int zone, string ns)
             {
-            if (!zone.IsUtmZone())
+            if (!IsUtmZone(zone))
             {
                 Telemetry.Warn("Tried to set an invalid UTM zone");
                 return false;

@@ -7,24 +7,19 @@ using netDxf;
 using netDxf.Tables;
 using static CommonLib.HelperCode.AssemblyInfoHelper;
 using static CommonLib.HelperCode.ColorHelpers;
-using static CommonLib.HelperCode.ColorSchemes;
-using static CommonLib.HelperCode.FileHistory;
 using static CommonLib.HelperCode.FileHelpers;
 using static CommonLib.HelperCode.IEnumerableExtensions;
 using static CommonLib.HelperCode.ObjectHelper;
 using static CommonLib.HelperCode.PointExtensions;
-using static CommonLib.HelperCode.RasterHelpers;
-using static CommonLib.HelperCode.SurfaceMapping;
-using static CommonLib.HelperCode.UnitConverter;
 using static CommonLib.HelperCode.Unicode2AsciiEncoding;
 using static CommonLib.HelperCode.XYZPointHelpers;
-using static CommonLib.Widgets.TourSoftware;
 using static VelroRa.HelperCode.PctiHelpers;
 using static VelroRa.HelperCode.PctiRead;
 using static VelroRa.HelperCode.PctiWrite;
 using static CommonLib.Telemetry;
 using static CommonLib.HelperCode.LengthConverter;
 using CommonLib.HelperCode;
+using CommonLib;
 using VelroRa.HelperCode;
 using System;
 using System.Collections.Generic;
@@ -44,6 +39,7 @@ namespace ImportExportLib.TCISaveFormat
 {
     [Serializable]
     [XmlRoot("LorvaLioProjectVariablesV2")]
+    [PropertyChanged.DoNotNotify]
     public class LorvaLioProjectVariablesV2_JustWhatsSerialised : NotifyPropertyChanged, ICacheable
     {
         public static readonly string CurrentVersionNumber;
@@ -542,7 +538,7 @@ namespace ImportExportLib.TCISaveFormat
                 rasters.Add(fasterRasterStore);
 
                 PctiLayerInfo pctiLayerInfo = PctiWrite.GetPctiLayerInfoFromRasterStore(fasterRasterStore, TCI.LayerNames[layerRaster.Key],
-                    new List<string> { TCI.LayerNames[layerRaster.Key] }, "Meters", DataDerivativeTypes.Documented, season, null);
+                    new List<string> { TCI.LayerNames[layerRaster.Key] }, "Meters", DataDerivativeTypes.Documented, season, null, "");
 
                 layerInfos.Add(pctiLayerInfo);
 
@@ -683,7 +679,7 @@ namespace ImportExportLib.TCISaveFormat
                 foreach (PctiLayerPreviewInfo pctiLayerPreviewInfo in layersInfos)
                 {
                     var rasterStoreFromPcti = PctiRead.GetRasterStoreFromPcti(filename, pctiLayerPreviewInfo.LayerIndex,
-                        pctiLayerPreviewInfo.CompressionMethod, ref exceptionLayerDetails);
+                        pctiLayerPreviewInfo.CompressionMethod, out exceptionLayerDetails);
                     if (!string.IsNullOrWhiteSpace(exceptionLayerDetails))
                     {
                         MessageBoxHelper.ShowNonblocking(Translation._("Error reading") + " " + pctiLayerPreviewInfo.LayerName + ": " + exceptionLayerDetails, "");
@@ -826,7 +822,7 @@ namespace ImportExportLib.TCISaveFormat
                     {
                         var drain = new DrainLine
                         {
-                            Name = terraceSet.Name + "(" + LengthConverter.MetersTo(terrace.StartDistance, 2, false, true, false, null, true) + ")",
+                            Name = terraceSet.Name + "(" + CommonLib.HelperCode.LengthConverter.MetersTo(terrace.StartDistance, 2, false, true, false, null, true) + ")",
                             IsTerraceDrain = true,
                             Points = path.ToObservable()
                         };

@@ -18,6 +18,7 @@ using JetBrains.Annotations;
 using MapLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using VersionConverter = Newtonsoft.Json.Converters.VersionConverter;
 using NGettext.Wpf;
 using static NGettext.Wpf.Translation;
 
@@ -779,8 +780,8 @@ namespace iDitch
 				if (force || !Telemetry.HasSetLocation())
 				{
 					var location = AllPointsExtent();
-					if (location != null && UtmZone.IsUtmZone())
-						Telemetry.SetLocation(location.Value.GetCenter().ConvertUtmToLl(UtmZone, UtmNS));
+					if (location != null && CoordsConvert.IsUtmZone(UtmZone))
+						Telemetry.SetLocation(CoordsConvert.ConvertUtmToLl(location.Value.GetCenter(), UtmZone, UtmNS));
 				}
 			}
 			catch (Exception error)

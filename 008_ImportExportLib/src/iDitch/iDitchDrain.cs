@@ -1,9 +1,7 @@
-using CommonLib.Geometry;
 using CommonLib.HelperCode;
 using DotSpatial.Projections;
 using ImportExportLib.DotSpatial;
 using MapLib;
-using MapLib.ParentClasses;
 using Newtonsoft.Json;
 using NGettext.Wpf;
 using System;
@@ -19,6 +17,7 @@ using System.Xml.Serialization;
 namespace iDitch
 {
     [Serializable]
+    [PropertyChanged.DoNotNotify]
     public class iDitchDrain : DrainLine
     {
         private byte[] _hash;
@@ -157,7 +156,7 @@ namespace iDitch
                 foreach(var current in Points)
                 {
                     distance += (current.ToPoint() - previous.ToPoint()).Length;
-                    newAppliedProfile.Add(new Point(distance, PolyLineUtils.InterpolateForY(AsAppliedProfile, distance, ref interpolateIndex).RoundToNearest(0.001)));
+                    newAppliedProfile.Add(new Point(distance, PolyLineUtils.InterpolateForY(AsAppliedProfile, distance, out interpolateIndex).RoundToNearest(0.001)));
                     previous = current;
                 }
 
@@ -325,7 +324,7 @@ namespace iDitch
                     {
                         double designX = design[i].X;
                         double designY = design[i].Y;
-                        double originalY = PolyLineUtils.InterpolateForY(original, designX, ref fractionIndex);
+                        double originalY = PolyLineUtils.InterpolateForY(original, designX, out fractionIndex);
 
                         fractions.Add((originalY - designY) / perPassCut);
                     }
@@ -425,7 +424,7 @@ namespace iDitch
                     for (int passIndex = 0; passIndex < maxPasses; passIndex++)
                     {
                         double x = design[designIndex].X;
-                        double y0 = PolyLineUtils.InterpolateForY(original, x, ref interpolateIndex);
+                        double y0 = PolyLineUtils.InterpolateForY(original, x, out interpolateIndex);
                         double y1 = design[designIndex].Y;
                         double passCutHere;
 
@@ -465,7 +464,7 @@ namespace iDitch
 
         public static IEnumerable<Point> SmoothProfile(IEnumerable<Point> profile)
         {
-            return PolyLineUtils.MovingAverageY(profile, avgCount: 5, ratio: 0.8); 
+            return PolyLineUtils.MovingAverageY(profile, 5, 0.8); 
         }
     }
 }

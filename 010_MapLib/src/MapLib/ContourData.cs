@@ -33,6 +33,16 @@ namespace MapLib
         }
     }
 
+    /// <summary>The settings contours are made with (the contour creation model).</summary>
+    public interface IContourCreationSettings
+    {
+        double StartElevation { get; }
+        double VerticalInterval { get; }
+        double SmoothStrength { get; }
+        double MinContourSize { get; }
+        bool ReverseNumbering { get; }
+    }
+
     public class ContourData : ICloneable, IExportToLinework
     {
         public static Color ContourLineColour { get; } = Colors.LightSteelBlue;
@@ -47,6 +57,24 @@ namespace MapLib
         public bool ReverseNumbering { get; set; }
 
         public int? RegionId { get; set; }
+
+        public ContourData()
+        { }
+
+        /// <summary>A copy of <paramref name="source"/>; with <paramref name="settings"/>, it takes the settings the contours were made with.</summary>
+        public ContourData(ContourData source, IContourCreationSettings settings = null)
+        {
+            var copy = (ContourData)source.Clone();
+            Elevation = copy.Elevation;
+            Line = copy.Line;
+            Label = copy.Label;
+            RegionId = copy.RegionId;
+            StartElevation = settings?.StartElevation ?? copy.StartElevation;
+            VerticalInterval = settings?.VerticalInterval ?? copy.VerticalInterval;
+            SmoothStrength = settings?.SmoothStrength ?? copy.SmoothStrength;
+            MinContourSize = settings?.MinContourSize ?? copy.MinContourSize;
+            ReverseNumbering = settings?.ReverseNumbering ?? copy.ReverseNumbering;
+        }
 
         public object Clone()
         {
@@ -127,6 +155,12 @@ namespace MapLib
 
         public ContourCollection()
         { }
+
+        public ContourCollection(IEnumerable<ContourData> contours)
+            : this()
+        {
+            Contours = contours?.ToList();
+        }
 
         public ContourCollection(List<double> elevations, List<Point[]> lines, List<ContourLabel> labels)
             : this()

@@ -126,21 +126,7 @@ namespace MapLib
         UInt32 = 10,
         Int64 = 11,
         UInt64 = 12,
-        ARGBByte = 13,
-        bool_ = Boolean,
-        byte_ = Byte,
-        sbyte_ = SByte,
-        int16 = Int16,
-        uint16 = UInt16,
-        int32 = Int32,
-        uint32 = UInt32,
-        int64 = Int64,
-        uint64 = UInt64,
-        float_ = Single,
-        double_ = Double,
-        doubleType = Double,
-        ARGB = ARGBByte,
-        Image = ARGBByte
+        ARGBByte = 13
     }
 
     public enum SimplificationMethods
@@ -204,7 +190,7 @@ namespace MapLib
         Trimble3StandardDevitationColors
     }
 
-    /// <summary>The steps of the program's wizard.</summary>
+    /// <summary>The steps of the program's wizard. The code names one step under several names; those are one value.</summary>
     public enum LorvaLioWizardSteps
     {
         WelcomeScreen,
@@ -212,12 +198,13 @@ namespace MapLib
         Start,
         New,
         NewSurface,
-        Collect,
         Collection,
-        CollectData,
-        CollectRawMapData,
-        CollectElevationPoints,
-        CollectDrains,
+        Collect = Collection,
+        CollectData = Collection,
+        CollectRawMapData = Collection,
+        CollectElevationPoints = Collection,
+        CollectDrains = Collection,
+        SurveyWork = Collection,
         CollectCropMap,
         CollectEquipmentSetup,
         Boundary,
@@ -226,29 +213,28 @@ namespace MapLib
         TreatFieldBoundary,
         ImportSurvey,
         ImportSurveyAppend,
-        ImportRawMapData,
-        SurveyWork,
-        Elevation,
-        SurfaceCreationStep,
+        Analysis,
+        Elevation = Analysis,
+        ImportRawMapData = Analysis,
+        SurfaceCreationStep = Analysis,
         Mapping,
         CropSoilMapping,
-        Analysis,
         Design,
-        DesignStep,
-        DesignSurface,
+        DesignStep = Design,
+        DesignSurface = Design,
         SelectSurfaceAndDesignGuidelines,
         WarpToLayout,
         GuidanceLines,
         Step4,
         Implementation,
-        ImplementMode,
-        Grading,
-        PerformCut,
+        ImplementMode = Implementation,
+        Grading = Implementation,
+        PerformCut = Implementation,
+        SaveAsTaskDocumentationPdf = Implementation,
         VerificationMachineControl,
         StartAsBuilt,
         Review,
-        ImproveOutput,
-        SaveAsTaskDocumentationPdf
+        ImproveOutput
     }
 
     public interface IExportAsMarkers : IHasUtmZoneUtmNS

@@ -173,7 +173,7 @@ namespace MapLib
                 new ContinuousColorTables(dataStatistics, colorTableList, true), rasterDataType);
         }
 
-        public static WriteableBitmap CreateBitmapUsingContinuousColors<T>(T rasterStore, bool freeze = true)
+        public static WriteableBitmap CreateBitmapUsingContinuousColors<T>(this T rasterStore, bool freeze = true)
             where T : RasterStore, new()
         {
             return rasterStore == null

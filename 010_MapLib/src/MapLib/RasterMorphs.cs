@@ -2495,7 +2495,7 @@ namespace MapLib
         }
 
         public static RasterStoreFast AddOrSubtractRasterStores
-        (RasterStoreFast rasterA, RasterStoreFast rasterB, bool nullIfEitherNull, bool add)
+        (RasterStoreFast rasterA, RasterStoreFast rasterB, bool nullIfEitherNull, bool add = false)
         {
             var columns = rasterA.ColumnCount;
             var rows = rasterA.RowCount;

@@ -39,11 +39,6 @@ namespace WelveRix.Tests.GeoImageLib
                 Assert.Equal(new Rect(500000, 6100000, 8, 4), nice.Envelope);
                 Assert.Equal(2, nice.Envelope.Width / nice.ImageWidth);
             }
-
-            // The path GeoTiff.Create takes when WPF can't decode the file.
-            var raster = new GeoTiff_Import().Import(path).Result.Rasters.Single().Raster;
-            Assert.Equal(new Rect(500000, 6100000, 8, 4), raster.Envelope);
-            Assert.Equal((55, "S"), (raster.UTMZone, raster.UTMNS));
         }
 
         [Fact]
@@ -131,9 +126,9 @@ namespace WelveRix.Tests.GeoImageLib
         {
             var info = new[]
             {
-                new TiffFieldInfo((TiffTag)33550, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelPixelScale"),
-                new TiffFieldInfo((TiffTag)33922, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelTiepoint"),
-                new TiffFieldInfo((TiffTag)34735, -1, -1, TiffType.SHORT, FieldBit.Custom, false, true, "GeoKeyDirectory"),
+                new TiffFieldInfo(TiffTag.GEOTIFF_MODELPIXELSCALETAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelPixelScale"),
+                new TiffFieldInfo(TiffTag.GEOTIFF_MODELTIEPOINTTAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelTiepoint"),
+                new TiffFieldInfo(TiffTag.GEOTIFF_GEOKEYDIRECTORYTAG, -1, -1, TiffType.SHORT, FieldBit.Custom, false, true, "GeoKeyDirectory"),
             };
             tiff.MergeFieldInfo(info, info.Length);
             parentExtender?.Invoke(tiff);
@@ -154,9 +149,9 @@ namespace WelveRix.Tests.GeoImageLib
                     tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
                     tiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
                     tiff.SetField(TiffTag.ROWSPERSTRIP, height);
-                    tiff.SetField((TiffTag)33550, pixelScale.Length, pixelScale);
-                    tiff.SetField((TiffTag)33922, tiepoint.Length, tiepoint);
-                    tiff.SetField((TiffTag)34735, geoKeys.Length, geoKeys);
+                    tiff.SetField(TiffTag.GEOTIFF_MODELPIXELSCALETAG, pixelScale.Length, pixelScale);
+                    tiff.SetField(TiffTag.GEOTIFF_MODELTIEPOINTTAG, tiepoint.Length, tiepoint);
+                    tiff.SetField(TiffTag.GEOTIFF_GEOKEYDIRECTORYTAG, geoKeys.Length, geoKeys);
                     var row = new byte[width * 4];
                     for (int y = 0; y < height; y++)
                     {

@@ -15,7 +15,6 @@ using CommonLib.HelperCode;
 using ImportExportLib;
 using MapLib;
 using System.Windows;
-using ControlTrackMap3D.ImportExport;
 using WelveRix.Views;
 
 namespace WelveRix.Views.WizardPages

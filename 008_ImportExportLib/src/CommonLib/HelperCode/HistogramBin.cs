@@ -4,6 +4,7 @@ using System.Windows.Media;
 namespace CommonLib.HelperCode
 {
     [Serializable()]
+    [PropertyChanged.DoNotNotify]
     public class HistogramBin: NotifyPropertyChanged
     {
         public HistogramBin()

@@ -4,6 +4,7 @@ using System.Windows.Media;
 
 namespace CommonLib.HelperCode
 {
+    [PropertyChanged.DoNotNotify]
     public class MeanValueHistogramBin: NotifyPropertyChanged
     {
         public MeanValueHistogramBin()

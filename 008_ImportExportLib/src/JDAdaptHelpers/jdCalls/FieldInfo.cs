@@ -9,6 +9,7 @@ using System.Linq;
 
 namespace ImportExportLib.JDAdaptHelpers.jdCalls
 {
+    [PropertyChanged.DoNotNotify]
     public class FieldInfo : NotifyPropertyChanged
     {
         public JdFieldItem JdFieldInfo

@@ -15,6 +15,7 @@ using System.Linq;
 
 namespace ImportExportLib.JDAdaptHelpers.jdCalls
 {
+    [PropertyChanged.DoNotNotify]
     public class MyJdTaskData : NotifyPropertyChanged
     {
         public JdOrganizationItem OrgForFields { get; set; }

@@ -12,6 +12,7 @@ using System.IO;
 
 namespace ImportExportLib.JDAdaptHelpers.jdCalls
 {
+    [PropertyChanged.DoNotNotify]
     public class UploadFile : NotifyPropertyChanged
     {
         public UploadFile(FileInfo fileInfo, JdApiCalls jdApiCalls, string jdFileLink)

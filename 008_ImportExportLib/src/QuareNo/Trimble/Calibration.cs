@@ -1,6 +1,4 @@
 using CommonLib.HelperCode;
-using ImportExportLib.QuareNo.Sokkia;
-using ImportExportLib.ExportHelpers;
 using ImportExportLib.Models;
 using SharpKml.Engine;
 using System;

@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using CommonLib.HelperCode;
+using ImportExportLib;
+using MapLib;
+using Xunit;
+using static WelveRix.Tests.ImportExportLibTests.ImportExportTestData;
+
+namespace WelveRix.Tests.ImportExportLibTests
+{
+    /// <summary>Markers, lines and survey points exported by the program's exports and read back by its imports.</summary>
+    public class PointFormatTests
+    {
+        [Theory]
+        [InlineData("CSV", ".csv")]
+        [InlineData("Field Level XML", ".xml")]
+        [InlineData("iDitch", ".idz")]
+        [InlineData("KML", ".kml")]
+        [InlineData("DXF", ".dxf")]
+        [InlineData("Shapefile", ".shp")]
+        public async Task PointsRoundTrip(string format, string extension)
+        {
+            var path = TempFile("points" + extension);
+            var survey = Survey();
+            var marker = new PointLabel("MB", At(5, 7, 100.5));
+            var line = new LineworkPath(survey, "Line 1");
+            var markers = new[] { marker };
+            var lines = new[] { line };
+            bool exported = format switch
+            {
+                "CSV" => Export<CSV_Export>().Export(path, markers: markers, utmZone: Zone, utmNS: NS),
+                "Field Level XML" => Export<FieldLevelXML_Export>().Export(path, markers: markers, lineworks: lines, utmZone: Zone, utmNS: NS),
+                "iDitch" => Export<iDitchProject_Export>().Export(path, markers: markers, guidanceLines: lines, utmZone: Zone, utmNS: NS),
+                "KML" => Export<KML_Export>().Export(path, markers: markers, lineworks: lines, utmZone: Zone, utmNS: NS),
+                "DXF" => Export<DXF_Point_Export>().Export(path, new RasterStoreFast[0], markers: markers, lineworks: lines, surveyPoints: survey, utmZone: Zone, utmNS: NS),
+                _ => Export<Shapefile_Export>().Export(path, lineworks: lines, utmZone: Zone, utmNS: NS),
+            };
+            Assert.True(exported, format);
+
+            var import = ImportFactory.GetImportForFile(path);
+            if (import is IImportWithReprojection reprojection)
+                reprojection.Projection.CoordinateSystemType = format == "DXF" ? ImportExportLib.GenericCoordinateSystemTypes.UTM : ImportExportLib.GenericCoordinateSystemTypes.LatLon;
+            var results = await Import(import, path);
+
+            var positions = results.Markers.OrEmptyIfNull().Select(m => m.Position)
+                .Concat(results.PointLayers.OrEmptyIfNull().SelectMany(l => l.Points.SelectMany(p => p))).ToList();
+            var expected = format == "Shapefile" ? survey[2] : marker.Position;
+            Assert.Contains(positions, p => System.Math.Abs(p.X - expected.X) < 0.05 && System.Math.Abs(p.Y - expected.Y) < 0.05);
+        }
+    }
+}
