@@ -104,6 +104,14 @@ namespace AgGateway.ADAPT.ApplicationDataModel.LoggedData
     {
         /// <summary>The kind of operation (harvest, planting, ...), as the plugin names it.</summary>
         public string OperationType { get; set; }
+
+        /// <summary>The logged points of the operation, as the plugin reads them.</summary>
+        public Func<IEnumerable<SpatialRecord>> GetSpatialRecords { get; set; }
+    }
+
+    public class SpatialRecord
+    {
+        public Shapes.Shape Geometry { get; set; }
     }
 
     public class DataGrid
@@ -112,6 +120,21 @@ namespace AgGateway.ADAPT.ApplicationDataModel.LoggedData
 
     public enum DeviceElementUseState
     {
+    }
+}
+
+namespace AgGateway.ADAPT.ApplicationDataModel.Shapes
+{
+    public abstract class Shape
+    {
+    }
+
+    /// <summary>Longitude, latitude and elevation in metres.</summary>
+    public class Point : Shape
+    {
+        public double X { get; set; }
+        public double Y { get; set; }
+        public double? Z { get; set; }
     }
 }
 

@@ -35,13 +35,6 @@ namespace AgGateway.ADAPT.ApplicationDataModel.Production
     }
 }
 
-namespace AgGateway.ADAPT.ApplicationDataModel.Shapes
-{
-    internal static class NamespaceNote
-    {
-    }
-}
-
 namespace AgGateway.ADAPT.Representation.UnitSystem
 {
     internal static class NamespaceNote

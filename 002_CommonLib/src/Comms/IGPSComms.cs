@@ -27,6 +27,8 @@ namespace CommonLib.Comms
 		[Description("Manual")]
 		ManualInput = 7,
 		Simulated = 8,
+		// Other names callers use: RTK fixed integer, and TerraStar-C (reported as float RTK).
+		Rtk = FixedRealTimeKinematic, HRtk = FixedRealTimeKinematic, RTK_Fixed_Integer = FixedRealTimeKinematic, Terra_Star_C = FloatRealTimeKinematic,
 	}
 
 	public enum GPSErrorsAndWarnings : uint
@@ -49,6 +51,12 @@ namespace CommonLib.Comms
 		OldGPS = 1020,
 		VDOPHigh = 1030,
 		SateliteFix = 1040,
+		// Other names callers use, one for each of the above.
+		NoGpsData = NoGPSSeen, NotUpdatedUsingIdleTicker = InactivePrimaryGPS, NoImplement2CalibrationValue = GLL2MessagesWithoutGPGGA2,
+		GpsIdleTickerImpl2NotUpdated = InactiveSecondaryGPSWhenConfiguredWithParelellReceivers, GpsIdleTickerGpsReceiverNotUpdated = InactiveSecondaryGPS,
+		SpeedSensorNotUpdatedInTime = InactiveSensor, GpsNotRTKTimeout = InactiveRTK, GpsIdleTickerNoGPSRTKSignal = BadTractorGPSFix,
+		GpsFixQualityNotRtk = BadGPSFix, GpsFixQualityNotSBAS = BadSecondaryGPSFix, InvalidGpsAltitude = InvalidAltidude,
+		GpsLessThanHalfRTKTimeout = OldRTK, GpsLessThanHalfTimeout = OldGPS, ExceedsMaximumVDOP = VDOPHigh, NotEnoughSatellites = SateliteFix,
 	}
 
     public enum GSAFixMode
@@ -65,7 +73,8 @@ namespace CommonLib.Comms
         [Description("Non-iGrade")] ThirdParty = 10,
         [XmlEnum(Name ="IGrade1")][Description("iGrade UCC1")] iGrade1 = 100,
         [XmlEnum(Name ="IGrade2")][Description("iGrade UCC2")] iGrade2 = 200,
-        [XmlEnum(Name ="T3RRA")][Description("T3RRA Controller")] T3RRA = 300
+        [XmlEnum(Name ="T3RRA")][Description("T3RRA Controller")] T3RRA = 300,
+        GPS = ThirdParty, IGrade = iGrade1, CustomNmea = iGrade2
     }
 
 	public interface ICanUpdatePositionAndHeading
@@ -90,7 +99,9 @@ namespace CommonLib.Comms
         [Description("Dual implements"), XmlEnum("Inline")] Inline2 = 20,
         [Description("Two receivers on one implement")] Parallel = 21,
         [Description("Cut and fill implements")] CutAndFill = 22,
-        [Description("Triple implements")]Inline3 = 30
+        [Description("Triple implements")]Inline3 = 30,
+        One = Single, SingleBlade = Single, SingleMachine = Single, TwoBlade = Inline2, Concatenated = Parallel, SingleMachineOnPivotPoint = Parallel,
+        Two_Passcounter_Junction_Receiver = CutAndFill, Notched = Inline3, TandemMachine = Inline3
     }
 
 
@@ -134,6 +145,11 @@ namespace CommonLib.Comms.GPSModels
         /// </summary>
         Implement2=2,
         Implement3 =3,
+        /// <summary>
+        /// A receiver that only counts passes (the pull-behind's in the junction-receiver setup); no message of this layer carries it yet
+        /// </summary>
+        PassCounter = 4,
+        Implement0 = Tractor, One = Implement1, Two = Implement2, Three = Implement3,
         /// <summary>
         /// This is the flag assigned to all GPS receivers that are used to compute the midpoint in a paralell arrangement of receivers to compute the middle of what they measure
         /// </summary>

@@ -11,10 +11,8 @@
  */
 using CommonLib.Comms;
 using CommonLib.Comms.GPSModels;
-using CommonLib.Delegates;
 using CommonLib.HelperCode;
 using CommonWindows;
-using WelveRix.Data;
 using WelveRix.Models;
 using WelveRix.Singleton;
 using MvvmLib;

@@ -1,24 +1,36 @@
 /*
- * A small dialog that shows a message over a list of lines with two buttons whose captions can be
- * changed (YesText, NoText); the callback gets which button closed it (Cancel when closed
- * otherwise).
+ * A small dialog that shows a message over a list of lines (plain text, or rows of three texts
+ * under column headings) with two buttons whose captions can be changed (YesText, NoText); the
+ * callback gets which button closed it (Cancel when closed otherwise). Its callers import it from the
+ * CommonWindows namespace.
  */
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 
-namespace WelveRix.Controls
+namespace CommonWindows
 {
     public partial class WindowListBoxWithButton : Window
     {
         private readonly Action<MessageBoxResult> _callback;
         private MessageBoxResult _result = MessageBoxResult.Cancel;
 
-        public WindowListBoxWithButton(string message, string title, IEnumerable<string> items, MessageBoxButton buttons, Action<MessageBoxResult> callback)
+        /// <summary>One line of the list: a text, or the three texts of a row.</summary>
+        public class Row
+        {
+            public string Column1 { get; set; }
+            public string Column2 { get; set; }
+            public string Column3 { get; set; }
+        }
+
+        public WindowListBoxWithButton(string message, string title, IEnumerable items, MessageBoxButton buttons, Action<MessageBoxResult> callback)
         {
             Message = message;
-            Items = items?.ToList() ?? new List<string>();
+            Items = (items?.Cast<object>() ?? Enumerable.Empty<object>())
+                .Select(i => i is ValueTuple<string, string, string> t ? new Row { Column1 = t.Item1, Column2 = t.Item2, Column3 = t.Item3 } : new Row { Column1 = i?.ToString() })
+                .ToList();
             _callback = callback;
             InitializeComponent();
             Title = title;
@@ -31,7 +43,16 @@ namespace WelveRix.Controls
 
         public string Message { get; }
 
-        public List<string> Items { get; }
+        public List<Row> Items { get; }
+
+        public static readonly DependencyProperty Column1HeadingProperty = DependencyProperty.Register(nameof(Column1Heading), typeof(string), typeof(WindowListBoxWithButton), new PropertyMetadata(""));
+        public string Column1Heading { get => (string)GetValue(Column1HeadingProperty); set => SetValue(Column1HeadingProperty, value); }
+
+        public static readonly DependencyProperty Column2HeadingProperty = DependencyProperty.Register(nameof(Column2Heading), typeof(string), typeof(WindowListBoxWithButton), new PropertyMetadata(""));
+        public string Column2Heading { get => (string)GetValue(Column2HeadingProperty); set => SetValue(Column2HeadingProperty, value); }
+
+        public static readonly DependencyProperty Column3HeadingProperty = DependencyProperty.Register(nameof(Column3Heading), typeof(string), typeof(WindowListBoxWithButton), new PropertyMetadata(""));
+        public string Column3Heading { get => (string)GetValue(Column3HeadingProperty); set => SetValue(Column3HeadingProperty, value); }
 
         public static readonly DependencyProperty YesTextProperty = DependencyProperty.Register(nameof(YesText), typeof(string), typeof(WindowListBoxWithButton), new PropertyMetadata("Yes"));
         public string YesText { get => (string)GetValue(YesTextProperty); set => SetValue(YesTextProperty, value); }

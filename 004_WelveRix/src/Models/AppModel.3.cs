@@ -73,21 +73,21 @@ namespace WelveRix.Models
 		readonly Dictionary<Implement, List<Point3D>> _queuedPoints =
 			new Dictionary<Implement, List<Point3D>>
 			{
-				{ Implement.Top, new List<Point3D>() },
-				{ Implement.Bottom, new List<Point3D>() },
-				{ Implement.Trailing, new List<Point3D>() },
-				{ Implement.Main, new List<Point3D>() },
-				{ Implement.Ripper, new List<Point3D>() }
+				{ Implement.Tractor, new List<Point3D>() },
+				{ Implement.Implement1, new List<Point3D>() },
+				{ Implement.Implement2, new List<Point3D>() },
+				{ Implement.Implement3, new List<Point3D>() },
+				{ Implement.PassCounter, new List<Point3D>() }
 			};
 
 		readonly Dictionary<Implement, Point> _lastPointInPreviousBucket =
 			new Dictionary<Implement, Point>
 			{
-				{ Implement.Top, new Point() },
-				{ Implement.Bottom, new Point() },
-				{ Implement.Trailing, new Point() },
-				{ Implement.Main, new Point() },
-				{ Implement.Ripper, new Point() }
+				{ Implement.Tractor, new Point() },
+				{ Implement.Implement1, new Point() },
+				{ Implement.Implement2, new Point() },
+				{ Implement.Implement3, new Point() },
+				{ Implement.PassCounter, new Point() }
 			};
 
 		readonly DictionaryQueue<Point<int>, double?> _trailingPoints = new DictionaryQueue<Point<int>, double?>(18);

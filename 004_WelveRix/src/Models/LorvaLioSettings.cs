@@ -13,6 +13,7 @@ using CommonLib.Comms;
 using CommonLib.HelperCode;
 using static CommonLib.HelperCode.FileHelpers;
 using CommonLib.HelperCode.IO;
+using MapLib;
 
 using WelveRix.Helpers;
 

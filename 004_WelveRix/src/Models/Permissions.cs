@@ -856,6 +856,7 @@ namespace WelveRix.Models
                 case SolroraSoftwareNames.SOIL:
                 default:
                     throw new InvalidOperationException($"Unknown product code: {GlobalProperties.ApplicationName}");
+                case SolroraSoftwareNames.WelveRix:
                 case SolroraSoftwareNames.WELVERIX2:
                     RippingEnabled = Permission.Enabled;
                     EarlyAccessEnabled = Permission.Enabled;

@@ -63,8 +63,8 @@ namespace WelveRix.Models
         }
 
         /// <summary>
-        /// Fills the small holes surfacing leaves inside a surface: each pass gives every empty cell that has data on at
-        /// least five of its eight neighbours the mean of those neighbours, so the outer edge stays where it is.
+        /// Fills the pinholes surfacing leaves inside a surface: each pass gives every empty cell whose eight neighbours all
+        /// hold data the mean of those neighbours (on a plane, exactly the plane). The outer edge and larger gaps stay as they are.
         /// </summary>
         public static void Cromulenting(this RasterStoreFast raster, int passes)
         {
@@ -85,7 +85,7 @@ namespace WelveRix.Models
                         }
 
                         var neighbours = GridHelpers.GetAllNeighbors(c, r, source, nullValue, columns, rows).ToList();
-                        if (neighbours.Count >= 5)
+                        if (neighbours.Count == 8)
                         {
                             grid[c, r] = neighbours.Average(p => source[p.X, p.Y]);
                         }

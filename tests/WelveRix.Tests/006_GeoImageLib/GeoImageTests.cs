@@ -10,6 +10,7 @@ using GeoImageLib.Vec2Image.DataSources;
 using ImportExportLib;
 using SharpKml.Dom;
 using SharpKml.Engine;
+using Point = System.Windows.Point;
 using Xunit;
 
 namespace WelveRix.Tests.GeoImageLib

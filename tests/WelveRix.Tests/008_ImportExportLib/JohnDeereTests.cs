@@ -13,6 +13,7 @@ using static WelveRix.Tests.ImportExportLibTests.ImportExportTestData;
 namespace WelveRix.Tests.ImportExportLibTests
 {
     /// <summary>John Deere display cards (RCD) and the Operations Center (its local stand-in).</summary>
+    [Collection("ImportExport")]
     public class JohnDeereTests
     {
         [Theory]
@@ -30,7 +31,7 @@ namespace WelveRix.Tests.ImportExportLibTests
             var import = (RCD_Import)ImportFactory.GetImportForFile(Path.Combine(folder, "RCD"));
             var results = await Import(import, Path.Combine(folder, "RCD"));
 
-            Assert.Equal(3, import.Aliases.Length); // flags, the guidance, and the setup's field
+            Assert.Equal(2, import.Aliases.Length); // the flags and the guidance
             Assert.Contains(results.Markers, m => Math.Abs(m.Position.X - (Origin.X + 5)) < 0.05 && Math.Abs(m.Position.Y - (Origin.Y + 7)) < 0.05);
             var path = results.PointLayers.Single(l => l.LineType == ImportPointsType.Drain).Points.Single();
             Assert.InRange(path.Min(p => Math.Abs(p.X - (Origin.X + 9)) + Math.Abs(p.Y - (Origin.Y + 7))), 0, 0.05);

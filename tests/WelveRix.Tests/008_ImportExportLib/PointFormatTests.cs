@@ -10,6 +10,7 @@ using static WelveRix.Tests.ImportExportLibTests.ImportExportTestData;
 namespace WelveRix.Tests.ImportExportLibTests
 {
     /// <summary>Markers, lines and survey points exported by the program's exports and read back by its imports.</summary>
+    [Collection("ImportExport")]
     public class PointFormatTests
     {
         [Theory]

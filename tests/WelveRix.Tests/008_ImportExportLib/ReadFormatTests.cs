@@ -12,6 +12,7 @@ using static WelveRix.Tests.ImportExportLibTests.ImportExportTestData;
 namespace WelveRix.Tests.ImportExportLibTests
 {
     /// <summary>Small files of other programs, read by the import the factory picks.</summary>
+    [Collection("ImportExport")]
     public class ReadFormatTests
     {
         /// <summary>Each file holds the plane z = 100 + 0.1 x + 0.2 y around the origin; the value at (2, 2) is read back.</summary>

@@ -17,6 +17,9 @@ namespace CommonLib.Comms.GPSModels
         {
         }
 
+        /// <summary> The sensor messages kept since the last aggregation. </summary>
+        public List<ISerialMessage> SensorData => _sensorMessages;
+
         public void AddSensorData(SensorReading reading)
         {
             lock (_sensorMessages)

@@ -9,11 +9,8 @@
  */
 using CommonLib.Comms.GPSModels;
 using CommonLib.HelperCode;
-using CommonLib.Helpers;
-using CommonLib.Windows;
 using WelveRix.Helpers;
 using WelveRix.Models;
-using WelveRix.ViewModels.Parent;
 using NGettext.Wpf;
 using Shapes2DHelper;
 using System;

@@ -7,6 +7,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
@@ -79,6 +80,13 @@ namespace WelveRix.Views.Windows
 
         /// <summary>The raster stores being worked on (the current entry of the surface history).</summary>
         public ObservableDictionaryCloneable<SurfaceLayerTypesV2, RasterStoreFast> Rasters => ProjectVariables?.SurfaceRasterStoresHistory?.Current;
+
+        /// <summary>The bottom width a drain gets when it has none: the implement's width, else the surface pixel size.</summary>
+        public static double SetDefaultDrainBottomWidth(AppModel appModel)
+        {
+            var width = appModel.ApplicationSettings.Implement?.Implement1Width ?? 0;
+            return width > 0 ? width : appModel.ApplicationSettings.SurfacePixelSize;
+        }
 
         #endregion
 

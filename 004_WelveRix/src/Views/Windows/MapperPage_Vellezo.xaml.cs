@@ -20,52 +20,30 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using CommonLib.HelperCode;
-using CommonLib.Interfaces;
 using CommonWindows.HelperCode;
-using WelveRix.AnnotationWindows;
 using Xceed.Wpf.Toolkit;
 using System.Windows.Media.Imaging;
 using HelixToolkit.Wpf;
-using ControlTrackMap3D.Events;
-using MapLib.Annotations;
 using OxyPlot.Wpf;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using MapLib;
 using Microsoft.Win32;
 using OxyPlot;
-using OxyPlot.Charting;
-using WelveRix.Helpers.DesignCalculats;
-using SkiaSharp.QrCode.Image;
 using TrackMap3D;
-using GeoImageLib.GeoImageFactories;
 using SurfaceLib.HelperCode;
-using TrackMap3D.DesignWindowNamespace;
 using CommonLib.Comms.GPSModels;
-using Line = MapLib.Line;
-using WelveRix.Views.Windows.Tape_Measure_Assistant;
 using Ookii.Dialogs.Wpf;
 using OxyPlot.Series;
 using Shapes2DHelper;
-using Shapes2DHelper.Annotations;
 using Matrix = System.Windows.Media.Matrix;
 using System.Windows.Documents;
 using WelveRix.Helpers;
 using GeoImageLib;
 using GeoImageLib.GeoImages;
-using CommonLib.LicenseManagement;
-using GeoImageLib.Interfaces;
-using MapLib.Extensions;
 using NGettext.Wpf;
-using SkiaSharp;
-using SkiaSharp.QrCode;
-using TrackMap3D.Interfaces;
-using WinSerialMouse.HelperCode;
 using Size = System.Windows.Size;
-using XYImages.GeoXY;
-using XYImages.GeoXY.GeoXYFactories;
 using Point = System.Windows.Point;
-using static CommonWindows.HelperCode.TextureLayerHelper;
 
 namespace WelveRix.Views.Windows
 {
@@ -85,7 +63,7 @@ namespace WelveRix.Views.Windows
             // Imagery loads only when the licence state is exactly LicensedForOrgMember and
             // auto-load is on. This is read here on the UI thread, before the work moves to a
             // background task.
-            var doSatelliteImagery = AppModel.Permissions.SatelliteImageryEnabled == LicenseState.LicensedForOrgMember &&
+            var doSatelliteImagery = AppModel.Permissions.SatelliteImageryEnabled == Permission.Enabled &&
                                      AppModel.ApplicationSettings.AutoloadSatelliteImagery;
             _= Task.Run(() =>
             {
@@ -311,7 +289,7 @@ namespace WelveRix.Views.Windows
         /// </summary>
         private async void RedrawWaterDepression()
         {
-            if (AppModel.Permissions.WaterDepressionEnabled != LicenseState.LicensedForOrgMember)
+            if (AppModel.Permissions.WaterDepressionEnabled != Permission.Enabled)
                 return;
 
             var existingOverlay = ProjectVariables.Temp.Images.FirstOrDefault(i => i.AnnotationType == AnnotationTypes.WaterDepression);

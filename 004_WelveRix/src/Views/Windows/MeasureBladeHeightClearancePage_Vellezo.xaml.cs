@@ -12,7 +12,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Xceed.Wpf.Toolkit;
 using CommonLib.HelperCode;
-using CommonLib.LicenseManagement;
 using WelveRix.Models;
 using MapLib;
 using NGettext.Wpf;

@@ -7,7 +7,6 @@
  * depend on them.
  */
 using CommonLib.HelperCode;
-using CommonLib.WpfViewUtils;
 using CommonWindows.HelperCode;
 using WelveRix.Helpers;
 using WelveRix.Models;

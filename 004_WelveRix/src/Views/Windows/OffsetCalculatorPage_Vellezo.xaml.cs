@@ -8,7 +8,6 @@
  * box and closes.
  */
 using CommonLib.HelperCode;
-using CommonLib.WpfViewUtils;
 using CommonWindows.HelperCode;
 using WelveRix.Models;
 using WelveRix.Singleton;

@@ -119,6 +119,8 @@ namespace WelveRix.Views.Windows
             AddSatelliteImagery(extent, _appModel.BusyIndicationStatus.CancellationToken);
         }
 
+        private void buttonJohnDeere_Click(object sender, RoutedEventArgs e) => Singleton.CommunicationsHub.ShowExportToJdWindow(MyJdTaskWindowTypes.ReadImage);
+
         private void buttonClearSatellite_Click(object sender, RoutedEventArgs e) => ClearSatelliteImagery();
 
         private void buttonRemove_Click(object sender, RoutedEventArgs e)

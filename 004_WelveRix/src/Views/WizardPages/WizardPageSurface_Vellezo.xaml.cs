@@ -1,4 +1,3 @@
-using WelveRix.Mapping.Layers.LorvaLio;
 using MapLib;
 using System.Windows;
 using System.Windows.Controls;

@@ -9,8 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using WelveRix.Helpers;
 using JdEicHelpers;
-using static JdEicHelpers.ShiftCodeUtils;
-using static JdEicHelpers.EicFileType;
 using NGettext.Wpf;
 
 namespace WelveRix.Views.Windows.ImportSubcontrols

@@ -9,8 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using CommonLib.HelperCode;
-using CommonLib.Interface;
-using ImportExportHelper;
 using ImportExportLib;
 using Newtonsoft.Json;
 

@@ -13,6 +13,7 @@ namespace WelveRix.Views.Windows.MapperBlades
     using CommonLib.Comms;
     using CommonLib.Comms.GPSModels;
     using CommonLib.HelperCode;
+    using CommonWindows.HelperCode;
     using WelveRix.Controls;
     using WelveRix.Singleton;
     using Controls;

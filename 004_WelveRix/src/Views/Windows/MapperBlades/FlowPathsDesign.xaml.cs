@@ -13,7 +13,6 @@ using WelveRix.Helpers;
 using WelveRix.Models;
 using WelveRix.Singleton;
 using MapLib;
-using MvvmLib.HelperCode;
 using NGettext.Wpf;
 using System;
 using System.Threading;

@@ -8,14 +8,12 @@
  */
 using CommonLib.HelperCode;
 using CommonWindows;
-using CommonWindows.AnimatedGifLoader;
 using CommonWindows.HelperCode;
 using WelveRix.Controls;
 using WelveRix.Helpers;
 using WelveRix.Models;
 using WelveRix.Singleton;
 using MapLib;
-using MvvmLib.HelperCode;
 using NGettext.Wpf;
 using System.Linq;
 using System.Windows;

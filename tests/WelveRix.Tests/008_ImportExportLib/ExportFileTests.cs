@@ -1,0 +1,42 @@
+using System.IO;
+using System.Linq;
+using ImportExportLib;
+using MapLib;
+using Xunit;
+using static WelveRix.Tests.ImportExportLibTests.ImportExportTestData;
+
+namespace WelveRix.Tests.ImportExportLibTests
+{
+    /// <summary>Exports whose files the program doesn't read back: each writes its file with the data in it.</summary>
+    [Collection("ImportExport")]
+    public class ExportFileTests
+    {
+        [Theory]
+        [InlineData("STL", ".stl")]
+        [InlineData("DXF 3D faces", ".dxf")]
+        [InlineData("CSV grid", ".csv")]
+        [InlineData("TelviTro survey", ".ags")]
+        [InlineData("Logga", ".TerraLoggaProject")]
+        [InlineData("KMZ", ".kmz")]
+        [InlineData("TCI", ".tci")]
+        public void ExportWritesItsFile(string format, string extension)
+        {
+            var path = TempFile("export" + extension);
+            var surface = new[] { Plane() };
+            var survey = Survey();
+            var nothing = new LineworkPath[0];
+            bool exported = format switch
+            {
+                "STL" => Export<STL_Export>().Export(path, surface, utmZone: Zone, utmNS: NS),
+                "DXF 3D faces" => Export<DXF_3DFaces_Export>().Export(path, surface, utmZone: Zone, utmNS: NS),
+                "CSV grid" => Export<CSV_Grid_Export>().Export(path, surface, utmZone: Zone, utmNS: NS),
+                "TelviTro survey" => Export<TelviTroSurveyExport>().Export(path, surveyPoints: survey, utmZone: Zone, utmNS: NS),
+                "Logga" => Export<LoggaProject_Export>().Export(path, surveyPoints: survey, utmZone: Zone, utmNS: NS),
+                "KMZ" => Export<KMZ_Export>().Export(path, markers: new[] { new PointLabel("MB", At(5, 7, 100)) }, lineworks: new[] { new LineworkPath(survey, "Line") }, utmZone: Zone, utmNS: NS),
+                _ => Export<TCI_Export>().Export(path, new[] { Plane(), Plane(SurfaceLayerTypesV2.Design, 0.5) }, new PointLabel[0], nothing, nothing, utmZone: Zone, utmNS: NS),
+            };
+            Assert.True(exported, format);
+            Assert.True(new FileInfo(path).Length > 100, format);
+        }
+    }
+}
