@@ -41,7 +41,7 @@ namespace WelveRix.Tests.ImportExportLibTests
 
             var import = ImportFactory.GetImportForFile(path);
             if (import is IImportWithReprojection reprojection)
-                reprojection.Projection.CoordinateSystemType = format == "DXF" ? ImportExportLib.GenericCoordinateSystemTypes.UTM : ImportExportLib.GenericCoordinateSystemTypes.LatLon;
+                reprojection.Projection.CoordinateSystemType = format == "DXF" ? global::ImportExportLib.GenericCoordinateSystemTypes.UTM : global::ImportExportLib.GenericCoordinateSystemTypes.LatLon;
             var results = await Import(import, path);
 
             var positions = results.Markers.OrEmptyIfNull().Select(m => m.Position)
