@@ -8,6 +8,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using AgGateway.ADAPT.ApplicationDataModel.ADM;
 using CommonLib.HelperCode;
 using CommonWindows.HelperCode;

@@ -4,6 +4,7 @@ using WelveRix.ViewModels;
 using MvvmLib;
 using System.Windows;
 using System.Windows.Controls;
+using Mapper.HelperCode;
 
 namespace WelveRix.Views
 {

@@ -400,7 +400,7 @@ namespace WelveRix.Views.Windows
                 var newSeries = new AreaSeries
                 {
                     Color = OxyColors.Transparent,
-                    LineStyle = LineStyle.Hidden,
+                    LineStyle = LineStyle.None,
                     Fill = OxyColor.FromArgb(255, (byte)cct.ColorTableRed[(int)Math.Round(i * colorChange1UnitMultiplier, 0) + 1], (byte)cct.ColorTableGreen[(int)Math.Round(i * colorChange1UnitMultiplier, 0) + 1], (byte)cct.ColorTableBlue[(int)Math.Round(i * colorChange1UnitMultiplier, 0) + 1])
 
                 };
@@ -664,7 +664,7 @@ namespace WelveRix.Views.Windows
         {
             // The elevation boxes limit the calculator to the data's lowest and highest
             // elevations, converted to display units.
-            CommunicationsHub.ShowCalculator(sender as TextBox, 0.1, xMin: CommonLib.HelperCode.Units.Meters2ChosenLengthUnits(originalElevationPoints.Min(p => p.Z)), xMax: CommonLib.HelperCode.Units.Meters2ChosenLengthUnits(originalElevationPoints.Max(p => p.Z)));
+            CommunicationsHub.ShowCalculator(sender as TextBox, 0.1, min: CommonLib.HelperCode.Units.Meters2ChosenLengthUnits(originalElevationPoints.Min(p => p.Z)), max: CommonLib.HelperCode.Units.Meters2ChosenLengthUnits(originalElevationPoints.Max(p => p.Z)));
         }
 
         /// <summary>

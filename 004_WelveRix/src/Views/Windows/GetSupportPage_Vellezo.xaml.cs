@@ -130,7 +130,7 @@ namespace WelveRix.Views.Windows
             {
                 // The object returned by Start is disposed when the block exits, including when
                 // the download throws.
-                using (BusyIndicationStatus.Start(_("Downloading support package (~4MB)"), isCancellable: true))
+                using (BusyIndicationStatus.Start(_("Downloading support package (~4MB)"), allowCancel: true))
                 {
                     // Status checks stop during download and installation. They restart at once
                     // afterwards unless the window has been closed in the meantime.

@@ -35,7 +35,7 @@ namespace WelveRix.Views.Windows
             if (LastApi != null)
             {
                 Api = LastApi;
-                Data.Organizations = new System.Collections.ObjectModel.ObservableCollection<JdOrganizationItem>(Api.GetOrgs());
+                Data.User = new ImportExportLib.JDAdaptHelpers.APIModels.DB.User { JDData = Api.GetUser() };
             }
         }
 
@@ -59,7 +59,7 @@ namespace WelveRix.Views.Windows
                 var code = System.Web.HttpUtility.ParseQueryString(redirect.Query)["code"];
                 await api.callback(code);
                 Api = api;
-                Data.Organizations = new System.Collections.ObjectModel.ObservableCollection<JdOrganizationItem>(api.GetOrgs());
+                Data.User = new ImportExportLib.JDAdaptHelpers.APIModels.DB.User { JDData = api.GetUser() };
             }
             catch (Exception ex)
             {

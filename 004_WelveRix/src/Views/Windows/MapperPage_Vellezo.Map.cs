@@ -20,6 +20,7 @@ using CommonLib.HelperCode;
 using GeoImageLib.GeoImages;
 using MapLib;
 using OxyPlot;
+using Shapes2DHelper;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using TrackMap3D;
@@ -737,6 +738,43 @@ namespace WelveRix.Views.Windows
         private void buttonBoundaryList_Click(object sender, RoutedEventArgs e) => boundaryDeletePage.Show(AppModel);
 
         private void buttonMarkerList_Click(object sender, RoutedEventArgs e) => pointLabelDeletePage.Show(AppModel);
+
+        /// <summary>Grows (or, with a negative distance, shrinks) the selected boundaries, or all of them when none is selected.</summary>
+        private void buttonScaleBoundaries_Click(object sender, RoutedEventArgs e)
+        {
+            var boundaries = ProjectVariables.CurrentBoundaries;
+            if (boundaries?.Any() != true)
+                return;
+            renamePage.Show(_("Distance to grow the boundaries by (negative shrinks them)"), "5", MessageBoxButton.OKCancel,
+                text => renamePage.Error = double.TryParse(text, out var number) ? null : _("Please enter a number."),
+                (result, text) =>
+                {
+                    if (result != MessageBoxResult.OK || !double.TryParse(text, out var distance))
+                        return;
+                    var chosen = boundaries.Where(b => b.IsSelected).ToList();
+                    foreach (var boundary in (chosen.Any() ? chosen : boundaries.ToList()))
+                    {
+                        var scaled = new EditBoundary { BoundaryOriginal = boundary, ScaleDistance = distance }.ScaleBoundary();
+                        if (scaled != null)
+                            boundaries[boundaries.IndexOf(boundary)] = scaled;
+                    }
+                    ProjectVariables.ActivityLog.Add(new LogActivity { Title = _("Scaled boundaries"), Settings = text });
+                    RedrawBoundaryLabels(_lastBoundaryLabelsRedrawnWith);
+                });
+        }
+
+        /// <summary>Shows the surface in use in a 3D window.</summary>
+        private void button3d_Click(object sender, RoutedEventArgs e)
+        {
+            var raster = Rasters?.GetValueIfExist(CurrentTextureLayer);
+            if (raster == null)
+                return;
+            var viewer = new ThreeD.ThreeDViewer();
+            var window = new Window { Title = _("3D view"), Content = viewer, Width = 900, Height = 700, Owner = Window.GetWindow(this) };
+            window.Show();
+            viewer.AddToScene(new ThreeD.Grid3d(raster.Grid, new Point(raster.Envelope.X, raster.Envelope.Y), raster.Envelope.Size, raster.NullValue, raster.Raster2Bitmap()));
+            viewer.ResetCamera();
+        }
 
         private void buttonGpsDetails_Click(object sender, RoutedEventArgs e) => gpsDetailsPage.Show();
 

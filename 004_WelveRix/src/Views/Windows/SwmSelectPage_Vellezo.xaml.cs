@@ -13,6 +13,7 @@ using WelveRix;
 using WelveRix.Controls;
 using WelveRix.Models;
 using CommonLib;
+using MapLib;
 using CommonLib.HelperCode;
 using NGettext.Wpf;
 using Xceed.Wpf.Toolkit;

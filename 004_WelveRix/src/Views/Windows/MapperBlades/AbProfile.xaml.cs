@@ -28,6 +28,7 @@ using System.Threading;
 using CommonLib.HelperCode;
 using CommonLib;
 using NGettext.Wpf;
+using Mapper.HelperCode;
 
 namespace WelveRix.Views.Windows.MapperBlades
 {
@@ -172,12 +173,13 @@ namespace WelveRix.Views.Windows.MapperBlades
 			// from the previous model when there is one, so they survive replotting.
 			var model = new PlotModel
 			{
-				LegendPosition = baseValue?.LegendPosition ?? LegendPosition.BottomLeft,
 				Background = baseValue?.Background ?? OxyColor.FromArgb(bkgrndColor.A, bkgrndColor.R, bkgrndColor.G, bkgrndColor.B),
 				PlotAreaBorderColor = baseValue?.PlotAreaBorderColor ?? OxyColor.FromArgb(textColor.A, textColor.R, textColor.G, textColor.B),
 				TextColor = baseValue?.TextColor ?? OxyColor.FromArgb(textColor.A, textColor.R, textColor.G, textColor.B),
 				Padding = new OxyThickness(0, 8, 8, 0)
 			};
+			var previousLegend = baseValue?.Legends.Count > 0 ? baseValue.Legends[0] as OxyPlot.Legends.Legend : null;
+			model.Legends.Add(new OxyPlot.Legends.Legend { LegendPosition = previousLegend?.LegendPosition ?? OxyPlot.Legends.LegendPosition.BottomLeft });
 			// Both axes show the current length unit, matching the values
 			// GetUserDistancesAndUserValues converts with Meters2ChosenLengthUnits.
 			model.Axes.Add(new LinearAxis

@@ -14,6 +14,7 @@ namespace WelveRix.Views.Windows.MapperBlades
     using CommonLib.Comms.GPSModels;
     using CommonLib.HelperCode;
     using CommonWindows.HelperCode;
+    using Mapper.HelperCode;
     using WelveRix.Controls;
     using WelveRix.Singleton;
     using Controls;

@@ -186,7 +186,7 @@ namespace WelveRix.Views.Windows.MapperBlades
 					elevationGridModel = new ElevationGridModel();
 					// A model read from cache only fills the controls here and is not stored in
 					// the project.
-					elevationGridModel.PopulateFromCache();
+					CacheUtil.PopulateFromCache(elevationGridModel);
 				}
 
 				// Marking the saved size as warned before setting CellSize stops coercion from
@@ -216,7 +216,7 @@ namespace WelveRix.Views.Windows.MapperBlades
 			// snapshot and caches the settings.
 			AppModel.ProjectVariables.Temp.ElevationGridModelPrevious = null;
 			AppModel.ProjectVariables.ElevationGridModel = elevationGridModel;
-			AppModel.ProjectVariables.ElevationGridModel.SaveCachableValues();
+			CacheUtil.SaveCachableValues(AppModel.ProjectVariables.ElevationGridModel);
 		}
 
 		private ElevationGridModel? showPreviewElevationGrid()

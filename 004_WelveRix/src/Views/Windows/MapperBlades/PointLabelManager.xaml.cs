@@ -119,7 +119,7 @@ namespace WelveRix.Views.Windows.MapperBlades
             // Bounds come from the envelope of the first raster in the current surface history, or
             // the temporary bounding box if there is none. A cursor too far outside them shows its
             // UTM coordinates to three decimals and leaves the marker unmoved.
-            if ((this.AppModel.ProjectVariables.SurfaceRasterStoresHistory?.Current?.FirstOrDefault().Value?.Envelope ?? AppModel.ProjectVariables.Temp.BoundingBox).IsFarAway(this.CurrentMarkerLocation))
+            if (PointLabelHelpers.IsFarAway(this.AppModel.ProjectVariables.SurfaceRasterStoresHistory?.Current?.FirstOrDefault().Value?.Envelope ?? AppModel.ProjectVariables.Temp.BoundingBox, this.CurrentMarkerLocation))
                 MessageBoxHelper.Show($"{NGettext.Wpf.Translation._("Cannot add a marker this far away!")}{Environment.NewLine}{NGettext.Wpf.Translation._("UTM:")} {this.CurrentMarkerLocation.X:N3}, {this.CurrentMarkerLocation.Y:N3}", NGettext.Wpf.Translation._("Error"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
             else if (MessageBoxHelper.Show(NGettext.Wpf.Translation._("Do you want to move {0} to the cursor's location?", pl.Label), NGettext.Wpf.Translation._("Move marker"), MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {

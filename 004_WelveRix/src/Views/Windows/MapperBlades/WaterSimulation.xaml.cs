@@ -149,7 +149,7 @@ namespace WelveRix.Views.Windows.MapperBlades
                 CacheUtil.SaveCachableValues(WaterSim);
                 // The simulation gets a clone built on a grid cut down by LimitGridSize, with a
                 // limit of 100000 in fast mode and 200000 otherwise.
-                store = store.Clone(store.Grid.LimitGridSize(FastSim ? 100000 : 200000, store.NullValue));
+                store = store.Clone(ThreeD.Grid3dMulti.LimitGridSize(store.Grid, FastSim ? 100000 : 200000, store.NullValue));
                 WaterSim.Initialize(.01, store);
 
                 FlowPlotModel = setupFlowPlotModel();
