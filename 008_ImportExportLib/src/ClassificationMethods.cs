@@ -8,6 +8,7 @@ namespace ImportExportLib
         StdDev = 1,
         EqualInterval = 2,
         SetBreaks = 3,
+        Manual = SetBreaks,
         EqualArea = 4,
         Custom = 255,
     }

@@ -425,6 +425,36 @@ ProgressChangedEventHandler progressChanged = null, CancellationToken token = ne
             return zoneInfos;
         }
 
+        /// <summary>
+        /// The class breaks of a method: standard deviations about the mean, equal intervals, or equal areas.
+        /// The user's own breaks start from equal intervals. Breaks are rounded to <paramref name="decimals"/>
+        /// places unless it is negative.
+        /// </summary>
+        public static List<double> FindClassBreaks(RasterStoreFast raster, ClassificationMethods method, double intervalForStdDev,
+            int numClassesForEqualInterval, int numClassesForEqualArea, int decimals)
+        {
+            var stats = raster.ZStatistics;
+            var breaks = new List<double>();
+            switch (method)
+            {
+                case ClassificationMethods.StdDev:
+                    var step = intervalForStdDev * stats.StandardDeviation;
+                    for (var b = stats.Mean - step / 2; step > 0 && b > stats.Minimum; b -= step)
+                        breaks.Insert(0, b);
+                    for (var b = stats.Mean + step / 2; step > 0 && b < stats.Maximum; b += step)
+                        breaks.Add(b);
+                    break;
+                case ClassificationMethods.EqualArea:
+                    breaks = FindClassBreaksEqualArea(raster, numClassesForEqualArea);
+                    break;
+                default:
+                    for (int i = 1; i < numClassesForEqualInterval; i++)
+                        breaks.Add(stats.Minimum + i * (stats.Maximum - stats.Minimum) / numClassesForEqualInterval);
+                    break;
+            }
+            return decimals < 0 ? breaks : breaks.Select(b => Math.Round(b, decimals)).ToList();
+        }
+
         public static List<double> FindClassBreaksEqualArea(RasterStoreFast raster, int numClassesForEqualArea)
         {
             var classBreaks = new List<double>();

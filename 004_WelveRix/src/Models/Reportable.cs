@@ -21,7 +21,6 @@ using System.Collections.ObjectModel;
 using MapLib;
 using FileMode = System.IO.FileMode;
 using AgGateway.ADAPT.Representation.UnitSystem;
-using SkiaSharp;
 using CommonWindows.Extensions;
 using System.Windows.Media.Imaging;
 using IContainer = QuestPDF.Infrastructure.IContainer;

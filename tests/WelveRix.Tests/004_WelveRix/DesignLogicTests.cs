@@ -28,7 +28,7 @@ namespace WelveRix.Tests.WelveRix
         {
             // E01 as AppModel.createPlaneOfBestFitAsync does it: fit the plane, then shift it to the field's cut/fill ratio.
             var ground = Raster(30, 20, 2, (x, y) => 100 + 0.02 * x - 0.01 * y + ((x * 7 + y * 3) % 5 - 2) * 0.05);
-            var plane = TopoLib.FitPlaneToGrid.GetPlaneOfBestFit(ground.Grid, out var coefficients, ground.NullValue);
+            var plane = global::TopoLib.FitPlaneToGrid.GetPlaneOfBestFit(ground.Grid, out var coefficients, ground.NullValue);
 
             var (ratio, _) = CutFill.ApplyCutFillRatioAndImportVolume(ground.Grid, plane, ground.NullValue, ground.Envelope, 1.5, 0);
 

@@ -15,6 +15,7 @@ namespace CommonWindows.HelperCode
         // these methods are just for convenience. Although setValue and onPropertyChanged are extension methods, these are shorter, more convenient, and call the relevant base versions
         protected bool setValue<TProp>(ref TProp currentValue, TProp newValue, [CallerMemberName] string propName = null, params string[] dependents) { return this.setValue(ref currentValue, newValue, PropertyChanging, PropertyChanged, propName, dependents); }
         protected bool setValue<TProp>(Func<bool> equal, ref TProp currentValue, TProp newValue, [CallerMemberName] string propName = null, params string[] dependents) { return this.setValue(equal, ref currentValue, newValue, PropertyChanging, PropertyChanged, propName, dependents); }
+        protected bool setValue<TProp>(ref TProp currentValue, TProp newValue, Action onChanged, [CallerMemberName] string propName = null) { var changed = setValue(ref currentValue, newValue, propName); if (changed) onChanged?.Invoke(); return changed; }
 
         [field: NonSerialized, IgnoreDataMember, JsonIgnore, XmlIgnore]
         public event PropertyChangedEventHandler PropertyChanged;
