@@ -36,7 +36,8 @@ namespace CommonLib.HelperCode
 
         private static void getDescription(Enum value, List<string> output, Enum v)
         {
-            var field = value.GetType().GetField(v.ToString());
+            // the first declared name of the value, so that a value with aliases keeps its own name
+            var field = value.GetType().GetFields(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(f => Equals(f.GetValue(null), v));
 
             if (field != null)
             {
@@ -50,7 +51,7 @@ namespace CommonLib.HelperCode
             }
 
             //fall back on using the friendly name of the enumeration item.
-            output.Add(toFriendlyName(v.ToString()));
+            output.Add(toFriendlyName(field?.Name ?? v.ToString()));
         }
 
         private static string toFriendlyName(string value)

@@ -17,7 +17,7 @@ namespace System.Collections.ObjectModel
 
         public TValue this[TKey key]
         {
-            get => Dictionary[key];
+            get => Dictionary.TryGetValue(key, out var value) ? value : default;
             set
             {
                 bool existed = Dictionary.TryGetValue(key, out var old);

@@ -213,7 +213,7 @@ namespace WelveRix.Models
 								if (projVar.Temp.HasChangedSinceLastTempSave)
 								{
 									ProjectVariables.Temp.IsAutoSaving = true;
-									projVar.Save(ProjectVariables.Temp.ProjectFilenameAutoSave, true);
+									projVar.Save(projVar.Temp.ProjectFilenameAutoSave, true);
 								}
 							}
 						}

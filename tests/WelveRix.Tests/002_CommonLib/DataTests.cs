@@ -78,6 +78,14 @@ namespace WelveRix.Tests.CommonLibTests
 
             Assert.Equal(new[] { UndoRedoHistoryEventArg.CurrentPropertyChanged }, events.Distinct());
             Assert.Throws<InvalidOperationException>(() => history.Current.EndTransaction());
+            Assert.Equal(0, history.Current["a"]); // a missing layer reads as empty, as callers test for null
+        }
+
+        [Fact]
+        public void AnEnumValueWithAliasesIsDescribedByItsOwnName()
+        {
+            Assert.Equal("Enabled", Permission.Enabled.Description());
+            Assert.Equal("Hidden", Permission.Hidden.Description());
         }
 
         [Fact]

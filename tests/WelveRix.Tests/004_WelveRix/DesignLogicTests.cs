@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using System.Windows.Media;
 using CommonLib.HelperCode;
 using MapLib;
+using SurfaceLib.HelperCode;
 using WelveRix.Helpers;
 using WelveRix.Models;
+using WelveRix.Views.Windows.MapperBlades;
 using Xunit;
 using static WelveRix.Tests.MapLib.MapLibTestData;
 
@@ -40,6 +43,24 @@ namespace WelveRix.Tests.WelveRix
                 for (var y = 0; y < 20; y++)
                     fillMinusCut += (plane[x, y] - ground.Grid[x, y]) * 4;
             Assert.InRange(fillMinusCut, -200.5, -199.5);
+        }
+
+        [Fact]
+        public void DirectionalFitKeepsItsSlopeLimitAndIsBalanced()
+        {
+            // E02 as AppModel.createDirectionalPlaneOfBestFit does it: fit along the direction, then balance to the cut/fill ratio.
+            var ground = Raster(30, 20, 2, (x, y) => 100 + 0.03 * 2 * x + ((x * 5 + y * 3) % 4 - 1.5) * 0.02);
+            var fit = new ElevationGridToDirectionalPlaneOfBestFit(GridHelpers.CloneGrid(ground.Grid), ground.Envelope, ground.NullValue, ground.CellWidth);
+
+            fit.CreateDirectionalPlaneOfBestFitUsingRegression(90, DirectionalBestFitMethods.FindBest, DirectionalBestFitMethods.ManualSlope, 0, 0,
+                true, 0, 1, false, 0, 0, false, false, 0, 0);
+            var design = fit.DirectionalPlaneOfBestFitGrid;
+            var (ratio, _) = CutFill.ApplyCutFillRatioAndImportVolume(ground.Grid, design, ground.NullValue, ground.Envelope, 1, 0);
+
+            Assert.Equal(1, fit.PrimaryPercentSlope, 9);
+            Assert.InRange(ratio, 0.99, 1.01);
+            Assert.Equal(0.02, design[11, 4] - design[10, 4], 9);
+            Assert.Equal(design[10, 4], design[10, 15], 9);
         }
 
         [Fact]
@@ -319,6 +340,37 @@ namespace WelveRix.Tests.WelveRix
                 Assert.Equal(expected, double.Parse(cells[4], System.Globalization.CultureInfo.InvariantCulture), 2);
                 Assert.InRange(double.Parse(cells[0], System.Globalization.CultureInfo.InvariantCulture), -90, 0);
             }
+        }
+
+        [Fact]
+        public void FlowPathsPointDownTheSlope()
+        {
+            // E18: the arrows FlowPathsDesign asks FlowPathsModel for, on a surface falling 2 % to the north-east.
+            var surface = Raster(40, 30, 1, (x, y) => 100 - 0.02 * Math.Sqrt(0.5) * (x - y));
+
+            var points = FlowPathsModel.GetFlowpathsPointsAndHeading(surface, 5, 0, 300);
+
+            Assert.True(points.Count > 20);
+            Assert.All(points, p =>
+            {
+                Assert.Equal(45, p.Heading, 2);
+                Assert.Equal(2, Math.Abs(p.SlopePercent), 3);
+                Assert.Equal(0, Math.IEEERemainder(p.X - (surface.Envelope.X + 20), 5), 6);
+            });
+        }
+
+        [Fact]
+        public void CircleGuideIsExportedAsAClosedCircle()
+        {
+            // E22: applied circle guides go to the exports as linework.
+            var guide = new CircleGuide { Center = new Point(500100, 6000100), Radius = 50 };
+
+            var line = Assert.Single(guide.ExportAsLinework());
+
+            Assert.Equal(Colors.Black, line.LineColor);
+            Assert.Equal(181, line.Path.Count);
+            Assert.Equal((line.Path.First().X, line.Path.First().Y), (line.Path.Last().X, line.Path.Last().Y));
+            Assert.All(line.Path, p => Assert.Equal(50, Math.Sqrt((p.X - 500100) * (p.X - 500100) + (p.Y - 6000100) * (p.Y - 6000100)), 6));
         }
     }
 }
