@@ -105,7 +105,13 @@ namespace WelveRix
 
         private void subscribeToCommunicationsHub()
         {
-            CommunicationsHub.ProjectLoadWindowShowRequested += (s, sideLoad) => new ProjectLoadWindow(sideLoad) { Owner = this }.ShowDialog();
+            CommunicationsHub.ProjectLoadWindowShowRequested += (s, sideLoad) =>
+            {
+                if (AppModel.Instance.Permissions.CanLoadProject != Permission.Enabled)
+                    MessageBoxHelper.ShowNonblocking(_("Sorry, you can't open projects."));
+                else
+                    new ProjectLoadWindow(sideLoad) { Owner = this }.ShowDialog();
+            };
             CommunicationsHub.ShowSettingsEvent += (s, tabTag, colorScaleChanged, callbacks) =>
                 new SettingsPage_Vellezo(tabTag, colorScaleChanged, callbacks) { Owner = this }.ShowDialog();
             CommunicationsHub.ShowCalculatorEvent += (s, increment, min, max, value, callback) =>

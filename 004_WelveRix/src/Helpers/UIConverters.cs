@@ -156,4 +156,10 @@ namespace WelveRix.Helpers
 
         public static ActiveRegionsConverter Instance { get; } = new ActiveRegionsConverter();
     }
+
+    /// <summary>An enum's values for a list, each value once (Enum.GetValues repeats a value for each of its aliases).</summary>
+    public static class EnumValues
+    {
+        public static object[] GetValues(Type enumType) => Enum.GetValues(enumType).Cast<object>().Distinct().ToArray();
+    }
 }

@@ -231,8 +231,8 @@ namespace MapLib
         Grading = Implementation,
         PerformCut = Implementation,
         SaveAsTaskDocumentationPdf = Implementation,
-        VerificationMachineControl,
-        StartAsBuilt,
+        VerificationMachineControl = Implementation,
+        StartAsBuilt = Implementation,
         Review,
         ImproveOutput
     }

@@ -260,6 +260,9 @@ namespace WelveRix.Views.Windows
 
         private void buttonCreatePointsAB_Click(object sender, RoutedEventArgs args)
         {
+            // a binding can't write a typed part back into a Point, so the typed points are read here
+            PointA = new Point(double.TryParse(txtPointAX.Text, out var ax) ? ax : 0, double.TryParse(txtPointAY.Text, out var ay) ? ay : 0);
+            PointB = new Point(double.TryParse(txtPointBX.Text, out var bx) ? bx : 0, double.TryParse(txtPointBY.Text, out var by) ? by : 0);
             makeGuideLines(false);
         }
 

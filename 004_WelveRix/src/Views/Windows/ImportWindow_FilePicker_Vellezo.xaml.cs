@@ -152,6 +152,11 @@ namespace WelveRix.Views.Windows
                 textMessage.Text = _("Choose a format and a file first.");
                 return;
             }
+            if (!(import is TCI_Import) && _appModel.Permissions.CanImport3rdPartyData != Permission.Enabled)
+            {
+                textMessage.Text = _("Sorry, you can't import data from other systems.");
+                return;
+            }
             var project = _appModel.ProjectVariables;
             import.UtmManager = project.UtmZone > 0 ? new UTMManager(project.UtmZone, project.UtmNS) : new UTMManager();
             try

@@ -59,6 +59,7 @@ namespace WelveRix.Views.Windows
             waterSimulation.SetCurrentTextureLayer = layer => selectLayer(layer);
             surfaceDrainsBlade.SelectedDrainChanged += drain => DrainToPlot = drain;
             offsetBlade.ShowOffsetCalculator = ShowOffsetCalculator;
+            windowGuideLines.Closed += (s, e) => ProjectVariables.Temp.CurrentWizardStep = _stepBeforeGuideLines;
 
             subscribeToCommunicationsHub();
             AppModel.PropertyChanged += (s, e) =>
@@ -719,9 +720,15 @@ namespace WelveRix.Views.Windows
                 GuideLineWindow.PointMin = new Point(extent.Left, extent.Top);
                 GuideLineWindow.PointMax = new Point(extent.Right, extent.Bottom);
             }
+            // the guide lines are a step of their own while their page is open; the map goes back to its step after
+            _stepBeforeGuideLines = ProjectVariables.Temp.CurrentWizardStep;
             ProjectVariables.Temp.CurrentWizardStep = LorvaLioWizardSteps.GuidanceLines;
             GuideLineWindow.Show(AppModel);
+            if (windowGuideLines.Visibility != Visibility.Visible)
+                ProjectVariables.Temp.CurrentWizardStep = _stepBeforeGuideLines;
         }
+
+        private LorvaLioWizardSteps _stepBeforeGuideLines;
 
         private void buttonCreateSurface_Click(object sender, RoutedEventArgs e) => createSurfacePage.Show(AppModel);
 

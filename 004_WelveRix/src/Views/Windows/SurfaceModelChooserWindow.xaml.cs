@@ -108,6 +108,11 @@ namespace WelveRix.Views.Windows
 
         private void buttonSatellite_Click(object sender, RoutedEventArgs e)
         {
+            if (_appModel.Permissions.SatelliteImageryEnabled != Permission.Enabled)
+            {
+                MessageBoxHelper.ShowNonblocking(_("Sorry, satellite imagery isn't part of your licence."));
+                return;
+            }
             var raster = _appModel.ProjectVariables.SurfaceRasterStoresHistory?.Current?.FirstOrDefault().Value;
             var extent = raster?.Envelope ?? _appModel.ProjectVariables.Temp.BoundingBox;
             if (extent.IsEmpty)
