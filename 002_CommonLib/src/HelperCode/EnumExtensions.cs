@@ -24,7 +24,7 @@ namespace CommonLib.HelperCode
             }
             else
             {
-                foreach (var v in Enum.GetValues(value.GetType()).Cast<Enum>())
+                foreach (var v in Enum.GetValues(value.GetType()).Cast<Enum>().Distinct())
                     if (value.HasFlag(v))
                     {
                         getDescription(value, output, v);

@@ -86,6 +86,8 @@ namespace WelveRix.Tests.CommonLibTests
         {
             Assert.Equal("Enabled", Permission.Enabled.Description());
             Assert.Equal("Hidden", Permission.Hidden.Description());
+            var flags = (global::OptimisationHelpers.ConstraintType.MaxCut | global::OptimisationHelpers.ConstraintType.HeightLB).Description().Split(", ");
+            Assert.Equal(flags.Distinct(), flags); // a flag with aliases is named once
         }
 
         [Fact]
