@@ -36,7 +36,8 @@ namespace DisableSerialMouse {
             //Create a new instance using the same instance file (the currently running app)
             ProcessStartInfo processInfo = new ProcessStartInfo(Assembly.GetEntryAssembly().Location) {
                 Verb = "runas",
-                FileName = "DisableSerialMouse.exe"
+                FileName = "DisableSerialMouse.exe",
+                UseShellExecute = true
             };
 
             try {

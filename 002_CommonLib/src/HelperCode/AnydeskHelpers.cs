@@ -57,6 +57,7 @@ namespace CommonLib.HelperCode {
 			var process = new Process();
 			process.StartInfo.FileName = downloadFile;
 			process.StartInfo.Verb = "runas";
+			process.StartInfo.UseShellExecute = true;
 			process.StartInfo.Arguments = "--remove-first --install \"" + _anydeskPath + "\" --silent --start-with-win";
 			process.Start();
 			await Task.Run(() => process.WaitForExit());

@@ -34,7 +34,7 @@ namespace CommonLib.HelperCode
 				string msg = Translation._("Your .NET version needs updating. Do you want to download it now?");
 				if (MessageBoxResult.Yes == MessageBoxHelper.Show(msg, Translation._("Alert"), MessageBoxButton.YesNo))
 				{
-					System.Diagnostics.Process.Start("https://go.microsoft.com/fwlink/?linkid=2088631");
+					System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://go.microsoft.com/fwlink/?linkid=2088631") { UseShellExecute = true });
 				}
 			}
 		}

@@ -312,7 +312,7 @@ namespace ImportExportLib.JDApiHelper
 
                                 if (result == MessageBoxResult.Yes)
                                 {
-                                    System.Diagnostics.Process.Start($"https://files.deere.com");
+                                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo($"https://files.deere.com") { UseShellExecute = true });
                                 }
                             }
                         }
@@ -378,7 +378,7 @@ namespace ImportExportLib.JDApiHelper
 
                                 if (result == MessageBoxResult.Yes)
                                 {
-                                    System.Diagnostics.Process.Start($"https://field-analyzer.deere.com/#/field-analyzer");
+                                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo($"https://field-analyzer.deere.com/#/field-analyzer") { UseShellExecute = true });
                                 }
                             }
                             else
@@ -502,7 +502,7 @@ namespace ImportExportLib.JDApiHelper
                 Translation._("Please restart SOLRORA after installing it.") + Environment.NewLine +
                 Translation._("Download now?"), Translation._("Web browser error"), MessageBoxButton.YesNo, MessageBoxImage.None)) == MessageBoxResult.Yes)
             {
-                System.Diagnostics.Process.Start($"https://go.microsoft.com/fwlink/p/?LinkId=2124703");
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo($"https://go.microsoft.com/fwlink/p/?LinkId=2124703") { UseShellExecute = true });
             }
         }
 

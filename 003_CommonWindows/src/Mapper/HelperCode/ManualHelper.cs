@@ -71,7 +71,7 @@ public static class ManualHelper
                 {
                     // Process.Start with a document path opens it in the program the shell
                     // associates with its type.
-                    System.Diagnostics.Process.Start(@file);
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(@file) { UseShellExecute = true });
                 }
                 catch (Exception ex)
                 {
@@ -153,7 +153,7 @@ public static class ManualHelper
                             {
                                 try
                                 {
-                                    System.Diagnostics.Process.Start(filename);
+                                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(filename) { UseShellExecute = true });
                                 }
                                 catch (Exception ex)
                                 {
@@ -223,7 +223,7 @@ public static class ManualHelper
         {
             // The URL is handed to the shell's default handler, normally the browser, which can
             // download the file itself.
-            System.Diagnostics.Process.Start(url);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
         }
         catch (Exception ex)
         {

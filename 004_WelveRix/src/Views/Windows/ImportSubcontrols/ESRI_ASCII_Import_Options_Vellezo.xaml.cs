@@ -111,7 +111,7 @@ namespace WelveRix.Views.Windows.ImportSubcontrols
         private void utmMap_Click(object sender, RoutedEventArgs e)
         {
             // Opens the link target with the system's default handler.
-            Process.Start(((Hyperlink)sender).NavigateUri.ToString());
+            Process.Start(new ProcessStartInfo(((Hyperlink)sender).NavigateUri.ToString()) { UseShellExecute = true });
         }
     }
 }
