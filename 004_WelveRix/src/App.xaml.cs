@@ -22,6 +22,7 @@ namespace WelveRix
             Telemetry.SetCodeBuildTime(Buildtime.CompilationTimestampUtc);
             base.OnStartup(e);
 
+            SetUpTranslation();
             var appModel = AppModel.Instance;
             var settings = appModel.ApplicationSettings;
             settings.SelectCulture(settings.Language);
@@ -40,6 +41,9 @@ namespace WelveRix
                     applyTheme(appModel.DisplayTheme);
             };
         }
+
+        /// <summary>Texts follow the chosen language from the catalogues in Locale beside the program.</summary>
+        internal static void SetUpTranslation() => NGettext.Wpf.Translation.Localizer = new NGettext.Wpf.Localizer(new NGettext.Wpf.CultureTracker(), "WelveRix");
 
         /// <summary>Day is dark text on white, night light text on dark grey, high contrast yellow on black.</summary>
         private void applyTheme(DisplayThemes theme)

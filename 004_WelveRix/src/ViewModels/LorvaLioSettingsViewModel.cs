@@ -10,6 +10,7 @@ using WelveRix.Helpers;
 using static CommonLib.Telemetry;
 using CommonLib.HelperCode;
 using WelveRix.Models;
+using ImportExportLib.TCISaveFormat;
 
 namespace WelveRix.ViewModels
 {
@@ -38,6 +39,30 @@ namespace WelveRix.ViewModels
         public double XOffset { get => _xOffset; set => setValue(ref _xOffset, value); }
         public double ZOffset { get => _zOffset; set => setValue(ref _zOffset, value); }
         public double NudgeIncrement { get => _nudgeIncrement; set => setValue(ref _nudgeIncrement, value); }
+
+        /// <summary>
+        /// The offsets as the project keeps them: its X and Y offsets and its zero offset, whose negative is the
+        /// height offset (the project hands them on to the GPS as it does in SyncGPSConfig).
+        /// </summary>
+        public void ReadCalibration(LorvaLioProjectVariablesV2_JustWhatsSerialised project)
+        {
+            XOffset = project.XOffset;
+            YOffset = project.YOffset;
+            ZOffset = project.IsZeroSet ? -project.GPSZeroOffset : 0;
+        }
+
+        /// <summary>
+        /// Apply: the offsets go where the project keeps them, so they are saved and opened with it; an unset zero
+        /// stays unset while the height offset is 0.
+        /// </summary>
+        public void ApplyCalibration(LorvaLioProjectVariablesV2_JustWhatsSerialised project)
+        {
+            project.XOffset = XOffset;
+            project.YOffset = YOffset;
+            if (project.IsZeroSet || ZOffset != 0)
+                project.GPSZeroOffset = -ZOffset;
+            CommonLib.Comms.GPSManager.Config.ZOffset = ZOffset;
+        }
 
 
         #endregion Calibration Wizard

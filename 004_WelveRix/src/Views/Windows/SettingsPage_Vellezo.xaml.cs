@@ -33,12 +33,10 @@ namespace WelveRix.Views.Windows
             _settingsClosedCallbacks = settingsClosedCallbacks ?? Array.Empty<EventHandler>();
             Calibration = new LorvaLioSettingsViewModel
             {
-                XOffset = GPSManager.Config.XOffset,
-                YOffset = GPSManager.Config.YOffset,
-                ZOffset = GPSManager.Config.ZOffset,
                 NudgeIncrement = Settings.NudgeIncrement,
                 ZeroCutFillRangeZeroRange = Settings.ZeroCutFillRange
             };
+            Calibration.ReadCalibration(AppModel.Instance.ProjectVariables);
             InitializeComponent();
 
             _loadingLanguage = true;
@@ -66,9 +64,7 @@ namespace WelveRix.Views.Windows
 
         private void buttonApplyCalibration_Click(object sender, RoutedEventArgs e)
         {
-            GPSManager.Config.XOffset = Calibration.XOffset;
-            GPSManager.Config.YOffset = Calibration.YOffset;
-            GPSManager.Config.ZOffset = Calibration.ZOffset;
+            Calibration.ApplyCalibration(AppModel.Instance.ProjectVariables);
             Settings.NudgeIncrement = Calibration.NudgeIncrement;
             Settings.ZeroCutFillRange = Calibration.ZeroCutFillRangeZeroRange;
         }
