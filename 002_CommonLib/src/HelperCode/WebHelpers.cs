@@ -56,11 +56,29 @@ namespace CommonLib.HelperCode
             Telemetry.Warn("Bad connection", ("message", message), ("internetReachable", internetReachable));
         }
 
+        public const string WebSiteRootVariable = "WELVERIX_WEB_SITE";
+
+        private static string webSiteRoot;
+
+        /// <summary>
+        /// A stand-in of the company's web site (e.g. http://127.0.0.1:50123): set here, else the environment
+        /// variable WELVERIX_WEB_SITE, else none.
+        /// </summary>
+        public static string WebSiteRoot
+        {
+            get { return webSiteRoot ?? Environment.GetEnvironmentVariable(WebSiteRootVariable); }
+            set { webSiteRoot = value; }
+        }
+
         /// <summary>
         /// The live address, or the debug one while a debugger is attached (unless liveInDebug asks for live).
+        /// With WebSiteRoot set (and liveInDebug not asked), the debug address on that site instead.
         /// </summary>
         public static string UseLiveOrDebug(string solroraLive, string debug, bool liveInDebug = false)
         {
+            var site = WebSiteRoot;
+            if (!string.IsNullOrEmpty(site) && !liveInDebug)
+                return site.TrimEnd('/') + debug.Substring(new Uri(debug).GetLeftPart(UriPartial.Authority).Length);
             return Debugger.IsAttached && !liveInDebug ? debug : solroraLive;
         }
     }

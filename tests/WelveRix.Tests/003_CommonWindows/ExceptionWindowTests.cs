@@ -5,6 +5,7 @@ using Xunit;
 
 namespace WelveRix.Tests.CommonWindows
 {
+    [Collection("WebSite")]
     public class ExceptionWindowTests
     {
         [Fact]

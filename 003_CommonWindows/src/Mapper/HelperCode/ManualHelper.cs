@@ -89,6 +89,8 @@ public static class ManualHelper
 
     public static async Task downloadManual(string url, string filename, string fileType, string downloadWebSite, BusyStatus busy)
     {
+        // The same file on the web site's stand-in when one is set.
+        url = WebHelpers.UseLiveOrDebug(url, url);
         ServicePointManager.Expect100Continue = true;
         // These ServicePointManager settings are process-wide, and on .NET Framework they also
         // govern HttpClient. They stay in effect after this method returns.
