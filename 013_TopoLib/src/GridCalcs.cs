@@ -91,14 +91,10 @@ namespace TopoLib
 
             coefficients = new double[] { coefficients[0] / cellSize * -1, coefficients[1] / cellSize, coefficients[2] };
 
+            // a compass bearing (clockwise from north) down the slope, as the map arrows and the KML take it
             double yawAngleinDegrees = PlaneCalcs.CalculateDirectionOfMaxSlopeFromPlaneCoefficients(coefficients);
 
-            double adjustedYawAngleinDegrees = 90 - yawAngleinDegrees;
-            if (adjustedYawAngleinDegrees > 360)
-                adjustedYawAngleinDegrees -= 360;
-            else if (adjustedYawAngleinDegrees < -360)
-                adjustedYawAngleinDegrees += 360;
-            return new SlopeAndHeading(slope: PlaneCalcs.CalculatePercentSlopeAlongBearing(coefficients, yawAngleinDegrees), slopeAngle: adjustedYawAngleinDegrees);
+            return new SlopeAndHeading(slope: PlaneCalcs.CalculatePercentSlopeAlongBearing(coefficients, yawAngleinDegrees), slopeAngle: yawAngleinDegrees);
         }
 
         public static double[] PlaneCoefficientsAtPoint(double[,] grid, Rect envelope, double nullValue, Point point, int kernelWidth = 5)

@@ -342,18 +342,24 @@ namespace WelveRix.Tests.WelveRix
             }
         }
 
-        [Fact]
-        public void FlowPathsPointDownTheSlope()
+        [Theory]
+        [InlineData(30)]
+        [InlineData(120)]
+        [InlineData(200)]
+        [InlineData(291.8)]
+        public void FlowPathsPointDownTheSlope(double fall)
         {
-            // E18: the arrows FlowPathsDesign asks FlowPathsModel for, on a surface falling 2 % to the north-east.
-            var surface = Raster(40, 30, 1, (x, y) => 100 - 0.02 * Math.Sqrt(0.5) * (x - y));
+            // E18: the arrows FlowPathsDesign asks FlowPathsModel for, on a plane falling 2 % towards the compass bearing `fall`
+            // (rows run south, columns east).
+            var (east, north) = (Math.Sin(fall * Math.PI / 180), Math.Cos(fall * Math.PI / 180));
+            var surface = Raster(40, 30, 1, (x, y) => 100 - 0.02 * (east * x - north * y));
 
             var points = FlowPathsModel.GetFlowpathsPointsAndHeading(surface, 5, 0, 300);
 
             Assert.True(points.Count > 20);
             Assert.All(points, p =>
             {
-                Assert.Equal(45, p.Heading, 2);
+                Assert.Equal(fall, p.Heading, 2);
                 Assert.Equal(2, Math.Abs(p.SlopePercent), 3);
                 Assert.Equal(0, Math.IEEERemainder(p.X - (surface.Envelope.X + 20), 5), 6);
             });
