@@ -1,5 +1,6 @@
 using CommonLib.HelperCode;
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -55,6 +56,21 @@ namespace MapLib
             foreach (var terrace in this.TerraceSets)
             {
                 terrace.RefreshPrevailingSlopeAndIsUphill(this.SelectedSurfaceRasterStore);
+            }
+        }
+
+        /// <summary>Traces every terrace of every set on the selected surface, set by set; each stops where it meets one traced before it.</summary>
+        public void TraceTerraces()
+        {
+            if (SelectedSurfaceRasterStore == null) { return; }
+
+            var traced = new List<IList<Point>>();
+            foreach (var set in this.TerraceSets)
+            {
+                foreach (var terrace in set.Terraces)
+                {
+                    TerraceTracer.Trace(set, terrace, SelectedSurfaceRasterStore, StopLines, traced);
+                }
             }
         }
 

@@ -318,7 +318,7 @@ namespace MapLib
 
         public IEnumerable<LineworkPath> ExportAsLinework()
         {
-            foreach (var terrace in this.Terraces)
+            foreach (var terrace in this.Terraces.Where(t => t.HasLeftResults || t.HasRightResults))
             {
                 yield return new LineworkPath(terrace.GetPath(this.IsUphill), null);
             }

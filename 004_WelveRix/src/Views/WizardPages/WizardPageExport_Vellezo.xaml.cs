@@ -71,6 +71,8 @@ namespace WelveRix.Views.WizardPages
                 yield return linework(_("Circle guides"), project.CircleGuides.SelectMany(c => c.ExportAsLinework()));
             if (project.ContourCollection?.Contours?.Any() == true)
                 yield return linework(_("Levees"), project.ContourCollection.Contours.SelectMany(c => c.ExportAsLinework()));
+            if (project.TerraceCollection?.TerraceSets?.Any(s => s.Terraces.Any(t => t.HasLeftResults || t.HasRightResults)) == true)
+                yield return linework(_("Terraces"), project.TerraceCollection.TerraceSets.SelectMany(s => s.ExportAsLinework()));
             if (project.ElevationGridModel != null)
                 yield return new ExportLayer { Name = _("Elevation grid"), Data = project.ElevationGridModel };
             if (project.FlowPathsModel != null)

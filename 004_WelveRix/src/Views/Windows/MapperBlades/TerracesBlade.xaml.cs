@@ -1,9 +1,10 @@
 /*
  * The terrace blade: the user lays a start line on the map, makes a terrace set from it on the
  * design surface, sets the set's spacing and slope and adds terraces. Every change marks the
- * terraces as modified (the map asks whether to keep them when it closes) and redraws them.
+ * terraces as modified (the map asks whether to keep them when it closes), retraces and redraws them.
  */
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -28,8 +29,31 @@ namespace WelveRix.Views.Windows.MapperBlades
 
         private static LorvaLioProjectVariablesV2 project => AppModel.Instance.ProjectVariables;
 
+        private static RasterStoreFast surface => project.CurrentRaster(SurfaceLayerTypesV2.Design) ?? project.CurrentRaster(SurfaceLayerTypesV2.Smoothed) ?? project.CurrentRaster(SurfaceLayerTypesV2.Elevation);
+
+        /// <summary>The set's settings that its terraces are traced with: a change retraces them.</summary>
+        private static readonly string[] tracedWith = { nameof(TerraceSet.SlopePercent), nameof(TerraceSet.SampleDistance), nameof(TerraceSet.HorizontalStartingSteps),
+            nameof(TerraceSet.InitialTerraceDirection), nameof(TerraceSet.ReverseRightGrade) };
+
+        private TerraceSet _watchedSet;
+
+        private void listSets_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (_watchedSet != null) { _watchedSet.PropertyChanged -= set_PropertyChanged; }
+            _watchedSet = listSets.SelectedItem as TerraceSet;
+            if (_watchedSet != null) { _watchedSet.PropertyChanged += set_PropertyChanged; }
+        }
+
+        private void set_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (tracedWith.Contains(e.PropertyName)) { changed(); }
+        }
+
+        /// <summary>Retraces the terraces on the surface, marks them modified and redraws them.</summary>
         private void changed()
         {
+            project.Temp.TerraceCollection.SelectedSurfaceRasterStore = surface;
+            project.Temp.TerraceCollection.TraceTerraces();
             project.Temp.TerracesModified = true;
             CommunicationsHub.FireOnTerracesChangedEvent(this);
         }
@@ -45,11 +69,9 @@ namespace WelveRix.Views.Windows.MapperBlades
             }
             var temp = project.Temp;
             temp.TerraceCollection ??= new TerraceCollection();
-            var surface = project.CurrentRaster(SurfaceLayerTypesV2.Design) ?? project.CurrentRaster(SurfaceLayerTypesV2.Smoothed);
             var set = new TerraceSet(_("Terrace set") + " " + (temp.TerraceCollection.TerraceSets.Count + 1), new ObservableCollection<Point>(StartLine));
             set.RefreshPrevailingSlopeAndIsUphill(surface);
             temp.TerraceCollection.TerraceSets.Add(set);
-            temp.TerraceCollection.SelectedSurfaceRasterStore = surface;
             listSets.SelectedItem = set;
             StartLine.Clear();
             changed();
