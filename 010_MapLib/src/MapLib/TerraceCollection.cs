@@ -59,11 +59,12 @@ namespace MapLib
             }
         }
 
-        /// <summary>Traces every terrace of every set on the selected surface, set by set; each stops where it meets one traced before it.</summary>
+        /// <summary>
+        /// Traces every terrace of every set on the selected surface, set by set; each stops where it meets one traced before it.
+        /// Without a surface each gets an empty path.
+        /// </summary>
         public void TraceTerraces()
         {
-            if (SelectedSurfaceRasterStore == null) { return; }
-
             var traced = new List<IList<Point>>();
             foreach (var set in this.TerraceSets)
             {

@@ -12,21 +12,21 @@ namespace MapLib
     /// and stops at the surface's edge, on ground too flat, on a loop, at a stop line, where it meets a
     /// terrace traced before it or where it crosses back over the A-B line.
     /// </summary>
-    public static class TerraceTracer
+    internal static class TerraceTracer
     {
         private const double MaxTurnDegrees = 80;
         private const double TurnStepDegrees = 2;
         private const int MaxSteps = 10000;
 
         /// <summary>Traces <paramref name="terrace"/> of <paramref name="set"/> into its PathLeft and PathRight; adds the traced halves to <paramref name="traced"/>.</summary>
-        public static void Trace(TerraceSet set, Terrace terrace, RasterStoreFast surface, IEnumerable<IList<Point>> stopLines, List<IList<Point>> traced)
+        internal static void Trace(TerraceSet set, Terrace terrace, RasterStoreFast surface, IEnumerable<IList<Point>> stopLines, List<IList<Point>> traced)
         {
             var leftReason = ContourStopReason.None;
             var rightReason = ContourStopReason.None;
             var left = new List<XYZPoint>();
             var right = new List<XYZPoint>();
             var along = default(Vector);
-            var start = set.SampleDistance > 0 && set.StartLine?.Count >= 2 ? startOnLine(set, surface, terrace.StartDistance, out along, out leftReason) : null;
+            var start = surface != null && set.SampleDistance > 0 && set.StartLine?.Count >= 2 ? startOnLine(set, surface, terrace.StartDistance, out along, out leftReason) : null;
             if (start == null)
             {
                 rightReason = leftReason;
