@@ -141,7 +141,7 @@ namespace ImportExportLib
             }
 
             var potentialFolders = new List<string>();
-            if (path.EndsWith(@"\JD-Data", StringComparison.OrdinalIgnoreCase))
+            if (isJdDataFolder(path))
             {
                 potentialFolders.Add(Directory.GetParent(path).FullName);
             }
@@ -153,7 +153,7 @@ namespace ImportExportLib
                     RunWith.RetryOn<UnauthorizedAccessException>(() => { dirs = Directory.GetDirectories(path, "JD-Data", SearchOption.AllDirectories); });
                     foreach (var d in dirs)
                     {
-                        if (d.EndsWith(@"\JD-Data", StringComparison.OrdinalIgnoreCase))
+                        if (isJdDataFolder(d))
                         {
                             potentialFolders.Add(Directory.GetParent(d).FullName);
                         }
@@ -170,7 +170,7 @@ namespace ImportExportLib
             if (potentialFolders.Count == 0)
             {
                 var message = _("There does not appear to be any valid ADAPT data.");
-                if (!path.EndsWith(@"\JD-Data", StringComparison.OrdinalIgnoreCase))
+                if (!isJdDataFolder(path))
                 {
                     message += Environment.NewLine + _("The folder name must be JD-Data. Please select the correct folder again.");
                 }
@@ -178,6 +178,11 @@ namespace ImportExportLib
             }
 
             return potentialFolders;
+        }
+
+        private static bool isJdDataFolder(string path)
+        {
+            return string.Equals(Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)), "JD-Data", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -165,7 +165,7 @@ namespace ImportExportLib
 
             return new ImportResults
             {
-                ErrorMessage = string.Join("\n", errorMessages.Distinct()),
+                ErrorMessage = errorMessages.Any() ? string.Join("\n", errorMessages.Distinct()) : null,
                 Markers = allMarkers,
                 PointLayers = allPointLayers,
                 Rasters = allRasters

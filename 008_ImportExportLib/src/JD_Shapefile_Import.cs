@@ -191,7 +191,7 @@ namespace ImportExportLib
                 }
                 
                 var elevationFts = metadatas.Where(m => m.Name == "Elevation");
-                var useFeet = elevationFts.All(m => m.Unit == "ft");
+                var useFeet = elevationFts.Any() && elevationFts.All(m => m.Unit == "ft");
                 Telemetry.Verbose("JD-Shapefile import seen elevation units",("Units", string.Join(",",elevationFts.Select(e=>e.Unit).Distinct().OrderBy(o=>o))));
               
                 var finalVals = ImportHelpers.Flatten(shapefilesInLL);

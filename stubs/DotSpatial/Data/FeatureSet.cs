@@ -163,13 +163,14 @@ namespace DotSpatial.Data
             Projection = targetProjection;
         }
 
-        /// <summary>Writes the features as a shapefile (.shp, .shx, .dbf and, with a projection, .prj).</summary>
+        /// <summary>Writes the features as a shapefile (.shp, .shx, .dbf and, with a projection, .prj), making its folder when missing.</summary>
         public void SaveAs(string fileName, bool overwrite)
         {
             if (!overwrite && File.Exists(Path.ChangeExtension(fileName, ".shp")))
             {
                 throw new IOException("The file '" + fileName + "' exists already.");
             }
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(fileName)));
 
             ShapeType shapeType;
             switch (FeatureType)

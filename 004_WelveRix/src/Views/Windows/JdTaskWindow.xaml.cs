@@ -1,7 +1,7 @@
 /*
  * The John Deere Operations Center window: signs in, picks the organisation (or a partner's) and
  * the field, lists the field's operations, uploaded layers and map images, and then does the task
- * it was opened for: downloads map images as overlays, deletes uploaded layers, or hands the
+ * it was opened for: downloads uploaded layers' images as overlays, deletes uploaded layers, or hands the
  * session and choice back (LastApi, LastData, LastOperations) to the import or export that asked.
  */
 using System;
@@ -102,13 +102,7 @@ namespace WelveRix.Views.Windows
             {
                 case MyJdTaskWindowTypes.ReadImage:
                 case MyJdTaskWindowTypes.ImportOverlay:
-                    var project = AppModel.Instance.ProjectVariables;
-                    foreach (var link in listImages.SelectedItems.OfType<JdLink>())
-                    {
-                        var image = JohnDeereGeoImage.Create(link.Uri, Api.Resources);
-                        if (image != null)
-                            project.Temp.Images.Add(new OverlayImage { Path = link.Uri, AnnotationType = AnnotationTypes.None, Image = image });
-                    }
+                    AddOverlays(Api, listLayerImages.SelectedItems.OfType<LayerImageItem>(), AppModel.Instance.ProjectVariables.Temp.Images);
                     SurfaceModelChooserWindow.refreshImageList();
                     break;
                 case MyJdTaskWindowTypes.LayerDeleter:
@@ -121,6 +115,17 @@ namespace WelveRix.Views.Windows
             LastData = Data;
             LastOperations = listOperations.SelectedItems.OfType<JdFieldOperation>().ToList();
             DialogResult = true;
+        }
+
+        /// <summary>Downloads the image of each chosen uploaded layer and adds it, with its extent, to the map's overlays.</summary>
+        internal static void AddOverlays(JdApiCalls api, IEnumerable<LayerImageItem> layers, ICollection<OverlayImage> overlays)
+        {
+            foreach (var link in layers.Select(l => l.Links?.FirstOrDefault(k => k.Rel == "image")).Where(k => k != null))
+            {
+                var image = JohnDeereGeoImage.Create(link.Uri, api.Resources);
+                if (image != null)
+                    overlays.Add(new OverlayImage { Path = link.Uri, AnnotationType = AnnotationTypes.None, Image = image });
+            }
         }
     }
 }

@@ -14,6 +14,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using CommonLib.HelperCode;
 using ImportExportLib;
+using ImportExportLib.JDAdaptHelpers.jdCalls;
+using JDApiHelper = ImportExportLib.JDApiHelper.JDApiHelper;
 using MapLib;
 using Microsoft.Win32;
 using WelveRix.Models;
@@ -156,6 +158,9 @@ namespace WelveRix.Views.WizardPages
                     case UploadToJD_Curve_Export curveExport:
                         curveExport.SelectedOrg = JdTaskWindow.LastData.SelectedPartnerOrg;
                         break;
+                    case UploadToJD_Shapefile_Prescription_Export prescriptionExport:
+                        prescriptionExport.JdFieldInfo = JdTaskWindow.LastData.SelectedField?.JdFieldInfo;
+                        break;
                 }
             }
             else if (export is IExportFolder folderExport)
@@ -180,12 +185,15 @@ namespace WelveRix.Views.WizardPages
             }
 
             var busy = appModel.BusyIndicationStatus;
+            var toJd = export is UploadToJD_Layer_Export ? null : export as IExportJohnDeereOperationsCenter;
             using (busy.Start(_("Exporting"), true))
             {
                 try
                 {
-                    return await Task.Run(() => export.Export(path, rasters, markers, lineworks, guidance, survey, project.UtmZone, project.UtmNS,
-                        busy.ProgressChangedEventHandler, busy.CancellationToken));
+                    if (toJd == null)
+                        return await Task.Run(() => export.Export(path, rasters, markers, lineworks, guidance, survey, project.UtmZone, project.UtmNS,
+                            busy.ProgressChangedEventHandler, busy.CancellationToken));
+                    await Task.Run(() => toJd.ExportToTempFolder(rasters, markers, lineworks, guidance, survey, project.UtmZone, project.UtmNS));
                 }
                 catch (OperationCanceledException)
                 {
@@ -196,6 +204,29 @@ namespace WelveRix.Views.WizardPages
                     export.Error = ex.Message;
                     return false;
                 }
+            }
+            var name = Path.GetFileNameWithoutExtension(project.Temp.ProjectFilename ?? "");
+            UploadToJd(toJd, JdTaskWindow.LastData, busy, string.IsNullOrEmpty(name) ? _("Prescription") : name, rasters);
+            return true;
+        }
+
+        /// <summary>
+        /// Uploads what a John Deere export wrote to its temp folder: curves (a zip of the folder) and boundaries
+        /// (its zip) to the chosen organisation's files, a prescription as a layer of the chosen field.
+        /// </summary>
+        internal static void UploadToJd(IExportJohnDeereOperationsCenter export, MyJdTaskData data, BusyStatus busy, string name, IList<RasterStoreFast> rasters)
+        {
+            switch (export)
+            {
+                case UploadToJD_Curve_Export _:
+                    JDApiHelper.uploadFileToJD(export.JDApi, data, busy, MyJdTaskWindowTypes.UploadFile, "Curves_" + DateTime.Now.ToString("yyyy-MM-ddTHH-mm-ss") + ".zip");
+                    break;
+                case UploadToJD_Boundary_Export boundaryExport:
+                    JDApiHelper.uploadFileToJD(export.JDApi, data, busy, MyJdTaskWindowTypes.UploadJDShapefile, boundaryExport.Profile + ".zip");
+                    break;
+                case UploadToJD_Shapefile_Prescription_Export _:
+                    JDApiHelper.uploadLayerToJD(export.JDApi, data, busy, name, rasters, MyJdTaskWindowTypes.UploadLayer);
+                    break;
             }
         }
 
