@@ -238,7 +238,7 @@ namespace ImportExportLib
         {
             if (!arePluginsLoaded())
             {
-                var startupPath = new Uri(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase)).LocalPath;
+                var startupPath = Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath);
                 loadPlugins(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "ADAPT"));
             }
 

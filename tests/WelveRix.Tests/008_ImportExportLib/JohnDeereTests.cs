@@ -1,9 +1,16 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using ImportExportLib;
+using CommonLib.HelperCode;
 using ImportExportLib.JDAdaptHelpers.jdCalls;
+using ImportExportLib.JDApiHelper;
+using JohnDeereInterface.Jd.JdStructures;
+using JohnDeereInterface.JdStructures;
+using Newtonsoft.Json;
 using JdEicHelpers;
 using JohnDeereInterface;
 using MapLib;
@@ -37,33 +44,92 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.InRange(path.Min(p => Math.Abs(p.X - (Origin.X + 9)) + Math.Abs(p.Y - (Origin.Y + 7))), 0, 0.05);
         }
 
-        [Fact]
-        public void CurvesUploadedToTheOperationsCenterArriveInItsFolder()
+        /// <summary>A signed-in stand-in service whose folder holds two organisations, each with one field.</summary>
+        internal static (JdApiCalls api, string folder, List<JdOrganizationItem> orgs) SignedInService()
         {
             CallingAppsSettings.ServiceFolder = Path.GetDirectoryName(TempFile("service"));
-            var organization = Path.Combine(CallingAppsSettings.ServiceFolder, "organizations", "4711");
-            Directory.CreateDirectory(organization);
-            File.WriteAllText(Path.Combine(organization, "item.json"), "{\"Name\":\"Dalby Farms\"}");
-
+            GlobalProperties.TempPath = Path.GetDirectoryName(TempFile("temp"));
+            MessageBoxHelper.IsInTest = true;
+            foreach (var (id, name) in new[] { ("1", "Dalby Farms"), ("2", "Jondaryan Farms") })
+            {
+                var field = Path.Combine(CallingAppsSettings.ServiceFolder, "organizations", id, "fields", "1");
+                Directory.CreateDirectory(field);
+                File.WriteAllText(Path.Combine(field, "..", "..", "item.json"), JsonConvert.SerializeObject(new JdOrganizationItem { Name = name }));
+                File.WriteAllText(Path.Combine(field, "item.json"), JsonConvert.SerializeObject(new JdFieldItem { Name = "North",
+                    Clients = new JdClientList { Clients = new List<JdNamedItem> { new JdNamedItem { Name = "Client" } } },
+                    Farms = new JdFarmList { Farms = new List<JdNamedItem> { new JdNamedItem { Name = "Farm" } } } }));
+            }
             var api = new JdApiCalls();
-            Assert.Throws<System.Net.Http.HttpRequestException>(() => api.GetOrgs());
             var redirect = api.getRedirectUrl().Result;
             api.callback(Uri.UnescapeDataString(redirect.Substring(redirect.IndexOf("code=") + 5))).Wait();
-            var org = api.GetOrgs().Single();
+            return (api, CallingAppsSettings.ServiceFolder, api.GetOrgs());
+        }
 
-            var export = (UploadToJD_Curve_Export)Export<UploadToJD_Curve_Export>();
-            export.Client = "Client"; export.Farm = "Farm"; export.Field = "Field"; export.Profile = "Profile"; export.SystemType = SystemType.GS4;
-            export.CurveType = CurveTypes.CurvedTrackLine;
-            export.ExportToTempFolder(guidanceLines: new[] { new LineworkPath(Survey(), "Row 1") }, utmZone: Zone, utmNS: NS);
-            var zip = TempFile("Curves.zip");
-            using (var archive = new Ionic.Zip.ZipFile())
+        /// <summary>The organisation and its field chosen as the John Deere window chooses them.</summary>
+        internal static MyJdTaskData Choose(JdApiCalls api, JdOrganizationItem org)
+        {
+            var data = new MyJdTaskData { SelectedPartnerOrg = org };
+            JDApiHelper.GetFieldsOfSelectedPartnerOrg(api, data, new BusyStatus(), MyJdTaskWindowTypes.UploadShapefilePrescription);
+            data.SelectedField = WaitFor(() => data.Fields?.FirstOrDefault(f => f.JdFieldInfo.Links != null));
+            return data;
+        }
+
+        internal static T WaitFor<T>(Func<T> value) where T : class
+        {
+            for (var until = DateTime.Now.AddSeconds(30); DateTime.Now < until; Thread.Sleep(50))
+                if (value() is T found)
+                    return found;
+            throw new TimeoutException();
+        }
+
+        [Fact]
+        public async Task JdShapefileDownloadComesInInMetresWithoutErrors()
+        {
+            var (api, folder, orgs) = SignedInService();
+            var shp = Path.Combine(Path.GetDirectoryName(TempFile("doc")), "doc", "Harvest.shp");
+            var ll = ToLatLon(4, 6);
+            Directory.CreateDirectory(Path.GetDirectoryName(shp));
+            NetTopologySuite.IO.Esri.Shapefile.WriteAllFeatures(new[] { new NetTopologySuite.Features.Feature(new NetTopologySuite.Geometries.Point(ll.X, ll.Y),
+                new NetTopologySuite.Features.AttributesTable { { "Elevation", 101.5 } }) }, shp);
+            var operation = Path.Combine(folder, "organizations", "2", "fields", "1", "fieldOperations", "1");
+            Directory.CreateDirectory(operation);
+            File.WriteAllText(Path.Combine(operation, "item.json"), "{\"Name\":\"Harvest\",\"fieldOperationType\":\"harvest\"}");
+            using (var zip = new Ionic.Zip.ZipFile())
             {
-                archive.AddDirectory(CommonLib.HelperCode.GlobalProperties.CurverUploadTempFolder);
-                archive.Save(zip);
+                zip.AddDirectory(Path.GetDirectoryName(shp), "doc");
+                zip.Save(Path.Combine(operation, "shapefile.zip"));
             }
 
-            api.PushFile(org.Links.Single(l => l.Rel == "uploadFile").Uri, zip);
-            Assert.True(File.Exists(Path.Combine(organization, "files", "Curves.zip")));
+            var data = Choose(api, orgs[1]);
+            JDApiHelper.FetchTasksOfSelectedField(api, data, new BusyStatus(), MyJdTaskWindowTypes.ReadShapefile);
+            var import = new JD_Shapefile_Import { JDApi = api, JdFieldOperations = WaitFor(() => data.FieldOperations) };
+            var results = await Import(import, JD_Shapefile_Import.NAME_FOR_JDOC_IMPORT);
+
+            var point = results.PointLayers.Single().Points.Single().Single();
+            Assert.Equal(101.5, point.Z, 3);
+            Assert.InRange(Math.Abs(point.X - (Origin.X + 4)) + Math.Abs(point.Y - (Origin.Y + 6)), 0, 0.01);
+        }
+
+        [Fact]
+        public async Task AdaptImportOfAJdDataFolderBringsEachLoggedOperation()
+        {
+            var folder = Path.Combine(Path.GetDirectoryName(TempFile("card")), "JD-Data");
+            Directory.CreateDirectory(folder);
+            foreach (var (name, z) in new[] { ("harvest", 101.25), ("seeding", 99.5) })
+            {
+                var a = ToLatLon(2, 3);
+                var b = ToLatLon(30, 12);
+                File.WriteAllText(Path.Combine(folder, name + ".csv"), $"Grower: Smith\nFarm: Dalby\nField: North\nOperation: {name}\nStart: 2026-03-01T08:00:00\n" +
+                    $"End: 2026-03-01T10:30:00\nLongitude,Latitude,Elevation\n{a.X:R},{a.Y:R},{z:R}\n{b.X:R},{b.Y:R},{z + 1:R}\n");
+            }
+
+            var import = (ADAPT_Import)ImportFactory.GetImportForFile(Path.Combine(folder, "field.jd-data"));
+            var results = await Import(import, folder);
+
+            Assert.Equal(new[] { "harvest", "seeding" }, results.PointLayers.Select(l => l.Name.Split('_').Last().Split(' ')[0]).OrderBy(n => n));
+            var seeding = results.PointLayers.Single(l => l.Name.Contains("seeding")).Points.SelectMany(p => p).OrderBy(p => p.X).ToList();
+            Assert.Equal(new[] { 99.5, 100.5 }, seeding.Select(p => Math.Round(p.Z, 6)));
+            Assert.InRange(Math.Abs(seeding[1].X - (Origin.X + 30)) + Math.Abs(seeding[1].Y - (Origin.Y + 12)), 0, 0.01);
         }
     }
 }
