@@ -100,7 +100,7 @@ namespace JohnDeere.EIC.ModelsImpl.Factories
 
         public IFlagSessionLayer CreateFlagSessionLayer(Guid fieldId, IMBR mbr)
         {
-            return new FlagSessionLayerModel { FieldID = fieldId, MBR = mbr };
+            return new FlagSessionLayerModel { MBR = mbr };
         }
 
         public IFieldImportExportStream CreateFieldImportExportStream(IField field)
@@ -135,7 +135,7 @@ namespace JohnDeere.EIC.ModelsImpl.Factories
 
         public IABLineSpatialProjection CreateABLineSpatialProjection(VariableNumber carrierOffset, ProjectionType projectionType)
         {
-            return new ABLineSpatialProjectionModel { CarrierOffset = carrierOffset, ProjectionType = projectionType };
+            return new ABLineSpatialProjectionModel { ProjectionType = projectionType };
         }
 
         public ITramLineAttribute CreateTramLineAttribute(double tramOffset, double tramSpacing)

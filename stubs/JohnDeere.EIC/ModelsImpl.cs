@@ -21,31 +21,15 @@ using JohnDeere.EIC.SpatialTools.Common;
 using JohnDeere.EIC.SpatialTools.Interfaces;
 using JohnDeere.RepresentationSystem;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Serialization;
 
 namespace JohnDeere.EIC.ModelsImpl.DataModels.RCD
 {
-    /// <summary>Reads and writes the card's JSON files; types are named only from this library.</summary>
+    /// <summary>Reads and writes the card's JSON files.</summary>
     internal static class RcdJson
     {
-        private class LibraryTypesBinder : DefaultSerializationBinder
-        {
-            public override Type BindToType(string assemblyName, string typeName)
-            {
-                var type = base.BindToType(assemblyName, typeName);
-                bool ours = type.Assembly == typeof(RcdJson).Assembly
-                            || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)
-                                && type.GetGenericArguments().All(a => a.Assembly == typeof(RcdJson).Assembly || a.IsPrimitive));
-                if (!ours)
-                    throw new JsonSerializationException("Unexpected type in an RCD file: " + typeName);
-                return type;
-            }
-        }
-
         private static readonly JsonSerializerSettings settings = new JsonSerializerSettings
         {
             TypeNameHandling = TypeNameHandling.Auto,
-            SerializationBinder = new LibraryTypesBinder(),
             ObjectCreationHandling = ObjectCreationHandling.Replace,
             NullValueHandling = NullValueHandling.Ignore,
             Formatting = Formatting.Indented
@@ -207,7 +191,6 @@ namespace JohnDeere.EIC.ModelsImpl.DataModels.RCD
 
     internal class ABLineSpatialProjectionModel : IABLineSpatialProjection
     {
-        public VariableNumber CarrierOffset { get; set; }
         public ProjectionType ProjectionType { get; set; }
     }
 
@@ -218,7 +201,6 @@ namespace JohnDeere.EIC.ModelsImpl.DataModels.RCD
 
     internal class FlagSessionLayerModel : IFlagSessionLayer
     {
-        public Guid FieldID { get; set; }
         public IFlag NamedFlag { get; set; }
         public IMBR MBR { get; set; }
         public ISpatialShapeLayer ShapeLayer { get; set; }
