@@ -194,6 +194,8 @@ namespace WelveRix.Views.WizardPages
                         return await Task.Run(() => export.Export(path, rasters, markers, lineworks, guidance, survey, project.UtmZone, project.UtmNS,
                             busy.ProgressChangedEventHandler, busy.CancellationToken));
                     await Task.Run(() => toJd.ExportToTempFolder(rasters, markers, lineworks, guidance, survey, project.UtmZone, project.UtmNS));
+                    if (export.Error != null)
+                        return false;
                 }
                 catch (OperationCanceledException)
                 {

@@ -114,9 +114,13 @@ namespace WelveRix.Tests.WelveRix.Views
             JDApiHelper.FetchTasksOfSelectedField(api, data, new BusyStatus(), MyJdTaskWindowTypes.ReadImage);
             var chosen = WaitFor(() => data.LayerImageItems);
             Assert.Equal("Cut/fill", chosen.Single().Name);
-            if (!OperatingSystem.IsWindows())
-                return; // WPF decodes the image with a Windows library
             var overlays = new List<OverlayImage>();
+            if (!OperatingSystem.IsWindows())
+            {
+                // WPF decodes the downloaded image with a Windows library: here the download stops there
+                Assert.Throws<DllNotFoundException>(() => JdTaskWindow.AddOverlays(api, chosen, overlays));
+                return;
+            }
             JdTaskWindow.AddOverlays(api, chosen, overlays);
 
             var extent = overlays.Single().Image.Extent;
