@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Builds the whole solution and runs every test project. Installs first what the machine lacks:
-# Debian's lp_solve library, socat (a serial-port pair for the GPS receiver stand-in) and the WPF runtime for Linux (build/WpfRuntime).
+# Debian's lp_solve library, socat (a serial-port pair for the GPS receiver stand-in) and the WPF runtime for Linux (build/WpfRuntime),
+# again when the installed one is from an older rewrite (its marker file differs).
 # Its last line is "N passed, N failed"; it exits non-zero when the build or a test fails.
 set -uo pipefail
 cd "$(dirname "$0")/.."
@@ -12,7 +13,7 @@ if [ "$(uname)" = Linux ]; then
     fi
     version=$(dotnet --list-runtimes | awk '/^Microsoft.NETCore.App /{print $2}' | sort -V | tail -n 1)
     root=$(dirname "$(readlink -f "$(command -v dotnet)")")
-    if [ ! -d "$root/shared/Microsoft.WindowsDesktop.App/$version" ]; then
+    if [ "$(cat "$root/shared/Microsoft.WindowsDesktop.App/$version/welverix-rewrite" 2>/dev/null)" != 2 ]; then
         packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
         dotnet run --project build/WpfRuntime -p:WpfRuntimeVersion="$version" -- \
             "$packages/microsoft.windowsdesktop.app.runtime.win-x64/$version" "$root" "$version" \

@@ -1,16 +1,17 @@
 // Makes the Windows build of Microsoft.WindowsDesktop.App loadable on Linux, as ../../README.md says:
 // each assembly is rewritten as plain IL, PresentationCore's module initialiser (DirectWrite) is emptied,
-// WindowsBase does not ask Windows whether to trace,
+// WindowsBase does not ask Windows whether to trace and makes a Dispatcher without a message window,
 // and the framework is written to <dotnet root>/shared/Microsoft.WindowsDesktop.App/<version>/.
-// Usage: WpfRuntime <package folder> <dotnet root> <version>
+// Usage: WpfRuntime <package folder> <dotnet root> <version>; the marker file names the rewrite (build/test.sh reinstalls an older one).
 using System.Text.Json.Nodes;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 
 var (package, dotnetRoot, version) = (args[0], args[1], args[2]);
+const string Marker = "welverix-rewrite", Rewrite = "2";
 var source = Path.Combine(package, "runtimes", "win-x64", "lib", "net10.0");
 var target = Path.Combine(dotnetRoot, "shared", "Microsoft.WindowsDesktop.App", version);
-var staging = target + ".tmp";
+var staging = target + ".tmp-" + Environment.ProcessId;
 Directory.CreateDirectory(staging);
 
 var resolver = new DefaultAssemblyResolver();
@@ -43,6 +44,16 @@ foreach (var file in Directory.GetFiles(source, "*.dll"))
             traceCheck.Body.Variables.Clear();
             traceCheck.Body.Instructions.Add(Instruction.Create(OpCodes.Ldc_I4_0));
             traceCheck.Body.Instructions.Add(Instruction.Create(OpCodes.Ret));
+            // A Dispatcher (so a DispatcherTimer) is made without Windows' message window: its message id is 0, no window is made.
+            var dispatcher = module.GetType("System.Windows.Threading.Dispatcher");
+            var register = dispatcher.Methods.First(m => m.Name == ".cctor").Body.Instructions
+                .First(i => i.Operand is MethodReference { Name: "RegisterWindowMessage" });
+            (register.Previous.OpCode, register.Previous.Operand, register.OpCode, register.Operand) = (OpCodes.Nop, null, OpCodes.Ldc_I4_0, null);
+            var body = dispatcher.Methods.First(m => m.IsConstructor && !m.IsStatic && !m.HasParameters).Body.Instructions;
+            var from = body.IndexOf(body.First(i => i.Operand is MethodReference { DeclaringType.Name: "MessageOnlyHwndWrapper" })) - 1;
+            var to = body.IndexOf(body.First(i => i.Operand is MethodReference { Name: "AddHook" }));
+            for (var i = from; i <= to; i++)
+                (body[i].OpCode, body[i].Operand) = (OpCodes.Nop, null);
         }
         module.Write(output);
     }
@@ -67,7 +78,11 @@ foreach (var library in libraries)
 targets[netcore] = libraries;
 File.WriteAllText(Path.Combine(staging, name + ".deps.json"), deps.ToJsonString(new() { WriteIndented = true }));
 
+File.WriteAllText(Path.Combine(staging, Marker), Rewrite);
+var old = target + ".old-" + Environment.ProcessId;
 if (Directory.Exists(target))
-    Directory.Delete(target, true);
+    Directory.Move(target, old); // swapped in by renames, as tests elsewhere may be loading it
 Directory.Move(staging, target);
+if (Directory.Exists(old))
+    Directory.Delete(old, true);
 Console.WriteLine($"WPF runtime {version} installed in {target}");

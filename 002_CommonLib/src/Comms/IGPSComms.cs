@@ -149,7 +149,7 @@ namespace CommonLib.Comms.GPSModels
         /// A receiver that only counts passes (the pull-behind's in the junction-receiver setup); no message of this layer carries it yet
         /// </summary>
         PassCounter = 4,
-        Implement0 = Tractor, One = Implement1, Two = Implement2, Three = Implement3,
+        One = Implement1, Two = Implement2, Three = Implement3,
         /// <summary>
         /// This is the flag assigned to all GPS receivers that are used to compute the midpoint in a paralell arrangement of receivers to compute the middle of what they measure
         /// </summary>

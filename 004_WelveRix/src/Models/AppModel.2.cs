@@ -397,7 +397,7 @@ namespace WelveRix.Models
 			//Our Grade and Lighting device expect elevation commands for all three implements. The max implement-index for our devices is two and there will be a forth arrow implement-index.
 			//In order to prevent our grade devices from mistaking an elevation command intended for the fourth arrow for an innvalid implement-index, we must not submit partail elevation commands.
 			//I.e. either don't submit a command for all three implements, or don't submit at all.
-			GPSModels.Implement[] allAddressableImplements = { GPSModels.Implement.Implement0, GPSModels.Implement.Implement1, GPSModels.Implement.Implement2 };
+			GPSModels.Implement[] allAddressableImplements = { GPSModels.Implement.Implement1, GPSModels.Implement.Implement2, GPSModels.Implement.Implement3 };
 			var correctedElevations = new Dictionary<GPSModels.Implement, double>();
 			foreach (var implement in allAddressableImplements)
 			{

@@ -16,11 +16,10 @@ namespace WelveRix.Models
         private readonly Dictionary<int, int> _lastReportedProgressByStage = new Dictionary<int, int>();
 
         /// <summary>
-        /// Rebuilds the elevation surface from the collected points without asking anything: the search radius is
-        /// chosen again and the points are surfaced. With <paramref name="forceRecreate"/> the current surface layers
-        /// are dropped first.
+        /// Drops the elevation surface without asking anything: with <paramref name="deleteOnly"/> the current surface layers,
+        /// the auto drains and the levees go and the points are not surfaced again.
         /// </summary>
-        public Task UnattendedSurfacing(bool forceRecreate) => RecreateLevels(forceRecreate);
+        public Task UnattendedSurfacing(bool deleteOnly) => RecreateLevels(true, deleteOnly);
 
         /// <summary>
         /// The design was edited on the map: cut/fill and the earthworks statistics follow it.

@@ -13,7 +13,7 @@ namespace WelveRix.Models
 {
     partial class AppModel
     {
-        public async Task RecreateLevels(bool forceRecreate = false)
+        public async Task RecreateLevels(bool forceRecreate = false, bool deleteOnly = false)
         {
             var exisitingSurfaces = this.ProjectVariables.SurfaceRasterStoresHistory;
             if (forceRecreate || exisitingSurfaces?.Current?.GetValueIfExist(SurfaceLayerTypesV2.OriginalDesign) == null)
@@ -24,7 +24,7 @@ namespace WelveRix.Models
 
                 this.ProjectVariables.SurfacingSearchDistanceElevation = DEFAULT_SURFACING_SEARCH_DISTANCE;
                 var combined = this.GetCombinedElevationPoints();
-                if (combined == null || !combined.Any())
+                if (deleteOnly || combined == null || !combined.Any())
                 {
                     return;
                 }

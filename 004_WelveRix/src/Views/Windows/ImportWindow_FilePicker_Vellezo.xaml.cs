@@ -197,8 +197,6 @@ namespace WelveRix.Views.Windows
             if (project.UtmZone <= 0 && utm != null && utm.IsUTMZoneSet())
                 project.SetUtmZone(utm.UTMZone, utm.UTMNS);
 
-            var hadData = project.ElevationList?.Any() == true;
-            project.Temp.CurrentWizardStep = hadData ? LorvaLioWizardSteps.ImportSurveyAppend : LorvaLioWizardSteps.ImportSurvey;
             foreach (var choice in chosen)
             {
                 switch (choice.Layer)

@@ -353,7 +353,7 @@ namespace WelveRix.Views.Windows
             show(flowPathsDesign, isDesign && design == LorvaLioDesignTypes.FlowPaths);
             show(circleGuideDesign, isDesign && design == LorvaLioDesignTypes.CircleGuide);
             show(watershedDesign, isDesign && design == LorvaLioDesignTypes.Watershed);
-            show(pointLabelManager, isDesign && design == LorvaLioDesignTypes.PointLabelManager);
+            show(pointLabelManager, design == LorvaLioDesignTypes.PointLabelManager && (isDesign || step == LorvaLioWizardSteps.CollectRawMapData));
             show(gradingBlade, step == LorvaLioWizardSteps.SaveAsTaskDocumentationPdf);
             show(waterSimulation, _showWaterSimulation);
 

@@ -5,7 +5,7 @@ namespace WelveRix.Tests.Comms
 {
     public class GPSManagerTests
     {
-        private static string Sentence(string body) => "$" + body + "*" + SerialPortReader.GetNMEAChecksum(body) + "\r\n";
+        internal static string Sentence(string body) => "$" + body + "*" + SerialPortReader.GetNMEAChecksum(body) + "\r\n";
 
         // The zone (and receiver type) are set before the manager subscribes to the configuration's changes: raising
         // them reads Application.Current, which WPF can't start on Linux.

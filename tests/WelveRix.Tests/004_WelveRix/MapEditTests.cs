@@ -1,0 +1,124 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using CommonLib.Comms;
+using CommonLib.Comms.GPSModels;
+using CommonLib.HelperCode;
+using MapLib;
+using WelveRix.Helpers;
+using WelveRix.Models;
+using Xunit;
+using static WelveRix.Tests.MapLib.MapLibTestData;
+
+namespace WelveRix.Tests.WelveRix
+{
+    /// <summary>Map edits (C02, C03, C07), surface delete (D04) and grade control (F02, F08) through the program's AppModel.</summary>
+    [Collection(nameof(AppModel))]
+    public class MapEditTests
+    {
+        /// <summary>The receiver's port: what the program writes to it is kept.</summary>
+        private class Port : SerialPortReader
+        {
+            public string Sent = "";
+            public override void Write(string data) => Sent += data;
+        }
+
+        private static (AppModel, LorvaLioProjectVariablesV2, Port, GPSManager) newProject()
+        {
+            MessageBoxHelper.IsInTest = true;
+            var port = new Port { ForceNotOpen = true };
+            var manager = new GPSManager(port, new GPSManager.GPSConfiguration { UtmZone = 56, UtmNS = "S", ImplementConfiguration = ImplementConfiguration.Single });
+            var app = new AppModel(manager);
+            var project = app.ProjectVariables = new LorvaLioProjectVariablesV2 { UtmZone = 56, UtmNS = "S" };
+            project.ElevationList = new ObservableCollection<XYZPoint>(Enumerable.Range(0, 36).Select(i => new XYZPoint(500000 + i % 6 * 10, 6000000 + i / 6 * 10, 100 + i % 6 * 0.1)));
+            project.Boundaries = new ObservableCollection<BoundaryLine> { new BoundaryLine { Name = "b", Points = new ObservableCollection<XYZPoint>(new[] { new XYZPoint(500000, 6000000, 0), new XYZPoint(500050, 6000000, 0), new XYZPoint(500050, 6000050, 0), new XYZPoint(500000, 6000000, 0) }) } };
+            return (app, project, port, manager);
+        }
+
+        private static void grading(LorvaLioProjectVariablesV2 project, double x0 = 500000, double y0 = 6000000)
+        {
+            var design = Raster(40, 40, 1, (x, y) => 100, x0, y0);
+            project.SurfaceRasterStoresHistory.Push(new ObservableDictionaryCloneable<SurfaceLayerTypesV2, RasterStoreFast> { [SurfaceLayerTypesV2.Design] = design, [SurfaceLayerTypesV2.CutFill] = design.Clone() });
+            project.Temp.CurrentWizardStep = LorvaLioWizardSteps.SaveAsTaskDocumentationPdf; // the grading blade's tab
+        }
+
+        [Fact]
+        public void EditsInTheSurfacingMapReachWhatItDrawsAndSurfaces()
+        {
+            // C03, C07: "Create the elevation surface" opens the map in ImportRawMapData (WizardController_Vellezo).
+            var (app, project, _, _) = newProject();
+            project.Temp.CurrentWizardStep = LorvaLioWizardSteps.ImportRawMapData;
+            app.SetupModelPriorToShowingMapperScreen(false);
+
+            project.Temp.SelectedElevationList = project.CurrentElevationPoints.Take(4).ToList();
+            app.DeleteSelectedSurveyPoints();
+            app.DeleteBoundaries(project.CurrentBoundaries.ToList());
+
+            Assert.Equal(32, app.GetCombinedElevationPoints().Count());
+            Assert.Empty(project.CurrentBoundaries);
+            Assert.Equal(36, project.ElevationList.Count);
+        }
+
+        [Fact]
+        public void HeightOffsetInTheCollectMapIsWhatKeepChangesSaves()
+        {
+            // C02: the selection (FilterPoints_Vellezo) is taken from the points the map draws; "Keep changes" copies those.
+            var (app, project, _, _) = newProject();
+            project.Temp.CurrentWizardStep = LorvaLioWizardSteps.CollectRawMapData;
+            app.SetupModelPriorToShowingMapperScreen(false);
+
+            project.Temp.SelectedElevationList = project.CurrentElevationPoints.Take(1).ToList();
+            app.modifySelectedElevationHeight(0.5);
+
+            Assert.Equal(100.5, project.CurrentElevationPoints[0].Z, 6);
+            Assert.Equal(100, project.ElevationList[0].Z, 6);
+            Assert.True(project.ElevationPointsBeingCollectedHasChanged);
+        }
+
+        [Fact]
+        public void DeleteSurfaceLeavesNoSurface()
+        {
+            // D04: Survey tab, Delete surface, Yes.
+            var (app, project, _, _) = newProject();
+            project.SurfaceRasterStoresHistory.Push(new ObservableDictionaryCloneable<SurfaceLayerTypesV2, RasterStoreFast> { [SurfaceLayerTypesV2.Elevation] = Raster(6, 6, 10, (x, y) => 100) });
+
+            app.UnattendedSurfacing(true).Wait();
+
+            Assert.Null(project.SurfaceRasterStoresHistory.Current.GetValueIfExist(SurfaceLayerTypesV2.ElevationSurface));
+        }
+    
+
+        [Fact]
+        public void StandingStillWhileGradingSendsTheDesignElevation()
+        {
+            // F02: AppModel's one-second timer when the machine stands still in the grading step.
+            var (app, project, port, _) = newProject();
+            grading(project);
+            app.TargetElevations[Implement.Implement1] = 100.25;
+
+            Assert.True(app.OutputNMEAStringIfNotMovingOrControlling());
+            Assert.StartsWith("$JD,ELEV,100.25\r\n", port.Sent);
+        }
+
+        [Fact]
+        public void BladeFixesWhileGradingCountPasses()
+        {
+            // F08: each fix of blade 1 goes through AppModel.gpsChanged, as InitializeFromSettingsAsync subscribes it.
+            var (app, project, port, manager) = newProject();
+            manager.ImplementUpdated += app.gpsChanged;
+            app.ApplicationSettings.Implement.Implement1Width = 4;
+            app.ApplicationSettings.EnablePassCount = true;
+            void fix(int i) => port.AddDataStringForTests(Comms.GPSManagerTests.Sentence($"GPGGA,10150{i}.00,2729.{9999 - 20 * i:0000}000,S,15154.0000000,E,4,12,0.8,400.000,M,0.0,M,1.0,0001"));
+            fix(0);
+            var start = manager.Implement1.UtmPositionZeroCalibrated;
+            grading(project, start.X - 20, start.Y - 20);
+            project.Temp.MachineControlIsActive = true;
+
+            fix(1);
+            fix(2);
+
+            var passes = project.SurfaceRasterStoresHistory.Current[SurfaceLayerTypesV2.PassCount];
+            Assert.Equal(1, passes.GetElevation(new System.Windows.Point(start.X, start.Y + 2)).Value);
+        }
+    }
+}
