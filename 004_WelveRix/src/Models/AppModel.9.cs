@@ -145,6 +145,7 @@ public partial class AppModel : NotifyPropertyChanged
                 break;
             case ImplementConfiguration.TwoBlade:
             case ImplementConfiguration.Concatenated:
+            case ImplementConfiguration.Two_Passcounter_Junction_Receiver:
                 _trailingPoints.UpdateSize(18 * 2);
                 break;
             case ImplementConfiguration.Notched:
