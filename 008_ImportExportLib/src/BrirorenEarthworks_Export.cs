@@ -14,7 +14,7 @@ using MapLib;
 using static NGettext.Wpf.Translation;
 
 namespace ImportExportLib{
-    public partial class BrirorenEarthworks_Export : INotifyPropertyChanged, IExportSingleFile
+    internal partial class BrirorenEarthworks_Export : INotifyPropertyChanged, IExportSingleFile
     {
         public static string DefaultFileDialogFilter => "BRIROREN Earthworks grid (*.BrirorenEarthworksGrid)|*.BrirorenEarthworksGrid";
         public static string DefaultExtension => ".BrirorenEarthworksGrid";

@@ -187,6 +187,8 @@ namespace ImportExportLib
                     progressChanged.TryUpdateProgress((int)(pointIndex * 80d / count), ref localPercentProgress, this);
                     pointIndex++;
                 }
+                markers = markers?.Select(m => new PointLabel(m.Label, m.Position.Reproject(utmProj, selectedProj))).ToList();
+                lineworks = lineworks?.Select(l => new LineworkPath(l.Path.Select(p => new XYZPoint(p.X, p.Y, p.Z).Reproject(utmProj, selectedProj)), l.Label) { LineColor = l.LineColor }).ToList();
                 foreach (EntityObject entity in DotSpatialHelpers.ToDXFMarkers(markers))
                 {
                     document.AddEntity(entity);

@@ -28,7 +28,7 @@ namespace WelveRix.Tests.ImportExportLibTests
             {
                 "ESRI ASCII" => Export<ESRI_ASCII_Export>().Export(path, new[] { elevation }, utmZone: Zone, utmNS: NS),
                 "JSON grid" => Export<JSONGrid_Export>().Export(path, new[] { elevation }, utmZone: Zone, utmNS: NS),
-                "Briroren earthworks" => Export<BrirorenEarthworks_Export>().Export(path, new[] { elevation, design }, utmZone: Zone, utmNS: NS),
+                "Briroren earthworks" => ((IExport)System.Activator.CreateInstance(typeof(BrirorenEarthworks_Import).Assembly.GetType("ImportExportLib.BrirorenEarthworks_Export"), true)).Export(path, new[] { elevation, design }, utmZone: Zone, utmNS: NS),
                 _ => Export<FieldLevelII_QuareNo_TMX_Export>().Export(path, new[] { design, cutFill },
                     new[] { new PointLabel("MB", At(1, 1, PlaneZ(1, 1) + 0.5)) }, utmZone: Zone, utmNS: NS),
             };

@@ -41,13 +41,19 @@ namespace WelveRix.Tests.ImportExportLibTests
 
             var import = ImportFactory.GetImportForFile(path);
             if (import is IImportWithReprojection reprojection)
-                reprojection.Projection.CoordinateSystemType = format == "DXF" ? global::ImportExportLib.GenericCoordinateSystemTypes.UTM : global::ImportExportLib.GenericCoordinateSystemTypes.LatLon;
+                reprojection.Projection.CoordinateSystemType = global::ImportExportLib.GenericCoordinateSystemTypes.LatLon; // H04: DXF markers and lines too
             var results = await Import(import, path);
 
             var positions = results.Markers.OrEmptyIfNull().Select(m => m.Position)
                 .Concat(results.PointLayers.OrEmptyIfNull().SelectMany(l => l.Points.SelectMany(p => p))).ToList();
             var expected = format == "Shapefile" ? survey[2] : marker.Position;
-            Assert.Contains(positions, p => System.Math.Abs(p.X - expected.X) < 0.05 && System.Math.Abs(p.Y - expected.Y) < 0.05);
+            bool near(XYZPoint p, XYZPoint e) => System.Math.Abs(p.X - e.X) < 0.05 && System.Math.Abs(p.Y - e.Y) < 0.05;
+            Assert.Contains(positions, p => near(p, expected));
+            if (format == "DXF") // H04: the marker and the line come back where they were, as the points do
+            {
+                Assert.True(near(results.Markers.Single().Position, marker.Position));
+                Assert.All(results.PointLayers, l => Assert.Contains(l.Points.SelectMany(p => p), p => near(p, survey[2])));
+            }
         }
     }
 }

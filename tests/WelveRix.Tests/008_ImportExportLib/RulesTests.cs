@@ -28,9 +28,9 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.IsType<LandXml_Import>(ImportFactory.GetImportForFile(landXml));
 
             // the factories offer the public top-level classes: a shapefile reader that isn't an import is left out,
-            // and a single-file-or-folder export offers itself, not its two variants
+            // nor the internal earthworks export, and a single-file-or-folder export offers itself, not its two variants
             Assert.DoesNotContain(ImportFactory.GetAllImports(), i => i.Name == "Shapefile (EGIS)");
-            Assert.Contains(ExportFactory.GetAllExports(), e => e is BrirorenEarthworks_Export);
+            Assert.DoesNotContain(ExportFactory.GetAllExports(), e => e.GetType().Name == "BrirorenEarthworks_Export");
             Assert.Contains(ExportFactory.GetAllExports(), e => e.GetType() == typeof(CSV_Export));
             Assert.DoesNotContain(ExportFactory.GetAllExports(), e => e is CSV_Export.CSV_ExportSingle);
         }
