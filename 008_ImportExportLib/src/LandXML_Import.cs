@@ -102,7 +102,7 @@ namespace ImportExportLib
                         }
                     }
 
-                    var unit = xml.FindDescendant("Units").Descendants().FirstOrDefault((e) => e.Attribute("linearUnit")?.Value != null)?.Attribute("linearUnit")?.Value;
+                    var unit = xml.FindDescendant("Units")?.Descendants().FirstOrDefault((e) => e.Attribute("linearUnit")?.Value != null)?.Attribute("linearUnit")?.Value;
                     switch (unit)
                     {
                         case "foot":

@@ -15,7 +15,7 @@ namespace ImportExportLib {
         public TelviTroDesign_Import(): base(()=>_("TelviTro Design"), "TelviTroDesign", false, true, false, false) {
         }
 
-        public static string DefaultExtension => ".adg";
+        public static string DefaultExtension => ".agd";
         public static string DefaultFileDialogFilter => "AGPS Design File export (.agd)|*.agd";
 
         public string Extension => DefaultExtension;

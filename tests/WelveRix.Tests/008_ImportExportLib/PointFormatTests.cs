@@ -28,13 +28,15 @@ namespace WelveRix.Tests.ImportExportLibTests
             var line = new LineworkPath(survey, "Line 1");
             var markers = new[] { marker };
             var lines = new[] { line };
+            var dxf = (DXF_Point_Export)Export<DXF_Point_Export>();
+            dxf.Projection.CoordinateSystemType = global::ImportExportLib.GenericCoordinateSystemTypes.LatLon; // the panel's default
             bool exported = format switch
             {
                 "CSV" => Export<CSV_Export>().Export(path, markers: markers, utmZone: Zone, utmNS: NS),
                 "Field Level XML" => Export<FieldLevelXML_Export>().Export(path, markers: markers, lineworks: lines, utmZone: Zone, utmNS: NS),
                 "iDitch" => Export<iDitchProject_Export>().Export(path, markers: markers, guidanceLines: lines, utmZone: Zone, utmNS: NS),
                 "KML" => Export<KML_Export>().Export(path, markers: markers, lineworks: lines, utmZone: Zone, utmNS: NS),
-                "DXF" => Export<DXF_Point_Export>().Export(path, new RasterStoreFast[0], markers: markers, lineworks: lines, surveyPoints: survey, utmZone: Zone, utmNS: NS),
+                "DXF" => dxf.Export(path, new RasterStoreFast[0], markers: markers, lineworks: lines, surveyPoints: survey, utmZone: Zone, utmNS: NS),
                 _ => Export<Shapefile_Export>().Export(path, lineworks: lines, utmZone: Zone, utmNS: NS),
             };
             Assert.True(exported, format);

@@ -5,7 +5,14 @@ using System.Text;
 using System.Threading.Tasks;
 using BitMiracle.LibTiff.Classic;
 using CommonLib.HelperCode;
+using System.Data;
+using DotSpatial.Data;
+using DotSpatial.Projections;
+using DotSpatial.Topology;
 using ImportExportLib;
+using ImportExportLib.Models;
+using MapLib;
+using WelveRix.Views.Windows;
 using Xunit;
 using static WelveRix.Tests.ImportExportLibTests.ImportExportTestData;
 
@@ -74,6 +81,70 @@ namespace WelveRix.Tests.ImportExportLibTests
             var results = await ImportAsTheProgram(path, pixelSize: 1);
             var surface = results.Rasters.Single().Raster;
             Assert.Equal(z(3, 3), surface.GetElevation(new System.Windows.Point(Origin.X + 3, Origin.Y + 3)).Value, 1);
+        }
+
+        /// <summary>G05, G07: the import window's one panel sets both the projection and the pixel size, and the surface comes in.</summary>
+        [Theory]
+        [InlineData("surface.dxf")]
+        [InlineData("surface.ezigrade")]
+        public async Task SurfaceIsReadWithTheProjectionAndPixelSizeOfOnePanel(string name)
+        {
+            var path = TempFile(name);
+            if (name.EndsWith(".dxf"))
+            {
+                var dxf = (DXF_3DFaces_Export)Export<DXF_3DFaces_Export>();
+                dxf.Projection.CoordinateSystemType = GenericCoordinateSystemTypes.UTM;
+                Assert.True(dxf.Export(path, new[] { Plane() }, utmZone: Zone, utmNS: NS));
+            }
+            else // four points with the ground and the design 0.5 above it, in two triangles
+                File.WriteAllText(path, "#Points\n" + string.Join("\n", new[] { (1, 0, 0), (2, 40, 0), (3, 0, 20), (4, 40, 20) }.Select(p =>
+                    FormattableString.Invariant($"{p.Item1},P{p.Item1},{Origin.X + p.Item2},{Origin.Y + p.Item3},{PlaneZ(p.Item2, p.Item3)},{PlaneZ(p.Item2, p.Item3) + 0.5}"))) + "\n#Surface\n1,2,3\n2,4,3\n");
+            var import = ImportFactory.GetImportForFile(path);
+            Assert.Equal("WithReprojectionAndPixelSize", ImportWindow_FilePicker_Vellezo.OptionsTemplateKey(import));
+            ((IImportWithReprojection)import).Projection.CoordinateSystemType = GenericCoordinateSystemTypes.UTM;
+
+            var results = await Import(import, path, pixelSize: 1);
+            Assert.Equal(PlaneZ(11, 9), ValueAt(results.Rasters.First().Raster, 11, 9).Value, 2);
+        }
+
+        [Fact]
+        public async Task TelviTroDesignFileIsOfferedByTheDialogAndRead()
+        {
+            var path = TempFile("design.agd");
+            var grid = from x in new[] { 0, 10, 20, 30, 40 } from y in new[] { 0, 10, 20, 30, 40 } select (x, y, ll: ToLatLon(x, y));
+            File.WriteAllText(path, "Latitude (deg),Longitude (deg),Elevation Existing(m),Elevation Proposed(m),CutFill(m),Code,Comments\nMB\n"
+                + string.Join("\n", grid.Select(p => FormattableString.Invariant($"{p.ll.Y},{p.ll.X},{PlaneZ(p.x, p.y) + 0.3},{PlaneZ(p.x, p.y)},0.3,,"))));
+            var import = (IImportSingleFile)ImportFactory.GetImportForFile(path);
+            Assert.IsType<TelviTroDesign_Import>(import);
+            Assert.EndsWith("*" + import.Extension, import.FileDialogFilter);
+
+            var results = await Import(import, path);
+            Assert.Equal(PlaneZ(20, 20), ValueAt(results.Rasters.Single(r => r.RasterType == SurfaceLayerTypesV2.WorkingDataPlaneOfBestFit).Raster, 20, 20).Value, 1);
+            Assert.Equal(0.3, ValueAt(results.Rasters.Single(r => r.RasterType == SurfaceLayerTypesV2.WorkingDataCutFill).Raster, 20, 20).Value, 2);
+        }
+
+        /// <summary>G19: polygons with an elevation column become a surface at the pixel size of the shapefile's panel.</summary>
+        [Fact]
+        public async Task ShapefilePolygonsBecomeASurfaceAtThePanelsPixelSize()
+        {
+            var path = TempFile("zones.shp");
+            var shapes = new FeatureSet(FeatureType.Polygon) { Projection = KnownCoordinateSystems.Projected.UtmWgs1984.GetProjection("WGS1984UTMZone56S") };
+            shapes.DataTable.Columns.Add(new DataColumn("Depth", typeof(double)));
+            foreach (var (x, depth) in new[] { (0, 0.5), (10, 1.0) })
+                shapes.AddFeature(new Polygon(new[] { (0, 0), (10, 0), (10, 10), (0, 10), (0, 0) }.Select(p => new Coordinate(Origin.X + x + p.Item1, Origin.Y + p.Item2)))).DataRow["Depth"] = depth;
+            shapes.SaveAs(path, true);
+            var import = (Shapefile_Import_DotSpatial)ImportFactory.GetImportForFile(path);
+            import.UtmManager = new UTMManager(Zone, NS);
+            Assert.Null(await import.Scan(path));
+            import.ElevationColumn = import.AdditionalDataColumns.Keys.Single(k => k == "Depth"); // a column of the panel's list
+            import.ElevationUnits = CommonLib.HelperCode.InteropLengthUnits.METERS;
+            import.PixelSize = 0;
+            Assert.Equal("Pixel size is invalid", (await import.Import(path)).ErrorMessage);
+
+            import.PixelSize = 1;
+            var results = await import.Import(path);
+            var cutFill = results.Rasters.Single(r => r.RasterType == SurfaceLayerTypesV2.ElevationCutFill).Raster;
+            Assert.Equal(new[] { 0.5, 1.0 }, new[] { 5.5, 15.5 }.Select(x => System.Math.Abs(ValueAt(cutFill, x, 5.5).Value)));
         }
 
         [Fact]

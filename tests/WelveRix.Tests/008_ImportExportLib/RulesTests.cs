@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ImportExportLib;
+using ImportExportLib.Models;
 using MapLib;
 using Xunit;
 using static WelveRix.Tests.ImportExportLibTests.ImportExportTestData;
@@ -73,6 +74,14 @@ namespace WelveRix.Tests.ImportExportLibTests
             var rasters = new[] { Plane(SurfaceLayerTypesV2.Design), Plane(SurfaceLayerTypesV2.CutFill, 0.1, flat: true) };
             Assert.Null(fmx.InvalidMessage(rasters, new[] { new PointLabel("MB", At(1, 1, 100)) }, null, null, null, Zone, NS));
             Assert.Contains("too far", fmx.InvalidMessage(rasters, new[] { new PointLabel("MB", At(10000, 1, 100)) }, null, null, null, Zone, NS));
+
+            // a LandXML file without units or data is scanned and then gets the import's own message
+            var bare = TempFile("bare.xml");
+            File.WriteAllText(bare, "<LandXML><Surfaces/></LandXML>");
+            var landXml = ImportFactory.GetImportForFile(bare);
+            Assert.Null(await ((ICanScan)landXml).Scan(bare));
+            landXml.UtmManager = new UTMManager(Zone, NS);
+            Assert.Equal("No data was found in the given file.", (await landXml.Import(bare)).ErrorMessage);
         }
     }
 }

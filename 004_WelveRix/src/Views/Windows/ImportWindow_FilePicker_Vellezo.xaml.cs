@@ -74,14 +74,17 @@ namespace WelveRix.Views.Windows
             var import = selectedImport;
             options.Content = import;
             options.ContentTemplate = import == null ? null
-                : TryFindResource(new DataTemplateKey(import.GetType())) as DataTemplate
-                  ?? (import is IImportWithReprojection ? (DataTemplate)FindResource("WithReprojection")
-                      : import is IImportWithPixelSize ? (DataTemplate)FindResource("WithPixelSize")
-                      : (DataTemplate)FindResource("NoOptions"));
+                : TryFindResource(new DataTemplateKey(import.GetType())) as DataTemplate ?? (DataTemplate)FindResource(OptionsTemplateKey(import));
             if (!(import is IImportFolder) && !string.IsNullOrEmpty(textPath.Text) && import is IImportSingleFile single
                 && !string.Equals(System.IO.Path.GetExtension(textPath.Text), single.Extension, StringComparison.OrdinalIgnoreCase))
                 textPath.Text = "";
         }
+
+        /// <summary>The key of the shared options template for an import that has no panel of its own.</summary>
+        public static string OptionsTemplateKey(IImport import) =>
+            import is IImportWithReprojection ? (import is IImportWithPixelSize ? "WithReprojectionAndPixelSize" : "WithReprojection")
+            : import is IImportWithPixelSize ? "WithPixelSize"
+            : "NoOptions";
 
         private async void buttonChoose_Click(object sender, RoutedEventArgs e)
         {
