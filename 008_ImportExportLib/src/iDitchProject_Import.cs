@@ -58,7 +58,7 @@ namespace ImportExportLib
                 {
                     Name = m.Label,
                     Position = m.Position
-                });
+                }).ToList();
             }
 
             if (project.UtmZone != UtmManager.UTMZone || project.UtmNS != UtmManager.UTMNS)

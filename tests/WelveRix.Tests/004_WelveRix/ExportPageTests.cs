@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Xml.Serialization;
+using CommonLib.HelperCode;
+using ImportExportLib;
+using ImportExportLib.Models;
+using ImportExportLib.TCISaveFormat;
+using JdEicHelpers;
+using MapLib;
+using WelveRix.Models;
+using WelveRix.Views.WizardPages;
+using Xunit;
+using TrueIf = WelveRix.Views.WizardPages.TrueIf;
+using static WelveRix.Tests.ImportExportLibTests.ImportExportTestData;
+
+namespace WelveRix.Tests.WelveRix
+{
+    /// <summary>The export page's layer list and the options its panels set, as the page hands them to the formats.</summary>
+    [Collection("ImportExport")]
+    public class ExportPageTests
+    {
+        [Fact]
+        public async Task DrainsChosenAsGuidanceGoToAnIDitchProjectAndComeBackInAnotherZone()
+        {
+            // H20: the layer list's "as guidance" box on the project's drains
+            var project = new LorvaLioProjectVariablesV2(LorvaLioProjectVariablesV2_JustWhatsSerialised.CurrentVersionNumber) { UtmZone = Zone, UtmNS = NS };
+            foreach (var i in new[] { 1, 2 })
+            {
+                project.Drains.Add(new DrainLine { Name = "D" + i, Points = new[] { At(2, 10 * i, 99), At(30, 10 * i, 98.5) }.ToObservable() });
+                project.PointLabels ??= new ObservableCollection<PointLabel>();
+                project.PointLabels.Add(new PointLabel("M" + i, At(2, 10 * i, 99)));
+            }
+            var layers = WizardPageExport_Vellezo.GetLayers(project).ToList();
+            var drains = layers.Single(l => l.Name == "Drains");
+            drains.IsGuidanceLine = true;
+            var export = Export<iDitchProject_Export>();
+            Assert.True(TrueIf.ShouldLayerBeEnabled(drains, export));
+            var guidance = layers.Where(l => l.DataIsLinework && l.IsGuidanceLine).SelectMany(l => (IEnumerable<LineworkPath>)l.Data).ToList();
+            Assert.Null(export.InvalidMessage(null, layers.GetMarkers(), null, guidance, null, Zone, NS));
+            var path = TempFile("drains.idz");
+            Assert.True(export.Export(path, markers: layers.GetMarkers(), guidanceLines: guidance, utmZone: Zone, utmNS: NS));
+
+            // G26: into a project of the next zone, the markers move with the drains they sit on
+            var import = ImportFactory.GetImportForFile(path);
+            import.UtmManager = new UTMManager(55, NS);
+            var read = await import.Import(path);
+            Assert.Equal(new[] { "D1", "D2" }, read.PointLayers.Select(l => l.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "M1", "M2" }, read.Markers.Select(m => m.Name).OrderBy(n => n));
+            foreach (var (drain, marker) in read.PointLayers.OrderBy(l => l.Name).Zip(read.Markers.OrderBy(m => m.Name)))
+            {
+                var start = drain.Points.Single().First();
+                Assert.True(start.X > 700000 && System.Math.Abs(start.X - marker.Position.X) < 0.01 && System.Math.Abs(start.Y - marker.Position.Y) < 0.01);
+                Assert.Equal(99, start.Z, 3);
+            }
+        }
+
+        [Fact]
+        public void LoggaFileNamesTheGrowerFarmAndFieldChosenOnItsPanel()
+        {
+            // H12: the panel's selectors set Client, Farm and Field
+            var export = (LoggaProject_Export)Export<LoggaProject_Export>();
+            (export.Client, export.Farm, export.Field) = ("Smith", "Kurrajong", "North 3");
+            var path = TempFile("survey.TerraLoggaProject");
+            Assert.True(export.Export(path, surveyPoints: Survey(), utmZone: Zone, utmNS: NS));
+
+            LoggaProject_Export.TerraLoggaProjectVariables saved;
+            using (var reader = File.OpenText(path))
+                saved = (LoggaProject_Export.TerraLoggaProjectVariables)new XmlSerializer(typeof(LoggaProject_Export.TerraLoggaProjectVariables)).Deserialize(reader);
+            Assert.Equal(("Smith", "Kurrajong", "North 3"), (saved.SelectedGrower, saved.SelectedFarm, saved.SelectedField));
+            Assert.Equal(Survey().Select(p => (p.X, p.Y, p.Z)), saved.DataList.Select(p => (p.X, p.Y, p.Z)));
+        }
+
+        [Theory]
+        [InlineData(typeof(RCD_Curve_Export))]
+        [InlineData(typeof(UploadToJD_Curve_Export))]
+        public void CurveExportNeedsTheProfileItsPanelSets(System.Type type)
+        {
+            // H13: without a profile a Gen 4 card is refused with the format's message; the panel's boxes set it
+            var export = (RCD_Curve_Export)ExportFactory.GetAllExports().Single(e => e.GetType() == type);
+            var lines = new[] { new LineworkPath(Survey(), "Row 1"), new LineworkPath(Survey().Select(p => At(p.X - Origin.X, p.Y - Origin.Y + 10, p.Z)), "Row 2") };
+            (export.SystemType, export.Profile) = (SystemType.GS4, "");
+            Assert.Equal("A profile must be set for Gen 4", export.InvalidMessage(null, null, null, lines, null, Zone, NS));
+            (export.Profile, export.Client, export.Farm, export.Field, export.CurveType) = ("Dozer", "Smith", "Kurrajong", "North 3", CurveTypes.CurvedTrackLine);
+            Assert.Null(export.InvalidMessage(null, null, null, lines, null, Zone, NS));
+        }
+    }
+}
