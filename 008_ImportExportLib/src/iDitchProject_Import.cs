@@ -28,6 +28,8 @@ namespace ImportExportLib
         internal override Task<ImportResults> ImportInternal(string path, Tracker tracker, ProgressChangedEventHandler progressChanged = null, CancellationToken cancellationToken = default)
         {
             var project = iDitch.IditchProject.TryLoadZip(path, out var _);
+            if (project == null)
+                return Task.FromResult(ImportResults.Error(_("Can't read this file as an iDitch project.")));
 
             if (!UtmManager.SetUTMZoneIfRequired(project.UtmZone, project.UtmNS))
                 return Task.FromResult(ImportResults.Error(_("Can't import this, it's too far away from current data")));

@@ -82,6 +82,11 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.Null(await ((ICanScan)landXml).Scan(bare));
             landXml.UtmManager = new UTMManager(Zone, NS);
             Assert.Equal("No data was found in the given file.", (await landXml.Import(bare)).ErrorMessage);
+            var idz = TempFile("bad.idz");
+            File.WriteAllText(idz, "not a project");
+            var iDitch = ImportFactory.GetImportForFile(idz);
+            iDitch.UtmManager = new UTMManager(Zone, NS);
+            Assert.Equal("Can't read this file as an iDitch project.", (await iDitch.Import(idz)).ErrorMessage);
         }
     }
 }
