@@ -28,26 +28,34 @@ namespace WelveRix.Tests.ImportExportLibTests
             var line = new LineworkPath(survey, "Line 1");
             var markers = new[] { marker };
             var lines = new[] { line };
+            var dxf = (DXF_Point_Export)Export<DXF_Point_Export>();
+            dxf.Projection.CoordinateSystemType = global::ImportExportLib.GenericCoordinateSystemTypes.LatLon; // the panel's default
             bool exported = format switch
             {
                 "CSV" => Export<CSV_Export>().Export(path, markers: markers, utmZone: Zone, utmNS: NS),
                 "Field Level XML" => Export<FieldLevelXML_Export>().Export(path, markers: markers, lineworks: lines, utmZone: Zone, utmNS: NS),
                 "iDitch" => Export<iDitchProject_Export>().Export(path, markers: markers, guidanceLines: lines, utmZone: Zone, utmNS: NS),
                 "KML" => Export<KML_Export>().Export(path, markers: markers, lineworks: lines, utmZone: Zone, utmNS: NS),
-                "DXF" => Export<DXF_Point_Export>().Export(path, new RasterStoreFast[0], markers: markers, lineworks: lines, surveyPoints: survey, utmZone: Zone, utmNS: NS),
+                "DXF" => dxf.Export(path, new RasterStoreFast[0], markers: markers, lineworks: lines, surveyPoints: survey, utmZone: Zone, utmNS: NS),
                 _ => Export<Shapefile_Export>().Export(path, lineworks: lines, utmZone: Zone, utmNS: NS),
             };
             Assert.True(exported, format);
 
             var import = ImportFactory.GetImportForFile(path);
             if (import is IImportWithReprojection reprojection)
-                reprojection.Projection.CoordinateSystemType = format == "DXF" ? global::ImportExportLib.GenericCoordinateSystemTypes.UTM : global::ImportExportLib.GenericCoordinateSystemTypes.LatLon;
+                reprojection.Projection.CoordinateSystemType = global::ImportExportLib.GenericCoordinateSystemTypes.LatLon; // H04: DXF markers and lines too
             var results = await Import(import, path);
 
             var positions = results.Markers.OrEmptyIfNull().Select(m => m.Position)
                 .Concat(results.PointLayers.OrEmptyIfNull().SelectMany(l => l.Points.SelectMany(p => p))).ToList();
             var expected = format == "Shapefile" ? survey[2] : marker.Position;
-            Assert.Contains(positions, p => System.Math.Abs(p.X - expected.X) < 0.05 && System.Math.Abs(p.Y - expected.Y) < 0.05);
+            bool near(XYZPoint p, XYZPoint e) => System.Math.Abs(p.X - e.X) < 0.05 && System.Math.Abs(p.Y - e.Y) < 0.05;
+            Assert.Contains(positions, p => near(p, expected));
+            if (format == "DXF") // H04: the marker and the line come back where they were, as the points do
+            {
+                Assert.True(near(results.Markers.Single().Position, marker.Position));
+                Assert.All(results.PointLayers, l => Assert.Contains(l.Points.SelectMany(p => p), p => near(p, survey[2])));
+            }
         }
     }
 }

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ImportExportLib;
+using ImportExportLib.Models;
 using MapLib;
 using Xunit;
 using static WelveRix.Tests.ImportExportLibTests.ImportExportTestData;
@@ -28,9 +29,9 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.IsType<LandXml_Import>(ImportFactory.GetImportForFile(landXml));
 
             // the factories offer the public top-level classes: a shapefile reader that isn't an import is left out,
-            // and a single-file-or-folder export offers itself, not its two variants
+            // nor the internal earthworks export, and a single-file-or-folder export offers itself, not its two variants
             Assert.DoesNotContain(ImportFactory.GetAllImports(), i => i.Name == "Shapefile (EGIS)");
-            Assert.Contains(ExportFactory.GetAllExports(), e => e is BrirorenEarthworks_Export);
+            Assert.DoesNotContain(ExportFactory.GetAllExports(), e => e.GetType().Name == "BrirorenEarthworks_Export");
             Assert.Contains(ExportFactory.GetAllExports(), e => e.GetType() == typeof(CSV_Export));
             Assert.DoesNotContain(ExportFactory.GetAllExports(), e => e is CSV_Export.CSV_ExportSingle);
         }
@@ -73,6 +74,19 @@ namespace WelveRix.Tests.ImportExportLibTests
             var rasters = new[] { Plane(SurfaceLayerTypesV2.Design), Plane(SurfaceLayerTypesV2.CutFill, 0.1, flat: true) };
             Assert.Null(fmx.InvalidMessage(rasters, new[] { new PointLabel("MB", At(1, 1, 100)) }, null, null, null, Zone, NS));
             Assert.Contains("too far", fmx.InvalidMessage(rasters, new[] { new PointLabel("MB", At(10000, 1, 100)) }, null, null, null, Zone, NS));
+
+            // a LandXML file without units or data is scanned and then gets the import's own message
+            var bare = TempFile("bare.xml");
+            File.WriteAllText(bare, "<LandXML><Surfaces/></LandXML>");
+            var landXml = ImportFactory.GetImportForFile(bare);
+            Assert.Null(await ((ICanScan)landXml).Scan(bare));
+            landXml.UtmManager = new UTMManager(Zone, NS);
+            Assert.Equal("No data was found in the given file.", (await landXml.Import(bare)).ErrorMessage);
+            var idz = TempFile("bad.idz");
+            File.WriteAllText(idz, "not a project");
+            var iDitch = ImportFactory.GetImportForFile(idz);
+            iDitch.UtmManager = new UTMManager(Zone, NS);
+            Assert.Equal("Can't read this file as an iDitch project.", (await iDitch.Import(idz)).ErrorMessage);
         }
     }
 }
