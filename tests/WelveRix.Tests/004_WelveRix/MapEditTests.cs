@@ -57,6 +57,12 @@ namespace WelveRix.Tests.WelveRix
             Assert.Equal(32, app.GetCombinedElevationPoints().Count());
             Assert.Empty(project.CurrentBoundaries);
             Assert.Equal(36, project.ElevationList.Count);
+
+            // Surfacing (the blade's SurfaceDataPoints) first asks whether the edited points are kept.
+            var asked = new List<string>();
+            MessageBoxHelper.OnMessageBoxRequested += (message, _) => asked.Add(message);
+            app.CheckIfChangesToCollectedPointsShouldBePersisted();
+            Assert.Contains("Keep changes to elevation points?", asked);
         }
 
         [Fact]
