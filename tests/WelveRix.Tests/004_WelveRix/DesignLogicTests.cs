@@ -168,18 +168,7 @@ namespace WelveRix.Tests.WelveRix
         public void DrainsAreCutNoDeeperThanAllowedAndTheFieldIsBalanced()
         {
             // E14: DrainApplicator, as AppModel.ApplyDrains calls it.
-            var ground = Raster(40, 7, 1, (x, y) => 100 - 0.01 * x + (x >= 15 && x < 25 ? 0.4 : 0));
-            var y0 = ground.Envelope.Y + 3.5;
-            var drain = new DrainLine
-            {
-                Name = "D1",
-                CreateMethod = DrainCreateMethod.MultiFit,
-                MultiFitMinSlopeAsPercent = 0.1,
-                MultiFitMaxSlopeAsPercent = 2,
-                MultiFitCutFillRatio = 1,
-                DrainBottomWidth = 2,
-                Points = new[] { new XYZPoint(ground.Envelope.X + 0.5, y0, 0), new XYZPoint(ground.Envelope.X + 39.5, y0, 0) }.ToObservable()
-            };
+            var (ground, drain) = HumpAndDrain(7);
             drain.RecalculateDrainProfileFromSettings(ground, ground, multiFitMessageAlarm: false);
 
             var free = DrainApplicator.DrainSurface(ground, null, new[] { drain }, double.NaN, 0, 5);

@@ -16,19 +16,8 @@ namespace WelveRix.Tests.MapLib
         [Fact]
         public void MultiFitDrainIsDesignedByTheOptimiserAndCutIntoTheSurface()
         {
-            // 40 m west to east, ground falling 1 % with a 0.4 m hump in the middle.
-            var ground = Raster(40, 5, 1, (x, y) => 100 - 0.01 * x + (x >= 15 && x < 25 ? 0.4 : 0));
+            var (ground, drain) = HumpAndDrain(5);
             var y0 = ground.Envelope.Y + 2.5;
-            var drain = new DrainLine
-            {
-                Name = "D1",
-                CreateMethod = DrainCreateMethod.MultiFit,
-                MultiFitMinSlopeAsPercent = 0.1,
-                MultiFitMaxSlopeAsPercent = 2,
-                MultiFitCutFillRatio = 1,
-                DrainBottomWidth = 2,
-                Points = new[] { new XYZPoint(ground.Envelope.X + 0.5, y0, 0), new XYZPoint(ground.Envelope.X + 39.5, y0, 0) }.ToObservable()
-            };
 
             drain.RecalculateDrainProfileFromSettings(ground, ground, multiFitMessageAlarm: false);
 
