@@ -28,8 +28,8 @@ namespace WelveRix.Tests.GeoImageLib
         {
             // 4 x 2 float cells of 2 m, top left corner at 500000 E, 6100004 N, in WGS 84 / UTM zone 55S (EPSG 32755).
             var path = Path.Combine(dir, "grid.tif");
-            writeGeoTiff(path, 4, 2, new double[] { 2, 2, 0 }, new double[] { 0, 0, 0, 500000, 6100004, 0 },
-                new short[] { 1, 1, 0, 3, 1024, 0, 1, 1, 1025, 0, 1, 1, 3072, 0, 1, 32755 });
+            WriteGeoTiff(path, 4, 2, new double[] { 2, 2, 0 }, new double[] { 0, 0, 0, 500000, 6100004, 0 },
+                new short[] { 1, 1, 0, 3, 1024, 0, 1, 1, 1025, 0, 1, 1, 3072, 0, 1, 32755 }, (x, y) => 100f + x + y);
 
             using (var tiff = Tiff.Open(path, "r"))
             {
@@ -121,23 +121,21 @@ namespace WelveRix.Tests.GeoImageLib
             }
         }
 
-        private static Tiff.TiffExtendProc parentExtender;
-
-        private static void geoTiffTags(Tiff tiff)
+        /// <summary>Writes a GeoTIFF of 32-bit float cells, row 0 at the top; LibTiff writes the GeoTIFF tags once told of them.</summary>
+        internal static void WriteGeoTiff(string path, int width, int height, double[] pixelScale, double[] tiepoint, short[] geoKeys, Func<int, int, float> value)
         {
-            var info = new[]
+            Tiff.TiffExtendProc parentExtender = null;
+            parentExtender = Tiff.SetTagExtender(tiff =>
             {
-                new TiffFieldInfo(TiffTag.GEOTIFF_MODELPIXELSCALETAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelPixelScale"),
-                new TiffFieldInfo(TiffTag.GEOTIFF_MODELTIEPOINTTAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelTiepoint"),
-                new TiffFieldInfo(TiffTag.GEOTIFF_GEOKEYDIRECTORYTAG, -1, -1, TiffType.SHORT, FieldBit.Custom, false, true, "GeoKeyDirectory"),
-            };
-            tiff.MergeFieldInfo(info, info.Length);
-            parentExtender?.Invoke(tiff);
-        }
-
-        private static void writeGeoTiff(string path, int width, int height, double[] pixelScale, double[] tiepoint, short[] geoKeys)
-        {
-            parentExtender = Tiff.SetTagExtender(geoTiffTags);
+                var info = new[]
+                {
+                    new TiffFieldInfo(TiffTag.GEOTIFF_MODELPIXELSCALETAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelPixelScale"),
+                    new TiffFieldInfo(TiffTag.GEOTIFF_MODELTIEPOINTTAG, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, "ModelTiepoint"),
+                    new TiffFieldInfo(TiffTag.GEOTIFF_GEOKEYDIRECTORYTAG, -1, -1, TiffType.SHORT, FieldBit.Custom, false, true, "GeoKeyDirectory"),
+                };
+                tiff.MergeFieldInfo(info, info.Length);
+                parentExtender?.Invoke(tiff);
+            });
             try
             {
                 using (var tiff = Tiff.Open(path, "w"))
@@ -156,7 +154,7 @@ namespace WelveRix.Tests.GeoImageLib
                     var row = new byte[width * 4];
                     for (int y = 0; y < height; y++)
                     {
-                        Buffer.BlockCopy(Enumerable.Range(0, width).Select(x => 100f + x + y).ToArray(), 0, row, 0, row.Length);
+                        Buffer.BlockCopy(Enumerable.Range(0, width).Select(x => value(x, y)).ToArray(), 0, row, 0, row.Length);
                         tiff.WriteScanline(row, y);
                     }
                 }

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using BitMiracle.LibTiff.Classic;
 using CommonLib.HelperCode;
 using System.Data;
 using DotSpatial.Data;
@@ -12,6 +11,7 @@ using DotSpatial.Topology;
 using ImportExportLib;
 using ImportExportLib.Models;
 using MapLib;
+using WelveRix.Tests.GeoImageLib;
 using WelveRix.Views.Windows;
 using Xunit;
 using static WelveRix.Tests.ImportExportLibTests.ImportExportTestData;
@@ -47,34 +47,9 @@ namespace WelveRix.Tests.ImportExportLibTests
                     File.WriteAllText(path, "<LandXML><Units><Metric linearUnit=\"meter\"/></Units><CoordinateSystem epsgCode=\"32756\"/><Surfaces><Surface name=\"Ground\"><Definition><Pnts>"
                         + P(1, 0, 0) + P(2, 10, 0) + P(3, 0, 10) + P(4, 10, 10) + "</Pnts><Faces><F>1 2 3</F><F>2 4 3</F></Faces></Definition></Surface></Surfaces></LandXML>");
                     break;
-                default: // GeoTIFF of floats, 4 x 4 pixels of 2 m, in WGS 84 UTM 56 S; LibTiff writes GeoTIFF tags once told of them
-                    Tiff.TiffExtendProc parent = null;
-                    parent = Tiff.SetTagExtender(t =>
-                    {
-                        t.MergeFieldInfo(new[] { TiffTag.GEOTIFF_MODELPIXELSCALETAG, TiffTag.GEOTIFF_MODELTIEPOINTTAG }.Select(tag => new TiffFieldInfo(tag, -1, -1, TiffType.DOUBLE, FieldBit.Custom, false, true, tag.ToString()))
-                            .Append(new TiffFieldInfo(TiffTag.GEOTIFF_GEOKEYDIRECTORYTAG, -1, -1, TiffType.SHORT, FieldBit.Custom, false, true, "GeoKeys")).ToArray(), 3);
-                        parent?.Invoke(t);
-                    });
-                    using (var tiff = Tiff.Open(path, "w"))
-                    {
-                        tiff.SetField(TiffTag.IMAGEWIDTH, 4);
-                        tiff.SetField(TiffTag.IMAGELENGTH, 4);
-                        tiff.SetField(TiffTag.SAMPLESPERPIXEL, 1);
-                        tiff.SetField(TiffTag.BITSPERSAMPLE, 32);
-                        tiff.SetField(TiffTag.SAMPLEFORMAT, SampleFormat.IEEEFP);
-                        tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
-                        tiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
-                        tiff.SetField(TiffTag.ROWSPERSTRIP, 4);
-                        tiff.SetField(TiffTag.GEOTIFF_MODELPIXELSCALETAG, 3, new double[] { 2, 2, 0 });
-                        tiff.SetField(TiffTag.GEOTIFF_MODELTIEPOINTTAG, 6, new double[] { 0, 0, 0, Origin.X, Origin.Y + 8, 0 });
-                        tiff.SetField(TiffTag.GEOTIFF_GEOKEYDIRECTORYTAG, 12, new short[] { 1, 1, 0, 2, 1024, 0, 1, 1, 3072, 0, 1, 32756 });
-                        for (int row = 0; row < 4; row++)
-                        {
-                            var values = Enumerable.Range(0, 4).Select(col => (float)z(2 * col + 1, 8 - (2 * row + 1))).SelectMany(BitConverter.GetBytes).ToArray();
-                            tiff.WriteScanline(values, row);
-                        }
-                    }
-                    Tiff.SetTagExtender(parent);
+                default: // GeoTIFF of floats, 4 x 4 pixels of 2 m, in WGS 84 UTM 56 S
+                    GeoImageTests.WriteGeoTiff(path, 4, 4, new double[] { 2, 2, 0 }, new double[] { 0, 0, 0, Origin.X, Origin.Y + 8, 0 },
+                        new short[] { 1, 1, 0, 2, 1024, 0, 1, 1, 3072, 0, 1, 32756 }, (col, row) => (float)z(2 * col + 1, 8 - (2 * row + 1)));
                     break;
             }
 
