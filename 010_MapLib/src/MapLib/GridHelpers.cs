@@ -343,7 +343,8 @@ namespace MapLib
             return count;
         }
 
-        public static double[,] AddValueToGridInPlace(this double[,] grid, double nullValue, double value)
+        /// <summary>Sets every cell with data to <paramref name="map"/> of its value; null cells stay null.</summary>
+        static double[,] mapNonNullCellsInPlace(double[,] grid, double nullValue, Func<double, double> map)
         {
             for (int x = 0; x < grid.GetLength(0); x++)
             {
@@ -351,27 +352,21 @@ namespace MapLib
                 {
                     if (grid[x, y] != nullValue)
                     {
-                        grid[x, y] += value;
+                        grid[x, y] = map(grid[x, y]);
                     }
                 }
             }
             return grid;
         }
 
+        public static double[,] AddValueToGridInPlace(this double[,] grid, double nullValue, double value)
+        {
+            return mapNonNullCellsInPlace(grid, nullValue, v => v + value);
+        }
+
         public static double[,] MultiplyGridByValueToNewGrid(this double[,] grid, double nullValue, double value)
         {
-            var output = CloneGrid(grid);
-            for (int x = 0; x < output.GetLength(0); x++)
-            {
-                for (int y = 0; y < output.GetLength(1); y++)
-                {
-                    if (output[x, y] != nullValue)
-                    {
-                        output[x, y] *= value;
-                    }
-                }
-            }
-            return output;
+            return mapNonNullCellsInPlace(CloneGrid(grid), nullValue, v => v * value);
         }
 
         /// <summary>Cell by cell grid1 − grid2; null where either is null.</summary>
@@ -408,32 +403,13 @@ namespace MapLib
 
         public static double[,] RoundGridValues(double[,] grid, int decimals, double nullValue)
         {
-            var output = CloneGrid(grid);
-            for (int x = 0; x < output.GetLength(0); x++)
-            {
-                for (int y = 0; y < output.GetLength(1); y++)
-                {
-                    if (output[x, y] != nullValue)
-                    {
-                        output[x, y] = Math.Round(output[x, y], decimals);
-                    }
-                }
-            }
-            return output;
+            return mapNonNullCellsInPlace(CloneGrid(grid), nullValue, v => Math.Round(v, decimals));
         }
 
         /// <summary>Every cell with data becomes 1, so the whole footprint is one zone.</summary>
         public static double[,] MakeGridBinary(double[,] grid, double nullValue)
         {
-            var output = new double[grid.GetLength(0), grid.GetLength(1)];
-            for (int x = 0; x < output.GetLength(0); x++)
-            {
-                for (int y = 0; y < output.GetLength(1); y++)
-                {
-                    output[x, y] = grid[x, y] == nullValue ? nullValue : 1;
-                }
-            }
-            return output;
+            return mapNonNullCellsInPlace(CloneGrid(grid), nullValue, v => 1);
         }
 
         /// <summary>
