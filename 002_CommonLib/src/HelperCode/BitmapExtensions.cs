@@ -14,9 +14,7 @@ namespace CommonLib.HelperCode
         {
             using (var stream = new MemoryStream())
             {
-                var encoder = new PngBitmapEncoder();
-                encoder.Frames.Add(BitmapFrame.Create(source));
-                encoder.Save(stream);
+                source.PngEncoder().Save(stream);
                 stream.Position = 0;
                 using (var decoded = new System.Drawing.Bitmap(stream))
                     return new System.Drawing.Bitmap(decoded); // a copy no longer tied to the stream
