@@ -189,10 +189,10 @@ namespace CommonLib.HelperCode
         #endregion
 
         #region XML
-        public static string SerializeToString<T>(T value, bool indent = true)
+        public static string SerializeToString<T>(T value, bool indent = true, bool omitXmlDeclaration = false)
         {
             var serializer = new XmlSerializer(value.GetType());
-            var settings = new XmlWriterSettings { Indent = indent };
+            var settings = new XmlWriterSettings { Indent = indent, OmitXmlDeclaration = omitXmlDeclaration };
             using (var text = new StringWriter())
             {
                 using (var writer = XmlWriter.Create(text, settings))

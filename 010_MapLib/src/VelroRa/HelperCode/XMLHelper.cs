@@ -1,6 +1,6 @@
 using System.IO;
-using System.Xml;
 using System.Xml.Serialization;
+using CommonLib.HelperCode;
 
 namespace VelroRa.HelperCode
 {
@@ -11,16 +11,7 @@ namespace VelroRa.HelperCode
     {
         public static string Serialize<T>(T value)
         {
-            var serializer = new XmlSerializer(typeof(T));
-            var settings = new XmlWriterSettings { OmitXmlDeclaration = true };
-            using (var stringWriter = new StringWriter())
-            {
-                using (var xmlWriter = XmlWriter.Create(stringWriter, settings))
-                {
-                    serializer.Serialize(xmlWriter, value);
-                }
-                return stringWriter.ToString();
-            }
+            return FileHelpers.SerializeToString(value, indent: false, omitXmlDeclaration: true);
         }
 
         public static T Deserialize<T>(string xml)
