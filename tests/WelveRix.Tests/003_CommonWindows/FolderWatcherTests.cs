@@ -21,7 +21,7 @@ namespace WelveRix.Tests.CommonWindows
                 var grower = Assert.IsType<DirectoryItem>(Assert.Single(watcher.Items));
                 var changed = new ManualResetEventSlim();
                 watcher.CollectionChanged += (s, e) => changed.Set();
-                Thread.Sleep(500); // on Linux the watcher adds its watches on the subfolders in the background
+                Thread.Sleep(1500); // on Linux the watcher adds its watches on the subfolders in the background (slower on a busy machine)
 
                 File.WriteAllText(Path.Combine(farm, "Field.tci"), "x");
 
