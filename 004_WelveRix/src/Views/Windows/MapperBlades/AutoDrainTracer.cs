@@ -5,6 +5,7 @@
  */
 using System.Collections.Generic;
 using CommonLib.HelperCode;
+using MapLib;
 
 namespace WelveRix.Views.Windows.MapperBlades
 {
@@ -24,26 +25,19 @@ namespace WelveRix.Views.Windows.MapperBlades
             path.Add(new Point<int>(x, y));
             while (path.Count < width * height)
             {
-                int bestX = -1, bestY = -1;
+                Point<int> next = null;
                 var best = grid[x, y];
-                for (var dx = -1; dx <= 1; dx++)
-                    for (var dy = -1; dy <= 1; dy++)
+                foreach (var n in GridHelpers.GetAllNeighbors(x, y, grid, nullValue, width, height))
+                    if (grid[n.X, n.Y] < best)
                     {
-                        int nx = x + dx, ny = y + dy;
-                        if ((dx == 0 && dy == 0) || nx < 0 || ny < 0 || nx >= width || ny >= height || grid[nx, ny] == nullValue)
-                            continue;
-                        if (grid[nx, ny] < best)
-                        {
-                            best = grid[nx, ny];
-                            bestX = nx;
-                            bestY = ny;
-                        }
+                        best = grid[n.X, n.Y];
+                        next = n;
                     }
-                if (bestX < 0)
+                if (next is null)
                     break;
-                x = bestX;
-                y = bestY;
-                path.Add(new Point<int>(x, y));
+                x = next.X;
+                y = next.Y;
+                path.Add(next);
             }
             return path;
         }
