@@ -418,8 +418,7 @@ namespace WelveRix.Views.Windows
             var nodes = ProjectVariables.Temp.ManualDrainNodes;
             if (nodes == null || nodes.Count < 2)
                 return;
-            var rad = heading * Math.PI / 180;
-            nodes[nodes.Count - 1] = nodes[nodes.Count - 2] + new Vector(Math.Sin(rad), Math.Cos(rad)) * length;
+            nodes[nodes.Count - 1] = nodes[nodes.Count - 2].MovePoint(heading, length);
             redrawManualDrainNodes();
         }
 
