@@ -105,7 +105,6 @@ namespace WelveRix.Views.WizardPages
                 textMessage.Text = _("Choose a format first.");
                 return;
             }
-            var project = VM.AppModel.ProjectVariables;
             var layers = _layers.Where(l => l.IsSelected && TrueIf.ShouldLayerBeEnabled(l, export)).ToList();
             textMessage.Text = "";
             if (!layers.Any())
