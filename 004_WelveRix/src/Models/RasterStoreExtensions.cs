@@ -69,28 +69,9 @@ namespace WelveRix.Models
         public static void Cromulenting(this RasterStoreFast raster, int passes)
         {
             var grid = raster.Grid;
-            var nullValue = raster.NullValue;
-            var columns = grid.GetLength(0);
-            var rows = grid.GetLength(1);
             for (var pass = 0; pass < passes; pass++)
             {
-                var source = GridHelpers.CloneGrid(grid);
-                for (var c = 0; c < columns; c++)
-                {
-                    for (var r = 0; r < rows; r++)
-                    {
-                        if (source[c, r] != nullValue)
-                        {
-                            continue;
-                        }
-
-                        var neighbours = GridHelpers.GetAllNeighbors(c, r, source, nullValue, columns, rows).ToList();
-                        if (neighbours.Count == 8)
-                        {
-                            grid[c, r] = neighbours.Average(p => source[p.X, p.Y]);
-                        }
-                    }
-                }
+                GridHelpers.CreepGridInPlaceBySinglePixel(grid, raster.NullValue, 8);
             }
 
             raster.Grid = grid;

@@ -803,8 +803,8 @@ namespace MapLib
             return output;
         }
 
-        /// <summary>Grows the data by one cell: each null cell beside data takes the mean of its neighbours with data.</summary>
-        public static void CreepGridInPlaceBySinglePixel(double[,] grid, double nullValue)
+        /// <summary>Grows the data by one cell: each null cell beside data (at least <paramref name="minimumNeighbours"/> of its eight) takes the mean of its neighbours with data.</summary>
+        public static void CreepGridInPlaceBySinglePixel(double[,] grid, double nullValue, int minimumNeighbours = 1)
         {
             var columns = grid.GetLength(0);
             var rows = grid.GetLength(1);
@@ -818,7 +818,7 @@ namespace MapLib
                         continue;
                     }
                     var neighbours = GetAllNeighbors(x, y, source, nullValue, columns, rows).ToList();
-                    if (neighbours.Count > 0)
+                    if (neighbours.Count >= minimumNeighbours)
                     {
                         grid[x, y] = neighbours.Average(p => source[p.X, p.Y]);
                     }
