@@ -143,7 +143,7 @@ namespace WelveRix.Models
             switch (AnnotationType)
             {
                 case MapAnnotationTypes.Boundaries when project?.Boundaries?.Any() == true:
-                    text = string.Join(Environment.NewLine, project.Boundaries.Select(b => $"{b.Name}: {areaOf(b.Points).SquareMeters2ChosenAreaUnits():N2} {Units.CurrentAreaUnitAbbreviation()}"));
+                    text = string.Join(Environment.NewLine, project.Boundaries.Select(b => $"{b.Name}: {Math.Abs(PolygonUtils.SignedPolygonArea(b.Points.Select(p => (Point)p).ToList())).SquareMeters2ChosenAreaUnits():N2} {Units.CurrentAreaUnitAbbreviation()}"));
                     break;
                 case MapAnnotationTypes.Drains when project?.Drains?.Any() == true:
                     text = string.Join(Environment.NewLine, project.Drains.Select(d => $"{d.Name}: {d.DrainLength.FormatAsChosenLengthUnits()}"));
@@ -156,20 +156,6 @@ namespace WelveRix.Models
 
             Text = text;
             IsSet = !string.IsNullOrWhiteSpace(text);
-        }
-
-        /// <summary>The area (square metres) inside a closed line.</summary>
-        private static double areaOf(IList<XYZPoint> points)
-        {
-            double twice = 0;
-            for (var i = 0; i < points.Count; i++)
-            {
-                var a = points[i];
-                var b = points[(i + 1) % points.Count];
-                twice += a.X * b.Y - b.X * a.Y;
-            }
-
-            return Math.Abs(twice) / 2;
         }
     }
 }
