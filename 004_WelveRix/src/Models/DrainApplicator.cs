@@ -33,13 +33,9 @@ namespace WelveRix.Models
                 DispatcherHelper.RunOnUI(() =>
                 {
                     var design = rasters.GetValueIfExist(SurfaceLayerTypesV2.Design);
-                    if (design != null && design != surface && GridHelpers.AreGridsSameSize(design.Grid, drained.Grid))
+                    if (design != null && (design == surface || GridHelpers.AreGridsSameSize(design.Grid, drained.Grid)))
                     {
                         design.Grid = drained.Grid;
-                    }
-                    else if (design == surface)
-                    {
-                        surface.Grid = drained.Grid;
                     }
                     else
                     {
