@@ -103,9 +103,6 @@ namespace TrackMap3D
             }
         }
 
-        /// <summary>The map point under the middle of the control.</summary>
-        public Point ViewCenter => _viewCenter;
-
         public void ZoomAll()
         {
             ZoomTo(GridExtent);
@@ -227,8 +224,6 @@ namespace TrackMap3D
             m.Invert();
             return m.Transform(screen);
         }
-
-        public Point MapToScreen(Point map) => mapToScreen.Transform(map);
 
         /// <summary>How many map units one screen pixel covers now.</summary>
         public double UnitsPerPixel => 1 / _scale;
