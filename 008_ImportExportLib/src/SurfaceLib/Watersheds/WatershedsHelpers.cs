@@ -72,6 +72,41 @@ namespace SurfaceLib.Watersheds
         internal static bool IsData(double[,] grid, double nullValue, int c, int r) => grid[c, r] != nullValue && !double.IsNaN(grid[c, r]);
 
         /// <summary>
+        /// Where the water of each cell runs: its neighbour down the steepest slope, or (-1, -1) for a cell with
+        /// no lower neighbour (or no data).
+        /// </summary>
+        internal static (int, int)[,] SteepestDescent(double[,] surface, double nullValue)
+        {
+            var columns = surface.GetLength(0);
+            var rows = surface.GetLength(1);
+            var downstream = new (int, int)[columns, rows];
+            for (var c = 0; c < columns; c++)
+            {
+                for (var r = 0; r < rows; r++)
+                {
+                    downstream[c, r] = (-1, -1);
+                    if (!IsData(surface, nullValue, c, r))
+                    {
+                        continue;
+                    }
+
+                    var steepest = 0.0;
+                    foreach (var (nc, nr, distance) in Neighbours(surface, nullValue, c, r))
+                    {
+                        var slope = (surface[c, r] - surface[nc, nr]) / distance;
+                        if (slope > steepest)
+                        {
+                            steepest = slope;
+                            downstream[c, r] = (nc, nr);
+                        }
+                    }
+                }
+            }
+
+            return downstream;
+        }
+
+        /// <summary>
         /// The h-minima transform: every hollow shallower than depth is filled to its spill level, deeper ones are
         /// raised by depth, so only hollows at least depth deep remain as minima.
         /// </summary>
@@ -216,30 +251,7 @@ namespace SurfaceLib.Watersheds
             var surface = WatershedsHelpers.FillShallowHollows(grid, nullValue, minimumDepth, token);
             var columns = grid.GetLength(0);
             var rows = grid.GetLength(1);
-            var downstream = new (int, int)[columns, rows];
-            for (var c = 0; c < columns; c++)
-            {
-                for (var r = 0; r < rows; r++)
-                {
-                    downstream[c, r] = (-1, -1);
-                    if (!WatershedsHelpers.IsData(surface, nullValue, c, r))
-                    {
-                        continue;
-                    }
-
-                    var steepest = 0.0;
-                    foreach (var (nc, nr, distance) in WatershedsHelpers.Neighbours(surface, nullValue, c, r))
-                    {
-                        var slope = (surface[c, r] - surface[nc, nr]) / distance;
-                        if (slope > steepest)
-                        {
-                            steepest = slope;
-                            downstream[c, r] = (nc, nr);
-                        }
-                    }
-                }
-            }
-
+            var downstream = WatershedsHelpers.SteepestDescent(surface, nullValue);
             var labels = new int[columns, rows];
             var count = WatershedsHelpers.LabelMinima(surface, nullValue, labels, downstream, token);
 
@@ -284,30 +296,8 @@ namespace SurfaceLib.Watersheds
             var surface = WatershedsHelpers.FillShallowHollows(grid, nullValue, minimumDepth, token);
             var columns = grid.GetLength(0);
             var rows = grid.GetLength(1);
-            var downstream = new (int, int)[columns, rows];
-            for (var c = 0; c < columns; c++)
-            {
-                for (var r = 0; r < rows; r++)
-                {
-                    downstream[c, r] = (-1, -1);
-                    if (!WatershedsHelpers.IsData(surface, nullValue, c, r))
-                    {
-                        continue;
-                    }
-
-                    foreach (var (nc, nr, _) in WatershedsHelpers.Neighbours(surface, nullValue, c, r))
-                    {
-                        if (surface[nc, nr] < surface[c, r])
-                        {
-                            downstream[c, r] = (nc, nr);
-                            break;
-                        }
-                    }
-                }
-            }
-
             var labels = new int[columns, rows];
-            var count = WatershedsHelpers.LabelMinima(surface, nullValue, labels, downstream, token);
+            var count = WatershedsHelpers.LabelMinima(surface, nullValue, labels, WatershedsHelpers.SteepestDescent(surface, nullValue), token);
 
             var queue = new PriorityQueue<(int, int), (double, long)>();
             long order = 0;
