@@ -3,7 +3,6 @@
  * bitmaps, closed polylines and array copies.
  */
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media.Imaging;
@@ -29,12 +28,7 @@ namespace ImportExportLib
 
         public static void SaveAsPNG(this BitmapSource bitmap, string filename)
         {
-            var encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(bitmap));
-            using (var stream = File.Create(filename))
-            {
-                encoder.Save(stream);
-            }
+            CommonLib.HelperCode.BitmapExtensions.Save(bitmap, filename);
         }
 
         /// <summary>Whether the polyline ends where it starts.</summary>
