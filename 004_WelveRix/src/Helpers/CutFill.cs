@@ -109,9 +109,9 @@ namespace WelveRix.Helpers
                 }
 
                 rasters[SurfaceLayerTypesV2.CutFill] = difference;
-                // When there is no as-applied layer, null is stored under this key, which replaces
-                // any earlier as-applied result.
-                rasters[SurfaceLayerTypesV2.CutFillAsApplied] = differenceAsApplied;
+                // When there is no as-applied layer, any earlier as-applied result is removed.
+                if (differenceAsApplied != null) { rasters[SurfaceLayerTypesV2.CutFillAsApplied] = differenceAsApplied; }
+                else { rasters.Remove(SurfaceLayerTypesV2.CutFillAsApplied); }
 
                 // The state raster drops its list-based colors and takes the currently selected
                 // continuous table, then is assigned back under its own key.

@@ -102,6 +102,9 @@ namespace WelveRix.Models
             return null;
         }
 
+        /// <summary>The height of the survey point the map draws nearest to <paramref name="utmPoint"/> (0 with none), for where there is no surface.</summary>
+        public double GetNearestElevationPointZ(Point utmPoint) => ProjectVariables?.CurrentElevationPoints?.OrderBy(p => (p.ToPoint() - utmPoint).LengthSquared).FirstOrDefault()?.Z ?? 0;
+
         public static bool NearestRasterValue(TempProjectVariables temp, RasterStoreFast raster, Point utmPoint, out double value)
         {
             if (raster == null)

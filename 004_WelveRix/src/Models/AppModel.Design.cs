@@ -16,8 +16,8 @@ namespace WelveRix.Models
         private readonly Dictionary<int, int> _lastReportedProgressByStage = new Dictionary<int, int>();
 
         /// <summary>
-        /// Drops the elevation surface without asking anything: with <paramref name="deleteOnly"/> the current surface layers,
-        /// the auto drains and the levees go and the points are not surfaced again.
+        /// Drops the current surface layers, the auto drains and the levees without asking anything, then surfaces the points
+        /// again; with <paramref name="deleteOnly"/> the points are not surfaced again.
         /// </summary>
         public Task UnattendedSurfacing(bool deleteOnly) => RecreateLevels(true, deleteOnly);
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using CommonLib.Comms;
 using CommonLib.Comms.GPSModels;
@@ -12,7 +13,7 @@ using static WelveRix.Tests.MapLib.MapLibTestData;
 
 namespace WelveRix.Tests.WelveRix
 {
-    /// <summary>Map edits (C02, C03, C07), surface delete (D04) and grade control (F02, F08) through the program's AppModel.</summary>
+    /// <summary>Map edits (C02, C03, C07), markers (C14), surfacing, save and delete (C12, D01, D04) and grade control (F02, F08) through the program's AppModel.</summary>
     [Collection(nameof(AppModel))]
     public class MapEditTests
     {
@@ -91,6 +92,49 @@ namespace WelveRix.Tests.WelveRix
             app.UnattendedSurfacing(true).Wait();
 
             Assert.Null(project.SurfaceRasterStoresHistory.Current.GetValueIfExist(SurfaceLayerTypesV2.ElevationSurface));
+        }
+
+        [Fact]
+        public void SwmImportSurfacesThePointsItAdds()
+        {
+            // C12: SwmSelectPage_Vellezo's Select adds the points, hands them to collection and surfaces them unattended.
+            var (app, project, _, _) = newProject();
+            project.Temp.CurrentWizardStep = LorvaLioWizardSteps.Step4;
+            project.ElevationPointsBeingCollected = project.ElevationList;
+
+            app.UnattendedSurfacing(false).Wait();
+
+            Assert.NotNull(project.SurfaceRasterStoresHistory.Current.GetValueIfExist(SurfaceLayerTypesV2.ElevationSurface));
+        }
+
+        [Fact]
+        public void SurfacedProjectIsSavedAndReopenedWithItsSurface()
+        {
+            // D01: the surfacing map's "Create surface", then the save LorvaLioProjectVariablesV2.Save hands on to, and Open.
+            var (app, project, _, _) = newProject();
+            project.Temp.CurrentWizardStep = LorvaLioWizardSteps.ImportRawMapData;
+            app.SetupModelPriorToShowingMapperScreen(false);
+            app.SurfaceDataPoints().Wait();
+            var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Field.tci");
+
+            project.Save(file, "Created using tests");
+
+            var read = LorvaLioProjectVariablesV2.Load(file);
+            Assert.NotNull(read.SurfaceRasterStoresHistory.Current.GetValueIfExist(SurfaceLayerTypesV2.ElevationSurface));
+        }
+
+        [Fact]
+        public void MarkersFromTheSurveyTabTakeTheSurveyWithoutASurface()
+        {
+            // C14: the Survey tab's Markers button opens the collect map; with no surface the marker blade's cursor
+            // resets to the survey's centre and a click takes the height of the nearest survey point.
+            var (app, project, _, _) = newProject();
+            project.Temp.CurrentWizardStep = LorvaLioWizardSteps.CollectRawMapData;
+            project.Temp.CurrentDesignType = LorvaLioDesignTypes.PointLabelManager;
+            app.SetupModelPriorToShowingMapperScreen(false);
+
+            Assert.Equal(new System.Windows.Point(500025, 6000025), project.Temp.BoundingBox.GetCenter());
+            Assert.Equal(100.3, app.GetNearestElevationPointZ(new System.Windows.Point(500031, 6000012)), 6);
         }
     
 

@@ -475,7 +475,8 @@ namespace WelveRix.Views.Windows
                 return;
             }
 
-            if (temp.CurrentWizardStep != LorvaLioWizardSteps.DesignSurface)
+            if (temp.CurrentWizardStep != LorvaLioWizardSteps.DesignSurface
+                && !(temp.CurrentWizardStep == LorvaLioWizardSteps.CollectRawMapData && temp.CurrentDesignType == LorvaLioDesignTypes.PointLabelManager))
                 return;
             switch (temp.CurrentDesignType)
             {

@@ -148,7 +148,7 @@ namespace WelveRix.Views.Windows
             _appModel.ProjectVariables.Temp.CurrentWizardStep = LorvaLioWizardSteps.Step4;
 
             _appModel.ProjectVariables.ElevationPointsBeingCollected = _appModel.ProjectVariables.ElevationList;
-            _appModel.UnattendedSurfacing(true);
+            _appModel.UnattendedSurfacing(false);
         }
 
        

@@ -3,7 +3,8 @@
  * current raster, and turns button clicks into marker deletes, moves, renames and new-marker
  * requests. Setting CurrentMarkerLocation first calls PointLabelNodeMovedCallback, then sets the
  * elevation by sampling CurrentRaster. If the raster has no value there, it takes the nearest
- * edge-tree node instead, or 0. When the raster itself changes, the elevation is sampled again.
+ * edge-tree node instead, or 0; with no raster (no surface yet), the nearest survey point's height.
+ * When the raster itself changes, the elevation is sampled again.
  * The exception is when the selected marker already sits at exactly the current location and
  * elevation. Deletion goes through AppModel after a confirmation. Renames, change notifications
  * and new-marker windows are passed to CommunicationsHub.
@@ -45,7 +46,7 @@ namespace WelveRix.Views.Windows.MapperBlades
                 me.PointLabelNodeMovedCallback(pt);
                 // The callback runs before the elevation is recomputed, so during the callback
                 // CurrentMarkerElevation still holds the previous point's value.
-                me.CurrentMarkerElevation = me.CurrentRaster.GetElevation(pt) ?? me.getNearestElevation();
+                me.CurrentMarkerElevation = me.CurrentRaster?.GetElevation(pt) ?? me.getNearestElevation();
             }
         }));
         /// <summary>
@@ -72,12 +73,13 @@ namespace WelveRix.Views.Windows.MapperBlades
         /// <summary>
         /// Converts the marker location to grid coordinates using the raster's cell height and
         /// returns the value of the nearest kd-tree node. A missing tree, an empty tree, a null
-        /// node or any exception all give 0.
+        /// node or any exception all give 0. With no raster, the nearest survey point's height.
         /// </summary>
         private double getNearestElevation()
         {
             try
             {
+                if (this.CurrentRaster == null) return this.AppModel.GetNearestElevationPointZ(this.CurrentMarkerLocation);
                 var pt = this.CurrentRaster.Envelope.GetGridLocation(this.CurrentRaster.CellHeight, this.CurrentMarkerLocation);
                 if (this.CurrentRaster.EdgesKdTree == null) throw new System.NullReferenceException(nameof(this.CurrentRaster.EdgesKdTree));
                 var node = this.CurrentRaster.EdgesKdTree.NumberOfNodes == 0 ? null : this.CurrentRaster.EdgesKdTree.NearestNode(pt.X, pt.Y);
@@ -134,20 +136,20 @@ namespace WelveRix.Views.Windows.MapperBlades
             // Selecting a marker moves the cursor onto it. Z is assigned after the location
             // because the location setter samples the raster again, and this assignment overwrites
             // that sample with the marker's stored elevation. With no selection, the cursor
-            // returns to the raster's centre.
+            // returns to the raster's centre, or with no surface to the centre of the survey.
             if (this.SelectedPointLabel != null)
             {
                 this.CurrentMarkerLocation = this.SelectedPointLabel.Position.ToPoint();
                 this.CurrentMarkerElevation = this.SelectedPointLabel.Position.Z;
             }
-            else this.CurrentMarkerLocation = this.CurrentRaster.Envelope.GetCenter();
+            else this.CurrentMarkerLocation = (this.CurrentRaster?.Envelope ?? this.AppModel.ProjectVariables.Temp.BoundingBox).GetCenter();
         }
 
         private void buttonReset_Click(object sender, RoutedEventArgs e)
         {
             // Same rule as a selection change: centre of the raster with no selection, otherwise
             // back to the selected marker's stored position and elevation.
-            if (this.SelectedPointLabel == null) this.CurrentMarkerLocation = this.CurrentRaster.Envelope.GetCenter();
+            if (this.SelectedPointLabel == null) this.CurrentMarkerLocation = (this.CurrentRaster?.Envelope ?? this.AppModel.ProjectVariables.Temp.BoundingBox).GetCenter();
             else
             {
                 this.CurrentMarkerLocation = this.SelectedPointLabel.Position.ToPoint();
