@@ -256,11 +256,11 @@ namespace WelveRix.Singleton
         #region Joh Deere API
 
 
-        public delegate void OnShowUploadJdWindowHandler(MyJdTaskWindowTypes type, Views.Windows.MapperPage_Vellezo mapperPage, IEnumerable<MapLib.RasterStoreFast> rastersToUpload);
+        public delegate bool? OnShowUploadJdWindowHandler(MyJdTaskWindowTypes type, Views.Windows.MapperPage_Vellezo mapperPage, IEnumerable<MapLib.RasterStoreFast> rastersToUpload);
         public static event OnShowUploadJdWindowHandler ShowUploadJdWindowRequested;   
-        public static void ShowExportToJdWindow(MyJdTaskWindowTypes type, Views.Windows.MapperPage_Vellezo mapperPage = null, IEnumerable<MapLib.RasterStoreFast> rastersToUpload = null)
+        public static bool ShowExportToJdWindow(MyJdTaskWindowTypes type, Views.Windows.MapperPage_Vellezo mapperPage = null, IEnumerable<MapLib.RasterStoreFast> rastersToUpload = null)
         {
-            ShowUploadJdWindowRequested?.Invoke(type, mapperPage, rastersToUpload);
+            return ShowUploadJdWindowRequested?.Invoke(type, mapperPage, rastersToUpload) == true;
         }
 
         public static event EventHandler<bool> ProjectLoadWindowShowRequested;

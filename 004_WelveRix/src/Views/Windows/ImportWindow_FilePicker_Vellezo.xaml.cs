@@ -92,8 +92,7 @@ namespace WelveRix.Views.Windows
             string path;
             if (import is IImportJohnDeereOperationsCenter jd)
             {
-                CommunicationsHub.ShowExportToJdWindow(MyJdTaskWindowTypes.ReadShapefile);
-                if (JdTaskWindow.LastApi == null)
+                if (!CommunicationsHub.ShowExportToJdWindow(MyJdTaskWindowTypes.ReadShapefile) || JdTaskWindow.LastApi == null)
                     return;
                 jd.JDApi = JdTaskWindow.LastApi;
                 if (jd is JD_Shapefile_Import shapefileImport)

@@ -144,8 +144,7 @@ namespace WelveRix.Views.WizardPages
                     : export is UploadToJD_Curve_Export ? MyJdTaskWindowTypes.UploadCurve
                     : export is UploadToJD_Shapefile_Prescription_Export ? MyJdTaskWindowTypes.UploadShapefilePrescription
                     : MyJdTaskWindowTypes.UploadShapefile;
-                CommunicationsHub.ShowExportToJdWindow(type, null, rasters);
-                if (JdTaskWindow.LastApi == null || JdTaskWindow.LastData?.SelectedPartnerOrg == null)
+                if (!CommunicationsHub.ShowExportToJdWindow(type, null, rasters) || JdTaskWindow.LastApi == null || JdTaskWindow.LastData?.SelectedPartnerOrg == null)
                     return false;
                 jd.JDApi = JdTaskWindow.LastApi;
                 switch (export)

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using CommonLib.HelperCode;
 using ImportExportLib;
 using ImportExportLib.JDAdaptHelpers.jdCalls;
@@ -11,6 +13,8 @@ using JohnDeereInterface.Jd.JdStructures;
 using MapLib;
 using Newtonsoft.Json;
 using TrackMap3D;
+using WelveRix.Models;
+using WelveRix.Singleton;
 using WelveRix.Views.Windows;
 using WelveRix.Views.WizardPages;
 using Xunit;
@@ -19,7 +23,7 @@ using static WelveRix.Tests.ImportExportLibTests.JohnDeereTests;
 
 namespace WelveRix.Tests.WelveRix.Views
 {
-    /// <summary>H21, H22, H24 and I04: the export page's uploads and the John Deere window's overlays, against the stand-in service.</summary>
+    /// <summary>H21, H22, H24, I04 and I05: the export page's uploads and the John Deere window's overlays, against the stand-in service.</summary>
     [Collection("ImportExport")]
     public class JohnDeereOperationsCenterTests
     {
@@ -33,24 +37,45 @@ namespace WelveRix.Tests.WelveRix.Views
         }
 
         [Fact]
-        public void BoundariesArriveAsAZippedShapefileInTheChosenOrganisation()
+        public async Task BoundariesGoToTheOrganisationPickedWithOkAndNowhereAfterCancel()
         {
+            // H22, I05: the export page's Export, the John Deere window closed with OK, then with Cancel
             var (api, folder, orgs) = SignedInService();
+            var project = new LorvaLioProjectVariablesV2 { UtmZone = Zone, UtmNS = NS };
+            project.Boundaries = new ObservableCollection<BoundaryLine> { new BoundaryLine { Name = "Boundary", Points = new ObservableCollection<XYZPoint> { At(0, 0, 0), At(40, 0, 0), At(40, 20, 0), At(0, 20, 0), At(0, 0, 0) } } };
+            var app = new AppModel { ProjectVariables = project };
             var export = (UploadToJD_Boundary_Export)Export<UploadToJD_Boundary_Export>();
-            export.Client = "Client"; export.Farm = "Farm"; export.Profile = "North block";
-            export.JDApi = api; export.SelectedOrg = orgs[1];
-            export.ExportToTempFolder(lineworks: new[] { new LineworkPath(new List<XYZPoint> { At(0, 0, 0), At(40, 0, 0), At(40, 20, 0), At(0, 20, 0), At(0, 0, 0) }, "Boundary") }, utmZone: Zone, utmNS: NS);
-            var busy = new BusyStatus();
-            WizardPageExport_Vellezo.UploadToJd(export, new MyJdTaskData { SelectedPartnerOrg = orgs[1] }, busy, null, null);
+            (export.Client, export.Farm, export.Profile) = ("Client", "Farm", "North block");
+            bool? answer = true;
+            CommunicationsHub.OnShowUploadJdWindowHandler window = (type, page, rasters) =>
+            {
+                if (answer == true) // OK hands the session and the organisation picked back, as JdTaskWindow's OK does
+                    foreach (var (name, value) in new (string, object)[] { (nameof(JdTaskWindow.LastApi), api), (nameof(JdTaskWindow.LastData), new MyJdTaskData { SelectedPartnerOrg = orgs[1] }) })
+                        typeof(JdTaskWindow).GetProperty(name).SetValue(null, value);
+                return answer;
+            };
+            CommunicationsHub.ShowUploadJdWindowRequested += window;
+            try
+            {
+                Assert.True(await WizardPageExport_Vellezo.Export(app, export, WizardPageExport_Vellezo.GetLayers(project).ToList(), null));
+                var files = Path.Combine(folder, "organizations", "2", "files");
+                var zip = uploaded(files, "*.zip", app.BusyIndicationStatus);
+                Assert.Equal("North block.zip", Path.GetFileName(zip));
+                var unzipped = Path.GetDirectoryName(TempFile("unzipped"));
+                using (var archive = Ionic.Zip.ZipFile.Read(zip))
+                    archive.ExtractAll(unzipped);
+                var corners = DotSpatial.Data.Shapefile.OpenFile(Path.Combine(unzipped, "North block.shp")).Extent;
+                Assert.Equal(ToLatLon(0, 0).Y, corners.MinY, 4);
+                Assert.Equal(ToLatLon(40, 20).X, corners.MaxX, 4);
 
-            var zip = uploaded(Path.Combine(folder, "organizations", "2", "files"), "*.zip", busy);
-            Assert.Equal("North block.zip", Path.GetFileName(zip));
-            var unzipped = Path.GetDirectoryName(TempFile("unzipped"));
-            using (var archive = Ionic.Zip.ZipFile.Read(zip))
-                archive.ExtractAll(unzipped);
-            var corners = DotSpatial.Data.Shapefile.OpenFile(Path.Combine(unzipped, "North block.shp")).Extent;
-            Assert.Equal(ToLatLon(0, 0).Y, corners.MinY, 4);
-            Assert.Equal(ToLatLon(40, 20).X, corners.MaxX, 4);
+                (answer, export.Profile) = (false, "Second block");
+                Assert.False(await WizardPageExport_Vellezo.Export(app, export, WizardPageExport_Vellezo.GetLayers(project).ToList(), null));
+                Assert.Equal(new[] { zip }, Directory.GetFiles(files));
+            }
+            finally
+            {
+                CommunicationsHub.ShowUploadJdWindowRequested -= window;
+            }
         }
 
         [Fact]
