@@ -127,6 +127,7 @@ namespace WelveRix.Views.WizardPages
             var survey = layers.Select(l => l.Data).OfType<ObservableCollection<XYZPoint>>().SelectMany(p => p).ToList();
             if (export is KML_Export kml)
                 kml.ExtraLayers = layers.Select(l => l.Data).OfType<IExportToKml>().ToList();
+            var listed = export;
             if (export is IExportSingleFileOrFolder either)
                 export = either.GetExportType(rasters, markers, lineworks, guidance, survey, project.UtmZone, project.UtmNS) ?? export;
 
@@ -205,6 +206,10 @@ namespace WelveRix.Views.WizardPages
                 {
                     export.Error = ex.Message;
                     return false;
+                }
+                finally
+                {
+                    listed.Error = export.Error;
                 }
             }
             var name = Path.GetFileNameWithoutExtension(project.Temp.ProjectFilename ?? "");
