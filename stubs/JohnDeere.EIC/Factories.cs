@@ -72,14 +72,14 @@ namespace JohnDeere.EIC.ModelsImpl.Factories
             }
         }
 
-        /// <summary>A setup of one client, farm and field; Export adds them to the card's setup.</summary>
-        public ISetupStream CreateSetupStream(string client, string farm, string field)
+        /// <summary>A setup of one client, farm and field, for the display profile given; Export adds them to the card's setup.</summary>
+        public ISetupStream CreateSetupStream(string client, string farm, string field, string profile = null)
         {
             return new SetupStream
             {
                 FilePath = Path.Combine(CardPath, SetupFile),
                 AllowOverwrite = allowOverwrite,
-                Setup = SetupModel.For(FieldModel.Create(client, farm, field))
+                Setup = SetupModel.For(FieldModel.Create(client, farm, field), profile)
             };
         }
 

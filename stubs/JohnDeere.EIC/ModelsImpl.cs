@@ -117,19 +117,22 @@ namespace JohnDeere.EIC.ModelsImpl.DataModels.RCD
         public IList<ISetupItem> Implements { get; set; } = new List<ISetupItem>();
         public IList<ISetupItem> ImplementTypes { get; set; } = new List<ISetupItem>();
         public IList<ISetupItem> Tasks { get; set; } = new List<ISetupItem>();
+        /// <summary>The display profile the card was written for (a Gen 4 display's), or null.</summary>
+        public string Profile { get; set; }
 
-        internal static SetupModel For(IField field)
+        internal static SetupModel For(IField field, string profile = null)
         {
-            var setup = new SetupModel();
+            var setup = new SetupModel { Profile = profile };
             setup.Clients.Add(field.Farm.Client);
             setup.Farms.Add(field.Farm);
             setup.Fields.Add(field);
             return setup;
         }
 
-        /// <summary>Adds the clients, farms and fields of another setup that this one lacks.</summary>
-        internal void Merge(ISetup other)
+        /// <summary>Adds the clients, farms and fields of another setup that this one lacks, and takes its profile.</summary>
+        internal void Merge(SetupModel other)
         {
+            Profile = other.Profile ?? Profile;
             foreach (var client in other.Clients.Where(c => !Clients.Any(k => k.Name == c.Name)))
                 Clients.Add(client);
             foreach (var farm in other.Farms.Where(f => !Farms.Any(k => k.Name == f.Name && k.Client?.Name == f.Client?.Name)))
@@ -158,7 +161,7 @@ namespace JohnDeere.EIC.ModelsImpl.DataModels.RCD
             var card = new SetupModel();
             if (File.Exists(FilePath))
                 RcdJson.Read(FilePath, card);
-            card.Merge(Setup);
+            card.Merge((SetupModel)Setup);
             RcdJson.Write(FilePath, card);
         }
     }

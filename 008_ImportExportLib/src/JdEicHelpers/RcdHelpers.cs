@@ -30,7 +30,7 @@ namespace JdEicHelpers
 
         public static ISetupStream GetSetupStream(RcdModelFactory factory, string client, string farm, string field, string profile)
         {
-            return factory.CreateSetupStream(client, farm, field);
+            return factory.CreateSetupStream(client, farm, field, profile);
         }
 
         public static VariableNumber CreateVariableNum(int representationId, string unit, double value)

@@ -78,13 +78,21 @@ namespace WelveRix.Tests.WelveRix
         [InlineData(typeof(UploadToJD_Curve_Export))]
         public void CurveExportNeedsTheProfileItsPanelSets(System.Type type)
         {
-            // H13: without a profile a Gen 4 card is refused with the format's message; the panel's boxes set it
+            // H13: without a profile a Gen 4 card is refused with the format's message; the panel's boxes set it, and the card carries it
             var export = (RCD_Curve_Export)ExportFactory.GetAllExports().Single(e => e.GetType() == type);
             var lines = new[] { new LineworkPath(Survey(), "Row 1"), new LineworkPath(Survey().Select(p => At(p.X - Origin.X, p.Y - Origin.Y + 10, p.Z)), "Row 2") };
             (export.SystemType, export.Profile) = (SystemType.GS4, "");
             Assert.Equal("A profile must be set for Gen 4", export.InvalidMessage(null, null, null, lines, null, Zone, NS));
             (export.Profile, export.Client, export.Farm, export.Field, export.CurveType) = ("Dozer", "Smith", "Kurrajong", "North 3", CurveTypes.CurvedTrackLine);
             Assert.Null(export.InvalidMessage(null, null, null, lines, null, Zone, NS));
+
+            GlobalProperties.TempPath = Path.GetDirectoryName(TempFile("card"));
+            var folder = GlobalProperties.CurverUploadTempFolder;
+            if (export is UploadToJD_Curve_Export jd)
+                jd.ExportToTempFolder(guidanceLines: lines, utmZone: Zone, utmNS: NS);
+            else
+                Assert.True(export.Export(folder, guidanceLines: lines, utmZone: Zone, utmNS: NS));
+            Assert.Equal("Dozer", (string)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(folder, "RCD", "Setup.json")))["Profile"]);
         }
     }
 }
