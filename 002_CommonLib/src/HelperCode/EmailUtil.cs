@@ -114,6 +114,9 @@ namespace CommonLib.HelperCode
             return Regex.IsMatch(emailToValidate, emailPattern);
         }
 
+        /// <summary>The address LogErrorReport sends reports to (on the web-site stand-in when WELVERIX_WEB_SITE is set).</summary>
+        public static string ErrorReportAddress => WebHelpers.UseLiveOrDebug("https://www.company.example/dealer/actions/ReportError.ashx", "http://localhost:59722/dealer/actions/ReportError.ashx");
+
         public static void LogErrorReport(string userTextSlashBody,
             string task,
             string userEmail = null,
@@ -141,7 +144,7 @@ namespace CommonLib.HelperCode
                 encodedParameters += "&softwareName=" + System.Uri.EscapeDataString(Telemetry.ApplicationName.Description());
                 encodedParameters += "&reportType=" + System.Uri.EscapeDataString(task);
 
-                var uri = new Uri(WebHelpers.UseLiveOrDebug("https://www.company.example/dealer/actions/ReportError.ashx", "http://localhost:59722/dealer/actions/ReportError.ashx") + encodedParameters);
+                var uri = new Uri(ErrorReportAddress + encodedParameters);
 
                 //We're doing an async method here which causes the calling process to close immediately, must add a delay here in caling method!
                 if (zipToUpload != null)

@@ -732,13 +732,9 @@ namespace CommonWindows
         /// </summary>
         public bool reportValidationCheck()
         {
-            if (!Uri.TryCreate("https://www.solrora.example/dealer", UriKind.Absolute, out var url))
-            {
-                return false;
-            }
             // Reachability is checked before any field, so an offline user sees only the
             // connection message.
-            if (!WebHelpers.CanReachWebSite(url.DnsSafeHost))
+            if (!CanReachReportSite())
             {
                 System.Windows.MessageBox.Show(Translation._("Failed to connect to the Internet.") + "\n" + Translation._("Please check your Internet connection."));
                 return false;
@@ -763,6 +759,9 @@ namespace CommonWindows
             }
             return true;
         }
+
+        /// <summary>True when the address the report is sent to (EmailUtil.ErrorReportAddress) can be reached.</summary>
+        public static bool CanReachReportSite() => WebHelpers.CanReachWebSite(EmailUtil.ErrorReportAddress);
 
         /// <summary>
         /// Signature of SetFilePathsEvent.
@@ -811,6 +810,51 @@ namespace CommonWindows
         }
 
         /// <summary>
+        /// What Send does once the fields pass: packs the report's files and the letter into a zip in
+        /// ErrorLogPath and hands it to EmailUtil.LogErrorReport.
+        /// </summary>
+        public static void SendReport(string userName, string userMail, string errorDetail, string errorText,
+            System.Net.UploadProgressChangedEventHandler uploadProgressChanged, System.Net.UploadFileCompletedEventHandler uploadCompleted)
+        {
+            // Created empty, then overwritten by zip.Save below. As a *.zip in ErrorLogPath,
+            // CleanFiles deletes it when the window closes.
+            var zipFileName = Path.Combine(ErrorLogPath, "UploadFiles_" + DateTime.UtcNow.ToString("yyyy-MM-dd-hhmmss") + ".zip");
+            File.Create(zipFileName).Dispose();
+
+            int cnt = 0;
+            using (ZipFile zip = new ZipFile())
+            {
+                // Must run before the letter is written: it recreates LastLetter.txt with the
+                // file list, and the body is then appended after that list.
+                var files = GetFilesForUpload();
+
+                using (StreamWriter writer = new StreamWriter(Path.Combine(ErrorLogPath, LAST_LETTER_FILE_NAME), true))
+                {
+                    //Write last letter
+                    writer.WriteLine(UserReportHelper.MakeBody(userName, userMail, errorDetail, errorText));
+                }
+
+                foreach (string file in files)
+                {
+                    FileInfo fileinfo = new FileInfo(file);
+                    // Empty files are skipped, so cnt counts only the files actually zipped
+                    // and passed to the uploader.
+                    if (fileinfo.Length > 0)
+                    {
+                        // Stored at the zip root, without folders.
+                        zip.AddFile(file, "");
+                        cnt++;
+                    }
+                }
+                zip.Save(zipFileName);
+            }
+
+            // The report type is "User Report" when there is no error text; progress and
+            // completion are reported through the two callbacks.
+            EmailUtil.LogErrorReport(errorDetail, (errorText == "") ? "User Report" : "Error Report", userMail, userName, zipFileName, cnt, uploadProgressChanged, uploadCompleted);
+        }
+
+        /// <summary>
         /// A second click while an upload runs only shows a message. After a successful hand-off,
         /// IsUploadingFiles stays true until webClientUploadCompleted clears it.
         /// </summary>
@@ -833,42 +877,7 @@ namespace CommonWindows
                 }
                 BusyIndicationStatus.Start(Translation._("Collecting data..."));
 
-                // Created empty, then overwritten by zip.Save below. As a *.zip in ErrorLogPath,
-                // CleanFiles deletes it when the window closes.
-                var zipFileName = Path.Combine(ErrorLogPath, "UploadFiles_" + DateTime.UtcNow.ToString("yyyy-MM-dd-hhmmss") + ".zip");
-                File.Create(zipFileName).Dispose();
-
-                int cnt = 0;
-                using (ZipFile zip = new ZipFile())
-                {
-                    // Must run before the letter is written: it recreates LastLetter.txt with the
-                    // file list, and the body is then appended after that list.
-                    var files = GetFilesForUpload();
-
-                    using (StreamWriter writer = new StreamWriter(Path.Combine(ErrorLogPath, LAST_LETTER_FILE_NAME), true))
-                    {
-                        //Write last letter
-                        writer.WriteLine(UserReportHelper.MakeBody(UserName, UserMail, ErrorDetail, ErrorText));
-                    }
-
-                    foreach (string file in files)
-                    {
-                        FileInfo fileinfo = new FileInfo(file);
-                        // Empty files are skipped, so cnt counts only the files actually zipped
-                        // and passed to the uploader.
-                        if (fileinfo.Length > 0)
-                        {
-                            // Stored at the zip root, without folders.
-                            zip.AddFile(file, "");
-                            cnt++;
-                        }
-                    }
-                    zip.Save(zipFileName);
-                }
-
-                // The report type is "User Report" when there is no error text; progress and
-                // completion are reported through the two callbacks.
-                EmailUtil.LogErrorReport(tbxErrorDetail.Text, (this.ErrorText == "") ? "User Report" : "Error Report", this.UserMail, this.UserName, zipFileName, cnt, webClientUploadProgressChanged, webClientUploadCompleted);
+                SendReport(UserName, UserMail, ErrorDetail, ErrorText, webClientUploadProgressChanged, webClientUploadCompleted);
                 BusyIndicationStatus.BusyIndicatorText = _busyIndicationText;
             }
             catch (Exception ex)

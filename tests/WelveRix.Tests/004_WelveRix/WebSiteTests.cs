@@ -59,7 +59,7 @@ namespace WelveRix.Tests.WelveRix
         }
 
         [Fact]
-        public void SendUploadsTheReportZipOrFailsWhenTheSiteIsDown()
+        public void SendLeavesTheReportZipOnTheSiteOrStopsWhenTheSiteIsDown()
         {
             var logs = Directory.CreateDirectory(Path.Combine(root, "logs")).FullName;
             File.WriteAllText(Path.Combine(logs, "Field.tci"), "project");
@@ -72,28 +72,13 @@ namespace WelveRix.Tests.WelveRix
             ExceptionWindow.CacheFileName = Path.Combine(logs, "no-cache.json");
             ExceptionWindow.ReportZipFileName = null;
 
-            // As the Send button packs the files it gets.
-            var zipFileName = Path.Combine(logs, "UploadFiles.zip");
-            int cnt = 0;
-            using (var zip = new ZipFile())
-            {
-                foreach (var file in ExceptionWindow.GetFilesForUpload().Where(f => new FileInfo(f).Length > 0))
-                {
-                    zip.AddFile(file, "");
-                    cnt++;
-                }
-                zip.Save(zipFileName);
-            }
+            // K09: the Send button's steps: the site check (before the fields), then the zip handed to the uploader
+            Assert.True(ExceptionWindow.CanReachReportSite());
+            var completed = new TaskCompletionSource<Exception>();
+            ExceptionWindow.SendReport("A Farmer", "a@farm.example", "The drains are wrong", "", null, (s, e) => completed.SetResult(e.Error));
+            Assert.True(completed.Task.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Null(completed.Task.Result);
 
-            Exception send()
-            {
-                var completed = new TaskCompletionSource<Exception>();
-                EmailUtil.LogErrorReport("The drains are wrong", "User Report", "a@farm.example", "A Farmer", zipFileName, cnt, null, (s, e) => completed.SetResult(e.Error));
-                Assert.True(completed.Task.Wait(TimeSpan.FromSeconds(20)));
-                return completed.Task.Result;
-            }
-
-            Assert.Null(send());
             var kept = Directory.GetFiles(site.Folder, "ErrorReport_*.zip").Single();
             using (var zip = ZipFile.Read(kept))
                 Assert.Equal(new[] { "App UnhandledException.log", "Field.tci", ExceptionWindow.LAST_LETTER_FILE_NAME, "settings.json" }, zip.EntryFileNames.OrderBy(n => n, StringComparer.Ordinal));
@@ -102,7 +87,7 @@ namespace WelveRix.Tests.WelveRix
             Assert.Contains("reportType=User Report", parameters);
 
             site.Dispose();
-            Assert.NotNull(send());
+            Assert.False(ExceptionWindow.CanReachReportSite());
         }
     }
 }
