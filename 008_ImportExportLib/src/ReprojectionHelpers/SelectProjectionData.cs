@@ -243,6 +243,7 @@ namespace ImportExportLib.ReprojectionHelpers {
                 this._selectedCoordinateSystemType = value;
                 this.onSelectedCoordinateSystemTypeChanged();
                 this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(this.SelectedCoordinateSystemType)));
+                this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(this.PickedCoordinateSystemType)));
             }
         }
 
@@ -261,6 +262,7 @@ namespace ImportExportLib.ReprojectionHelpers {
 
                 this.onSelectedCoordinateSystemCategoryChanged();
                 this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(this.SelectedCoordinateSystemCategory)));
+                this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(this.PickedCoordinateSystemCategory)));
             }
         }
 
@@ -314,6 +316,50 @@ namespace ImportExportLib.ReprojectionHelpers {
 
                 this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(this.SelectedProjectionName)));
                 this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(this.SelectedProjection)));
+                this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(this.PickedProjection)));
+            }
+        }
+
+        // The panel's lists set these: a type, category or projection picked there is read as a named system,
+        // whatever mode a file's scan (LandXML's UTM) or the cache left. A list emptied as its items change picks nothing.
+        public CoordinateSystemTypeEnum PickedCoordinateSystemType {
+            get {
+                return this.SelectedCoordinateSystemType;
+            }
+
+            set {
+                this.CoordinateSystemType = GenericCoordinateSystemTypes.NamedSystem;
+                this.SelectedCoordinateSystemType = value;
+            }
+        }
+
+        public string PickedCoordinateSystemCategory {
+            get {
+                return this.SelectedCoordinateSystemCategory;
+            }
+
+            set {
+                if (value == null) {
+                    return;
+                }
+
+                this.CoordinateSystemType = GenericCoordinateSystemTypes.NamedSystem;
+                this.SelectedCoordinateSystemCategory = value;
+            }
+        }
+
+        public ProjectionInfo PickedProjection {
+            get {
+                return this.SelectedProjection;
+            }
+
+            set {
+                if (value == null) {
+                    return;
+                }
+
+                this.CoordinateSystemType = GenericCoordinateSystemTypes.NamedSystem;
+                this.SelectedProjection = value;
             }
         }
 

@@ -8,6 +8,8 @@ using CommonLib.HelperCode;
 using ImportExportLib;
 using ImportExportLib.Models;
 using MapLib;
+using WelveRix.Models;
+using WelveRix.Views.Windows;
 using Xunit;
 
 namespace WelveRix.Tests.ImportExportLibTests
@@ -61,9 +63,10 @@ namespace WelveRix.Tests.ImportExportLibTests
             return await Import(import, path, pixelSize);
         }
 
-        public static async Task<ImportResults> Import(IImport import, string path, double pixelSize = 2, Action<IImport> afterScan = null)
+        /// <summary>The import window's steps: the format chosen in a project (of zone 56 S unless given), the file chosen and scanned, the panel, Import.</summary>
+        public static async Task<ImportResults> Import(IImport import, string path, double pixelSize = 2, Action<IImport> afterScan = null, LorvaLioProjectVariablesV2 project = null)
         {
-            import.UtmManager = new UTMManager(Zone, NS);
+            ImportWindow_FilePicker_Vellezo.FormatChosen(import, project ?? new LorvaLioProjectVariablesV2 { UtmZone = Zone, UtmNS = NS });
             if (import is ICanScan scan)
                 Assert.True(string.IsNullOrEmpty(await scan.Scan(path)), "scan");
             afterScan?.Invoke(import);
@@ -72,6 +75,15 @@ namespace WelveRix.Tests.ImportExportLibTests
             var results = await import.Import(path);
             Assert.Null(results.ErrorMessage);
             return results;
+        }
+
+        /// <summary>Picks in the import's projection panel, its three lists in turn: WGS 1984, or the given WGS 84 UTM zone (south).</summary>
+        public static void PickProjection(IImport import, int utmZone = 0)
+        {
+            var panel = ((IImportWithReprojection)import).Projection;
+            panel.PickedCoordinateSystemType = utmZone > 0 ? CoordinateSystemTypeEnum.Projected : CoordinateSystemTypeEnum.Geographic;
+            panel.PickedCoordinateSystemCategory = utmZone > 0 ? "UtmWgs1984" : "World";
+            panel.PickedProjection = panel.Projections.First(p => utmZone == 0 || p.Zone == utmZone && p.IsSouth);
         }
 
         public static IExport Export<T>() where T : IExport => ExportFactory.GetAllExports().Single(e => e.GetType() == typeof(T));

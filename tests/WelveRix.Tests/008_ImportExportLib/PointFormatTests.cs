@@ -42,8 +42,8 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.True(exported, format);
 
             var import = ImportFactory.GetImportForFile(path);
-            if (import is IImportWithReprojection reprojection)
-                reprojection.Projection.CoordinateSystemType = global::ImportExportLib.GenericCoordinateSystemTypes.LatLon; // H04: DXF markers and lines too
+            if (import is IImportWithReprojection)
+                PickProjection(import); // WGS 1984 in the panel; H04: DXF markers and lines too
             var results = await Import(import, path);
 
             var positions = results.Markers.OrEmptyIfNull().Select(m => m.Position)

@@ -11,6 +11,7 @@ using DotSpatial.Topology;
 using ImportExportLib;
 using ImportExportLib.Models;
 using MapLib;
+using WelveRix.Models;
 using WelveRix.Tests.GeoImageLib;
 using WelveRix.Views.Windows;
 using Xunit;
@@ -58,11 +59,12 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.Equal(z(3, 3), surface.GetElevation(new System.Windows.Point(Origin.X + 3, Origin.Y + 3)).Value, 1);
         }
 
-        /// <summary>G05, G07: the import window's one panel sets both the projection and the pixel size, and the surface comes in.</summary>
+        /// <summary>G05, G07: the import window's one panel sets both the projection and the pixel size, and the surface comes in;
+        /// the file's zone picked there is read, also after a LandXML file left the shared panel in its UTM mode.</summary>
         [Theory]
-        [InlineData("surface.dxf")]
-        [InlineData("surface.ezigrade")]
-        public async Task SurfaceIsReadWithTheProjectionAndPixelSizeOfOnePanel(string name)
+        [InlineData("surface.dxf", 55)]
+        [InlineData("surface.ezigrade", Zone)] // its surfaces aren't reprojected
+        public async Task SurfaceIsReadWithTheProjectionAndPixelSizeOfOnePanel(string name, int projectZone)
         {
             var path = TempFile(name);
             if (name.EndsWith(".dxf"))
@@ -74,12 +76,39 @@ namespace WelveRix.Tests.ImportExportLibTests
             else // four points with the ground and the design 0.5 above it, in two triangles
                 File.WriteAllText(path, "#Points\n" + string.Join("\n", new[] { (1, 0, 0), (2, 40, 0), (3, 0, 20), (4, 40, 20) }.Select(p =>
                     FormattableString.Invariant($"{p.Item1},P{p.Item1},{Origin.X + p.Item2},{Origin.Y + p.Item3},{PlaneZ(p.Item2, p.Item3)},{PlaneZ(p.Item2, p.Item3) + 0.5}"))) + "\n#Surface\n1,2,3\n2,4,3\n");
+            await landXmlChosen();
             var import = ImportFactory.GetImportForFile(path);
             Assert.Equal("WithReprojectionAndPixelSize", ImportWindow_FilePicker_Vellezo.OptionsTemplateKey(import));
-            ((IImportWithReprojection)import).Projection.CoordinateSystemType = GenericCoordinateSystemTypes.UTM;
 
-            var results = await Import(import, path, pixelSize: 1);
-            Assert.Equal(PlaneZ(11, 9), ValueAt(results.Rasters.First().Raster, 11, 9).Value, 2);
+            // the file's 56 S picked in the panel; the DXF goes into a project of the next zone
+            var results = await Import(import, path, pixelSize: 1, afterScan: i => PickProjection(i, Zone), project: new LorvaLioProjectVariablesV2 { UtmZone = projectZone, UtmNS = NS });
+            var inProjectZone = CoordsConvert.ConvertLlToUtm(ToLatLon(11, 9), projectZone, NS);
+            Assert.Equal(PlaneZ(11, 9), results.Rasters.First().Raster.GetElevation(inProjectZone).Value, 1);
+        }
+
+        /// <summary>G01: after a LandXML file, longitudes and latitudes are read in the WGS 1984 picked in the CSV panel, into a project without a zone.</summary>
+        [Fact]
+        public async Task CsvIsReadInTheProjectionPickedInItsPanel()
+        {
+            await landXmlChosen();
+            var path = TempFile("points.csv");
+            var survey = Survey();
+            File.WriteAllText(path, "Longitude,Latitude,Elevation\n" + string.Join("\n", survey.Select(p => ToLatLon(p.X - Origin.X, p.Y - Origin.Y))
+                .Zip(survey, (ll, p) => FormattableString.Invariant($"{ll.X},{ll.Y},{p.Z}"))));
+            var import = ImportFactory.GetImportForFile(path);
+
+            var results = await Import(import, path, afterScan: i => PickProjection(i), project: new LorvaLioProjectVariablesV2());
+            var read = results.PointLayers.Single().Points.Single();
+            Assert.All(read.Zip(survey), p => Assert.True(Math.Abs(p.First.X - p.Second.X) < 0.05 && Math.Abs(p.First.Y - p.Second.Y) < 0.05, p.First.ToString()));
+            Assert.Equal((Zone, NS), ((int)import.UtmManager.UTMZone, import.UtmManager.UTMNS));
+        }
+
+        /// <summary>A LandXML file with an EPSG code chosen in the import window: its scan leaves the shared projection panel in the UTM mode.</summary>
+        private static async Task landXmlChosen()
+        {
+            var path = TempFile("site.xml");
+            File.WriteAllText(path, "<LandXML><Units><Metric linearUnit=\"meter\"/></Units><CoordinateSystem epsgCode=\"32755\"/></LandXML>");
+            Assert.Null(await ((ICanScan)ImportFactory.GetImportForFile(path)).Scan(path));
         }
 
         [Fact]
@@ -149,7 +178,7 @@ namespace WelveRix.Tests.ImportExportLibTests
 
             var import = ImportFactory.GetImportForFile(path);
             Assert.IsType<LAS_Import>(import);
-            var results = await Import(import, path, afterScan: i => ((LAS_Import)i).Projection.CoordinateSystemType = GenericCoordinateSystemTypes.UTM);
+            var results = await Import(import, path, afterScan: i => PickProjection(i, Zone));
 
             var read = results.PointLayers.Single().Points.SelectMany(p => p).ToList();
             Assert.Equal(points.Count, read.Count);

@@ -56,7 +56,7 @@ namespace WelveRix.Tests.ImportExportLibTests
             var csv = TempFile("bad.csv");
             File.WriteAllText(csv, "Longitude,Latitude,Elevation\n151.0,-27.0,100\nabc,-27.0,100\n");
             var import = ImportFactory.GetImportForFile(csv);
-            ((IImportWithReprojection)import).Projection.CoordinateSystemType = GenericCoordinateSystemTypes.LatLon;
+            PickProjection(import);
             Assert.StartsWith("Line 3", (await import.Import(csv)).ErrorMessage);
 
             Assert.NotNull((await ImportFactory.GetImportByExtension(".gps").Import(TempFile("missing.gps"))).ErrorMessage);

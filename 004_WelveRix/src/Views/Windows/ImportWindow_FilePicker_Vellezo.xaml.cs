@@ -72,6 +72,8 @@ namespace WelveRix.Views.Windows
         private void comboImports_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             var import = selectedImport;
+            if (import != null)
+                FormatChosen(import, _appModel.ProjectVariables);
             options.Content = import;
             options.ContentTemplate = import == null ? null
                 : TryFindResource(new DataTemplateKey(import.GetType())) as DataTemplate ?? (DataTemplate)FindResource(OptionsTemplateKey(import));
@@ -79,6 +81,10 @@ namespace WelveRix.Views.Windows
                 && !string.Equals(System.IO.Path.GetExtension(textPath.Text), single.Extension, StringComparison.OrdinalIgnoreCase))
                 textPath.Text = "";
         }
+
+        /// <summary>The chosen format's import gets the project's zone (or none) before its panel and its scan use it.</summary>
+        internal static void FormatChosen(IImport import, LorvaLioProjectVariablesV2 project) =>
+            import.UtmManager = project.UtmZone > 0 ? new UTMManager(project.UtmZone, project.UtmNS) : new UTMManager();
 
         /// <summary>The key of the shared options template for an import that has no panel of its own.</summary>
         public static string OptionsTemplateKey(IImport import) =>
@@ -160,8 +166,6 @@ namespace WelveRix.Views.Windows
                 textMessage.Text = _("Sorry, you can't import data from other systems.");
                 return;
             }
-            var project = _appModel.ProjectVariables;
-            import.UtmManager = project.UtmZone > 0 ? new UTMManager(project.UtmZone, project.UtmNS) : new UTMManager();
             try
             {
                 using (_appModel.BusyIndicationStatus.Start(_("Importing"), import.SupportsCancellation))

@@ -42,5 +42,15 @@ namespace WelveRix.Views.Windows.ImportSubcontrols
             }
 
         }
+
+        private void radioButtonLength_Checked(object sender, RoutedEventArgs e) =>
+            SetLengthType(DataContext as Multiplane_Import, sender == radioButtonLength_Feet);
+
+        /// <summary>Meters or Feet: the unit the file's offsets and heights are read in.</summary>
+        internal static void SetLengthType(Multiplane_Import import, bool feet)
+        {
+            if (import != null)
+                import.LengthType = feet ? LengthTypes.feet : LengthTypes.meter;
+        }
     }
 }
