@@ -101,7 +101,6 @@ namespace CommonLib.HelperCode
     {
         Elevation = 0,
         OffsetFromMeanElevation = 1,
-        OffsetFromCenterElevation = 2,
         AbsoluteElevation = Elevation,
         ElevationFromMean = OffsetFromMeanElevation,
         DemMean = OffsetFromMeanElevation

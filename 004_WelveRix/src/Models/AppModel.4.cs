@@ -127,6 +127,7 @@ namespace WelveRix.Models
         public void AutoSetPrimaryDirection()
         {
             _setFitsToAutoFlag = true;
+            ProjectVariables.Temp.BestFitParameters.ManuallySetPrimaryDirection = false;
             if (ProjectVariables.Temp.BestFitParameters.PrimaryBestFitMethod != DirectionalBestFitMethods.FindBest)
             {
                 ProjectVariables.Temp.BestFitParameters.PrimaryBestFitMethod = DirectionalBestFitMethods.FindBest;

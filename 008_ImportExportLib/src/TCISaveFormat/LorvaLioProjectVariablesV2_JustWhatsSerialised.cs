@@ -411,6 +411,7 @@ namespace ImportExportLib.TCISaveFormat
         public double CutFillRatio
         {
             get { return _cutFillRatio; }
+            set { this.setValue(ref _cutFillRatio, value); }
         }
 
         [Cache(1.0, int.MaxValue)]

@@ -80,7 +80,9 @@ namespace WelveRix.Views.Windows
                     if (!_isDisposed)
                         _updateStatusTimer.Change(_updateStatusTimerPeriod, _updateStatusTimerPeriod);
                 }
-            }, null, TimeSpan.Zero, _updateStatusTimerPeriod);
+            }, null, Timeout.InfiniteTimeSpan, _updateStatusTimerPeriod);
+            // Started only once assigned, as the first tick reads _updateStatusTimer.
+            _updateStatusTimer.Change(TimeSpan.Zero, _updateStatusTimerPeriod);
 
             Closed += (s, e) =>
             {

@@ -27,10 +27,12 @@ namespace WelveRix.Views.WizardPages
             if (item is IExportWithReprojection) // MUST COME FIRST
                 return (DataTemplate)el.FindResource("IExportWithReprojection");
 
-            // Subclasses of this exporter reuse the base type's template instead of looking up a
+            // Subclasses of these exporters reuse the base type's template instead of looking up a
             // key for their own type.
             if (item is FieldLevelII_QuareNo_TMX_Export)
                 key = new DataTemplateKey(typeof(FieldLevelII_QuareNo_TMX_Export));
+            if (item is RCD_Curve_Export)
+                key = new DataTemplateKey(typeof(RCD_Curve_Export));
 
             //fallback to no-options template
             return (DataTemplate)el.TryFindResource(key) ?? new DataTemplate();

@@ -26,6 +26,7 @@ namespace WelveRix.Views.Windows.MapperBlades
         public GradingBlade()
         {
             InitializeComponent();
+            diagnostics.AppModel = AppModel.Instance;
             AppModel.Instance.PropertyChanged += appModel_PropertyChanged;
             hookGps();
         }
@@ -43,6 +44,7 @@ namespace WelveRix.Views.Windows.MapperBlades
             if (_gpsManager != null)
                 _gpsManager.ImplementUpdated -= gpsManager_ImplementUpdated;
             _gpsManager = AppModel.Instance.GPSManager;
+            diagnostics.Implement = _gpsManager?.Implement1;
             if (_gpsManager != null)
                 _gpsManager.ImplementUpdated += gpsManager_ImplementUpdated;
         }
