@@ -36,12 +36,18 @@ namespace WelveRix.Tests.WelveRix
             return (app, project);
         }
 
-        /// <summary>The best-fit blade's Apply; the plane of best fit finishes on a worker thread, under the busy indicator.</summary>
+        /// <summary>The fits finish on a worker thread, under the busy indicator.</summary>
+        private static void waitWhileBusy(AppModel app)
+        {
+            for (var i = 0; i < 200 && app.BusyIndicationStatus.ShowBusyIndicator; i++)
+                Thread.Sleep(50);
+        }
+
+        /// <summary>The best-fit blade's Apply.</summary>
         private static RasterStoreFast applyBestFit(AppModel app)
         {
             app.ApplyBestFit();
-            for (var i = 0; i < 200 && app.BusyIndicationStatus.ShowBusyIndicator; i++)
-                Thread.Sleep(50);
+            waitWhileBusy(app);
             return app.ProjectVariables.SurfaceRasterStoresHistory.Current[SurfaceLayerTypesV2.Corrected];
         }
 
@@ -74,8 +80,7 @@ namespace WelveRix.Tests.WelveRix
             slopes.SlopeMaximumAsPercent = 2;
 
             app.ApplyConstrainedSlopes();
-            for (var i = 0; i < 200 && app.BusyIndicationStatus.ShowBusyIndicator; i++)
-                Thread.Sleep(50);
+            waitWhileBusy(app);
 
             // balanced, then smoothed (ConstrainedStripsSmooth), which moves the ratio a little
             Assert.InRange(cutOverFill(project, project.SurfaceRasterStoresHistory.Current[SurfaceLayerTypesV2.Target]), 1.35, 1.45);

@@ -131,7 +131,9 @@ namespace WelveRix.Views.Windows.MapperBlades
                 CommunicationsHub.FireOnPointLabelsChangedEvent(sender);
             }
         }
-        private void listPointLabelManager_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void listPointLabelManager_SelectionChanged(object sender, SelectionChangedEventArgs e) => moveCursorToSelection();
+
+        private void moveCursorToSelection()
         {
             // Selecting a marker moves the cursor onto it. Z is assigned after the location
             // because the location setter samples the raster again, and this assignment overwrites
@@ -145,17 +147,9 @@ namespace WelveRix.Views.Windows.MapperBlades
             else this.CurrentMarkerLocation = (this.CurrentRaster?.Envelope ?? this.AppModel.ProjectVariables.Temp.BoundingBox).GetCenter();
         }
 
-        private void buttonReset_Click(object sender, RoutedEventArgs e)
-        {
-            // Same rule as a selection change: centre of the raster with no selection, otherwise
-            // back to the selected marker's stored position and elevation.
-            if (this.SelectedPointLabel == null) this.CurrentMarkerLocation = (this.CurrentRaster?.Envelope ?? this.AppModel.ProjectVariables.Temp.BoundingBox).GetCenter();
-            else
-            {
-                this.CurrentMarkerLocation = this.SelectedPointLabel.Position.ToPoint();
-                this.CurrentMarkerElevation = this.SelectedPointLabel.Position.Z;
-            }
-        }
+        // Same rule as a selection change: centre of the raster (or survey) with no selection, otherwise
+        // back to the selected marker's stored position and elevation.
+        private void buttonReset_Click(object sender, RoutedEventArgs e) => moveCursorToSelection();
 
         private void buttonDropMarker_Click(object sender, RoutedEventArgs e)
         {
