@@ -154,8 +154,8 @@ namespace ImportExportLib
             IEnumerable<LineworkPath> guidanceLines = null, IEnumerable<XYZPoint> surveyPoints = null, int utmZone = default, string utmNS = null)
         {
             return rasterOrImages?.Count() is not > 1 ? 
-                new ESRI_ASCII_ExportSingle { ExportInLatLonOrUtm = this.ExportInLatLonOrUtm, IncludeNewLineBetweenRows = this.IncludeNewLineBetweenRows, NoData_Value = this.NoData_Value, Warning = this.Warning, Error = this.Error } 
-                : new ESRI_ASCII_ExportFolder { ExportInLatLonOrUtm = this.ExportInLatLonOrUtm, IncludeNewLineBetweenRows = this.IncludeNewLineBetweenRows, NoData_Value = this.NoData_Value, Warning = this.Warning, Error = this.Error }; 
+                new ESRI_ASCII_ExportSingle { ExportInLatLonOrUtm = this.ExportInLatLonOrUtm, ExportAsCornerOrCenterOfExtent = this.ExportAsCornerOrCenterOfExtent, IncludeNewLineBetweenRows = this.IncludeNewLineBetweenRows, NoData_Value = this.NoData_Value, Warning = this.Warning, Error = this.Error } 
+                : new ESRI_ASCII_ExportFolder { ExportInLatLonOrUtm = this.ExportInLatLonOrUtm, ExportAsCornerOrCenterOfExtent = this.ExportAsCornerOrCenterOfExtent, IncludeNewLineBetweenRows = this.IncludeNewLineBetweenRows, NoData_Value = this.NoData_Value, Warning = this.Warning, Error = this.Error }; 
         }
 
         public class ESRI_ASCII_ExportSingle : ESRI_ASCII_Export, IExportSingleFile

@@ -94,5 +94,79 @@ namespace WelveRix.Tests.WelveRix
                 Assert.True(export.Export(folder, guidanceLines: lines, utmZone: Zone, utmNS: NS));
             Assert.Equal("Dozer", (string)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(folder, "RCD", "Setup.json")))["Profile"]);
         }
+        [Theory]
+        [InlineData(typeof(CSV_Export), ".csv")]
+        [InlineData(typeof(ESRI_ASCII_Export), ".asc")]
+        [InlineData(typeof(FieldLevelII_QuareNo_TMX_Export), ".gps")]
+        [InlineData(typeof(KML_Export), ".kml")]
+        [InlineData(typeof(STL_Export), ".stl")]
+        public void OptionSetOnItsPanelReachesTheFile(System.Type type, string extension)
+        {
+            // H01, H05, H06, H10, H14: the panel's option, through the copy a single-file-or-folder format makes as the Export button does
+            var path = TempFile("options" + extension);
+            var surface = Plane();
+            surface.Grid[0, 0] = surface.NullValue;
+            RasterStoreFast[] rasters = { surface };
+            PointLabel[] markers = null;
+            List<XYZPoint> survey = null;
+            var listed = ExportFactory.GetAllExports().Single(e => e.GetType() == type);
+            switch (listed)
+            {
+                case CSV_Export csv:
+                    csv.LengthType = LengthTypes.FEET;
+                    (rasters, survey) = (null, Survey());
+                    break;
+                case ESRI_ASCII_Export esri:
+                    (esri.ExportAsCornerOrCenterOfExtent, esri.NoData_Value) = (true, -1);
+                    break;
+                case FieldLevelII_QuareNo_TMX_Export tmx:
+                    tmx.CardName = "North 3";
+                    rasters = new[] { Plane(SurfaceLayerTypesV2.Design, 0.5), Plane(SurfaceLayerTypesV2.CutFill, 0.5, flat: true) };
+                    markers = new[] { new PointLabel("MB", At(1, 1, PlaneZ(1, 1) + 0.5)) };
+                    break;
+                case KML_Export kml:
+                    kml.KMLDocumentName = "North 3";
+                    (rasters, markers) = (null, new[] { new PointLabel("MB", At(5, 7, 100)) });
+                    break;
+                case STL_Export stl:
+                    stl.MillimeterScale = true;
+                    break;
+            }
+            var export = listed is IExportSingleFileOrFolder either ? either.GetExportType(rasters, markers, null, null, survey, Zone, NS) : listed;
+            Assert.True(export.Export(path, rasters, markers, null, null, survey, Zone, NS), type.Name);
+
+            var lines = File.ReadAllLines(path);
+            switch (listed)
+            {
+                case CSV_Export _:
+                    Assert.Equal("Longitude,Latitude,Elevation(ft)", lines[0]);
+                    Assert.Equal(survey[0].Z / 0.3048, double.Parse(lines[1].Split(',')[2], System.Globalization.CultureInfo.InvariantCulture), 3);
+                    break;
+                case ESRI_ASCII_Export _:
+                    Assert.Equal(("XLLCORNER " + Origin.X, "NODATA_VALUE -1"), (lines[2], lines[5]));
+                    Assert.StartsWith("-1 ", lines[6]);
+                    break;
+                case FieldLevelII_QuareNo_TMX_Export _:
+                    Assert.StartsWith("North 3", new global::ImportExportLib.QuareNo.Trimble.TrimbleStorage(path).getCard().name);
+                    break;
+                case KML_Export _:
+                    Assert.Contains("<name>North 3</name>", File.ReadAllText(path));
+                    break;
+                default:
+                    using (var reader = new BinaryReader(File.OpenRead(path)))
+                    {
+                        reader.ReadBytes(80);
+                        var top = 0f;
+                        for (var facets = reader.ReadUInt32(); facets > 0; facets--)
+                        {
+                            var facet = Enumerable.Range(0, 12).Select(_ => reader.ReadSingle()).ToArray();
+                            reader.ReadUInt16();
+                            top = new[] { top, facet[5], facet[8], facet[11] }.Max();
+                        }
+                        Assert.InRange(top, 0.1f, 0.101f); // heights of about 100 m, a thousandth
+                    }
+                    break;
+            }
+        }
     }
 }

@@ -33,6 +33,10 @@ namespace WelveRix.Views.WizardPages
                 key = new DataTemplateKey(typeof(FieldLevelII_QuareNo_TMX_Export));
             if (item is RCD_Curve_Export)
                 key = new DataTemplateKey(typeof(RCD_Curve_Export));
+            if (item is Shapefile_Prescription_Export)
+                key = new DataTemplateKey(typeof(Shapefile_Prescription_Export));
+            if (item is KML_Export)
+                key = new DataTemplateKey(typeof(KML_Export));
 
             //fallback to no-options template
             return (DataTemplate)el.TryFindResource(key) ?? new DataTemplate();

@@ -26,7 +26,6 @@ namespace WelveRix.Views.Windows.MapperBlades
         public GradingBlade()
         {
             InitializeComponent();
-            diagnostics.AppModel = AppModel.Instance;
             AppModel.Instance.PropertyChanged += appModel_PropertyChanged;
             hookGps();
         }
@@ -45,8 +44,11 @@ namespace WelveRix.Views.Windows.MapperBlades
                 _gpsManager.ImplementUpdated -= gpsManager_ImplementUpdated;
             _gpsManager = AppModel.Instance.GPSManager;
             diagnostics.Implement = _gpsManager?.Implement1;
-            if (_gpsManager != null)
-                _gpsManager.ImplementUpdated += gpsManager_ImplementUpdated;
+            if (_gpsManager == null)
+                return;
+            // The panel subscribes to the manager's updates when given the model, so only once a manager exists.
+            diagnostics.AppModel = AppModel.Instance;
+            _gpsManager.ImplementUpdated += gpsManager_ImplementUpdated;
         }
 
         /// <summary>Lights the middle bar when on line, and bars towards the side to steer to as the distance grows.</summary>
