@@ -538,7 +538,7 @@ namespace ImportExportLib{
                     if (outputSquare.Y < BenchmarkLocationLatLon.Y) {trueYMeters = -trueYMeters;}//check y
 
                     //now we need to unrotate fit the pixels to the grid extent                    
-                    Point offsetPointRotated = UnitConversions.RotatePointAroundOrigin(-FieldNorthAngleDegrees, new Point(trueXMeters, trueYMeters));
+                    Point offsetPointRotated = UnitConversions.RotatePointAroundOrigin(FieldNorthAngleDegrees, new Point(trueXMeters, trueYMeters));
 
                     returnGrid[iy, ix] = RasterMorphs.GetRasterValueClosestQuad(trueValuesInTrueMetersWithNulls, trueValuesMetersGridEnvelope, returnRaster.NullValue, offsetPointRotated.X, offsetPointRotated.Y, false);
                 }
@@ -642,7 +642,7 @@ namespace ImportExportLib{
                     if (outputSquare.Y < BenchmarkLocationLatLon.Y) { trueYMeters = -trueYMeters; }//check y
 
                     //now we need to unrotate fit the pixels to the grid extent                    
-                    Point offsetPointRotated = UnitConversions.RotatePointAroundOrigin(-FieldNorthAngleDegrees, new Point(trueXMeters, trueYMeters));
+                    Point offsetPointRotated = UnitConversions.RotatePointAroundOrigin(FieldNorthAngleDegrees, new Point(trueXMeters, trueYMeters));
 
                     returnGrid[iy, ix] = RasterMorphs.GetRasterValueClosestQuad(trueValuesInTrueMetersWithNulls, trueValuesMetersGridEnvelope, returnRaster.NullValue, offsetPointRotated.X, offsetPointRotated.Y, false);
                 }

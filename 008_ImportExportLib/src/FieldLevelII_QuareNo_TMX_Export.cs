@@ -453,7 +453,7 @@ namespace ImportExportLib
           }
         }
 
-        storage.setSections(this.getSectionsFromSectionLines(linework.Select(s => s.Select(p => CoordsConvert.ConvertUtmToLl(p, utmZone, utmNs)).ToList()).ToList(), masterBenchLocationLL), false);
+        storage.setSections(this.getSectionsFromSectionLines(linework.Select(s => s.Select(p => CoordsConvert.ConvertUtmToLl(p, utmZone, utmNs)).ToList()).ToList(), masterBenchLocationLL, rowDirectionDegrees), false);
       }
 
       // Old versions of pcm cards and receivers only worked up to 80mb or so, the TMX format supports more.
@@ -632,7 +632,7 @@ namespace ImportExportLib
 
             // Rotating the design would make it such that we could use some incorrect ground when we have rows that aren't at right angles to the edge of the pass. 
             // So QuareNo lets us rotate the indexes around the master bench to get around that problem.
-            Point rotatedAxesDist = UnitConversions.RotatePointAroundOrigin(-rowDirectionDegrees, new Point(xSegmentXDist, xSegmentYDist));
+            Point rotatedAxesDist = UnitConversions.RotatePointAroundOrigin(rowDirectionDegrees, new Point(xSegmentXDist, xSegmentYDist));
 
             if (rotatedAxesDist.X < minX)
             {
@@ -676,13 +676,14 @@ namespace ImportExportLib
     /// </summary>
     /// <param name="sectionLines">List of position points ORDERED. Must set polygon area to counter clockwise if you want it to work with clicking inside a hole to enable filling. What do other systems do?</param>
     /// <param name="masterBench">Where is the bottom left corner of the field? In VERY precisely specified lat/long, this is where stuff will show up if you specify both 0 for fields on the main changeable device.</param>
+    /// <param name="rowDirectionDegrees">See <see cref="RowDirectionDegrees"/></param>
     /// <returns>Simple representation of objects</returns>
-    private List<Section> getSectionsFromSectionLines(List<List<Point>> sectionLines, XYZPoint masterBench)
+    private List<Section> getSectionsFromSectionLines(List<List<Point>> sectionLines, XYZPoint masterBench, double rowDirectionDegrees)
     {
       var sections = new List<Section>(sectionLines.Count);
       foreach (var sectionLine in sectionLines)
       {
-        sections.Add(this.getSectionFromSectionLine(sectionLine, masterBench));
+        sections.Add(this.getSectionFromSectionLine(sectionLine, masterBench, rowDirectionDegrees));
       }
 
       return sections;
@@ -693,8 +694,9 @@ namespace ImportExportLib
     /// </summary>
     /// <param name="sectionLine">Points to be ready, in line 'A' order</param>
     /// <param name="masterBench">Location of bench, in lat/long</param>
+    /// <param name="rowDirectionDegrees">See <see cref="RowDirectionDegrees"/></param>
     /// <returns>New QUARENO section</returns>
-    private Section getSectionFromSectionLine(List<Point> sectionLine, XYZPoint masterBench)
+    private Section getSectionFromSectionLine(List<Point> sectionLine, XYZPoint masterBench, double rowDirectionDegrees)
     {
       Section section = new Section
       {
@@ -717,9 +719,10 @@ namespace ImportExportLib
         double xDistMeters = SphericalCoordCalcs.VincentyDistance(masterBench2d, ptOnXAxis);
         double yDistMeters = SphericalCoordCalcs.VincentyDistance(ptOnXAxis, pt);
 
-        // QuareNo stores data in 16 bit integers - 25 centimeters each
-        point.x = (short)Math.Round(xDistanceSign * xDistMeters * 4);
-        point.y = (short)Math.Round(yDistanceSign * yDistMeters * 4);
+        // QuareNo stores data in 16 bit integers - 25 centimeters each, on the grid's axes turned by the row direction
+        Point onGridAxes = UnitConversions.RotatePointAroundOrigin(rowDirectionDegrees, new Point(xDistanceSign * xDistMeters, yDistanceSign * yDistMeters));
+        point.x = (short)Math.Round(onGridAxes.X * 4);
+        point.y = (short)Math.Round(onGridAxes.Y * 4);
 
         point.z = 0;
 

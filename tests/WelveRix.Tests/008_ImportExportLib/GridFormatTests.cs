@@ -41,5 +41,28 @@ namespace WelveRix.Tests.ImportExportLibTests
             double expected = PlaneZ(11, 9) + (format is "ESRI ASCII" or "JSON grid" ? 0 : 0.5);
             Assert.Equal(expected, surface.GetElevation(new System.Windows.Point(Origin.X + 11, Origin.Y + 9)).Value, 2);
         }
+
+        [Theory]
+        [InlineData(typeof(FieldLevelII_QuareNo_TMX_Export))]
+        [InlineData(typeof(FieldLevelII_QuareNo_FMX_Export))]
+        public async Task FieldLevelIIWithARowDirectionReadsBackWhereItWas(System.Type type)
+        {
+            // the grid's rows run at the row direction: its design, benchmarks and section lines turn with it and back
+            var path = TempFile("turned.gps");
+            var export = (FieldLevelII_QuareNo_TMX_Export)ExportFactory.GetAllExports().Single(e => e.GetType() == type);
+            export.RowDirectionDegrees = 30;
+            var markers = new[] { new PointLabel("MB", At(5, 7, PlaneZ(5, 7) + 0.5)), new PointLabel("Pump", At(30, 15, 100)) };
+            var drain = new LineworkPath(new System.Collections.Generic.List<XYZPoint> { At(2, 2, 0), At(38, 18, 0) }, "D1");
+            Assert.True(export.Export(path, new[] { Plane(SurfaceLayerTypesV2.Design, 0.5), Plane(SurfaceLayerTypesV2.CutFill, 0.5, flat: true) },
+                markers, new[] { drain }, utmZone: Zone, utmNS: NS), export.ErrorMessage);
+
+            var results = await ImportAsTheProgram(path);
+            var design = results.Rasters.First(r => r.Raster.LayerType == SurfaceLayerTypesV2.Design).Raster;
+            foreach (var (x, y) in new[] { (5.0, 5.0), (20.0, 10.0), (35.0, 15.0) })
+                Assert.Equal(PlaneZ(x, y) + 0.5, ValueAt(design, x, y).Value, 2);
+            bool near(XYZPoint p, double x, double y) => System.Math.Abs(p.X - Origin.X - x) < 0.5 && System.Math.Abs(p.Y - Origin.Y - y) < 0.5;
+            Assert.Contains(results.Markers, m => near(m.Position, 30, 15)); // the Pump
+            Assert.Contains(results.PointLayers.SelectMany(l => l.Points.SelectMany(p => p)), p => near(p, 2, 2));
+        }
     }
 }

@@ -32,7 +32,7 @@ namespace ImportExportLib.QuareNo.Trimble
             {
                 distanceFromMasterPointHorizontallyLL = -distanceFromMasterPointHorizontallyLL;
             }
-            var rotatedPoint = UnitConversions.RotatePointAroundOrigin(-rowDirectionDegrees, new Point(distanceFromMasterPointVerticallyLL, distanceFromMasterPointHorizontallyLL));
+            var rotatedPoint = UnitConversions.RotatePointAroundOrigin(rowDirectionDegrees, new Point(distanceFromMasterPointVerticallyLL, distanceFromMasterPointHorizontallyLL));
             benchmark = new Real_3D_Point
             {
                 x = (short)(4 * rotatedPoint.X),
