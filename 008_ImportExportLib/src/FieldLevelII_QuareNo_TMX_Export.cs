@@ -307,7 +307,7 @@ namespace ImportExportLib
             utmZone,
             utmNS,
             lineworks?.Select(l => l.Path.To2dPoints()),
-            markers.Select(m => m.Position).ToList(),
+            markers.Select(m => new XYZPoint(m.Position.X, m.Position.Y, m.Position.Z) { Tag = m.Label }).ToList(), // a benchmark takes its name from the tag
             this.RowDirectionDegrees,
             this.CardName);
 

@@ -61,7 +61,7 @@ namespace WelveRix.Tests.ImportExportLibTests
             foreach (var (x, y) in new[] { (5.0, 5.0), (20.0, 10.0), (35.0, 15.0) })
                 Assert.Equal(PlaneZ(x, y) + 0.5, ValueAt(design, x, y).Value, 2);
             bool near(XYZPoint p, double x, double y) => System.Math.Abs(p.X - Origin.X - x) < 0.5 && System.Math.Abs(p.Y - Origin.Y - y) < 0.5;
-            Assert.Contains(results.Markers, m => near(m.Position, 30, 15)); // the Pump
+            Assert.Contains(results.Markers, m => m.Name == "Pump" && near(m.Position, 30, 15));
             Assert.Contains(results.PointLayers.SelectMany(l => l.Points.SelectMany(p => p)), p => near(p, 2, 2));
         }
     }
