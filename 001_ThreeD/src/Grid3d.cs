@@ -257,6 +257,12 @@ namespace ThreeD
       newBrush.Opacity = opacity;
       newBrush.Freeze();
       _backgroundBrush = newBrush;
+
+      _material = null;
+      if (_geometryModel3d != null)
+      {
+        _geometryModel3d.Material = _material;
+      }
     }
 
     public void SetSecondaryTexture(int index,
@@ -550,7 +556,11 @@ namespace ThreeD
           {
             if (m != null && m.Children.Count > 0 && m.Children[0] is DiffuseMaterial d1)
             {
-              d1.Brush = new SolidColorBrush(_colorUnderTexture_);
+              _material = null;
+              if (_geometryModel3d != null)
+              {
+                _geometryModel3d.Material = _material;
+              }
             }
           }
         }
@@ -621,6 +631,8 @@ namespace ThreeD
       GridData = smallGrid;
 
       _surfaceMesh_ = createMeshFromGrid(GridData, 0d, 0d, _size.Width, _size.Height, NullValue, ZMin, false);
+      _originalTextureCoordinates = _surfaceMesh_.TextureCoordinates;
+      _meshGeometry3dRough = null;
 
 
       if (Model is null) throw new InvalidOperationException("Model was null");
@@ -991,7 +1003,7 @@ namespace ThreeD
 
     public double GetOriginalZ(double transformedZ)
     {
-      return ((transformedZ - ZOffset) / _zScale) + ZOffset;
+      return ((transformedZ - _translateTransform.OffsetZ) / _zScale) + ZMin;
     }
 
     public bool TransformTextureCoordinates(double minX, double minY, double maxX, double maxY, bool transformIfNoOverlap)
@@ -1012,7 +1024,9 @@ namespace ThreeD
 
       var points = transformCoordinates(_originalTextureCoordinates, scaleX, scaleY, offsetX, offsetY);
 
-      _surfaceMesh.TextureCoordinates = points;
+      _surfaceMesh_ = withTextureCoordinates(_surfaceMesh, points);
+      if (_geometryModel3d != null && !_showingRough)
+        _geometryModel3d.Geometry = _surfaceMesh_;
       _textureScaleX = scaleX;
       _textureScaleY = scaleY;
       _textureOffsetX = offsetX;
@@ -1021,7 +1035,9 @@ namespace ThreeD
       if (_meshGeometry3DRough != null)
       {
         points = transformCoordinates(_originalTextureCoordinatesRough, scaleX, scaleY, offsetX, offsetY);
-        _meshGeometry3DRough.TextureCoordinates = points;
+        _meshGeometry3dRough = withTextureCoordinates(_meshGeometry3DRough, points);
+        if (_geometryModel3d != null && _showingRough)
+          _geometryModel3d.Geometry = _meshGeometry3dRough;
       }
 
       return true;
@@ -1045,12 +1061,30 @@ namespace ThreeD
       return new PointCollection(newCoords);
     }
 
+    private MeshGeometry3D withTextureCoordinates(MeshGeometry3D mesh, PointCollection points)
+    {
+      var copy = mesh.Clone();
+      copy.SetCurrentValue(Grid3dProperty, this);
+      copy.TextureCoordinates = points;
+      if (copy.CanFreeze)
+        copy.Freeze();
+      return copy;
+    }
+
     public void ResetTextureCoordinates()
     {
       if (_surfaceMesh != null)
-        _surfaceMesh.TextureCoordinates = _originalTextureCoordinates;
+      {
+        _surfaceMesh_ = withTextureCoordinates(_surfaceMesh, _originalTextureCoordinates);
+        if (_geometryModel3d != null && !_showingRough)
+          _geometryModel3d.Geometry = _surfaceMesh_;
+      }
       if (_meshGeometry3dRough != null)
-        _meshGeometry3dRough.TextureCoordinates = _originalTextureCoordinatesRough;
+      {
+        _meshGeometry3dRough = withTextureCoordinates(_meshGeometry3dRough, _originalTextureCoordinatesRough);
+        if (_geometryModel3d != null && _showingRough)
+          _geometryModel3d.Geometry = _meshGeometry3dRough;
+      }
     }
 
     public Extent3d Intersect2D(Extent3d extent)
