@@ -383,12 +383,9 @@ namespace ThreeD
       {
         transformGroup.Children.Add(new TranslateTransform(offsetX, offsetY));
       }
-      if (transformGroup.Children.Count > 0)
-      {
-        transformGroup.Children.Add(new ScaleTransform(1, -1));
-        transformGroup.Children.Add(new TranslateTransform(0, 1));
-        brush.Transform = transformGroup;
-      }
+      transformGroup.Children.Add(new ScaleTransform(1, -1));
+      transformGroup.Children.Add(new TranslateTransform(0, 1));
+      brush.Transform = transformGroup;
 
       brush.Viewport = new Rect(0, 0, 1, 1);
       brush.TileMode = TileMode.None;
@@ -1085,6 +1082,11 @@ namespace ThreeD
         if (_geometryModel3d != null && _showingRough)
           _geometryModel3d.Geometry = _meshGeometry3dRough;
       }
+
+      _textureScaleX = 1;
+      _textureScaleY = 1;
+      _textureOffsetX = 0;
+      _textureOffsetY = 0;
     }
 
     public Extent3d Intersect2D(Extent3d extent)

@@ -258,7 +258,16 @@ namespace ThreeD
         {
             if (_materialBrush_ != null)
             {
+                if (_materialBrush_.IsFrozen)
+                {
+                    _materialBrush_ = _materialBrush_.Clone();
+                    _material_ = null;
+                }
                 _materialBrush_.Opacity = opacity;
+                if (_material_ == null && _geometryModel3d != null)
+                {
+                    _geometryModel3d.Material = _material;
+                }
             }
         }
 
@@ -389,12 +398,9 @@ namespace ThreeD
                 transform.Children.Add(new TranslateTransform(offsetX, offsetY));
             }
 
-            if (transform.Children.Count > 0)
-            {
-                transform.Children.Add(new ScaleTransform(1, -1));
-                transform.Children.Add(new TranslateTransform(0, 1));
-                db.Transform = transform;
-            }
+            transform.Children.Add(new ScaleTransform(1, -1));
+            transform.Children.Add(new TranslateTransform(0, 1));
+            db.Transform = transform;
 
             db.Viewport = new Rect(0, 0, 1, 1);
             db.TileMode = TileMode.None;
@@ -570,10 +576,18 @@ namespace ThreeD
                         if (material != null && material.Children.Count > 0)
                         {
                             DiffuseMaterial? dm = material.Children[0] as DiffuseMaterial;
-                            if (dm != null)
+                            if (dm != null && dm.Brush is SolidColorBrush && _materialBrush_ is ImageBrush)
                             {
 
                                 dm.Brush = new SolidColorBrush(_colorUnderTexture);
+                            }
+                            else
+                            {
+                                _material_ = null;
+                                if (_geometryModel3d != null)
+                                {
+                                    _geometryModel3d.Material = _material;
+                                }
                             }
                         }
                     }
@@ -940,7 +954,8 @@ namespace ThreeD
             }
 
             System.Windows.Media.PointCollection ps = transformCoordinates(_originalTextureCoordinates!, scaleX, scaleY, offsetX, offsetY);
-            _meshGeometry3d_!.TextureCoordinates = ps;
+            _meshGeometry3d_ = unfrozenMesh(_meshGeometry3d_!);
+            _meshGeometry3d_.TextureCoordinates = ps;
 
             _textureScaleX = scaleX;
             _textureScaleY = scaleY;
@@ -950,10 +965,23 @@ namespace ThreeD
             if (_meshGeometry3DRough != null)
             {
                 ps = transformCoordinates(_originalTextureCoordinatesRough!, scaleX, scaleY, offsetX, offsetY); 
-                _meshGeometry3dRough_!.TextureCoordinates = ps;
+                _meshGeometry3dRough_ = unfrozenMesh(_meshGeometry3dRough_!);
+                _meshGeometry3dRough_.TextureCoordinates = ps;
             }
 
             return true;
+        }
+
+        private MeshGeometry3D unfrozenMesh(MeshGeometry3D mesh)
+        {
+            if (!mesh.IsFrozen) return mesh;
+            MeshGeometry3D copy = mesh.Clone();
+            copy.SetCurrentValue(Grid3dMultiProperty, this);
+            if (_geometryModel3d != null && _geometryModel3d.Geometry == mesh)
+            {
+                _geometryModel3d.Geometry = copy;
+            }
+            return copy;
         }
 
         private System.Windows.Media.PointCollection transformCoordinates(System.Windows.Media.PointCollection points, double scaleX, double scaleY, double offsetX, double offsetY)
@@ -974,13 +1002,20 @@ namespace ThreeD
         {
             if (_meshGeometry3d_ != null)
             {
+                _meshGeometry3d_ = unfrozenMesh(_meshGeometry3d_);
                 _meshGeometry3d_.TextureCoordinates = _originalTextureCoordinates;
             }
 
             if (_meshGeometry3dRough_ != null)
             {
+                _meshGeometry3dRough_ = unfrozenMesh(_meshGeometry3dRough_);
                 _meshGeometry3dRough_.TextureCoordinates = _originalTextureCoordinatesRough;
             }
+
+            _textureScaleX = 1;
+            _textureScaleY = 1;
+            _textureOffsetX = 0;
+            _textureOffsetY = 0;
         }
 
         public Extent3d Intersect2D(Extent3d extent)
