@@ -148,7 +148,7 @@ namespace ThreeD
                 if (centerPoint != null)
                 {
                     Point3D center = centerPoint.Value;
-                    Point3D adjustedCenter = new Point3D(center.X - _sceneOrigin.X, center.Y - _sceneOrigin.Y, center.Z);
+                    Point3D adjustedCenter = new Point3D(center.X - _sceneOrigin.X, center.Y - _sceneOrigin.Y, _rayHitSceneZ);
                     centerView(adjustedCenter);
                 }
             }
@@ -682,7 +682,7 @@ namespace ThreeD
                 //  The scene extent is the extent of the first grid because we are assuming there is just one grid: value
                 _extent = value.Extent;
 
-                addReferencePlane();
+                if (ReferenceGridIsVisible) { addReferencePlane(); }
 
                 ResetCamera();
                 addToScene(Grids);
@@ -731,7 +731,7 @@ namespace ThreeD
                 _extent.Include(grid.Extent);
             }
 
-            addReferencePlane();
+            if (ReferenceGridIsVisible) { addReferencePlane(); }
 
             ResetCamera();
             addToScene(grids);
@@ -747,7 +747,7 @@ namespace ThreeD
                 _extent.Include(grid.Extent);
             }
 
-            addReferencePlane();
+            if (ReferenceGridIsVisible) { addReferencePlane(); }
         }
 
         public void RemoveGrid(IGrid3d grid)
@@ -1258,6 +1258,7 @@ namespace ThreeD
         }
 
         static readonly object GET3DPOINTLOCKOBJECT = new object();
+        private double _rayHitSceneZ;
 
         public Point3D? Get3dPoint(Point point)
         {
@@ -1296,6 +1297,7 @@ namespace ThreeD
                                             Y = rayMeshResult.PointHit.Y + _sceneOrigin.Y,
                                             Z = grid3dMulti.GetOriginalZ(rayMeshResult.PointHit.Z),
                                         };
+                                        _rayHitSceneZ = rayMeshResult.PointHit.Z;
 
                                         return HitTestResultBehavior.Stop;
                                     }
@@ -1310,6 +1312,7 @@ namespace ThreeD
                                             Y = rayMeshResult.PointHit.Y + _sceneOrigin.Y,
                                             Z = grid3d.GetOriginalZ(rayMeshResult.PointHit.Z),
                                         };
+                                        _rayHitSceneZ = rayMeshResult.PointHit.Z;
 
                                         return HitTestResultBehavior.Stop;
                                     }
@@ -1443,7 +1446,7 @@ namespace ThreeD
 
             IntPtr hWind = new WindowInteropHelper(window).Handle;
             ScreenCapture capture = new ScreenCapture();
-            Bitmap gdiBitmap = capture.CaptureWindow(hWind); // this is the screenshot of the entire window; offsets start from upper left corner of window, not screen
+            using Bitmap gdiBitmap = capture.CaptureWindow(hWind); // this is the screenshot of the entire window; offsets start from upper left corner of window, not screen
 
             // Assume we use the same scaling factor horizontally and vertically.
             double dpiScale = (double)gdiBitmap.Width / window.ActualWidth;
