@@ -1230,7 +1230,7 @@ namespace ThreeD
             if (_centerOfRotationLinesModel != null)
             {
                 Utility3D.UpdateCenterLines(_centerOfRotationLinesModel, _gridMinX, _gridMinY, _gridMaxX, _gridMaxY,
-                    _extent.MinZ, center.X, center.Y, center.Z, _referenceLinesWidth, true);
+                    _extent.MinZ, center.X, center.Y, center.Z, _referenceLinesWidth, ReferenceGridLines3d);
             }
         }
 

@@ -621,7 +621,7 @@ namespace ThreeD
             double gridZ, double centerX, double centerY, double centerZ, double lineWidth, bool doubleSided)
 		{
 			MeshGeometry3D mesh = model.Geometry as MeshGeometry3D;
-			if (mesh.Positions.Count != 8 * 4)
+			if (mesh.Positions.Count != (doubleSided ? 8 : 4) * 4)
 			{
 				return;
 			}
