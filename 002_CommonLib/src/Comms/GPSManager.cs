@@ -89,7 +89,9 @@ namespace CommonLib.Comms
                 {
                     foreach (var gps in new[] { Implement1, Implement2, Implement3 }.Where(i => i != null))
                     {
-                        gps.UtmPositionRaw = CoordsConvert.ConvertLlToUtm(gps.Latitude, gps.Longitude, GPSConfig.UtmZone, GPSConfig.UtmNS).To3D(gps.UtmPositionRaw.Z);
+                        gps.UtmPositionRaw = CoordsConvert.ConvertLlToUtm(gps.Latitude, gps.Longitude,
+                            propertyName == nameof(GPSConfig.UtmZone) ? (int)newVal : GPSConfig.UtmZone,
+                            propertyName == nameof(GPSConfig.UtmNS) ? (string)newVal : GPSConfig.UtmNS).To3D(gps.UtmPositionRaw.Z);
                         gps.UtmPositionZeroCalibrated = new Point3D(gps.UtmPositionRaw.X + GPSConfig.XOffset, gps.UtmPositionRaw.Y + GPSConfig.YOffset, gps.AltitudeZeroCalibrated + GPSConfig.ZOffset);
                     }
                 }
@@ -198,7 +200,7 @@ namespace CommonLib.Comms
                 case NmeaJdVersion jdVer:
                     if (jdVer.HardwareVersion != null)
                     {
-                        _ = double.TryParse(jdVer.HardwareVersion, out var jdVersion);
+                        _ = double.TryParse(jdVer.HardwareVersion, NumberStyles.Float, CultureInfo.InvariantCulture, out var jdVersion);
                         if (GPSConfig.ControllerHardwareVersion == default)
                         {
                             // Log when JD first reported a version.
