@@ -52,6 +52,9 @@ namespace CommonLib.Comms.GPSModels
                         case NmeaDualEmPdlmA NmeaDualEmPdlmASentence:
                             tryCombine1hsMessages(NmeaDualEmPdlmASentence);break;
                         case NmeaDualEmPdlmB NmeaDualEmPdlmBSentence:_1hsPDLMB = NmeaDualEmPdlmBSentence;break;
+                        default:
+                            collectAggregate(message);
+                            break;
                     }
                     continue;
                 }
