@@ -11,7 +11,7 @@ namespace CommonLib.Comms.NMEAMessages
         public double? Voltage3 { get; set; }
 
         public override string ToString() =>
-            $"$JD,VOLTS,{Voltage1:0.00}{(Voltage2.HasValue ? $",{Voltage2:0.00}" : "")}{(Voltage3.HasValue ? $",{Voltage3:0.00}" : "")}";
+            $"$JD,VOLTS,{Voltage1.ToString("0.00", CultureInfo.InvariantCulture)}{(Voltage2.HasValue ? "," + Voltage2.Value.ToString("0.00", CultureInfo.InvariantCulture) : "")}{(Voltage3.HasValue ? "," + Voltage3.Value.ToString("0.00", CultureInfo.InvariantCulture) : "")}";
 
         public double GetVoltageReading(int selectedReading)
         {
