@@ -282,7 +282,7 @@ namespace CommonLib.Comms
 
 			try
 			{
-				_serialPort.PortName = SelectedComPort ?? "----";
+				_serialPort.PortName = string.IsNullOrEmpty(SelectedComPort) ? "----" : SelectedComPort;
 				_serialPort.BaudRate = SelectedBaudRate;
 
 				_serialPort.DataBits = SelectedDataBits;
@@ -500,6 +500,8 @@ namespace CommonLib.Comms
 				{
 					Monitor.Exit(_lockObject);
 				}
+				if (!_textToWrite.IsEmpty)
+					Task.Run(() => { writeToPort(); });
 			}
 		}
 
@@ -658,7 +660,7 @@ namespace CommonLib.Comms
 							s.Remove(0, startIndex);
 						}
 						// Some GPS send multiple NMEA commands on the same line
-						foreach (var vs in s.Split(new[] { '$' }, StringSplitOptions.RemoveEmptyEntries))
+						foreach (var vs in s.Substring(startIndex).Split(new[] { '$' }, StringSplitOptions.RemoveEmptyEntries))
 						{
 							string v = "$" + vs;
 							try
