@@ -15,6 +15,7 @@ namespace CommonLib.HelperCode
             // bearings from 0 - 360
             startAngle = NormalizeAngle0To360(startAngle);
             stopAngle = NormalizeAngle0To360(stopAngle);
+            angle = NormalizeAngle0To360(angle);
 
             //now check equals (again, trying to get a clean exit and to do no more heavy calcs)
             if (startAngle == angle || stopAngle == angle)
