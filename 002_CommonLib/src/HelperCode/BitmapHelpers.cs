@@ -104,8 +104,8 @@ namespace CommonLib.HelperCode
             {
                 HttpResponseMessage response = await client.GetAsync(url, token);
                 response.EnsureSuccessStatusCode();
-                using (var bitmap =
-                       new Bitmap(Image.FromStream(await response.Content.ReadAsStreamAsync())))
+                using (var image = Image.FromStream(await response.Content.ReadAsStreamAsync()))
+                using (var bitmap = new Bitmap(image))
                 {
                     var bitmapSource = bitmap.ToBitmapSource();
                     bitmapSource.Freeze();
@@ -306,6 +306,7 @@ namespace CommonLib.HelperCode
             resultInDrawing.MakeTransparent(System.Drawing.Color.FromArgb(alpha: 255, red: 255, green: 255, blue: 255));
             var result = resultInDrawing.ToBitmapSource();
             result.Freeze();
+            resultInDrawing.Dispose();
             return (result, extentUtm);
         }
 
@@ -587,10 +588,13 @@ namespace CommonLib.HelperCode
             if (!File.Exists(filename)) throw new FileNotFoundException("File doesn't exist (" + filename + ")");
             WriteableBitmap result;
             if (Path.GetExtension(filename).ToUpperInvariant() == ".TIFF" || Path.GetExtension(filename).ToUpperInvariant() == ".TIF")
-                result = new WriteableBitmap(new TiffBitmapDecoder(
-                                              new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read),
+            {
+                using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    result = new WriteableBitmap(new TiffBitmapDecoder(
+                                              stream,
                                               System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat,
                                               BitmapCacheOption.Default).Frames[0]);
+            }
             else
             {
                 BitmapImage bitmapImage = new BitmapImage();
