@@ -609,16 +609,17 @@ namespace CommonLib.HelperCode
         {
             try
             {
-                // A conversion or setter failure is tracked and swallowed here, leaving the
-                // property at its previous value, so the other properties still get populated.
+                // A conversion or setter failure is tracked and passed on to the caller, which
+                // can then fall back to the default and still populate the other properties.
                 val = getValAsType(prop.PropertyType, val);
 
                 prop.SetValue(parent, val);
             }
             catch (Exception ex)
             {
-                // We catch and log here so if one fails the other properties can still be populated
+                // We log here and pass it on; the callers catch it so if one fails the other properties can still be populated
                 Telemetry.TrackException(ex);
+                throw;
             }
         }
 
