@@ -86,7 +86,7 @@ namespace CommonLib.HelperCode
                 if (setValue(ref _slopeMinimumAsRatio, value))
                 {
                     // ReSharper disable once ExplicitCallerInfoArgument
-                    setValue(ref _slopeMinimumAsPercent, UnitConversions.Ratio2Percent(value), nameof(SlopeMinimumAsRatio));
+                    setValue(ref _slopeMinimumAsPercent, UnitConversions.Ratio2Percent(value), nameof(SlopeMinimumAsPercent));
                 }
             }
         }
@@ -107,7 +107,7 @@ namespace CommonLib.HelperCode
                 if (setValue(ref _slopeMinimumAsPercent, value))
                 {
                     // ReSharper disable once ExplicitCallerInfoArgument
-                    setValue(ref _slopeMinimumAsRatio, UnitConversions.Percent2Ratio(value), nameof(SlopeMinimumAsPercent));
+                    setValue(ref _slopeMinimumAsRatio, UnitConversions.Percent2Ratio(value), nameof(SlopeMinimumAsRatio));
                 }
             }
         }
@@ -129,7 +129,7 @@ namespace CommonLib.HelperCode
 
                     // ReSharper disable once ExplicitCallerInfoArgument
                     setValue(ref _slopeMaximumAsPercent, UnitConversions.Ratio2Percent(value),
-                        nameof(SlopeMaximumAsRatio));
+                        nameof(SlopeMaximumAsPercent));
                 }
             }
         }
@@ -144,9 +144,8 @@ namespace CommonLib.HelperCode
             {
                 if (setValue(ref _slopeMaximumAsPercent, value))
                 {
-                    _slopeMaximumAsRatio = UnitConversions.Percent2Ratio(value);
                     // ReSharper disable once ExplicitCallerInfoArgument
-                    setValue(ref _slopeMaximumAsRatio, UnitConversions.Percent2Ratio(value), nameof(SlopeMaximumAsPercent));
+                    setValue(ref _slopeMaximumAsRatio, UnitConversions.Percent2Ratio(value), nameof(SlopeMaximumAsRatio));
                 }
             }
         }
