@@ -36,7 +36,7 @@ namespace CommonLib.HelperCode
             set
             {
                 _uTMZone = value;
-                CentralMeridian = DSet_CentralMeridian_from_UtmZone(UTMZone);
+                CentralMeridian = value == -1 ? double.MinValue : DSet_CentralMeridian_from_UtmZone(UTMZone);
             }
 
         }
@@ -357,6 +357,8 @@ namespace CommonLib.HelperCode
                               @"current UTM zone : " + sUTMZoneNs;
                 System.Windows.MessageBox.Show(message, "Wrong UTM zone");
                 Telemetry.TrackException(new FormatException(message + e.Message));
+                dLat = double.NaN;
+                dLon = double.NaN;
                 return 0;
             }
 
@@ -371,7 +373,7 @@ namespace CommonLib.HelperCode
 
         public static int IUTM2LatLon(double UTMNorthing_y, double UTMEasting, int UTMZone, string UTMNS, ref double dLat, ref double dLon)
         {
-            bool bIsNorth = (UTMNS == "N");
+            bool bIsNorth = string.Equals(UTMNS, "N", StringComparison.OrdinalIgnoreCase);
             double diffEasting = UTMEasting - 500000;
             double diffNorthing = UTMNorthing_y;
 
