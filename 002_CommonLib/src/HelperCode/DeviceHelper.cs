@@ -10,7 +10,7 @@ namespace CommonLib.HelperCode {
 			try {
 				using var s = new ManagementObjectSearcher("select * from Win32_VideoController");
 				foreach (var o in s.Get()) {
-					var VideoProcessor = o["VideoProcessor"]?.ToString();
+					var VideoProcessor = o["VideoProcessor"]?.ToString() ?? "";
 					var DriverVersion = o["DriverVersion"]?.ToString();
 
 					var isDriverOutdated =
@@ -18,14 +18,15 @@ namespace CommonLib.HelperCode {
 						Version.TryParse(DriverVersion, out var gpuDriverVersion) && CURRENT_VERSION > gpuDriverVersion; // has an older version
 					Telemetry.Info("Graphics Card Details", ("VideoProcessor", VideoProcessor), ("DriverVersion", DriverVersion),
 						("DeviceID", o["DeviceID"]), ("AdapterCompatibility", o["AdapterCompatibility"]), ("isDriverOutdated", isDriverOutdated));
-					return isDriverOutdated;
+					if (isDriverOutdated) return true;
 				}
 			}
-			catch {
-				// ignored
+			catch (Exception e) {
+				// logged, treated as not outdated
+				Telemetry.Info("Graphics Card Query Failed", ("Exception", e.Message));
 			}
 
-			return true;
+			return false;
 		}
 
 		public static void GraphicDriverSanityCheckWithUrlMessage() {
