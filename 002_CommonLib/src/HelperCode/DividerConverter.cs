@@ -58,19 +58,20 @@ namespace CommonLib.HelperCode
             {
                 case false:
                 {
-                    while (fromString.Contains(".."))
+                    var separator = (culture ?? System.Globalization.CultureInfo.CurrentCulture).NumberFormat.NumberDecimalSeparator;
+                    while (fromString.Contains(separator + separator))
                     {
-                        fromString = fromString.Replace("..", ".");
+                        fromString = fromString.Replace(separator + separator, separator);
                     }
 
                     //leave the source untouched while the number is still being typed
-                    if (fromString.EndsWith(".") || fromString.Equals("-0") || fromString.Equals("-"))
+                    if (fromString.EndsWith(separator) || fromString.Equals("-0") || fromString.Equals("-"))
                     {
                         return Binding.DoNothing;
                     }
 
                     //try for a double TryParse
-                    if(double.TryParse(fromString, out var tempResult))
+                    if(double.TryParse(fromString, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, culture, out var tempResult))
                     {
                         return tempResult * System.Convert.ToDouble(parameter);
                     }
