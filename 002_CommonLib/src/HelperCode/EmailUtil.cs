@@ -88,6 +88,8 @@ namespace CommonLib.HelperCode
                 _ = _emailSmtpHost;
                 _ = _emailUsername;
                 _ = _emailPassword;
+                if (string.IsNullOrEmpty(_adminEmailAddress) || string.IsNullOrEmpty(_globalBCC) || string.IsNullOrEmpty(_emailSmtpHost) || string.IsNullOrEmpty(_emailUsername) || string.IsNullOrEmpty(_emailPassword))
+                    throw new ConfigurationErrorsException("One or more email settings are missing");
             }
             catch (Exception e)
             {
@@ -110,7 +112,7 @@ namespace CommonLib.HelperCode
 
         public static bool IsEmailSyntaxValid(string emailToValidate)
         {
-            var emailPattern = @"^([a-zA-Z0-9_\-\+\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([a-zA-Z0-9\-]+\.)+))([a-zA-Z]{2,4}|[0-9]{1,3})(\]?)$";
+            var emailPattern = @"^([a-zA-Z0-9_\-\+\.]+)@((\[[0-9]{1,3}\.[0-9]{1,3}\.[0-9]{1,3}\.)|(([a-zA-Z0-9\-]+\.)+))([a-zA-Z]{2,}|[0-9]{1,3})(\]?)$";
             return Regex.IsMatch(emailToValidate, emailPattern);
         }
 
