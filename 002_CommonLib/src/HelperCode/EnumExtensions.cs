@@ -25,7 +25,7 @@ namespace CommonLib.HelperCode
             else
             {
                 foreach (var v in Enum.GetValues(value.GetType()).Cast<Enum>().Distinct())
-                    if (value.HasFlag(v))
+                    if (value.HasFlag(v) && (!v.Equals(Enum.ToObject(value.GetType(), 0)) || v.Equals(value)))
                     {
                         getDescription(value, output, v);
                     }
