@@ -37,22 +37,22 @@ namespace CommonLib.HelperCode
             {
                 if (allowNaN)
                     return;
-                throw new ArgumentOutOfRangeException(string.Format(getMsg(), Translation._("{0} is NaN (not a number)", name)));
+                throw new ArgumentOutOfRangeException(name, string.Format(getMsg(), Translation._("{0} is NaN (not a number)", name)));
             }
 
             if (!allowInfinity && double.IsInfinity(val))
             {
-                throw new ArgumentOutOfRangeException(string.Format(getMsg(), Translation._("{0} is infinity {1}", name, $"({val})")));
+                throw new ArgumentOutOfRangeException(name, string.Format(getMsg(), Translation._("{0} is infinity {1}", name, $"({val})")));
             }
 
             if (val < min)
             {
-                throw new ArgumentOutOfRangeException(string.Format(getMsg(), Translation._("{0} is too small {1}", name, $"({val}<{min})")));
+                throw new ArgumentOutOfRangeException(name, string.Format(getMsg(), Translation._("{0} is too small {1}", name, $"({val}<{min})")));
             }
 
             if (val > max)
             {
-                throw new ArgumentOutOfRangeException(string.Format(getMsg(), Translation._("{0} is too big {1}", name, $"({val}>{max})")));
+                throw new ArgumentOutOfRangeException(name, string.Format(getMsg(), Translation._("{0} is too big {1}", name, $"({val}>{max})")));
             }
         }
     }
