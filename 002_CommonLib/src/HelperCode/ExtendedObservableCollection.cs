@@ -31,7 +31,7 @@ namespace CommonLib.HelperCode
 
             this.OnPropertyChanged(new PropertyChangedEventArgs("Count"));
             this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
-            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, addedItems));
+            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
 
         public void RemoveRange(IEnumerable<T> dataToRemove)
@@ -45,7 +45,7 @@ namespace CommonLib.HelperCode
 
             this.OnPropertyChanged(new PropertyChangedEventArgs("Count"));
             this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
-            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, dataToRemove.ToList()));
+            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
 
         public void SetItems(params IEnumerable<T>[] arrayOfItemLists)
@@ -66,21 +66,25 @@ namespace CommonLib.HelperCode
         public void Sort()
         {
             (this.Items as List<T>).Sort();
+            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
 
         public void Sort(IComparer<T> comparer)
         {
             (this.Items as List<T>).Sort(comparer);
+            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
 
         public void Sort(int index, int count, IComparer<T> comparer)
         {
             (this.Items as List<T>).Sort(index, count, comparer);
+            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
 
         public void Sort(Comparison<T> comparison)
         {
             (this.Items as List<T>).Sort(comparison);
+            this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
     }
 }
