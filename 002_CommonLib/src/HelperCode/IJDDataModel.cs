@@ -132,7 +132,7 @@ namespace CommonLib.HelperCode
     }
 
     
-    public enum GoogleExportTypes : byte { Kmz = 0, GoogleEarth = 1, None = 0}
+    public enum GoogleExportTypes : byte { Kmz = 0, GoogleEarth = 1, None = 2}
 
     public enum GpsNmeaStreamQuality
     {
