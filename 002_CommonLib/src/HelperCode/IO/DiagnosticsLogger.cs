@@ -53,7 +53,7 @@ namespace CommonLib.HelperCode.IO
 
 		public static void Setup(string logDirectory, string applicationName = null, string fileName = null)
 		{
-			ApplicationName = applicationName ?? Assembly.GetEntryAssembly().GetName().Name;
+			ApplicationName = applicationName ?? Assembly.GetEntryAssembly()?.GetName().Name ?? AppDomain.CurrentDomain.FriendlyName;
 			LogDirectory = logDirectory;
 			LogZipFileName = Path.Combine(LogDirectory, ApplicationName + "_LogZip.zip");
 			ReportZipFileName = Path.Combine(LogDirectory, ApplicationName + "_ReportLogZip.zip");
@@ -225,7 +225,9 @@ namespace CommonLib.HelperCode.IO
 						foreach (var file in filesToDelete)
 						{
 							var foundInZip = zip.Any(f => f.FileName == file.Name);
-							if (foundInZip)
+							var isActiveLog = !string.IsNullOrWhiteSpace(_diagnosticsLogFilename)
+								&& string.Equals(Path.GetFullPath(_diagnosticsLogFilename), file.FullName, StringComparison.OrdinalIgnoreCase);
+							if (foundInZip && !isActiveLog)
 							{
 								File.Delete(file.FullName);
 							}
@@ -311,6 +313,22 @@ namespace CommonLib.HelperCode.IO
 		}
 
 		public static ConcurrentQueue<string> logCacheForThread = new ConcurrentQueue<string>();
+
+		private static void appendQueue(ConcurrentQueue<string> queue, string fileName)
+		{
+			if (queue.IsEmpty)
+			{
+				return;
+			}
+
+			using var stream = new StreamWriter(fileName, true, Encoding.UTF8, 65536);
+			while (queue.TryDequeue(out string logText))
+			{
+				stream.WriteLine(logText);
+			}
+
+			stream.Flush();
+		}
 		private static void tryStartLogProcessor()
 		{
 			if (LogProcessingThread == null || LogProcessingThread.IsCompleted)
@@ -327,6 +345,7 @@ namespace CommonLib.HelperCode.IO
 						{
 							if (currentFilename != CurrentLogFilename || logCacheForThread != _logCache)
 							{
+								appendQueue(logCacheForThread, currentFilename);
 								return;
 							}
 
@@ -350,6 +369,7 @@ namespace CommonLib.HelperCode.IO
 
 							if (currentFilename != CurrentLogFilename || logCacheForThread != _logCache)
 							{
+								appendQueue(logCacheForThread, currentFilename);
 								return;
 							}
 
