@@ -183,7 +183,7 @@ namespace CommonLib.HelperCode
       /// <returns></returns>
       public string ToMapMathString()
       {
-         return Math.Abs(this.A) + " * e ^ " + this.B + " * $exp(" + this.B + " * [Layer1.Value])";
+         return this.A + " * $exp(" + this.B + " * [Layer1.Value])";
       }
    }
 
@@ -264,7 +264,7 @@ namespace CommonLib.HelperCode
       public override string ToString()
       {
          var retValue = new StringBuilder();
-         retValue.Append("y = " + Math.Round(this.A, 4) + " * (x^" + Math.Round(this.B, 4) + ") + ");
+         retValue.Append("y = " + Math.Round(this.A, 4) + " * (x^" + Math.Round(this.B, 4) + ")");
          retValue.Append(" [r2 = " + Math.Round(this.R2, 2) + "]");
          return retValue.ToString();
       }
