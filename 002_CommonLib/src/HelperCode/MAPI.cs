@@ -18,8 +18,8 @@ namespace CommonLib.HelperCode
         {
             foreach (var recipient in _recipients)
             {
-                Process.Start(
-                    System.Uri.EscapeUriString("mailto:" + recipient + "?subject=" + subject + "&body=" + body));
+                Process.Start(new ProcessStartInfo(
+                    "mailto:" + System.Uri.EscapeUriString(recipient) + "?subject=" + System.Uri.EscapeDataString(subject) + "&body=" + System.Uri.EscapeDataString(body)) { UseShellExecute = true });
             }
         }
 
