@@ -44,12 +44,32 @@ namespace CommonLib.HelperCode
         {
             //We want to stop firing PropertyChangedRecursive if the propertyName is the same as the typeName, cause it's meaningless, and screws UI up.
             //But only when it's an inner propertyName, which is why we check to see if the Name chain still contains the typeName
-            if (PropertyChangedRecursive != null && !propertyNames.Contains($".{typeName}."))
+            if (PropertyChangedRecursive != null && (propertyNames == null || !propertyNames.Contains($".{typeName}.")))
                 PropertyChangedRecursive.Invoke(sender, $"{typeName}.{propertyNames}");
         }
 
         private void unsubscribe(object oldVal, string propertyName)
         {
+            if (oldVal != null && oldVal.GetType().IsGenericType)
+            {
+                var oldType = oldVal.GetType();
+                var genericTypeDefinition = oldType.GetGenericTypeDefinition();
+                if (genericTypeDefinition == typeof(KeyValuePair<,>))
+                {
+                    unsubscribe(oldType.GetProperty("Key").GetValue(oldVal, null), "Key." + propertyName);
+                    unsubscribe(oldType.GetProperty("Value").GetValue(oldVal, null), "Value." + propertyName);
+                }
+                else if (genericTypeDefinition == typeof(Tuple<>))
+                {
+                    unsubscribe(oldType.GetProperty("Item1").GetValue(oldVal, null), "Item1." + propertyName);
+                }
+                else if (genericTypeDefinition == typeof(Tuple<,>))
+                {
+                    unsubscribe(oldType.GetProperty("Item1").GetValue(oldVal, null), "Item1." + propertyName);
+                    unsubscribe(oldType.GetProperty("Item2").GetValue(oldVal, null), "Item2." + propertyName);
+                }
+            }
+
             if (oldVal is INotifyPropertyChangedRecursive npcr)
             {
                 npcr.PropertyChangedRecursive -= _handlerPropertyChangedRecursive;
@@ -128,7 +148,7 @@ namespace CommonLib.HelperCode
             if (false
                 || typeof(INotifyPropertyChangedRecursive).IsAssignableFrom(propertyType)
                 || typeof(INotifyPropertyChanged).IsAssignableFrom(propertyType)
-                || typeof(INotifyPropertyChanged).IsAssignableFrom(propertyType)
+                || typeof(INotifyCollectionChanged).IsAssignableFrom(propertyType)
                 )
             {
                 var valueToSubscribeTo = funcValueToSubscribeTo();
@@ -147,6 +167,7 @@ namespace CommonLib.HelperCode
                     //Next, if this is an INotifyCollectionChanged, it can't be a Recursive one, so listen to collection
                     if (valueToSubscribeTo is INotifyCollectionChanged npc)
                     {
+                        var items = (valueToSubscribeTo as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
                         NotifyCollectionChangedEventHandler handler = (sender, e) =>
                         {
                             //just reinvoke this property has been changed
@@ -156,13 +177,16 @@ namespace CommonLib.HelperCode
                             invokePropertyChangedRecursive(sender, thisName, propertyName);//propertyName == { eg KnownCircuits }
 
                             //unsubscribe from oldItems
-                            foreach (var oldItem in e.OldItems ?? new List<object>())
+                            var reset = e.Action == NotifyCollectionChangedAction.Reset;
+                            foreach (var oldItem in (reset ? items : e.OldItems) ?? new List<object>())
                             {
                                 //we're remove [], but it doesn't matter, cause we only need to unsubscribe from our PropertyChanged event
                                 unsubscribe(oldItem, propertyName + "[]");
                             }
+                            var current = (valueToSubscribeTo as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
+                            items = current;
                             //subscribe to newItems
-                            foreach (var newItem in e.NewItems ?? new List<object>())
+                            foreach (var newItem in (reset ? current : e.NewItems) ?? new List<object>())
                             {
                                 subscribe(newItem, propertyName + "[]");
                             }
@@ -179,7 +203,7 @@ namespace CommonLib.HelperCode
                             foreach (var item in ie)
                             {
                                 //dont care if it's null, we're going to handle it in the subscribe method
-                                subscribe(item, propertyName + $"[{i}]");
+                                subscribe(item, propertyName + $"[{i++}]");
                             }
                         }
                         _collectionListeners.Add(npc, handler);
