@@ -34,7 +34,7 @@ namespace CommonLib.HelperCode
             ref TProp currentValue, TProp newValue, PropertyChangingEventHandler changingEvt, PropertyChangedEventHandler changedEvent, 
             [CallerMemberName]string propName = null, params string[] dependents)
         {
-            if (equal())
+            if (!equal())
             {
                 //Note, onPropertyChanging implicitly gets the "old" value by reading 
                 //property field we are about to update after we've called it,
