@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -11,6 +12,8 @@ namespace CommonLib.HelperCode
 {
     public static class ObjectHelper
     {
+        [ThreadStatic] private static ObjectIDGenerator copyIds;
+        [ThreadStatic] private static Dictionary<long, object> copiedById;
         public static bool CopyPropertiesTo<T, TU>(this T source, TU dest)
         {
             bool retVal = false;
@@ -109,7 +112,19 @@ namespace CommonLib.HelperCode
             if (objectToCopy == null)
                 throw new ArgumentNullException("Object is null");
 
-            return (T)deepCopyByReflection(objectToCopy);
+            var previousIds = copyIds;
+            var previousCopies = copiedById;
+            copyIds = new ObjectIDGenerator();
+            copiedById = new Dictionary<long, object>();
+            try
+            {
+                return (T)deepCopyByReflection(objectToCopy);
+            }
+            finally
+            {
+                copyIds = previousIds;
+                copiedById = previousCopies;
+            }
         }
 
         /// <summary>
@@ -125,6 +140,10 @@ namespace CommonLib.HelperCode
 
             Type type = objectToCopy.GetType();
 
+            long id = copyIds.GetId(objectToCopy, out _);
+            if (copiedById.TryGetValue(id, out object existing))
+                return existing;
+
             if (type.IsPrimitive || type.IsEnum || type == typeof(string))
                 return objectToCopy;
 
@@ -133,6 +152,7 @@ namespace CommonLib.HelperCode
                 Type elemType = type.GetElementType();
                 Array array = (objectToCopy as Array);
                 Array copied = Array.CreateInstance(elemType, array.Length);
+                copiedById[id] = copied;
                 for (int i = 0; i < array.Length; i++)
                 {
                     copied.SetValue(deepCopyByReflection(array.GetValue(i)), i);
@@ -142,8 +162,10 @@ namespace CommonLib.HelperCode
             else if (type.IsClass || type.IsValueType)
             {
                 object copied = Activator.CreateInstance(objectToCopy.GetType());
+                copiedById[id] = copied;
 
-                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
+                for (Type current = type; current != null; current = current.BaseType)
+                foreach (FieldInfo field in current.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
                 {
                     if (field.GetValue(objectToCopy) is { } t)
                     {
