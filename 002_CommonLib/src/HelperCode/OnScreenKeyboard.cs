@@ -13,6 +13,7 @@ namespace CommonLib.HelperCode
 		public static void Open() {
 			if (_oskProcess?.HasExited != false)
 			{
+				_oskProcess?.Dispose();
 				_oskProcess = System.Diagnostics.Process.Start("osk.exe");
 				try
 				{
@@ -27,6 +28,8 @@ namespace CommonLib.HelperCode
 			{
 				_oskProcess.Kill();
 			}
+			_oskProcess?.Dispose();
+			_oskProcess = null;
 		}
 
 		public static void bringToFront(IntPtr handle)
