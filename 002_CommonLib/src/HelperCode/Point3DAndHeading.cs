@@ -131,7 +131,14 @@ namespace CommonLib.HelperCode
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = X.GetHashCode();
+                hash = (hash * 397) ^ Y.GetHashCode();
+                hash = (hash * 397) ^ Z.GetHashCode();
+                hash = (hash * 397) ^ Heading.GetHashCode();
+                return hash;
+            }
         }
 
         public static Point3DAndHeading operator +(Point3DAndHeading point, Vector vector)
