@@ -98,7 +98,7 @@ namespace CommonLib.HelperCode
         /// <returns></returns>
         public static string ToCSV(this IEnumerable<Point> points, char seperator = ',')
         {
-            return string.Join("\n", points.Select(p => $"{p.X}{seperator}{p.Y}"));
+            return string.Join("\n", points.Select(p => FormattableString.Invariant($"{p.X}{seperator}{p.Y}")));
         }
 
         public static string ToExcel(this IEnumerable<Point3D> points)
@@ -114,7 +114,7 @@ namespace CommonLib.HelperCode
         /// <returns></returns>
         public static string ToCSV(this IEnumerable<Point3D> points, char seperator = ',')
         {
-            return string.Join("\n", points.Select(p => $"{p.X}{seperator}{p.Y}{seperator}{p.Z}"));
+            return string.Join("\n", points.Select(p => FormattableString.Invariant($"{p.X}{seperator}{p.Y}{seperator}{p.Z}")));
         }
 
         public static Point InterpolateWith(this Point a, Point b, double proportion)
