@@ -575,7 +575,7 @@ namespace CommonLib.HelperCode
                 throw new ArgumentOutOfRangeException($"{nameof(startOfSegmentIndex)} value was out of range ({startOfSegmentIndex})");
 
             double proportionOfSegment = ProportionOfDistanceAlongSegment(line[startOfSegmentIndex], line[startOfSegmentIndex + 1], nearestPoint);
-            if (proportionOfSegment == double.NaN)
+            if (double.IsNaN(proportionOfSegment))
                 throw new InvalidOperationException("proportionOfDistanceAlongSegment was a NaN");
 
             // Compute NormalizeAngle between the true heading and the heading of the current segment
@@ -611,9 +611,9 @@ namespace CommonLib.HelperCode
                     }
                     else if (comparisonPoint == -1 || comparisonPoint == (line.Count - 1))
                     {
-                        prevPoint = line[line.Count - 3];
-                        testPointA = line[line.Count - 2];
-                        nextPoint = line[0];
+                        prevPoint = line[line.Count - 2];
+                        testPointA = line[line.Count - 1];
+                        nextPoint = line[1];
                     }
                     else
                     {
@@ -683,10 +683,10 @@ namespace CommonLib.HelperCode
                 yield return previousPoint;
                 foreach (var point in line.Skip(1))
                 {
-                    if ((point - previousPoint).LengthSquared > maxSegmentLengthSquared)
+                    if (Math.Pow(previousPoint.DistanceBetween2D(point), 2) > maxSegmentLengthSquared)
                     {
                         var segment = new Point3D[] { previousPoint, point };
-                        var segmentlength = (point - previousPoint).Length;
+                        var segmentlength = previousPoint.DistanceBetween2D(point);
                         var numberOfSections = Math.Ceiling(segmentlength / maxSegmentLength);
 
                         if (double.IsInfinity(numberOfSections))
@@ -736,7 +736,7 @@ namespace CommonLib.HelperCode
                             throw new InvalidOperationException("Trying to split the line into infinite sections");
 
                         for (var i = 1; i <= numberOfSections - 1; i++)
-                            yield return PointAtDistanceAlongLine(segment, i * segmentlength / numberOfSections);
+                            yield return Interpolate(previousPoint, point, i / numberOfSections);
                     }
                     yield return point;
                     previousPoint = point;
@@ -926,7 +926,7 @@ namespace CommonLib.HelperCode
                 rampMeanStep /= startRampCount;
 
                 // create the vector for the trend
-                actualTrend = rampMeanStep * new Vector(0, rampMeanStep).Rotate(trendSeedDegrees.Value);
+                actualTrend = new Vector(0, rampMeanStep).Rotate(trendSeedDegrees.Value);
             }
 
             actualTrend *= 1 - 0.69 * ownAlpha;
@@ -1692,7 +1692,7 @@ namespace CommonLib.HelperCode
         public static double ProportionOfDistanceAlongSegment(XYZPoint lineSegmentStart, XYZPoint lineSegmentEnd, Point point)
         {
             var lengthsProduct = (lineSegmentEnd.X - lineSegmentStart.X) * (point.X - lineSegmentStart.X) + (lineSegmentEnd.Y - lineSegmentStart.Y) * (point.Y - lineSegmentStart.Y);
-            return lengthsProduct;
+            return lengthsProduct / ((lineSegmentEnd.X - lineSegmentStart.X) * (lineSegmentEnd.X - lineSegmentStart.X) + (lineSegmentEnd.Y - lineSegmentStart.Y) * (lineSegmentEnd.Y - lineSegmentStart.Y));
         }
 
         public static double DistanceOfPointToLine(Point pointA, Point pointB, Point measuredPoint, bool isSegment)
@@ -2399,7 +2399,7 @@ namespace CommonLib.HelperCode
                     // Otherwise start a new segment
                     polylinesPartitionedByMaxLength.Add(polyline.ToList());
             }
-            return pathPointsToShift.SelectMany(polyline => ShiftLine(polyline.ToArray(), shiftDistance)).ToList();
+            return polylinesPartitionedByMaxLength.SelectMany(polyline => ShiftLine(polyline.ToArray(), shiftDistance)).ToList();
         }
         /// <summary>
         /// This will shift the lines a given distance along the current path
@@ -2484,7 +2484,7 @@ namespace CommonLib.HelperCode
         public static Rect BoundingBox(this IEnumerable<Point> line)
         {
             Rect boundbox = default;
-            if (line != null)
+            if (line != null && line.Any())
             {
 
                 var minX = double.MaxValue;
@@ -3133,8 +3133,11 @@ namespace CommonLib.HelperCode
 
             while (xValues.Count > 0)
             {
-                sum -= window.Dequeue();
-                count--;
+                if (window.Count - xValues.Count >= minSize)
+                {
+                    sum -= window.Dequeue();
+                    count--;
+                }
                 yield return new(xValues.Dequeue(), effect * sum / count + originalFactor * yValues.Dequeue());
             }
         }
