@@ -67,7 +67,7 @@ namespace CommonLib.HelperCode
             Vector difference = pointOnRightOrLeft - Position2D;
             if (isOnRight == false)
             { difference.Negate(); } // Only care about relative orientation
-            if (difference.X != 0 && difference.Y != 0)
+            if (difference.X != 0 || difference.Y != 0)
             { return new Pose(Position, new Vector(-difference.Y, difference.X)); }
             return this;
         }
