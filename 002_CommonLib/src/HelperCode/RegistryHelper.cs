@@ -28,10 +28,12 @@ namespace CommonLib.HelperCode
             var success = false;
             try
             {
-                if (_registryKeyRootObj.CreateSubKey(path) == null)
+                var createdKey = _registryKeyRootObj.CreateSubKey(path);
+                if (createdKey == null)
                 {
                     throw new Exception("Unable to create subkey");
                 }
+                createdKey.Dispose();
 
                 _registryKeyObj = _registryKeyRootObj.OpenSubKey(path, true);
                 if (_registryKeyObj == null)
@@ -131,7 +133,7 @@ namespace CommonLib.HelperCode
             }
             finally
             {
-                _registryKeyRootObj.Dispose();
+                _registryKeyObj?.Dispose();
             }
 
             return success;
