@@ -18,7 +18,8 @@ namespace CommonLib.HelperCode
                 case nameof(StartDirection):
                 case nameof(EndDirection):
                 case nameof(Count):
-                    Interval = AngleCalcs.DifferenceBetweenAnglesInClockwiseDirection(StartDirection, EndDirection) / (Count - 1);
+                    if (Count != 1)
+                        Interval = AngleCalcs.DifferenceBetweenAnglesInClockwiseDirection(StartDirection, EndDirection) / (Count - 1);
                     break;
             }
         }
