@@ -28,6 +28,7 @@ namespace CommonLib.HelperCode
         private readonly Action<CancellationToken> _elapsedActionSynchronous;
 
         private CancellationTokenSource _canceller;
+        private readonly object _cancellerLock = new object();
         private bool _running;
         private Task _runningTask;
         private bool _active;
@@ -85,10 +86,14 @@ namespace CommonLib.HelperCode
             // Cancelling the previous source stops its pending delay and, because the continuation
             // is registered with that token, keeps its handler from starting; a run already in
             // progress sees the cancellation on its token.
-            _canceller?.Cancel();
-            _canceller?.Dispose();
-            _canceller = new CancellationTokenSource();
-            var token = _canceller.Token;
+            CancellationToken token;
+            lock (_cancellerLock)
+            {
+                _canceller?.Cancel();
+                _canceller?.Dispose();
+                _canceller = new CancellationTokenSource();
+                token = _canceller.Token;
+            }
             // A delay cancelled by a later Kick or by Cancel cancels this continuation too, so a
             // superseded kick never reaches the handler.
             Task.Delay(TimeSpan.FromMilliseconds(Milliseconds), token).ContinueWith(o =>
@@ -134,11 +139,16 @@ namespace CommonLib.HelperCode
             {
                 // Reset in finally, so the flags drop even when the action throws.
                 Running = false;
-                Active = false;
+                // Active is left to a later cycle that superseded this one.
+                lock (_cancellerLock)
+                {
+                    if (_canceller == null || _canceller.Token == token)
+                        Active = false;
+                }
             }
 
-            // Active is already false here, so this Kick starts a fresh delay instead of being
-            // recorded as another repeat request.
+            // Active is false here unless a later cycle owns it, so this Kick starts a fresh delay
+            // instead of being recorded as another repeat request.
             if (_runItForMeOneMoreTime)
                 Kick();
         }
@@ -149,9 +159,12 @@ namespace CommonLib.HelperCode
         /// </summary>
         public void Cancel()
         {
-            _canceller?.Cancel();
-            _canceller?.Dispose();
-            _canceller = null;
+            lock (_cancellerLock)
+            {
+                _canceller?.Cancel();
+                _canceller?.Dispose();
+                _canceller = null;
+            }
             Active = false;
         }
     }
