@@ -67,14 +67,14 @@ namespace CommonLib.HelperCode
         private void push(T item, UndoRedoHistoryEventArg arg = UndoRedoHistoryEventArg.CurrentChanged)
         {
             //if were undone, remove the redo stack is not empty.
-            while (_items.Count - 1 - _stepsUndone >= 0 && _stepsUndone > 0)
-                _items.RemoveAt(_items.Count - 1);
+            for (int i = _stepsUndone; i > 0 && _items.Count > 0; i--)
+                removeAt(_items.Count - 1);
 
             //since we've reset redo, set number we have undone to zero again.
             _stepsUndone = 0;
 
             //if over capacity, remove the oldest one.
-            if (_capacity <= _items.Count) _items.RemoveAt(0);
+            if (_capacity <= _items.Count) removeAt(0);
 
             //add the new item to list
             _items.Add(item);
@@ -153,6 +153,7 @@ namespace CommonLib.HelperCode
         {
             var current = (keepCurrent) ? clone() : default(T);
             _stepsUndone = 0;
+            foreach (var item in _items) item.PropertyChanged -= listItem_PropertyChanged;
             _items.Clear();
             if (keepCurrent)
             {
@@ -209,7 +210,7 @@ namespace CommonLib.HelperCode
             //if were undone, remove the redo stack is not empty. Effectively a new branch is added off where we're at when an object is modified.
             if (CanRedo)
             {
-                for (int i = _stepsUndone; i > 0; i--) _items.RemoveAt(_items.Count - 1);
+                for (int i = _stepsUndone; i > 0; i--) removeAt(_items.Count - 1);
                 _stepsUndone = 0;
             }
 
@@ -218,6 +219,12 @@ namespace CommonLib.HelperCode
         }
         #endregion events
         private T clone() => (T)Current.Clone();
+
+        private void removeAt(int index)
+        {
+            _items[index].PropertyChanged -= listItem_PropertyChanged;
+            _items.RemoveAt(index);
+        }
 
 
 
