@@ -27,6 +27,8 @@ namespace CommonLib.HelperCode
         {
             object item = values[0];
             var itemsControl = values[1] as ItemsControl;
+            if (itemsControl == null)
+                return DependencyProperty.UnsetValue;
             var index = itemsControl.Items.IndexOf(item) + _indexZero;
             return index.ToString();
         }
@@ -210,7 +212,7 @@ namespace CommonLib.HelperCode
                 return enumerable.Take(takeCount.GetValueOrDefault());
             }
 
-            return value;
+            return this == DistintAndTake ? enumerable : value;
         }
 
         /// <summary>
