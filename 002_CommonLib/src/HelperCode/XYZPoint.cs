@@ -279,6 +279,7 @@ namespace CommonLib.HelperCode
                 Tag = Tag,
                 Y = Y,
                 Z = Z,
+                HasZ = HasZ,
                 Exports = Exports
             };
         }
@@ -290,7 +291,6 @@ namespace CommonLib.HelperCode
             hashCode = hashCode * -1521134295 + EqualityComparer<T>.Default.GetHashCode(X);
             hashCode = hashCode * -1521134295 + EqualityComparer<T>.Default.GetHashCode(Y);
             hashCode = hashCode * -1521134295 + EqualityComparer<T>.Default.GetHashCode(Z);
-            hashCode = hashCode * -1521134295 + EqualityComparer<object>.Default.GetHashCode(Tag);
             return hashCode;
         }
 
@@ -351,7 +351,7 @@ namespace CommonLib.HelperCode
         public override string ToString()
         {
             var output = string.Format(CultureInfo.InvariantCulture, "[{0}, {1}", X, Y);
-            for (var i = 0; i < Z.Count; i++)
+            for (var i = 0; i < (Z?.Count ?? 0); i++)
             {
                 output += ", " + Z[i].ToString();
             }
