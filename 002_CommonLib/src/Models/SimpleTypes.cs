@@ -36,7 +36,7 @@ namespace CommonLib.Models
         {
             get
             {
-                int sign = Math.Sign(Degrees);
+                int sign = Degrees < 0 ? -1 : 1;
                 return (Math.Abs(Degrees) * 100 + Minutes) * sign;
             }
         }
@@ -117,7 +117,7 @@ namespace CommonLib.Models
         {
             get
             {
-                return Math.Sign(Degrees) * (Math.Abs(Degrees) + Minutes / 100.0 + Seconds / 100.0 / 100.0);
+                return (Degrees < 0 ? -1 : 1) * (Math.Abs(Degrees) + Minutes / 100.0 + Seconds / 100.0 / 100.0);
             }
         }
 
