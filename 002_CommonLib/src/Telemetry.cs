@@ -24,6 +24,7 @@ namespace CommonLib
         public static string TelemetryKey { private get; set; } = null;
 
         private static TelemetryClient _telemetry_ = null;
+        private static TelemetryConfiguration _telemetryConfig_ = null;
         private static TelemetryClient _telemetry
         {
             get
@@ -40,6 +41,7 @@ namespace CommonLib
 
                     if (TelemetryKey != null)
                     {
+                        config?.Dispose();
                         config = new TelemetryConfiguration
                         {
                             InstrumentationKey = TelemetryKey,
@@ -59,6 +61,7 @@ namespace CommonLib
                         }
 
                         _telemetry_ = new TelemetryClient(config);
+                        _telemetryConfig_ = config;
 
                         // set custom properties for every item that gets sent out
                         _telemetry_.Context.Component.Version = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly())?.GetName()?.Version?.ToString() ?? "Unable to determine version";
@@ -112,7 +115,7 @@ namespace CommonLib
         {
             _telemetry.Context.User.AccountId = machineId;
 
-            UpsertCustomProperty("DeveloperMode", TelemetryConfiguration.Active.TelemetryChannel.DeveloperMode.GetValueOrDefault().ToString());
+            UpsertCustomProperty("DeveloperMode", (_telemetryConfig_ ?? TelemetryConfiguration.Active).TelemetryChannel.DeveloperMode.GetValueOrDefault().ToString());
             UpsertCustomProperty(CURRENT_USER_NAME_KEY, usersName);
             UpsertCustomProperty(CURRENT_USER_EMAIL_KEY, userEmail);
             if (unlicensed)
@@ -438,6 +441,7 @@ namespace CommonLib
 
         private static void trackAlgorithmFinishedFull(string classNameOrSharedFunctionName, string function, TimeSpan duration, bool isCancelled = false, Exception exception = null, params ValueTuple<string, object>[] properties)
         {
+            if (!IsEnabled) return;
             try
             {
                 if (classNameOrSharedFunctionName == "unset") throw new InvalidOperationException("classNameOrSharedFunctionName must be set");
