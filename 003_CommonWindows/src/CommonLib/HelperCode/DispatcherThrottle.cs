@@ -157,6 +157,7 @@ namespace CommonLib.HelperCode
         /// </summary>
         private async void elapsed_Handler(object sender, EventArgs e)
         {
+            _timer.Stop();
             try
             {
                 Running = true;
