@@ -22,10 +22,12 @@ namespace CommonLib.HelperCode
             var task = new TaskCompletionSource<bool>();
             timer.Interval = duration;
 
-            MouseButtonEventHandler touchUpHandler = (sender, e) =>
+            MouseButtonEventHandler touchUpHandler = null;
+            touchUpHandler = (sender, e) =>
             {
+                element.PreviewMouseUp -= touchUpHandler;
                 timer.Stop();
-                // A second mouse-up arrives after the task has already completed, and SetResult
+                // If a mouse-up arrives after the task has already completed, SetResult
                 // would throw InvalidOperationException on it.
                 if (!task.Task.IsCompleted)
                 {
