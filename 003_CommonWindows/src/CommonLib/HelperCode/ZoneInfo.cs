@@ -38,7 +38,7 @@ namespace CommonLib.HelperCode
             {
                 if (_layer1DisplayValue == null)
                 {
-                    _layer1DisplayValue = Layer1Value.ToString("F2");
+                    return Layer1Value.ToString("F2");
                 }
                 return _layer1DisplayValue;
             }
@@ -54,7 +54,7 @@ namespace CommonLib.HelperCode
             {
                 if (_layer2DisplayValue == null)
                 {
-                    _layer2DisplayValue = Layer2Value.ToString("F2");
+                    return Layer2Value.ToString("F2");
                 }
                 return _layer2DisplayValue;
             }
