@@ -32,7 +32,10 @@ namespace CommonWindows.Extensions {
         }
         public static string GetFirstError(this DependencyObject obj)
         {
-            return System.Linq.Enumerable.First(System.Windows.Controls.Validation.GetErrors(System.Windows.Controls.Validation.GetHasError(obj) ? obj : System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<DependencyObject>(System.Windows.LogicalTreeHelper.GetChildren(obj)), o => !o.IsValid()))).ErrorContent.ToString();
+            if (System.Windows.Controls.Validation.GetHasError(obj))
+                return System.Linq.Enumerable.First(System.Windows.Controls.Validation.GetErrors(obj)).ErrorContent.ToString();
+            var invalidChild = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<DependencyObject>(System.Windows.LogicalTreeHelper.GetChildren(obj)), o => !o.IsValid());
+            return invalidChild == null ? null : invalidChild.GetFirstError();
         }
 
 
