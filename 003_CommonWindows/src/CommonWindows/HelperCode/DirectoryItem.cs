@@ -72,7 +72,7 @@ namespace CommonWindows.HelperCode
 
         public override FolderWatcherItem Clone()
         {
-            return new DirectoryItem
+            DirectoryItem clone = new DirectoryItem
             {
                 Name = Name,
                 ModifiedTime = ModifiedTime,
@@ -82,6 +82,8 @@ namespace CommonWindows.HelperCode
                 Reference = this,
                 Items = (from i in Items select i.Clone()).ToObservable(),
             };
+            foreach (FolderWatcherItem item in clone.Items) { item.Parent = clone; }
+            return clone;
         }
 
         /// <summary>
