@@ -325,7 +325,7 @@ namespace CommonWindows.HelperCode {
                 return a;
             }
             set {
-                if(ImportExportCompacted == true) {
+                if(ImportExportCompacted == false) {
                     value = value * CompactionRatio;
                 }
                 if(value == null) {
@@ -383,6 +383,7 @@ namespace CommonWindows.HelperCode {
             another.ImportCubicMeters = ImportCubicMeters;
             another.ExportCubicMeters = ExportCubicMeters;
             another.VerticalShiftMeters = VerticalShiftMeters;
+            another.DepthOffset = DepthOffset;
             another.ImportExportCompacted = ImportExportCompacted;
         }
 
@@ -401,6 +402,7 @@ namespace CommonWindows.HelperCode {
 
             another.ShowNoneBalancing = ShowNoneBalancing;
             another.ShowVerticalShift = ShowVerticalShift;
+            another.IsDepthOffset = IsDepthOffset;
             another.VerticalShiftEnabled = VerticalShiftEnabled;
             another.NoneBalancingEnabled = NoneBalancingEnabled;
             another.ShowCutsOnly = ShowCutsOnly;
