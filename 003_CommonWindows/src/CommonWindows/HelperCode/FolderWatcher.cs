@@ -51,6 +51,7 @@ namespace CommonWindows.HelperCode {
                             list.Add(new DirectoryItem(d));
                         }
                     } catch(IOException) when(rootDirectory.FullName.EndsWith("\\T3RRA")) {
+                    } catch(UnauthorizedAccessException) {
                     }
                     foreach(var f in rootDirectory.GetFiles()) {
                         list.Add(new FileItem(f));
@@ -63,8 +64,12 @@ namespace CommonWindows.HelperCode {
 
         private void watcher_Error(object sender, ErrorEventArgs e) {
             Telemetry.TrackException(e.GetException());
-            Items.Clear();
-            Items.AddAll(GetItems(WatchedPath));//Add itmes degrades object oriented approach, so clear items first, then refresh
+            DispatcherHelper.RunOnUI(() => {
+                lock(_onFilesystemChangeLockObject) {
+                    Items.Clear();
+                    Items.AddAll(GetItems(WatchedPath));//Add itmes degrades object oriented approach, so clear items first, then refresh
+                }
+            }, priority: DispatcherPriority.Send);
         }
 
         private void onFilesystemChange(object source, FileSystemEventArgs e, ObservableCollection<FolderWatcherItem> items, string rootPath) {
@@ -110,6 +115,8 @@ namespace CommonWindows.HelperCode {
                         }
                         if(parentItemOfChange != null) {
                             parentItemOfChange.Refresh();
+                        } else if(File.Exists(e.FullPath) && string.Equals(Path.GetDirectoryName(e.FullPath), rootPath.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)) {
+                            items.Insert(0, new FileItem(new FileInfo(e.FullPath)));
                         } else {//Add filtered and sub items - probably a new root item, no attached items yet
                             items.AddAll(GetItems(e.FullPath, includeRoot: true));
                         }
@@ -122,7 +129,7 @@ namespace CommonWindows.HelperCode {
 
         public void Dispose() {
             System.Threading.Tasks.Task.Run(() => {
-                this.Items?.Clear();
+                DispatcherHelper.RunOnUI(() => this.Items?.Clear(), priority: DispatcherPriority.Send);
                 this._watcher?.Dispose();
             });
 
