@@ -63,7 +63,9 @@ namespace CommonWindows.HelperCode {
 			return Name;
 		}
 		public override int GetHashCode() {
-			return base.GetHashCode();
+			unchecked {
+				return ((Path?.GetHashCode() ?? 0) * 397) ^ (Reference?.GetHashCode() ?? 0);
+			}
 		}
 		public override bool Equals(object obj) {
 			if(obj is FolderWatcherItem fwi && fwi.Path == this.Path && fwi.Reference == this.Reference) {
