@@ -105,7 +105,7 @@ namespace CommonWindows.HelperCode
 
 
                 // expand calculated range if less than minimun x shown
-                if (maxX - minX < xMinRange)
+                if (maxX - minX < xMinRange && !double.IsInfinity(xMinRange))
                 {
                     double centralX = 0.5 * (minX + maxX);
                     minX = centralX - xMinRange * 0.5;
@@ -113,7 +113,7 @@ namespace CommonWindows.HelperCode
                 }
 
                 // expand calculated range if less than minimun y shown
-                if (maxY - minY < yMinRange)
+                if (maxY - minY < yMinRange && !double.IsInfinity(yMinRange))
                 {
                     double centralY = 0.5 * (minY + maxY);
                     minY = centralY - yMinRange * 0.5;
