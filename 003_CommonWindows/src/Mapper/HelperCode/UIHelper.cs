@@ -392,10 +392,13 @@ public static class UIHelper
         {
             toolTipTyped.IsOpen = true;
             MouseEventHandler onMouseLeave = null;
+            var closeTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(closeAfterMS) };
             // The handler is declared null first so the lambda can refer to itself and unsubscribe
-            // after closing the tooltip on the first mouse leave.
-            onMouseLeave = (sender2, e) => { toolTipTyped.IsOpen = false; frameworkElement.MouseLeave -= onMouseLeave; };
+            // after closing the tooltip on the first mouse leave or when the timeout elapses.
+            onMouseLeave = (sender2, e) => { closeTimer.Stop(); toolTipTyped.IsOpen = false; frameworkElement.MouseLeave -= onMouseLeave; };
+            closeTimer.Tick += (sender3, e3) => onMouseLeave(sender3, null);
             frameworkElement.MouseLeave += onMouseLeave;
+            closeTimer.Start();
         }
     }
 }
