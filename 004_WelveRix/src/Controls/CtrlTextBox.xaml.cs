@@ -158,8 +158,8 @@ namespace WelveRix.Controls
         // I thought TwoWay were bindable by default, but it does not work unless this KeyUp Event is implemented.
         private void InnerTextBlock_KeyUp(object sender, KeyEventArgs e)
         {
-            // Text is updated only here, on key release, so a change to the inner box that arrives
-            // without a key release is not copied into Text by this class. The comparison skips
+            // Text is also updated here, on key release, in addition to the copy made when the
+            // inner box's text changes. The comparison skips
             // writes that would change nothing and so raise no needless binding updates.
             if (Text != InnerTextBlock.Text)
                 Text = InnerTextBlock.Text;
@@ -168,7 +168,9 @@ namespace WelveRix.Controls
         private void InnerTextBlock_TextChanged(object sender, TextChangedEventArgs e)
         {
             // The inner box's TextChanged fires as input arrives, before the key-up handler copies
-            // the text. An action run during typing can therefore still read the previous Text.
+            // the text, so the text is copied here first and the action reads the current Text.
+            if (Text != InnerTextBlock.Text)
+                Text = InnerTextBlock.Text;
             if (TextChanged != null)
                 TextChanged();
         }
