@@ -161,8 +161,8 @@ namespace WelveRix.Controls
 
             port = gpsManager.SensorPort;
             var sensor =
-                (!AppModel.ProjectVariables.IsUsingSensor
-                || ((port != null) && NmeaPortExploration.ComPortExists(port.SelectedComPort) && port.IsOpen));
+                (AppModel.ProjectVariables.IsUsingSensor
+                && ((port != null) && NmeaPortExploration.ComPortExists(port.SelectedComPort) && port.IsOpen));
 
             return rightNow || sensor;
         }
@@ -286,7 +286,7 @@ namespace WelveRix.Controls
                 GpsManager.Port.OnDataReceived += OnDataReceived;
                 GpsManager.Port.OnDataSent += OnDataSent;
 
-                if (GPSManager.SensorPort != null)
+                if (GpsManager.SensorPort != null)
                 {
                     GpsManager.SensorPort.StartPollingForPortChanges();
                     GpsManager.SensorPort.OnDataReceived += OnDataReceived;
@@ -317,7 +317,8 @@ namespace WelveRix.Controls
             GPSManager.Port.StopPollingForPortChanges();
             GPSManager.Port.OnDataReceived -= OnDataReceived;
             GPSManager.Port.OnDataSent -= OnDataSent;
-            if (this.GPSManager?.SensorPort != null)
+            GPSManager.Port.OnDataSent -= port_OnDataSent;
+            if (GPSManager.SensorPort != null)
             {
                 GPSManager.SensorPort.StopPollingForPortChanges();
                 GPSManager.SensorPort.OnDataReceived -= OnDataReceived;
@@ -474,7 +475,7 @@ namespace WelveRix.Controls
                     // The dialog's buttons are relabelled, so No is the "Copy to clipboard" button
                     // and Yes only closes.
                     if (result == MessageBoxResult.No)
-                        Clipboard.SetText(Translation._("Last 10 lines that we couldn't understand:\n" + string.Join("\n", GPSManager.UnknownData)));
+                        Clipboard.SetText(Translation._("Last 10 lines that we couldn't understand:") + "\n" + string.Join("\n", GPSManager.UnknownData));
                 })
             {
                 Owner = Window.GetWindow(Application.Current.MainWindow),
@@ -492,7 +493,7 @@ namespace WelveRix.Controls
         private async void buttonScanPorts_Click(object sender, RoutedEventArgs e)
         {
             cancelPortScan();
-            _portScanCanceler = new();
+            var canceler = _portScanCanceler = new();
             var token = _portScanCanceler.Token;
 
             // A fresh status object, shown by its small non-zero progress, replaces the old one so
@@ -503,7 +504,8 @@ namespace WelveRix.Controls
                 Progress = 0.01,
                 PortCount = System.IO.Ports.SerialPort.GetPortNames().Length
             };
-            var isOpen = GPSManager.Port.IsOpen;
+            var isOpen = GPSManager.Port.IsOpen || _reopenPortAfterScan;
+            _reopenPortAfterScan = isOpen;
             if (isOpen)
                 GPSManager.Port.ClosePort();
             try
@@ -525,12 +527,17 @@ namespace WelveRix.Controls
             }
             finally
             {
-                if (isOpen)
-                    GPSManager.Port.OpenPort(false);
+                if (_portScanCanceler == null || _portScanCanceler == canceler)
+                {
+                    _reopenPortAfterScan = false;
+                    if (isOpen)
+                        GPSManager.Port.OpenPort(false);
+                }
             }
         }
 
         private CancellationTokenSource _portScanCanceler;
+        private bool _reopenPortAfterScan;
         /// <summary>
         /// Safe to call with no scan running: null checks skip the token work. Progress always
         /// returns to 0.
