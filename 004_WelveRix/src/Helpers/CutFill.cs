@@ -266,8 +266,8 @@ namespace WelveRix.Helpers
             if (!double.IsNaN(cutFillRatio))
             {
                 // The ratio step changes targetGrid through AddValueToGridInPlace; its own
-                // returned ratio and bias are not kept.
-                applyCutFillRatio(rawGrid, targetGrid, nullValue, cutFillRatio, allowableErrorMargin);
+                // returned ratio is not kept, but its bias is added to the combined bias.
+                cutBE += applyCutFillRatio(rawGrid, targetGrid, nullValue, cutFillRatio, allowableErrorMargin).totalBias;
             }
 
             //apply import export
@@ -278,8 +278,7 @@ namespace WelveRix.Helpers
                 double u = Math.Round(envelope.Width / targetGrid.GetLength(0), 6);
 
                 var cutBI = GridHelpers.SetImportExport(importVolume, targetGrid, rawGrid, nullValue, u);
-                // The returned bias sums only the import/export step's bias, so it is 0 whenever
-                // importVolume is 0.
+                // The returned bias sums the ratio step's bias and the import/export step's bias.
                 cutBE += cutBI;// add the import/export bias
             }
 
