@@ -70,17 +70,25 @@ namespace WelveRix.Helpers
                             tempFolder = Path.Combine(Path.GetTempPath(), FileHelpers.MakeValidFileName("SOLRORA Software Design " + DateTime.Now.ToString("o")));
                         }
 
-                        string output = await ReportGenerator.GenerateHTMLOutput(
-                            current, wholeFieldStats, HttpUtility.HtmlEncode(activityLog?.ToStringForReporting()), polyRegions, contourCollection, drainLines, cutFillColorScheme, zeroCutFillRange, tempFolder, gridLinesSpacing: gridLinesSpacing);
-
-                        if (string.IsNullOrEmpty(output))
+                        try
                         {
-                            t.Success = false;
-                            return;
-                        }
-                        convertHTMLToPdf(output, pdfPath, 100);
+                            string output = await ReportGenerator.GenerateHTMLOutput(
+                                current, wholeFieldStats, HttpUtility.HtmlEncode(activityLog?.ToStringForReporting()), polyRegions, contourCollection, drainLines, cutFillColorScheme, zeroCutFillRange, tempFolder, gridLinesSpacing: gridLinesSpacing);
 
-                        Directory.Delete(tempFolder, true);
+                            if (string.IsNullOrEmpty(output))
+                            {
+                                t.Success = false;
+                                return;
+                            }
+                            convertHTMLToPdf(output, pdfPath, 100);
+                        }
+                        finally
+                        {
+                            if (Directory.Exists(tempFolder))
+                            {
+                                Directory.Delete(tempFolder, true);
+                            }
+                        }
 
                         if (MessageBoxHelper.Show(Translation._("A PDF report has been created at") + " " + pdfPath + Environment.NewLine + Translation._("Would you like to browse to the file location?"), Translation._("Report creation finished"), MessageBoxButton.YesNo, MessageBoxImage.Asterisk) == MessageBoxResult.Yes)
                         {
@@ -105,7 +113,7 @@ namespace WelveRix.Helpers
             }
             catch (Exception ex)
             {
-                if (File.Exists(pdfPath))
+                if ((ex is IOException || ex is UnauthorizedAccessException) && File.Exists(pdfPath))
                 {
                     MessageBoxHelper.ShowNonblocking(Translation._("Can't access to {0}.", Path.GetFileName(pdfPath)) + Environment.NewLine + Translation._("Please check this file is opened by another program."));
                     return;
@@ -407,6 +415,7 @@ namespace WelveRix.Helpers
                 {
                     CommonLib.Telemetry.TrackException(ex);
                     MessageBoxHelper.ShowNonblocking($"Problem writing {outputFile}" + Environment.NewLine + $"Exception: {ex.Message}");
+                    return null;
                 }
 
                 // Return HTML filename
@@ -486,7 +495,7 @@ namespace WelveRix.Helpers
             double width = 1000;
             double newHeight, newWidth;
             //resize the image to fit a page
-            if ((height / width) <= (bitmap.Width / bitmap.Height))
+            if ((height / width) <= ((double)bitmap.Width / bitmap.Height))
             {
                 newWidth = height;
                 newHeight = (((double)bitmap.Height) * height) / ((double)bitmap.Width);
