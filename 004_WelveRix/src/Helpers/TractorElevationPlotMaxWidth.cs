@@ -10,7 +10,7 @@ namespace WelveRix.Helpers
     {
         public static TractorElevationPlotMaxWidth Converter { get; } = new TractorElevationPlotMaxWidth();
 
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => TrueIf.EqualTo.Convert(value, parameter) ? 800 : 0;
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => TrueIf.EqualTo.Convert(value, parameter) ? 800d : 0d;
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotImplementedException();
     }
