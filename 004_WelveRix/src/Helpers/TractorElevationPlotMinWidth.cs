@@ -10,7 +10,7 @@ namespace WelveRix.Helpers
     {
         public static TractorElevationPlotMinWidth Converter { get; } = new TractorElevationPlotMinWidth();
 
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => TrueIf.EqualTo.Convert(value, parameter) ? 300 : 0;
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => TrueIf.EqualTo.Convert(value, parameter) ? 300d : 0d;
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) => throw new NotImplementedException();
     }
