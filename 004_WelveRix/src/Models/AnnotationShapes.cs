@@ -200,7 +200,7 @@ namespace WelveRix.Models
             foreach (var drain in drainLines ?? Enumerable.Empty<DrainLine>())
             {
                 // Do your validation here
-                if (drain == null || !drain.RealPoints?.Skip(1)?.Any() == true)
+                if (drain == null || drain.RealPoints?.Skip(1)?.Any() != true)
                     continue;
 
                 var endpointMultiple = currentStep == LorvaLioWizardSteps.Review ? 1 : 4;
@@ -249,7 +249,7 @@ namespace WelveRix.Models
             foreach (var drain in drainLines ?? Enumerable.Empty<DrainLine>())
             {
                 // Do your validation here
-                if (drain == null || !drain.RealPoints?.Skip(1)?.Any() == true)
+                if (drain == null || drain.RealPoints?.Skip(1)?.Any() != true)
                     continue;
 
                 var realPoints = drain.RealPoints.To2dPoints<double>().ToList();
@@ -331,7 +331,7 @@ namespace WelveRix.Models
             foreach (var line in BoundaryLines ?? Enumerable.Empty<BoundaryLine>())
             {
                 // Do your validation here
-                if (line == null || !line.Points?.Skip(1)?.Any() == true)
+                if (line == null || line.Points?.Skip(1)?.Any() != true)
                     continue;
 
                 var endpointMultiple = 2;
@@ -577,7 +577,7 @@ namespace WelveRix.Models
                 }
                 else
                 {
-                    alpha = 255 + alphaRange - (float.IsNaN((float)alpha) ? 255 : alpha);
+                    alpha = 255 - (float.IsNaN((float)alpha) ? 255 : alpha);
                 }
                 var size = Math.Min(20, model.CellSize / 2);
 
