@@ -379,7 +379,7 @@ namespace WelveRix.Models
 				}
 				if (ProjectVariables.Temp.RawContourCollection?.Contours != null)
 				{
-					ProjectVariables.Temp.RawContourCollection.Contours = ProjectVariables.Temp.RawContourCollection.Contours.Where((v) => (v.Label.LabelText != cleanedContourName)).ToList();
+					ProjectVariables.Temp.RawContourCollection.Contours = ProjectVariables.Temp.RawContourCollection.Contours.Where((v) => (v.Label.LabelText.ToUpper() != cleanedContourName)).ToList();
 					if (!ProjectVariables.Temp.RawContourCollection.Contours.Any())
 					{
 						ProjectVariables.Temp.RawContourCollection = null;
