@@ -65,6 +65,8 @@ namespace WelveRix.Models
 
             ProjectVariables.Temp.HasChangedClonedRasterStore = true;
             ProjectVariables.SurfaceRasterStoresHistory.BeginTransaction();
+            try
+            {
 
             ResetCurrentDesignIfNeeded();
             var rasterCopy = ProjectVariables.SurfaceRasterStoresHistory.Current;
@@ -152,7 +154,11 @@ namespace WelveRix.Models
             }
 
             BusyIndicationStatus.FinishAndResetCancelled();
-            ProjectVariables.SurfaceRasterStoresHistory.EndTransaction();
+            }
+            finally
+            {
+                ProjectVariables.SurfaceRasterStoresHistory.EndTransaction();
+            }
         }
 
         private async Task applyGeneralSmoothAsync(CancellationToken cancellationToken = default(CancellationToken))
@@ -161,15 +167,16 @@ namespace WelveRix.Models
 
             var applyTo = ProjectVariables.Temp.SelectedRegion != null ? new List<PolyRegion>() { ProjectVariables.Temp.SelectedRegion } : null;
 
+            var parameters = ProjectVariables.Temp.SmoothParameters;
             ProjectVariables.Temp.HasChangedClonedRasterStore = true;
             ProjectVariables.SurfaceRasterStoresHistory.BeginTransaction();
+            try
+            {
 
             ResetCurrentDesignIfNeeded();
             var rasterCopy = ProjectVariables.SurfaceRasterStoresHistory.Current;
             rasterCopy.Remove(SurfaceLayerTypesV2.ResultingGrade);
             rasterCopy.Remove(SurfaceLayerTypesV2.File_ResultingGrade);
-
-            var parameters = ProjectVariables.Temp.SmoothParameters;
 
             double primarySmoothingDistance = parameters.PrimarySmoothingStrength;
             double crossDistance = parameters.UseDirectionalSmoothing ? parameters.SecondarySmoothingStrength : primarySmoothingDistance;
@@ -214,7 +221,11 @@ namespace WelveRix.Models
             }
 
             CutFill.Calculate(this);
-            ProjectVariables.SurfaceRasterStoresHistory.EndTransaction();
+            }
+            finally
+            {
+                ProjectVariables.SurfaceRasterStoresHistory.EndTransaction();
+            }
 
             Telemetry.Obsolete_TrackRequest("[Apply]Smooth_General", stopwatch, true);
 
