@@ -72,7 +72,7 @@ namespace WelveRix.Models
                             }
                             catch
                             {
-                                continue;
+                                throw;
                             }
 
                             var positionOnSurface = RasterMorphs.GridPoint2UTM(surface, pointOnSurface);
