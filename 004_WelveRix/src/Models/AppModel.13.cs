@@ -83,7 +83,7 @@ namespace WelveRix.Models
                     pvs.Temp.CollectionMode = RawDataModes.Elevations;
                     GpsControlsVisible = false;
                     pvs.ElevationPointsBeingCollected =
-                        pvs.ElevationList?.Select(e => new XYZPoint(e.X, e.Y, e.Z)) .ToObservable() ?? //deep copy
+                        pvs.ElevationList?.Select(e => new XYZPoint(e.X, e.Y, e.Z) { Tag = e.Tag, Exports = e.Exports }) .ToObservable() ?? //deep copy
                         new ObservableCollection<XYZPoint>();
 
                     pvs.DrainsBeingCollected = DrainLine.CloneList(pvs.Drains ?? new ObservableCollection<DrainLine>()); //deep clone
