@@ -41,7 +41,7 @@ namespace WelveRix.Models
 				// if best fit, validate min / max slope and cut before creating
 				if (drain.CreateMethod == DrainCreateMethod.BestFit)
 				{
-					if (drain.BestFitMinSlopeAsPercent < drain.BestFitMaxSlopeAsPercent)
+					if (drain.BestFitMinSlopeAsPercent > drain.BestFitMaxSlopeAsPercent)
 					{
 						MessageBoxHelper.ShowNonblocking(_("Min slope is greater than max slope.") + Environment.NewLine + _("Change the parameters and try again."), _("Error applying {0}", drain.Name), MessageBoxButton.OK, MessageBoxImage.None);
 						return false;
