@@ -64,6 +64,13 @@ namespace WelveRix.Models
 					if (old != null)
 					{
 						old.PropertyChanged -= projectVariables_PropertyChanged;
+						old.SurfaceRasterStoresHistory.OnChanged -= onSurfaceRasterStoresHistoryChanged;
+						old.Temp.BestFitParameters.PropertyChanged -= bestFitParameters_PropertyChanged;
+						old.Temp.SmoothParameters.PropertyChanged -= smoothingParams_PropertyChanged;
+						if (old.Temp.SlopeVariables != null)
+						{
+							old.Temp.SlopeVariables.PropertyChanged -= onMultiFitSlopeDirectionChanged;
+						}
 					}
 
 					_projectVariables.PropertyChanged += projectVariables_PropertyChanged;
@@ -305,7 +312,7 @@ namespace WelveRix.Models
 						ProjectVariables.BoundariesBeingCollected.Any())
 				{
 					var recentlyFinishedBoundary = ProjectVariables.BoundariesBeingCollected[ProjectVariables.BoundariesBeingCollected.Count - 1];
-					if (recentlyFinishedBoundary.Points?.Skip(3).Any() == false)
+					if (recentlyFinishedBoundary.Points?.Skip(2).Any() == false)
 					{
 						ProjectVariables.BoundariesBeingCollected.Remove(recentlyFinishedBoundary);
 						WelveRix.Singleton.CommunicationsHub.RequestAllRawPointsRedraw(this, RawDataModes.Boundaries);
