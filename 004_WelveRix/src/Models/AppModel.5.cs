@@ -37,7 +37,7 @@ namespace WelveRix.Models
                 if (utmPosition.X < ProjectVariables.Temp.BoundingBox.X)
                 {
                     newBox = new Rect(
-                        ProjectVariables.Temp.BoundingBox.X - 25,
+                        utmPosition.X - 25,
                         ProjectVariables.Temp.BoundingBox.Y,
                         ProjectVariables.Temp.BoundingBox.X - utmPosition.X + ProjectVariables.Temp.BoundingBox.Width + 25,
                         ProjectVariables.Temp.BoundingBox.Height);
@@ -53,21 +53,22 @@ namespace WelveRix.Models
                 }
 
 
+                var xBox = newBox != new Rect() ? newBox : ProjectVariables.Temp.BoundingBox;
                 if (utmPosition.Y < ProjectVariables.Temp.BoundingBox.Y)
                 {
                     newBox = new Rect(
-                        ProjectVariables.Temp.BoundingBox.X,
-                        ProjectVariables.Temp.BoundingBox.Y - 25,
-                        ProjectVariables.Temp.BoundingBox.Width,
+                        xBox.X,
+                        utmPosition.Y - 25,
+                        xBox.Width,
                         ProjectVariables.Temp.BoundingBox.Y - utmPosition.Y + ProjectVariables.Temp.BoundingBox.Height + 25);
                 }
 
                 if (utmPosition.Y > ProjectVariables.Temp.BoundingBox.Y + ProjectVariables.Temp.BoundingBox.Height)
                 {
                     newBox = new Rect(
-                        ProjectVariables.Temp.BoundingBox.X,
+                        xBox.X,
                         ProjectVariables.Temp.BoundingBox.Y,
-                        ProjectVariables.Temp.BoundingBox.Width,
+                        xBox.Width,
                         utmPosition.Y - ProjectVariables.Temp.BoundingBox.Y + 25);
                 }
 
