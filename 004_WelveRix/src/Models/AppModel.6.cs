@@ -51,7 +51,7 @@ namespace WelveRix.Models
                                       {
                                           try
                                           {
-                                              if (points == null || points.Count > 3)
+                                              if (points != null && points.Count > 3)
                                               {
                                                   double maxHalfAdjacent = SwathWidthAnalyser.GetSwathWidth(points, BusyIndicationStatus.ProgressChangedEventHandler, BusyIndicationStatus.CancellationToken);
                                                   ProjectVariables.SurfacingSearchDistanceElevation=2 * maxHalfAdjacent;
@@ -151,6 +151,7 @@ namespace WelveRix.Models
                 }
 
                 ProjectVariables.Temp.HasChangedClonedRasterStore=true;
+                _surfacingInProgress=false;
                 return;
             }
             else
@@ -230,7 +231,10 @@ namespace WelveRix.Models
                     if (colorIndex < 0 || colorIndex > selectedContinuousColorTables.ColorTableRed.Length - 1)
                     {
                         UpdateElevationRange();
-                        return GetElevationAsListOfCircles(elevations);
+                        elevationMin = ProjectVariables.Temp.ElevationMin;
+                        elevationMax = ProjectVariables.Temp.ElevationMax;
+                        range = elevationMax - elevationMin;
+                        colorIndex = Math.Max(0, Math.Min(selectedContinuousColorTables.ColorTableRed.Length - 1, BitmapHelpers.ScaledValue(p.Z, range, elevationMin)));
                     }
 
                     brush = new SolidColorBrush(Color.FromArgb(255,
