@@ -64,11 +64,11 @@ public partial class AppModel : CommonLib.HelperCode.NotifyPropertyChanged
             rasterStoreElevation = rasterStores.Current[SurfaceLayerTypesV2.Corrected];
         } else {
             slopeVariables = selectedRegion.SlopeVariables;
-            slopeVariables.CutFillRatio = selectedRegion.CutFillRatio = ProjectVariables.CutFillRatio;
-            slopeVariables.VerticalOffset = selectedRegion.ImportVolume = ProjectVariables.ImportVolume;
-            if (ProjectVariables.Temp.SlopeVariables == null) {
+            if (slopeVariables == null) {
                 throw new InvalidOperationException("region.SlopeVariables was null");
             }
+            slopeVariables.CutFillRatio = selectedRegion.CutFillRatio = ProjectVariables.CutFillRatio;
+            slopeVariables.VerticalOffset = selectedRegion.ImportVolume = ProjectVariables.ImportVolume;
             rasterStoreElevation = selectedRegion.OutputRaster;
         }
 
@@ -101,7 +101,7 @@ public partial class AppModel : CommonLib.HelperCode.NotifyPropertyChanged
             TargetCutFillRatio = slopeVariables.TargetCutFillRatio,
         };
 
-        createStripsOfConstrainedSlopeAsync(rasterStoreElevation, stripParameters, ProjectVariables.Temp.SlopeVariables.VerticalOffset, stopwatch, slopeVariables.PerformPreliminarySideslopeAdjustment);
+        createStripsOfConstrainedSlopeAsync(rasterStoreElevation, stripParameters, slopeVariables.VerticalOffset, stopwatch, slopeVariables.PerformPreliminarySideslopeAdjustment);
 
         ProjectVariables.Temp.HasChangedClonedRasterStore = true;
     }
@@ -145,7 +145,7 @@ public partial class AppModel : CommonLib.HelperCode.NotifyPropertyChanged
                     var rasterStoreSourceGridSubset = MapLib.GridHelpers.GetGridSubset(rasterStoreOriginal, region.SourceRaster.Envelope);
 
                     var volume = WelveRix.Helpers.CutFill.ApplyCutFillRatioAndImportVolume(rasterStoreSourceGridSubset, tempGrid, nullValue,
-                        rasterStoreOriginal.Envelope,
+                        region.SourceRaster.Envelope,
                         region.CutFillRatio,
                         region.ImportVolume);
 
@@ -314,8 +314,8 @@ public partial class AppModel : CommonLib.HelperCode.NotifyPropertyChanged
 
                                 rasterStoreRegionCorrected.Grid = grid2;
 
-                                rasterStoreRegionCorrected.ContinuousColorTable = new MapLib.ContinuousColorTables(rasterStoreRegionCorrected.ZStatistics, rasterStoreRegionCorrected.ColorTableList, false);
                                 rasterStoreRegionCorrected.ColorTableList = MapLib.ColorTablesLib.CreateColorTableListFromContinuousColorTable(rasterStoreOriginal);
+                                rasterStoreRegionCorrected.ContinuousColorTable = new MapLib.ContinuousColorTables(rasterStoreRegionCorrected.ZStatistics, rasterStoreRegionCorrected.ColorTableList, false);
 
                                 region.OutputRaster = rasterStoreRegionCorrected;
                                 region.BestFitParameters.SlopeDirection = _elevationGridToDirectionalPlaneOfBestFit.PrimarySlopeDirection;
