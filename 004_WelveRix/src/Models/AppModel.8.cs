@@ -480,7 +480,11 @@ namespace WelveRix.Models
                 // Modify targets to fill
                 for (int i = 0; i < targetElevationsUnderBlade.Count; i++)
                 {
-                    var currentElevation = Math.Max(targetElevationsUnderBlade[i].Y, currentElevationsUnderBlade[i].Y);
+                    var targetX = targetElevationsUnderBlade[i].X;
+                    var j = currentElevationsUnderBlade.FindIndex(p => p.X == targetX);
+                    if (j < 0)
+                        continue;
+                    var currentElevation = Math.Max(targetElevationsUnderBlade[i].Y, currentElevationsUnderBlade[j].Y);
                     targetElevationsUnderBlade[i] = new Point(targetElevationsUnderBlade[i].X, currentElevation);
                 }
             }
