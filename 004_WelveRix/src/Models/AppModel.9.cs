@@ -414,12 +414,17 @@ public partial class AppModel : NotifyPropertyChanged
         {
             allrasterStores.BeginTransaction();
 
-            allrasterStores[SurfaceLayerTypesV2.AsApplied] = allrasterStores[SurfaceLayerTypesV2.Elevation].Clone();
-            allrasterStores[SurfaceLayerTypesV2.AsApplied].RasterName = TCI.LayerNames[SurfaceLayerTypesV2.AsApplied];
+            try
+            {
+                allrasterStores[SurfaceLayerTypesV2.AsApplied] = allrasterStores[SurfaceLayerTypesV2.Elevation].Clone();
+                allrasterStores[SurfaceLayerTypesV2.AsApplied].RasterName = TCI.LayerNames[SurfaceLayerTypesV2.AsApplied];
 
-            Helpers.CutFill.Calculate(this);
-
-            allrasterStores.EndTransaction();
+                Helpers.CutFill.Calculate(this);
+            }
+            finally
+            {
+                allrasterStores.EndTransaction();
+            }
         }
     }
 
@@ -435,7 +440,7 @@ public partial class AppModel : NotifyPropertyChanged
         CheckForOOBorHoleDetectionAlarms();
 
         // Make sure that there are cut rasters and that there is a surface
-        if (ProjectVariables.SurfaceRasterStoresHistory.Current.GetValueIfExist(SurfaceLayerTypesV2.DifferenceFill) == null)
+        if (ProjectVariables.SurfaceRasterStoresHistory.Current != null && ProjectVariables.SurfaceRasterStoresHistory.Current.GetValueIfExist(SurfaceLayerTypesV2.DifferenceFill) == null)
         {
             ProjectVariables.SurfaceRasterStoresHistory.Current.BeginTransaction();
 
@@ -498,6 +503,8 @@ public partial class AppModel : NotifyPropertyChanged
 
                     writeString += $"{Environment.NewLine}{contour.Label}: {Units.FormatAsChosenLengthUnits(contourLength)}";
                 }
+
+                writeString += $"{Environment.NewLine}{Translation._("Total levee length")}: {Units.FormatAsChosenLengthUnits(totalLeveeLength)}";
             }
 
             // Make the report
