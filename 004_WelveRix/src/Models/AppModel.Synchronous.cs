@@ -32,16 +32,13 @@ namespace WelveRix.Models
                                    ("Boundary count", this.ProjectVariables.CurrentBoundaries.Select(c => c.Points)))
                               )
                 {
-                    this._surfacingInProgress = true;
-                    this.ProjectVariables.SurfaceRasterStoresHistory?.Current?.BeginTransaction();
-                    this.ProjectVariables.SurfaceRasterStoresHistory?.Current?.Clear();
                     this.DeleteAllLevees(false);
                     this.ProjectVariables.PolyRegions = null;
                     var progressStepMin = 0d;
                     var progressStepMax = 90d;
                     var progress = new ProgressChangedEventHandler((s, e) =>
                       {
-                          progressStepMin = (int)Math.Round(Math.Max(0, Math.Min(100, progressStepMin + (e.ProgressPercentage - progressStepMin) * progressStepMax / (double)100)));
+                          this.BusyIndicationStatus.BusyIndicatorProgressValue = (int)Math.Round(Math.Max(0, Math.Min(100, progressStepMin + (e.ProgressPercentage - progressStepMin) * progressStepMax / (double)100)));
                       });
 
                     RasterStoreFast surface2 = null;
@@ -100,10 +97,17 @@ namespace WelveRix.Models
                         return;
                     }
 
+                    this._surfacingInProgress = true;
+                    var surfaces = this.ProjectVariables.SurfaceRasterStoresHistory?.Current;
+                    surfaces?.BeginTransaction();
+                    surfaces?.Clear();
+
                     var densifiedDrains = new List<List<XYZPoint>>();
                     foreach (var drain in drivenDrains.ToList())
                     {
                         var drainPoints = drain.ToList();
+                        if (drainPoints.Count == 0)
+                            continue;
                         var densified = new List<XYZPoint> { drainPoints[0] };
                         for (int i = 1; i < drainPoints.Count; i++)
                         {
@@ -203,6 +207,7 @@ namespace WelveRix.Models
                         }
                     }
 
+                    surfaces?.EndTransaction();
                     this.ProjectVariables.Temp.TotalArea = 0;
                     op.AddParameter("Surfaced Area", this.ProjectVariables.Temp.TotalArea);
                 }
