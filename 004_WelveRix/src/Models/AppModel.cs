@@ -480,7 +480,7 @@ namespace WelveRix.Models
             bool isGpsOk = !double.IsNaN(gps1.AltitudeZeroCalibrated) && !double.IsInfinity(gps1.AltitudeZeroCalibrated);
 
             bool isGpsFixOk = !GpsRtkRequired || gps1.IsFixQualityOk();
-            bool isMinSatisfactoryNumberSatsUp = gps1.NumberOfSatellites > ApplicationSettings.GpsMinSatelliteCount;
+            bool isMinSatisfactoryNumberSatsUp = gps1.NumberOfSatellites >= ApplicationSettings.GpsMinSatelliteCount;
 
             _lastGpsPositionWasOk = isGpsOk && isGpsFixOk;
 
@@ -489,7 +489,7 @@ namespace WelveRix.Models
             setGPSWarningOrError(GPSErrorsAndWarnings.GpsFixQualityNotRtk, !(controllingWithTractor || isGpsFixOk));
 
             setGPSWarningOrError(GPSErrorsAndWarnings.GpsFixQualityNotSBAS, (gps2.FixQuality == FixQuality.Rtk || gps2.FixQuality == FixQuality.HRtk) && !GpsRtkRequired);
-            setGPSWarningOrError(GPSErrorsAndWarnings.GpsFixQualityNotSBAS, (gps3.FixQuality == FixQuality.Rtk || gps3.FixQuality == FixQuality.HRtk) && !GpsRtkRequired);
+            setGPSWarningOrError(GPSErrorsAndWarnings.GpsFixQualityNotSBAS, (gps2.FixQuality == FixQuality.Rtk || gps2.FixQuality == FixQuality.HRtk || gps3.FixQuality == FixQuality.Rtk || gps3.FixQuality == FixQuality.HRtk) && !GpsRtkRequired);
 
             setGPSWarningOrError(GPSErrorsAndWarnings.GpsIdleTickerNoGPSRTKSignal, (controllingWithTractor || ApplicationSettings.Implement.TypeOfEquipment == EquipmentType.RoadHeader) && GpsRtkRequired && !isFixQualityOk(GPSManager.TractorGPS.FixQuality));
             setGPSWarningOrError(GPSErrorsAndWarnings.NotEnoughSatellites, !isMinSatisfactoryNumberSatsUp);
