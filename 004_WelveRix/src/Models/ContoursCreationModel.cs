@@ -108,7 +108,7 @@ namespace WelveRix.Models
             smoothStrengthPercentage ??= this.SmoothStrengthPercentage;
 
             double contourInterval = VerticalInterval;
-            if (contourInterval <= 0)
+            if (double.IsNaN(contourInterval) || contourInterval <= 0)
             {
                 contourInterval = raster.ZStatistics.Range.CalculateStepSize(20);
                 VerticalInterval = contourInterval;
@@ -187,6 +187,7 @@ namespace WelveRix.Models
                 contourElevs.Add(elev);
             }
 
+            contourElevs = contourElevs.Where((e, idx) => contourPoints[idx].Length >= 2).ToList();
             contourPoints = contourPoints.Where(pts => pts.Length >= 2).ToList();
             cancellationToken.ThrowIfCancellationRequested();
 
