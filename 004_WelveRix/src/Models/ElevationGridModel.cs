@@ -153,6 +153,7 @@ namespace WelveRix.Models
 				},
 				Balloon = new BalloonStyle()
 			};
+			styles.Add(pointStyle);
 			Uri pointStyleUri = new Uri("#" + pointStyle.Id, UriKind.Relative);
 
 			Folder folder = new Folder() { Name = _("Elevation Grids") };
