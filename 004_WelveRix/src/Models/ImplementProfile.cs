@@ -391,7 +391,7 @@ namespace WelveRix.Models
             if (Implement1Width != newProfile.Implement1Width)
             {
                 var l = Translation._("Implement width");
-                if (newProfile.ImplementConfiguration != ImplementConfiguration.SingleMachine || ImplementConfiguration != ImplementConfiguration.SingleMachine)
+                if ((newProfile.ImplementConfiguration != ImplementConfiguration.SingleMachine && newProfile.ImplementConfiguration != ImplementConfiguration.SingleMachineOnPivotPoint) || (ImplementConfiguration != ImplementConfiguration.SingleMachine && ImplementConfiguration != ImplementConfiguration.SingleMachineOnPivotPoint))
                 {
                     l = Translation._("1st") + " " + l;
                 }
