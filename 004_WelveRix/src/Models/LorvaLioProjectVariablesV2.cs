@@ -324,7 +324,7 @@ namespace WelveRix.Models
             // Handle legacy restore files
             if (filename.EndsWith(".backup", StringComparison.InvariantCultureIgnoreCase))
             {
-                filename = filename.Substring(0, filename.LastIndexOf(".backup"));
+                filename = filename.Substring(0, filename.Length - ".backup".Length);
             }
 
             projectVariables.Temp.ProjectFilename = filename;
@@ -586,7 +586,7 @@ namespace WelveRix.Models
                     project.Temp.HasChanged = false;
                     app.AutosaveState.Clear();
                     app.LastSeenProjectDirectory = Path.GetDirectoryName(fileName);
-                    AppModel.Instance.ProjectVariables.Temp.ProjectFilename = fileName;
+                    project.Temp.ProjectFilename = fileName;
                     if (!project.Temp.ProjectFiles.SavedFileNames.Contains(fileName))
                     {
                         project.Temp.ProjectFiles.SavedFileNames.Add(fileName);
