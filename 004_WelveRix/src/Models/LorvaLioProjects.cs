@@ -93,13 +93,15 @@ namespace WelveRix.Models
             // The background thread marches through all the directories on all hard drives
             // searching for more .tci files
             var so_far = SavedFileNames.ToList();
+            var scanSource = _cancelFileScan;
+            var scanToken = scanSource.Token;
             Task.Run(() =>
             {
                 Parallel.ForEach(FileHelpers.GetAllHardDrives(), drive =>
                 {
                     try
                     {
-                        var files = FileHelpers.FindAllFiles(drive.RootDirectory.FullName, _cancelFileScan.Token, ".tci");
+                        var files = FileHelpers.FindAllFiles(drive.RootDirectory.FullName, scanToken, ".tci");
                         foreach (var file in files)
                         {
                             var fileInfo = new FileInfo(file);
@@ -129,7 +131,9 @@ namespace WelveRix.Models
 
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    // The scan is over
+                    // The scan is over, unless a newer scan has replaced this one
+                    if (scanSource != _cancelFileScan)
+                        return;
                     Status = _("Last scan complete at") + " " + DateTime.Now.ToShortTimeString();
                     ScanInProgress = false;
                 }));
