@@ -1240,9 +1240,12 @@ public class LorvaLioSettings : NotifyPropertyChanged
                 value = value.ToLower();
             }
 
-            // Every comma is replaced with a dot, so "0,25" becomes "0.25". This also applies to
-            // values that are not numbers.
-            value = value.Replace(',', '.');
+            // In numeric values every comma is replaced with a dot, so "0,25" becomes "0.25".
+            // Values that are not numbers are kept as they are.
+            if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out double _))
+            {
+                value = value.Replace(',', '.');
+            }
 
             XmlDocument xDoc = new XmlDocument();
             xDoc.Load(settingsFile);
