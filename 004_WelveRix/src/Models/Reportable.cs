@@ -296,7 +296,7 @@ namespace WelveRix.Models
                 wbRaster = wbRaster.Resize((int)(wbRaster.PixelWidth * adjCoef), (int)(wbRaster.PixelHeight * adjCoef), WriteableBitmapExtensions.Interpolation.Bilinear);
               wbRaster.Freeze();
 
-              Bitmap overlayBitmap = wbRaster.ToBitmap();
+              using Bitmap overlayBitmap = wbRaster.ToBitmap();
               graphics.DrawImage(overlayBitmap, 0, 0);
             }
           }
@@ -311,11 +311,14 @@ namespace WelveRix.Models
           }
 
 
+          var rasterBytes = bmp.ToByteArray();
+          bmp.Dispose();
+
           column.Item().EnsureSpace(minRasterHeight).Column(col =>
           {
             if (legendBytes != null && fullCoverAnnotation == null)
               col.Item().AlignCenter().Width(0.8f * minContentSize, QuestPDF.Infrastructure.Unit.Centimetre).Image(legendBytes, ImageScaling.FitWidth);
-            col.Item().AlignCenter().Image(bmp.ToByteArray(), ImageScaling.FitArea);
+            col.Item().AlignCenter().Image(rasterBytes, ImageScaling.FitArea);
           });
         }
 
