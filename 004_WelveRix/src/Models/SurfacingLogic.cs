@@ -145,6 +145,12 @@ namespace WelveRix.Models
                 {
                     CancellationToken = cancellationToken
                 };
+                surfaceCreation.SurfacingProgressUpdateEvent += (s, e) =>
+                    progressChangedEventHandler?.Invoke(s, e.ProgressPercentage == 0
+                        ? new ProgressChangedEventArgs(int.MinValue, Translation._("Start"))
+                        : e.ProgressPercentage == 100
+                            ? new ProgressChangedEventArgs(int.MaxValue, Translation._("End"))
+                            : new ProgressChangedEventArgs(isSurfacingDrains ? (70 + (30 * e.ProgressPercentage / 100)) : e.ProgressPercentage, e.UserState));
                 var drainPointsStore = new PointsStore()
                 {
                     UTMNS = utmNS,
