@@ -63,12 +63,15 @@ namespace WelveRix.ViewModels
                     AppModel.SaveSettings();
                     break;
                 // Two separate prompts can appear here: first the collected-points prompt, where
-                // only Yes does anything and Cancel does not stop the close, and then the surface
+                // Yes clears the current store and Cancel returns false at once, and then the surface
                 // prompt if the cloned raster store has changed.
                 case LorvaLioWizardSteps.Elevation:
                     AppModel.ProjectVariables.Temp.SelectionInProgress = null;
-                    if (AppModel.CheckIfChangesToCollectedPointsShouldBePersisted() == MessageBoxResult.Yes)
+                    var pointsResult = AppModel.CheckIfChangesToCollectedPointsShouldBePersisted();
+                    if (pointsResult == MessageBoxResult.Yes)
                         variables?.SurfaceRasterStoresHistory?.Current?.Clear();
+                    else if (pointsResult == MessageBoxResult.Cancel)
+                        return false;
 
                     if (AppModel.ProjectVariables.Temp.HasChangedClonedRasterStore)
                     {
@@ -261,10 +264,10 @@ namespace WelveRix.ViewModels
                             AppModel.ProjectVariables.ContoursCreationModel.IsSelectingStartElevation = false;
                             break;
                         case LorvaLioDesignTypes.CircleGuide:
-                            // Two cases prompt: guides applied where none existed before, or a
-                            // first applied guide that differs from the first previous one.
-                            // Otherwise the previous guides are restored with no prompt. Only the
-                            // first element of each list is compared. Example: Previous empty with
+                            // Two cases prompt: guides applied where none existed before, or
+                            // applied guides that differ from the previous ones.
+                            // Otherwise the previous guides are restored with no prompt. Every
+                            // element of each list is compared in order. Example: Previous empty with
                             // one applied guide takes this branch; Previous [A] with Applied [B],
                             // where A is not Equal to B, takes the next; Previous [A] with Applied
                             // [A] takes the last.
@@ -289,7 +292,7 @@ namespace WelveRix.ViewModels
                                 AppModel.ProjectVariables.Temp.PreviousCircleGuides = null;
                                 break;
                             }
-                            else if(AppModel.ProjectVariables.Temp.PreviousCircleGuides?.Any() == true && !AppModel.ProjectVariables.Temp.PreviousCircleGuides.First().Equal(AppModel.ProjectVariables.Temp.AppliedCircleGuides?.FirstOrDefault()))
+                            else if(AppModel.ProjectVariables.Temp.PreviousCircleGuides?.Any() == true && !(AppModel.ProjectVariables.Temp.AppliedCircleGuides != null && AppModel.ProjectVariables.Temp.PreviousCircleGuides.Count() == AppModel.ProjectVariables.Temp.AppliedCircleGuides.Count() && AppModel.ProjectVariables.Temp.PreviousCircleGuides.Zip(AppModel.ProjectVariables.Temp.AppliedCircleGuides, (p, a) => p.Equal(a)).All(e => e)))
                             {
                                 var result4 = MessageBoxHelper.Show(_("Keep the changes?"), "", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
                                 if (result4 == MessageBoxResult.Cancel)
