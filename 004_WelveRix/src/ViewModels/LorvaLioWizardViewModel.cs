@@ -153,7 +153,7 @@ namespace WelveRix.ViewModels
             get
             {
                 return _surfaceElevationPointsCommand ??
-                       (_surfaceElevationPointsCommand = new RelayCommand(surfaceElevationPointsExecute));
+                       (_surfaceElevationPointsCommand = new RelayCommand(surfaceElevationPointsExecute, surfaceElevationPointsCanExecute));
             }
         }
         public ICommand ImplementControlCommand
