@@ -156,6 +156,7 @@ namespace WelveRix.Views.Windows
 
         public FilterPoints_Vellezo()
         {
+            VerticalEditlines = new List<Annotation>();
             InitializeComponent();
         }
 
@@ -246,8 +247,8 @@ namespace WelveRix.Views.Windows
             var totalPoints = Math.Max(1, points.Count());
             var dividedPoints = new List<(double, double)>();
 
-            var min = points.Min(p => p.Z);
-            var max = points.Max(p => p.Z);
+            var min = points.Select(p => p.Z).DefaultIfEmpty().Min();
+            var max = points.Select(p => p.Z).DefaultIfEmpty().Max();
             // Example: elevations from 10 to 20 with 4 bins give binRange 2.5, so the bins start
             // at 10, 12.5, 15 and 17.5.
             binRange = (max - min) / NumberOfBins;
