@@ -325,10 +325,10 @@ namespace WelveRix.Views.Windows
 
             if (extend)
             {
-                // For a rebuild each stored point is converted in its own UTM zone, not in the
-                // project zone used for typed input.
-                _utmPositionA = CoordsConvert.ConvertLlToUtm(_appModel.ProjectVariables.GuidePointA, CoordsConvert.GetUtmZone(_appModel.ProjectVariables.GuidePointA), "");
-                _utmPositionB = CoordsConvert.ConvertLlToUtm(_appModel.ProjectVariables.GuidePointB, CoordsConvert.GetUtmZone(_appModel.ProjectVariables.GuidePointB), "");
+                // For a rebuild each stored point is converted in the project zone, the same
+                // zone used for typed input.
+                _utmPositionA = CoordsConvert.ConvertLlToUtm(_appModel.ProjectVariables.GuidePointA, _appModel.ProjectVariables.UtmZone, "");
+                _utmPositionB = CoordsConvert.ConvertLlToUtm(_appModel.ProjectVariables.GuidePointB, _appModel.ProjectVariables.UtmZone, "");
                 type = _appModel.ProjectVariables.GuidanceType;
                 Direction = _appModel.ProjectVariables.GuideDirection;
             }
