@@ -31,7 +31,7 @@ namespace WelveRix.Views.Windows.ImportSubcontrols
                 // A zero offset needs no question, so files without one import without a prompt.
                 if (import.MasterBenchOffset != 0)
                 {
-                    MessageBoxHelper.ShowNonblockingWithCallback(_("This file has a height offset of " + CommonLib.HelperCode.Units.FormatAsChosenLengthUnits(import.MasterBenchOffset) + ". Is this the actual height at the benchmark rather than an offset?  (Press 'No' if unsure)"), _("Benchmark"), MessageBoxButton.YesNo, callback: r =>
+                    MessageBoxHelper.ShowNonblockingWithCallback(string.Format(_("This file has a height offset of {0}. Is this the actual height at the benchmark rather than an offset?  (Press 'No' if unsure)"), CommonLib.HelperCode.Units.FormatAsChosenLengthUnits(import.MasterBenchOffset)), _("Benchmark"), MessageBoxButton.YesNo, callback: r =>
                     {
                         if (r == MessageBoxResult.Yes)
                         {
