@@ -46,7 +46,7 @@ namespace WelveRix.Views.Windows
         {
             if (e.Key == Key.Escape)
             {
-                ContainerWindow.Close();
+                ContainerWindow?.Close();
             }
         }
 
@@ -147,7 +147,7 @@ namespace WelveRix.Views.Windows
             // Stops the NMEA port from being reopened after GPS is stopped while the sample is
             // loaded.
             AppModel.Instance.NmeaPort.ForceNotOpen = true;
-            ContainerWindow.Close();
+            ContainerWindow?.Close();
         }
     }
 }
