@@ -155,7 +155,7 @@ namespace WelveRix.Views.Windows.MapperBlades
 			{
 				baseValue = AbProfilePlot;
 				projVars = AppModel?.ProjectVariables;
-				path = ProfilePath.UTMPoints;
+				path = ProfilePath?.UTMPoints;
 			});
 			if (baseValue == null || _translatedXAxisTitle == null)
 			{
