@@ -45,7 +45,14 @@ namespace WelveRix.Views.Windows.MapperBlades
         public AppModel AppModel
         {
             get { return _appModel; }
-            set { setValue(ref _appModel, value); }
+            set
+            {
+                if (_appModel != null && _appModel != value)
+                {
+                    _appModel.GPSManager.ImplementUpdated -= gPSManager_ImplementUpdated;
+                }
+                setValue(ref _appModel, value);
+            }
         }
 
         /// <summary>
@@ -83,6 +90,7 @@ namespace WelveRix.Views.Windows.MapperBlades
             if (e.PropertyName == nameof(AppModel) && AppModel != null)
             {
                 // Attaches on every assignment of a non-null AppModel.
+                AppModel.GPSManager.ImplementUpdated -= gPSManager_ImplementUpdated;
                 AppModel.GPSManager.ImplementUpdated += gPSManager_ImplementUpdated;
             }
             if (e.PropertyName == nameof(AppModel) || e.PropertyName == nameof(Implement))
@@ -130,7 +138,7 @@ namespace WelveRix.Views.Windows.MapperBlades
         private void gPSManager_ImplementUpdated(GPSManager sender, GPSState gps)
         {
             // Updates for other implements are ignored.
-            if (gps.Id == Implement.Id)
+            if (Implement != null && gps.Id == Implement.Id)
             {
                 var settings = AppModel.ApplicationSettings;
                 // The position is read from the incoming state before the work is queued, so every
@@ -178,10 +186,13 @@ namespace WelveRix.Views.Windows.MapperBlades
                     var maxFillChangeFromAsApplied = settings.MaxFillChangeFromAsApplied;
                     var staticFillLimitPercentage = AppModel.ProjectVariables.Temp.FillLimit;
                     var staticCutLimitPercentage = AppModel.ProjectVariables.Temp.CutLimit;
+                    var staticFillOffset = (double)staticFillLimitPercentage;
+                    var staticCutOffset = (double)staticCutLimitPercentage;
 
                     // Every update sets these labels back to "off", so a limit that has been
                     // disabled does not keep showing its old value.
                     StaticCutLimit.Text = StaticFillLimit.Text = DynamicFillLimit.Text = DynamicCutLimit.Text = _("off"); // reset
+                    StaticCutLimitAbsolute.Text = StaticFillLimitAbsolute.Text = DynamicFillLimitAbsolute.Text = DynamicCutLimitAbsolute.Text = "";
 
                     if (settings.LimitCutIsEnabled)
                     {
@@ -207,6 +218,8 @@ namespace WelveRix.Views.Windows.MapperBlades
                         case LorvaLioMaxTotalCutFillTypes.PercentageOfTotalCutFill:
                             StaticFillLimit.Text = $"({staticFillLimitPercentage}%)";
                             StaticCutLimit.Text = $"({staticCutLimitPercentage}%)";
+                            staticFillOffset = Math.Abs((cutfill ?? 0) * staticFillLimitPercentage / 100d);
+                            staticCutOffset = Math.Abs((cutfill ?? 0) * staticCutLimitPercentage / 100d);
                             // A non-null cut/fill guarantees that the elevation is non-null, so
                             // reading .Value below cannot fail.
                             if (cutfill != null)
@@ -278,9 +291,9 @@ namespace WelveRix.Views.Windows.MapperBlades
                     if (limitsApplied.HasFlag(Limits.StaticCut))
                     {
                         StaticCutLimit.Foreground = StaticCutLimitAbsolute.Foreground = highlightForeground;
-                        if (worstCaseOffset < staticCutLimitPercentage)
+                        if (worstCaseOffset < staticCutOffset)
                         {
-                            worstCaseOffset = staticCutLimitPercentage;
+                            worstCaseOffset = staticCutOffset;
                             TargetElevationDescription.Text = $"{_("Elevation")} - {_("static cut")}";
                             // Unlike the dynamic branches, this branch clears all bold first, so a
                             // winning static limit leaves only its own pair bold. When both
@@ -292,9 +305,9 @@ namespace WelveRix.Views.Windows.MapperBlades
                     if (limitsApplied.HasFlag(Limits.StaticFill))
                     {
                         StaticFillLimit.Foreground = StaticFillLimitAbsolute.Foreground = highlightForeground;
-                        if (worstCaseOffset < staticFillLimitPercentage)
+                        if (worstCaseOffset < staticFillOffset)
                         {
-                            worstCaseOffset = staticFillLimitPercentage;
+                            worstCaseOffset = staticFillOffset;
                             TargetElevationDescription.Text = $"{_("Elevation")} + {_("static fill")}";
                             resetEmphasis(labels);
                             StaticFillLimit.FontWeight = StaticFillLimitAbsolute.FontWeight = FontWeights.Bold;
