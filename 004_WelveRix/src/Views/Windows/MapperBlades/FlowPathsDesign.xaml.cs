@@ -147,7 +147,7 @@ namespace WelveRix.Views.Windows.MapperBlades
         {
             if (!_doGridUpdates) return;
 
-            if (CellSize == 0)
+            if (!(CellSize > 0))
             {
                 // The label text has its colon removed, so "Cell size:" reads as "Cell size" in
                 // the message.
