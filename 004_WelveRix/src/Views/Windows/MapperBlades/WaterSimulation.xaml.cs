@@ -142,6 +142,8 @@ namespace WelveRix.Views.Windows.MapperBlades
             // water state, plot and step count.
             if (PlayState == PlayStates.Stop)
             {
+                if (_processorTask != null && !_processorTask.IsCompleted)
+                    _processorTask.Wait();
                 var ds = AppModel.ProjectVariables.Temp.UseDesignSurface;
                 var store = AppModel.ProjectVariables.CurrentRaster(ds ? SurfaceLayerTypesV2.DesignElevation : SurfaceLayerTypesV2.TerrainElevation);
 
