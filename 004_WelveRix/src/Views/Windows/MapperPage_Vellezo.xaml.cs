@@ -65,24 +65,29 @@ namespace WelveRix.Views.Windows
             // background task.
             var doSatelliteImagery = AppModel.Permissions.SatelliteImageryEnabled == Permission.Enabled &&
                                      AppModel.ApplicationSettings.AutoloadSatelliteImagery;
+            // Cancels any earlier imagery load before starting the next, so only the newest
+            // load holds a live token.
+            satelliteImageryToken?.Cancel();
+            satelliteImageryToken?.Dispose();
+            satelliteImageryToken = null;
+            CancellationToken token = default;
+            if (doSatelliteImagery && !controlMap3d.GridExtent.IsEmpty)
+            {
+                satelliteImageryToken = new CancellationTokenSource();
+                token = satelliteImageryToken.Token;
+            }
+            var loadImagery = satelliteImageryToken != null;
             _= Task.Run(() =>
             {
-                // Cancels any earlier imagery load before starting the next, so only the newest
-                // load holds a live token.
-                satelliteImageryToken?.Cancel();
-                satelliteImageryToken?.Dispose();
-                satelliteImageryToken = null;
-                if (doSatelliteImagery && !controlMap3d.GridExtent.IsEmpty)
+                if (loadImagery)
                 {
-                    var s = new CancellationTokenSource();
                     var rect = new Rect(controlMap3d.GridExtent.X, controlMap3d.GridExtent.Y,
                         controlMap3d.GridExtent.Width, controlMap3d.GridExtent.Height);
                     // Inflate grows every side by 150. A 1000 by 800 extent at (0,0) becomes 1300
                     // by 1100 starting at (-150,-150), so a margin of imagery around the grid is
                     // fetched.
                     rect.Inflate(150,150);
-                    SurfaceModelChooserWindow.AddSatelliteImagery(rect, s.Token);
-                    satelliteImageryToken = s;
+                    SurfaceModelChooserWindow.AddSatelliteImagery(rect, token);
                 }
                 else
                     SurfaceModelChooserWindow.ClearSatelliteImagery();
@@ -336,6 +341,7 @@ namespace WelveRix.Views.Windows
                 _waterDepressionToken?.Dispose();
                 _waterDepressionToken = null;
                 _waterDepressionToken = new CancellationTokenSource();
+                var token = _waterDepressionToken.Token;
 
                 var sourceRasterstore = Rasters?.GetValueIfExist(layer);
                 if (sourceRasterstore is null)
@@ -347,7 +353,7 @@ namespace WelveRix.Views.Windows
                     // Filling raises each pit to its spill level. Taking the difference from the
                     // source grid leaves the water depth per cell, such as 0.3 where a cell at
                     // 100.9 is filled to 101.2.
-                    depressionRaster = DepressionFiller.FillDepressions(sourceRasterstore, null, _waterDepressionToken.Token);
+                    depressionRaster = DepressionFiller.FillDepressions(sourceRasterstore, null, token);
                     depressionRaster.Grid = GridHelpers.SubtractGridsToNewGrid(depressionRaster.Grid, sourceRasterstore.Grid, depressionRaster.NullValue);
                     depressionRaster.ContinuousColorTable = ColorTablesLib.DefaultWaterDepthContinuousColorTable();
                     // Cells with zero depth become the raster's null value, so only ponded cells
@@ -356,9 +362,9 @@ namespace WelveRix.Views.Windows
                     waterDepressionBitmap = RasterBitmapHelpers.CreateBitmapUsingContinuousColors(depressionRaster, true);
                 });
 
-                // Stored even when the cancellation check on the next line then ends the call.
+                // Stored only when this call has not been cancelled by a later one.
+                token.ThrowIfCancellationRequested();
                 ProjectVariables.Temp.DepressionsRaster = depressionRaster;
-                _waterDepressionToken?.Token.ThrowIfCancellationRequested();
 
                 // Removing the old overlay returns its list position and transparency, so the new
                 // overlay takes the same place with the same look.
