@@ -118,6 +118,9 @@ namespace WelveRix.Views.Windows
 
             _appModel = appModel;
             TargetTextBox = textBox;
+            ClearValue(MinimumHeightProperty);
+            ClearValue(MaximumHeightProperty);
+            ClearValue(BladeClearanceProperty);
 
             // Forces the order maximum, then minimum, then OK. Each successful click disables its
             // own button and enables the next.
