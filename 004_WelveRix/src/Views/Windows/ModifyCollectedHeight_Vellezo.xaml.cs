@@ -112,7 +112,7 @@ namespace WelveRix.Views.Windows
         {
             // sender as TextBox yields null if this handler is attached to anything other than a
             // TextBox.
-            CommunicationsHub.ShowCalculator(sender as TextBox, 0.3);
+            CommunicationsHub.ShowCalculator(sender as TextBox, 0.001);
         }
     }
 }
