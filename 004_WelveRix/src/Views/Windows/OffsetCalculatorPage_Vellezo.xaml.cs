@@ -31,6 +31,7 @@ namespace WelveRix.Views.Windows
         #region Component Init
         public OffsetCalculatorPage_Vellezo()
         {
+            IteamList = new ObservableCollection<Iteams>();
             InitializeComponent();
             // The control is its own DataContext, so the XAML bindings to IteamList,
             // ClcOffSetValue and AppModel.ProjectVariables resolve against these dependency
@@ -43,8 +44,8 @@ namespace WelveRix.Views.Windows
 
         #region ItemListProperty
         /// <summary>
-        /// The default collection in the metadata is a single instance shared by every control of
-        /// this type that never assigns IteamList, and Show clears it before each use.
+        /// Each control gets its own collection in the constructor, and Show clears it before each
+        /// use.
         /// </summary>
         public static readonly DependencyProperty ItemListProperty = DependencyProperty.Register("IteamList", typeof(ObservableCollection<Iteams>), typeof(OffsetCalculatorPage_Vellezo),
             new UIPropertyMetadata(new ObservableCollection<Iteams>()));
