@@ -107,7 +107,7 @@ namespace WelveRix.Views.WizardPages.ExportDataTemplates
         private void saveNewGrower(object sender, RoutedEventArgs e)
         {
             var input = GrowerNewTextbox.Text.Trim();
-            if (!checkNameIsValid(input, Path.GetInvalidPathChars()))
+            if (!checkNameIsValid(input, Path.GetInvalidFileNameChars()))
                 return;
 
 
@@ -141,7 +141,7 @@ namespace WelveRix.Views.WizardPages.ExportDataTemplates
             if (dir != null)
             {
                 var input = FarmNewTextbox.Text.Trim();
-                if (!checkNameIsValid(input, Path.GetInvalidPathChars()))
+                if (!checkNameIsValid(input, Path.GetInvalidFileNameChars()))
                     return;
 
                 var newItem = dir.Items?.FirstOrDefault(f => f.Name.Equals(input, StringComparison.InvariantCultureIgnoreCase));
@@ -188,7 +188,7 @@ namespace WelveRix.Views.WizardPages.ExportDataTemplates
             if (farmDir != null)
             {
                 var input = FieldNewTextbox.Text.Trim();
-                if (!checkNameIsValid(input, Path.GetInvalidPathChars()))
+                if (!checkNameIsValid(input, Path.GetInvalidFileNameChars()))
                     return;
 
                 var newItem = farm.Items.FirstOrDefault(f => f.Name.Equals(input, StringComparison.InvariantCultureIgnoreCase));
