@@ -54,7 +54,6 @@ namespace WelveRix.Views.WizardPages.ExportDataTemplates
             FolderWatcher.CollectionChanged -= syncFilteredItems;
             FolderWatcher.Dispose();
 
-            Loaded -= logga_Project_Export_Options_Vellezo_Loaded;
             Unloaded -= logga_Project_Export_Options_Vellezo_Unloaded;
         }
 

@@ -59,9 +59,8 @@ namespace WelveRix.Views.WizardPages.ExportDataTemplates
 			FolderWatcher.CollectionChanged -= syncFilteredItems;
 			FolderWatcher.Dispose();
 
-			// Both handlers are removed here, so after an unload this page no longer reacts to
-			// Loaded.
-			Loaded -= shape_JD_Export_Options_Vellezo_Loaded;
+			// Only the Unloaded handler is removed here; Loaded adds it again and recreates the
+			// watcher when the page is shown again.
 			Unloaded -= Shape_JD_Export_Options_Vellezo_Unloaded;
 		}
 
@@ -113,7 +112,7 @@ namespace WelveRix.Views.WizardPages.ExportDataTemplates
 		private void saveNewGrower(object sender, RoutedEventArgs e)
 		{
 			var newName = GrowerNewTextbox.Text.Trim();
-			if (!checkNameIsValid(newName, Path.GetInvalidPathChars()))
+			if (!checkNameIsValid(newName, Path.GetInvalidFileNameChars()))
 			{
 				return;
 			}
@@ -146,7 +145,7 @@ namespace WelveRix.Views.WizardPages.ExportDataTemplates
 			if (grower != null)
 			{
 				var newName = FarmNewTextbox.Text.Trim();
-				if (!checkNameIsValid(newName, Path.GetInvalidPathChars()))
+				if (!checkNameIsValid(newName, Path.GetInvalidFileNameChars()))
 				{
 					return;
 				}
