@@ -27,10 +27,11 @@ namespace WelveRix.Views.WizardPages
     {
         public WizardPageIntro_Vellezo()
         {
-            // This subscribes before InitializeComponent and is never removed, so each page
-            // instance stays subscribed to the hub for as long as the hub holds the event.
+            // This subscribes before InitializeComponent; the subscription is removed when the page
+            // is unloaded and restored when it is loaded again.
             CommunicationsHub.OpenQuickStartGuideRequested += showQuickStartGuide;
             this.Loaded += wizardPageIntro_Vellezo_Loaded;
+            this.Unloaded += wizardPageIntro_Vellezo_Unloaded;
             // The coercion only reads QuickGuideFilenames and the disk, not named controls, so it
             // can run before InitializeComponent.
             updateStatuses();
@@ -45,6 +46,8 @@ namespace WelveRix.Views.WizardPages
         {
             VM.AppModel.PropertyChanged -= appModel_PropertyChanged;
             VM.AppModel.PropertyChanged += appModel_PropertyChanged;
+            CommunicationsHub.OpenQuickStartGuideRequested -= showQuickStartGuide;
+            CommunicationsHub.OpenQuickStartGuideRequested += showQuickStartGuide;
 
             var p = VM.AppModel.Permissions;
             if (p.IsDesignStepShown == Permission.Allow)
@@ -68,6 +71,12 @@ namespace WelveRix.Views.WizardPages
             {
                 Step1TextBlock.Text = T._("Open existing TCI (e.g. a survey from our other SOLRORA products)");
             }
+        }
+
+        private void wizardPageIntro_Vellezo_Unloaded(object sender, RoutedEventArgs e)
+        {
+            VM.AppModel.PropertyChanged -= appModel_PropertyChanged;
+            CommunicationsHub.OpenQuickStartGuideRequested -= showQuickStartGuide;
         }
 
         private void appModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
