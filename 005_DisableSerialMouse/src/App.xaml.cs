@@ -36,7 +36,7 @@ namespace DisableSerialMouse {
             //Create a new instance using the same instance file (the currently running app)
             ProcessStartInfo processInfo = new ProcessStartInfo(Assembly.GetEntryAssembly().Location) {
                 Verb = "runas",
-                FileName = "DisableSerialMouse.exe",
+                FileName = Environment.ProcessPath,
                 UseShellExecute = true
             };
 
