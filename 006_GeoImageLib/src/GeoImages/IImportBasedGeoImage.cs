@@ -101,7 +101,6 @@ namespace GeoImageLib.GeoImages
             renderBitmap.Render(drawingVisual);
 
             var ret = renderBitmap.ToBitmap().ToWriteableBitmap();
-            LetterGlyphTool.DrawString(ret, 0, 0, Colors.Black, new PortableFontDesc("Arial", 12, false, false, false), "test");
             ret.Freeze();
             return ret;
         }
