@@ -275,6 +275,7 @@ namespace GeoImageLib.GeoImages
 					}
 
 					Color lineColor = lineStyle.Color.HasValue ? CommonLib.HelperCode.ColorHelpers.AbgrToColor(lineStyle.Color.Value.Abgr) : Color.Black;
+					pen?.Dispose();
 					pen = new Pen(lineColor, (float)(int)lineStyle.Width);
 					vectorData.AddFeature(DataSourceHelpers.PointListToSerialArray(points), shape);
 
@@ -314,6 +315,7 @@ namespace GeoImageLib.GeoImages
 
 				using (Bitmap unregisteredBitmap = conv.Convert(vectorData, (int)Math.Ceiling(Math.Abs(extent.Width) * lineResolution), (int)Math.Ceiling(Math.Abs(extent.Height) * lineResolution)))
 				{
+					pen?.Dispose();
 					BitmapSource bmpsrc = unregisteredBitmap.ToBitmapSource();
 					bmpsrc.Freeze();
 
