@@ -115,14 +115,15 @@ public class SatelliteImagery : GeoImage
 			int num12 = (rect.Height / num10).RoundToNearest(256);
 			try
 			{
-				System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(num11, num12, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+				using System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(num11, num12, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 				using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap))
 				{
 					graphics.Clear(System.Drawing.Color.FromArgb(0, System.Drawing.Color.White));
 					foreach (SatelliteImagery item2 in imagesFinal)
 					{
 						Rectangle rect2 = new Rectangle(((item2.Extent.X - rect.X) / num9).RoundToNearest(), ((rect.Y - item2.Extent.Y + rect.Height - item2.Extent.Height) / num10).RoundToNearest(), (item2.Extent.Width / num9).RoundToNearest(), (item2.Extent.Height / num10).RoundToNearest());
-						graphics.DrawImage(item2.Bitmap.ToBitmap(), rect2);
+						using var tileBitmap = item2.Bitmap.ToBitmap();
+						graphics.DrawImage(tileBitmap, rect2);
 					}
 					(BitmapSource, Rect) tuple = BitmapHelpers.TransformLlBitmapToUtm(bitmap, rect, utmZone, utmNS);
 					BitmapSource item3 = tuple.Item1;
