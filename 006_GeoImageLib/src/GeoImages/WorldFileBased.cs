@@ -135,7 +135,10 @@ internal class WorldFileBased : GeoImage
 		WriteableBitmap writeableBitmap;
 		if (Path.GetExtension(filename).ToUpperInvariant() == ".TIFF" || Path.GetExtension(filename).ToUpperInvariant() == ".TIF")
 		{
-			writeableBitmap = new WriteableBitmap(new TiffBitmapDecoder(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default).Frames[0]);
+			using (var fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
+			{
+				writeableBitmap = new WriteableBitmap(new TiffBitmapDecoder(fileStream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0]);
+			}
 		}
 		else
 		{
