@@ -450,7 +450,7 @@ namespace GeoImageLib.Vec2Image
                 m = MarkerSize;
             }
 
-            if (b != null && _markerSize > 0)
+            if (b != null && m > 0)
             {
                 // half rounds down. For the default size 7, a circle at x starts at x - 3 and is 7
                 // pixels wide.
@@ -705,7 +705,7 @@ namespace GeoImageLib.Vec2Image
                     horizontalMargin = (imgWidth - 1) >> 1;
                 }
             }
-            else if (imgHeight > 0)
+            if (imgHeight > 0)
             {
                 // if margins are too large then make them equal and a little smaller than the height
                 if (imgHeight <= verticalMargin * 2)
@@ -713,7 +713,7 @@ namespace GeoImageLib.Vec2Image
                     verticalMargin = (imgHeight - 1) >> 1;
                 }
             }
-            else
+            else if (imgWidth == 0)
             {
                 // At least one dimension must be positive.
                 throw new ArgumentException("Both image width and height are 0.");
