@@ -30,6 +30,7 @@ namespace GeoImageLib.Vec2Image.DataSources
             MaxX = extent.MaxX;
             MinY = extent.MinY;
             MaxY = extent.MaxY;
+            _initialized = extent._initialized;
         }
 
         /// <summary>
