@@ -1,8 +1,8 @@
 /*
  * Shares GDI+ pens and brushes across all conversions, keyed by colour (and by width for pens), so
  * repeated symbol styles reuse one object instead of creating one per shape. Both dictionaries
- * count toward one total. Once the total reaches MAX_GDI_OBJECTS, each new object removes and
- * disposes the first entry of its own dictionary. The cache owns every object it hands out:
+ * count toward one total. Once the total reaches MaxObjects, each new object removes and
+ * disposes the first entry of its own dictionary, if it has one. The cache owns every object it hands out:
  * callers must not dispose them, and an object returned earlier may later be disposed by an
  * eviction or by Dispose.
  */
@@ -42,7 +42,7 @@ namespace GeoImageLib.Vec2Image
 
                 // _count is shared with GetBrush, so this limit applies to pens and brushes
                 // together.
-                if (_count < MAX_GDI_OBJECTS)
+                if (_count < _maxObjects || PENS.Count == 0)
                 {
                     PENS.Add(key, pen);
                     ++_count;
@@ -76,7 +76,7 @@ namespace GeoImageLib.Vec2Image
             {
                 brush = new SolidBrush(Color.FromArgb(argb));
 
-                if (_count < MAX_GDI_OBJECTS)
+                if (_count < _maxObjects || BRUSHES.Count == 0)
                 {
                     BRUSHES.Add(key, brush);
                     ++_count;
