@@ -298,8 +298,8 @@ namespace ImportExportLib
                             var displayName = !doc.GrowerId.HasValue ? "No Grower" : dictNames[doc.GrowerId.Value];
                             var displayFarm = !doc.FarmId.HasValue ? "No Farm" : dictNames[doc.FarmId.Value];
                             var displayField = !doc.FieldId.HasValue ? "No Field" : dictNames[doc.FieldId.Value];
-                            var startTime = doc.TimeScopes.Where(t => t.DateContext == DateContextEnum.PlannedDateRange).First().TimeStamp1;
-                            var endTime = doc.TimeScopes.Where(t => t.DateContext == DateContextEnum.WorkDateRange).First().TimeStamp1;
+                            var startTime = doc.TimeScopes.Where(t => t.DateContext == DateContextEnum.PlannedDateRange).FirstOrDefault()?.TimeStamp1;
+                            var endTime = doc.TimeScopes.Where(t => t.DateContext == DateContextEnum.WorkDateRange).FirstOrDefault()?.TimeStamp1;
 
                             var strTime = startTime != null ? startTime.Value.ToString("yyyy-MM-dd") : "Unknown";
 
