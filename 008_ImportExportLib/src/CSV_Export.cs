@@ -77,6 +77,8 @@ namespace ImportExportLib
         {
             if (System.IO.Path.GetExtension(outputPath).Equals(".TSV", StringComparison.InvariantCultureIgnoreCase))
                 Separator = "\t";
+            else if (System.IO.Path.GetExtension(outputPath).Equals(".CSV", StringComparison.InvariantCultureIgnoreCase))
+                Separator = ",";
             using var track = Telemetry.TrackFunction("CSV", "Export",
                 token,
                 ("Raster count", rastersOrImages?.Count()),
