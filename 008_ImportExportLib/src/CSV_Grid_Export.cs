@@ -92,7 +92,7 @@ public class CSV_Grid_Export : IExportSingleFileOrFolder, ICacheable
     private bool exportSingle(string outputPath, IEnumerable<RasterStoreFast>? rastersOrImages = null, int utmZone = 0, string? utmNS = null, ProgressChangedEventHandler? progressChanged = null, CancellationToken token = default)
     {
         if (!this.IsValid(rastersOrImages, null, null, null, null, utmZone, utmNS)) return false;
-        if (GetExportType(rastersOrImages, null, null, null, null, utmZone, utmNS) is not IExportSingleFile) Error = _("Unable to export a single file as there's multiple sets of data to export. Please report to support as this is likely a bug.");
+        if (GetExportType(rastersOrImages, null, null, null, null, utmZone, utmNS) is not IExportSingleFile) { Error = _("Unable to export a single file as there's multiple sets of data to export. Please report to support as this is likely a bug."); return false; }
         if (rastersOrImages != null && rastersOrImages.Any())
         {
             var single = rastersOrImages.Single();
