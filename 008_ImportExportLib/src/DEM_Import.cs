@@ -64,6 +64,7 @@ namespace ImportExportLib
             {
                 if (!CoordsConvert.IsUtmZone(ARecord.UtmZone))
                 {
+                    tracker.Success = false;
                     return Task.FromResult(ImportResults.Error(NGettext.Wpf.Translation._("Can't import the file, the geo-reference info is invalid (seems to be indicating the UTM zone is " + ARecord.UtmZone.ToString())));
                 }
                 if (!UtmManager.SetUTMZoneIfRequired(ARecord.UtmZone, ARecord.UtmNS))
@@ -138,7 +139,7 @@ namespace ImportExportLib
                     bRecord.ReadSamples(block, startIndex, samples);
                     bRecordRowCount -= samples;
 
-                    var brirorenDone = 100 * blockCount / fileSize;
+                    var brirorenDone = (int)(100L * blockCount / fileSize);
                     // Throttle event firing - don't need too many updates to be honest
                     if (brirorenDone > lastBrirorenDone)
                     {
@@ -372,8 +373,8 @@ namespace ImportExportLib
             DLGHysographyCTOG8DirectionLinear = 3,
             DCASS4DirectionLinearInterpolation = 4,
             DLGHypsographyLINETRACE = 5,
-            DLGHypsographyCPSANUDEMGRASSComplexPolynomial = 5,
-            ElectronicImaging = 6
+            DLGHypsographyCPSANUDEMGRASSComplexPolynomial = 6,
+            ElectronicImaging = 7
         }
 
         public static char[] SEPARATOR = new char[] { ' ' };
@@ -418,7 +419,7 @@ namespace ImportExportLib
             {
                 if (data == null)
                 {
-                    throw new ArgumentNullException("Data cannot be null", "data");
+                    throw new ArgumentNullException("data", "Data cannot be null");
                 }
                 if (data.Length < BLOCK_SIZE)
                 {
