@@ -197,7 +197,7 @@ namespace ImportExportLib
             var mesh = SimplifiedMesh;
             var meshOffset = SimplifiedMeshOffset;
             if (mesh == null)
-                (mesh, meshOffset) = simplifyTheMesh(raster, TriangulationQuality, false, default);
+                (mesh, meshOffset) = simplifyTheMesh(raster, TriangulationQuality, false, token);
 
             var document = new DxfDocument();
             document.Comments.AddRange(new List<string>
