@@ -119,14 +119,14 @@ namespace ImportExportLib
             }
 
 
-            foreach (var line in linework)
+            foreach (var line in linework ?? Enumerable.Empty<LineworkPath>())
             {
                 if (!TableObject.IsValidName(line.Label))
                 {
                     warnings.Add(Translation._("Line: '{0}' has an invalid name . It will be exported as '{1}'.", line.Label, DotSpatialHelpers.EntityObjectRegex.Replace(line.Label, " ")));
                 }
             }
-            foreach (var marker in pointLabels)
+            foreach (var marker in pointLabels ?? Enumerable.Empty<PointLabel>())
             {
                 if (!TableObject.IsValidName(marker.Label))
                 {
@@ -163,7 +163,7 @@ namespace ImportExportLib
             {
                 surveyPoints = surveyPoints ?? Enumerable.Empty<XYZPoint>();
                 ProjectionInfo utmProj = DotSpatialHelpers.GetUTMProjectionInfo(utmZone, utmNS);
-                IEnumerable<XYZPoint> points = RasterToUTMPoints(rastersOrImages.FirstOrDefault(r => r.LayerType == SurfaceLayerTypesV2.DesignSurface)).Concat(surveyPoints);
+                IEnumerable<XYZPoint> points = RasterToUTMPoints(rastersOrImages?.FirstOrDefault(r => r.LayerType == SurfaceLayerTypesV2.DesignSurface)).Concat(surveyPoints);
                 int count = points.Count();
 
 
