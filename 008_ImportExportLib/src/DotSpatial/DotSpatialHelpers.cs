@@ -289,7 +289,8 @@ namespace ImportExportLib.DotSpatial
                 xy[1] = p.Y;
                 z[0] = p.Z;
                 global::DotSpatial.Projections.Reproject.ReprojectPoints(xy, z, startProjection, endProjection, 0, 1);
-                return new XYZPoint(xy[0], xy[1], z[0]);
+                var performRDZCorrection = "RD_New" == startProjection.Name || "RD_New" == endProjection.Name;
+                return new XYZPoint(xy[0], xy[1], performRDZCorrection ? p.Z : z[0]) { Tag = p.Tag, Exports = p.Exports };
             });
         }
         public static ProjectionInfo GetUTMProjectionInfo(int utmZone, string utmNs)
@@ -331,7 +332,7 @@ namespace ImportExportLib.DotSpatial
         }
 
         public static readonly String InvalidCharacters = "\\<>/?\":;*|,=`";
-        public static readonly Regex EntityObjectRegex = new Regex("[" + InvalidCharacters + "]");
+        public static readonly Regex EntityObjectRegex = new Regex("[" + Regex.Escape(InvalidCharacters) + "]");
 
         public static IEnumerable<EntityObject> ToDXFMarker(this PointLabel marker)
         {
@@ -342,7 +343,7 @@ namespace ImportExportLib.DotSpatial
             netDxf.Entities.Point newPoint = point;
             yield return newPoint;
 
-            var text = new Text(markerLabel, newPoint.Position, newPoint.Position.Z)
+            var text = new Text(markerLabel, newPoint.Position, 5)
             { Alignment = netDxf.Entities.TextAlignment.BottomCenter };
             text.Color = AciColor.Default;
             text.Height = 5;
