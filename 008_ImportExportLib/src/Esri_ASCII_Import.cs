@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -41,21 +42,21 @@ namespace ImportExportLib
                 reader = new StreamReader(filename, System.Text.Encoding.ASCII);
                 try
                 {
-                    var buffer = await reader.ReadLineAsync();
+                    var buffer = await reader.ReadLineAsync() ?? string.Empty;
                     if (!buffer.StartsWith("ncols", StringComparison.InvariantCultureIgnoreCase))
                         return Translation._("Unable to parse the ESRI grid file. The first line is expected to be ncols <number> but is instead {0}", "\"" + buffer + "\"");
-                    buffer = await reader.ReadLineAsync();
+                    buffer = await reader.ReadLineAsync() ?? string.Empty;
                     if (!buffer.StartsWith("nrows", StringComparison.InvariantCultureIgnoreCase))
                         return Translation._("Unable to parse the ESRI grid file. The second line is expected to be nrows <number> but is instead {0}", "\"" + buffer + "\"");
-                    buffer = await reader.ReadLineAsync();
+                    buffer = await reader.ReadLineAsync() ?? string.Empty;
                     if (!buffer.StartsWith("xllcenter", StringComparison.InvariantCultureIgnoreCase) &&
                         !buffer.StartsWith("xllcorner", StringComparison.InvariantCultureIgnoreCase))
                         return Translation._("Unable to parse the ESRI grid file. The third line is expected to be xllcorner <number> or xllcenter <number> but is instead {0}", "\"" + buffer + "\"");
-                    buffer = await reader.ReadLineAsync();
+                    buffer = await reader.ReadLineAsync() ?? string.Empty;
                     if (!buffer.StartsWith("yllcenter", StringComparison.InvariantCultureIgnoreCase)
                         && !buffer.StartsWith("yllcorner", StringComparison.InvariantCultureIgnoreCase))
                         return Translation._("Unable to parse the ESRI grid file. The forth line is expected to be yllcenter <number> or yllcorner <number> but is instead {0}", "\"" + buffer + "\"");
-                    buffer = await reader.ReadLineAsync();
+                    buffer = await reader.ReadLineAsync() ?? string.Empty;
                     if (!buffer.StartsWith("cellsize", StringComparison.InvariantCultureIgnoreCase))
                         return Translation._("Unable to parse the ESRI grid file. The fifth line is expected to be cellsize <number> but is instead {0}", "\"" + buffer + "\"");
                 }
@@ -211,6 +212,7 @@ namespace ImportExportLib
                 int row = 0;
                 while (buffer != null)
                 {
+                    cancellationToken.ThrowIfCancellationRequested();
                     var buf = ESRI_ASCII_Import.ParseDoubles(buffer);
                     buffer = await reader.ReadLineAsync();
 
@@ -295,7 +297,7 @@ namespace ImportExportLib
             {
                 name = names[0];
             }
-            if (names.Length >= 2 && double.TryParse(names[1], out value))
+            if (names.Length >= 2 && (double.TryParse(names[1], NumberStyles.Float, CultureInfo.InvariantCulture, out value) || double.TryParse(names[1], out value)))
             {
                 return true;
             }
@@ -314,7 +316,7 @@ namespace ImportExportLib
             for (int c = 0; c < names.Length; c++)
             {
                 double value;
-                if (double.TryParse(names[c], out value))
+                if (double.TryParse(names[c], NumberStyles.Float, CultureInfo.InvariantCulture, out value) || double.TryParse(names[c], out value))
                     digits[c] = value;
             }
             return digits;
