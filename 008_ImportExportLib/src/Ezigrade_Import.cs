@@ -167,7 +167,7 @@ namespace ImportExportLib
                     {
                         List<ImportRasterLayer> rasters2 = readTrianglesToRasters(reader, PixelSize, ref lineNumber, line, ref anomalies, elevationPts, designPts);
                         rasters.AddRange(rasters2);
-                        if (!double.IsNaN(PixelSize) && !rasters.CountIs(2))
+                        if (!double.IsNaN(PixelSize) && !rasters2.CountIs(2))
                         {
                             throw new Exception(_("Problem reading Ezigrade file: No elevation/design surface"));
                         }
@@ -222,6 +222,7 @@ namespace ImportExportLib
                     if (!hasName)
                     {
                         surfaceName = line.Substring(2).Trim();
+                        hasName = true;
                     }
                     continue;
                 }
@@ -233,7 +234,7 @@ namespace ImportExportLib
                 var valArray = line.Split(SPLITTING_CHARS, StringSplitOptions.RemoveEmptyEntries);
                 bool hasEnoughVals = valArray.Length >= 3;
                 bool valOOK = false, nextOOK = false, afterOOK = false;
-                if (hasEnoughVals && resampleInputData)
+                if (hasEnoughVals)
                 {
                     valOOK = int.TryParse(valArray[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int val);
                     nextOOK = int.TryParse(valArray[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int next);
@@ -256,7 +257,7 @@ namespace ImportExportLib
             }
             var rasterLayers = new List<ImportRasterLayer>();
 
-            if (resampleInputData)
+            if (resampleInputData && elevationPts != null && designPts != null)
             {
                 reach elevReach = new reach();
                 reach designReach = new reach();
@@ -278,8 +279,8 @@ namespace ImportExportLib
                         elevReach.encompass(e3.Location.X, e3.Location.Y);
                     }
                 }
-                var designEnvelope = designReach.ToEnvelope(pixelSize);
-                var envelope = elevReach.ToEnvelope(pixelSize);
+                var envelope = elevReach.IsEmpty ? designReach.ToEnvelope(pixelSize) : elevReach.ToEnvelope(pixelSize);
+                var designEnvelope = designReach.IsEmpty ? envelope : designReach.ToEnvelope(pixelSize);
                 double[,] elevGrid = GridHelpers.InitializeGridBasedonEnvelope(envelope, nullValue, pixelSize);
                 double[,] designGrid = GridHelpers.InitializeGridBasedonEnvelope(designEnvelope, nullValue, pixelSize);
                 foreach (var t in triangleIndexes)
@@ -343,6 +344,8 @@ namespace ImportExportLib
             private double _maxX = double.MinValue;
             private double _minY = double.MaxValue;
             private double _maxY = double.MinValue;
+
+            public bool IsEmpty => _minX > _maxX;
 
             public void encompass(double x, double y)
             {
