@@ -185,13 +185,16 @@ namespace ImportExportLib
             try
             {
                 // The loop stops once either the grid size is 500000 or less or the edge ratio is
-                // 500 or less. Because the size doubles after each measurement, a start of 1 on a
+                // 500 or less. Because the size doubles after each measurement over the limit, a start of 1 on a
                 // 1200 m edge whose grid stays above 500000 tests 1 and then 2, and returns 4.
                 while (cellCount > 500000 && (imageWidth / pixelSize) > 500d)
                 {
                     var quareNoGrid = FindEnclosingEnvelope(design, cutFill, pixelSize, masterBenchLL, rowDirectionDegrees);
                     cellCount = (int)GetQuareNoGridFromUtmGrid(cutFill, quareNoGrid).Item1.getSize();
-                    pixelSize *= 2d;
+                    if (cellCount > 500000)
+                    {
+                        pixelSize *= 2d;
+                    }
                 }
             }
             catch (Exception ex)
