@@ -86,12 +86,12 @@ namespace ImportExportLib
             var masterBench = PointLabelHelpers.GetMasterBench(exportedMarkers);
             if (masterBench == null)
             {
-                if (linework.Any())
+                if (linework?.Any() ?? false)
                 {
                     var bench = getMidRangeFrom(linework);
                     masterBench = new PointLabel { Position = bench };
                 }
-                else if (exportedMarkers.Any())
+                else if (exportedMarkers?.Any() ?? false)
                 {
                     var bench = getMidRangeFrom(exportedMarkers);
                     masterBench = new PointLabel { Position = bench };
@@ -114,7 +114,7 @@ namespace ImportExportLib
 
 
             var listOfB = new List<field_levelSurveyBenchmarkPT>();
-            foreach (var mbRaw in exportedMarkers)
+            foreach (var mbRaw in exportedMarkers ?? Enumerable.Empty<PointLabel>())
             {
                 var benchmark = newBenchmarkPt(new XYZPoint<double>(mbRaw.Position.X, mbRaw.Position.Y, mbRaw.Position.Z),
                     masterLL, utmZone, utmNS);
@@ -134,7 +134,7 @@ namespace ImportExportLib
             var count = 1;
             var listOfSL = new List<field_levelSurveySection_line>();
             var listDesigns = new List<field_levelAutoslope_design>();
-            foreach (var line in linework)
+            foreach (var line in linework ?? Enumerable.Empty<LineworkPath>())
             {
                 var sl = new field_levelSurveySection_line()
                 {
