@@ -83,7 +83,7 @@ namespace ImportExportLib
                         {
                             badPoints.Add(badRaster.Name);
                             rasterLayers.Remove(badRaster);
-                            break;
+                            continue;
                         }
 
                         // Fix rasters if the whole thing is missing
