@@ -48,7 +48,7 @@ namespace ImportExportLib
             string name = null) : base(name ?? layerType.Description())
         {
             LineType = layerType;
-            Points = new List<IList<XYZPoint>>
+            _rawPoints = new List<IList<XYZPoint>>
             {
                 line.OrEmptyIfNull().ToList()
             };
@@ -58,11 +58,11 @@ namespace ImportExportLib
             IEnumerable<IEnumerable<XYZPoint>> lines, string name = null) : base(name ?? layerType.Description())
         {
             LineType = layerType;
-            Points = new List<IList<XYZPoint>>();
+            _rawPoints = new List<IList<XYZPoint>>();
             foreach (var l in lines.OrEmptyIfNull()
                          .Where(L => L != null))
             {
-                Points.Add(l.ToList());
+                _rawPoints.Add(l.ToList());
             }
         }
 
