@@ -1,8 +1,8 @@
 /*
  * Uploads one local file to a given link on a background thread and reports the outcome through a
  * callback. Upload marks the status Uploading and hands the push to a BackgroundWorker that calls
- * JdApiCalls.PushFile. When the worker finishes, it either passes the error message to the
- * callback or marks the status Complete and passes an empty string.
+ * JdApiCalls.PushFile. When the worker finishes, it either marks the status Failed and passes the
+ * error message to the callback or marks the status Complete and passes an empty string.
  */
 using CommonLib.HelperCode;
 using JohnDeereInterface;
@@ -37,10 +37,11 @@ namespace ImportExportLib.JDAdaptHelpers.jdCalls
             };
             uploadWorker.RunWorkerCompleted += (s, args) =>
             {
-                // On failure the status stays at Uploading; the callback's non-empty text is what
+                // On failure the status is set to Failed; the callback's non-empty text also
                 // tells the caller the upload failed.
                 if (args.Error != null)
                 {
+                    UploadStatus = FileUploadStatus.Failed;
                     completed(args.Error.Message);
                     return;
                 }
