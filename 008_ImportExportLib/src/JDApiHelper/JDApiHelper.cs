@@ -132,6 +132,7 @@ namespace ImportExportLib.JDApiHelper
                 }
             };
 
+            JdOrganizationItem requestedOrg = data.SelectedPartnerOrg;
             Task.Run(() =>
             {
                 using (busyStatus.Start(Translation._("Fetching fields")))
@@ -148,8 +149,10 @@ namespace ImportExportLib.JDApiHelper
                                 if (f.Links != null)
                                     fieldInfos.Add(new FieldInfo { JdFieldInfo = f });
                             }
+                            if (!ReferenceEquals(data.SelectedPartnerOrg, requestedOrg))
+                                return;
                             data.Fields = fieldInfos;
-                            data.OrgForFields = data.SelectedPartnerOrg;   
+                            data.OrgForFields = requestedOrg;   
                         }
                         catch (Exception ex)
                         {
