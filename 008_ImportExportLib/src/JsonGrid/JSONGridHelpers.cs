@@ -27,7 +27,7 @@ namespace ImportExportLib.JsonGrid
             {
                 for (int colIndex = 0; colIndex < numberCols; colIndex++)
                 {
-                    if (grid[colIndex, rowIndex] != nullValue)
+                    if (!grid[colIndex, rowIndex].Equals(nullValue))
                     {
                         nonNullMaskBuilder.Append("1");
                     }
@@ -56,7 +56,7 @@ namespace ImportExportLib.JsonGrid
                 for (int colIndex = 0; colIndex < numberCols; colIndex++)
                 {
                     double value = grid[colIndex, rowIndex];
-                    if (value == nullValue)
+                    if (value.Equals(nullValue))
                     {
                         if (includeNulls)
                         {
