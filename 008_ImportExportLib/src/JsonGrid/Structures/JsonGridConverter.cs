@@ -71,6 +71,10 @@ namespace ImportExportLib.JsonGrid.Structures
             {
                 jsonGrid.Layer = jsonObject["Layer"].ToObject<JsonGridIndexLayer>(serializer);
             }
+            else
+            {
+                throw new Exception("There was a problem reading the layer type.");
+            }
 
             if (jsonObject["Layer"]["Footprint"]["CRS"]["type"].ToString().ToLowerInvariant() == CoordinateReferenceSystemTypes.name.ToString().ToLowerInvariant())
             {
