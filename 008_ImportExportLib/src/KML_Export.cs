@@ -392,7 +392,7 @@ namespace ImportExportLib
                         string exPA = $"S{index.ToString()}.png";
                         index++;
 
-                        string path = (makeZip ? tempFolder : fileName) + "." + exPA;
+                        string path = makeZip ? Path.Combine(tempFolder, exPA) : fileName + "." + exPA;
                         if (makeZip)
                             files.Add(Tuple.Create(path, exPA));
 
@@ -426,20 +426,26 @@ namespace ImportExportLib
                 if (makeZip)
                 {
                     // Create the zip file.
-                    ZipFile zip = new ZipFile();
-                    zip.AddFile(fileName, "");
-                    foreach (var file in files)
+                    try
                     {
-                        string localFilePath = file.Item1;
-                        string fileInfoFileName = file.Item2;
-                        zip.AddFile(localFilePath, "");
+                        using (ZipFile zip = new ZipFile())
+                        {
+                            zip.AddFile(fileName, "");
+                            foreach (var file in files)
+                            {
+                                string localFilePath = file.Item1;
+                                string fileInfoFileName = file.Item2;
+                                zip.AddFile(localFilePath, "");
+                            }
+
+                            zip.Save(kmlFilePath);
+                        }
                     }
-
-                    zip.Save(kmlFilePath);
-                    zip.Dispose();
-
-                    // Cleanup and clear files.
-                    Directory.Delete(tempFolder, true);
+                    finally
+                    {
+                        // Cleanup and clear files.
+                        Directory.Delete(tempFolder, true);
+                    }
                 }
             }
 
@@ -453,11 +459,14 @@ namespace ImportExportLib
             MemoryStream memoryStream = new MemoryStream();
 
             // Get bitmap with correct bounds.
-            System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(raster.GetLlBitmapFromRasterStore(out double n, out double s, out double w,
-                out double e));
+            var source = raster.GetLlBitmapFromRasterStore(out double n, out double s, out double w,
+                out double e);
+            System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(source);
 
             var src = bmp.ToBitmapSource();
             src.SaveAsPNG(path);
+            bmp.Dispose();
+            source.Dispose();
 
             GroundOverlay groundOverlay = new GroundOverlay()
             {
