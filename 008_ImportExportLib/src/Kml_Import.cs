@@ -124,7 +124,7 @@ namespace ImportExportLib
                         var allXyzs = new List<XYZPoint>();
                         foreach (var coord in coords)
                         {
-                            allXyzs.Add(convertToXYZ(linearRing.AltitudeMode, coord));
+                            allXyzs.Add(convertToXYZ(linearRing.AltitudeMode ?? polygon.AltitudeMode, coord));
                         }
                         allXyzs = PolygonUtils.ClosePolygon(allXyzs).ToList();
                         result.Add(new ImportPointsLayer()

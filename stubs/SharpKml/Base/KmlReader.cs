@@ -170,14 +170,14 @@ namespace SharpKml.Base
                     var outerRing = outer == null ? null : child(outer, "LinearRing");
                     if (outerRing != null)
                     {
-                        polygon.OuterBoundary = new OuterBoundary { LinearRing = readRing(outerRing, altitudeMode(x)) };
+                        polygon.OuterBoundary = new OuterBoundary { LinearRing = readRing(outerRing) };
                     }
                     foreach (var inner in x.Elements().Where(e => e.Name.LocalName == "innerBoundaryIs" && isKml(e)))
                     {
                         var innerRing = child(inner, "LinearRing");
                         if (innerRing != null)
                         {
-                            polygon.AddInnerBoundary(new InnerBoundary { LinearRing = readRing(innerRing, altitudeMode(x)) });
+                            polygon.AddInnerBoundary(new InnerBoundary { LinearRing = readRing(innerRing) });
                         }
                     }
                     return polygon;
@@ -212,11 +212,11 @@ namespace SharpKml.Base
             }
         }
 
-        private LinearRing readRing(XElement x, AltitudeMode? inherited = null)
+        private LinearRing readRing(XElement x)
         {
             return new LinearRing
             {
-                AltitudeMode = altitudeMode(x) ?? inherited,
+                AltitudeMode = altitudeMode(x),
                 Coordinates = CoordinateCollection.Parse(text(x, "coordinates"))
             };
         }

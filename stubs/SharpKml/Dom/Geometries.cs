@@ -151,7 +151,7 @@ namespace SharpKml.Dom
 
         public IEnumerable<InnerBoundary> InnerBoundary => Children.OfType<InnerBoundary>();
 
-        internal AltitudeMode? AltitudeMode { get; set; }
+        public AltitudeMode? AltitudeMode { get; set; }
 
         internal void AddInnerBoundary(InnerBoundary boundary)
         {
