@@ -100,7 +100,7 @@ public class LAS_Import : ImportBase, IImportSingleFile, INotifyPropertyChanged,
     {
         tracker.AddParameters(
                               ("Classes", string.Join("\n", Classes.Select(c => 
-                                                                            $"{(c.IsChecked ? "incl." : "excl.")} {c.ClassName} {c.ClassName} {c.Count}")))
+                                                                            $"{(c.IsChecked ? "incl." : "excl.")} {(byte)c.ClassId} {c.ClassName} {c.Count}")))
                              );
 
         //build projection info
@@ -356,7 +356,7 @@ public class LAS_Import : ImportBase, IImportSingleFile, INotifyPropertyChanged,
         var asByte = (byte)clasification;
         if (asByte >= 23 && asByte < 64)
             return _("Reserved ({0})", clasification);
-        if (asByte >= 64 && asByte < 255)
+        if (asByte >= 64 && asByte <= 255)
             return _("User Definable ({0})", clasification);
 
         return _("Unknown");
