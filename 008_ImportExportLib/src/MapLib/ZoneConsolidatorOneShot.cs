@@ -366,7 +366,7 @@ namespace MapLib
 
                     sorted = getSortedArrayOfKeysAndCounts();
 
-                    if (sorted[notProccessed][1] < CutoffAreaPixelCount)
+                    if (notProccessed < sorted.Length && sorted[notProccessed][1] < CutoffAreaPixelCount)
                     {
                         repeat = true;
                     }
