@@ -222,7 +222,7 @@ namespace ImportExportLib.Models
                                       + (61 - 58 * t2 + t2 * t2 + 600 * l - 330 * ep2) * aa * aa * aa * aa * aa *
                                       aa / 720.0)));
 
-            if (dLat < 0)
+            if (UTMNS == null ? dLat < 0 : UTMNS != "N" && UTMNS != "n")
                 northing += 10000000; //10000000 meter offset for southern hemisphere
 
             return new Point(easting, northing);
@@ -618,12 +618,12 @@ namespace ImportExportLib.Models
                 }
                 else
                 {
-                    hemisphere = srid / 100 == 326 ? "N" : $"The srid: '{srid}' is not valid.";
+                    hemisphere = srid / 100 == 326 ? "N" : throw new ArgumentException($"The srid: '{srid}' is not valid.");
                 }
             }
             else
             {
-                hemisphere = $"The srid: '{srid}' is not valid.";
+                throw new ArgumentException($"The srid: '{srid}' is not valid.");
             }
             return hemisphere;
         }
