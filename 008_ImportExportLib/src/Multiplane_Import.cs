@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -124,7 +125,7 @@ namespace ImportExportLib
             {
                 Filename = path,
                 SourceImport = this,
-                Markers = masterBench.Select(m => new ImportMarkerLayer { Name = m.BenchmarkName, Position = new XYZPoint(UtmManager.LatLon2UTM(m.Latitude, m.Longitude), m.Altitude) }),
+                Markers = masterBench.Select(m => new ImportMarkerLayer { Name = m.BenchmarkName, Position = new XYZPoint(UtmManager.LatLon2UTM(m.Latitude, m.Longitude), m.PointType == MultiplanePointType.MasterBenchmark ? AnyLengthUnits2Meters(LengthType, m.Altitude) : m.Altitude) }),
                 PointLayers = new[]
                 {
                     (
@@ -343,9 +344,9 @@ namespace ImportExportLib
             {
                 // Read the name, xOffset, yOffset, zOffset and pointType
                 pointNum = Convert.ToInt32(split[0].Trim());
-                xOffset = Convert.ToDouble(split[1].Trim());
-                yOffset = Convert.ToDouble(split[2].Trim());
-                zOffset = Convert.ToDouble(split[3].Trim());
+                xOffset = Convert.ToDouble(split[1].Trim(), CultureInfo.InvariantCulture);
+                yOffset = Convert.ToDouble(split[2].Trim(), CultureInfo.InvariantCulture);
+                zOffset = Convert.ToDouble(split[3].Trim(), CultureInfo.InvariantCulture);
                 pointType = split.Length > 4 ? getPointType(split[4].Trim()) : MultiplanePointType.Unknown;
 
                 if (pointType == MultiplanePointType.MasterBenchmark)
@@ -358,7 +359,7 @@ namespace ImportExportLib
                     latitude = location[0];
                     longitude = location[1];
 
-                    altitude = split.Length > 5 ? Convert.ToDouble(split[split.Length - 1].Trim()) : benchmarkOffset;
+                    altitude = split.Length > 5 ? Convert.ToDouble(split[split.Length - 1].Trim(), CultureInfo.InvariantCulture) : benchmarkOffset;
                 }
                 else if (pointType == MultiplanePointType.Benchmark)
                 {
@@ -425,7 +426,7 @@ namespace ImportExportLib
 
             int splitLength = split.Length;
 
-            if (splitLength > 4 && double.TryParse(split[splitLength - 1], out var result))
+            if (splitLength > 4 && split[splitLength - 1].TryParseDoubleInvariant(out double result))
             {
                 //workaround if +Offset is not defined.
                 if (splitLength == 7)
