@@ -34,7 +34,7 @@ namespace ImportExportLib.QuareNo.FieldLevelXml
             // Check start of field for a line that will only occur with a 
             // survey - ignore all other types, they will not deserialize properly
             // due to the LineGuidance configuration
-            if (fileContents.Substring(0, 90).Contains("<configuration name=\"FieldLevel\">"))
+            if (fileContents.Substring(0, System.Math.Min(90, fileContents.Length)).Contains("<configuration name=\"FieldLevel\">"))
             {
                 return null;
             }
@@ -194,6 +194,10 @@ namespace ImportExportLib.QuareNo.FieldLevelXml
             PointsStore retVal = null;
             int utmZone = -1;
             string npsEw = string.Empty;
+            if (fieldLevelPoints.Count == 0)
+            {
+                return retVal;
+            }
             // Get the extents in UTM to be able to convert points
             var zoneExtremes = GetUtmZonesOfMostEasterlyAndWesterlyPoints(fieldLevelPoints);
 
