@@ -28,8 +28,8 @@ namespace ImportExportLib.QuareNo.Trimble
             {
                 FileInfo fileInfo = new FileInfo(filename);
                 Int64 numBytes = fileInfo.Length;
-                BinaryReader binReader = new BinaryReader(File.Open(filename, FileMode.Open));
-                Pcmcia = binReader.ReadBytes((int)numBytes);
+                using (BinaryReader binReader = new BinaryReader(File.Open(filename, FileMode.Open)))
+                    Pcmcia = binReader.ReadBytes((int)numBytes);
             }
 
         }
@@ -46,7 +46,7 @@ namespace ImportExportLib.QuareNo.Trimble
 
         public void writeGps(String filename)
         {
-            BinaryWriter binWriter = new BinaryWriter(File.Open(filename, FileMode.OpenOrCreate));
+            BinaryWriter binWriter = new BinaryWriter(File.Open(filename, FileMode.Create));
             binWriter.Write(Pcmcia);
             binWriter.Close();
         }
@@ -399,7 +399,7 @@ namespace ImportExportLib.QuareNo.Trimble
                 writeUInt32(bench.unused_2);
             }
 
-            updateUInt32(FIELD_START + 106, position);
+            updateUInt32(FIELD_START + 106, benchmarks.Count > 0 ? position : 0u);
             updateUInt32(CARD_START + 8, counter);
         }
 
@@ -468,6 +468,7 @@ namespace ImportExportLib.QuareNo.Trimble
                     }
                     Section s = new Section();
                     Line_Str line = getLine_Str();
+                    s.line = line;
                     if ((Int64)line.size * 6 > (Int64)Pcmcia.Length - Index)
                     {
                         throw new InvalidDataException("The line point count exceeds the file size.");
@@ -555,11 +556,11 @@ namespace ImportExportLib.QuareNo.Trimble
             //Copy and overwrite. This is ok since I write it to cache
             //if needed I will later just override write back to the orginal file
             //If it wasn't laready there
-            if (size > STORAGE_SIZE)
+            if (size > Pcmcia.Length)
             {
-                if (canExceedMaxStorageSize)
+                if (canExceedMaxStorageSize || size <= STORAGE_SIZE)
                 {
-                    STORAGE_SIZE = size;
+                    STORAGE_SIZE = Math.Max(STORAGE_SIZE, size);
                     byte[] newPcmcia = new byte[STORAGE_SIZE];
                     Buffer.BlockCopy(Pcmcia, 0, newPcmcia, 0, Pcmcia.Length);
                     Pcmcia = newPcmcia;
@@ -591,11 +592,11 @@ namespace ImportExportLib.QuareNo.Trimble
             //Copy and overwrite. This is ok since I write it to cache
             //if needed I will later just override write back to the orginal file
             //If it wasn't laready there
-            if (size > STORAGE_SIZE)
+            if (size > Pcmcia.Length)
             {
-                if (canExceedMaxStorageSize)
+                if (canExceedMaxStorageSize || size <= STORAGE_SIZE)
                 {
-                    STORAGE_SIZE = size;
+                    STORAGE_SIZE = Math.Max(STORAGE_SIZE, size);
                     byte[] newPcmcia = new byte[STORAGE_SIZE];
                     Buffer.BlockCopy(Pcmcia, 0, newPcmcia, 0, Pcmcia.Length);
                     Pcmcia = newPcmcia;
@@ -652,6 +653,8 @@ namespace ImportExportLib.QuareNo.Trimble
 
         private HelperCode.TrimbleGridHelper getGridData(UInt32 first)
         {
+            if (first == 0)
+                return null;
             Index = first;
             TrimbleGrid grid = getGrid();
             if ((Int64)grid.num_points * 2 > (Int64)Pcmcia.Length - Index)
@@ -677,7 +680,8 @@ namespace ImportExportLib.QuareNo.Trimble
             List<Section> sections = getSections();
             List<Section> hinges = getHinges();
             logger.Append(c1.ToString());
-            logger.Append(field.ToString());
+            if (field != null)
+                logger.Append(field.ToString());
             for (Int32 i = 0; i < benches.Count; i++)
             {
                 logger.Append(benches[i].ToString());
