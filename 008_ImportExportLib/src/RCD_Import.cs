@@ -119,6 +119,9 @@ namespace ImportExportLib
                             }
                             break;
                     }
+
+                    target.Release();
+                    target.Dispose();
                 }
 
                 foreach (var alias in aliasList)
@@ -334,9 +337,11 @@ namespace ImportExportLib
                 catch (FileNotFoundException)
                 {
                 }
-
-                stream.Release();
-                stream.Dispose();
+                finally
+                {
+                    stream.Release();
+                    stream.Dispose();
+                }
             }
 
             if (failedImportCount > 0)
@@ -376,8 +381,8 @@ namespace ImportExportLib
                         var z = data.ElevationSpatialValue.Value.SourceValue;
                         if (data.ElevationSpatialValue.Value.SourceUnitLabel == "ft")
                         {
-                            // (1 foot) / (0.3048 meters / foot) = 3.280839895013123 feet
-                            z = z / 0.3048d;
+                            // (1 foot) * (0.3048 meters / foot) = 0.3048 meters
+                            z = z * 0.3048d;
                         }
 
                         byte quality = data.ElevationQualitySpatialValue != null ? data.ElevationQualitySpatialValue.Value : (byte)0;
