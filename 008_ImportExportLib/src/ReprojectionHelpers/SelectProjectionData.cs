@@ -4,6 +4,7 @@ namespace ImportExportLib.ReprojectionHelpers {
     using System.Collections.Generic;
     using System.ComponentModel;
     using System.Diagnostics;
+    using System.Globalization;
     using System.Linq;
     using System.Runtime.CompilerServices;
 
@@ -677,22 +678,22 @@ namespace ImportExportLib.ReprojectionHelpers {
                     switch (this.LocalProjectionType) {
                         case LocalProjectionTypes.Orthographic:
 
-                            proj = "+proj=ortho +datum=WGS84 +lat_0=" + lat + " +lon_0=" + lon + " +x_0=" + x +
-                                   " +y_0=" + y + " +units=" + lengthUnits + " +no_defs";
+                            proj = "+proj=ortho +datum=WGS84 +lat_0=" + Invariant(lat) + " +lon_0=" + Invariant(lon) + " +x_0=" + Invariant(x) +
+                                   " +y_0=" + Invariant(y) + " +units=" + lengthUnits + " +no_defs";
 
                             break;
                         case LocalProjectionTypes.LambertAzimuthalEqualArea:
 
-                            proj = "+proj=laea +datum=WGS84 +lat_0=" + lat + " +lon_0=" + lon + " +x_0=" + x +
-                                   " +y_0=" + y + " +units=" + lengthUnits + " +no_defs";
+                            proj = "+proj=laea +datum=WGS84 +lat_0=" + Invariant(lat) + " +lon_0=" + Invariant(lon) + " +x_0=" + Invariant(x) +
+                                   " +y_0=" + Invariant(y) + " +units=" + lengthUnits + " +no_defs";
 
                             break;
 
                         default:
 
                             // LocalProjectionType.TranverseMercator
-                            proj = "+proj=tmerc +datum=WGS84 +lat_0=" + lat + " +lon_0=" + lon + " +x_0=" + x +
-                                   " +y_0=" + y + " +units=" + lengthUnits + " +no_defs";
+                            proj = "+proj=tmerc +datum=WGS84 +lat_0=" + Invariant(lat) + " +lon_0=" + Invariant(lon) + " +x_0=" + Invariant(x) +
+                                   " +y_0=" + Invariant(y) + " +units=" + lengthUnits + " +no_defs";
 
                             break;
                     }
@@ -736,6 +737,22 @@ namespace ImportExportLib.ReprojectionHelpers {
                         elev_factor = 0.3048006096012192; // 1 US Survey foot = 0.30480060960121920 meters, exactly
                         legacyUnits = "us-ft";
                     }
+                    else if (this.ElevationUnits == InteropLengthUnits.MILLIMETER) {
+                        elev_factor = 0.001;
+                        legacyUnits = "mm";
+                    }
+                    else if (this.ElevationUnits == InteropLengthUnits.CENTIMETER) {
+                        elev_factor = 0.01;
+                        legacyUnits = "cm";
+                    }
+                    else if (this.ElevationUnits == InteropLengthUnits.DECIMETER) {
+                        elev_factor = 0.1;
+                        legacyUnits = "dm";
+                    }
+                    else if (this.ElevationUnits == InteropLengthUnits.KILOMETER) {
+                        elev_factor = 1000.0;
+                        legacyUnits = "km";
+                    }
                     else {
                         throw new ArgumentOutOfRangeException(nameof(this.ElevationUnits),
                             "Your units are not recognized?");
@@ -749,22 +766,22 @@ namespace ImportExportLib.ReprojectionHelpers {
                     switch (this.LocalProjectionType) {
                         case LocalProjectionTypes.Orthographic:
 
-                            proj = "+proj=ortho +datum=WGS84 +lat_0=" + lat + " +lon_0=" + lon + " +x_0=" + x +
-                                   " +y_0=" + y + " +units=" + legacyUnits + " +no_defs";
+                            proj = "+proj=ortho +datum=WGS84 +lat_0=" + Invariant(lat) + " +lon_0=" + Invariant(lon) + " +x_0=" + Invariant(x) +
+                                   " +y_0=" + Invariant(y) + " +units=" + legacyUnits + " +no_defs";
 
                             break;
                         case LocalProjectionTypes.LambertAzimuthalEqualArea:
 
-                            proj = "+proj=laea +datum=WGS84 +lat_0=" + lat + " +lon_0=" + lon + " +x_0=" + x +
-                                   " +y_0=" + y + " +units=" + legacyUnits + " +no_defs";
+                            proj = "+proj=laea +datum=WGS84 +lat_0=" + Invariant(lat) + " +lon_0=" + Invariant(lon) + " +x_0=" + Invariant(x) +
+                                   " +y_0=" + Invariant(y) + " +units=" + legacyUnits + " +no_defs";
 
                             break;
 
                         default:
 
                             // LocalProjectionType.TranverseMercator
-                            proj = "+proj=tmerc +datum=WGS84 +lat_0=" + lat + " +lon_0=" + lon + " +x_0=" + x +
-                                   " +y_0=" + y + " +units=" + legacyUnits + " +no_defs";
+                            proj = "+proj=tmerc +datum=WGS84 +lat_0=" + Invariant(lat) + " +lon_0=" + Invariant(lon) + " +x_0=" + Invariant(x) +
+                                   " +y_0=" + Invariant(y) + " +units=" + legacyUnits + " +no_defs";
 
                             break;
                     }
@@ -779,6 +796,10 @@ namespace ImportExportLib.ReprojectionHelpers {
             }
 
             return projection;
+        }
+
+        private static string Invariant(double value) {
+            return value.ToString(CultureInfo.InvariantCulture);
         }
 
         [GeneratedCode("PropertyChanged.Fody", "3.4.1.0")]
