@@ -76,7 +76,7 @@ namespace ImportExportLib
                 ))
             {
                 RasterStoreFast raster = rastersOrImages.Single();
-                DMesh3 resultMesh = SimplifiedMesh;
+                DMesh3 resultMesh = SimplifiedMesh != null ? new DMesh3(SimplifiedMesh, false, true, true, true) : null;
                 Point resultOffset = SimplifiedMeshOffset;
                 if (resultMesh == null)
                 {
