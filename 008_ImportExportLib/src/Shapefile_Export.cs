@@ -175,6 +175,8 @@ namespace ImportExportLib
                     }
                 }
                 IFeature newFeature;
+                if (linesForMulti.Count > 0)
+                {
                 if (linesForMulti.Count == 1)
                 {
                     newFeature = fs.AddFeature(linesForMulti[0]);
@@ -186,6 +188,9 @@ namespace ImportExportLib
                 newFeature.DataRow.BeginEdit();
                 newFeature.DataRow[0] = System.IO.Path.GetFileNameWithoutExtension(outputPath);
                 newFeature.DataRow.EndEdit();
+                }
+                if (polygonsForMulti.Count > 0)
+                {
                 if (polygonsForMulti.Count == 1)
                 {
                     newFeature = fs.AddFeature(polygonsForMulti[0]);
@@ -197,6 +202,7 @@ namespace ImportExportLib
                 newFeature.DataRow.BeginEdit();
                 newFeature.DataRow[0] = System.IO.Path.GetFileNameWithoutExtension(outputPath);
                 newFeature.DataRow.EndEdit();
+                }
                 if (IsTrimble)
                 {
                     fs = ShapeTrimbleHelper.AddTrimbleColumns(fs);
