@@ -216,7 +216,7 @@ namespace ImportExportLib
                                 for (var i = 0; i < poly.NumHoles; i++)
                                 {
 
-                                    if (poly.Holes[0].Coordinates?.Any() != true)
+                                    if (poly.Holes[i].Coordinates?.Any() != true)
                                         continue;
                                     points.Insert(0, createPointWithAddition(poly.Holes[i].Coordinates[0], additionalData));
 
@@ -241,7 +241,7 @@ namespace ImportExportLib
                         }
                     }
 
-                    progressChanged?.ReportWithDebouncing(this, ++doneCount, count, () => Translation._("Reading Feature {0:N0}/{1:N0}", doneCount, count));
+                    progressChanged?.ReportWithDebouncing(this, Interlocked.Increment(ref doneCount), count, () => Translation._("Reading Feature {0:N0}/{1:N0}", doneCount, count));
                 }
             });
 
@@ -280,7 +280,7 @@ namespace ImportExportLib
                     return ImportResults.Error(Translation._("Pixel size is invalid"), this, shapefile.Name);
                 }
 
-                    var resultantDepthRaster = PolygonsToRaster(polygons.Select(p => p.Item1).ToList(), ElevationColumn, PixelSize, ElevationUnits, true, null, default(CancellationToken));
+                    var resultantDepthRaster = PolygonsToRaster(polygons.Select(p => p.Item1).ToList(), ElevationColumn, PixelSize, ElevationUnits, true, null, cancellationToken);
                     resultantDepthRaster.LayerType = SurfaceLayerTypesV2.ElevationCutFill;
                     resultantDepthRaster.UTMZone = (int) UtmManager.UTMZone;
                     resultantDepthRaster.UTMNS = UtmManager.UTMNS;
@@ -375,7 +375,7 @@ namespace ImportExportLib
             var layers = pointsLayersInUtm;
             int countPartsDone = 0;
             int countOfParts = pointsLayersInUtm.Count(layer => (layer.Tag is IEnumerable<ShapefileAdditionalData> data
-             && data.Any(d => d.Name == attribute)));
+             && data.Any(d => string.Equals(d.Name, attribute, StringComparison.InvariantCultureIgnoreCase))));
 
             var extent = layers.SelectMany(p => p.Points.SelectMany(pp => pp)).GetExtent2D();
 
@@ -390,7 +390,7 @@ namespace ImportExportLib
                 cancellationToken.ThrowIfCancellationRequested();
                 if (layer.Tag is IEnumerable<ShapefileAdditionalData> additionalData)
                 {
-                    if (additionalData.Where(d => d.Name == attribute).FirstOrDefault().Value.getDouble() is double elevation)
+                    if (additionalData.Where(d => string.Equals(d.Name, attribute, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault()?.Value.getDouble() is double elevation)
                     {
                         if (positiveIsDeeper)
                         {
