@@ -69,6 +69,9 @@ namespace ImportExportLib
         public static ImportResults loadPoints(ShapeFile sf, DbfReader dbfReader, ProgressChangedEventHandler progressChanged, CancellationToken cancellationToken = default)
         {
             var headers = getHeaders(sf);
+            var keptColumns = Enumerable.Range(0, headers.Count)
+                .Where(k => headers[k].ToLower() != "longitude" && headers[k].ToLower() != "latitude")
+                .ToArray();
             headers.RemoveAll(item => item.ToLower() == "longitude" || item.ToLower() == "latitude");
 
             int iTime = headers.FindIndex(x => x.Equals("Time", StringComparison.InvariantCultureIgnoreCase));
@@ -83,7 +86,8 @@ namespace ImportExportLib
             while (enumerator.MoveNext())
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var row = dbfReader.GetFields(enumerator.CurrentShapeIndex);
+                var allFields = dbfReader.GetFields(enumerator.CurrentShapeIndex);
+                var row = keptColumns.Select(k => allFields[k]).ToArray();
                 CsvUtil.TrimValues(row);
 
                 var tag = new PointTag(headers, row);
@@ -154,14 +158,9 @@ namespace ImportExportLib
             {
                 n++;
                 var thisRow = refRow;
+                var rowBefore = (string[])refRow.Clone();
                 var otherRow = pointsWithSameTime[i].rec.Row;
                 var otherPoint = pointsWithSameTime[i].p;
-                result.X = ((result.X * n) + otherPoint.X) / (n + 1);
-                result.Y = ((result.Y * n) + otherPoint.Y) / (n + 1);
-                if (result.HasZ)
-                {
-                    result.Z = (result.Z * n + otherPoint.Z) / (n + 1);
-                }
 
                 for (int j = 0; j < thisRow.Length; ++j)
                 {
@@ -181,6 +180,19 @@ namespace ImportExportLib
                         pointsToContinueWith = pointsWithSameTime.Skip(i).ToArray();
                         break;
                     }
+                }
+
+                if (pointsToContinueWith != null)
+                {
+                    Array.Copy(rowBefore, refRow, refRow.Length);
+                    break;
+                }
+
+                result.X = ((result.X * n) + otherPoint.X) / (n + 1);
+                result.Y = ((result.Y * n) + otherPoint.Y) / (n + 1);
+                if (result.HasZ)
+                {
+                    result.Z = (result.Z * n + otherPoint.Z) / (n + 1);
                 }
             }
 
