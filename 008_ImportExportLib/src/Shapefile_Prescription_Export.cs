@@ -374,7 +374,7 @@ ProgressChangedEventHandler progressChanged = null, CancellationToken token = ne
 					for (int r = 0; r < raster.RowCount; r++)
 					{
 						double value = grid[c, r];
-						if (value.CompareTo(raster.NullValue) != 0 && value > this.MinElev && this.MaxElev >= value)
+						if (value.CompareTo(raster.NullValue) != 0 && (value > this.MinElev || (value == this.MinElev && this.MinElev == raster.ZStatistics.Minimum)) && this.MaxElev >= value)
 						{
 							goodValues.Add(value);
 						}
@@ -479,7 +479,7 @@ ProgressChangedEventHandler progressChanged = null, CancellationToken token = ne
             goodValues.Sort();
             // Divide the sorted array into equal groups based upon the number of 
             // desired classes.
-            double CellsInClass = goodValues.Count / numClassesForEqualArea;
+            double CellsInClass = (double)goodValues.Count / numClassesForEqualArea;
             int CellCount = 0;
             int Class = 1;
             // Calculate the break values upon boundaries between groups; count any
@@ -487,7 +487,7 @@ ProgressChangedEventHandler progressChanged = null, CancellationToken token = ne
             for (int c = 0; c < goodValues.Count; c++)
             {
                 CellCount = CellCount + 1;
-                if (CellCount > (CellsInClass * Class))
+                if (c > 0 && CellCount > (CellsInClass * Class))
                 {
                     classBreaks.Add(goodValues[c - 1]);
                     Class = Class + 1;
