@@ -155,7 +155,7 @@ namespace ImportExportLib
                     var grid = newRaster.Grid = GridHelpers.InitializeGridWithValue(cols, rows, newRaster.NullValue);
                     int row = 0, col = 0;
                     string buffer;
-                    while ((buffer = reader.ReadLine()) != null)
+                    while (row < rows && (buffer = reader.ReadLine()) != null)
                     {
                         var buff = parseDoubles(buffer);
                         if (buff == null || buff.Length < 1)
@@ -239,7 +239,7 @@ namespace ImportExportLib
         private static int[] parseInts(string buffer)
         {
             if (string.IsNullOrEmpty(buffer)) return null;
-            var digitBuff = buffer.Split(new char[] { ' ' });
+            var digitBuff = buffer.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             int[] digits = new int[digitBuff.Length];
             for (int c = 0; c < digitBuff.Length; c++)
             {
@@ -253,12 +253,12 @@ namespace ImportExportLib
         private static double[] parseDoubles(string buffer)
         {
             if (string.IsNullOrEmpty(buffer)) return null;
-            var digitBuff = buffer.Trim().Split(new char[] { ' ' });
+            var digitBuff = buffer.Trim().Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             double[] digits = new double[digitBuff.Length];
             for (int c = 0; c < digitBuff.Length; c++)
             {
                 double value;
-                if (double.TryParse(digitBuff[c], out value))
+                if (double.TryParse(digitBuff[c], NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                     digits[c] = value;
             }
             return digits;
