@@ -709,7 +709,7 @@ namespace ImportExportLib.TCISaveFormat
                 project.SurfaceRasterStoresHistory.Current.EndTransaction();
             }
 
-            if (zones.Count > 1)
+            if (zones.Count > 1 && project.UtmZone > 0)
             {
                 Telemetry.Warn("Multiple UTM Zones detected in this TCI", ("Zones", string.Join(", ", zones)));
                 //We've detected a different UTM Zone than the project reports. Brute force the Zone to the project zone
@@ -772,7 +772,7 @@ namespace ImportExportLib.TCISaveFormat
         protected void CopyFrom(LorvaLioProjectVariables oldFormat)
         {
             oldFormat.CopyPropertiesTo(this);
-            PolyRegions = null;
+            PolyRegions = new ObservableCollection<PolyRegion>();
             int regionId = 0;
             oldFormat.Regions.ForEach(region =>
             {
