@@ -85,7 +85,7 @@ namespace ImportExportLib
                 }
 
                 //Make sure layers have Z (if not set to closest quad)
-                foreach(var linwerkLines in linework.Concat(guidanceLines))
+                foreach(var linwerkLines in (linework ?? Enumerable.Empty<LineworkPath>()).Concat(guidanceLines ?? Enumerable.Empty<LineworkPath>()))
                     foreach(var point in linwerkLines.Path.Where(p => !p.HasZ))
                         point.Z = elevation.Grid.GetRasterValueClosestQuad(elevation.Envelope, elevation.NullValue, point.X, point.Y);
                 foreach(var point in (markers?.Where(m=>!m.Position.HasZ) ?? Enumerable.Empty<PointLabel>()))
@@ -104,7 +104,7 @@ namespace ImportExportLib
 
                 //Savig as a drain line adds 'drainline' from the method which remains disconnected. So just replicate
                 //and only use drainline if set
-                foreach (var g in guidanceLines)
+                foreach (var g in guidanceLines ?? Enumerable.Empty<LineworkPath>())
                 {
                     var drain = g.Tag as DrainLine;
                     if (drain != null) { project.Drains.Add(drain); }
