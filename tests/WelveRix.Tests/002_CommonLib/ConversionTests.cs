@@ -25,6 +25,13 @@ namespace WelveRix.Tests.CommonLibTests
         }
 
         [Fact]
+        public void UnderOneDegreeTheFormattedFormsKeepTheMinutes()
+        {
+            Assert.Equal(0.3045, UnitConversions.DD2TopconDMS(0.5125).Formatted, 6);
+            Assert.Equal(30.5, new DegreesMinutes { Degrees = 0, Minutes = 30.5 }.Formatted, 9);
+        }
+
+        [Fact]
         public void SlopeNotationsConvert()
         {
             Assert.Equal(2000, UnitConversions.Percent2Ratio(0.05), 9);
@@ -71,6 +78,15 @@ namespace WelveRix.Tests.CommonLibTests
             Assert.Equal(153.0251, back.X, 6);
             Assert.Equal(-27.4698, back.Y, 6);
             Assert.Equal(56, CoordsConvert.GetUtmZoneFromSRID(CoordsConvert.GetWGS84UtmSRID(56, "S")));
+        }
+
+        [Fact]
+        public void RasterWithoutAZoneIsCloned()
+        {
+            // a raster keeps its unset zone (-1, "N") until the project gives it one; Clone copies it through its SRID
+            var raster = MapLib.MapLibTestData.Raster(2, 2, 1, (x, y) => 100);
+            (raster.UTMZone, raster.UTMNS) = (-1, "N");
+            Assert.Equal(-1, raster.Clone().UTMZone);
         }
     }
 }

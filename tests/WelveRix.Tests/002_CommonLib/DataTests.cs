@@ -62,6 +62,21 @@ namespace WelveRix.Tests.CommonLibTests
         }
 
         [Fact]
+        public void PushAfterUndoDropsOnlyTheRedoSteps()
+        {
+            var history = new UndoRedoHistory<ObservableDictionaryCloneable<string, int>>(5);
+            foreach (var value in new[] { 1, 2, 3 })
+                history.Push(new ObservableDictionaryCloneable<string, int> { { "a", value } });
+            history.Undo();
+
+            history.Push(new ObservableDictionaryCloneable<string, int> { { "a", 4 } });
+
+            Assert.Equal(3, history.Count);
+            Assert.Equal(2, history.Undo()["a"]);
+            Assert.Equal(1, history.Undo()["a"]);
+        }
+
+        [Fact]
         public void DictionaryTransactionAnnouncesItsChangesOnceAtTheEnd()
         {
             var history = new UndoRedoHistory<ObservableDictionaryCloneable<string, int>>(2);

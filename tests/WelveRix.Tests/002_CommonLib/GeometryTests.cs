@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading;
 using System.Windows;
+using System.Windows.Media.Media3D;
 using CommonLib.HelperCode;
 using CommonLib.MatrixMath;
 using Xunit;
@@ -67,6 +68,34 @@ namespace WelveRix.Tests.CommonLibTests
 
             Assert.Throws<SingularMatrixException>(() => singular.Invert());
             Assert.Throws<SingularMatrixException>(() => new Matrix(3, 3).SolveFor(new double[3], CancellationToken.None));
+        }
+        [Fact]
+        public void DrainSegmentHelpersMeasureAlongTheSegment()
+        {
+            // a drain's elevation is interpolated by the proportion along its nearest segment (DrainLine)
+            Assert.Equal(0.25, PolyLineUtils.ProportionOfDistanceAlongSegment(new XYZPoint(0, 0, 0), new XYZPoint(8, 0, 0), new Point(2, 1)), 9);
+
+            // a 3 m long, 4 m high segment limited to 2 m pieces is cut at equal steps, not past its end
+            var limited = new[] { new Point3D(0, 0, 0), new Point3D(3, 0, 4) }.LimitSegmentLength(2).ToList();
+            Assert.Equal(new[] { 0.0, 1, 2, 3 }, limited.Select(p => System.Math.Round(p.X, 9)));
+            Assert.Equal(new[] { 0.0, 4.0 / 3, 8.0 / 3, 4 }.Select(z => System.Math.Round(z, 9)), limited.Select(p => System.Math.Round(p.Z, 9)));
+        }
+
+        [Fact]
+        public void MovingAverageOfAShortProfileHasNoGaps()
+        {
+            var averaged = PolyLineUtils.MovingAverageY(new[] { new Point(0, 1), new Point(1, 3) }, 5).ToList();
+
+            Assert.Equal(new[] { 2.0, 2.0 }, averaged.Select(p => p.Y));
+        }
+
+        [Fact]
+        public void PoseTurnsToAPointStraightToItsSide()
+        {
+            // facing south, a point due east is made the pose's right (SweepLine's anchor)
+            var pose = new Pose(new Point3D(0, 0, 0), new Vector(0, -1)).ButTryMakeRight(new Point(5, 0), true);
+
+            Assert.Equal(new Vector(1, 0), pose.OrientationRight);
         }
     }
 }

@@ -39,18 +39,35 @@ namespace WelveRix.Tests.CommonWindows
             var options = new DirtBalancingOptions { CompactionRatio = 1.25 };
             options.ImportExportCubicMetersEffective = 100;
             Assert.True(options.IsImporting);
-            Assert.Equal(100, options.ImportCubicMeters);
+            Assert.Equal(125, options.ImportCubicMeters, 9);
+            Assert.Equal(100, options.ImportExportCubicMetersEffective.Value, 9);
+            options.ImportCubicMeters = 100;
             Assert.Equal(80, options.ImportExportCubicMetersEffective.Value, 9);
 
             options.ImportExportCompacted = true;
             options.ImportExportCubicMetersEffective = -40;
             Assert.True(options.IsExporting);
             Assert.False(options.IsImporting);
-            Assert.Equal(50, options.ExportCubicMeters, 9);
-            Assert.Equal(-50, options.ImportExportCubicMetersEffective.Value, 9);
+            Assert.Equal(40, options.ExportCubicMeters, 9);
+            Assert.Equal(-40, options.ImportExportCubicMetersEffective.Value, 9);
 
             options.CompactionRatio = 0;
             Assert.Equal(0.01, options.CompactionRatio);
+        }
+
+        [Fact]
+        public void CopiesKeepTheFloorShift()
+        {
+            var source = new DirtBalancingOptions(DirtBalancing.DepthOffset) { DepthOffset = -12 };
+
+            var copy = new DirtBalancingOptions();
+            source.CopyTo(copy);
+            Assert.True(copy.IsDepthOffset);
+            Assert.Equal(-12, copy.VerticalShiftMetersEffective);
+
+            var values = new DirtBalancingOptions();
+            source.CopyOnlyValuesTo(values);
+            Assert.Equal(-12, values.DepthOffset);
         }
 
         [Fact]

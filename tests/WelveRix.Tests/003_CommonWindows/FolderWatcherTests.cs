@@ -39,5 +39,34 @@ namespace WelveRix.Tests.CommonWindows
                 Directory.Delete(root, true);
             }
         }
+
+        [Fact]
+        public void SeesAFileAppearInTheWatchedFolderItself()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "FolderWatcher_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            try
+            {
+                var watcher = new FolderWatcher(root);
+                var changed = new ManualResetEventSlim();
+                watcher.CollectionChanged += (s, e) => changed.Set();
+                Thread.Sleep(500);
+
+                File.WriteAllText(Path.Combine(root, "Field.tci"), "x");
+
+                var found = false;
+                for (var i = 0; i < 50 && !found; i++)
+                {
+                    changed.Wait(100);
+                    found = watcher.Items.ToList().Any(f => f is FileItem && f.Name == "Field.tci");
+                }
+                Assert.True(found);
+                watcher.Dispose();
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
     }
 }

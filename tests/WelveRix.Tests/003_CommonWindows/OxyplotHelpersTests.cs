@@ -1,6 +1,8 @@
 using System.Linq;
 using CommonWindows.HelperCode;
 using OxyPlot;
+using OxyPlot.Axes;
+using OxyPlot.Series;
 using Xunit;
 
 namespace WelveRix.Tests.CommonWindows
@@ -23,6 +25,22 @@ namespace WelveRix.Tests.CommonWindows
 
             Assert.Empty(OxyplotHelpers.FindIntersections(ground, new[] { new DataPoint(0, 5), new DataPoint(10, 5) }));
             Assert.Empty(OxyplotHelpers.FindIntersections(ground, new[] { new DataPoint(0, 3) }));
+        }
+
+        [Fact]
+        public void ResetZoomFitsTheAxesToTheData()
+        {
+            var plot = new PlotModel();
+            plot.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom });
+            plot.Axes.Add(new LinearAxis { Position = AxisPosition.Left });
+            var series = new LineSeries();
+            series.Points.AddRange(new[] { new DataPoint(0, 5), new DataPoint(10, 7) });
+            plot.Series.Add(series);
+
+            OxyplotHelpers.ResetZoom(plot);
+
+            Assert.Equal((0d, 10d), (plot.Axes[0].ActualMinimum, plot.Axes[0].ActualMaximum));
+            Assert.Equal((5d, 7d), (plot.Axes[1].ActualMinimum, plot.Axes[1].ActualMaximum));
         }
     }
 }

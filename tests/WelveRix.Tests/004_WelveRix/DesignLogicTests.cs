@@ -46,6 +46,20 @@ namespace WelveRix.Tests.WelveRix
         }
 
         [Fact]
+        public void CutFillRatioShiftIsReturnedAsTheVerticalOffset()
+        {
+            // E01: AppModel.createPlaneOfBestFitAsync adds the returned offset to the plane's coefficients.
+            var ground = Raster(30, 20, 2, (x, y) => 100 + 0.02 * x - 0.01 * y + ((x * 7 + y * 3) % 5 - 2) * 0.05);
+            var plane = global::TopoLib.FitPlaneToGrid.GetPlaneOfBestFit(ground.Grid, out _, ground.NullValue);
+            var before = plane[3, 4];
+
+            var (_, offset) = CutFill.ApplyCutFillRatioAndImportVolume(ground.Grid, plane, ground.NullValue, ground.Envelope, 1.5, 0);
+
+            Assert.True(offset < 0);
+            Assert.Equal(plane[3, 4] - before, offset, 9);
+        }
+
+        [Fact]
         public void DirectionalFitKeepsItsSlopeLimitAndIsBalanced()
         {
             // E02 as AppModel.createDirectionalPlaneOfBestFit does it: fit along the direction, then balance to the cut/fill ratio.
@@ -147,6 +161,19 @@ namespace WelveRix.Tests.WelveRix
             Assert.DoesNotContain(contours, c => c.RegionId == 3 && c.Elevation == 2);
             var collection = new ContourCollection(contours.Select((c, i) => new ContourData(c, i == 0 ? model : null)));
             Assert.Equal(0.5, collection.Contours[0].VerticalInterval);
+        }
+
+        [Fact]
+        public void LeveesWithoutAnIntervalTakeOneFromTheSurface()
+        {
+            // E09: a new ContoursCreationModel has no vertical interval yet.
+            var hill = Raster(40, 40, 1, (x, y) => 20 - 0.1 * Math.Sqrt((x - 20) * (x - 20) + (y - 20) * (y - 20)));
+            var model = new ContoursCreationModel { StartElevation = 19.5, VerticalInterval = double.NaN, MinContourSize = 0 };
+
+            var contours = model.CreateContours(hill, true);
+
+            Assert.True(model.VerticalInterval > 0);
+            Assert.True(contours.Contours.Count > 1);
         }
 
         [Fact]

@@ -108,6 +108,37 @@ namespace WelveRix.Tests.WelveRix
         }
 
         [Fact]
+        public void SurfacingLeavesOutADrivenDrainWithoutHeights()
+        {
+            // C12 with a driven drain whose points have no heights: the points still surface.
+            var (app, project, _, _) = newProject();
+            project.Temp.CurrentWizardStep = LorvaLioWizardSteps.Step4;
+            project.ElevationPointsBeingCollected = project.ElevationList;
+            project.Drains = new ObservableCollection<DrainLine> { new DrainLine { Name = "d", Points = new ObservableCollection<XYZPoint>(new[] { new XYZPoint(500010, 6000010, double.NaN), new XYZPoint(500040, 6000010, double.NaN) }) } };
+
+            app.UnattendedSurfacing(false).Wait();
+
+            Assert.NotNull(project.SurfaceRasterStoresHistory.Current.GetValueIfExist(SurfaceLayerTypesV2.ElevationSurface));
+        }
+
+        [Fact]
+        public void ResurfacingTellsTheMapOfTheNewSurface()
+        {
+            // The surfacing map's "Create surface" over an existing surface: the map hears of the change when surfacing ends.
+            var (app, project, _, _) = newProject();
+            project.Temp.CurrentWizardStep = LorvaLioWizardSteps.ImportRawMapData;
+            app.SetupModelPriorToShowingMapperScreen(false);
+            project.SurfaceRasterStoresHistory.Push(new ObservableDictionaryCloneable<SurfaceLayerTypesV2, RasterStoreFast> { [SurfaceLayerTypesV2.Elevation] = Raster(6, 6, 10, (x, y) => 100) });
+            var changes = 0;
+            project.SurfaceRasterStoresHistory.OnChanged += (_, _) => changes++;
+
+            app.SurfaceDataPoints(false).Wait();
+
+            Assert.NotNull(project.SurfaceRasterStoresHistory.Current.GetValueIfExist(SurfaceLayerTypesV2.ElevationSurface));
+            Assert.NotEqual(0, changes);
+        }
+
+        [Fact]
         public void SurfacedProjectIsSavedAndReopenedWithItsSurface()
         {
             // D01: the surfacing map's "Create surface", then the save LorvaLioProjectVariablesV2.Save hands on to, and Open.
@@ -121,6 +152,20 @@ namespace WelveRix.Tests.WelveRix
 
             var read = LorvaLioProjectVariablesV2.Load(file);
             Assert.NotNull(read.SurfaceRasterStoresHistory.Current.GetValueIfExist(SurfaceLayerTypesV2.ElevationSurface));
+        }
+
+        [Fact]
+        public void ARestoreFileOpensUnderTheProjectsName()
+        {
+            // A03: AppModel offers "<project>.backup" as a restore file; its extension may be in capitals.
+            var (_, project, _, _) = newProject();
+            var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Field.tci");
+            project.Save(file, "Created using tests");
+            File.Copy(file, file + ".BACKUP");
+
+            var read = LorvaLioProjectVariablesV2.Load(file + ".BACKUP");
+
+            Assert.Equal(file, read.Temp.ProjectFilename);
         }
 
         [Fact]

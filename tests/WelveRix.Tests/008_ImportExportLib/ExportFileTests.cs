@@ -19,6 +19,7 @@ namespace WelveRix.Tests.ImportExportLibTests
         [InlineData("Logga", ".TerraLoggaProject")]
         [InlineData("KMZ", ".kmz")]
         [InlineData("TCI", ".tci")]
+        [InlineData("TCI without lines", ".tci")]
         public void ExportWritesItsFile(string format, string extension)
         {
             var path = TempFile("export" + extension);
@@ -33,10 +34,21 @@ namespace WelveRix.Tests.ImportExportLibTests
                 "TelviTro survey" => Export<TelviTroSurveyExport>().Export(path, surveyPoints: survey, utmZone: Zone, utmNS: NS),
                 "Logga" => Export<LoggaProject_Export>().Export(path, surveyPoints: survey, utmZone: Zone, utmNS: NS),
                 "KMZ" => Export<KMZ_Export>().Export(path, markers: new[] { new PointLabel("MB", At(5, 7, 100)) }, lineworks: new[] { new LineworkPath(survey, "Line") }, utmZone: Zone, utmNS: NS),
+                "TCI without lines" => Export<TCI_Export>().Export(path, new[] { Plane(), Plane(SurfaceLayerTypesV2.Design, 0.5) }, utmZone: Zone, utmNS: NS),
                 _ => Export<TCI_Export>().Export(path, new[] { Plane(), Plane(SurfaceLayerTypesV2.Design, 0.5) }, new PointLabel[0], nothing, nothing, utmZone: Zone, utmNS: NS),
             };
             Assert.True(exported, format);
             Assert.True(new FileInfo(path).Length > 100, format);
+        }
+
+        /// <summary>The prescription's zones share out every cell of the surface, its lowest ones too.</summary>
+        [Fact]
+        public void PrescriptionZonesCoverTheWholeSurface()
+        {
+            var surface = Plane();
+            var breaks = Shapefile_Prescription_Export.FindClassBreaks(surface, ClassificationMethods.EqualInterval, 1, 3, 3, -1);
+            var zones = Shapefile_Prescription_Export.CreateZones(surface, breaks);
+            Assert.Equal(200 * surface.CellArea, zones.Sum(z => z.Area), 6);
         }
     }
 }

@@ -57,5 +57,25 @@ namespace WelveRix.Tests.ImportExportLibTests
                 Assert.All(results.PointLayers, l => Assert.Contains(l.Points.SelectMany(p => p), p => near(p, survey[2])));
             }
         }
+
+        /// <summary>Markers alone, without linework, are exported and read back.</summary>
+        [Theory]
+        [InlineData(".xml")]
+        [InlineData(".dxf")]
+        public async Task MarkersAloneRoundTrip(string extension)
+        {
+            var path = TempFile("markers" + extension);
+            var marker = new PointLabel("MB", At(5, 7, 100.5));
+            var dxf = (DXF_Point_Export)Export<DXF_Point_Export>();
+            dxf.Projection.CoordinateSystemType = global::ImportExportLib.GenericCoordinateSystemTypes.LatLon;
+            var export = extension == ".dxf" ? dxf : Export<FieldLevelXML_Export>();
+            Assert.True(export.Export(path, markers: new[] { marker }, utmZone: Zone, utmNS: NS));
+
+            var import = ImportFactory.GetImportForFile(path);
+            if (import is IImportWithReprojection)
+                PickProjection(import);
+            var read = (await Import(import, path)).Markers.Single().Position;
+            Assert.True(System.Math.Abs(read.X - marker.Position.X) < 0.05 && System.Math.Abs(read.Y - marker.Position.Y) < 0.05, read.ToString());
+        }
     }
 }

@@ -59,6 +59,31 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.Equal(z(3, 3), surface.GetElevation(new System.Windows.Point(Origin.X + 3, Origin.Y + 3)).Value, 1);
         }
 
+        /// <summary>A Surfer text grid whose values are parted by more than one space is read cell by cell.</summary>
+        [Fact]
+        public async Task SurferGridWithWideSpacingIsRead()
+        {
+            var path = TempFile("spaced.grd");
+            File.WriteAllText(path, "DSAA\n3  3\n" + FormattableString.Invariant($"{Origin.X}  {Origin.X + 4}\n{Origin.Y}  {Origin.Y + 4}\n100  101.2\n")
+                + string.Join("\n", new[] { 0, 2, 4 }.Select(y => string.Join("   ", new[] { 0, 2, 4 }.Select(x => FormattableString.Invariant($"{PlaneZ(x, y)}"))))));
+
+            var results = await ImportAsTheProgram(path, pixelSize: 1);
+            Assert.Equal(PlaneZ(3, 3), ValueAt(results.Rasters.Single().Raster, 3, 3).Value, 1);
+        }
+
+        /// <summary>The master bench of a Multiplane file in feet comes in at its height in metres, as its points do.</summary>
+        [Fact]
+        public async Task MultiplaneMasterBenchHeightIsInMetres()
+        {
+            var path = TempFile("plane.txt");
+            File.WriteAllText(path, "1,0,0,0,MB,-27:30:00 / 151:54:00,100\n2,100,0,0,I\n");
+            var import = ImportFactory.GetImportForFile(path);
+
+            var results = await Import(import, path, afterScan: i => ((Multiplane_Import)i).LengthType = LengthTypes.feet);
+            Assert.Equal(30.48, results.Markers.Single().Position.Z, 3);
+            Assert.Equal(30.48, results.PointLayers.Single().Points.Single().Single().Z, 3);
+        }
+
         /// <summary>G05, G07: the import window's one panel sets both the projection and the pixel size, and the surface comes in;
         /// the file's zone picked there is read, also after a LandXML file left the shared panel in its UTM mode.</summary>
         [Theory]
@@ -84,6 +109,51 @@ namespace WelveRix.Tests.ImportExportLibTests
             var results = await Import(import, path, pixelSize: 1, afterScan: i => PickProjection(i, Zone), project: new LorvaLioProjectVariablesV2 { UtmZone = projectZone, UtmNS = NS });
             var inProjectZone = CoordsConvert.ConvertLlToUtm(ToLatLon(11, 9), projectZone, NS);
             Assert.Equal(PlaneZ(11, 9), results.Rasters.First().Raster.GetElevation(inProjectZone).Value, 1);
+        }
+
+        /// <summary>An Esri ASCII grid with dot decimals is read in a comma culture, and so is one the export wrote in that culture.</summary>
+        [Theory]
+        [InlineData(".")]
+        [InlineData(",")]
+        public async Task EsriAsciiGridIsReadInACommaCulture(string decimalSeparator)
+        {
+            var path = TempFile("surface.asc");
+            File.WriteAllText(path, FormattableString.Invariant($"ncols 3\nnrows 3\nxllcorner {Origin.X}\nyllcorner {Origin.Y}\ncellsize 2{decimalSeparator}5\nNODATA_value -9999\n")
+                + string.Join("\n", Enumerable.Repeat($"100{decimalSeparator}25 100{decimalSeparator}25 100{decimalSeparator}25", 3)));
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                var surface = (await ImportAsTheProgram(path)).Rasters.Single().Raster;
+                Assert.Equal(7.5, surface.Envelope.Width, 3);
+                Assert.Equal(100.25, ValueAt(surface, 6, 6).Value, 3);
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        /// <summary>Ezigrade surfaces whose points lack the design or the ground height, and a file of two surfaces, are read.</summary>
+        [Theory]
+        [InlineData("ground only", 1)]
+        [InlineData("design only", 1)]
+        [InlineData("two surfaces", 4)]
+        public async Task EzigradeSurfacesAreRead(string kind, int surfaces)
+        {
+            var path = TempFile("surface.ezigrade");
+            string height(double z, bool has) => has ? FormattableString.Invariant($"{z}") : "null";
+            File.WriteAllText(path, "#Points\n" + string.Join("\n", new[] { (1, 0, 0), (2, 40, 0), (3, 0, 20), (4, 40, 20) }.Select(p =>
+                FormattableString.Invariant($"{p.Item1},P{p.Item1},{Origin.X + p.Item2},{Origin.Y + p.Item3},") + height(PlaneZ(p.Item2, p.Item3), kind != "design only")
+                + "," + height(PlaneZ(p.Item2, p.Item3) + 0.5, kind != "ground only")))
+                + "\n#Surface\n// Ground\n// Exported\n1,2,3\n2,4,3\n" + (kind == "two surfaces" ? "#Surface\n1,2,3\n2,4,3\n" : ""));
+            var import = ImportFactory.GetImportForFile(path);
+
+            var results = await Import(import, path, pixelSize: 1, afterScan: i => PickProjection(i, Zone));
+            Assert.Equal(surfaces, results.Rasters.Count());
+            var first = results.Rasters.First();
+            Assert.EndsWith(" Ground", first.Name);
+            Assert.Equal(PlaneZ(11, 9) + (kind == "design only" ? 0.5 : 0), ValueAt(first.Raster, 11, 9).Value, 1);
         }
 
         /// <summary>G01: after a LandXML file, longitudes and latitudes are read in the WGS 1984 picked in the CSV panel, into a project without a zone.</summary>

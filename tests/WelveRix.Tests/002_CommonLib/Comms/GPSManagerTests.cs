@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.Globalization;
 using CommonLib.Comms;
+using CommonLib.HelperCode;
 using Xunit;
 
 namespace WelveRix.Tests.Comms
@@ -66,6 +69,51 @@ namespace WelveRix.Tests.Comms
             Assert.Equal(2.0, manager.Implement1.Yaw);
             Assert.Equal(1.5, manager.Implement1.Pitch);
             Assert.Equal(-3.0, manager.Implement1.Roll);
+        }
+
+        [Fact]
+        public void ChangingTheZoneRecomputesThePositionInTheNewZone()
+        {
+            var (reader, manager) = NewManager();
+            reader.AddDataStringForTests(Sentence("GPGGA,101500.00,2730.0000000,S,15154.0000000,E,4,12,0.8,400.000,M,0.0,M,1.0,0001"));
+
+            manager.GPSConfig.UtmZone = 55;
+
+            var expected = CoordsConvert.ConvertLlToUtm(-27.5, 151.9, 55, "S");
+            Assert.Equal(expected.X, manager.Implement1.UtmPositionRaw.X, 3);
+            Assert.Equal(expected.Y, manager.Implement1.UtmPositionRaw.Y, 3);
+        }
+
+        [Fact]
+        public void JunkBeforeASentenceIsReportedOnceAndTheSentenceStillRead()
+        {
+            var (reader, manager) = NewManager();
+            var unhandled = new List<string>();
+            reader.OnUnhandledDataReceived += (s, e) => unhandled.Add(e);
+
+            reader.AddDataStringForTests("xx" + Sentence("GPGGA,101500.00,2730.0000000,S,15154.0000000,E,4,12,0.8,400.000,M,0.0,M,1.0,0001"));
+
+            Assert.Single(unhandled);
+            Assert.Equal(-27.5, manager.Implement1.Latitude, 9);
+        }
+
+        [Fact]
+        public void ControllerHardwareVersionIsReadTheSameInEveryCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                var (reader, manager) = NewManager(GpsType.iGrade2);
+
+                reader.AddDataStringForTests(Sentence("JD,VERSION,HW,2.1"));
+
+                Assert.Equal(2.1, manager.GPSConfig.ControllerHardwareVersion, 9);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }
