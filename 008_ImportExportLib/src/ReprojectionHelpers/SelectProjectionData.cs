@@ -4,7 +4,6 @@ namespace ImportExportLib.ReprojectionHelpers {
     using System.Collections.Generic;
     using System.ComponentModel;
     using System.Diagnostics;
-    using System.Globalization;
     using System.Linq;
     using System.Runtime.CompilerServices;
 
@@ -678,22 +677,22 @@ namespace ImportExportLib.ReprojectionHelpers {
                     switch (this.LocalProjectionType) {
                         case LocalProjectionTypes.Orthographic:
 
-                            proj = "+proj=ortho +datum=WGS84 +lat_0=" + Invariant(lat) + " +lon_0=" + Invariant(lon) + " +x_0=" + Invariant(x) +
-                                   " +y_0=" + Invariant(y) + " +units=" + lengthUnits + " +no_defs";
+                            proj = "+proj=ortho +datum=WGS84 +lat_0=" + lat.ToStringInvariant() + " +lon_0=" + lon.ToStringInvariant() + " +x_0=" + x.ToStringInvariant() +
+                                   " +y_0=" + y.ToStringInvariant() + " +units=" + lengthUnits + " +no_defs";
 
                             break;
                         case LocalProjectionTypes.LambertAzimuthalEqualArea:
 
-                            proj = "+proj=laea +datum=WGS84 +lat_0=" + Invariant(lat) + " +lon_0=" + Invariant(lon) + " +x_0=" + Invariant(x) +
-                                   " +y_0=" + Invariant(y) + " +units=" + lengthUnits + " +no_defs";
+                            proj = "+proj=laea +datum=WGS84 +lat_0=" + lat.ToStringInvariant() + " +lon_0=" + lon.ToStringInvariant() + " +x_0=" + x.ToStringInvariant() +
+                                   " +y_0=" + y.ToStringInvariant() + " +units=" + lengthUnits + " +no_defs";
 
                             break;
 
                         default:
 
                             // LocalProjectionType.TranverseMercator
-                            proj = "+proj=tmerc +datum=WGS84 +lat_0=" + Invariant(lat) + " +lon_0=" + Invariant(lon) + " +x_0=" + Invariant(x) +
-                                   " +y_0=" + Invariant(y) + " +units=" + lengthUnits + " +no_defs";
+                            proj = "+proj=tmerc +datum=WGS84 +lat_0=" + lat.ToStringInvariant() + " +lon_0=" + lon.ToStringInvariant() + " +x_0=" + x.ToStringInvariant() +
+                                   " +y_0=" + y.ToStringInvariant() + " +units=" + lengthUnits + " +no_defs";
 
                             break;
                     }
@@ -766,22 +765,22 @@ namespace ImportExportLib.ReprojectionHelpers {
                     switch (this.LocalProjectionType) {
                         case LocalProjectionTypes.Orthographic:
 
-                            proj = "+proj=ortho +datum=WGS84 +lat_0=" + Invariant(lat) + " +lon_0=" + Invariant(lon) + " +x_0=" + Invariant(x) +
-                                   " +y_0=" + Invariant(y) + " +units=" + legacyUnits + " +no_defs";
+                            proj = "+proj=ortho +datum=WGS84 +lat_0=" + lat.ToStringInvariant() + " +lon_0=" + lon.ToStringInvariant() + " +x_0=" + x.ToStringInvariant() +
+                                   " +y_0=" + y.ToStringInvariant() + " +units=" + legacyUnits + " +no_defs";
 
                             break;
                         case LocalProjectionTypes.LambertAzimuthalEqualArea:
 
-                            proj = "+proj=laea +datum=WGS84 +lat_0=" + Invariant(lat) + " +lon_0=" + Invariant(lon) + " +x_0=" + Invariant(x) +
-                                   " +y_0=" + Invariant(y) + " +units=" + legacyUnits + " +no_defs";
+                            proj = "+proj=laea +datum=WGS84 +lat_0=" + lat.ToStringInvariant() + " +lon_0=" + lon.ToStringInvariant() + " +x_0=" + x.ToStringInvariant() +
+                                   " +y_0=" + y.ToStringInvariant() + " +units=" + legacyUnits + " +no_defs";
 
                             break;
 
                         default:
 
                             // LocalProjectionType.TranverseMercator
-                            proj = "+proj=tmerc +datum=WGS84 +lat_0=" + Invariant(lat) + " +lon_0=" + Invariant(lon) + " +x_0=" + Invariant(x) +
-                                   " +y_0=" + Invariant(y) + " +units=" + legacyUnits + " +no_defs";
+                            proj = "+proj=tmerc +datum=WGS84 +lat_0=" + lat.ToStringInvariant() + " +lon_0=" + lon.ToStringInvariant() + " +x_0=" + x.ToStringInvariant() +
+                                   " +y_0=" + y.ToStringInvariant() + " +units=" + legacyUnits + " +no_defs";
 
                             break;
                     }
@@ -796,10 +795,6 @@ namespace ImportExportLib.ReprojectionHelpers {
             }
 
             return projection;
-        }
-
-        private static string Invariant(double value) {
-            return value.ToString(CultureInfo.InvariantCulture);
         }
 
         [GeneratedCode("PropertyChanged.Fody", "3.4.1.0")]
