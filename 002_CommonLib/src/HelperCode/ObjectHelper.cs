@@ -12,8 +12,7 @@ namespace CommonLib.HelperCode
 {
     public static class ObjectHelper
     {
-        [ThreadStatic] private static ObjectIDGenerator copyIds;
-        [ThreadStatic] private static Dictionary<long, object> copiedById;
+        [ThreadStatic] private static Dictionary<object, object> copiedObjects;
         public static bool CopyPropertiesTo<T, TU>(this T source, TU dest)
         {
             bool retVal = false;
@@ -112,18 +111,15 @@ namespace CommonLib.HelperCode
             if (objectToCopy == null)
                 throw new ArgumentNullException("Object is null");
 
-            var previousIds = copyIds;
-            var previousCopies = copiedById;
-            copyIds = new ObjectIDGenerator();
-            copiedById = new Dictionary<long, object>();
+            var previousCopies = copiedObjects;
+            copiedObjects = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             try
             {
                 return (T)deepCopyByReflection(objectToCopy);
             }
             finally
             {
-                copyIds = previousIds;
-                copiedById = previousCopies;
+                copiedObjects = previousCopies;
             }
         }
 
@@ -140,8 +136,7 @@ namespace CommonLib.HelperCode
 
             Type type = objectToCopy.GetType();
 
-            long id = copyIds.GetId(objectToCopy, out _);
-            if (copiedById.TryGetValue(id, out object existing))
+            if (copiedObjects.TryGetValue(objectToCopy, out object existing))
                 return existing;
 
             if (type.IsPrimitive || type.IsEnum || type == typeof(string))
@@ -152,7 +147,7 @@ namespace CommonLib.HelperCode
                 Type elemType = type.GetElementType();
                 Array array = (objectToCopy as Array);
                 Array copied = Array.CreateInstance(elemType, array.Length);
-                copiedById[id] = copied;
+                copiedObjects[objectToCopy] = copied;
                 for (int i = 0; i < array.Length; i++)
                 {
                     copied.SetValue(deepCopyByReflection(array.GetValue(i)), i);
@@ -162,7 +157,7 @@ namespace CommonLib.HelperCode
             else if (type.IsClass || type.IsValueType)
             {
                 object copied = Activator.CreateInstance(objectToCopy.GetType());
-                copiedById[id] = copied;
+                copiedObjects[objectToCopy] = copied;
 
                 for (Type current = type; current != null; current = current.BaseType)
                 foreach (FieldInfo field in current.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly))
