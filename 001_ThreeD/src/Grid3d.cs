@@ -1022,8 +1022,6 @@ namespace ThreeD
       var points = transformCoordinates(_originalTextureCoordinates, scaleX, scaleY, offsetX, offsetY);
 
       _surfaceMesh_ = withTextureCoordinates(_surfaceMesh, points);
-      if (_geometryModel3d != null && !_showingRough)
-        _geometryModel3d.Geometry = _surfaceMesh_;
       _textureScaleX = scaleX;
       _textureScaleY = scaleY;
       _textureOffsetX = offsetX;
@@ -1033,8 +1031,6 @@ namespace ThreeD
       {
         points = transformCoordinates(_originalTextureCoordinatesRough, scaleX, scaleY, offsetX, offsetY);
         _meshGeometry3dRough = withTextureCoordinates(_meshGeometry3DRough, points);
-        if (_geometryModel3d != null && _showingRough)
-          _geometryModel3d.Geometry = _meshGeometry3dRough;
       }
 
       return true;
@@ -1065,23 +1061,18 @@ namespace ThreeD
       copy.TextureCoordinates = points;
       if (copy.CanFreeze)
         copy.Freeze();
+      // The model shows the copy in place of the mesh it replaces.
+      if (_geometryModel3d != null && _geometryModel3d.Geometry == mesh)
+        _geometryModel3d.Geometry = copy;
       return copy;
     }
 
     public void ResetTextureCoordinates()
     {
       if (_surfaceMesh != null)
-      {
         _surfaceMesh_ = withTextureCoordinates(_surfaceMesh, _originalTextureCoordinates);
-        if (_geometryModel3d != null && !_showingRough)
-          _geometryModel3d.Geometry = _surfaceMesh_;
-      }
       if (_meshGeometry3dRough != null)
-      {
         _meshGeometry3dRough = withTextureCoordinates(_meshGeometry3dRough, _originalTextureCoordinatesRough);
-        if (_geometryModel3d != null && _showingRough)
-          _geometryModel3d.Geometry = _meshGeometry3dRough;
-      }
 
       _textureScaleX = 1;
       _textureScaleY = 1;
