@@ -54,7 +54,7 @@ namespace ImportExportLib.TelvitroLib
             foreach (var point in points)
             {
                 surfacingStore.AddPoint(new MultiXYZPoint<double>(
-                        point.X, point.Y, new List<double> { point.Z[1], point.Z[2] }));
+                        point.X, point.Y, new List<double> { point.Z[0], point.Z[1] }));
             }
 
             var surfaceCreator =
@@ -136,6 +136,8 @@ namespace ImportExportLib.TelvitroLib
 
             Point centerPoint;
             byte zone;
+            if (points.Count == 0)
+                return (NGettext.Wpf.Translation._("The file does not have any valid data lines."), null);
             centerPoint = new Point(points.Select(p => p.X).Average(), points.Select(p => p.Y).Average());
             if (!utmManager.SetUTMZoneIfRequired(centerPoint))
                 return (NGettext.Wpf.Translation._("The points are too far from the current data."), points);
