@@ -106,7 +106,7 @@ public class UploadToJD_Boundary_Export : IExportJohnDeereOperationsCenter, ICac
 			var destinationFile = Path.Combine(folderName, Profile + ".zip");
 			using (var zip = new Ionic.Zip.ZipFile())
 			{
-				zip.AddDirectory(folderName);
+				zip.AddDirectory(GlobalProperties.ShapefileUploadTempFolder);
 				zip.Save(destinationFile);
 			}
 
@@ -125,7 +125,7 @@ public class UploadToJD_Boundary_Export : IExportJohnDeereOperationsCenter, ICac
 		foreach (var ring in boundary)
 		{
 			var ringCoords = new List<Coordinate>();
-			foreach (var p in ring.Path.Select(p => new System.Windows.Point((int)p.X, (int)p.Y)).ToList())
+			foreach (var p in ring.Path.Select(p => new System.Windows.Point(p.X, p.Y)).ToList())
 			{
 				var latLon = CoordsConvert.ConvertUtmToLl(p, utmZone + utmNS);
 				ringCoords.Add(new Coordinate(latLon.X, latLon.Y));
