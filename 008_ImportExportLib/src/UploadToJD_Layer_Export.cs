@@ -102,7 +102,7 @@ namespace ImportExportLib
             IEnumerable<XYZPoint> surveyPoints = null, int utmZone = 0, string utmNS = null, ProgressChangedEventHandler progressChanged = null, System.Threading.CancellationToken token = new System.Threading.CancellationToken())
         {
             using (var trans = Telemetry.TrackFunction("JD", "Upload_LayerImage", token,
-                ("layers", JdFieldInfo.Name), ("fileName", fileName), ("Raster count", rastersOrImages?.Count()),
+                ("layers", JdFieldInfo?.Name), ("fileName", fileName), ("Raster count", rastersOrImages?.Count()),
                 ("SelectedFieldFullPath", ImportExportLib.JDApiHelper.JDApiHelper.ReadFieldFullPath(JdFieldInfo)),
                 ("Linework count", linework?.Count()), ("GuidanceLines count", guidanceLines?.Count()), ("SurveyPoints count", surveyPoints?.Count())))
             {
@@ -170,7 +170,7 @@ namespace ImportExportLib
                                     othercat += 1;
                                     for (int catn = 0; catn < nrCategories; catn++)
                                     {
-                                        if (val >= Categories[catn, 0] && val < Categories[catn, 1])
+                                        if (val >= Categories[catn, 0] && (val < Categories[catn, 1] || (catn == nrCategories - 1 && val <= max)))
                                         {
                                             Categories[catn, 2] += 1; //count number of data that fits
                                         }
