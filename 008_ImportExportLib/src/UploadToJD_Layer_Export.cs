@@ -111,6 +111,7 @@ namespace ImportExportLib
                 if (JDApi == null) { trans.Success = false; throw new InvalidDataException("JDApi was unset."); }
 
                 var createRes = JdFieldInfo.Links.Where(l => l.Rel == "mapLayerSummaries").FirstOrDefault();
+                if (createRes == null) { trans.Success = false; throw new InvalidDataException("JdFieldInfo has no mapLayerSummaries link."); }
                 trans.AddParameter("link", createRes.Uri);
 
                 JdMapLayerSummaryItem mapSumItem = JDApiHelper.JDApiHelper.CreateJdMapLayerSummaryItem();

@@ -88,6 +88,11 @@ namespace ImportExportLib
                 }
 
                 JdLink jdLink = JdFieldInfo.Links.Where(l => l.Rel == "mapLayerSummaries").FirstOrDefault();
+                if (jdLink == null)
+                {
+                    tracker.Success = false;
+                    throw new InvalidDataException("JdFieldInfo has no mapLayerSummaries link.");
+                }
                 tracker.AddParameter("link", jdLink.Uri);
 
                 JdMapLayerSummaryItem jdMapLayerSummaryItem = JDApiHelper.JDApiHelper.CreateJdMapLayerSummaryItem();
