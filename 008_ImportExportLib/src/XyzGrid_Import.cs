@@ -129,7 +129,8 @@ namespace ImportExportLib
             var maxX = Double.MinValue;
             var minY = Double.MaxValue;
             var maxY = Double.MinValue;
-            var minDistance = Double.MaxValue;
+            var minDistanceX = Double.MaxValue;
+            var minDistanceY = Double.MaxValue;
             var samples = new List<XYZPoint>(4096);
 
             using (var reader = new StreamReader(filename, ASCIIEncoding.ASCII))
@@ -157,10 +158,15 @@ namespace ImportExportLib
 
                         if (prev != null)
                         {
-                            var d = Math.Max(Math.Abs(point.X - prev.X), Math.Abs(point.Y - prev.Y));
-                            if (d < minDistance)
+                            var dx = Math.Abs(point.X - prev.X);
+                            var dy = Math.Abs(point.Y - prev.Y);
+                            if (dx > 0 && dx < minDistanceX)
                             {
-                                minDistance = d;
+                                minDistanceX = dx;
+                            }
+                            if (dy > 0 && dy < minDistanceY)
+                            {
+                                minDistanceY = dy;
                             }
                         }
                         prev = point;
@@ -172,19 +178,21 @@ namespace ImportExportLib
                 reader.Close();
             }
             var gridOrigin = new Point(minX, minY);
-            var exportGridSpacingX = minDistance;
-            var exportGridSpacingY = minDistance;
-            if ( (maxX-minX)/ exportGridSpacingX != (int)((maxX-minX)/ exportGridSpacingX))
+            var exportGridSpacingX = minDistanceX != Double.MaxValue ? minDistanceX : minDistanceY;
+            var exportGridSpacingY = minDistanceY != Double.MaxValue ? minDistanceY : minDistanceX;
+            var spanX = (maxX - minX) / exportGridSpacingX;
+            var spanY = (maxY - minY) / exportGridSpacingY;
+            if (Math.Abs(spanX - Math.Round(spanX)) > 1e-3)
             {
                 throw new InvalidDataException(_("The data in this file does not have even X spacing. You cannot export it as an xyz grid."));
             }
-            if ((maxY - minY) / exportGridSpacingY != (int)((maxY - minY) / exportGridSpacingY))
+            if (Math.Abs(spanY - Math.Round(spanY)) > 1e-3)
             {
                 throw new InvalidDataException(_("The data in this file does not have even Y spacing. You cannot export it as an xyz grid."));
             }
 
-            var columns = (int)((maxX - minX) / exportGridSpacingX) + 1;
-            var rows = (int)((maxY - minY) / exportGridSpacingY) + 1;
+            var columns = (int)Math.Round(spanX) + 1;
+            var rows = (int)Math.Round(spanY) + 1;
             return (samples, gridOrigin, exportGridSpacingX, exportGridSpacingY, columns, rows);
 
         }
