@@ -731,7 +731,7 @@ namespace WelveRix.Models
                 UtmZone = utmZone;
                 UtmNS = utmNS;
             }
-            else if (Math.Abs(UtmZone - utmZone) >= 2)
+            else if (Math.Min(Math.Abs(UtmZone - utmZone), 60 - Math.Abs(UtmZone - utmZone)) >= 2)
             {
                 if (!Temp.hasShownUTMZoneErrorMessage)
                 {

@@ -369,7 +369,7 @@ namespace iDitch
 				GPSManager.Config.UtmZone = UtmZone;
 			}
 			//They are 2 or more UTM zones away from the earlier zone, that is an error.
-			else if (Math.Abs(UtmZone - utmZone) >= 2)
+			else if (Math.Min(Math.Abs(UtmZone - utmZone), 60 - Math.Abs(UtmZone - utmZone)) >= 2)
 			{
 				if (!hasShownUTMZoneErrorMessage)
 				{
@@ -818,12 +818,14 @@ namespace iDitch
 			if (obj is XYZPoint xyz)
 			{
 				//Round to avoid floating point issues (1.0000000000000002 — #2393 — numbers did not match on import)
-				writer.WriteValue(FormattableString.Invariant($"{xyz.X.RoundToNearest(MaxPrecision)},{xyz.Y.RoundToNearest(MaxPrecision)},{xyz.Z.RoundToNearest(MaxPrecision)}"));
+				var text = FormattableString.Invariant($"{xyz.X.RoundToNearest(MaxPrecision)},{xyz.Y.RoundToNearest(MaxPrecision)},{xyz.Z.RoundToNearest(MaxPrecision)}");
 				if (!IgnoreTags && xyz.Tag != default)
 				{
-					writer.WriteValue(",");
-					serializer.Serialize(writer, xyz.Tag);
+					var tagWriter = new StringWriter(System.Globalization.CultureInfo.InvariantCulture);
+					serializer.Serialize(tagWriter, xyz.Tag);
+					text += "," + tagWriter;
 				}
+				writer.WriteValue(text);
 			}
 			else
 			{
