@@ -181,7 +181,8 @@ namespace iDitch
                 nameof(DrainProfile),
                 nameof(AsAppliedProfile),
                 nameof(Passes),
-                nameof(SelectedPass)
+                nameof(SelectedPass),
+                nameof(SelectedPassDescription)
             );
             CacheUtil.CacheValues(this);
         }
