@@ -131,7 +131,7 @@ namespace ImportExportLib
                     SavedInProgram = CommonLib.Telemetry.ApplicationName,
                     Genuine = true
                 };
-                foreach (var guidance in guidanceLines)
+                foreach (var guidance in guidanceLines ?? Enumerable.Empty<LineworkPath>())
                 {
                     switch (guidance.Tag)
                     {
