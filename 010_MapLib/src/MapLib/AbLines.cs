@@ -16,6 +16,26 @@ namespace MapLib
         {
             List<Point> boundaryCoords = getBoundaryCoordsFromBoundingBox(boundingBox);
 
+            if (aBParameters.Key[1].X == aBParameters.Key[0].X)
+            {
+                double baseX = aBParameters.Key[0].X;
+                double step = Math.Abs(aBParameters.Value);
+                double firstX = baseX - (Math.Round((baseX - boundingBox.X) / step) * step);
+                double lastX = baseX + (Math.Round((boundingBox.X + boundingBox.Width - baseX) / step) * step);
+
+                List<List<Point>> verticalLines = new List<List<Point>>();
+
+                for (double currentX = firstX; currentX <= lastX; currentX += step)
+                {
+                    if (currentX >= boundingBox.X && currentX <= boundingBox.X + boundingBox.Width)
+                    {
+                        verticalLines.Add(new List<Point>() { new Point(currentX, boundingBox.Y), new Point(currentX, boundingBox.Y + boundingBox.Height) });
+                    }
+                }
+
+                return verticalLines;
+            }
+
             double slope = (aBParameters.Key[1].Y - aBParameters.Key[0].Y) / (aBParameters.Key[1].X - aBParameters.Key[0].X);
 			double offset = aBParameters.Key[0].Y - slope * aBParameters.Key[0].X;
 			double initDistance = Math.Sqrt(aBParameters.Value * aBParameters.Value * (slope * slope + 1));
