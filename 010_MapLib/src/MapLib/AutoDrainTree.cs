@@ -57,6 +57,7 @@ namespace MapLib
                 {
                     Telemetry.Error("Likely infinite recursion in AutoDrainTree.Traverse");
                     CommonLib.HelperCode.MessageBoxHelper.ShowNonblocking("It seems like there's an error. Could you send us an email with your project to support@mapsupport.example so we can fix it?");
+                    yield break;
                 }
                 else
                 {
@@ -77,7 +78,7 @@ namespace MapLib
             ExceptionHelper.ThrowIfArgNull(utmPoints, nameof(utmPoints));
             if (gridPoints.Count == 0)
             {
-                throw new ArgumentException(nameof(gridPoints), string.Format("No grid points passed in"));
+                throw new ArgumentException(string.Format("No grid points passed in"), nameof(gridPoints));
             }
             if (utmPoints.Count() != gridPoints.Count)
             {
@@ -94,7 +95,7 @@ namespace MapLib
                     throw new Exception("Somehow a root element has a parent.");
                 }
                 if (gridPoints.Last() == node1.GridPoints.Last() ||
-                    UseIntersectionDectection && PolyLineUtils.DistanceBetweenSquared(utmPoints.Last(), (XYZPoint)node1.UTMPoints.Last()) < (double)(IntersectionRootNodeDistanceCheck * IntersectionRootNodeDistanceCheck) && PolyLineUtils.IsIntersecting(node1.FullGridPoints, node1.GridPoints))
+                    UseIntersectionDectection && PolyLineUtils.DistanceBetweenSquared(utmPoints.Last(), (XYZPoint)node1.UTMPoints.Last()) < (double)(IntersectionRootNodeDistanceCheck * IntersectionRootNodeDistanceCheck) && PolyLineUtils.IsIntersecting(gridPoints, node1.FullGridPoints))
                 {
                     node = insert(node1, gridPoints, utmPoints);
                     break;
@@ -316,7 +317,7 @@ namespace MapLib
             Vector startVectorNormalized(XYZPoint[] path, int steps)
             {
                 Vector result = PolyLineUtils.EstimateStartingStepSize(path, steps);
-                if (result.X != 0 && result.Y != 0)
+                if (result.X != 0 || result.Y != 0)
                 {
                     result.Normalize();
                 }
@@ -326,7 +327,7 @@ namespace MapLib
             Vector endVectorNormalized(XYZPoint[] path, int steps)
             {
                 Vector result = PolyLineUtils.EstimateStartingStepSize(path, steps, true);
-                if (result.X != 0 && result.Y != 0)
+                if (result.X != 0 || result.Y != 0)
                 {
                     result.Normalize();
                 }
@@ -461,10 +462,13 @@ namespace MapLib
                     tree.Insert(path, raster);
                     cancellationToken.ThrowIfCancellationRequested();
                     Interlocked.Increment(ref count);
-                    currentProgress = count * 100 / total;
-                    if (currentProgress > progress)
+                    lock (lockOb)
                     {
-                        ReportProgress.Report(progress = currentProgress);
+                        currentProgress = count * 100 / total;
+                        if (currentProgress > progress)
+                        {
+                            ReportProgress.Report(progress = currentProgress);
+                        }
                     }
                 }
                 lock(lockOb)
