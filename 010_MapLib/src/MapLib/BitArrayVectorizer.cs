@@ -48,7 +48,7 @@ namespace MapLib
                         }
                         else
                         {
-                            if (r > firstPointPosition % numberOfColumns) break;
+                            if (c >= firstPointPosition % numberOfColumns) break;
                             firstPointPosition = position;
                             break;
                         }
@@ -57,7 +57,7 @@ namespace MapLib
                     
                 }
 
-	            if(firstPointPosition % numberOfColumns ==0 || (bitValueFound && !betweenSetBits))
+	            if((firstPointPosition != bitArray.Count && firstPointPosition % numberOfColumns ==0) || (bitValueFound && !betweenSetBits))
 	            {
 		            break;
 	            }
