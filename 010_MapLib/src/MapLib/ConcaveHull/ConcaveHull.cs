@@ -38,6 +38,8 @@ namespace MapLib.ConcaveHull
             {
                 //This algorithm assumes that a set has unique points.
                 //Sorting will be used to eliminate all the purely linear solutions in height
+                try
+                {
                 inputPoints.Sort((a, b) =>
                 {
                     var res = a.X.CompareTo(b.X);
@@ -50,6 +52,12 @@ namespace MapLib.ConcaveHull
 
                     return res;
                 });
+                }
+                catch (InvalidOperationException ex) when (ex.InnerException is OperationCanceledException)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    throw;
+                }
    
                 inputPoints = PolygonUtils.RemoveConsecutiveDuplicates(inputPoints);
 
