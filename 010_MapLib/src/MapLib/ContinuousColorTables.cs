@@ -44,9 +44,10 @@ namespace MapLib
         /// <param name="end">The color post to 255</param>
         public ContinuousColorTables(Color start, Color end, double min, double mean, double max, double sd)
         {
-            int meanIndex = System.Convert.ToInt32(1 + 254 * (mean - min) / (max - min));
-            int minIndex = System.Convert.ToInt32(1 + 254 * (mean - 3 * sd - min) / (max - min));
-            int maxIndex = System.Convert.ToInt32(1 + 254 * (mean + 3 * sd - min) / (max - min));
+            double range = max > min ? max - min : 1;
+            int meanIndex = System.Convert.ToInt32(1 + 254 * (mean - min) / range);
+            int minIndex = System.Convert.ToInt32(1 + 254 * (mean - 3 * sd - min) / range);
+            int maxIndex = System.Convert.ToInt32(1 + 254 * (mean + 3 * sd - min) / range);
             double delta = (maxIndex - minIndex) / 6.0;
 
             GradedColorScale surfaceMapScale = new GradedColorScale(1, 255) { StartColor = start, EndColor = end };
@@ -138,7 +139,7 @@ namespace MapLib
 
             for (int i = 1; i < 256; i++)
             {
-                int colorVal = 255 - 255 * densityArray[i - 1] / maxDensity;
+                int colorVal = maxDensity == 0 ? 255 : 255 - 255 * densityArray[i - 1] / maxDensity;
                 ColorTableRed[i] = colorVal;
                 ColorTableGreen[i] = colorVal;
                 ColorTableBlue[i] = colorVal;
