@@ -72,7 +72,7 @@ public class TCI_Import : ImportBase, IImportSingleFile
 			layers.AddAll(data.ContourCollection?.Contours.Select(c => new ImportPointsLayer
 			{
 				LineType = ImportPointsType.Linework,
-				Name =  "Contour {0}".__(c.Label.LabelText!),
+				Name =  "Contour {0}".__(c.Label?.LabelText!),
 				Points = new List<IList<XYZPoint>> { c.Line.Select(p => new XYZPoint(p.X, p.Y, c.Elevation)).ToList() },
 				Color = ImportHelpers.TCI_CONTOUR_LINE_COLOR,
 				Tag = c,

@@ -371,7 +371,7 @@ namespace WelveRix.Models
 				var cleanedContourName = Regex.Replace(line, @"\s+", "").ToUpper();
 				if (ProjectVariables.Temp.ContourCollection?.Contours != null)
 				{
-					ProjectVariables.Temp.ContourCollection.Contours = ProjectVariables.Temp.ContourCollection.Contours.Where((v) => (v.Label.LabelText.ToUpper() != cleanedContourName)).ToList();
+					ProjectVariables.Temp.ContourCollection.Contours = ProjectVariables.Temp.ContourCollection.Contours.Where((v) => (v.Label?.LabelText.ToUpper() != cleanedContourName)).ToList();
 					if (!ProjectVariables.Temp.ContourCollection.Contours.Any())
 					{
 						ProjectVariables.Temp.ContourCollection = null;
@@ -379,7 +379,7 @@ namespace WelveRix.Models
 				}
 				if (ProjectVariables.Temp.RawContourCollection?.Contours != null)
 				{
-					ProjectVariables.Temp.RawContourCollection.Contours = ProjectVariables.Temp.RawContourCollection.Contours.Where((v) => (v.Label.LabelText.ToUpper() != cleanedContourName)).ToList();
+					ProjectVariables.Temp.RawContourCollection.Contours = ProjectVariables.Temp.RawContourCollection.Contours.Where((v) => (v.Label?.LabelText.ToUpper() != cleanedContourName)).ToList();
 					if (!ProjectVariables.Temp.RawContourCollection.Contours.Any())
 					{
 						ProjectVariables.Temp.RawContourCollection = null;

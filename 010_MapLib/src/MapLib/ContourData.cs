@@ -128,7 +128,7 @@ namespace MapLib
 
         public IEnumerable<LineworkPath> ExportAsLinework()
         {
-            yield return new LineworkPath(Line, "Contour: " + Label.LabelText) { LineColor = ContourLineColour };
+            yield return new LineworkPath(Line, "Contour: " + Label?.LabelText) { LineColor = ContourLineColour };
         }
     }
 
@@ -291,7 +291,7 @@ namespace MapLib
             {
                 Elevations = this.Elevations.ToList(),
                 Lines = this.Lines.Select(v => (Point[])v.Clone()).ToList(),
-                Labels = this.Labels.Select(v => (ContourLabel)v.Clone()).ToList(),
+                Labels = this.Labels.Select(v => (ContourLabel)v?.Clone()).ToList(),
                 StartElevation = this.StartElevation,
                 VerticalInterval = this.VerticalInterval,
             };
