@@ -436,8 +436,7 @@ namespace MapLib
             }
 
             maxedOutIterations = upcoming.Iteration >= 50;
-            if (maxedOutIterations && upcoming.iError > targetImportError &&
-                    upcoming.iError != init.iError)
+            if (upcoming.Bias != init.Bias)
             {
                 apply(init.Bias);
             }
