@@ -47,7 +47,7 @@ namespace MapLib
                     {
                         for (int row = 0; row < rows; row++)
                         {
-                            if (grid[column, row] == invalidValue)
+                            if (isNullValue(grid[column, row]))
                             {
                                 _gridBoolean[column, row] = false;
                             }
@@ -74,7 +74,7 @@ namespace MapLib
                     {
                         for (int row = 0; row < rows; row++)
                         {
-                            if (grid[column, row] == invalidValue)
+                            if (isNullValue(grid[column, row]))
                             {
                                 _gridInt16[column, row] = Int16.MinValue;
                             }
@@ -95,13 +95,13 @@ namespace MapLib
             switch (RasterDataType)
             {
                 case RasterDataTypes.Boolean:
-                    _gridBoolean[column, row] = Convert.ToBoolean(val);
+                    _gridBoolean[column, row] = !isNullValue(val) && Convert.ToBoolean(val);
                     break;
                 case RasterDataTypes.Double:
                     _gridDouble[column, row] = val;
                     break;
                 case RasterDataTypes.Int16:
-                    if (val == NullValue)
+                    if (isNullValue(val))
                     {
                         _gridInt16[column, row] = Int16.MinValue;
                     }
@@ -198,6 +198,11 @@ namespace MapLib
                     break;
             }
             return val;
+        }
+
+        private bool isNullValue(double value)
+        {
+            return value == NullValue || (double.IsNaN(value) && double.IsNaN(NullValue));
         }
 
         private void clearAllGrids()
