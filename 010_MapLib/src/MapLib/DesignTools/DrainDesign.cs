@@ -127,13 +127,16 @@ namespace MapLib.DesignTools
 							var drainToLogStats = chosenDrainForCreatingBatterSlope ?? chosenDrainForDrainDrainSlope;
 							if (drainToLogStats != null && drainToLogStats.CreateMethod == DrainCreateMethod.BestFit)
 							{
-								if (isWithinBottom && dif > drainToLogStats.BestFitBottomMaxCut)
+								lock (statsLock)
 								{
-									drainToLogStats.BestFitBottomMaxCut = dif;
-								}
-								else if (!isWithinBottom && dif > drainToLogStats.BestFitSlopeMaxCut)
-								{
-									drainToLogStats.BestFitSlopeMaxCut = dif;
+									if (isWithinBottom && dif > drainToLogStats.BestFitBottomMaxCut)
+									{
+										drainToLogStats.BestFitBottomMaxCut = dif;
+									}
+									else if (!isWithinBottom && dif > drainToLogStats.BestFitSlopeMaxCut)
+									{
+										drainToLogStats.BestFitSlopeMaxCut = dif;
+									}
 								}
 							}
 						}
@@ -152,7 +155,7 @@ namespace MapLib.DesignTools
 
 				if (progressUpdated != null)
 				{
-					var amnt = Math.Floor(((((x * nY) + nX) / total) * 100));
+					var amnt = Math.Floor(((((x * nY) + nY) / total) * 100));
 					progressUpdated(null, new ProgressChangedEventArgs((int)amnt, null));
 				}
 			}
