@@ -307,14 +307,12 @@ namespace MapLib.Design_Tools
             }
             finally
             {
-                if (!cancellationToken.IsCancellationRequested)
+                foreach (var item in linesTmp)
                 {
-                    foreach (var item in linesTmp)
-                    {
-                        var sweep = item.line;
+                    var sweep = item.line;
+                    if (!cancellationToken.IsCancellationRequested)
                         ((SweepLine)sweep.Tag).ImportExportValues = sweep.ImportExportValues;
-                        sweep.Dispose();
-                    }
+                    sweep.Dispose();
                 }
             }
         }
