@@ -923,6 +923,7 @@ namespace MapLib.Design_Tools
             set
             {
                 setValue(ref _points, value);
+                _workingProfilesStale = true;
             }
         }
 
