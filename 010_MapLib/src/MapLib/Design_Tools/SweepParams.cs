@@ -288,7 +288,7 @@ namespace MapLib.Design_Tools
 
                 if (value == 0)
                 {
-                    Location = anchorPoint + new Vector(distToNext, 0);
+                    Location = anchorPoint - new Vector(distToNext, 0);
                 }
                 else
                 {
@@ -378,8 +378,8 @@ namespace MapLib.Design_Tools
                    X == other.X &&
                    Positioning == other.Positioning &&
                    EffectiveY == other.EffectiveY &&
-                   (CurveLeft?.Equals(other.CurveLeft) ?? true) &&
-                   (CurveRight?.Equals(other.CurveRight) ?? true) &&
+                   EqualityComparer<ISweepCurve>.Default.Equals(CurveLeft, other.CurveLeft) &&
+                   EqualityComparer<ISweepCurve>.Default.Equals(CurveRight, other.CurveRight) &&
                    CurveLink == other.CurveLink;
         }
 
