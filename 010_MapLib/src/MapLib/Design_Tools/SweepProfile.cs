@@ -76,7 +76,7 @@ namespace MapLib.Design_Tools
         public double? UserEnteredContourDistance
         {
             get => _userEnteredContourDistance;
-            set => setValue(ref _userEnteredContourDistance, value, nameof(UserEnteredContourDistance));
+            set => setValue(ref _userEnteredContourDistance, value, nameof(UserEnteredContourDistance), nameof(Name));
         }
 
         private ObservableCollection<SweepNode> _nodes = new();
@@ -150,9 +150,12 @@ namespace MapLib.Design_Tools
             if (Nodes.Count > 2 && Nodes.Count > nodeIndex)
             {
                 Nodes.Remove(Nodes[nodeIndex]);
-                SweepNode nl = Nodes[nodeIndex - 1];
-                SweepNode nr = Nodes[nodeIndex];
-                nl.CurveRight = new StraightCurve(nl, nr);
+                if (nodeIndex > 0 && nodeIndex < Nodes.Count)
+                {
+                    SweepNode nl = Nodes[nodeIndex - 1];
+                    SweepNode nr = Nodes[nodeIndex];
+                    nl.CurveRight = new StraightCurve(nl, nr);
+                }
             }
         }
 
@@ -581,13 +584,16 @@ namespace MapLib.Design_Tools
             if (Nodes.Any())
             {
                 SweepNode prevNode = Nodes.First();
-                prevNode.CurveRight.ParentLeft = prevNode;
+                if (prevNode.CurveRight is not null)
+                {
+                    prevNode.CurveRight.ParentLeft = prevNode;
+                }
                 foreach (var node in Nodes.Skip(1))
                 {
                     if (prevNode.CurveRight is null)
                     {
                         CommonLib.Telemetry.Error("Somehow the deserialized file was broken. Please report to Alex. We will patch it so the user can continue");
-                        prevNode.CurveRight = new StraightCurve() { ParentRight = prevNode };
+                        prevNode.CurveRight = new StraightCurve() { ParentLeft = prevNode };
                     }
                     node.CurveLeft = prevNode.CurveRight;
                     node.CurveLeft.ParentRight = node;
@@ -747,7 +753,7 @@ namespace MapLib.Design_Tools
             double slope,// slope of the bottom (eg 0,03 for 3% slope)
             double nMannings)// roughness in mannings units
         {
-            double flowArea = flowRate / velocity;
+            double flowArea = flowRate / 3600.0 / velocity;
             var c = Math.Sqrt(Math.Sqrt(slope) / (nMannings * velocity));
             var d = c * c * c * flowArea;
             return (flowArea, d);
@@ -970,7 +976,7 @@ namespace MapLib.Design_Tools
                         if (iLeft == 0)
                         {
                             // theoretically last segment even if the prevailing line crosses it
-                            leftSide.Add(new Point(-flowHeight / prevailingSlopeFraction, flowHeight));
+                            leftSide.Add(new Point((leftRightSwapped ? flowHeight : -flowHeight) / prevailingSlopeFraction, flowHeight));
                         }
                         else
                         {
@@ -988,7 +994,7 @@ namespace MapLib.Design_Tools
 
                         prevLeft = latestLeft;
                         // just to make sure it doesn't surpass, force it to remain at the closing point
-                        latestLeft.X = -flowHeight / prevailingSlopeFraction;
+                        latestLeft.X = (leftRightSwapped ? flowHeight : -flowHeight) / prevailingSlopeFraction;
                         latestLeft.Y = flowHeight;
                     }
                     else
@@ -1073,7 +1079,7 @@ namespace MapLib.Design_Tools
                 }
                 var areaPrevIt = areaSum;
                 var wettedPrevIt = wettedSum;
-                areaSum += 0.5 * (flowHeight - lastElev) * (prevRight.X - prevLeft.X + latestRight.X - latestLeft.X);
+                areaSum += 0.5 * (flowHeight - lastElev) * (prevRight.X - prevLeft.X + latestRight.X - latestLeft.X) * (leftRightSwapped ? -1 : 1);
                 wettedSum += (prevLeft - latestLeft).Length + (prevRight - latestRight).Length;
                 newGeometry.Add(flowHeight, wettedSum, areaSum);
                 if (manningError < 0 || double.IsNaN(manningError))
