@@ -266,7 +266,7 @@ namespace MapLib
             }
 
             var result = PolyLineUtils.GetNearestPointAndSegmentOnLine(setOfTempPoints, pointUtm, out indexOfStartOfSegment);
-            indexOfStartOfSegment += Points.IndexOf(result.Item2.Item1);
+            indexOfStartOfSegment += Math.Max(0, indexOfNearest - 1);
 
             return result;
         }
@@ -732,7 +732,7 @@ namespace MapLib
             }
 
             var newPointA = new XYZPoint(ptAtSpecifiedLength);
-            var listA = setOfPoints.Take(setOfPoints.IndexOf(ptOnPolyline)).Select(point => new XYZPoint(point)).ToList();
+            var listA = setOfPoints.Take(setOfPoints.IndexOf(ptOnPolyline) + 1).Select(point => new XYZPoint(point)).ToList();
             listA.Add(newPointA);
 
             var listB = setOfPoints.Skip(setOfPoints.IndexOf(ptOnPolyline) + 1).Select(point => new XYZPoint(point)).ToList();
@@ -992,6 +992,10 @@ namespace MapLib
             offset2.AddPath(clipPathTemp, JoinType.jtRound, EndType.etOpenRound);
             List<List<IntPoint>> offsetPointsTemp2 = new List<List<IntPoint>>();
             offset2.Execute(ref offsetPointsTemp2, width * doubleMultiplier);
+            if (offsetPointsTemp2.Count == 0)
+            {
+                return pixels;
+            }
             var offsetpointsbatter = offsetPointsTemp2[0].Select(p => new Point(p.X / doubleMultiplier, p.Y / doubleMultiplier)).ToList();
 
             offsetpointsbatter = Shapes2DHelper.LineSimplifier.DouglasPeuckerRingReduction(offsetpointsbatter, 0.01);
