@@ -26,6 +26,9 @@ namespace MapLib
             if (copyFrom != null)
             {
                 Name = copyFrom.Name;
+                News = copyFrom.News;
+                No = copyFrom.No;
+                IsSelected = copyFrom.IsSelected;
                 if (copyFrom.Points != null)
                 {
                     Points = copyFrom.Points.Select(p =>
