@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using System.Windows;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -506,9 +507,9 @@ namespace MapLib
                         sb.Append(" ");
                     }
                     first = false;
-                    sb.Append(p.X.ToString());
+                    sb.Append(p.X.ToString(CultureInfo.InvariantCulture));
                     sb.Append(",");
-                    sb.Append(p.Y.ToString());
+                    sb.Append(p.Y.ToString(CultureInfo.InvariantCulture));
                 }
                 profilePoints = sb.ToString();
             }
@@ -568,8 +569,8 @@ namespace MapLib
             {
                 string[] xy = p.Split(',');
                 if (xy.Length == 2 &&
-                    double.TryParse(xy[0], out double x) &&
-                    double.TryParse(xy[1], out double y))
+                    double.TryParse(xy[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double x) &&
+                    double.TryParse(xy[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double y))
                 {
                     res.Add(new Point(x, y));
                 }
