@@ -675,7 +675,7 @@ namespace MapLib
             }
             progressChanged?.Invoke(null, new ProgressChangedEventArgs(100, null));
             canceller.ThrowIfCancellationRequested();
-            return deltaSum / pointCount;
+            return deltaSum / weight;
         }
 
 
@@ -850,12 +850,13 @@ namespace MapLib
                 var tri1Edges = mesh.GetTriEdges(tri1Num);
                 var tri0OtherEdge = getSideEdge(mesh, tri0Edges, edge, edgeVerts.a);
                 var tri1OtherEdge = getSideEdge(mesh, tri1Edges, edge, edgeVerts.a);
-                if (mesh.IsBoundaryEdge(tri0OtherEdge) && mesh.IsBoundaryEdge(tri1OtherEdge))
+                if (mesh.IsBoundaryEdge(tri0OtherEdge) && mesh.IsBoundaryEdge(tri1OtherEdge) &&
+                    !isInnerEdge(mesh, tri0UnsharedCornerIndex, tri1UnsharedCornerIndex))
                 {
                     mesh.RemoveTriangle(tri0, bRemoveIsolatedVertices: false, bPreserveManifold: false);
                     mesh.RemoveTriangle(tri1Num, bRemoveIsolatedVertices: false, bPreserveManifold: false);
                     int newT = mesh.AppendTriangle(tri0UnsharedCornerIndex, tri1UnsharedCornerIndex, edgeVerts.b);
-                    if (mesh.RemoveVertex(edgeVerts.a, true) == MeshResult.Ok && newT >= 0)
+                    if (newT >= 0 && mesh.RemoveVertex(edgeVerts.a, true) == MeshResult.Ok)
                     {
                         if (mesh.GetTriNormal(newT).z < 0)
                             mesh.ReverseTriOrientation(newT);
@@ -870,12 +871,13 @@ namespace MapLib
                 var tri1Edges = mesh.GetTriEdges(tri1Num);
                 var tri0OtherEdge = getSideEdge(mesh, tri0Edges, edge, edgeVerts.b);
                 var tri1OtherEdge = getSideEdge(mesh, tri1Edges, edge, edgeVerts.b);
-                if (mesh.IsBoundaryEdge(tri0OtherEdge) && mesh.IsBoundaryEdge(tri1OtherEdge))
+                if (mesh.IsBoundaryEdge(tri0OtherEdge) && mesh.IsBoundaryEdge(tri1OtherEdge) &&
+                    !isInnerEdge(mesh, tri0UnsharedCornerIndex, tri1UnsharedCornerIndex))
                 {
                     mesh.RemoveTriangle(tri0, bRemoveIsolatedVertices: false, bPreserveManifold: false);
                     mesh.RemoveTriangle(tri1Num, bRemoveIsolatedVertices: false, bPreserveManifold: false);
                     int newT = mesh.AppendTriangle(tri0UnsharedCornerIndex, tri1UnsharedCornerIndex, edgeVerts.a);
-                    if (mesh.RemoveVertex(edgeVerts.b, true) == MeshResult.Ok && newT >= 0)
+                    if (newT >= 0 && mesh.RemoveVertex(edgeVerts.b, true) == MeshResult.Ok)
                     {
                         if (mesh.GetTriNormal(newT).z < 0)
                             mesh.ReverseTriOrientation(newT);
@@ -926,6 +928,19 @@ namespace MapLib
                         return true;
                     }
                 }
+            }
+
+            return false;
+        }
+
+        // the triangle replacing the pair can't be added where its long edge already joins two triangles
+        private static bool isInnerEdge(DMesh3 mesh, int v0, int v1)
+        {
+            foreach (int edge in mesh.VtxEdgesItr(v0))
+            {
+                var edgeVerts = mesh.GetEdgeV(edge);
+                if ((edgeVerts.a == v1 || edgeVerts.b == v1) && !mesh.IsBoundaryEdge(edge))
+                    return true;
             }
 
             return false;
