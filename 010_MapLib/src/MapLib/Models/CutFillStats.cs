@@ -245,11 +245,15 @@ namespace MapLib.Models
 			{
 				Area = c1.Area + c2.Area,
 				AreaOfCut = c1.AreaOfCut + c2.AreaOfCut,
-				MaxCut = c1.MaxCut + c2.MaxCut,
+				AreaOfCutFudged = c1.AreaOfCutFudged + c2.AreaOfCutFudged,
+				MaxCut = Math.Max(c1.MaxCut, c2.MaxCut),
 				AreaOfFill = c1.AreaOfFill + c2.AreaOfFill,
-				MaxFill = c1.MaxFill + c2.MaxFill,
+				AreaOfFillFudged = c1.AreaOfFillFudged + c2.AreaOfFillFudged,
+				MaxFill = Math.Max(c1.MaxFill, c2.MaxFill),
 				VolumeOfCut = c1.VolumeOfCut + c2.VolumeOfCut,
-				VolumeOfFill = c1.VolumeOfFill + c2.VolumeOfFill
+				VolumeOfCutFudged = c1.VolumeOfCutFudged + c2.VolumeOfCutFudged,
+				VolumeOfFill = c1.VolumeOfFill + c2.VolumeOfFill,
+				VolumeOfFillFudged = c1.VolumeOfFillFudged + c2.VolumeOfFillFudged
 			};
 		}
 
