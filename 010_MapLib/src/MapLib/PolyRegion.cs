@@ -139,7 +139,7 @@ namespace MapLib
 			List<LineworkPath> layers = new List<LineworkPath>();
 
 			//get region outline and center (stored in memory)
-			foreach (var outlineAndCenter in ClumpsOutlineWithCenter)
+			foreach (var outlineAndCenter in ClumpsOutlineWithCenter ?? new List<(Point Center, List<Point> OutlinePoints)>())
 			{
 				Point center = outlineAndCenter.Item1;
 				List<Point> outline = outlineAndCenter.Item2;
@@ -243,7 +243,7 @@ namespace MapLib
 					if (inputRaster == null)
 						return null;
 					var outlines = new List<(Point Center, List<Point> OutlinePoints)>();
-					var innerOutlines = RasterMorphs.GetRasterOutsideLinesSimplified(_sourceRaster).Where(v => v.BoundingBox().Size.Height * v.BoundingBox().Size.Width > 10);
+					var innerOutlines = RasterMorphs.GetRasterOutsideLinesSimplified(inputRaster).Where(v => v.BoundingBox().Size.Height * v.BoundingBox().Size.Width > 10);
 					foreach (var outline in innerOutlines.ToList())
 					{
 						var label = PolyLabel.GetPolyLabel(new[] { outline.Select(v1 => new[] { (float)v1.X, (float)v1.Y }).ToArray() }, 1f);
@@ -397,7 +397,7 @@ namespace MapLib
 						{
 							//break the loop
 							yield return boundary.Skip(start).Take(i - start).ToList();
-							start = i + 1;
+							start = i;
 						}
 					}
 					//what's left over
