@@ -398,7 +398,7 @@ namespace MapLib
 
             if (freeze)
             {
-                bmp.Freeze();
+                bmp?.Freeze();
             }
 
             return bmp;
