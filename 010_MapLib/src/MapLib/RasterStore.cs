@@ -142,6 +142,7 @@ namespace MapLib
                     this._zValuesARGBByte.ClearGrid();
 
                 #endregion
+                ClearZStatistics();
             }
         }
 
