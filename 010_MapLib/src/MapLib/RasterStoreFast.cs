@@ -250,7 +250,7 @@ namespace MapLib
         [Obsolete("Use the grid object directly. This method is slow as it does a type conversion.")]
         public override void SetGridCellValue(int column, int row, double val)
         {
-            Grid[column, row] = RasterMorphs.ConvertDoubleToT<double>(val);
+            this[column, row] = RasterMorphs.ConvertDoubleToT<double>(val);
         }
 
         public double? GetElevation(Point locationUTM)
@@ -455,7 +455,7 @@ namespace MapLib
             // Any non-null value at the nearest cell means the point lies on data, so the distance
             // is 0.
             var result = RasterMorphs.GetRasterValueClosestQuad(this, queryLocationUtm);
-            if(result!= NullValue)
+            if(result != null && result!= NullValue)
             {
                 return 0;
             }
