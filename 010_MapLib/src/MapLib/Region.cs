@@ -122,7 +122,9 @@ namespace MapLib
             set
             {
                 if (_maxCutDepth == value) { return; }
-                _maxCutDepth = value; onPropertyChanged();
+                _maxCutDepth = value;
+                _pixelsGreaterThanMaxCutDepth = int.MaxValue;
+                onPropertyChanged(nameof(MaxCutDepth), nameof(PixelsGreaterThanMaxCutDepth));
             }
         }
 
@@ -155,6 +157,7 @@ namespace MapLib
             {
                 if (_pixelsGreaterThanMaxCutDepth == int.MaxValue)
                 {
+                    if (OutputRaster == null || SourceRaster == null) { return 0; }
                     _pixelsGreaterThanMaxCutDepth =
                         countPixelsGreaterThanMaxCutDepth(DifferenceRaster(), MaxCutDepth);
                 }
@@ -189,7 +192,7 @@ namespace MapLib
             {
                 for (var j = 0; j < yMax; j++)
                 {
-                    if (r1Grid[i, j] == nV)
+                    if (r1Grid[i, j] == nV || r2Grid[i, j] == rasterStore2.NullValue)
                     {
                         diff[i, j] = nV;
                     }
