@@ -206,17 +206,17 @@ namespace MapLib
 
         public void AddTerraceDistance()
         {
+            if (this.StartLine.Count < 2)
+            {
+                TerraceDistanceFromA = 0;
+            }
+
             if (Terraces.Any(Terrace => Terrace.StartDistance == TerraceDistanceFromA))
             {
                 System.Windows.MessageBox.Show(NGettext.Wpf.Translation._("You already have a Terrace starting at that distance!"));
             }
             else
             {
-                if (this.StartLine.Count < 2)
-                {
-                    TerraceDistanceFromA = 0;
-                }
-
                 Terraces.Add(new Terrace(this.TerraceDistanceFromA, this.InitialTerraceDirection));
                 TerraceDistanceFromA = this.getNextTerraceDistance();
             }
@@ -231,8 +231,9 @@ namespace MapLib
             double distance = this.HorizontalStartingSteps ? 50 : 2;
             if (Terraces.Count > 1)
             {
-                var lastDistance = Terraces[Terraces.Count - 1].StartDistance;
-                var prevDistance = Terraces[Terraces.Count - 2].StartDistance;
+                var sorted = Terraces.OrderBy(t => t.StartDistance).ToList();
+                var lastDistance = sorted[sorted.Count - 1].StartDistance;
+                var prevDistance = sorted[sorted.Count - 2].StartDistance;
                 distance = lastDistance + (lastDistance - prevDistance);
             }
             else if (Terraces.Count == 1 && Terraces[0].StartDistance > 0)
