@@ -68,14 +68,14 @@ namespace MapLib
                 {
                     pointBIndex++;
 
-                    if (pointBIndex < points.Count() - 1)
+                    if (pointBIndex < points.Count())
                     {
                         pointB = new Point(points[pointBIndex].X, points[pointBIndex].Y);
                         angleInDegree = 180 - AngleCalcs.GetElbowAngleInDegree(pointC, pointA, pointB);
                         directionInDegree = AngleCalcs.GetVectorDirectionsInDegree(pointC, pointB);
                         distanceToNextPoint = GeoCalcs.Distance(pointA, pointB);
                     }
-                    else if (pointBIndex >= points.Count())
+                    else if (pointBIndex > points.Count())
                     {
                         break;
                     }
