@@ -219,7 +219,7 @@ namespace MapLib
         {
             int columnCount = clumpIdArray.GetLength(0);
             int rowCount = clumpIdArray.GetLength(1);
-            if (point.X > 0 && point.Y > 0 && point.X < columnCount - 1 && point.Y < rowCount - 1)
+            if (point.X >= 0 && point.Y >= 0 && point.X < columnCount && point.Y < rowCount)
             {
                 var id = clumpIdArray[point.X, point.Y];
                 // ignore clumps contained within the set of null clump ids
