@@ -352,7 +352,7 @@ namespace VelroRa.HelperCode.FileComponents {
                 return list;
             }
             set {
-                int pos = 128 + 128 + 4 + 4 + 4 + 4 + _numberOfIndexes * 128;
+                int pos = 128 + 128 + 4 + 4 + 4 + 4 + IndexCount * 128;
 
                 if (value != null) {
                     foreach (var l in value) {
