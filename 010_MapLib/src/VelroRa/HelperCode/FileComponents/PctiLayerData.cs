@@ -38,6 +38,8 @@ namespace VelroRa.HelperCode.FileComponents {
                     case PctiDataTypes.Bit:
                         throw new NotSupportedException();
                     case PctiDataTypes.Sbyte:
+                        bytes[pos] = unchecked((byte)Convert.ToSByte(Data[i]));
+                        break;
                     case PctiDataTypes.Byte:
                         bytes[pos] = Convert.ToByte(Data[i]);
                         break;
