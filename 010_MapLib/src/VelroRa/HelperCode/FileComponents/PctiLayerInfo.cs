@@ -85,7 +85,7 @@ namespace VelroRa.HelperCode.FileComponents {
             }
             set {
                 if (_dataUnit != value?.Trim()) {
-                    setValue(ref _dataUnit, value);
+                    setValue(ref _dataUnit, value?.Trim());
                     if (_dataUnit == null || _dataUnit.Length == 0)
                         _dataUnit = "Unknown";
 
@@ -277,9 +277,9 @@ namespace VelroRa.HelperCode.FileComponents {
         }
 
         public PctiLayerInfo() {
-
+            _season.PropertyChanged += season_PropertyChanged;
         }
-        public PctiLayerInfo(PctiDataTypes dataType) {
+        public PctiLayerInfo(PctiDataTypes dataType) : this() {
             _dataType = dataType;
         }
     }
