@@ -243,7 +243,7 @@ namespace VelroRa.HelperCode
 				}
 				else
 				{
-					Buffer.BlockCopy(bytes, 0, array, 0, byteCount);
+					Buffer.BlockCopy(bytes, bytes.Length - byteCount, array, 0, byteCount);
 				}
 			}
 			Buffer.BlockCopy(array, 0, fullArray, startByte, byteCount);
