@@ -1,6 +1,7 @@
 // Stand-in for the Windows API Code Pack dialogs (not served): CommonOpenFileDialog handed on to
 // WPF's own Microsoft.Win32.OpenFolderDialog when picking a folder, else to its OpenFileDialog.
 // The places list and non-file-system items have no counterpart there and change nothing.
+using System;
 using Microsoft.Win32;
 
 namespace Microsoft.WindowsAPICodePack.Dialogs
@@ -11,7 +12,7 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         Cancel,
     }
 
-    public class CommonOpenFileDialog
+    public class CommonOpenFileDialog : IDisposable
     {
         public string Title { get; set; }
         public bool IsFolderPicker { get; set; }
@@ -55,6 +56,11 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
                 return CommonFileDialogResult.Cancel;
             FileName = dialog is OpenFolderDialog folder ? folder.FolderName : ((OpenFileDialog)dialog).FileName;
             return CommonFileDialogResult.Ok;
+        }
+
+        /// <summary>WPF's dialogs hold nothing once shown, so there is nothing to release.</summary>
+        public void Dispose()
+        {
         }
     }
 }

@@ -32,9 +32,16 @@ namespace VelroRa.HelperCode
 			commonOpenFileDialog.EnsureValidNames = true;
 			commonOpenFileDialog.Multiselect = false;
 			commonOpenFileDialog.ShowPlacesList = true;
-			if (commonOpenFileDialog.ShowDialog() == CommonFileDialogResult.Ok)
+			try
 			{
-				return commonOpenFileDialog.FileName;
+				if (commonOpenFileDialog.ShowDialog() == CommonFileDialogResult.Ok)
+				{
+					return commonOpenFileDialog.FileName;
+				}
+			}
+			finally
+			{
+				commonOpenFileDialog.Dispose();
 			}
 			return null;
 		}
