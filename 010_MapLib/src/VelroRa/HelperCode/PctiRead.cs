@@ -204,7 +204,7 @@ namespace VelroRa.HelperCode
 
                                 while (charsRead > 0)
                                 {
-                                    sb.Append(new string(charBuffer));
+                                    sb.Append(charBuffer, 0, charsRead);
                                     if (sb.ToString().Contains(@"</PctiDocumentInfo>"))
                                     {
                                         // align end byte to end tag
