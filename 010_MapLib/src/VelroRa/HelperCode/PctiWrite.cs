@@ -127,7 +127,7 @@ namespace VelroRa.HelperCode
 
             var filename = GuessFilenameFromPctiDocumentInfo(pctiDocumentInfo);
 
-            Create(Path.Combine(directoryInfo.FullName, Path.ChangeExtension(filename, ".pcti")), pctiDocumentInfo, layerInfos, rasterStores);
+            Create(Path.Combine(directoryInfo.FullName, filename + ".pcti"), pctiDocumentInfo, layerInfos, rasterStores);
 
             return filename;
         }
@@ -203,6 +203,10 @@ namespace VelroRa.HelperCode
             }
 
             var byteArrayDataSection = GetPctiDataSectionFromRasterStores(rasterStores, out var errorMessage);
+            if (byteArrayDataSection == null)
+            {
+                throw new InvalidOperationException(errorMessage);
+            }
             var byteArrayFull = CreatePctiByteArray(byteArrayPreviewSection, byteArrayDocumentSectionFull, byteArrayDataSection, pctiDocumentInfo.CompressionMethod);
 
             FileHelpers.WriteByteArrayToDisk(byteArrayFull, filename);
@@ -328,6 +332,10 @@ namespace VelroRa.HelperCode
                 foreach (var rasterStore in rasterStores)
                 {
                     var pctiDataSectionLayer = GetPctiDataSectionFromRasterStore(rasterStore, out errorMessage);
+                    if (pctiDataSectionLayer == null)
+                    {
+                        return null;
+                    }
 
                     var newSection = new byte[pctiDataSection.Length + pctiDataSectionLayer.Length];
                     Buffer.BlockCopy(pctiDataSection, 0, newSection, 0, pctiDataSection.Length);
@@ -1051,8 +1059,8 @@ namespace VelroRa.HelperCode
             if (textMatchesRegex(layerName, regexForRadiometrics))
             {
                 var regexForThoriumUranum = "(?i)(?=.*?(?:THORIUM|URANIUM)).*";
-                var regexForPotassiumPerc = "(?i)(?=.*?(?:POTASSIUM)).*";
-                var regexForPotassiumCount = "(?i)(?=.*?(?:POTASSIUM)).*";
+                var regexForPotassiumPerc = "(?i)(?=.*?(?:POTASSIUM))(?!.*?(?:COUNT)).*";
+                var regexForPotassiumCount = "(?i)(?=.*?(?:POTASSIUM))(?=.*?(?:COUNT)).*";
                 if (textMatchesRegex(layerName, regexForThoriumUranum))
                 {
                     return "Parts Per Million";
