@@ -115,9 +115,9 @@ namespace OptimisationHelpers
 		public double DirSlopeUpperPerCent { get => 100 * DirSlopeUpperM / _pixelSizeY; set { DirSlopeUpperP = true; DirSlopeUpperM = 0.01 * value * _pixelSizeY; } }
 
 		public bool CrossSlopeLowerP { get; set; }
-		public double CrossSlopeLowerPerCent { get => 100 * CrossSlopeLowerM / _pixelSizeX; set { CrossSlopeLowerM = 0.01 * value * _pixelSizeX; } }
+		public double CrossSlopeLowerPerCent { get => 100 * CrossSlopeLowerM / _pixelSizeX; set { CrossSlopeLowerP = true; CrossSlopeLowerM = 0.01 * value * _pixelSizeX; } }
 		public bool CrossSlopeUpperP { get; set; }
-		public double CrossSlopeUpperPerCent { get => 100 * CrossSlopeUpperM / _pixelSizeX; set { CrossSlopeUpperM = 0.01 * value * _pixelSizeX; } }
+		public double CrossSlopeUpperPerCent { get => 100 * CrossSlopeUpperM / _pixelSizeX; set { CrossSlopeUpperP = true; CrossSlopeUpperM = 0.01 * value * _pixelSizeX; } }
 
 		//Only need to declare elevations relative to initial dem, since this is used to impose caps on them
 		public bool HeightLowerP { get; set; }
