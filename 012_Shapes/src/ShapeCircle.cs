@@ -145,10 +145,11 @@ namespace Shapes
         {
             get
             {
-                if (_boundingBox.IsEmpty)
+                var h = Radius + BoundaryWidth;
+                var box = new Rect(X - h, Y - h, 2 * h, 2 * h);
+                if (_boundingBox != box)
                 {
-                    var h = Radius + BoundaryWidth;
-                    _boundingBox = new Rect(X - h, Y - h, 2 * h, 2 * h);
+                    _boundingBox = box;
                     RaiseBoundsChanged();
                 }
                 return _boundingBox;
