@@ -39,12 +39,14 @@ namespace Shapes
         public PenLineCap EndCap = PenLineCap.Square;
 
         private Rect _boundingBox = Rect.Empty;
+        private double _boundingBoxLineWidth;
         public override Rect BoundingBox
         {
             get
             {
-                if (_boundingBox.IsEmpty)
+                if (_boundingBox.IsEmpty || _boundingBoxLineWidth != LineWidth)
                 {
+                    _boundingBoxLineWidth = LineWidth;
                     double x1 = StartPoint.X < EndPoint.X ? StartPoint.X : EndPoint.X;
                     double y1 = StartPoint.Y < EndPoint.Y ? StartPoint.Y : EndPoint.Y;
                     double w = Math.Abs(EndPoint.X - StartPoint.X);

@@ -26,13 +26,15 @@ namespace Shapes
         public double[] PolyPartsAreas;
 
         private Rect _boundingBox = Rect.Empty;
+        private double _boundingBoxLineWidth;
 
         public override Rect BoundingBox
         {
             get
             {
-                if (_boundingBox.IsEmpty)
+                if (_boundingBox.IsEmpty || _boundingBoxLineWidth != LineWidth)
                 {
+                    _boundingBoxLineWidth = LineWidth;
                     _boundingBox = new Rect(PolyParts[0][0], new Size(LineWidth, LineWidth));
                     //* Traverse through all parts, including holes
                     for (int k = 0; k < PolyParts.Count; k++)

@@ -26,13 +26,15 @@ namespace Shapes
         public DashStyle Dash = DashStyles.Solid;
 
         private Rect _boundingBox = Rect.Empty;
+        private double _boundingBoxLineWidth;
 
         public override Rect BoundingBox
         {
             get
             {
-                if (_boundingBox.IsEmpty)
+                if (_boundingBox.IsEmpty || _boundingBoxLineWidth != LineWidth)
                 {
+                    _boundingBoxLineWidth = LineWidth;
                     _boundingBox = new Rect(Points[0], new Size(LineWidth, LineWidth));
                     if (Points.Count > 1)
                     {
