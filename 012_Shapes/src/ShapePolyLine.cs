@@ -21,13 +21,15 @@ namespace Shapes
         public DashStyle Dash = DashStyles.Solid;
         public PenLineCap EndCap;
         private Rect _boundingBox = Rect.Empty;
+        private double _boundingBoxLineWidth;
 
         public override Rect BoundingBox
         {
             get
             {
-                if (_boundingBox.IsEmpty && _points.Count > 1)
+                if ((_boundingBox.IsEmpty || _boundingBoxLineWidth != LineWidth) && _points != null && _points.Count > 1)
                 {
+                    _boundingBoxLineWidth = LineWidth;
                     _boundingBox = new Rect(_points[0], new Size(LineWidth, LineWidth));
                     for (int i = 1; i < _points.Count; i++)
                     {

@@ -32,7 +32,7 @@ namespace Shapes
         {
             get
             {
-                if (_boundingBox.IsEmpty || _boundingBoxLineWidth != LineWidth)
+                if ((_boundingBox.IsEmpty || _boundingBoxLineWidth != LineWidth) && _points != null)
                 {
                     _boundingBoxLineWidth = LineWidth;
                     _boundingBox = new Rect(Points[0], new Size(LineWidth, LineWidth));
