@@ -208,6 +208,20 @@ namespace WelveRix.Tests.WelveRix
         }
 
         [Fact]
+        public void DrainProgressStaysWithin100OnAFieldWiderThanLong()
+        {
+            // E14: the progress AppModel.ApplyDrains shows while DrainApplicator cuts the drains in; 40 columns by 7 rows
+            var (ground, drain) = HumpAndDrain(7);
+            drain.RecalculateDrainProfileFromSettings(ground, ground, multiFitMessageAlarm: false);
+            var reported = new List<int>();
+
+            DrainApplicator.DrainSurface(ground, null, new[] { drain }, double.NaN, 0, 5, (s, e) => reported.Add(e.ProgressPercentage));
+
+            Assert.NotEmpty(reported);
+            Assert.All(reported, p => Assert.InRange(p, 0, 100));
+        }
+
+        [Fact]
         public void DepressionsFillToTheirSpillLevel()
         {
             // E20: MapperPage's water-depression overlay is the filled surface minus the surface.

@@ -58,6 +58,17 @@ namespace WelveRix.Tests.WelveRix
         }
 
         [Fact]
+        public void ContoursWithoutLabelsAreListedAsLevees()
+        {
+            // a project whose contours came without labels: the collection gives them none
+            var project = new LorvaLioProjectVariablesV2(LorvaLioProjectVariablesV2_JustWhatsSerialised.CurrentVersionNumber) { UtmZone = Zone, UtmNS = NS };
+            project.ContourCollection = new ContourCollection(new List<double> { 99 }, new List<System.Windows.Point[]> { new[] { At(0, 0, 99).ToPoint(), At(30, 0, 99).ToPoint() } }, null);
+
+            var levees = WizardPageExport_Vellezo.GetLayers(project).Single(l => l.Name == "Levees");
+            Assert.Equal(2, ((IEnumerable<LineworkPath>)levees.Data).Single().Path.Count);
+        }
+
+        [Fact]
         public void LoggaFileNamesTheGrowerFarmAndFieldChosenOnItsPanel()
         {
             // H12: the panel's selectors set Client, Farm and Field

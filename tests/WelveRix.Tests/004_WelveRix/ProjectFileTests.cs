@@ -58,6 +58,48 @@ namespace WelveRix.Tests.WelveRix
             Assert.Equal("D1", read.PointLayers.Single(l => l.LineType == ImportPointsType.Drain).Name);
         }
 
+        [Fact]
+        public void ProjectWithUnlabelledContoursIsReadBackByTheImport()
+        {
+            // contours that came without labels, as the collection gives them when labels are missing
+            var project = new LorvaLioProjectVariablesV2(LorvaLioProjectVariablesV2_JustWhatsSerialised.CurrentVersionNumber) { UtmZone = 55, UtmNS = "S" };
+            project.ContourCollection = new ContourCollection(new System.Collections.Generic.List<double> { 99 },
+                new System.Collections.Generic.List<System.Windows.Point[]> { new[] { new System.Windows.Point(500001, 6000001), new System.Windows.Point(500019, 6000001) } }, null);
+            var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Field.tci");
+            project.Save(file, "Created using tests");
+
+            var import = ImportFactory.GetImportForFile(file);
+            import.UtmManager = new UTMManager(55, "S");
+            var read = import.Import(file).Result;
+            Assert.Null(read.ErrorMessage);
+            Assert.Equal(2, read.PointLayers.Single(l => l.LineType == ImportPointsType.Linework).Points.Single().Count);
+        }
+
+        [Fact]
+        public void DrainProfileIsSavedAndReadBackOnACommaDecimalSystem()
+        {
+            // A04: the drains text the project file (and the drains export) carries, written and read on a German system
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                var drain = new DrainLine
+                {
+                    Name = "D1",
+                    Points = new[] { new XYZPoint(500001, 6000001, 99), new XYZPoint(500019, 6000001, 98) }.ToObservable(),
+                    DrainProfile = new() { new System.Windows.Point(0, 99.5), new System.Windows.Point(18, 98.25) }
+                };
+
+                var text = LorvaLioProjectVariables.DrainsToString(new ObservableCollection<DrainLine> { drain });
+
+                Assert.Equal(drain.DrainProfile, LorvaLioProjectVariables.StringToDrainPoints(text.Split('|')[1]));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
+
         [Theory]
         [InlineData("Sample_Field", 15, 20061, 0)]
         [InlineData("Sample_Drain", 14, 0, 4)]

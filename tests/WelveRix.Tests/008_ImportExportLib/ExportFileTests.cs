@@ -50,5 +50,20 @@ namespace WelveRix.Tests.ImportExportLibTests
             var zones = Shapefile_Prescription_Export.CreateZones(surface, breaks);
             Assert.Equal(200 * surface.CellArea, zones.Sum(z => z.Area), 6);
         }
+
+        /// <summary>A zone smaller than the minimum is merged into the zone around it, though that zone lies on the grid's edge.</summary>
+        [Fact]
+        public void SmallPrescriptionZoneMergesIntoTheZoneAroundIt()
+        {
+            var surface = new RasterStoreFast(RasterDataTypes.Double, "Zones")
+            {
+                Envelope = new System.Windows.Rect(Origin.X, Origin.Y, 30, 30),
+                Grid = new double[,] { { 1, 1, 1 }, { 1, 2, 1 }, { 1, 1, 1 } }
+            };
+
+            var consolidated = new ZoneConsolidatorOneShot(surface, ZoneConsolidationCuttofMethods.AreaInField, 2 * surface.CellArea).ConsolidateImmediate();
+
+            Assert.Equal(1, consolidated[1, 1]);
+        }
     }
 }

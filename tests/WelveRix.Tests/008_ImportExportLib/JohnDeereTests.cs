@@ -82,6 +82,25 @@ namespace WelveRix.Tests.ImportExportLibTests
             throw new TimeoutException();
         }
 
+        /// <summary>A boundary off the whole metre is zipped for the upload where it lies.</summary>
+        [Fact]
+        public void BoundaryForTheUploadKeepsItsFractionalCorners()
+        {
+            GlobalProperties.TempPath = Path.GetDirectoryName(TempFile("temp"));
+            var export = (UploadToJD_Boundary_Export)Export<UploadToJD_Boundary_Export>();
+            (export.Client, export.Farm, export.Profile) = ("Client", "Farm", "Block");
+            export.ExportToTempFolder(lineworks: new[] { new LineworkPath(new List<XYZPoint> { At(0.9, 0.9, 0), At(40.9, 0.9, 0), At(40.9, 20.9, 0), At(0.9, 20.9, 0), At(0.9, 0.9, 0) }, "Boundary") },
+                utmZone: Zone, utmNS: NS);
+
+            var unzipped = Path.GetDirectoryName(TempFile("unzipped"));
+            using (var archive = Ionic.Zip.ZipFile.Read(Path.Combine(GlobalProperties.ShapefileUploadTempFolder, "Block.zip")))
+                archive.ExtractAll(unzipped);
+            var extent = DotSpatial.Data.Shapefile.OpenFile(Path.Combine(unzipped, "Block.shp")).Extent;
+            var corners = new[] { ToLatLon(0.9, 0.9), ToLatLon(40.9, 0.9), ToLatLon(40.9, 20.9), ToLatLon(0.9, 20.9) };
+            Assert.Equal(corners.Min(c => c.X), extent.MinX, 6);
+            Assert.Equal(corners.Min(c => c.Y), extent.MinY, 6);
+        }
+
         [Fact]
         public async Task JdShapefileDownloadComesInInMetresWithoutErrors()
         {

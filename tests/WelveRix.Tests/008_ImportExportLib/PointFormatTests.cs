@@ -62,13 +62,14 @@ namespace WelveRix.Tests.ImportExportLibTests
         [Theory]
         [InlineData(".xml")]
         [InlineData(".dxf")]
+        [InlineData(".idz")]
         public async Task MarkersAloneRoundTrip(string extension)
         {
             var path = TempFile("markers" + extension);
             var marker = new PointLabel("MB", At(5, 7, 100.5));
             var dxf = (DXF_Point_Export)Export<DXF_Point_Export>();
             dxf.Projection.CoordinateSystemType = global::ImportExportLib.GenericCoordinateSystemTypes.LatLon;
-            var export = extension == ".dxf" ? dxf : Export<FieldLevelXML_Export>();
+            var export = extension == ".dxf" ? dxf : extension == ".idz" ? Export<iDitchProject_Export>() : Export<FieldLevelXML_Export>();
             Assert.True(export.Export(path, markers: new[] { marker }, utmZone: Zone, utmNS: NS));
 
             var import = ImportFactory.GetImportForFile(path);

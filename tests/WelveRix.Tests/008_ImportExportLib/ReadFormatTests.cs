@@ -197,6 +197,39 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.Equal(0.3, ValueAt(results.Rasters.Single(r => r.RasterType == SurfaceLayerTypesV2.WorkingDataCutFill).Raster, 20, 20).Value, 2);
         }
 
+        /// <summary>An XYZ export's existing and proposed elevations become the source and target surfaces; a file without a valid data line is refused with a message.</summary>
+        [Fact]
+        public async Task XyzOutSurfacesAreTheExistingAndProposedElevations()
+        {
+            var path = TempFile("design.xyzout");
+            var grid = from x in new[] { 0, 10, 20, 30, 40 } from y in new[] { 0, 10, 20, 30, 40 } select (x, y, ll: ToLatLon(x, y));
+            var header = "PointNo,Longitude (deg),Latitude (deg),Easting(m),Northing(m),Elevation Existing(m),Elevation Proposed(m),CutFill(m),Code\nMB\n";
+            File.WriteAllText(path, header + string.Join("\n", grid.Select(p => FormattableString.Invariant($"1,{p.ll.X},{p.ll.Y},0,0,{PlaneZ(p.x, p.y) + 0.3},{PlaneZ(p.x, p.y)},-0.3,"))));
+
+            var results = await ImportAsTheProgram(path);
+            Assert.Equal(PlaneZ(20, 20) + 0.3, ValueAt(results.Rasters.Single(r => r.RasterType == SurfaceLayerTypesV2.IsoscratchSource).Raster, 20, 20).Value, 1);
+            Assert.Equal(PlaneZ(20, 20), ValueAt(results.Rasters.Single(r => r.RasterType == SurfaceLayerTypesV2.IsoscratchTarget).Raster, 20, 20).Value, 1);
+
+            File.WriteAllText(path, header + "1,x,y,0,0,100,100,0,\n");
+            Assert.NotNull((await ImportFactory.GetImportForFile(path).Import(path)).ErrorMessage);
+        }
+
+        /// <summary>A generic XYZ grid whose rows lie further apart than its columns, or whose spacing is a decimal fraction, is read node by node.</summary>
+        [Theory]
+        [InlineData(2, 3)]
+        [InlineData(0.3, 0.3)]
+        public async Task XyzGridWithItsOwnSpacingIsRead(double columnSpacing, double rowSpacing)
+        {
+            var path = TempFile("grid.xyz");
+            File.WriteAllText(path, string.Join("\n", from j in Enumerable.Range(0, 5) from i in Enumerable.Range(0, 6)
+                select FormattableString.Invariant($"{Origin.X + i * columnSpacing} {Origin.Y + (4 - j) * rowSpacing} {PlaneZ(i, 4 - j)}")));
+
+            var surface = (await ImportAsTheProgram(path)).Rasters.Single().Raster;
+            Assert.Equal((6, 5), (surface.Grid.GetLength(0), surface.Grid.GetLength(1)));
+            Assert.Equal(rowSpacing, surface.CellHeight, 6);
+            Assert.Equal(PlaneZ(3, 1), surface.Grid[3, 3], 6);
+        }
+
         /// <summary>G19: polygons with an elevation column become a surface at the pixel size of the shapefile's panel.</summary>
         [Fact]
         public async Task ShapefilePolygonsBecomeASurfaceAtThePanelsPixelSize()

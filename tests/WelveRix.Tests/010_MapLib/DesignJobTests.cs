@@ -89,6 +89,67 @@ namespace WelveRix.Tests.MapLib
         }
 
         [Fact]
+        public void TerraceAddedBelowTheOthersLeavesTheNextDistanceAfterTheLast()
+        {
+            var e = Raster(20, 20, 5, (x, y) => 200).Envelope;
+            var terraces = new TerraceSet("T", new ObservableCollection<Point> { new Point(e.X + 50, e.Y + 10), new Point(e.X + 50, e.Y + 90) });
+
+            foreach (var distance in new[] { 10.0, 20, 5 })
+            {
+                terraces.TerraceDistanceFromA = distance;
+                terraces.AddTerraceDistance();
+            }
+
+            Assert.Equal(new[] { 5.0, 10, 20 }, terraces.Terraces.Select(t => t.StartDistance));
+            Assert.Equal(30, terraces.TerraceDistanceFromA);
+        }
+
+        [Fact]
+        public void TrackTurnsAtItsMiddlePointAndHeadsOnToItsLast()
+        {
+            // east 10 m, then north 10 m
+            var track = new TrackPoints(new[] { new Point(0, 0), new Point(10, 0), new Point(10, 10) }, 1);
+
+            Assert.Equal(3, track.Count());
+            Assert.Equal(45, track.get(1).GetTurningAngle(), 6); // measured from the previous point
+            Assert.Equal(90, track.get(2).GetHeading(), 6);
+        }
+
+        [Fact]
+        public void CutFillStatsOfSeveralRastersAddUp()
+        {
+            // each raster: one cell cut, one filled, one within the 0.1 m zero calibration
+            RasterStoreFast cutFill(double cut, double fill)
+            {
+                var raster = Raster(3, 1, 10, (x, y) => x == 0 ? -cut : x == 1 ? fill : 0.05);
+                raster.ZeroCutFillRange = 0.1;
+                return raster;
+            }
+
+            var stats = global::MapLib.Models.CutFillStats.CalcCutFillStats(new List<RasterStoreFast> { cutFill(0.5, 0.3), cutFill(0.2, 0.4) });
+
+            Assert.Equal((0.5, 0.4), (stats.MaxCut, stats.MaxFill));
+            Assert.Equal((200.0, 200.0), (stats.AreaOfCutFudged, stats.AreaOfFillFudged));
+            Assert.Equal(-70, stats.VolumeOfCutFudged, 6);
+            Assert.Equal(70, stats.VolumeOfFillFudged, 6);
+        }
+
+        [Fact]
+        public void RegionCountsCellsCutDeeperThanItsMaxCutDepth()
+        {
+            // output 2 m below the source, save one cell where the source has no value
+            var region = new Region
+            {
+                SourceRaster = Raster(4, 4, 10, (x, y) => x == 3 && y == 3 ? Null : 100),
+                OutputRaster = Raster(4, 4, 10, (x, y) => 98)
+            };
+
+            Assert.Equal(15, region.PixelsGreaterThanMaxCutDepth);
+            region.MaxCutDepth = 3;
+            Assert.Equal(0, region.PixelsGreaterThanMaxCutDepth);
+        }
+
+        [Fact]
         public void ClassifiedRasterIsClumpedAndVectorisedIntoZones()
         {
             // two zones: value 1 west of column 3, value 2 east of it, one null cell
@@ -131,6 +192,15 @@ namespace WelveRix.Tests.MapLib
         }
 
         [Fact]
+        public void CancellingTheHullWhileItSortsIsACancellation()
+        {
+            // columns of survey points share their X, so the sort compares Y, where it checks the token
+            var points = Enumerable.Range(0, 20).SelectMany(x => Enumerable.Range(0, 3).Select(y => new Point(x, y * 5))).ToList();
+
+            Assert.ThrowsAny<OperationCanceledException>(() => global::MapLib.ConcaveHull.ConcaveHull.GenerateHull(points, 2, true, new System.Threading.CancellationToken(true)));
+        }
+
+        [Fact]
         public void SwathWidthIsTheSpacingOfTheDrivenPasses()
         {
             // five passes 12 m apart, driven alternately north and south, a point each metre
@@ -164,6 +234,18 @@ namespace WelveRix.Tests.MapLib
             Assert.Equal(1.2, CutFillBias.CalculateCutFillRatio(raw, balanced, Null, 2), 1);
             Assert.Equal(1.2, GridHelpers.CalculateCutFillRatio(raw, balanced, Null), 1);
             Assert.Equal(10.3, design[0, 0]); // the input design is not changed
+        }
+
+        [Fact]
+        public void CutFillBiasLeavesItsBestBiasAppliedWhenItStalls()
+        {
+            // the design reaches no cells, so no bias brings in the asked import; the search stalls and must leave its best (no) bias applied
+            var applied = new List<double>();
+            CutFillBias.EstimateVerticalShiftForVolumes(100, 1.2, bias => { applied.Add(bias); return (0, 0, 0, 0); }, 4, out var maxedOut);
+
+            Assert.False(maxedOut);
+            Assert.True(applied.Count > 2);
+            Assert.Equal(0, applied.Last());
         }
     }
 }

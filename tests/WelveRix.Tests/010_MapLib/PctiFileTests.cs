@@ -68,6 +68,20 @@ namespace WelveRix.Tests.MapLib
         }
 
         [Fact]
+        public void FileCreatedInFolderIsSavedUnderTheReturnedName()
+        {
+            var folder = Directory.CreateTempSubdirectory();
+            var layer = Raster(3, 3, 1, (x, y) => x + y);
+            var info = PctiWrite.GetPctiLayerInfoFromRasterStore(layer, "Depth 0.5", new List<string>(), "Meters",
+                DataDerivativeTypes.Documented, PctiWrite.PctiGetSeason("2024"), null, "");
+
+            var name = PctiWrite.Create(folder, "Grower", "Farm", "Field", "", "", null, "", new List<PctiLayerInfo> { info },
+                new List<RasterStoreFast> { layer }, PctiCompressionMethods.InlineGzipper);
+
+            Assert.True(File.Exists(Path.Combine(folder.FullName, name + ".pcti")));
+        }
+
+        [Fact]
         public void CorruptFileIsRefused()
         {
             var folder = Directory.CreateTempSubdirectory().FullName;

@@ -18,5 +18,20 @@ namespace WelveRix.Tests.Shapes
             Assert.Equal(24, circle.MaxY);
             Assert.Equal(1, raised);
         }
+
+        [Fact]
+        public void CircleBoundsFollowAMoveOrResize()
+        {
+            var circle = new ShapeCircle(10, 20, 3, null, "c") { BoundaryWidth = 1 };
+            var raised = 0;
+            circle.BoundingBoxChanged += (s, e) => raised++;
+            _ = circle.BoundingBox;
+
+            circle.Center = new Point(0, 0);
+            circle.Radius = 5;
+
+            Assert.Equal(new Rect(-6, -6, 12, 12), circle.BoundingBox);
+            Assert.Equal(2, raised);
+        }
     }
 }
