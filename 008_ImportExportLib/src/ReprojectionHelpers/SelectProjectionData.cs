@@ -736,21 +736,10 @@ namespace ImportExportLib.ReprojectionHelpers {
                         elev_factor = 0.3048006096012192; // 1 US Survey foot = 0.30480060960121920 meters, exactly
                         legacyUnits = "us-ft";
                     }
-                    else if (this.ElevationUnits == InteropLengthUnits.MILLIMETER) {
-                        elev_factor = 0.001;
-                        legacyUnits = "mm";
-                    }
-                    else if (this.ElevationUnits == InteropLengthUnits.CENTIMETER) {
-                        elev_factor = 0.01;
-                        legacyUnits = "cm";
-                    }
-                    else if (this.ElevationUnits == InteropLengthUnits.DECIMETER) {
-                        elev_factor = 0.1;
-                        legacyUnits = "dm";
-                    }
-                    else if (this.ElevationUnits == InteropLengthUnits.KILOMETER) {
-                        elev_factor = 1000.0;
-                        legacyUnits = "km";
+                    else if (this.ElevationUnits is InteropLengthUnits.MILLIMETER or InteropLengthUnits.CENTIMETER
+                             or InteropLengthUnits.DECIMETER or InteropLengthUnits.KILOMETER) {
+                        elev_factor = Units.LengthScaleMeters(this.ElevationUnits);
+                        legacyUnits = Units.LengthUnitAbbreviation(this.ElevationUnits);
                     }
                     else {
                         throw new ArgumentOutOfRangeException(nameof(this.ElevationUnits),
