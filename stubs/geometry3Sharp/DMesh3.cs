@@ -120,7 +120,7 @@ namespace g3
             return eid;
         }
 
-        internal int FindEdge(int a, int b)
+        public int FindEdge(int a, int b)
         {
             foreach (int eid in _vertexEdges[a])
             {

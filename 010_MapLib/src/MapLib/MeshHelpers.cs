@@ -936,14 +936,8 @@ namespace MapLib
         // the triangle replacing the pair can't be added where its long edge already joins two triangles
         private static bool isInnerEdge(DMesh3 mesh, int v0, int v1)
         {
-            foreach (int edge in mesh.VtxEdgesItr(v0))
-            {
-                var edgeVerts = mesh.GetEdgeV(edge);
-                if ((edgeVerts.a == v1 || edgeVerts.b == v1) && !mesh.IsBoundaryEdge(edge))
-                    return true;
-            }
-
-            return false;
+            int edge = mesh.FindEdge(v0, v1);
+            return edge != DMesh3.InvalidID && !mesh.IsBoundaryEdge(edge);
         }
 
         private static int getSideEdge(DMesh3 mesh, Index3i triEdges, int middleEdge, int markedVertex)
