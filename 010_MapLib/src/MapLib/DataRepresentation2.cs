@@ -38,7 +38,6 @@ namespace MapLib
             GridSize = new GridDimensions() { ColumnCount = grid.GetLength(0), RowCount = grid.GetLength(1) };
             var colCount = GridSize.ColumnCount;
             var rows = GridSize.RowCount;
-            var invalidValue = NullValue;
             switch (RasterDataType)
             {
                 case RasterDataTypes.Boolean:
