@@ -94,27 +94,18 @@ namespace WelveRix.Tests.WelveRix
             Assert.Null(project.SurfaceRasterStoresHistory.Current.GetValueIfExist(SurfaceLayerTypesV2.ElevationSurface));
         }
 
-        [Fact]
-        public void SwmImportSurfacesThePointsItAdds()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SwmImportSurfacesThePointsItAdds(bool withADrivenDrainWithoutHeights)
         {
-            // C12: SwmSelectPage_Vellezo's Select adds the points, hands them to collection and surfaces them unattended.
+            // C12: SwmSelectPage_Vellezo's Select adds the points, hands them to collection and surfaces them unattended;
+            // a driven drain whose points have no heights is left out and the points still surface.
             var (app, project, _, _) = newProject();
             project.Temp.CurrentWizardStep = LorvaLioWizardSteps.Step4;
             project.ElevationPointsBeingCollected = project.ElevationList;
-
-            app.UnattendedSurfacing(false).Wait();
-
-            Assert.NotNull(project.SurfaceRasterStoresHistory.Current.GetValueIfExist(SurfaceLayerTypesV2.ElevationSurface));
-        }
-
-        [Fact]
-        public void SurfacingLeavesOutADrivenDrainWithoutHeights()
-        {
-            // C12 with a driven drain whose points have no heights: the points still surface.
-            var (app, project, _, _) = newProject();
-            project.Temp.CurrentWizardStep = LorvaLioWizardSteps.Step4;
-            project.ElevationPointsBeingCollected = project.ElevationList;
-            project.Drains = new ObservableCollection<DrainLine> { new DrainLine { Name = "d", Points = new ObservableCollection<XYZPoint>(new[] { new XYZPoint(500010, 6000010, double.NaN), new XYZPoint(500040, 6000010, double.NaN) }) } };
+            if (withADrivenDrainWithoutHeights)
+                project.Drains = new ObservableCollection<DrainLine> { new DrainLine { Name = "d", Points = new ObservableCollection<XYZPoint>(new[] { new XYZPoint(500010, 6000010, double.NaN), new XYZPoint(500040, 6000010, double.NaN) }) } };
 
             app.UnattendedSurfacing(false).Wait();
 
