@@ -21,7 +21,7 @@ namespace WelveRix.Helpers
             {
                 return regions;
             }
-            var orderedRegions = regions.OrderBy(r => r.Id).ToList(); // bug #1233: base it on Id, not index (listIndex)
+            var orderedRegions = regions.OrderBy(r => r.Id).ToList(); // base it on Id, not index (listIndex)
             int regionCount = 1;
 
             var logActivities = new List<string>();

@@ -167,7 +167,7 @@ namespace GeoImageLib.GeoImages
 			//For each folder, process it as a single register result
 			foreach (Folder folder in folders)
 			{
-				//Remove placemarks that are in folders. This fix is needed for issue 128, but is a better design.
+				//Remove placemarks that are in folders.
 				allPlacemarks.RemoveAll(folder.Features.OfType<Placemark>());
 
 				foreach (var image in processPlacemarksIntoSingleImage(folder.Features.OfType<Placemark>(), file, Path.GetFileNameWithoutExtension(kmlFilename) + ":" + getName(folder), utmZone, utmNs))

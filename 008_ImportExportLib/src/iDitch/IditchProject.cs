@@ -817,7 +817,7 @@ namespace iDitch
 		{
 			if (obj is XYZPoint xyz)
 			{
-				//Round to avoid floating point issues (1.0000000000000002 — #2393 — numbers did not match on import)
+				//Round to avoid floating point issues (1.0000000000000002 — numbers did not match on import)
 				var text = FormattableString.Invariant($"{xyz.X.RoundToNearest(MaxPrecision)},{xyz.Y.RoundToNearest(MaxPrecision)},{xyz.Z.RoundToNearest(MaxPrecision)}");
 				if (!IgnoreTags && xyz.Tag != default)
 				{

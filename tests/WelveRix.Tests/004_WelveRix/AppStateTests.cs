@@ -8,13 +8,12 @@ using Xunit;
 
 namespace WelveRix.Tests.WelveRix
 {
-    /// <summary>Settings, autosave state and the licence gates (A10/A11, A05, K05).</summary>
+    /// <summary>Settings, autosave state and the licence gates.</summary>
     public class AppStateTests
     {
         [Fact]
         public void SettingsAreSavedLoadedAndResetToDefaults()
         {
-            // A10/A11
             var folder = Path.Combine(Path.GetTempPath(), "welverix-settings-" + Guid.NewGuid());
             try
             {
@@ -48,7 +47,6 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void AutosaveStateRemembersTheOpenProjects()
         {
-            // A05
             var state = AutosaveState.Load();
             try
             {
@@ -66,7 +64,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void WithoutALicenceTheGatesRefuse()
         {
-            // K05: ApplyUnlock finds no active licence (the licence server stand-in refuses) and sets these.
+            // ApplyUnlock finds no active licence (the licence server stand-in refuses) and sets these.
             Telemetry.SetApplication(SolroraSoftwareNames.WelveRix);
             var permissions = new Permissions();
             Assert.False(new UnlockDetailsSnapshot().IsActive(SolroraSoftwareNames.WelveRix));

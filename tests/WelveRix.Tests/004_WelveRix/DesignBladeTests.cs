@@ -12,7 +12,7 @@ using static WelveRix.Tests.MapLib.MapLibTestData;
 
 namespace WelveRix.Tests.WelveRix
 {
-    /// <summary>The map's design blades (E01–E03, E05, E06, E14, E17) through the AppModel methods their buttons call, with the values their boxes bind.</summary>
+    /// <summary>The map's design blades through the AppModel methods their buttons call, with the values their boxes bind.</summary>
     [Collection(nameof(AppModel))]
     public class DesignBladeTests
     {
@@ -57,7 +57,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void TheCutFillRatioTypedBalancesTheBestFitAndIsKept()
         {
-            // E01: a new project starts at 1; 1.4 typed into the best-fit blade's box gives cut = 1.4 × fill, and the settings cache keeps it.
+            // A new project starts at 1; 1.4 typed into the best-fit blade's box gives cut = 1.4 × fill, and the settings cache keeps it.
             var (app, project) = surfacedField();
             Assert.Equal(1.0, project.CutFillRatio);
 
@@ -71,7 +71,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void MultiFitBalancesToTheRatioItsBoxBinds()
         {
-            // E03, E05: the multi-fit blade's "Target cut/fill ratio" box binds ProjectVariables.CutFillRatio, which ApplyConstrainedSlopes reads.
+            // The multi-fit blade's "Target cut/fill ratio" box binds ProjectVariables.CutFillRatio, which ApplyConstrainedSlopes reads.
             var (app, project) = surfacedField(LorvaLioDesignTypes.MultiFit);
             project.CutFillRatio = 1.4;
             var slopes = project.Temp.SlopeVariables;
@@ -89,7 +89,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void AutoDirectionAfterADirectionalFitAppliesTheFittedDirection()
         {
-            // E02: a directional fit at 90°, then the blade's Auto direction and Apply.
+            // A directional fit at 90°, then the blade's Auto direction and Apply.
             var (app, project) = surfacedField();
             var fit = project.Temp.BestFitParameters;
             fit.SlopeDirection = 90;
@@ -107,7 +107,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void ManualSlopeAndSlopeRangeTypedInTheBladeShapeTheDesign()
         {
-            // E02: the field falls 1 % north; the primary direction is north (row 0), each row 2 m.
+            // The field falls 1 % north; the primary direction is north (row 0), each row 2 m.
             var (app, project) = surfacedField();
             var fit = project.Temp.BestFitParameters;
             fit.SlopeDirection = 0;
@@ -127,7 +127,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void EveryValueModeTheElevationGridOffersIsDrawn()
         {
-            // E17: the Values list (EnumValues of ElevationsGridValueMode) and the map's AnnotationShapes.createElevationGrid.
+            // The Values list (EnumValues of ElevationsGridValueMode) and the map's AnnotationShapes.createElevationGrid.
             var (_, project) = surfacedField();
             var ground = project.SurfaceRasterStoresHistory.Current[SurfaceLayerTypesV2.Original];
             var cutFill = RasterMorphs.CreateDifferenceMap(ground, ground.Clone(), 0.02, LorvaLioCutFillColorSchemesV2.Default, "");

@@ -29,7 +29,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void BestFitPlaneIsBalancedToTheCutFillRatio()
         {
-            // E01 as AppModel.createPlaneOfBestFitAsync does it: fit the plane, then shift it to the field's cut/fill ratio.
+            // As AppModel.createPlaneOfBestFitAsync does it: fit the plane, then shift it to the field's cut/fill ratio.
             var ground = Raster(30, 20, 2, (x, y) => 100 + 0.02 * x - 0.01 * y + ((x * 7 + y * 3) % 5 - 2) * 0.05);
             var plane = global::TopoLib.FitPlaneToGrid.GetPlaneOfBestFit(ground.Grid, out var coefficients, ground.NullValue);
 
@@ -48,7 +48,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void CutFillRatioShiftIsReturnedAsTheVerticalOffset()
         {
-            // E01: AppModel.createPlaneOfBestFitAsync adds the returned offset to the plane's coefficients.
+            // AppModel.createPlaneOfBestFitAsync adds the returned offset to the plane's coefficients.
             var ground = Raster(30, 20, 2, (x, y) => 100 + 0.02 * x - 0.01 * y + ((x * 7 + y * 3) % 5 - 2) * 0.05);
             var plane = global::TopoLib.FitPlaneToGrid.GetPlaneOfBestFit(ground.Grid, out _, ground.NullValue);
             var before = plane[3, 4];
@@ -62,7 +62,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void DirectionalFitKeepsItsSlopeLimitAndIsBalanced()
         {
-            // E02 as AppModel.createDirectionalPlaneOfBestFit does it: fit along the direction, then balance to the cut/fill ratio.
+            // As AppModel.createDirectionalPlaneOfBestFit does it: fit along the direction, then balance to the cut/fill ratio.
             var ground = Raster(30, 20, 2, (x, y) => 100 + 0.03 * 2 * x + ((x * 5 + y * 3) % 4 - 1.5) * 0.02);
             var fit = new ElevationGridToDirectionalPlaneOfBestFit(GridHelpers.CloneGrid(ground.Grid), ground.Envelope, ground.NullValue, ground.CellWidth);
 
@@ -80,7 +80,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void MultiFitStripsKeepTheirSlopeBetweenTheLimits()
         {
-            // E03: strips run east; the ground rises 1 %, then 4 %, against limits of 0 to 2 %.
+            // Strips run east; the ground rises 1 %, then 4 %, against limits of 0 to 2 %.
             var ground = Raster(40, 6, 1, (x, y) => 50 + (x < 20 ? 0.01 * x : 0.2 + 0.04 * (x - 20)));
             var grid = GridHelpers.CloneGrid(ground.Grid);
 
@@ -129,7 +129,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void RegionBlendDistanceIsMeasuredFromTheBorders()
         {
-            // E04: AppModel.applyRegionSmoothAsync hands this map to PlanarSmoothing.KillSlopes as its blend area.
+            // AppModel.applyRegionSmoothAsync hands this map to PlanarSmoothing.KillSlopes as its blend area.
             var raster = Raster(20, 20, 1, (x, y) => 10);
             var border = new[] { new Point(raster.Envelope.X + 10.5, raster.Envelope.Y + 10.5) };
 
@@ -143,7 +143,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void LeveesOfARegionReplaceOnlyThatRegionsLevees()
         {
-            // E09: AppModel.ApplyLeveesAsync, region by region.
+            // AppModel.ApplyLeveesAsync, region by region.
             var hill = Raster(40, 40, 1, (x, y) => 20 - 0.1 * Math.Sqrt((x - 20) * (x - 20) + (y - 20) * (y - 20)));
             var model = new ContoursCreationModel { StartElevation = 19.5, VerticalInterval = 0.5, MinContourSize = 0 };
             var existing = new ContourCollection(new[]
@@ -166,7 +166,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void LeveesWithoutAnIntervalTakeOneFromTheSurface()
         {
-            // E09: a new ContoursCreationModel has no vertical interval yet.
+            // A new ContoursCreationModel has no vertical interval yet.
             var hill = Raster(40, 40, 1, (x, y) => 20 - 0.1 * Math.Sqrt((x - 20) * (x - 20) + (y - 20) * (y - 20)));
             var model = new ContoursCreationModel { StartElevation = 19.5, VerticalInterval = double.NaN, MinContourSize = 0 };
 
@@ -194,7 +194,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void DrainsAreCutNoDeeperThanAllowedAndTheFieldIsBalanced()
         {
-            // E14: DrainApplicator, as AppModel.ApplyDrains calls it.
+            // DrainApplicator, as AppModel.ApplyDrains calls it.
             var (ground, drain) = HumpAndDrain(7);
             drain.RecalculateDrainProfileFromSettings(ground, ground, multiFitMessageAlarm: false);
 
@@ -210,7 +210,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void DrainProgressStaysWithin100OnAFieldWiderThanLong()
         {
-            // E14: the progress AppModel.ApplyDrains shows while DrainApplicator cuts the drains in; 40 columns by 7 rows
+            // The progress AppModel.ApplyDrains shows while DrainApplicator cuts the drains in; 40 columns by 7 rows
             var (ground, drain) = HumpAndDrain(7);
             drain.RecalculateDrainProfileFromSettings(ground, ground, multiFitMessageAlarm: false);
             var reported = new List<int>();
@@ -224,7 +224,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void DepressionsFillToTheirSpillLevel()
         {
-            // E20: MapperPage's water-depression overlay is the filled surface minus the surface.
+            // MapperPage's water-depression overlay is the filled surface minus the surface.
             var field = Raster(6, 6, 1, (x, y) => 10);
             field.Grid[2, 2] = 8;
             field.Grid[3, 2] = 9;
@@ -242,7 +242,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void RainRunsOffASlopeAndIsNeverCreated()
         {
-            // E21: the steps WaterSimulation runs.
+            // The steps WaterSimulation runs.
             var slope = Raster(20, 10, 2, (x, y) => 100 - 0.05 * x);
             var sim = new WaterSimLogic();
             sim.Initialize(0.01, slope);
@@ -265,7 +265,6 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void BoundaryGrowsByTheScaleDistance()
         {
-            // C08
             var square = new BoundaryLine();
             foreach (var (x, y) in new[] { (0, 0), (100, 0), (100, 100), (0, 100), (0, 0) })
                 square.Points.Add(new XYZPoint(500000 + x, 6000000 + y, 0));
@@ -284,7 +283,6 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void DrainIsExtendedAlongItsLastSegment()
         {
-            // C10
             var drain = new DrainLine { Points = new[] { new XYZPoint(0, 0, 10), new XYZPoint(0, 10, 9) }.ToObservable() };
             var extend = new ExtendDrainLogic { Drain = drain, IsPointA = false, Distance = 5 };
             extend.Height = -0.5;
@@ -301,7 +299,6 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void CrossingDrainsAreFound()
         {
-            // C11
             var east = new DrainLine { Name = "E", Points = new[] { new XYZPoint(0, 5, 1), new XYZPoint(10, 5, 1) }.ToObservable() };
             var north = new DrainLine { Name = "N", Points = new[] { new XYZPoint(4, 0, 2), new XYZPoint(4, 10, 2) }.ToObservable() };
 
@@ -316,7 +313,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void BladeTargetIsHeldToTheStaticCutLimit()
         {
-            // F02: the elevation AppModel sends to the grade controller.
+            // The elevation AppModel sends to the grade controller.
             var design = Raster(10, 10, 1, (x, y) => 100);
             var ground = Raster(10, 10, 1, (x, y) => 100.5);
             var cutFill = Raster(10, 10, 1, (x, y) => -0.5);
@@ -332,7 +329,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void PatternDrainsAreLaidInParallelOnTheSurface()
         {
-            // E12: the parallel laterals AppModel.ApplyPatternDrains adds to the project.
+            // The parallel laterals AppModel.ApplyPatternDrains adds to the project.
             var ground = Raster(60, 60, 1, (x, y) => 100 - 0.01 * y);
             var pattern = new PatternDrains { LockCopyDirectionWithHeading = false, CopyCount = 3, CopyDirection = 90, CopyOffsetOrigin = 10 };
             pattern.UpdateUserLine(new Point(ground.Envelope.X + 10.5, ground.Envelope.Y + 10.5), 0, 30);
@@ -351,7 +348,6 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void ElevationGridIsWrittenAsCsv()
         {
-            // E17
             var design = Raster(20, 20, 1, (x, y) => 100 + 0.1 * x);
             var rasters = new Dictionary<SurfaceLayerTypesV2, RasterStoreFast> { [SurfaceLayerTypesV2.FinalDesign] = design };
 
@@ -379,7 +375,7 @@ namespace WelveRix.Tests.WelveRix
         [InlineData(291.8)]
         public void FlowPathsPointDownTheSlope(double fall)
         {
-            // E18: the arrows FlowPathsDesign asks FlowPathsModel for, on a plane falling 2 % towards the compass bearing `fall`
+            // The arrows FlowPathsDesign asks FlowPathsModel for, on a plane falling 2 % towards the compass bearing `fall`
             // (rows run south, columns east).
             var (east, north) = (Math.Sin(fall * Math.PI / 180), Math.Cos(fall * Math.PI / 180));
             var surface = Raster(40, 30, 1, (x, y) => 100 - 0.02 * (east * x - north * y));
@@ -398,7 +394,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void CircleGuideIsExportedAsAClosedCircle()
         {
-            // E22: applied circle guides go to the exports as linework.
+            // Applied circle guides go to the exports as linework.
             var guide = new CircleGuide { Center = new Point(500100, 6000100), Radius = 50 };
 
             var line = Assert.Single(guide.ExportAsLinework());

@@ -25,7 +25,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public async Task DrainsChosenAsGuidanceGoToAnIDitchProjectAndComeBackInAnotherZone()
         {
-            // H20: the layer list's "as guidance" box on the project's drains
+            // The layer list's "as guidance" box on the project's drains
             var project = new LorvaLioProjectVariablesV2(LorvaLioProjectVariablesV2_JustWhatsSerialised.CurrentVersionNumber) { UtmZone = Zone, UtmNS = NS };
             foreach (var i in new[] { 1, 2 })
             {
@@ -43,7 +43,7 @@ namespace WelveRix.Tests.WelveRix
             var path = TempFile("drains.idz");
             Assert.True(export.Export(path, markers: layers.GetMarkers(), guidanceLines: guidance, utmZone: Zone, utmNS: NS));
 
-            // G26: into a project of the next zone, the markers move with the drains they sit on
+            // Into a project of the next zone, the markers move with the drains they sit on
             var import = ImportFactory.GetImportForFile(path);
             import.UtmManager = new UTMManager(55, NS);
             var read = await import.Import(path);
@@ -71,7 +71,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void LoggaFileNamesTheGrowerFarmAndFieldChosenOnItsPanel()
         {
-            // H12: the panel's selectors set Client, Farm and Field
+            // The panel's selectors set Client, Farm and Field
             var export = (LoggaProject_Export)Export<LoggaProject_Export>();
             (export.Client, export.Farm, export.Field) = ("Smith", "Kurrajong", "North 3");
             var path = TempFile("survey.TerraLoggaProject");
@@ -89,7 +89,7 @@ namespace WelveRix.Tests.WelveRix
         [InlineData(typeof(UploadToJD_Curve_Export))]
         public void CurveExportNeedsTheProfileItsPanelSets(System.Type type)
         {
-            // H13: without a profile a Gen 4 card is refused with the format's message; the panel's boxes set it, and the card carries it
+            // Without a profile a Gen 4 card is refused with the format's message; the panel's boxes set it, and the card carries it
             var export = (RCD_Curve_Export)ExportFactory.GetAllExports().Single(e => e.GetType() == type);
             var lines = new[] { new LineworkPath(Survey(), "Row 1"), new LineworkPath(Survey().Select(p => At(p.X - Origin.X, p.Y - Origin.Y + 10, p.Z)), "Row 2") };
             (export.SystemType, export.Profile) = (SystemType.GS4, "");
@@ -113,7 +113,7 @@ namespace WelveRix.Tests.WelveRix
         [InlineData(typeof(STL_Export), ".stl")]
         public void OptionSetOnItsPanelReachesTheFile(System.Type type, string extension)
         {
-            // H01, H05, H06, H10, H14: the panel's option, through the copy a single-file-or-folder format makes as the Export button does
+            // The panel's option, through the copy a single-file-or-folder format makes as the Export button does
             var path = TempFile("options" + extension);
             var surface = Plane();
             surface.Grid[0, 0] = surface.NullValue;

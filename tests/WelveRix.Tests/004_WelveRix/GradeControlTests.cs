@@ -19,7 +19,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void CrossSlopeFollowsTheDesignAndEasesWithALimitedCut()
         {
-            // F03: the blade elevation and cross slope AppModel sends with cross-slope control on.
+            // The blade elevation and cross slope AppModel sends with cross-slope control on.
             var design = Raster(20, 20, 1, (x, y) => 100 + 0.02 * x);
             var ground = Raster(20, 20, 1, (x, y) => 100.5);
             var cutFill = RasterMorphs.CreateDifferenceMap(design, ground, 0);
@@ -42,7 +42,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void BladePassRecordsAsAppliedAndItsCutFill()
         {
-            // F09: AppModel.applyAsAppliedData, then the as-applied cut/fill refresh.
+            // AppModel.applyAsAppliedData, then the as-applied cut/fill refresh.
             var ground = Raster(20, 20, 1, (x, y) => 100.5);
             var design = Raster(20, 20, 1, (x, y) => 100);
             var asApplied = ground.Clone();

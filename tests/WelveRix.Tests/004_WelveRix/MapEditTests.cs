@@ -13,7 +13,7 @@ using static WelveRix.Tests.MapLib.MapLibTestData;
 
 namespace WelveRix.Tests.WelveRix
 {
-    /// <summary>Map edits (C02, C03, C07), markers (C14), surfacing, save and delete (C12, D01, D04) and grade control (F02, F08) through the program's AppModel.</summary>
+    /// <summary>Map edits, markers, surfacing, save and delete and grade control through the program's AppModel.</summary>
     [Collection(nameof(AppModel))]
     public class MapEditTests
     {
@@ -46,7 +46,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void EditsInTheSurfacingMapReachWhatItDrawsAndSurfaces()
         {
-            // C03, C07: "Create the elevation surface" opens the map in ImportRawMapData (WizardController_Vellezo).
+            // "Create the elevation surface" opens the map in ImportRawMapData (WizardController_Vellezo).
             var (app, project, _, _) = newProject();
             project.Temp.CurrentWizardStep = LorvaLioWizardSteps.ImportRawMapData;
             app.SetupModelPriorToShowingMapperScreen(false);
@@ -69,7 +69,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void HeightOffsetInTheCollectMapIsWhatKeepChangesSaves()
         {
-            // C02: the selection (FilterPoints_Vellezo) is taken from the points the map draws; "Keep changes" copies those.
+            // The selection (FilterPoints_Vellezo) is taken from the points the map draws; "Keep changes" copies those.
             var (app, project, _, _) = newProject();
             project.Temp.CurrentWizardStep = LorvaLioWizardSteps.CollectRawMapData;
             app.SetupModelPriorToShowingMapperScreen(false);
@@ -85,7 +85,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void DeleteSurfaceLeavesNoSurface()
         {
-            // D04: Survey tab, Delete surface, Yes.
+            // Survey tab, Delete surface, Yes.
             var (app, project, _, _) = newProject();
             project.SurfaceRasterStoresHistory.Push(new ObservableDictionaryCloneable<SurfaceLayerTypesV2, RasterStoreFast> { [SurfaceLayerTypesV2.Elevation] = Raster(6, 6, 10, (x, y) => 100) });
 
@@ -99,7 +99,7 @@ namespace WelveRix.Tests.WelveRix
         [InlineData(true)]
         public void SwmImportSurfacesThePointsItAdds(bool withADrivenDrainWithoutHeights)
         {
-            // C12: SwmSelectPage_Vellezo's Select adds the points, hands them to collection and surfaces them unattended;
+            // SwmSelectPage_Vellezo's Select adds the points, hands them to collection and surfaces them unattended;
             // a driven drain whose points have no heights is left out and the points still surface.
             var (app, project, _, _) = newProject();
             project.Temp.CurrentWizardStep = LorvaLioWizardSteps.Step4;
@@ -132,7 +132,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void SurfacedProjectIsSavedAndReopenedWithItsSurface()
         {
-            // D01: the surfacing map's "Create surface", then the save LorvaLioProjectVariablesV2.Save hands on to, and Open.
+            // The surfacing map's "Create surface", then the save LorvaLioProjectVariablesV2.Save hands on to, and Open.
             var (app, project, _, _) = newProject();
             project.Temp.CurrentWizardStep = LorvaLioWizardSteps.ImportRawMapData;
             app.SetupModelPriorToShowingMapperScreen(false);
@@ -148,7 +148,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void ARestoreFileOpensUnderTheProjectsName()
         {
-            // A03: AppModel offers "<project>.backup" as a restore file; its extension may be in capitals.
+            // AppModel offers "<project>.backup" as a restore file; its extension may be in capitals.
             var (_, project, _, _) = newProject();
             var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Field.tci");
             project.Save(file, "Created using tests");
@@ -162,7 +162,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void MarkersFromTheSurveyTabTakeTheSurveyWithoutASurface()
         {
-            // C14: the Survey tab's Markers button opens the collect map; with no surface the marker blade's cursor
+            // The Survey tab's Markers button opens the collect map; with no surface the marker blade's cursor
             // resets to the survey's centre and a click takes the height of the nearest survey point.
             var (app, project, _, _) = newProject();
             project.Temp.CurrentWizardStep = LorvaLioWizardSteps.CollectRawMapData;
@@ -177,7 +177,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void StandingStillWhileGradingSendsTheDesignElevation()
         {
-            // F02: AppModel's one-second timer when the machine stands still in the grading step.
+            // AppModel's one-second timer when the machine stands still in the grading step.
             var (app, project, port, _) = newProject();
             grading(project);
             app.TargetElevations[Implement.Implement1] = 100.25;
@@ -189,7 +189,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void BladeFixesWhileGradingCountPasses()
         {
-            // F08: each fix of blade 1 goes through AppModel.gpsChanged, as InitializeFromSettingsAsync subscribes it.
+            // Each fix of blade 1 goes through AppModel.gpsChanged, as InitializeFromSettingsAsync subscribes it.
             var (app, project, port, manager) = newProject();
             manager.ImplementUpdated += app.gpsChanged;
             app.ApplicationSettings.Implement.Implement1Width = 4;

@@ -18,7 +18,7 @@ using static WelveRix.Tests.MapLib.MapLibTestData;
 namespace WelveRix.Tests.WelveRix
 {
     /// <summary>
-    /// Project save and open (A03/A04) and the bundled samples (A06). The program's own Save, Load and Load2 read
+    /// Project save and open and the bundled samples. The program's own Save, Load and Load2 read
     /// AppModel.Instance, whose construction makes DispatcherTimers (user32 on Linux), and every project read sets
     /// SensorLoggingMode, whose setter reads AppModel.Instance too; so these go through what they hand on to.
     /// </summary>
@@ -28,7 +28,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void ProjectIsSavedWithItsLayersAndReadBackByTheImport()
         {
-            // A04: a new project as AppModel makes it, saved by the base Save that LorvaLioProjectVariablesV2.Save hands on to
+            // A new project as AppModel makes it, saved by the base Save that LorvaLioProjectVariablesV2.Save hands on to
             var project = new LorvaLioProjectVariablesV2(LorvaLioProjectVariablesV2_JustWhatsSerialised.CurrentVersionNumber) { UtmZone = 55, UtmNS = "S" };
             var elevation = Raster(10, 8, 2, (x, y) => 100 + 0.05 * x);
             var design = Raster(10, 8, 2, (x, y) => x == 0 ? Null : 100.2);
@@ -42,7 +42,7 @@ namespace WelveRix.Tests.WelveRix
 
             project.Save(file, "Created using tests");
 
-            // A03, as the import window reads a project (G22)
+            // As the import window reads a project
             var import = ImportFactory.GetImportForFile(file);
             Assert.IsType<TCI_Import>(import);
             import.UtmManager = new UTMManager(55, "S");
@@ -78,7 +78,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void DrainProfileIsSavedAndReadBackOnACommaDecimalSystem()
         {
-            // A04: the drains text the project file (and the drains export) carries, written and read on a German system
+            // The drains text the project file (and the drains export) carries, written and read on a German system
             var culture = System.Globalization.CultureInfo.CurrentCulture;
             System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             try
@@ -105,7 +105,7 @@ namespace WelveRix.Tests.WelveRix
         [InlineData("Sample_Drain", 14, 0, 4)]
         public void BundledSamplesHoldWhatTheSamplePageChecks(string sample, int zone, int points, int drains)
         {
-            // A06: LorvaLioProjectVariablesV2.Load's reading of the file. The samples carry no version, so Load then
+            // LorvaLioProjectVariablesV2.Load's reading of the file. The samples carry no version, so Load then
             // re-reads the same XML as the old LorvaLioProjectVariables, a DependencyObject (no dispatcher here).
             var bytes = sample == "Sample_Field" ? Properties.Resources.Sample_Field : Properties.Resources.Sample_Drain;
             var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, sample + ".tci");

@@ -19,7 +19,7 @@ namespace WelveRix.Tests.WelveRix
     [CollectionDefinition(nameof(ShellTests), DisableParallelization = true)]
     public class ShellTestsCollection { }
 
-    /// <summary>Issue 19: the filter window's handle image, the language catalogue and the calibration offsets.
+    /// <summary>The filter window's handle image, the language catalogue and the calibration offsets.
     /// The language and the GPS offsets are process-wide, so these run alone.</summary>
     [Collection(nameof(ShellTests))]
     public class ShellTests
@@ -27,7 +27,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void FilterWindowHandleImageShipsBesideTheProgram()
         {
-            // C01: FilterPoints_Vellezo.addAbEditLine reads it beside its own assembly
+            // FilterPoints_Vellezo.addAbEditLine reads it beside its own assembly
             var file = Path.Combine(Path.GetDirectoryName(typeof(FilterPoints_Vellezo).Assembly.Location), "Images", "verticalBar.png");
             Assert.True(new OxyImage(File.ReadAllBytes(file)).Height > 0);
         }
@@ -35,7 +35,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void ChoosingGermanTurnsTheMainAndSettingsWindowsTextsIntoItAndBack()
         {
-            // A12: App.OnStartup's localizer, then Settings -> language as the settings window sets it
+            // App.OnStartup's localizer, then Settings -> language as the settings window sets it
             var cultures = (CultureInfo.CurrentCulture, CultureInfo.CurrentUICulture, CultureInfo.DefaultThreadCurrentCulture, CultureInfo.DefaultThreadCurrentUICulture);
             App.SetUpTranslation();
             try
@@ -65,7 +65,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void CalibrationOffsetsAreSavedWithTheProjectAndReadBack()
         {
-            // A19: Settings -> calibration -> Apply, the project saved, then opened again (as at a restart)
+            // Settings -> calibration -> Apply, the project saved, then opened again (as at a restart)
             var project = new LorvaLioProjectVariablesV2(LorvaLioProjectVariablesV2_JustWhatsSerialised.CurrentVersionNumber) { UtmZone = 55, UtmNS = "S" };
             try
             {

@@ -19,7 +19,7 @@ namespace WelveRix.Tests.WelveRix
         [Fact]
         public void TerraceSetIsTracedAtItsSlopeShownSavedAndExported()
         {
-            // E08 as TerracesBlade does it: a set on a start line, terraces added at 15 and 30 m, the slope changed; each
+            // As TerracesBlade does it: a set on a start line, terraces added at 15 and 30 m, the slope changed; each
             // change retraces. A 40 × 30-cell field of 2 m cells rising 0.5 % to the east and falling 0.2 % to the north.
             var surface = Raster(40, 30, 2, (x, y) => 100 + 0.005 * 2 * x + 0.002 * 2 * y);
             var project = new LorvaLioProjectVariablesV2(LorvaLioProjectVariablesV2_JustWhatsSerialised.CurrentVersionNumber) { UtmZone = 55, UtmNS = "S" };

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace WelveRix.Tests.WelveRix
 {
-    /// <summary>The main window's jobs on the company's web site, against its stand-in (A16, K06, K09).</summary>
+    /// <summary>The main window's jobs on the company's web site, against its stand-in.</summary>
     [Collection("WebSite")]
     public class WebSiteTests : IDisposable
     {
@@ -72,7 +72,7 @@ namespace WelveRix.Tests.WelveRix
             ExceptionWindow.CacheFileName = Path.Combine(logs, "no-cache.json");
             ExceptionWindow.ReportZipFileName = null;
 
-            // K09: the Send button's steps: the site check (before the fields), then the zip handed to the uploader
+            // The Send button's steps: the site check (before the fields), then the zip handed to the uploader
             Assert.True(ExceptionWindow.CanReachReportSite());
             var completed = new TaskCompletionSource<Exception>();
             ExceptionWindow.SendReport("A Farmer", "a@farm.example", "The drains are wrong", "", null, (s, e) => completed.SetResult(e.Error));

@@ -43,7 +43,7 @@ namespace WelveRix.Tests.ImportExportLibTests
 
             var import = ImportFactory.GetImportForFile(path);
             if (import is IImportWithReprojection)
-                PickProjection(import); // WGS 1984 in the panel; H04: DXF markers and lines too
+                PickProjection(import); // WGS 1984 in the panel; DXF markers and lines too
             var results = await Import(import, path);
 
             var positions = results.Markers.OrEmptyIfNull().Select(m => m.Position)
@@ -51,7 +51,7 @@ namespace WelveRix.Tests.ImportExportLibTests
             var expected = format == "Shapefile" ? survey[2] : marker.Position;
             bool near(XYZPoint p, XYZPoint e) => System.Math.Abs(p.X - e.X) < 0.05 && System.Math.Abs(p.Y - e.Y) < 0.05;
             Assert.Contains(positions, p => near(p, expected));
-            if (format == "DXF") // H04: the marker and the line come back where they were, as the points do
+            if (format == "DXF") // The marker and the line come back where they were, as the points do
             {
                 Assert.True(near(results.Markers.Single().Position, marker.Position));
                 Assert.All(results.PointLayers, l => Assert.Contains(l.Points.SelectMany(p => p), p => near(p, survey[2])));

@@ -84,7 +84,7 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.Equal(30.48, results.PointLayers.Single().Points.Single().Single().Z, 3);
         }
 
-        /// <summary>G05, G07: the import window's one panel sets both the projection and the pixel size, and the surface comes in;
+        /// <summary>The import window's one panel sets both the projection and the pixel size, and the surface comes in;
         /// the file's zone picked there is read, also after a LandXML file left the shared panel in its UTM mode.</summary>
         [Theory]
         [InlineData("surface.dxf", 55)]
@@ -156,7 +156,7 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.Equal(PlaneZ(11, 9) + (kind == "design only" ? 0.5 : 0), ValueAt(first.Raster, 11, 9).Value, 1);
         }
 
-        /// <summary>G01: after a LandXML file, longitudes and latitudes are read in the WGS 1984 picked in the CSV panel, into a project without a zone.</summary>
+        /// <summary>After a LandXML file, longitudes and latitudes are read in the WGS 1984 picked in the CSV panel, into a project without a zone.</summary>
         [Fact]
         public async Task CsvIsReadInTheProjectionPickedInItsPanel()
         {
@@ -230,7 +230,7 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.Equal(PlaneZ(3, 1), surface.Grid[3, 3], 6);
         }
 
-        /// <summary>G19: polygons with an elevation column become a surface at the pixel size of the shapefile's panel.</summary>
+        /// <summary>Polygons with an elevation column become a surface at the pixel size of the shapefile's panel.</summary>
         [Fact]
         public async Task ShapefilePolygonsBecomeASurfaceAtThePanelsPixelSize()
         {

@@ -8,7 +8,7 @@ using static WelveRix.Tests.MapLib.MapLibTestData;
 
 namespace WelveRix.Tests.WelveRix.Views
 {
-    /// <summary>E11 auto drains: a drain started on the map follows the surface downhill into the project's drain tree.</summary>
+    /// <summary>Auto drains: a drain started on the map follows the surface downhill into the project's drain tree.</summary>
     public class AutoDrainTracerTests
     {
         [Fact]

@@ -15,7 +15,7 @@ namespace WelveRix.Tests.WelveRix.Views
     [Collection("ImportExport")]
     public class ImportWindowTests
     {
-        /// <summary>G06, G21, G24: a grid comes into a 56 S project with its zone and no message, and into a project without a zone with the zone of its panel.</summary>
+        /// <summary>A grid comes into a 56 S project with its zone and no message, and into a project without a zone with the zone of its panel.</summary>
         [Theory]
         [InlineData("surface.asc")]
         [InlineData("surface.grd")]
@@ -54,7 +54,7 @@ namespace WelveRix.Tests.WelveRix.Views
             }
         }
 
-        /// <summary>G15: the panel's Meters and Feet set the unit a Multiplane file's offsets are read in.</summary>
+        /// <summary>The panel's Meters and Feet set the unit a Multiplane file's offsets are read in.</summary>
         [Theory]
         [InlineData(false, 100)]
         [InlineData(true, 30.48)]

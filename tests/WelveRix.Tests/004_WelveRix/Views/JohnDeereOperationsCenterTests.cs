@@ -23,7 +23,7 @@ using static WelveRix.Tests.ImportExportLibTests.JohnDeereTests;
 
 namespace WelveRix.Tests.WelveRix.Views
 {
-    /// <summary>H21, H22, H24, I04 and I05: the export page's uploads and the John Deere window's overlays, against the stand-in service.</summary>
+    /// <summary>The export page's uploads and the John Deere window's overlays, against the stand-in service.</summary>
     [Collection("ImportExport")]
     public class JohnDeereOperationsCenterTests
     {
@@ -39,7 +39,7 @@ namespace WelveRix.Tests.WelveRix.Views
         [Fact]
         public async Task BoundariesGoToTheOrganisationPickedWithOkAndNowhereAfterCancel()
         {
-            // H22, I05: the export page's Export, the John Deere window closed with OK, then with Cancel
+            // The export page's Export, the John Deere window closed with OK, then with Cancel
             var (api, folder, orgs) = SignedInService();
             var project = new LorvaLioProjectVariablesV2 { UtmZone = Zone, UtmNS = NS };
             project.Boundaries = new ObservableCollection<BoundaryLine> { new BoundaryLine { Name = "Boundary", Points = new ObservableCollection<XYZPoint> { At(0, 0, 0), At(40, 0, 0), At(40, 20, 0), At(0, 20, 0), At(0, 0, 0) } } };
