@@ -412,7 +412,7 @@ namespace ThreeD
 
         public static readonly DependencyProperty CameraPositionProperty =
             DependencyProperty.Register("CameraPosition", typeof(Point3D), typeof(ThreeDViewer),
-                new PropertyMetadata((PropertyChangedCallback)null));
+                new PropertyMetadata(null));
 
         public Point3D CameraPosition
         {
@@ -426,7 +426,7 @@ namespace ThreeD
 
         public static readonly DependencyProperty CameraLookDirectionProperty =
             DependencyProperty.Register("CameraLookDirection", typeof(Vector3D), typeof(ThreeDViewer),
-                new PropertyMetadata((PropertyChangedCallback)null));
+                new PropertyMetadata(null));
 
         public Vector3D CameraLookDirection
         {
@@ -440,7 +440,7 @@ namespace ThreeD
 
         public static readonly DependencyProperty CameraUpDirectionProperty =
             DependencyProperty.Register("CameraUpDirection", typeof(Vector3D), typeof(ThreeDViewer),
-                new PropertyMetadata((PropertyChangedCallback)null));
+                new PropertyMetadata(null));
 
         public Vector3D CameraUpDirection
         {
@@ -468,7 +468,7 @@ namespace ThreeD
 
         public static readonly DependencyProperty RayHitPointProperty =
             DependencyProperty.Register("RayHitPoint", typeof(Point3D), typeof(ThreeDViewer),
-                new PropertyMetadata((PropertyChangedCallback)null));
+                new PropertyMetadata(null));
 
         public Point3D RayHitPoint
         {
@@ -605,7 +605,7 @@ namespace ThreeD
         #region ModelName (DependencyProperty)
 
         public static readonly DependencyProperty ModelNameProperty =
-            DependencyProperty.RegisterAttached("ModelName", typeof(string), typeof(GeometryModel3D), new PropertyMetadata((PropertyChangedCallback)null));
+            DependencyProperty.RegisterAttached("ModelName", typeof(string), typeof(GeometryModel3D), new PropertyMetadata(null));
 
         public static void SetModelName(DependencyObject element, string value)
         {
@@ -622,7 +622,7 @@ namespace ThreeD
         #region ModelHiddenMaterial (DependencyProperty)
 
         public static readonly DependencyProperty ModelHiddenMaterialProperty =
-            DependencyProperty.RegisterAttached("ModelHiddenMaterial", typeof(Material), typeof(GeometryModel3D), new PropertyMetadata((PropertyChangedCallback)null));
+            DependencyProperty.RegisterAttached("ModelHiddenMaterial", typeof(Material), typeof(GeometryModel3D), new PropertyMetadata(null));
 
         public static void SetModelHiddenMaterial(DependencyObject element, Material value)
         {
@@ -1449,7 +1449,7 @@ namespace ThreeD
             using Bitmap gdiBitmap = capture.CaptureWindow(hWind); // this is the screenshot of the entire window; offsets start from upper left corner of window, not screen
 
             // Assume we use the same scaling factor horizontally and vertically.
-            double dpiScale = (double)gdiBitmap.Width / window.ActualWidth;
+            double dpiScale = gdiBitmap.Width / window.ActualWidth;
             if (Double.IsNaN(dpiScale)) dpiScale = 1;
 
             _viewportOffsetX = p.X - x * dpiScale;

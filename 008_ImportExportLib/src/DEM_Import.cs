@@ -565,11 +565,11 @@ namespace ImportExportLib
                 var dt = DEM_Import.ParseInts(data, samplesOffset, 1023, 6);
                 samples = Math.Min(samples, dt.Length);
 
-                var required = (int)Math.Min((long)Rows, (long)_sampleIndex + Math.Max(samples, 0));
+                var required = (int)Math.Min(Rows, (long)_sampleIndex + Math.Max(samples, 0));
                 if (Samples != null && Samples.Length < required)
                 {
                     var grown = Samples;
-                    Array.Resize(ref grown, (int)Math.Min((long)Rows, Math.Max((long)required, 2L * grown.Length)));
+                    Array.Resize(ref grown, (int)Math.Min(Rows, Math.Max(required, 2L * grown.Length)));
                     Samples = grown;
                 }
 

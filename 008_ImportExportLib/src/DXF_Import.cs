@@ -374,7 +374,7 @@ namespace ImportExportLib
 						Envelope = extent,
 						RasterName = g.Key,
 						UTMNS = utmManager.UTMNS,
-						UTMZone = (int)utmManager.UTMZone
+						UTMZone = utmManager.UTMZone
 					}
 				});
 		}
@@ -435,7 +435,7 @@ namespace ImportExportLib
 					Grid = grid,
 					Envelope = extent,
 					UTMNS = utmManager.UTMNS,
-					UTMZone = (int)utmManager.UTMZone
+					UTMZone = utmManager.UTMZone
 				}
 			};
 		}

@@ -124,10 +124,10 @@ namespace ImportExportLib
                 "ESRI ASCII",
                 "Export",
                 token,
-                ("Raster count", (object)rasters?.Count()),
-                ("Linework count", (object)lineworks?.Count()),
-                ("GuidanceLines count", (object)guidanceLines?.Count()),
-                ("SurveyPoints count", (object)surveyPoints?.Count()));
+                ("Raster count", rasters?.Count()),
+                ("Linework count", lineworks?.Count()),
+                ("GuidanceLines count", guidanceLines?.Count()),
+                ("SurveyPoints count", surveyPoints?.Count()));
 
             try
             {

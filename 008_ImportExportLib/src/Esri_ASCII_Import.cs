@@ -261,7 +261,7 @@ namespace ImportExportLib
                 }
                 if (UtmManager.IsUTMZoneSet() == false)
                     return ImportResults.Error(Translation._("The import needs to have a UTM zone set."));
-                rasterMaybeLL.UTMZone = (int) UtmManager.UTMZone;
+                rasterMaybeLL.UTMZone = UtmManager.UTMZone;
                 rasterMaybeLL.UTMNS = UtmManager.UTMNS;
 
                 return new ImportResults()

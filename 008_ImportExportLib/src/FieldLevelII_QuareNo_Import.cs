@@ -231,7 +231,7 @@ namespace ImportExportLib{
             var totalGridPoints = grid.ColumnCount * grid.RowCount;
             var gridPointCount = Math.Min(totalGridPoints, (int) grid.num_points);
 
-            if (totalGridPoints < 0 || gridPointCount < 0 || grid.num_points < totalGridPoints || (long)tinStart + 2L * gridPointCount > fileBytes.Length)
+            if (totalGridPoints < 0 || gridPointCount < 0 || grid.num_points < totalGridPoints || tinStart + 2L * gridPointCount > fileBytes.Length)
             {
                 throw new ArgumentOutOfRangeException(nameof(grid.num_points), "Expected at least enough points to fill the grid. File is incomplete.");
             }
@@ -584,7 +584,7 @@ namespace ImportExportLib{
 
             bool utmSuccess = UtmManager.SetUTMZoneIfRequired(centerLatLon);
             if (!utmSuccess) { throw new InvalidOperationException(Translation._("The points are too far from the current data.")); }
-            returnRaster.UTMZone = (int)UtmManager.UTMZone; ;
+            returnRaster.UTMZone = UtmManager.UTMZone; ;
             returnRaster.UTMNS = UtmManager.UTMNS;
 
             //get the grid

@@ -204,8 +204,8 @@ namespace ImportExportLib
                         {
                             var val = double.Parse(entry);
                             int bin = (int)gridStore.DataIndex[entry];
-                            double min = ((double)bin) - .5;
-                            double max = ((double)bin) + .5;
+                            double min = bin - .5;
+                            double max = bin + .5;
                             var ct = gridStore.ColorTableList.Where(e => val >= e.Minimum && val <= e.Maximum).FirstOrDefault();
                             string color = ct.Red.ToString("x2") + ct.Green.ToString("x2") + ct.Blue.ToString("x2") + ct.Opacity.ToString("x2");
                             list.Add(new ColorClass()

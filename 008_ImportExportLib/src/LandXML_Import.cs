@@ -340,7 +340,7 @@ namespace ImportExportLib
                     {
                         for (var j = 0; j < pl.Points.Count; ++j)
                         {
-                            pl.Points[j] = (IList<XYZPoint>)UtmManager.Convert2Utm(pl.Points[j], projInfo);
+                            pl.Points[j] = UtmManager.Convert2Utm(pl.Points[j], projInfo);
                         }
                     }
 
@@ -400,7 +400,7 @@ namespace ImportExportLib
                                     Envelope = rect,
                                     LayerType = surface.LayerType,
                                     RasterName = surface.Name,
-                                    UTMZone = (int)UtmManager.UTMZone,
+                                    UTMZone = UtmManager.UTMZone,
                                     UTMNS = UtmManager.UTMNS
                                 },
                                 RasterType = surface.LayerType

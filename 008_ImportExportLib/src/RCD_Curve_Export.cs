@@ -656,12 +656,12 @@ namespace ImportExportLib
             if (oldCurveType == CurveTypes.SingleSplitTrackSet && newCurveType == CurveTypes.SplitTrackSet)
             {
                 (paths[0] as SwmCurveSet).EicObjectType = CurveTypes.SplitTrackSet.Description();
-                (paths[0] as IEicObject).Name = "[" + CurveTypes.SplitTrackSet + "]";
+                paths[0].Name = "[" + CurveTypes.SplitTrackSet + "]";
             }
             else if (oldCurveType == CurveTypes.SplitTrackSet && newCurveType == CurveTypes.SingleSplitTrackSet)
             {
                 (paths[0] as SwmCurveSet).EicObjectType = CurveTypes.SingleSplitTrackSet.Description();
-                (paths[0] as IEicObject).Name = "[" + CurveTypes.SingleSplitTrackSet + "]";
+                paths[0].Name = "[" + CurveTypes.SingleSplitTrackSet + "]";
             }
             else if ((oldCurveType == CurveTypes.SplitTrackSet || oldCurveType == CurveTypes.SingleSplitTrackSet) &&
                      (newCurveType == CurveTypes.CurvedTrackLine ||
@@ -680,11 +680,11 @@ namespace ImportExportLib
                 var guidancePaths = new List<JdEicHelpers.IGuidancePath>();
                 if (newCurveType == CurveTypes.CurvedTrackLine || newCurveType == CurveTypes.SingleCurvedTrackLine)
                 {
-                    guidancePaths.AddRange(CreatePathFromPoints.CreateAdaptiveCurveSet((paths[0] as IEicObject).Client, (paths[0] as IEicObject).Farm, (paths[0] as IEicObject).Field, lwps, utmZone, utmNS));
+                    guidancePaths.AddRange(CreatePathFromPoints.CreateAdaptiveCurveSet(paths[0].Client, paths[0].Farm, paths[0].Field, lwps, utmZone, utmNS));
                 }
                 else
                 {
-                    guidancePaths.AddRange(CreatePathFromPoints.CreateABCurveSet((paths[0] as IEicObject).Client, (paths[0] as IEicObject).Farm, (paths[0] as IEicObject).Field, lwps, utmZone, utmNS));
+                    guidancePaths.AddRange(CreatePathFromPoints.CreateABCurveSet(paths[0].Client, paths[0].Farm, paths[0].Field, lwps, utmZone, utmNS));
                 }
                 paths = guidancePaths;
             }
@@ -711,14 +711,14 @@ namespace ImportExportLib
                 {
                     case CurveTypes.SplitTrackSet:
                     case CurveTypes.SingleSplitTrackSet:
-                        paths = new List<JdEicHelpers.IGuidancePath>() { CreatePathFromPoints.CreateSwmTrack((paths[0] as IEicObject).Client, (paths[0] as IEicObject).Farm, (paths[0] as IEicObject).Field, lwps, newCurveType, utmZone, utmNS) };
+                        paths = new List<JdEicHelpers.IGuidancePath>() { CreatePathFromPoints.CreateSwmTrack(paths[0].Client, paths[0].Farm, paths[0].Field, lwps, newCurveType, utmZone, utmNS) };
                         break;
                     case CurveTypes.CurvedTrackLine:
                     case CurveTypes.SingleCurvedTrackLine:
-                        paths = CreatePathFromPoints.CreateAdaptiveCurveSet((paths[0] as IEicObject).Client, (paths[0] as IEicObject).Farm, (paths[0] as IEicObject).Field, lwps, utmZone, utmNS).ToList<JdEicHelpers.IGuidancePath>();
+                        paths = CreatePathFromPoints.CreateAdaptiveCurveSet(paths[0].Client, paths[0].Farm, paths[0].Field, lwps, utmZone, utmNS).ToList<JdEicHelpers.IGuidancePath>();
                         break;
                     case CurveTypes.ABCurve:
-                        paths = CreatePathFromPoints.CreateABCurveSet((paths[0] as IEicObject).Client, (paths[0] as IEicObject).Farm, (paths[0] as IEicObject).Field, lwps, utmZone, utmNS).ToList<JdEicHelpers.IGuidancePath>();
+                        paths = CreatePathFromPoints.CreateABCurveSet(paths[0].Client, paths[0].Farm, paths[0].Field, lwps, utmZone, utmNS).ToList<JdEicHelpers.IGuidancePath>();
                         break;
                     default:
                         break;

@@ -282,7 +282,7 @@ namespace ImportExportLib
 
                     var resultantDepthRaster = PolygonsToRaster(polygons.Select(p => p.Item1).ToList(), ElevationColumn, PixelSize, ElevationUnits, true, null, cancellationToken);
                     resultantDepthRaster.LayerType = SurfaceLayerTypesV2.ElevationCutFill;
-                    resultantDepthRaster.UTMZone = (int) UtmManager.UTMZone;
+                    resultantDepthRaster.UTMZone = UtmManager.UTMZone;
                     resultantDepthRaster.UTMNS = UtmManager.UTMNS;
 
                     resultantRasters.Add(new ImportRasterLayer

@@ -173,7 +173,7 @@ namespace ImportExportLib
                     if (DoubleExtensions.TryParseDoubleInvariant(thisRow[j], out var thisNum) &&
                         DoubleExtensions.TryParseDoubleInvariant(otherRow[j], out var otherNum))
                     {
-                        thisRow[j] = (((thisNum * n) + otherNum) / (double)(n + 1)).ToString(CultureInfo.InvariantCulture);
+                        thisRow[j] = (((thisNum * n) + otherNum) / (n + 1)).ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {

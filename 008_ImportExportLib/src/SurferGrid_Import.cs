@@ -100,7 +100,7 @@ namespace ImportExportLib
             {
                 if (UtmManager.IsUTMZoneSet() == false)
                     return ImportResults.Error(Translation._("The import needs to have a UTM zone set."));
-                formatGrid.UTMZone = (int) UtmManager.UTMZone;
+                formatGrid.UTMZone = UtmManager.UTMZone;
                 formatGrid.UTMNS = UtmManager.UTMNS;
             }
 

@@ -53,7 +53,7 @@ namespace ImportExportLib
             var output = new RasterStoreFast()
             {
                 Envelope = exportExtent,
-                UTMZone = (int)UtmManager.UTMZone,
+                UTMZone = UtmManager.UTMZone,
                 UTMNS = UtmManager.UTMNS,
             };
             var grid = output.Grid = GridHelpers.InitializeGridWithValue<double>(exportColumns, exportRows, output.NullValue);

@@ -72,7 +72,7 @@ namespace ImportExportLib
                 {
                     for (int i = 0; i < layer.Points.Count; i++)
                     {
-                        layer.Points[i] = (IList<XYZPoint>)DotSpatialHelpers.Reproject(layer.Points[i], fromUTM, toUTM);
+                        layer.Points[i] = DotSpatialHelpers.Reproject(layer.Points[i], fromUTM, toUTM);
                     }
                 }
                 foreach (var m in importTrianglesResults.Markers.OrEmptyIfNull())

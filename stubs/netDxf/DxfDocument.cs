@@ -438,7 +438,7 @@ namespace netDxf
                                 else if ((vertexFlags & 128) != 0)
                                 {
                                     var indexes = new[] { 71, 72, 73, 74 }.Select(c => value(v, c)).Where(t => t != null)
-                                        .Select(t => (short)Math.Abs(short.Parse(t, Inv))).Where(i => i != 0).ToArray();
+                                        .Select(t => Math.Abs(short.Parse(t, Inv))).Where(i => i != 0).ToArray();
                                     mesh.Faces.Add(new PolyfaceMeshFace(indexes));
                                 }
                             }

@@ -454,7 +454,7 @@ namespace CommonLib.Comms
         {
             string elevCommand = GPSConfig.GPSType == GpsType.T3RRA ? "$T3,ELEV" : "$JD,ELEV";
 
-            foreach (var desElev in new[] { (double?)implement1TargetElev, implement2TargetElev, (double?)implement3TargetElev })
+            foreach (var desElev in new[] { implement1TargetElev, implement2TargetElev, implement3TargetElev })
             {
                 var trueDesElev = desElev ?? double.NaN;
                 if (double.IsNaN(trueDesElev))

@@ -37,7 +37,7 @@ namespace CommonLib.HelperCode
 					bool showThousandsSeparator = converter.ShowThousandsSeparator;
 					bool showPlusSign = converter.ShowPlusSignSeparator;
 					bool showUnitAbreviation = converter.ShowUnitAbreviation;
-					result = GetStringFormat((int)defaultDecimals, forceDecimals, showThousandsSeparator, showPlusSign, null, showUnitAbreviation);
+					result = GetStringFormat(defaultDecimals, forceDecimals, showThousandsSeparator, showPlusSign, null, showUnitAbreviation);
 				}
 				return result;
 			}

@@ -16,11 +16,11 @@ namespace CommonLib.HelperCode
             {
                 case null: return null;
                 case bool b: return b;
-                case string s: return bool.TryParse(s.Trim(), out var parsed) ? parsed : (bool?)null;
+                case string s: return bool.TryParse(s.Trim(), out var parsed) ? parsed : null;
                 case Permission p: return p == Permission.Enabled;
                 default:
                     var d = getDouble(value);
-                    return d.HasValue ? d.Value != 0 : (bool?)null;
+                    return d.HasValue ? d.Value != 0 : null;
             }
         }
 
@@ -31,7 +31,7 @@ namespace CommonLib.HelperCode
                 case null: return null;
                 case double d: return d;
                 case string s:
-                    return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, provider ?? CultureInfo.CurrentCulture, out var parsed) ? parsed : (double?)null;
+                    return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, provider ?? CultureInfo.CurrentCulture, out var parsed) ? parsed : null;
                 case Enum e: return System.Convert.ToDouble(e, CultureInfo.InvariantCulture);
                 case IConvertible c:
                     try { return c.ToDouble(provider ?? CultureInfo.CurrentCulture); }
@@ -46,10 +46,10 @@ namespace CommonLib.HelperCode
             {
                 case null: return null;
                 case int i: return i;
-                case string s: return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? parsed : (int?)null;
+                case string s: return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? parsed : null;
                 default:
                     var d = getDouble(value, CultureInfo.InvariantCulture);
-                    return d.HasValue && !double.IsNaN(d.Value) && Math.Abs(d.Value) <= int.MaxValue ? (int)d.Value : (int?)null;
+                    return d.HasValue && !double.IsNaN(d.Value) && Math.Abs(d.Value) <= int.MaxValue ? (int)d.Value : null;
             }
         }
 
@@ -59,7 +59,7 @@ namespace CommonLib.HelperCode
             {
                 case null: return null;
                 case DateTime d: return d;
-                case string s: return DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) ? parsed : (DateTime?)null;
+                case string s: return DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) ? parsed : null;
                 default: return null;
             }
         }

@@ -70,7 +70,7 @@ namespace CommonLib.HelperCode
         /// <summary> The value held for the key, or null when there is none. </summary>
         public static TValue? ValueOrNull<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) where TValue : struct
         {
-            return dictionary.TryGetValue(key, out var value) ? value : (TValue?)null;
+            return dictionary.TryGetValue(key, out var value) ? value : null;
         }
 
         public static void Upsert<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)

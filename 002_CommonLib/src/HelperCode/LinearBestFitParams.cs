@@ -72,7 +72,7 @@ namespace CommonLib.HelperCode
             throw new ArgumentOutOfRangeException(nameof(points), "There must be two or more points in order to create a line of best fit.");
          }
 
-         int n = (int)points.Count;
+         int n = points.Count;
          double minX = Double.MaxValue;
          double maxX = Double.MinValue;
          double meanZ = 0;

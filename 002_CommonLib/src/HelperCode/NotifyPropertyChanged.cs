@@ -75,12 +75,12 @@ namespace CommonLib.HelperCode
         /// <returns>True if a new currentValue was set.  False is a new value was not needed.</returns>
         protected static bool setStaticValue<TProp>(ref TProp currentValue, TProp newValue, [CallerMemberName]string propName = null, params string[] dependents)
         {
-            return NotifyPropertyChangingWithExtensionMethods.setValue<TProp>((INotifyPropertyChangingWithExtensionMethods)null, ref currentValue, newValue, StaticPropertyChanging, StaticPropertyChanged, propName, dependents);
+            return NotifyPropertyChangingWithExtensionMethods.setValue<TProp>(null, ref currentValue, newValue, StaticPropertyChanging, StaticPropertyChanged, propName, dependents);
         }
 
         protected static bool setStaticValue<TProp>(Func<bool> equal, ref TProp currentValue, TProp newValue, [CallerMemberName] string propName = null, params string[] dependents)
         {
-            return NotifyPropertyChangingWithExtensionMethods.setValue<TProp>((INotifyPropertyChangingWithExtensionMethods)null, equal, ref currentValue, newValue, StaticPropertyChanging, StaticPropertyChanged, propName, dependents);
+            return NotifyPropertyChangingWithExtensionMethods.setValue<TProp>(null, equal, ref currentValue, newValue, StaticPropertyChanging, StaticPropertyChanged, propName, dependents);
         }
 
         #endregion

@@ -42,7 +42,7 @@ namespace CommonLib.HelperCode
             add(fx * (1 - fy), z1);
             add((1 - fx) * fy, z2);
             add(fx * fy, z3);
-            return weightSum > 0 ? valueSum / weightSum : (double?)null;
+            return weightSum > 0 ? valueSum / weightSum : null;
         }
     }
 }

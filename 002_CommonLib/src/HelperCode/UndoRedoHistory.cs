@@ -38,7 +38,7 @@ namespace CommonLib.HelperCode
             get => _current;
             private set
             {
-                if (Count <= 0 && (object)value != null)
+                if (Count <= 0 && value != null)
                 {
                     Push(value);
                 }

@@ -144,7 +144,7 @@ namespace CommonLib.HelperCode
                     return (double)UnitConversions.DM2DD(dm.ToString(CultureInfo.InvariantCulture));
                 case Type.DM_Minutes:
                     dm = UnitConversions.DD2DM(dd.Value);
-                    dm.Minutes = ((double)newVal.Value);
+                    dm.Minutes = newVal.Value;
                     return (double)UnitConversions.DM2DD(dm.ToString(CultureInfo.InvariantCulture));
 
                 case Type.DMS_Degrees:
@@ -157,7 +157,7 @@ namespace CommonLib.HelperCode
                     return (double)UnitConversions.DMS2DD((string)dms);
                 case Type.DMS_Seconds:
                     dms = UnitConversions.DD2DMS((DecimalDegrees)dd.Value);
-                    dms.Seconds = ((double)newVal.Value);
+                    dms.Seconds = newVal.Value;
                     return (double)UnitConversions.DMS2DD((string)dms);
 
                 default:

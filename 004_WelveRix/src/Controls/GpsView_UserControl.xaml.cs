@@ -303,9 +303,9 @@ namespace WelveRix.Controls
         /// </summary>
         private void port_OnDataSent(SerialPortReader sender, string e)
         {
-            DispatcherHelper.RunOnUIAsync((Action)(() =>
+            DispatcherHelper.RunOnUIAsync(() =>
                     OutputDataGPS = OutputDataGPS.ConcatAndLimitLength(e, 1000, 8)
-                ));
+                );
         }
 
         /// <summary>
@@ -349,7 +349,7 @@ namespace WelveRix.Controls
             var isALittleAfterLastAnimation = DateTime.Now.AddSeconds(-0.3) > _lastReceiveAnimation;
             if (isALittleAfterLastAnimation)
                 _lastReceiveAnimation = DateTime.MaxValue;
-            DispatcherHelper.RunOnUIAsync((Action)(() =>
+            DispatcherHelper.RunOnUIAsync(() =>
             {
                 if (isALittleAfterLastAnimation)
                 {
@@ -384,7 +384,7 @@ namespace WelveRix.Controls
                     else
                         IncomingDataSensor = IncomingDataSensor.ConcatAndLimitLength(realText, 1000, 8);
                 }
-            }), DispatcherPriority.Background);
+            }, DispatcherPriority.Background);
         }
 
         private void buttonClearGpsOutputData_Click(object sender, RoutedEventArgs e)
@@ -409,14 +409,14 @@ namespace WelveRix.Controls
             if (_lastTransmitAnimation < DateTime.Now.AddSeconds(-0.3))
             {
                 _lastTransmitAnimation = DateTime.MaxValue;
-                DispatcherHelper.RunOnUIAsync((Action)(() =>
+                DispatcherHelper.RunOnUIAsync(() =>
                 {
                     _lastTransmitAnimation = DateTime.Now;
                     var arrow = sender == GPSManager.Port ? TransmitImagePort : TransmitImageSensor;
                     if (arrow.Brush.IsFrozen)
                         arrow.Brush = new SolidColorBrush((arrow.Brush as SolidColorBrush).Color) { Opacity = 0.1 };
                     arrow.Brush.BeginAnimation(SolidColorBrush.OpacityProperty, _arrowAnimation);
-                }), DispatcherPriority.Background);
+                }, DispatcherPriority.Background);
             }
         }
 

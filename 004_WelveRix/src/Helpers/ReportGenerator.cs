@@ -340,7 +340,7 @@ namespace WelveRix.Helpers
 
                         var sizer = -1;
                         var rotataion = -1;
-                        var bitmapWithGridlinesAndHighlightOnRegion = createRegionIndicationBitmap(designRasterSelected, elevationBitmapWithGridLines, region.SourceRaster, (byte)192, (double)gridLinesSpacing);
+                        var bitmapWithGridlinesAndHighlightOnRegion = createRegionIndicationBitmap(designRasterSelected, elevationBitmapWithGridLines, region.SourceRaster, 192, (double)gridLinesSpacing);
                         var outputFileRegion = Path.Combine(targetFolder, region.UserFriendlyId + ".png");
 
                         // save the map with the selected region
@@ -453,7 +453,7 @@ namespace WelveRix.Helpers
                 var pngPath = Path.Combine(targetFolder, surfaceName + "Key.png");
 
                 //create a Memory Stream to hold the png bytes
-                using (var ms = ((UIElement)colorbarKey).ToPng())
+                using (var ms = colorbarKey.ToPng())
                 {
                     //Write the stream contents out to a file on the disk
                     FileHelpers.WriteMemoryStreamToDisk(pngPath, ms);
@@ -498,11 +498,11 @@ namespace WelveRix.Helpers
             if ((height / width) <= ((double)bitmap.Width / bitmap.Height))
             {
                 newWidth = height;
-                newHeight = (((double)bitmap.Height) * height) / ((double)bitmap.Width);
+                newHeight = (bitmap.Height * height) / bitmap.Width;
             }
             else
             {
-                newWidth = ((((double)bitmap.Width) * width) / ((double)bitmap.Height));
+                newWidth = ((bitmap.Width * width) / bitmap.Height);
                 newHeight = width;
             }
 

@@ -37,7 +37,7 @@ namespace WelveRix.Models
                 ProjectVariables.SurfacingSearchDistanceElevation= LorvaLioProjectVariablesV2_JustWhatsSerialised.DEFAULT_SURFACING_SEARCH_DISTANCE;
                 if (ApplicationSettings.Implement.Implement1Width >= ApplicationSettings.SurfacePixelSize * 3)
                 {
-                    ProjectVariables.SurfacingSearchDistanceDrains = (double) 3 * ApplicationSettings.Implement.Implement1Width;
+                    ProjectVariables.SurfacingSearchDistanceDrains = 3 * ApplicationSettings.Implement.Implement1Width;
                 }
 
                 ObservableCollection<XYZPoint> points = ProjectVariables.ElevationList;

@@ -485,13 +485,13 @@ namespace WelveRix.Models
             Brush brush;
             if (isBoundary)
             {
-                brush = (Brush)new SolidColorBrush(Colors.Red);
+                brush = new SolidColorBrush(Colors.Red);
             }
             else
             {
                 double total = ProjectVariables.Temp.ElevationMax - ProjectVariables.Temp.ElevationMin;
                 int val = BitmapHelpers.ScaledValue(utmPoint.Z, total, ProjectVariables.Temp.ElevationMin);
-                brush = (Brush)new SolidColorBrush(Color.FromArgb((byte)255, (byte)ProjectVariables.Temp.SelectedContinuousColorTable.ColorTableRed[val],
+                brush = new SolidColorBrush(Color.FromArgb(255, (byte)ProjectVariables.Temp.SelectedContinuousColorTable.ColorTableRed[val],
                     (byte)ProjectVariables.Temp.SelectedContinuousColorTable.ColorTableGreen[val], (byte)ProjectVariables.Temp.SelectedContinuousColorTable.ColorTableBlue[val]));
             }
             brush.Freeze();

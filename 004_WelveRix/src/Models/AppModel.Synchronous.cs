@@ -38,7 +38,7 @@ namespace WelveRix.Models
                     var progressStepMax = 90d;
                     var progress = new ProgressChangedEventHandler((s, e) =>
                       {
-                          this.BusyIndicationStatus.BusyIndicatorProgressValue = (int)Math.Round(Math.Max(0, Math.Min(100, progressStepMin + (e.ProgressPercentage - progressStepMin) * progressStepMax / (double)100)));
+                          this.BusyIndicationStatus.BusyIndicatorProgressValue = (int)Math.Round(Math.Max(0, Math.Min(100, progressStepMin + (e.ProgressPercentage - progressStepMin) * progressStepMax / 100)));
                       });
 
                     RasterStoreFast surface2 = null;

@@ -504,9 +504,9 @@ namespace WelveRix.Models
             setGPSWarningOrError(GPSErrorsAndWarnings.GpsIdleTickerGpsReceiverNotUpdated, !isImpl2UpToDate);
             setGPSWarningOrError(GPSErrorsAndWarnings.SpeedSensorNotUpdatedInTime, isSensorTimelyUpdated);
 
-            setGPSWarningOrError(GPSErrorsAndWarnings.GpsNotRTKTimeout, GpsRtkRequired && ((GPSState)GPSManager.Implement1).DifferentialTime > ApplicationSettings.GpsRtkTimeout);
-            setGPSWarningOrError(GPSErrorsAndWarnings.GpsLessThanHalfTimeout, ((DateTime.Now - ((GPSState)GPSManager.Implement1).LocalTimeOfReading).TotalSeconds > ApplicationSettings.GpsIdleTimeout / 2));
-            setGPSWarningOrError(GPSErrorsAndWarnings.GpsLessThanHalfRTKTimeout, GpsRtkRequired && ((GPSState)GPSManager.Implement1).DifferentialTime > ApplicationSettings.GpsRtkTimeout / 2);
+            setGPSWarningOrError(GPSErrorsAndWarnings.GpsNotRTKTimeout, GpsRtkRequired && GPSManager.Implement1.DifferentialTime > ApplicationSettings.GpsRtkTimeout);
+            setGPSWarningOrError(GPSErrorsAndWarnings.GpsLessThanHalfTimeout, ((DateTime.Now - GPSManager.Implement1.LocalTimeOfReading).TotalSeconds > ApplicationSettings.GpsIdleTimeout / 2));
+            setGPSWarningOrError(GPSErrorsAndWarnings.GpsLessThanHalfRTKTimeout, GpsRtkRequired && GPSManager.Implement1.DifferentialTime > ApplicationSettings.GpsRtkTimeout / 2);
 
             if (_lastGpsPositionWasOk && !AllowRecordGpsStart && !AllowRecordGpsPause)
             {

@@ -213,7 +213,7 @@ namespace WelveRix.Models
 		/// </summary>
 		internal static double GetMinRoughCellSize(RasterStoreFast raster, uint maxRoughCount)
 		{
-			return Math.Sqrt((double)raster.ZStatistics.Count * raster.CellArea / maxRoughCount)
+			return Math.Sqrt(raster.ZStatistics.Count * raster.CellArea / maxRoughCount)
 				.AtLeast(CommonLib.HelperCode.Units.GetNicelyRoundedLengthUnits(0.25));
 		}
 

@@ -74,7 +74,7 @@ namespace WelveRix.Models
         {
             var eleRaster = raster is not null ? RasterMorphs.GetRasterValueClosestQuad(raster, intersection.point) : 0;
             var (nearestPoint, closestSegment) = PolyLineUtils.GetNearestPointAndSegmentOnLine(currentDrain.Points.Select((p) => p.ToPoint()), intersection.point);
-            var proportionOfDistanceAlongSegment = (nearestPoint - (Point)closestSegment.segFrom).Length;
+            var proportionOfDistanceAlongSegment = (nearestPoint - closestSegment.segFrom).Length;
             var indexOf = currentDrain.Points.Select((p) => p.ToPoint()).ToList().IndexOf(closestSegment.segFrom);
             var distanceToThisPointOfIntersection = currentDrain.Points.Take(indexOf + 1).LengthOfPolyline() + proportionOfDistanceAlongSegment;
 

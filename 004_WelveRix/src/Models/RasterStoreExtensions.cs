@@ -25,7 +25,7 @@ namespace WelveRix.Models
                 .Where(e => e.z != raster.NullValue && !double.IsNaN(e.z) && !double.IsNaN(e.p.Z))
                 .Select(e => Math.Abs(e.z - e.p.Z))
                 .ToList();
-            return errors.Any() ? errors.Max() : (double?)null;
+            return errors.Any() ? errors.Max() : null;
         }
 
         /// <summary>

@@ -93,7 +93,7 @@ namespace GeoImageLib.GeoImages
                 // Lat/lon envelopes are projected straight into the manager's zone, and the
                 // returned bounding box becomes the image extent.
                 var (image, boundingBox) = BitmapHelpers.TransformLlBitmapToUtm(defTiffBitmapImage,
-                    tiffNice.Envelope, (int)utmManager.UTMZone, utmManager.UTMNS, 0);
+                    tiffNice.Envelope, utmManager.UTMZone, utmManager.UTMNS, 0);
 
                 gi.Bitmap = image;
                 gi.Extent = boundingBox;
@@ -103,7 +103,7 @@ namespace GeoImageLib.GeoImages
                 // UTM images are converted from the file's own zone and hemisphere into the
                 // manager's, which may be the same.
                 var (image, boundingBox) = BitmapHelpers.TransformUtmBitmapToDifferentUtm(defTiffBitmapImage,
-                    tiffNice.Envelope, tiffNice.UtmZone, tiffNice.UtmNs, (int)utmManager.UTMZone, utmManager.UTMNS);
+                    tiffNice.Envelope, tiffNice.UtmZone, tiffNice.UtmNs, utmManager.UTMZone, utmManager.UTMNS);
 
                 gi.Bitmap = image;
                 gi.Extent = boundingBox;

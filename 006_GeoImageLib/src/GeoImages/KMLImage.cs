@@ -276,7 +276,7 @@ namespace GeoImageLib.GeoImages
 
 					Color lineColor = lineStyle.Color.HasValue ? CommonLib.HelperCode.ColorHelpers.AbgrToColor(lineStyle.Color.Value.Abgr) : Color.Black;
 					pen?.Dispose();
-					pen = new Pen(lineColor, (float)(int)lineStyle.Width);
+					pen = new Pen(lineColor, (int)lineStyle.Width);
 					vectorData.AddFeature(DataSourceHelpers.PointListToSerialArray(points), shape);
 
 					if (IsUnitTesting)

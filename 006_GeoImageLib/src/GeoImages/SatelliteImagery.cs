@@ -63,10 +63,10 @@ public class SatelliteImagery : GeoImage
 			{
 				for (int j = (int)Math.Floor(num4); j < (int)Math.Ceiling(num5); j++)
 				{
-					double x2 = (double)i / n * 360.0 - 180.0;
-					double x3 = (double)(i + 1) / n * 360.0 - 180.0;
-					double y2 = Math.Exp(((0.0 - (double)j) / num + 0.5) * (System.Math.PI * 4.0));
-					double y3 = Math.Exp(((0.0 - (double)(j + 1)) / num + 0.5) * (System.Math.PI * 4.0));
+					double x2 = i / n * 360.0 - 180.0;
+					double x3 = (i + 1) / n * 360.0 - 180.0;
+					double y2 = Math.Exp(((0.0 - j) / num + 0.5) * (System.Math.PI * 4.0));
+					double y3 = Math.Exp(((0.0 - (j + 1)) / num + 0.5) * (System.Math.PI * 4.0));
 					double y4 = CommonLib.HelperCode.GeoCalcs.Rad2Deg(Math.Asin((y2 - 1.0) / (y2 + 1.0)));
 					double y5 = CommonLib.HelperCode.GeoCalcs.Rad2Deg(Math.Asin((y3 - 1.0) / (y3 + 1.0)));
 					var item = new SatelliteImagery

@@ -18,9 +18,9 @@ internal class WorldFileBased : GeoImage
 
 	public double MinimumYCoord { get; set; }
 
-	public double Height => (double)ImagePixelHeight * ImageYScale;
+	public double Height => ImagePixelHeight * ImageYScale;
 
-	public double Width => (double)ImagePixelWidth * ImageXScale;
+	public double Width => ImagePixelWidth * ImageXScale;
 
 	public int ImagePixelWidth { get; set; }
 
@@ -57,7 +57,7 @@ internal class WorldFileBased : GeoImage
 			ImageXScale = worldFile.XScale,
 			ImageYScale = -1.0 * worldFile.YScale,
 			MinimumXCoord = worldFile.XOrigin,
-			MinimumYCoord = worldFile.YOrigin + (double)writeableBitmap.PixelHeight * worldFile.YScale,
+			MinimumYCoord = worldFile.YOrigin + writeableBitmap.PixelHeight * worldFile.YScale,
 			UtmZone = utmZone,
 			UtmNS = utmNs,
 			Bitmap = writeableBitmap,
@@ -98,8 +98,8 @@ internal class WorldFileBased : GeoImage
 				worldFileBased.UtmZone = CommonLib.HelperCode.CoordsConvert.GetUtmZone(worldFile.YOrigin, worldFile.XOrigin);
 				worldFileBased.UtmNS = CommonLib.HelperCode.CoordsConvert.GetUtmNS(worldFile.YOrigin, worldFile.XOrigin);
 			}
-			double num = (double)worldFileBased.ImagePixelHeight * worldFileBased.ImageYScale;
-			var extent = new Rect(worldFile.XOrigin, worldFile.YOrigin - num, Math.Abs((double)worldFileBased.ImagePixelWidth * worldFileBased.ImageXScale), num);
+			double num = worldFileBased.ImagePixelHeight * worldFileBased.ImageYScale;
+			var extent = new Rect(worldFile.XOrigin, worldFile.YOrigin - num, Math.Abs(worldFileBased.ImagePixelWidth * worldFileBased.ImageXScale), num);
 			var tuple = BitmapHelpers.TransformLlBitmapToUtm(writeableBitmap, extent, worldFileBased.UtmZone, worldFileBased.UtmNS);
 			var item2 = tuple.Item1;
 			var item3 = tuple.Item2;
@@ -107,9 +107,9 @@ internal class WorldFileBased : GeoImage
 			worldFileBased.MinimumXCoord = item3.X;
 			worldFileBased.MinimumYCoord = item3.Y;
 			worldFileBased.ImagePixelWidth = item2.PixelWidth;
-			worldFileBased.ImageXScale = item3.Width / (double)item2.PixelWidth;
+			worldFileBased.ImageXScale = item3.Width / item2.PixelWidth;
 			worldFileBased.ImagePixelHeight = item2.PixelHeight;
-			worldFileBased.ImageYScale = item3.Height / (double)item2.PixelHeight;
+			worldFileBased.ImageYScale = item3.Height / item2.PixelHeight;
 		}
 		if (!CommonLib.HelperCode.CoordsConvert.IsUtmZone(worldFileBased.UtmZone))
 		{

@@ -750,7 +750,7 @@ namespace GeoImageLib.Vec2Image
                 w = imgWidth - 2 * horizontalMargin;
                 if (sourceAspectRatio > 0)
                 {
-                    h = (int)((double)w / sourceAspectRatio);
+                    h = (int)(w / sourceAspectRatio);
                     imgHeight = h + 2 * verticalMargin;
                     calculated = false;
                 }
@@ -766,7 +766,7 @@ namespace GeoImageLib.Vec2Image
                 w = imgWidth - 2 * horizontalMargin;
                 h = imgHeight - 2 * verticalMargin;
 
-                double displayAspect = ((double)w) / ((double)h);
+                double displayAspect = w / ((double)h);
 
                 // With a zero source aspect ratio, each margin becomes half the image, so almost
                 // no drawing area is left; an odd size keeps 1 pixel.

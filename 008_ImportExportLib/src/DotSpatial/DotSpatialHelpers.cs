@@ -137,7 +137,7 @@ namespace ImportExportLib.DotSpatial
         }
         public static void Reproject(RasterStoreFast rasterInUTM, UTMManager utmManagerTarget)
         {
-            Reproject(rasterInUTM, (int)utmManagerTarget.UTMZone, utmManagerTarget.UTMNS);
+            Reproject(rasterInUTM, utmManagerTarget.UTMZone, utmManagerTarget.UTMNS);
         }
         public static void Reproject(RasterStoreFast rasterInUTM, int targetUTMZone, string targetUTMNS)
         {

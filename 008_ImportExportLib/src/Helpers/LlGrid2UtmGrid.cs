@@ -24,7 +24,7 @@ namespace ImportExportLib.Helpers
             var retVal = llRaster.Clone(newGrid);
             retVal.Envelope = bbox;
             retVal.UTMNS = utmManager.UTMNS;
-            retVal.UTMZone = (int)utmManager.UTMZone;
+            retVal.UTMZone = utmManager.UTMZone;
             return retVal.TrimNullValues();
         }
 

@@ -100,7 +100,7 @@ namespace MapLib
             {
                 numBins = valCounts.Count;
                 setFromVals = true;
-                IDictionaryEnumerator enume = (IDictionaryEnumerator)valCounts.GetEnumerator();
+                IDictionaryEnumerator enume = valCounts.GetEnumerator();
                 while (enume.MoveNext())
                 {
                     uniqueVals.Add(Convert.ToDouble(enume.Key));

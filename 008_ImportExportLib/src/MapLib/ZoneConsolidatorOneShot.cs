@@ -319,7 +319,7 @@ namespace MapLib
                         int i1 = 0;
                         foreach (KeyValuePair<uint,double> kvp in surroundingClumps)
                         {
-                            array[i1] = new double[] {(double)kvp.Key, kvp.Value};
+                            array[i1] = new double[] { kvp.Key, kvp.Value};
                             i1++;
                         }
 

@@ -31,11 +31,11 @@ namespace MapLib
         {
 	        if (_det != Double.MinValue) return;
 
-	        double numerator1 = ((double)nPoints * xySum - xSum * ySum);
-	        double denominator = ((double)nPoints * xxSum - xSum * xSum);
-	        double numerator2 = ((double)nPoints * yySum - ySum * ySum);
-	        double numerator3 = ((double)nPoints * xzSum - xSum * zSum);
-	        double numerator4 = ((double)nPoints * yzSum - ySum * zSum);
+	        double numerator1 = (nPoints * xySum - xSum * ySum);
+	        double denominator = (nPoints * xxSum - xSum * xSum);
+	        double numerator2 = (nPoints * yySum - ySum * ySum);
+	        double numerator3 = (nPoints * xzSum - xSum * zSum);
+	        double numerator4 = (nPoints * yzSum - ySum * zSum);
 	        _det = denominator * numerator2 - numerator1 * numerator1;
 	        if (_det != 0 && nPoints != 0)
 	        {
@@ -64,7 +64,7 @@ namespace MapLib
             }
             else if (Valid)
             {
-                return zSum / (double)nPoints;
+                return zSum / nPoints;
             }
 
             return nullValue;
@@ -72,7 +72,7 @@ namespace MapLib
 
         public double AveragedHeight()
         {
-            return !Valid ? nullValue : zSum / (double)nPoints;
+            return !Valid ? nullValue : zSum / nPoints;
         }
 
         public double MaxSlopeFraction()

@@ -95,7 +95,7 @@ namespace MapLib
                     throw new Exception("Somehow a root element has a parent.");
                 }
                 if (gridPoints.Last() == node1.GridPoints.Last() ||
-                    UseIntersectionDectection && PolyLineUtils.DistanceBetweenSquared(utmPoints.Last(), (XYZPoint)node1.UTMPoints.Last()) < (double)(IntersectionRootNodeDistanceCheck * IntersectionRootNodeDistanceCheck) && PolyLineUtils.IsIntersecting(gridPoints, node1.FullGridPoints))
+                    UseIntersectionDectection && PolyLineUtils.DistanceBetweenSquared(utmPoints.Last(), node1.UTMPoints.Last()) < IntersectionRootNodeDistanceCheck * IntersectionRootNodeDistanceCheck && PolyLineUtils.IsIntersecting(gridPoints, node1.FullGridPoints))
                 {
                     node = insert(node1, gridPoints, utmPoints);
                     break;
@@ -220,7 +220,7 @@ namespace MapLib
                     ++index2;
                 }
             }
-            return (AutoDrainTree.Node)null;
+            return null;
         }
 
         public static AutoDrainTree.Node SplitNode(AutoDrainTree.Node root, int splitIndex)
@@ -391,7 +391,7 @@ namespace MapLib
         {
             cellWidth = cellWidth <= 0.0 ? 0.0 : cellWidth;
             AutoDrainTree autoDrainTree = this.Clone(cellWidth);
-            autoDrainTree.Roots.Sort((Comparison<AutoDrainTree.Node>)((a, b) => (int)(a.RootName - b.RootName)));
+            autoDrainTree.Roots.Sort((a, b) => (int)(a.RootName - b.RootName));
             double trendLookaheadPathFraction = smoothingStrength;
             autoDrainTree.smoothPaths(smoothingStrength, trendLookaheadPathFraction);
             ValidateRootNames();
@@ -427,7 +427,7 @@ namespace MapLib
         private IEnumerable<DrainLine> toDrainLines()
         {
             ValidateRootNames();
-            Roots.Sort((Comparison<AutoDrainTree.Node>)((a, b) => (int)(a.RootName - b.RootName)));
+            Roots.Sort((a, b) => (int)(a.RootName - b.RootName));
             for (var i = 0; i < Roots.Count; i++)
             {
                 foreach (var leaf in Roots[i].LeafNodes().OrderBy(l => l.Name.Item2))

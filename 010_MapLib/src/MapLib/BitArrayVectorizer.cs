@@ -378,20 +378,20 @@ namespace MapLib
                 switch (edge.TravelDirection)
                 {
                     case CommonLib.HelperCode.Direction.East:
-                        startPoint = new Point((double)pixelCenter.X - 0.5, (double)pixelCenter.Y - 0.5);
-                        endPoint = new Point((double)pixelCenter.X + 0.5, (double)pixelCenter.Y - 0.5);
+                        startPoint = new Point(pixelCenter.X - 0.5, pixelCenter.Y - 0.5);
+                        endPoint = new Point(pixelCenter.X + 0.5, pixelCenter.Y - 0.5);
                         break;
                     case CommonLib.HelperCode.Direction.North:
-                        startPoint = new Point((double)pixelCenter.X - 0.5, (double)pixelCenter.Y + 0.5);
-                        endPoint = new Point((double)pixelCenter.X - 0.5, (double)pixelCenter.Y - 0.5);
+                        startPoint = new Point(pixelCenter.X - 0.5, pixelCenter.Y + 0.5);
+                        endPoint = new Point(pixelCenter.X - 0.5, pixelCenter.Y - 0.5);
                         break;
                     case CommonLib.HelperCode.Direction.West:
-                        startPoint = new Point((double)pixelCenter.X + 0.5, (double)pixelCenter.Y + 0.5);
-                        endPoint = new Point((double)pixelCenter.X - 0.5, (double)pixelCenter.Y + 0.5);
+                        startPoint = new Point(pixelCenter.X + 0.5, pixelCenter.Y + 0.5);
+                        endPoint = new Point(pixelCenter.X - 0.5, pixelCenter.Y + 0.5);
                         break;
                     case CommonLib.HelperCode.Direction.South:
-                        startPoint = new Point((double)pixelCenter.X + 0.5, (double)pixelCenter.Y - 0.5);
-                        endPoint = new Point((double)pixelCenter.X + 0.5, (double)pixelCenter.Y + 0.5);
+                        startPoint = new Point(pixelCenter.X + 0.5, pixelCenter.Y - 0.5);
+                        endPoint = new Point(pixelCenter.X + 0.5, pixelCenter.Y + 0.5);
                         break;
                 }
                 if (pointList.Count == 0)

@@ -830,9 +830,9 @@ namespace MapLib
                     break;
                 case DrainCreateMethod.MultiFit:
                     var start = this.MultiFitStartElevationUse ? this.MultiFitStartLock : double.MinValue;
-                    LockEnum? startlockType = this.MultiFitStartElevationUse ? this.MultiFitStartLockType : (LockEnum?)null;
+                    LockEnum? startlockType = this.MultiFitStartElevationUse ? this.MultiFitStartLockType : null;
                     var end = this.MultiFitEndElevationUse ? this.MultiFitEndLock : double.MinValue;
-                    LockEnum? endlockType = this.MultiFitEndElevationUse ? this.MultiFitEndLockType : (LockEnum?)null;
+                    LockEnum? endlockType = this.MultiFitEndElevationUse ? this.MultiFitEndLockType : null;
                     var outputPoints = CalculateMultiFitDrain(
                         surfaceDistancesAndValues,
                         start,
@@ -1043,10 +1043,10 @@ namespace MapLib
                 }
                 else if (BatterAngleUse)
                 {
-                    double? batterToPerformOn = this.BatterAnglePercentage != 0 ? this.BatterAnglePercentage : (double?)null;
+                    double? batterToPerformOn = this.BatterAnglePercentage != 0 ? this.BatterAnglePercentage : null;
                     if (this.AsymmetricBatters && (UnitConversions.CrossProduct(pointA, pointB, utmPoint) < 0))
                     {
-                        batterToPerformOn = this.RightBatterAnglePercentage != 0 ? this.RightBatterAnglePercentage : (double?)null;
+                        batterToPerformOn = this.RightBatterAnglePercentage != 0 ? this.RightBatterAnglePercentage : null;
                     }
 
                     // look for batter angle
@@ -1239,7 +1239,7 @@ namespace MapLib
             {
                 MinDepthM = minDepth,
                 OptimumDepthM = optimumDepth,
-                EndAtDepthM = endAtGivenDepth ? endAtDepth : (double?)null,
+                EndAtDepthM = endAtGivenDepth ? endAtDepth : null,
                 DistanceToEndDepthM = distanceToEndDepth,
                 MinSlopePerCent = minSlopePercent,
                 MaxSlopePerCent = maxSlopePercent,

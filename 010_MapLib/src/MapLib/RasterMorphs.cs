@@ -4123,7 +4123,7 @@ namespace MapLib
                 catch (OutOfMemoryException)
                 {
                     pixelSize *= 2;
-                    tracker.AddParameter("incresed size: " + pixelSize, (object)pixelSize);
+                    tracker.AddParameter("incresed size: " + pixelSize, pixelSize);
                     if (pixelSize > 10000)
                     {
                         tracker.TrackException(new InvalidOperationException("Wasn't able to simplify the points. We weren't able to recover"));

@@ -125,7 +125,7 @@ namespace MapLib
         protected RasterStoreFast(SerializationInfo info, StreamingContext context) 
         {
             RasterDataType = (RasterDataTypes)info.GetValue(nameof(RasterDataType),typeof(RasterDataTypes));
-            RasterName = (string)info.GetString(nameof(RasterName));
+            RasterName = info.GetString(nameof(RasterName));
             NullValue = info.GetDouble(nameof(NullValue));
             UTMNS = info.GetString(nameof(UTMNS));
             UTMZone = info.GetInt16(nameof(UTMZone));

@@ -80,7 +80,7 @@ namespace MapLib
             {
                 if (_nonNullCellsBitArray[bitArrayCounter])
                 {
-                    row = (int)Math.Floor((double)bitArrayCounter / (double)columnCount);
+                    row = (int)Math.Floor(bitArrayCounter / (double)columnCount);
                     column = bitArrayCounter - (row * columnCount);
                     destinationGrid[column, row] = Convert.ToDouble(_grid[setValueCounter]);
                     setValueCounter++;

@@ -102,7 +102,7 @@ namespace MapLib
                     }
 
                     // Check for progress change
-                    int currentProgress = (int)(100 * currentPointIndex / totalPoints);
+                    int currentProgress = 100 * currentPointIndex / totalPoints;
                     if (currentProgress >= prevProgress)
                     {
                         onProgressChanged?.Invoke(null, new ProgressChangedEventArgs(currentProgress, null));

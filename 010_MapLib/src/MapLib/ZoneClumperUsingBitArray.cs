@@ -26,7 +26,7 @@ namespace MapLib
 
             for (int rowIndex = 0; rowIndex < rowCount; rowIndex++)
             {
-                int rowStartIndex = (int)(rowIndex * columnCount);
+                int rowStartIndex = rowIndex * columnCount;
                 lineMembers.Clear();
                 tempPointId = 0;
 
@@ -42,12 +42,12 @@ namespace MapLib
                         bool val = bitArray[rowStartIndex + columnIndex];
                         if (val == prevValue)
                         {
-                            lineMembers[tempPointId].Add((int)(rowStartIndex + columnIndex));
+                            lineMembers[tempPointId].Add(rowStartIndex + columnIndex);
                         }
                         else
                         {
                             tempPointId++;
-                            lineMembers.Add(tempPointId, new List<int>() { (int)(rowStartIndex + columnIndex) });
+                            lineMembers.Add(tempPointId, new List<int>() { rowStartIndex + columnIndex });
                         }
                         prevValue = val;
                     }

@@ -48,7 +48,7 @@ namespace AdaptJdData
                 var values = lines.Take(header).Select(l => l.Split(new[] { ':' }, 2)).Where(p => p.Length == 2)
                     .ToDictionary(p => p[0].Trim(), p => p[1].Trim(), StringComparer.OrdinalIgnoreCase);
                 var records = lines.Skip(header + 1).Where(l => l.Trim().Length > 0).Select(l => l.Split(','))
-                    .Select(v => new SpatialRecord { Geometry = new Point { X = number(v[0]), Y = number(v[1]), Z = v.Length > 2 ? number(v[2]) : (double?)null } })
+                    .Select(v => new SpatialRecord { Geometry = new Point { X = number(v[0]), Y = number(v[1]), Z = v.Length > 2 ? number(v[2]) : null } })
                     .ToList();
 
                 loggedData.Add(new LoggedData
@@ -80,7 +80,7 @@ namespace AdaptJdData
 
         private static DateTime? time(string text)
         {
-            return text == null ? (DateTime?)null : DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+            return text == null ? null : DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
         }
 
         /// <summary>The reference id of the catalog entry of that name, made when new; null for no name.</summary>

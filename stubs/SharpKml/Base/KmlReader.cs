@@ -56,7 +56,7 @@ namespace SharpKml.Base
 
         private static double? number(string value)
         {
-            return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : (double?)null;
+            return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
         }
 
         private static Uri uri(string value)
@@ -94,7 +94,7 @@ namespace SharpKml.Base
                 case "GroundOverlay":
                     var overlay = new GroundOverlay
                     {
-                        DrawOrder = int.TryParse(text(x, "drawOrder"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var order) ? order : (int?)null
+                        DrawOrder = int.TryParse(text(x, "drawOrder"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var order) ? order : null
                     };
                     var icon = child(x, "Icon");
                     if (icon != null)
@@ -269,7 +269,7 @@ namespace SharpKml.Base
                 {
                     Color = Color32.Parse(text(line, "color")),
                     Width = number(text(line, "width")),
-                    LabelVisibility = visibility == null ? (bool?)null : visibility == "1" || visibility == "true"
+                    LabelVisibility = visibility == null ? null : visibility == "1" || visibility == "true"
                 };
             }
             var label = child(x, "LabelStyle");

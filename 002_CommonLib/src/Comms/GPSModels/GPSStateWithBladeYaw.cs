@@ -141,12 +141,12 @@ namespace CommonLib.Comms.GPSModels
             return z - Zgb + dy * Math.Sin(r) - Math.Cos(r) * (Lg * Math.Sin(p) - Zgb * Math.Cos(p) + dzb);
         }
 
-        public double? GetCommandZ(double? desiredElevation, double? desiredCrossPercentage = null) => desiredElevation is double d ? (double?)GetCommandZ(d, desiredCrossPercentage) : null;
+        public double? GetCommandZ(double? desiredElevation, double? desiredCrossPercentage = null) => desiredElevation is double d ? GetCommandZ(d, desiredCrossPercentage) : null;
 
         public double GetCommandCrossSlopeDegrees(double crossSlopePercentage) => (180 / Math.PI) * GetCommandRollRadians(-0.01 * crossSlopePercentage);
         // negative, since roll is to the left for left slope percentage
 
-        public double? GetCommandCrossSlopeDegrees(double? desiredCrossSlopePercentage) => desiredCrossSlopePercentage is double d ? (double?)GetCommandCrossSlopeDegrees(d) : null;
+        public double? GetCommandCrossSlopeDegrees(double? desiredCrossSlopePercentage) => desiredCrossSlopePercentage is double d ? GetCommandCrossSlopeDegrees(d) : null;
 
         public double GetCommandCrossSlopePercentage(double crossSlopePercentage)
         {
@@ -155,7 +155,7 @@ namespace CommonLib.Comms.GPSModels
             return (crossSlopePercentage * Math.Cos(y) + 100 * tanr) / (-0.01 * crossSlopePercentage * tanr + Math.Cos(y));
         }
 
-        public double? GetCommandCrossSlopePercentage(double? desiredCrossSlopePercentage) => desiredCrossSlopePercentage is double d ? (double?)GetCommandCrossSlopePercentage(d) : null;
+        public double? GetCommandCrossSlopePercentage(double? desiredCrossSlopePercentage) => desiredCrossSlopePercentage is double d ? GetCommandCrossSlopePercentage(d) : null;
 
         public double GetCommandRollRadians(double c)
         {

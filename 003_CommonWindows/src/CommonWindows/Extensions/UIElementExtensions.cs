@@ -16,7 +16,7 @@ namespace CommonWindows.Extensions {
                 96,  // this will render at 96 DPI
                 96,
                 System.Windows.Media.PixelFormats.Default);
-            target.Render((System.Windows.Media.Visual)element); //Pilkorulys, bet geriau taip nurodyt ir nedot...
+            target.Render(element); //Pilkorulys, bet geriau taip nurodyt ir nedot...
 
             BitmapEncoder encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(target));
@@ -51,7 +51,7 @@ namespace CommonWindows.Extensions {
             }
 
             var renderEngine = new RenderTargetBitmap( (int)size.Width, (int)size.Height, 96, 96,  System.Windows.Media.PixelFormats.Default);
-            renderEngine.Render((System.Windows.Media.Visual)element);
+            renderEngine.Render(element);
 
             return renderEngine;
         }

@@ -48,7 +48,7 @@ namespace CommonWindows.HelperCode
             get
             {
                 // get all the child directories organized in no particular order
-                IEnumerable<DirectoryItem> childDirectories = from i in Items select i as DirectoryItem into i where (FolderWatcherItem)i != null select i;
+                IEnumerable<DirectoryItem> childDirectories = from i in Items select i as DirectoryItem into i where i != null select i;
 
                 // process this recursively, and concat the list 
                 return childDirectories.Concat(childDirectories.SelectMany(i => i.ChildDirectories));

@@ -296,7 +296,7 @@ namespace CommonWindows.HelperCode {
         /// This will be null if neither <see cref="IsVerticallyShifted"/> nor <see cref="IsDepthOffset"/> is true.
         /// </summary>
         [JsonIgnore]
-        public double? VerticalShiftMetersEffective => IsVerticallyShifted? VerticalShiftMeters : IsDepthOffset? DepthOffset : (double?) null;
+        public double? VerticalShiftMetersEffective => IsVerticallyShifted? VerticalShiftMeters : IsDepthOffset? DepthOffset : null;
 
         private double _compactionRatio = 1;
         [Cache(1)]
@@ -310,7 +310,7 @@ namespace CommonWindows.HelperCode {
         /// This will be null if <see cref="IsCompactionRatioSelected"/> is false.
         /// </summary>
         [JsonIgnore] 
-        public double? CompactionRatioEffective => IsCompactionRatioSelected? CompactionRatio : (double?) null;
+        public double? CompactionRatioEffective => IsCompactionRatioSelected? CompactionRatio : null;
 
         [JsonIgnore]
         public double? ImportExportCubicMetersEffective {

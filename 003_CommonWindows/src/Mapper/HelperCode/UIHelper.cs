@@ -122,7 +122,7 @@ public static class UIHelper
         // OfType drops plain objects such as strings.
         foreach (var child in System.Windows.LogicalTreeHelper.GetChildren(parent).OfType<DependencyObject>())
             if (!queue.Contains(child))
-                queue.Add((DependencyObject)child);
+                queue.Add(child);
 
         // Evaluated lazily: each child is yielded before its descendants, and subtrees are walked
         // only as far as the caller enumerates.

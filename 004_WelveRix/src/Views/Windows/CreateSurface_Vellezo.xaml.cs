@@ -164,7 +164,7 @@ namespace WelveRix.Views.Windows
             {
                 // This zero-calibrated position of Implement1 is the origin of every generated
                 // point. A default value is treated as having no position.
-                var original = ((GPSState)_appModel.GPSManager.Implement1).UtmPositionZeroCalibrated;
+                var original = _appModel.GPSManager.Implement1.UtmPositionZeroCalibrated;
                 if (original == default)
                 {
                     CommonLib.HelperCode.MessageBoxHelper.Show(Translation._("Unable to create a surface when you don't have a GPS position. Connect your GPS and try again."));
@@ -176,7 +176,7 @@ namespace WelveRix.Views.Windows
                         Translation._("Alert"));
                 }
                 else if (clearExistingPointsAndConfirm(PrimarySlopeDirection, StartFromEdge, FieldWidth, FieldLength,
-                    ((GPSState)_appModel.GPSManager.Implement1).UtmPositionZeroCalibrated.ToPoint(),
+                    _appModel.GPSManager.Implement1.UtmPositionZeroCalibrated.ToPoint(),
                     _appModel.ProjectVariables.CurrentElevationPoints))
                 {
                     List<XYZPoint> pointsToAdd = new List<XYZPoint>();

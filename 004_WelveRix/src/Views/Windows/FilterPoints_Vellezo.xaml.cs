@@ -336,9 +336,9 @@ namespace WelveRix.Views.Windows
 
             // Plot colours come from the current theme resources, which is why a night-mode change
             // triggers a rebuild.
-            var textColor = (Color)(FindResource("TextBrush") as SolidColorBrush).Color;
+            var textColor = (FindResource("TextBrush") as SolidColorBrush).Color;
             var backgroundColor = ((SolidColorBrush)FindResource("WindowBackgroundBrush")).Color;
-            var gridlineColor = (Color)(FindResource("DisabledBackgroundBrush") as SolidColorBrush).Color;
+            var gridlineColor = (FindResource("DisabledBackgroundBrush") as SolidColorBrush).Color;
 
             var plotModel = new PlotModel
             {
@@ -536,13 +536,13 @@ namespace WelveRix.Views.Windows
                     // edge of the highest.
                     if (ElevationSeries?.Any() == true)
                     {
-                        if (newLocationX < ((DataPointSeries)ElevationSeries.First()).Points.First().X)
+                        if (newLocationX < ElevationSeries.First().Points.First().X)
                         {
-                            newLocationX = ((DataPointSeries)ElevationSeries.First()).Points.First().X;
+                            newLocationX = ElevationSeries.First().Points.First().X;
                         }
-                        else if (newLocationX > ((DataPointSeries)ElevationSeries.Last()).Points.Last().X)
+                        else if (newLocationX > ElevationSeries.Last().Points.Last().X)
                         {
-                            newLocationX = ((DataPointSeries)ElevationSeries.Last()).Points.Last().X;
+                            newLocationX = ElevationSeries.Last().Points.Last().X;
                         }
 
                         handleAnnotation.X = new PlotLength(newLocationX, PlotLengthUnit.Data);

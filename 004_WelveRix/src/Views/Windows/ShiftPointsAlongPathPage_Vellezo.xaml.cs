@@ -93,7 +93,7 @@ namespace WelveRix.Views.Windows
             }
         }
         //Slider Dependency Properties
-        public static readonly DependencyProperty MinimumShiftProperty = DependencyProperty.Register("MinimumShift", typeof(double), typeof(ShiftPointsAlongPathPage_Vellezo), new UIPropertyMetadata((double)(0.0)));
+        public static readonly DependencyProperty MinimumShiftProperty = DependencyProperty.Register("MinimumShift", typeof(double), typeof(ShiftPointsAlongPathPage_Vellezo), new UIPropertyMetadata(0.0));
         public double MinimumShift
         {
             get { return (double)GetValue(MinimumShiftProperty); }
@@ -103,7 +103,7 @@ namespace WelveRix.Views.Windows
         /// Upper slider bound, kept in meters: Show sets 30 for meters and the meter value of 100
         /// ft for the feet-based units.
         /// </summary>
-        public static readonly DependencyProperty MaximumShiftProperty = DependencyProperty.Register("MaximumShift", typeof(double), typeof(ShiftPointsAlongPathPage_Vellezo), new UIPropertyMetadata((double)(30.0)));
+        public static readonly DependencyProperty MaximumShiftProperty = DependencyProperty.Register("MaximumShift", typeof(double), typeof(ShiftPointsAlongPathPage_Vellezo), new UIPropertyMetadata(30.0));
         public double MaximumShift
         {
             get { return (double)GetValue(MaximumShiftProperty); }

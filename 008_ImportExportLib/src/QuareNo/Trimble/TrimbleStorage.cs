@@ -114,7 +114,7 @@ namespace ImportExportLib.QuareNo.Trimble
         //Write functions
         private void writeUInt32(UInt32 value)
         {
-            Pcmcia[(UInt32)Index++] = (byte)((value >> 24) & 0xFF);
+            Pcmcia[Index++] = (byte)((value >> 24) & 0xFF);
 			Pcmcia[Index++] = (byte)((value >> 16) & 0xFF);
 			Pcmcia[Index++] = (byte)((value >> 8) & 0xFF);
 			Pcmcia[Index++] = (byte)((value) & 0xFF);
@@ -446,7 +446,7 @@ namespace ImportExportLib.QuareNo.Trimble
 				}
 	
 			}
-            UInt32 next_section = (UInt32)((isHinge) ? (FIELD_START + 40) : (FIELD_START + 36));
+            UInt32 next_section = (isHinge) ? (FIELD_START + 40) : (FIELD_START + 36);
             updateUInt32(next_section, position);
 			updateUInt32(CARD_START+8, counter);
         }
@@ -469,7 +469,7 @@ namespace ImportExportLib.QuareNo.Trimble
                     Section s = new Section();
                     Line_Str line = getLine_Str();
                     s.line = line;
-                    if ((Int64)line.size * 6 > (Int64)Pcmcia.Length - Index)
+                    if ((Int64)line.size * 6 > Pcmcia.Length - Index)
                     {
                         throw new InvalidDataException("The line point count exceeds the file size.");
                     }
@@ -657,7 +657,7 @@ namespace ImportExportLib.QuareNo.Trimble
                 return null;
             Index = first;
             TrimbleGrid grid = getGrid();
-            if ((Int64)grid.num_points * 2 > (Int64)Pcmcia.Length - Index)
+            if ((Int64)grid.num_points * 2 > Pcmcia.Length - Index)
             {
                 throw new InvalidDataException("The grid point count exceeds the file size.");
             }

@@ -169,8 +169,8 @@ namespace MapLib.Design_Tools
 
             if (delx <= maxLength)
             {
-                leftElev = cut != 90 ? (nodeElevation + Math.Tan(GeoCalcs.Deg2Rad(cut)) * delx).RoundToNearest(.001) : (double?)null;
-                rightElev = fill != -90 ? (nodeElevation + Math.Tan(GeoCalcs.Deg2Rad(fill)) * delx).RoundToNearest(.001) : (double?)null;
+                leftElev = cut != 90 ? (nodeElevation + Math.Tan(GeoCalcs.Deg2Rad(cut)) * delx).RoundToNearest(.001) : null;
+                rightElev = fill != -90 ? (nodeElevation + Math.Tan(GeoCalcs.Deg2Rad(fill)) * delx).RoundToNearest(.001) : null;
             }
 
             return (leftElev, rightElev);

@@ -148,7 +148,7 @@ namespace MapLib.Design_Tools
                         var bLeft = CurveLeft as BezierCurveConstrained;
                         var bRight = CurveRight as BezierCurveConstrained;
                         if (bLeft == null || bRight == null) throw new InvalidOperationException("Curves must both be Bezier curves to use the symmetric curve type");
-                        bool isRight = (ISweepCurve)bObj == CurveRight;
+                        bool isRight = bObj == CurveRight;
                         bLeft.IsPropertyChangesSuppressed = bRight.IsPropertyChangesSuppressed = true;
                         if (isRight) bLeft.HandleRightSlope = -bRight.HandleLeftSlope;
                         else bRight.HandleLeftSlope = -bLeft.HandleRightSlope;
@@ -160,19 +160,19 @@ namespace MapLib.Design_Tools
 
         public void DeactivateLeft()
         {
-            ((CommonLib.HelperCode.NotifyPropertyChanged)CurveLeft).PropertyChanged -= curvePropertyChanged;
+            CurveLeft.PropertyChanged -= curvePropertyChanged;
         }
         public void ActivateLeft()
         {
-            ((CommonLib.HelperCode.NotifyPropertyChanged)CurveLeft).PropertyChanged += curvePropertyChanged;
+            CurveLeft.PropertyChanged += curvePropertyChanged;
         }
         public void DeactivateRight()
         {
-            ((CommonLib.HelperCode.NotifyPropertyChanged)CurveRight).PropertyChanged -= curvePropertyChanged;
+            CurveRight.PropertyChanged -= curvePropertyChanged;
         }
         public void ActivateRight()
         {
-            ((CommonLib.HelperCode.NotifyPropertyChanged)CurveRight).PropertyChanged += curvePropertyChanged;
+            CurveRight.PropertyChanged += curvePropertyChanged;
         }
 
         private double _x;

@@ -502,8 +502,8 @@ namespace VelroRa.HelperCode
                     int numberOfValues = getNumberOfValues(pctiDocumentInfo);
                     int bitMaskLengthInBytes = sizeof(int) * GetArrayLength(numberOfValues, (sizeof(int) * 8));
 
-                    long bitMaskStartLocationInBytes = (long)pctiDocumentInfo.LengthInStringForm +
-                                                       (long)pctiDocumentInfo.DataLayers[layerIndex].BitmaskStartByteOffset;
+                    long bitMaskStartLocationInBytes = pctiDocumentInfo.LengthInStringForm +
+                                                       pctiDocumentInfo.DataLayers[layerIndex].BitmaskStartByteOffset;
                     if (!isRangeInside(bitMaskStartLocationInBytes, bitMaskLengthInBytes,
                             decompressedPctiByteArray.Length))
                     {
@@ -523,11 +523,11 @@ namespace VelroRa.HelperCode
                     try
                     {
                         // allocate a decompressed data array
-                        long dataStartLocationInBytes = (long)pctiDocumentInfo.LengthInStringForm +
+                        long dataStartLocationInBytes = pctiDocumentInfo.LengthInStringForm +
                                                         pctiDocumentInfo.DataLayers[layerIndex].DataStartByteOffset;
 
                         long dataEndLocationInBytes = pctiDocumentInfo.NumberOfLayers > (layerIndex + 1)
-                            ? (long)pctiDocumentInfo.LengthInStringForm +
+                            ? pctiDocumentInfo.LengthInStringForm +
                               pctiDocumentInfo.DataLayers[layerIndex + 1].DataStartByteOffset - 1
                             : decompressedPctiByteArray.Length - 1;
 
@@ -652,22 +652,22 @@ namespace VelroRa.HelperCode
                         data[i] = dataArray[(i * byteSize)];
                         break;
                     case PctiDataTypes.Int16:
-                        data[i] = (double)PctiByteHelpers.GetInt16(dataArray, (i * byteSize), byteSize);
+                        data[i] = PctiByteHelpers.GetInt16(dataArray, (i * byteSize), byteSize);
                         break;
                     case PctiDataTypes.Uint16:
-                        data[i] = (double)PctiByteHelpers.GetUInt16(dataArray, (i * byteSize), byteSize);
+                        data[i] = PctiByteHelpers.GetUInt16(dataArray, (i * byteSize), byteSize);
                         break;
                     case PctiDataTypes.Int32:
-                        data[i] = (double)PctiByteHelpers.GetInt32(dataArray, (i * byteSize), byteSize);
+                        data[i] = PctiByteHelpers.GetInt32(dataArray, (i * byteSize), byteSize);
                         break;
                     case PctiDataTypes.Float:
-                        data[i] = (double)PctiByteHelpers.GetSingle(dataArray, (i * byteSize), byteSize);
+                        data[i] = PctiByteHelpers.GetSingle(dataArray, (i * byteSize), byteSize);
                         break;
                     case PctiDataTypes.Double:
                         data[i] = PctiByteHelpers.GetDouble(dataArray, (i * byteSize));
                         break;
                     case PctiDataTypes.ARGB32bit:
-                        data[i] = (double)PctiByteHelpers.GetInt32(dataArray, (i * byteSize), byteSize);
+                        data[i] = PctiByteHelpers.GetInt32(dataArray, (i * byteSize), byteSize);
                         break;
                     default:
                         throw new NotImplementedException();
@@ -693,7 +693,7 @@ namespace VelroRa.HelperCode
             long dataEndLocationInBytes = pctiDocumentInfo.NumberOfLayers > (layerIndex + 1)
                 ? (long)32768 + pctiDocumentInfo.LengthInStringForm +
                   pctiDocumentInfo.DataLayers[layerIndex + 1].DataStartByteOffset - 1
-                : (long)fileInfo.Length -
+                : fileInfo.Length -
                   16 - 1;
 
             if (!isRangeInside(dataStartLocationInBytes,
@@ -736,7 +736,7 @@ namespace VelroRa.HelperCode
             // Moving onto reading the data! 
             long bitMaskStartLocationInBytes = (long)32768 +
                                                pctiDocumentInfo.LengthInStringForm +
-                                               (long)pctiDocumentInfo.DataLayers[layerIndex].BitmaskStartByteOffset;
+                                               pctiDocumentInfo.DataLayers[layerIndex].BitmaskStartByteOffset;
 
             if (!isRangeInside(bitMaskStartLocationInBytes, bitMaskLengthInBytes,
                     new FileInfo(filename).Length - 16))
