@@ -3116,11 +3116,11 @@ namespace CommonLib.HelperCode
             var i = 0;
             foreach (var item in plotData)
             {
-                var item2 = item.Y;
+                var y = item.Y;
                 xValues.Enqueue(item.X);
-                yValues.Enqueue(item2);
-                window.Enqueue(item2);
-                sum += item2;
+                yValues.Enqueue(y);
+                window.Enqueue(y);
+                sum += y;
                 if (++count > windowSize)
                 {
                     sum -= window.Dequeue();

@@ -52,15 +52,15 @@ namespace WelveRix.Models
                 {
                     if (PolyLineUtils.DistanceToLine(simplifiedCurrentDrain, simplifiedExternalDrains.Last().ToPoint()) < 5)
                     {
-                        var (point, item2) = PolyLineUtils.GetNearestPointAndSegmentOnLine(simplifiedCurrentDrain, externalDrain.Points.Last().ToPoint());
+                        var (point, segment) = PolyLineUtils.GetNearestPointAndSegmentOnLine(simplifiedCurrentDrain, externalDrain.Points.Last().ToPoint());
                         var surveySegment = simplifiedExternalDrains.TakeLast(2).ToList();
-                        results.Add(populateFromIntersectionInfo((point, item2, (surveySegment[0], surveySegment[1])), currentDrain, externalDrain, raster)); 
+                        results.Add(populateFromIntersectionInfo((point, segment, (surveySegment[0], surveySegment[1])), currentDrain, externalDrain, raster)); 
                     }
                     else if (PolyLineUtils.DistanceToLine(simplifiedExternalDrains, simplifiedCurrentDrain.Last().ToPoint()) < 1)
                     {
-                        var (point, item2) = PolyLineUtils.GetNearestPointAndSegmentOnLine(simplifiedExternalDrains, simplifiedCurrentDrain.Last().ToPoint());
+                        var (point, segment) = PolyLineUtils.GetNearestPointAndSegmentOnLine(simplifiedExternalDrains, simplifiedCurrentDrain.Last().ToPoint());
                         var surveySegment = simplifiedCurrentDrain.TakeLast(2).ToList();
-                        results.Add(populateFromIntersectionInfo((point, (surveySegment[0], surveySegment[1]), item2), currentDrain, externalDrain, raster));
+                        results.Add(populateFromIntersectionInfo((point, (surveySegment[0], surveySegment[1]), segment), currentDrain, externalDrain, raster));
                     }
 
                 }

@@ -33,7 +33,6 @@ public class SatelliteImagery : GeoImage
 		{
 			var extentLL = extentUTM.ConvertToLL(utmZone, utmNS);
 			double n = Math.Pow(2.0, zoom);
-			double num = n;
 			var points = new Point[4]
 			{
 			extentLL.TopLeft,
@@ -41,53 +40,52 @@ public class SatelliteImagery : GeoImage
 			extentLL.TopRight,
 			extentLL.BottomRight
 			};
-			double num2 = double.MaxValue;
-			double num3 = double.MinValue;
-			double num4 = double.MaxValue;
-			double num5 = double.MinValue;
-			Point[] array = points;
-			foreach (Point point in array)
+			double minTileX = double.MaxValue;
+			double maxTileX = double.MinValue;
+			double minTileY = double.MaxValue;
+			double maxTileY = double.MinValue;
+			foreach (Point point in points)
 			{
 				double y = point.Y;
 				double x = point.X;
-				double num6 = Math.Sin(y * System.Math.PI / 180.0);
-				double num7 = (0.5 - Math.Log((1.0 + num6) / (1.0 - num6)) / (System.Math.PI * 4.0)) * num;
-				double num8 = (x + 180.0) / 360.0 * n;
-				num2 = Math.Min(num2, num8);
-				num4 = Math.Min(num4, num7);
-				num3 = Math.Max(num3, num8);
-				num5 = Math.Max(num5, num7);
+				double sinLatitude = Math.Sin(y * System.Math.PI / 180.0);
+				double tileY = (0.5 - Math.Log((1.0 + sinLatitude) / (1.0 - sinLatitude)) / (System.Math.PI * 4.0)) * n;
+				double tileX = (x + 180.0) / 360.0 * n;
+				minTileX = Math.Min(minTileX, tileX);
+				minTileY = Math.Min(minTileY, tileY);
+				maxTileX = Math.Max(maxTileX, tileX);
+				maxTileY = Math.Max(maxTileY, tileY);
 			}
-			var list = new List<SatelliteImagery>();
-			for (int i = (int)Math.Floor(num2); i < (int)Math.Ceiling(num3); i++)
+			var tiles = new List<SatelliteImagery>();
+			for (int i = (int)Math.Floor(minTileX); i < (int)Math.Ceiling(maxTileX); i++)
 			{
-				for (int j = (int)Math.Floor(num4); j < (int)Math.Ceiling(num5); j++)
+				for (int j = (int)Math.Floor(minTileY); j < (int)Math.Ceiling(maxTileY); j++)
 				{
-					double x2 = i / n * 360.0 - 180.0;
-					double x3 = (i + 1) / n * 360.0 - 180.0;
-					double y2 = Math.Exp(((0.0 - j) / num + 0.5) * (System.Math.PI * 4.0));
-					double y3 = Math.Exp(((0.0 - (j + 1)) / num + 0.5) * (System.Math.PI * 4.0));
-					double y4 = CommonLib.HelperCode.GeoCalcs.Rad2Deg(Math.Asin((y2 - 1.0) / (y2 + 1.0)));
-					double y5 = CommonLib.HelperCode.GeoCalcs.Rad2Deg(Math.Asin((y3 - 1.0) / (y3 + 1.0)));
-					var item = new SatelliteImagery
+					double westLongitude = i / n * 360.0 - 180.0;
+					double eastLongitude = (i + 1) / n * 360.0 - 180.0;
+					double northExp = Math.Exp(((0.0 - j) / n + 0.5) * (System.Math.PI * 4.0));
+					double southExp = Math.Exp(((0.0 - (j + 1)) / n + 0.5) * (System.Math.PI * 4.0));
+					double northLatitude = CommonLib.HelperCode.GeoCalcs.Rad2Deg(Math.Asin((northExp - 1.0) / (northExp + 1.0)));
+					double southLatitude = CommonLib.HelperCode.GeoCalcs.Rad2Deg(Math.Asin((southExp - 1.0) / (southExp + 1.0)));
+					var tile = new SatelliteImagery
 					{
 						X = i,
 						Y = j,
 						Zoom = zoom,
 						UtmNS = utmNS,
 						UtmZone = utmZone,
-						Extent = new Rect(new Point(x2, y4), new Point(x3, y5))
+						Extent = new Rect(new Point(westLongitude, northLatitude), new Point(eastLongitude, southLatitude))
 					};
-					list.Add(item);
+					tiles.Add(tile);
 					if (name != null)
 					{
-						item.Name = $"{name} [x:{i},y:{j}]";
+						tile.Name = $"{name} [x:{i},y:{j}]";
 					}
 				}
 			}
-			tracker.AddParameter("Image no.", list.Count);
+			tracker.AddParameter("Image no.", tiles.Count);
 			List<SatelliteImagery> imagesFinal = new List<SatelliteImagery>();
-			await list.ParallelForEachAsync(async delegate (SatelliteImagery image)
+			await tiles.ParallelForEachAsync(async delegate (SatelliteImagery image)
 			{
 				await Task.Run(async () =>
 				{
@@ -102,38 +100,38 @@ public class SatelliteImagery : GeoImage
 					}
 				}, token);
 			}, 250);
-			tracker.AddParameter("Failed images", list.Count - imagesFinal.Count);
+			tracker.AddParameter("Failed images", tiles.Count - imagesFinal.Count);
 			tracker.TrackTime("Completed loading images");
 			if (!imagesFinal.Any())
 			{
 				return imagesFinal.ToArray();
 			}
 			Rect rect = imagesFinal.Select((SatelliteImagery t) => t.Extent).Union();
-			double num9 = imagesFinal.First().Extent.Width / imagesFinal.First().Bitmap.PixelWidth;
-			double num10 = imagesFinal.First().Extent.Height / imagesFinal.First().Bitmap.PixelHeight;
-			int num11 = (rect.Width / num9).RoundToNearest(256);
-			int num12 = (rect.Height / num10).RoundToNearest(256);
+			double pixelWidthDegrees = imagesFinal.First().Extent.Width / imagesFinal.First().Bitmap.PixelWidth;
+			double pixelHeightDegrees = imagesFinal.First().Extent.Height / imagesFinal.First().Bitmap.PixelHeight;
+			int bitmapWidth = (rect.Width / pixelWidthDegrees).RoundToNearest(256);
+			int bitmapHeight = (rect.Height / pixelHeightDegrees).RoundToNearest(256);
 			try
 			{
-				using System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(num11, num12, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+				using System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(bitmapWidth, bitmapHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 				using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap))
 				{
 					graphics.Clear(System.Drawing.Color.FromArgb(0, System.Drawing.Color.White));
-					foreach (SatelliteImagery item2 in imagesFinal)
+					foreach (SatelliteImagery image in imagesFinal)
 					{
-						Rectangle rect2 = new Rectangle(((item2.Extent.X - rect.X) / num9).RoundToNearest(), ((rect.Y - item2.Extent.Y + rect.Height - item2.Extent.Height) / num10).RoundToNearest(), (item2.Extent.Width / num9).RoundToNearest(), (item2.Extent.Height / num10).RoundToNearest());
-						using var tileBitmap = item2.Bitmap.ToBitmap();
-						graphics.DrawImage(tileBitmap, rect2);
+						Rectangle tileRect = new Rectangle(((image.Extent.X - rect.X) / pixelWidthDegrees).RoundToNearest(), ((rect.Y - image.Extent.Y + rect.Height - image.Extent.Height) / pixelHeightDegrees).RoundToNearest(), (image.Extent.Width / pixelWidthDegrees).RoundToNearest(), (image.Extent.Height / pixelHeightDegrees).RoundToNearest());
+						using var tileBitmap = image.Bitmap.ToBitmap();
+						graphics.DrawImage(tileBitmap, tileRect);
 					}
 					(BitmapSource, Rect) tuple = BitmapHelpers.TransformLlBitmapToUtm(bitmap, rect, utmZone, utmNS);
-					BitmapSource item3 = tuple.Item1;
-					Rect item4 = tuple.Item2;
+					BitmapSource utmBitmap = tuple.Item1;
+					Rect utmExtent = tuple.Item2;
 					return new SatelliteImagery[1]
 					{
 					new SatelliteImagery
 					{
-						Bitmap = item3,
-						Extent = item4,
+						Bitmap = utmBitmap,
+						Extent = utmExtent,
 						UtmNS = utmNS,
 						UtmZone = utmZone
 					}
@@ -142,7 +140,7 @@ public class SatelliteImagery : GeoImage
 			}
 			catch (Exception ex)
 			{
-				Telemetry.TrackException(ex, true, ("extentActualLL.X", rect.X), ("extentActualLL.Y", rect.Y), ("extentActualLL.Width", rect.Width), ("extentActualLL.Height", rect.Height), ("pixelSizeEastWest", num9), ("pixelSizeNorthSouth", num10));
+				Telemetry.TrackException(ex, true, ("extentActualLL.X", rect.X), ("extentActualLL.Y", rect.Y), ("extentActualLL.Width", rect.Width), ("extentActualLL.Height", rect.Height), ("pixelSizeEastWest", pixelWidthDegrees), ("pixelSizeNorthSouth", pixelHeightDegrees));
 				MessageBoxHelper.Show(Translation._("Error occurred while creating satellite image.") + System.Environment.NewLine + Translation._("It might be too big or have unexpected location data.") + System.Environment.NewLine + Translation._("If it keeps happening, please send us a report.") + System.Environment.NewLine + Translation._("Details: ") + ex.Message, Translation._("Alert"));
 				return new SatelliteImagery[0];
 			}
@@ -154,9 +152,9 @@ public class SatelliteImagery : GeoImage
 		string cacheFileName = string.Empty;
 		try
 		{
-			string text = Path.Combine(GlobalProperties.CommonDataFolder, "SatelliteImagery", $"Zoom {image.Zoom}");
-			cacheFileName = text + $"\\{image.X},{image.Y}.png";
-			Directory.CreateDirectory(text);
+			string cacheFolder = Path.Combine(GlobalProperties.CommonDataFolder, "SatelliteImagery", $"Zoom {image.Zoom}");
+			cacheFileName = cacheFolder + $"\\{image.X},{image.Y}.png";
+			Directory.CreateDirectory(cacheFolder);
 		}
 		catch
 		{

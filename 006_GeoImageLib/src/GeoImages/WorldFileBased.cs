@@ -43,13 +43,13 @@ internal class WorldFileBased : GeoImage
 			throw new FileNotFoundException("File doesn't exist (" + filename + ")");
 		}
 		var filenames = WorldFile.GetWorldFilePathFromImagePath(filename);
-		string text = filenames.FirstOrDefault((string f) => File.Exists(f));
-		if (text == null)
+		string worldFilename = filenames.FirstOrDefault((string f) => File.Exists(f));
+		if (worldFilename == null)
 		{
 			throw new GeoImageException(Translation._("The file you have specified does not appear to have internal georeference info or an accompanying World File. expected to find one of: ({0})", string.Join(", ", filenames)));
 		}
 		var writeableBitmap = loadImage(filename);
-		WorldFile worldFile = WorldFile.Load(text);
+		WorldFile worldFile = WorldFile.Load(worldFilename);
 		var worldFileBased = new WorldFileBased
 		{
 			ImagePixelHeight = writeableBitmap.PixelHeight,
@@ -63,16 +63,16 @@ internal class WorldFileBased : GeoImage
 			Bitmap = writeableBitmap,
 			Name = Path.GetFileNameWithoutExtension(filename)
 		};
-		string text2 = Path.ChangeExtension(filename, ".prj");
-		if (File.Exists(text2))
+		string prjFilename = Path.ChangeExtension(filename, ".prj");
+		if (File.Exists(prjFilename))
 		{
-			ProjectedCoordinateSystem projectedCoordinateSystem = CoordinateSystemWktReader.Parse(File.ReadAllText(text2)) as ProjectedCoordinateSystem;
+			ProjectedCoordinateSystem projectedCoordinateSystem = CoordinateSystemWktReader.Parse(File.ReadAllText(prjFilename)) as ProjectedCoordinateSystem;
 			if (projectedCoordinateSystem == null)
 			{
 				throw new NotImplementedException(Translation._("Maybe this file has a worldfile in spherical coordinates? Tell Dana to make this program able to deal with such animals"));
 			}
-			string upperInvariant = projectedCoordinateSystem.GeographicCoordinateSystem.Name.ToUpperInvariant();
-			if ((upperInvariant == "GCS_WGS_1984" || upperInvariant == "WGS84_/_GEOGRAPHIC" || upperInvariant == "GCS_GEOGRAPHIC COORDINATE SYSTEM") && projectedCoordinateSystem.Projection.ClassName.ToUpperInvariant() == "TRANSVERSE_MERCATOR")
+			string geographicSystemName = projectedCoordinateSystem.GeographicCoordinateSystem.Name.ToUpperInvariant();
+			if ((geographicSystemName == "GCS_WGS_1984" || geographicSystemName == "WGS84_/_GEOGRAPHIC" || geographicSystemName == "GCS_GEOGRAPHIC COORDINATE SYSTEM") && projectedCoordinateSystem.Projection.ClassName.ToUpperInvariant() == "TRANSVERSE_MERCATOR")
 			{
 				if (projectedCoordinateSystem.Authority.ToUpperInvariant() == "EPSG")
 				{
@@ -98,18 +98,18 @@ internal class WorldFileBased : GeoImage
 				worldFileBased.UtmZone = CommonLib.HelperCode.CoordsConvert.GetUtmZone(worldFile.YOrigin, worldFile.XOrigin);
 				worldFileBased.UtmNS = CommonLib.HelperCode.CoordsConvert.GetUtmNS(worldFile.YOrigin, worldFile.XOrigin);
 			}
-			double num = worldFileBased.ImagePixelHeight * worldFileBased.ImageYScale;
-			var extent = new Rect(worldFile.XOrigin, worldFile.YOrigin - num, Math.Abs(worldFileBased.ImagePixelWidth * worldFileBased.ImageXScale), num);
+			double height = worldFileBased.ImagePixelHeight * worldFileBased.ImageYScale;
+			var extent = new Rect(worldFile.XOrigin, worldFile.YOrigin - height, Math.Abs(worldFileBased.ImagePixelWidth * worldFileBased.ImageXScale), height);
 			var tuple = BitmapHelpers.TransformLlBitmapToUtm(writeableBitmap, extent, worldFileBased.UtmZone, worldFileBased.UtmNS);
-			var item2 = tuple.Item1;
-			var item3 = tuple.Item2;
-			worldFileBased.Bitmap = item2;
-			worldFileBased.MinimumXCoord = item3.X;
-			worldFileBased.MinimumYCoord = item3.Y;
-			worldFileBased.ImagePixelWidth = item2.PixelWidth;
-			worldFileBased.ImageXScale = item3.Width / item2.PixelWidth;
-			worldFileBased.ImagePixelHeight = item2.PixelHeight;
-			worldFileBased.ImageYScale = item3.Height / item2.PixelHeight;
+			var utmBitmap = tuple.Item1;
+			var utmExtent = tuple.Item2;
+			worldFileBased.Bitmap = utmBitmap;
+			worldFileBased.MinimumXCoord = utmExtent.X;
+			worldFileBased.MinimumYCoord = utmExtent.Y;
+			worldFileBased.ImagePixelWidth = utmBitmap.PixelWidth;
+			worldFileBased.ImageXScale = utmExtent.Width / utmBitmap.PixelWidth;
+			worldFileBased.ImagePixelHeight = utmBitmap.PixelHeight;
+			worldFileBased.ImageYScale = utmExtent.Height / utmBitmap.PixelHeight;
 		}
 		if (!CommonLib.HelperCode.CoordsConvert.IsUtmZone(worldFileBased.UtmZone))
 		{

@@ -15,16 +15,16 @@ namespace VelroRa.HelperCode
 
 		public static string GetString(byte[] array)
 		{
-			int num = array.Length;
+			int length = array.Length;
 			for (int i = 0; i < array.Length; i++)
 			{
 				if (array[i] == 0)
 				{
-					num = i;
+					length = i;
 					break;
 				}
 			}
-			return Encoding.ASCII.GetString(array, 0, num);
+			return Encoding.ASCII.GetString(array, 0, length);
 		}
 
 		public static bool GetBoolean(byte[] fullArray, int startByte, int byteCount)
@@ -252,20 +252,20 @@ namespace VelroRa.HelperCode
 
 		public static byte[] ReadBytes(Stream stream, int startByte, int length)
 		{
-			int num = 0;
-			int num2 = length;
+			int offset = 0;
+			int remaining = length;
 			byte[] array = new byte[length];
 			stream.Position = startByte;
-			while (num2 > 0)
+			while (remaining > 0)
 			{
-				int num3 = stream.Read(array, num, num2);
-				if (num3 <= 0)
+				int bytesRead = stream.Read(array, offset, remaining);
+				if (bytesRead <= 0)
 				{
-					CommonLib.Telemetry.TrackException(new EndOfStreamException($"End of stream reached with {num2} bytes left to read"));
+					CommonLib.Telemetry.TrackException(new EndOfStreamException($"End of stream reached with {remaining} bytes left to read"));
 					throw new CommonLib.Models.ExceptionTelemetryIgnored("An error occurred, check your file. Part, or all, of the file was missing");
 				}
-				num2 -= num3;
-				num += num3;
+				remaining -= bytesRead;
+				offset += bytesRead;
 			}
 			return array;
 		}

@@ -25,26 +25,26 @@ namespace VelroRa.HelperCode
 		{
 			if (compressionMethod == FileComponents.PctiCompressionMethods.GZipStream)
 			{
-				byte[] array = new byte[0];
+				byte[] unzippedData = new byte[0];
 				using (GZipStream gZipStream = new GZipStream(new MemoryStream(zippedData), CompressionMode.Decompress))
 				{
-					byte[] array2 = new byte[4096];
+					byte[] buffer = new byte[4096];
 					using (MemoryStream memoryStream = new MemoryStream())
 					{
-						int num = 0;
+						int bytesRead = 0;
 						do
 						{
-							num = gZipStream.Read(array2, 0, 4096);
-							if (num > 0)
+							bytesRead = gZipStream.Read(buffer, 0, 4096);
+							if (bytesRead > 0)
 							{
-								memoryStream.Write(array2, 0, num);
+								memoryStream.Write(buffer, 0, bytesRead);
 							}
 						}
-						while (num > 0);
-						array = memoryStream.ToArray();
+						while (bytesRead > 0);
+						unzippedData = memoryStream.ToArray();
 					}
 				}
-				return array;
+				return unzippedData;
 			}
 			throw new NotImplementedException();
 		}
