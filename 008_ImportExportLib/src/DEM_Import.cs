@@ -444,7 +444,7 @@ namespace ImportExportLib
                 double conversion = 1d;
                 if (GroundUnits == MeasureUnits.Feet)
                 {
-                    conversion = 0.3048;  // feet to metres
+                    conversion = Units.FEET_TO_METERS_MULTIPLIER;  // feet to metres
                 }
                 else if (GroundUnits == MeasureUnits.ArcSeconds)
                 {
@@ -454,7 +454,7 @@ namespace ImportExportLib
                 {
                     conversion = 180 / Math.PI;
                 }
-                var elevationConversion = (ElevationUnits == MeasureUnits.Feet ? 0.3048 : 1);   // feet to metres
+                var elevationConversion = (ElevationUnits == MeasureUnits.Feet ? Units.FEET_TO_METERS_MULTIPLIER : 1);   // feet to metres
                 PolygonSides = DEM_Import.ParseInt(data, 540, 545);
                 if (!IsLatLon)
                 {
@@ -535,7 +535,7 @@ namespace ImportExportLib
                 switch (ARecord.GroundUnits)
                 {
                     case MeasureUnits.Feet:
-                        groundConversion = 0.3048;
+                        groundConversion = Units.FEET_TO_METERS_MULTIPLIER;
                         break;
                     case MeasureUnits.ArcSeconds:
                         groundConversion = 1d / 3600d;  // arc seconds to degrees
@@ -544,7 +544,7 @@ namespace ImportExportLib
                         groundConversion = 180 / Math.PI;
                         break;
                 }
-                var elevationConversion = (ARecord.ElevationUnits == MeasureUnits.Feet ? 0.3048d : 1d);   // feet to metres
+                var elevationConversion = (ARecord.ElevationUnits == MeasureUnits.Feet ? Units.FEET_TO_METERS_MULTIPLIER : 1d);   // feet to metres
 
                 var bb = DEM_Import.ParseDoubles(data, 24, 71, 24);
                 var x0 = bb[0] * groundConversion;

@@ -51,7 +51,7 @@ namespace ImportExportLib{
                 bool utmSuccess = UtmManager.SetUTMZoneIfRequired(benchLL);
                 if (!utmSuccess) { return ImportResults.Error(Translation._("Can't import the file, it's too far away from current data.")); }
                 double benchAltM = contents.Field.BenchAltMeters;
-                double pointConversionM = contents.Field.IsMetric ? 0.25 : 0.3048;
+                double pointConversionM = contents.Field.IsMetric ? 0.25 : Units.FEET_TO_METERS_MULTIPLIER;
                 double rotationDegrees = contents.Field.NorthDegrees;
 
                 //convert the points/lines
@@ -449,7 +449,7 @@ namespace ImportExportLib{
             bool FieldIsMetric = gridHelper.Field.IsMetric;
             double BenchmarkTotalAltitude = field.BenchmarkTotalAltitude;
             Point BenchmarkLocationLatLon = field.MasterBench;
-            double rasterToLocal = FieldIsMetric ? 0.25 : 0.3048;
+            double rasterToLocal = FieldIsMetric ? 0.25 : Units.FEET_TO_METERS_MULTIPLIER;
 
             //add back in the original size as place holders for distance
             double gridWidth = (grid.size.x - grid.origin.x) * rasterToLocal;
@@ -475,7 +475,7 @@ namespace ImportExportLib{
             
             //get the grid
             double minValidValueMeters = isCutFillLayer ? 0 : BenchmarkTotalAltitude;
-            double multFactor = FieldIsMetric ? 1 : 0.3048;
+            double multFactor = FieldIsMetric ? 1 : Units.FEET_TO_METERS_MULTIPLIER;
 
             double[,] trueValuesInTrueMetersWithNulls = gridHelper.DoubleGrid(minValidValueMeters, multFactor, returnRaster.NullValue);
             
@@ -560,7 +560,7 @@ namespace ImportExportLib{
             bool FieldIsMetric = gridHelper.Field.IsMetric;
             double BenchmarkTotalAltitude = field.BenchmarkTotalAltitude;
             Point BenchmarkLocationLatLon = field.MasterBench;
-            double rasterToLocal = FieldIsMetric ? 0.25 : 0.3048;
+            double rasterToLocal = FieldIsMetric ? 0.25 : Units.FEET_TO_METERS_MULTIPLIER;
 
             //add back in the original size as place holders for distance
             double gridWidth = (grid.size.x - grid.origin.x) * rasterToLocal;
@@ -589,7 +589,7 @@ namespace ImportExportLib{
 
             //get the grid
             double minValidValueMeters = isCutFillLayer ? 0 : BenchmarkTotalAltitude;
-            double multFactor = FieldIsMetric ? 1 : 0.3048;
+            double multFactor = FieldIsMetric ? 1 : Units.FEET_TO_METERS_MULTIPLIER;
             double[,] trueValuesInTrueMetersWithNulls = gridHelper.DoubleGrid(minValidValueMeters, multFactor, returnRaster.NullValue);
 
             //loop over every spot

@@ -210,7 +210,7 @@ namespace ImportExportLib
                     
                     foreach (var raster in finalVals.Rasters.OrEmptyIfNull())
                     {
-                        raster.Raster.Grid = MapLib.GridHelpers.MultiplyGridByValueToNewGrid(raster.Raster.Grid, raster.Raster.NullValue, 0.3048);
+                        raster.Raster.Grid = MapLib.GridHelpers.MultiplyGridByValueToNewGrid(raster.Raster.Grid, raster.Raster.NullValue, Units.FEET_TO_METERS_MULTIPLIER);
                     }
                 }
 

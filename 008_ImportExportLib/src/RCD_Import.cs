@@ -382,7 +382,7 @@ namespace ImportExportLib
                         if (data.ElevationSpatialValue.Value.SourceUnitLabel == "ft")
                         {
                             // (1 foot) * (0.3048 meters / foot) = 0.3048 meters
-                            z = z * 0.3048d;
+                            z = z * Units.FEET_TO_METERS_MULTIPLIER;
                         }
 
                         byte quality = data.ElevationQualitySpatialValue != null ? data.ElevationQualitySpatialValue.Value : (byte)0;

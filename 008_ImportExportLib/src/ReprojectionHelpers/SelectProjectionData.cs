@@ -729,7 +729,7 @@ namespace ImportExportLib.ReprojectionHelpers {
                     }
                     else if (this.ElevationUnits == InteropLengthUnits.INTL_FOOT ||
                              this.ElevationUnits == InteropLengthUnits.DECIMALFOOT) {
-                        elev_factor = 0.3048; // 1foot = 0.3048 meters
+                        elev_factor = CommonLib.HelperCode.Units.FEET_TO_METERS_MULTIPLIER; // 1foot = 0.3048 meters
                         legacyUnits = "ft";
                     }
                     else if (this.ElevationUnits == InteropLengthUnits.USSURVEYFOOT) {
