@@ -116,7 +116,7 @@ namespace ImportExportLib
         }
         public bool Export(string outputPath, IEnumerable<RasterStoreFast> rasters = null, IEnumerable<PointLabel> markers = null, IEnumerable<LineworkPath> lineworks = null, IEnumerable<LineworkPath> guidanceLines = null, IEnumerable<XYZPoint> surveyPoints = null, int utmZone = default, string utmNS = null, ProgressChangedEventHandler progressChanged = null, CancellationToken token = default)
         {
-            return Task.Run(async () => await ExportAsync(outputPath, rasters, markers, lineworks, guidanceLines, surveyPoints, utmZone, utmNS, default, default)).Result;
+            return Task.Run(async () => await ExportAsync(outputPath, rasters, markers, lineworks, guidanceLines, surveyPoints, utmZone, utmNS, progressChanged, token)).Result;
         }
         public async Task<bool> ExportAsync(string outputPath, IEnumerable<RasterStoreFast> rasters = null, IEnumerable<PointLabel> markers = null, IEnumerable<LineworkPath> lineworks = null, IEnumerable<LineworkPath> guidanceLines = null, IEnumerable<XYZPoint> surveyPoints = null, int utmZone = default, string utmNS = null, ProgressChangedEventHandler progressChanged = null, CancellationToken token = default)
         {

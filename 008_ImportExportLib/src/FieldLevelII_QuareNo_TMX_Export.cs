@@ -267,10 +267,7 @@ namespace ImportExportLib
         CancellationToken token = default(CancellationToken))
     {
         //Default master bench mark is the marker named as master bench, or else the first marker
-        if (this.MasterBenchMark == null)
-        {
-            this.MasterBenchMark = GetComputedMasterBench(markers) ?? new PointLabel(new XYZPoint());
-        }
+        var masterBench = this.MasterBenchMark ?? GetComputedMasterBench(markers) ?? new PointLabel(new XYZPoint());
 
         if (!CoordsConvert.IsUtmZone(utmZone))
         {
@@ -281,12 +278,12 @@ namespace ImportExportLib
 
         if (markers == null)
         {
-            markers = new PointLabel[] { this.MasterBenchMark }; // SAVE MASTER BENCH MARK
+            markers = new PointLabel[] { masterBench }; // SAVE MASTER BENCH MARK
         }
 
-        if (!markers.Contains(this.MasterBenchMark))
+        if (!markers.Contains(masterBench))
         {
-            markers = markers.Concat(new PointLabel[] { this.MasterBenchMark });
+            markers = markers.Concat(new PointLabel[] { masterBench });
         }
 
         if (!this.IsValid(rastersOrImages, markers, lineworks, guidanceLines, surveyPoints, utmZone, utmNS))
@@ -296,7 +293,7 @@ namespace ImportExportLib
 
         RasterStoreFast designSurface = rastersOrImages.First(r => r.LayerType == SurfaceLayerTypesV2.DesignSurface);
         RasterStoreFast cutFillSurface = rastersOrImages.First(r => r.LayerType == SurfaceLayerTypesV2.CutFillSurface);
-        var masterBenchLl = new XYZPoint(CoordsConvert.ConvertUtmToLl(MasterBenchMark.Position, utmZone, utmNS), MasterBenchMark.Position.Z);
+        var masterBenchLl = new XYZPoint(CoordsConvert.ConvertUtmToLl(masterBench.Position, utmZone, utmNS), masterBench.Position.Z);
 
         var result = this.exportInner(
             outputPath,

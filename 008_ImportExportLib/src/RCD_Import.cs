@@ -246,7 +246,7 @@ namespace ImportExportLib
                             markers.AddAll(flagStream.FlagSessionLayers.Select((flag, i) => new ImportMarkerLayer
                             {
                                 Name = flag.NamedFlag?.Name ?? _("Marker") + " " + i,
-                                Position = new CommonLib.HelperCode.XYZPoint(flag.MBR.West, flag.MBR.South, flag.MBR.South),
+                                Position = new CommonLib.HelperCode.XYZPoint(flag.MBR.West, flag.MBR.South),
                                 Tag = flag
                             }));
                             break;

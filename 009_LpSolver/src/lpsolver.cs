@@ -145,7 +145,15 @@ namespace LpSolver
 
 
             // Detect and throw all errors
-            optimal = checkLpSolveResult(solveResult);
+            try
+            {
+                optimal = checkLpSolveResult(solveResult);
+            }
+            catch
+            {
+                delete_lp(lp);
+                throw;
+            }
 
             double[,] result = null;
             if (get_solutioncount(lp) > 0)
@@ -1417,7 +1425,15 @@ namespace LpSolver
             solveResult = solve(lp);
 
             // Detect and throw all errors
-            optimal = checkLpSolveResult(solveResult);
+            try
+            {
+                optimal = checkLpSolveResult(solveResult);
+            }
+            catch
+            {
+                delete_lp(lp);
+                throw;
+            }
 
             double[] result = null;
             if (get_solutioncount(lp) > 0)
@@ -1487,7 +1503,15 @@ namespace LpSolver
             solveResult = solve(lp);
 
             // Detect and throw all errors
-            isOptimal = checkLpSolveResult(solveResult);
+            try
+            {
+                isOptimal = checkLpSolveResult(solveResult);
+            }
+            catch
+            {
+                delete_lp(lp);
+                throw;
+            }
 
             double[] result = null;
             if (get_solutioncount(lp) > 0)

@@ -172,6 +172,7 @@ namespace CommonLib.HelperCode
             {
                 // make sure spaces and such like below work fine
                 uninstallString = uninstallString.Replace("\"", string.Empty);
+                endOfFilePath = uninstallString.IndexOf(".exe");
                 string filePath = uninstallString.Substring(0, endOfFilePath + 4);      // 4 is the amount of characters for the ".exe"
                 processStartInfo.FileName = filePath;
 
@@ -286,7 +287,7 @@ namespace CommonLib.HelperCode
         {
             version = version ?? AssemblyInfoHelper.EntryAssemblyVersion;
             var software2 = software ?? Telemetry.ApplicationName;
-            return IsSquirrelUpdate(software2) && version.Major != 0 && version.Build == 0;
+            return IsSquirrelUpdate(software2) && version.Minor != 0 && version.Build == 0;
         }
 
         public static bool isStableVersion(Version version, SolroraSoftwareNames softwareName)

@@ -135,9 +135,15 @@ namespace CommonLib.HelperCode
                 // We don't care the user cancelled. We just want to make sure we finished so that we can kick once our 
                 // other awaiting code has completed.
             }
+            catch (Exception ex)
+            {
+                // The action's own failure is recorded here, as nothing awaits this handler on the
+                // pool thread; the repeat kick below still runs.
+                Telemetry.TrackException(ex);
+            }
             finally
             {
-                // Reset in finally, so the flags drop even when the action throws.
+                // Reset in finally, so the flags drop whatever the action did.
                 Running = false;
                 // Active is left to a later cycle that superseded this one.
                 lock (_cancellerLock)

@@ -70,7 +70,7 @@ namespace CommonLib.HelperCode
         public static DegreesMinutes DD2DM(double decimalDegrees)
         {
             int degrees = (int)Math.Truncate(decimalDegrees);
-            return new DegreesMinutes { Degrees = degrees, Minutes = Math.Abs(decimalDegrees - degrees) * 60 };
+            return new DegreesMinutes { Degrees = degrees, Minutes = (degrees == 0 ? decimalDegrees : Math.Abs(decimalDegrees - degrees)) * 60 };
         }
 
         /// <summary> Reads the DDMM.mmm form (as DegreesMinutes writes it), e.g. "3352.5" is 33° 52.5'. </summary>

@@ -388,7 +388,7 @@ namespace CommonLib.HelperCode
 
             return EQUALITYCOMPARER.Equals(X, otherPoint.X)
                 && EQUALITYCOMPARER.Equals(Y, otherPoint.Y)
-                && EQUALITYCOMPARERLIST.Equals(Z, otherPoint.Z);
+                && (EQUALITYCOMPARERLIST.Equals(Z, otherPoint.Z) || Z != null && otherPoint.Z != null && Z.SequenceEqual(otherPoint.Z));
         }
 
         public override bool Equals(object other)
@@ -410,7 +410,7 @@ namespace CommonLib.HelperCode
         {
             var hashCode = -2117549426;
             hashCode = hashCode * -1521134295 + base.GetHashCode();
-            hashCode = hashCode * -1521134295 + EqualityComparer<List<T>>.Default.GetHashCode(Z);
+            hashCode = hashCode * -1521134295 + (Z?.Count ?? 0);
             return hashCode;
         }
 

@@ -48,8 +48,8 @@ namespace CommonLib.Models
 
         public string ToString(IFormatProvider provider)
         {
-            if (Degrees < 0)
-                return string.Format(provider, "-{0}{1:00.#}", Math.Abs(Degrees), Minutes);
+            if (Degrees < 0 || Minutes < 0)
+                return string.Format(provider, "-{0}{1:00.#}", Math.Abs(Degrees), Math.Abs(Minutes));
 
             return string.Format(provider, "{0}{1:00.#}", Math.Abs(Degrees), Minutes);
         }
@@ -64,7 +64,8 @@ namespace CommonLib.Models
             var result = new DegreesMinutes();
             int sign = Math.Sign(dm);
             result.Degrees = (int)Math.Floor(Math.Abs(dm / 100)) * sign;
-            result.Minutes = Math.Abs(dm - result.Degrees * 100);
+            // under one degree the minus stays on the minutes
+            result.Minutes = result.Degrees == 0 ? dm : Math.Abs(dm - result.Degrees * 100);
 
             return result;
         }

@@ -121,7 +121,7 @@ namespace WelveRix.Models
                 return null;
             }
 
-            if (Drain is null)
+            if (Drain is null || Point is null)
             {
                 try
                 {

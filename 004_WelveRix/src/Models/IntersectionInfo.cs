@@ -82,11 +82,11 @@ namespace WelveRix.Models
             var (iNearpoint, intersectionCLosestSegment) = PolyLineUtils.GetNearestPointAndSegmentOnLine(otherDrain.Points.Select((p) => p.ToPoint()), intersection.point);
             var iProportionOfDistanceAlongSegment = PolyLineUtils.ProportionOfDistanceAlongSegment(intersectionCLosestSegment, iNearpoint);
             var firstIndex = otherDrain.Points.Select((p) => p.ToPoint()).ToList().IndexOf(intersectionCLosestSegment.segFrom);
-            var interpolatedDesignElevation = otherDrain.Points[firstIndex].Z * iProportionOfDistanceAlongSegment + otherDrain.Points[firstIndex + 1].Z * (1 - iProportionOfDistanceAlongSegment);
+            var interpolatedDesignElevation = otherDrain.Points[firstIndex].Z * (1 - iProportionOfDistanceAlongSegment) + otherDrain.Points[firstIndex + 1].Z * iProportionOfDistanceAlongSegment;
 
             if (firstIndex != -1 && otherDrain.DrainProfile?.Any() == true && otherDrain.DrainProfile.CountIsGreaterOrEqualTo(firstIndex + 2))
             {
-                interpolatedDesignElevation = otherDrain.DrainProfile[firstIndex].Y * iProportionOfDistanceAlongSegment + otherDrain.DrainProfile[firstIndex + 1].Y * (1 - iProportionOfDistanceAlongSegment);
+                interpolatedDesignElevation = otherDrain.DrainProfile[firstIndex].Y * (1 - iProportionOfDistanceAlongSegment) + otherDrain.DrainProfile[firstIndex + 1].Y * iProportionOfDistanceAlongSegment;
             }
             return new IntersectionInfo(otherDrain, currentDrain, 
                 eleRaster, intersection, distanceToThisPointOfIntersection, interpolatedDesignElevation);

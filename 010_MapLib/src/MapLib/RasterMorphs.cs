@@ -1088,6 +1088,8 @@ namespace MapLib
             for (var index = 0; index < locations.Count; index++)
             {
                 var distance = GeoCalcs.Distance(new Point(x, y), locations[index]);
+                if (distance == 0)
+                    return values[index];
                 distances.Add(1d / distance);
                 sum += 1d / distance;
             }

@@ -29,6 +29,8 @@ namespace WelveRix.Tests.CommonLibTests
         {
             Assert.Equal(0.3045, UnitConversions.DD2TopconDMS(0.5125).Formatted, 6);
             Assert.Equal(30.5, new DegreesMinutes { Degrees = 0, Minutes = 30.5 }.Formatted, 9);
+            Assert.Equal(-30.5, ((DegreesMinutes)(-30.5)).Formatted, 9);
+            Assert.Equal(-0.5, UnitConversions.DM2DD(UnitConversions.DD2DM(-0.5).ToString()), 9);
         }
 
         [Fact]

@@ -108,13 +108,33 @@ namespace WelveRix.Tests.CommonLibTests
         [Fact]
         public void NaturalSortPutsNumbersInOrder()
         {
-            var names = new List<string> { "Field 10", "Field 2", "Field 1", "Area 3" };
+            var names = new List<string> { "Field 10", "Field 2", "Field", "Field 1", "Area 3" };
 
             names.Sort(new NaturalSortComparer<string>());
-            Assert.Equal(new[] { "Area 3", "Field 1", "Field 2", "Field 10" }, names);
+            Assert.Equal(new[] { "Area 3", "Field", "Field 1", "Field 2", "Field 10" }, names);
 
             names.Sort(new NaturalSortComparer<string>(false));
             Assert.Equal("Field 10", names.First());
+        }
+
+        [Fact]
+        public void AReleaseIsStableUnlessItIsAPatchOrAPreview()
+        {
+            Assert.True(InstalledProgramsHelper.isStableVersion(new Version(25, 0, 0), SolroraSoftwareNames.SOLRORADesign1));
+            Assert.False(InstalledProgramsHelper.isStableVersion(new Version(25, 1, 0), SolroraSoftwareNames.SOLRORADesign1));
+            Assert.False(InstalledProgramsHelper.isStableVersion(new Version(25, 0, 3), SolroraSoftwareNames.SOLRORADesign1));
+        }
+
+        [Fact]
+        public void ThrottledActionThatFailsLeavesTheThrottleIdle()
+        {
+            var runs = 0;
+            var throttle = new Throttle(1, _ => { runs++; throw new InvalidOperationException(); });
+            throttle.Kick();
+            for (var i = 0; i < 200 && (runs == 0 || throttle.Active); i++)
+                System.Threading.Thread.Sleep(10);
+            Assert.Equal(1, runs);
+            Assert.False(throttle.Active);
         }
 
         [Fact]

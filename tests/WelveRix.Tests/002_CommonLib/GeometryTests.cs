@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows;
@@ -79,6 +80,16 @@ namespace WelveRix.Tests.CommonLibTests
             var limited = new[] { new Point3D(0, 0, 0), new Point3D(3, 0, 4) }.LimitSegmentLength(2).ToList();
             Assert.Equal(new[] { 0.0, 1, 2, 3 }, limited.Select(p => System.Math.Round(p.X, 9)));
             Assert.Equal(new[] { 0.0, 4.0 / 3, 8.0 / 3, 4 }.Select(z => System.Math.Round(z, 9)), limited.Select(p => System.Math.Round(p.Z, 9)));
+        }
+
+        [Fact]
+        public void MultiPointsWithTheSameValuesAreEqual()
+        {
+            var a = new MultiXYZPoint<double>(1, 2, new List<double> { 3, 4 });
+            var b = new MultiXYZPoint<double>(1, 2, new List<double> { 3, 4 });
+            Assert.Equal(a, b);
+            Assert.Equal(a.GetHashCode(), b.GetHashCode());
+            Assert.NotEqual(a, new MultiXYZPoint<double>(1, 2, new List<double> { 3, 5 }));
         }
 
         [Fact]

@@ -294,13 +294,14 @@ namespace WelveRix.Tests.WelveRix
             Assert.Equal(0, added.X, 9);
             Assert.Equal(15, added.Y, 9);
             Assert.Equal(8.5, added.Z, 9);
+            Assert.Null(new ExtendDrainLogic { Drain = new DrainLine() }.ExtendDrain()); // a drain without points yet
         }
 
         [Fact]
         public void CrossingDrainsAreFound()
         {
             var east = new DrainLine { Name = "E", Points = new[] { new XYZPoint(0, 5, 1), new XYZPoint(10, 5, 1) }.ToObservable() };
-            var north = new DrainLine { Name = "N", Points = new[] { new XYZPoint(4, 0, 2), new XYZPoint(4, 10, 2) }.ToObservable() };
+            var north = new DrainLine { Name = "N", Points = new[] { new XYZPoint(4, 0, 2), new XYZPoint(4, 20, 4) }.ToObservable() };
 
             var crossings = IntersectionInfo.CalcIntersections(east, new[] { east, north }, null);
 
@@ -308,6 +309,7 @@ namespace WelveRix.Tests.WelveRix
             Assert.Same(north, crossing.IntersectingDrain);
             Assert.Equal(new Point(4, 5), crossing.intersection.point);
             Assert.Equal(4, crossing.DistanceFromOrigin, 9);
+            Assert.Equal(2.5, crossing.DrainDesignElevation, 9); // a quarter of the way along the north drain
         }
 
         [Fact]

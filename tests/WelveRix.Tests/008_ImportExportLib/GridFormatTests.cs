@@ -24,15 +24,17 @@ namespace WelveRix.Tests.ImportExportLibTests
             var elevation = Plane();
             var design = Plane(SurfaceLayerTypesV2.Design, 0.5);
             var cutFill = Plane(SurfaceLayerTypesV2.CutFill, 0.5, flat: true);
+            var reported = false;
             bool exported = format switch
             {
-                "ESRI ASCII" => Export<ESRI_ASCII_Export>().Export(path, new[] { elevation }, utmZone: Zone, utmNS: NS),
+                "ESRI ASCII" => Export<ESRI_ASCII_Export>().Export(path, new[] { elevation }, utmZone: Zone, utmNS: NS, progressChanged: (s, e) => reported = true),
                 "JSON grid" => Export<JSONGrid_Export>().Export(path, new[] { elevation }, utmZone: Zone, utmNS: NS),
                 "Briroren earthworks" => ((IExport)System.Activator.CreateInstance(typeof(BrirorenEarthworks_Import).Assembly.GetType("ImportExportLib.BrirorenEarthworks_Export"), true)).Export(path, new[] { elevation, design }, utmZone: Zone, utmNS: NS),
                 _ => Export<FieldLevelII_QuareNo_TMX_Export>().Export(path, new[] { design, cutFill },
                     new[] { new PointLabel("MB", At(1, 1, PlaneZ(1, 1) + 0.5)) }, utmZone: Zone, utmNS: NS),
             };
             Assert.True(exported, format);
+            Assert.True(reported || format != "ESRI ASCII");
 
             var results = await ImportAsTheProgram(path);
             var surface = format is "Field Level II TMX" or "Briroren earthworks"
@@ -63,6 +65,11 @@ namespace WelveRix.Tests.ImportExportLibTests
             bool near(XYZPoint p, double x, double y) => System.Math.Abs(p.X - Origin.X - x) < 0.5 && System.Math.Abs(p.Y - Origin.Y - y) < 0.5;
             Assert.Contains(results.Markers, m => m.Name == "Pump" && near(m.Position, 30, 15));
             Assert.Contains(results.PointLayers.SelectMany(l => l.Points.SelectMany(p => p)), p => near(p, 2, 2));
+
+            // the same export again with another bench keeps none of the first
+            Assert.True(export.Export(path, new[] { Plane(SurfaceLayerTypesV2.Design, 0.5), Plane(SurfaceLayerTypesV2.CutFill, 0.5, flat: true) },
+                new[] { new PointLabel("MB", At(20, 10, PlaneZ(20, 10) + 0.5)) }, utmZone: Zone, utmNS: NS), export.ErrorMessage);
+            Assert.DoesNotContain((await ImportAsTheProgram(path)).Markers, m => near(m.Position, 5, 7));
         }
     }
 }

@@ -39,7 +39,7 @@ namespace WelveRix.Tests.ImportExportLibTests
             var results = await Import(import, Path.Combine(folder, "RCD"));
 
             Assert.Equal(2, import.Aliases.Length); // the flags and the guidance
-            Assert.Contains(results.Markers, m => Math.Abs(m.Position.X - (Origin.X + 5)) < 0.05 && Math.Abs(m.Position.Y - (Origin.Y + 7)) < 0.05);
+            Assert.Contains(results.Markers, m => Math.Abs(m.Position.X - (Origin.X + 5)) < 0.05 && Math.Abs(m.Position.Y - (Origin.Y + 7)) < 0.05 && m.Position.Z == 0);
             var path = results.PointLayers.Single(l => l.LineType == ImportPointsType.Drain).Points.Single();
             Assert.InRange(path.Min(p => Math.Abs(p.X - (Origin.X + 9)) + Math.Abs(p.Y - (Origin.Y + 7))), 0, 0.05);
         }

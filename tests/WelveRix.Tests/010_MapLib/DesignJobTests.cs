@@ -246,6 +246,9 @@ namespace WelveRix.Tests.MapLib
             Assert.False(maxedOut);
             Assert.True(applied.Count > 2);
             Assert.Equal(0, applied.Last());
+
+            // a sweep design asked for an import alone balances at a ratio of 1
+            Assert.Equal(0, global::MapLib.Design_Tools.SweepDesign.Apply(Raster(4, 4, 1, (x, y) => 10), Array.Empty<global::MapLib.Design_Tools.SweepLine>(), importExport: 100).cutVolumeM3);
         }
     }
 }

@@ -27,6 +27,10 @@ namespace WelveRix.Tests.MapLib
             Assert.Equal((4, 2), (GridHelpers.GetGridLocation(e, raster.Grid, new Point(e.X + e.Width, e.Y)) is var b ? (b.X, b.Y) : default));
             Assert.Equal(-1, GridHelpers.GetGridLocation(e, raster.Grid, new Point(e.X - 1, e.Y)).X);
             Assert.Null(raster.Utm2GridPoint(new Point(e.X - 1, e.Y)));
+            var centre = RasterMorphs.GridPoint2UTM(raster, 2, 1);
+#pragma warning disable CS0612 // the distance-weighted sampler is marked obsolete
+            Assert.Equal(21, RasterMorphs.GetRasterValueBilinearDistanceWeighted(raster, centre.X, centre.Y), 9);
+#pragma warning restore CS0612
         }
 
         [Fact]

@@ -28,7 +28,13 @@ namespace CommonLib.Comms.GPSModels
 
             void collectAggregate(ISerialMessage sensorReading)
             {
-                
+                // each auxiliary sentence copies its part into the reading, which goes out once
+                if (sensorReading is PdlmReading reading)
+                {
+                    if (reading == _lastCollectedReading)
+                        return;
+                    _lastCollectedReading = reading;
+                }
                     outputSensorReadings.Add(sensorReading);
             }
 
@@ -196,6 +202,7 @@ namespace CommonLib.Comms.GPSModels
         
 
         private bool _auxiliaryStringIsPresent;
+        private PdlmReading _lastCollectedReading;
     }
 
 

@@ -81,8 +81,8 @@ namespace CommonLib.HelperCode
         }
 
         /// <summary>
-        /// An exception that is assignable to any type in this set stops a requested rerun from
-        /// restarting the timer.
+        /// An exception that is assignable to any type in this set restarts the timer even when no
+        /// rerun was requested.
         /// </summary>
         DotSpatial.Topology.Voronoi.HashSet<Type> _retryOnTheseExceptions = new DotSpatial.Topology.Voronoi.HashSet<Type>();
 
@@ -178,9 +178,9 @@ namespace CommonLib.HelperCode
                 // some work has been done ultimately as a result of the user's request
                 Running = false;
 
-                // A rerun requested during a failed run still goes ahead, unless the exception
-                // matches a registered type. In that case the throttle goes idle instead.
-                if (_runItForMeOneMoreTime && !_retryOnTheseExceptions.Any(t => t.IsAssignableFrom(ex.GetType())))
+                // A rerun requested during a failed run still goes ahead, and an exception that
+                // matches a registered type reruns too. Otherwise the throttle goes idle.
+                if (_runItForMeOneMoreTime || _retryOnTheseExceptions.Any(t => t.IsAssignableFrom(ex.GetType())))
                 {
                     _runItForMeOneMoreTime = false;
 

@@ -99,7 +99,7 @@ namespace MapLib.Design_Tools
 
                 var ratio = CutFillBias.EstimateVerticalShiftForVolumes(
                     importExport ?? 0,
-                    cutFillRatio.Value,
+                    cutFillRatio ?? 1,
                     bias =>
                     {
                         applyOffset(lines, bias - oldBias);

@@ -39,6 +39,9 @@ namespace WelveRix.Tests.Comms
             var dualEm = Assert.IsType<PdlmReading>(manager.Implement1.AggregateAndAverageLastSensorData(false));
             Assert.Equal(25.3, dualEm.Reading1);
             Assert.Equal(new object[] { 25.3, 18.7, 12.6, 24.0, 1.0, -2.0 }, dualEm.ToColumns().Select(c => c.Value));
+            // the motion sentence after it joins that reading, which is not given again
+            port.AddDataStringForTests(Sentence("PDLMB,0.1,0.2,9.8,20,30,40,25"));
+            Assert.Null(manager.Implement1.AggregateAndAverageLastSensorData(false));
 
             // EM38-MK2 frame: 'E', four Int16 (0.1 mS/m, 0.01 ppt), checksum (sum & 0x7F), end mark.
             var (sensor2, em38Manager) = NewManager();

@@ -198,8 +198,8 @@ namespace WelveRix.Views.Windows.MapperBlades
 			// pointA is the centre and pointB the tip: from (0,0) to (30,40) the radius becomes 50
 			// and AreaTotal about 7853.98.
 			var direction = pointB - pointA;
-			Radius = direction.Length;
 			_angle = direction.ToDegrees();
+			Radius = direction.Length;
 
 			// SetCurrentValue keeps any binding on the input's UtmPoint property.
 			coordInput.SetCurrentValue(Controls.CoordInput.UtmPointProperty, pointA);
