@@ -145,15 +145,7 @@ namespace LpSolver
 
 
             // Detect and throw all errors
-            try
-            {
-                optimal = checkLpSolveResult(solveResult);
-            }
-            catch
-            {
-                delete_lp(lp);
-                throw;
-            }
+            optimal = checkLpSolveResult(solveResult, lp);
 
             double[,] result = null;
             if (get_solutioncount(lp) > 0)
@@ -1425,15 +1417,7 @@ namespace LpSolver
             solveResult = solve(lp);
 
             // Detect and throw all errors
-            try
-            {
-                optimal = checkLpSolveResult(solveResult);
-            }
-            catch
-            {
-                delete_lp(lp);
-                throw;
-            }
+            optimal = checkLpSolveResult(solveResult, lp);
 
             double[] result = null;
             if (get_solutioncount(lp) > 0)
@@ -1503,15 +1487,7 @@ namespace LpSolver
             solveResult = solve(lp);
 
             // Detect and throw all errors
-            try
-            {
-                isOptimal = checkLpSolveResult(solveResult);
-            }
-            catch
-            {
-                delete_lp(lp);
-                throw;
-            }
+            isOptimal = checkLpSolveResult(solveResult, lp);
 
             double[] result = null;
             if (get_solutioncount(lp) > 0)
@@ -1523,6 +1499,22 @@ namespace LpSolver
 
             delete_lp(lp);
             return result;
+        }
+
+        /// <summary>
+        /// As below, but frees the model <paramref name="lp"/> before a failed result's exception leaves.
+        /// </summary>
+        private static bool checkLpSolveResult(lpsolve_return result, IntPtr lp)
+        {
+            try
+            {
+                return checkLpSolveResult(result);
+            }
+            catch
+            {
+                delete_lp(lp);
+                throw;
+            }
         }
 
         /// <summary>

@@ -165,7 +165,7 @@ namespace CommonLib.HelperCode
                         npc1.PropertyChanged += _handlerPropertyChanged;
 
                     //Next, if this is an INotifyCollectionChanged, it can't be a Recursive one, so listen to collection
-                    if (valueToSubscribeTo is INotifyCollectionChanged npc)
+                    if (valueToSubscribeTo is INotifyCollectionChanged npc && !_collectionListeners.ContainsKey(npc))
                     {
                         var items = (valueToSubscribeTo as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
                         NotifyCollectionChangedEventHandler handler = (sender, e) =>
