@@ -487,7 +487,7 @@ namespace ThreeD
                 }
                 MaterialGroup material = new MaterialGroup();
 
-                Brush mb = _materialBrush; 
+                Brush mb = _drawingBrush ?? _materialBrush; 
                 DiffuseMaterial dm;
 
                 if (mb != null) 
@@ -649,9 +649,8 @@ namespace ThreeD
             set
             {
                 _drawingBrush = value;
-                // Update material
+                // Update material; the texture brush stays for when the image brush is cleared
                 _material_ = null;
-                _materialBrush_ = null;
                 if (_geometryModel3d != null)
                 {
                     _geometryModel3d.Material = _material;

@@ -211,9 +211,7 @@ namespace ImportExportLib
 				var layer = pointLayers.AddR(dxfToImportLayer(arc));
 				layer.Points = new List<IList<XYZPoint>>
 				{
-					pLine.Vertexes.Select(v =>
-						DotSpatialHelpers.Reproject(new XYZPoint(v.Position.X, v.Position.Y, 0),
-							existingProjection, pEnd)).ToList()
+					pLine.Vertexes.Select(v => new XYZPoint(v.Position.X, v.Position.Y, 0)).ToList()
 				};
 			}
 
@@ -228,7 +226,7 @@ namespace ImportExportLib
 				var pLine = circle.ToPolyline(5000);
 
 				var layer = pointLayers.AddR(dxfToImportLayer(circle));
-				var points = pLine.Vertexes.Select(v => DotSpatialHelpers.Reproject(new XYZPoint(v.Position.X, v.Position.Y, 0), existingProjection, pEnd)).ToList();
+				var points = pLine.Vertexes.Select(v => new XYZPoint(v.Position.X, v.Position.Y, 0)).ToList();
 				PolygonUtils.ClosePolygon(points);
 				layer.Points = new List<IList<XYZPoint>>
 				{
@@ -241,10 +239,14 @@ namespace ImportExportLib
 				var center = DotSpatialHelpers.Reproject(circle.Center.X, circle.Center.Y, circle.Center.Z, existingProjection, pEnd);
 				circle.Center = new Vector3(center.X, center.Y, center.Z);
 
+				var units = existingProjection.Unit == null ? 1 : existingProjection.Unit.Meters;
+				circle.MajorAxis *= units;
+				circle.MinorAxis *= units;
+
 				var pLine = circle.ToPolyline(5000);
 
 				var layer = pointLayers.AddR(dxfToImportLayer(circle));
-				var points = pLine.Vertexes.Select(v => DotSpatialHelpers.Reproject(new XYZPoint(v.Position.X, v.Position.Y, 0), existingProjection, pEnd)).ToList();
+				var points = pLine.Vertexes.Select(v => new XYZPoint(v.Position.X, v.Position.Y, 0)).ToList();
 				PolygonUtils.ClosePolygon(points);
 				layer.Points = new List<IList<XYZPoint>>
 				{

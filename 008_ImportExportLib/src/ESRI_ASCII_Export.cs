@@ -209,8 +209,8 @@ namespace ImportExportLib
                 for (int i = 0; i < raster.ColumnCount; ++i)
                 {
                     var value = ExportInLatLonOrUtm ?
-                        raster.GetRasterValueClosestQuad(utmManager.ConvertLlToUtm(exportInLatOrLongExtent.Y + exportInLatOrLongExtent.Height - cellWidth * j,
-                        exportInLatOrLongExtent.X + cellWidth * i)) :
+                        raster.GetRasterValueClosestQuad(utmManager.ConvertLlToUtm(exportInLatOrLongExtent.Y + exportInLatOrLongExtent.Height - cellWidth * (j + 0.5),
+                        exportInLatOrLongExtent.X + cellWidth * (i + 0.5))) :
                         raster[i,j];
                     outputFileWriter.Write(value == raster.NullValue ? NoData_Value : value);
                     outputFileWriter.Write(" "); 

@@ -100,7 +100,7 @@ namespace ImportExportLib
                     await Task.Delay(5000,cancellationToken);
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 throw new MessageBoxException(_("There was a problem to request data.") + Environment.NewLine +
                                               _("Please check John Deere web site and try again.") + Environment.NewLine +

@@ -2,6 +2,7 @@ using CommonLib;
 using CommonLib.HelperCode;
 using MapLib;
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -49,10 +50,10 @@ namespace ImportExportLib {
                     if(
                         parts[5].Trim().StartsWith("1SPACING",StringComparison.InvariantCultureIgnoreCase)
                     ) {
-                        double.TryParse(parts[5].Trim().Substring("1SPACING".Length), out spacing);
+                        double.TryParse(parts[5].Trim().Substring("1SPACING".Length), NumberStyles.Float, CultureInfo.InvariantCulture, out spacing);
                     }
                 }
-                if(parts.Length == 7 && double.TryParse(parts[0].Trim(),out double lat) && double.TryParse(parts[1].Trim(), out double lon) && lat >= -90 && lat <= 90 && lon >= -180 && lon <= 180 && lat != 0 && lon != 0 && double.TryParse(parts[2].Trim(), out double proposedElev) && double.TryParse(parts[3].Trim(), out double existingElev) && double.TryParse(parts[4].Trim(), out double cutFill)) {
+                if(parts.Length == 7 && double.TryParse(parts[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double lat) && double.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double lon) && lat >= -90 && lat <= 90 && lon >= -180 && lon <= 180 && lat != 0 && lon != 0 && double.TryParse(parts[2].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double proposedElev) && double.TryParse(parts[3].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double existingElev) && double.TryParse(parts[4].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double cutFill)) {
                     MultiXYZPoint<double> thisLine = new MultiXYZPoint<double>(lon, lat, new List<double> { proposedElev, existingElev, cutFill });
                     ll.Add(thisLine);
                 }

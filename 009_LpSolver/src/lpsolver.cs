@@ -1315,17 +1315,17 @@ namespace LpSolver
                     double minSlope = -(limits.MinSlopeFraction ?? 0);
                     double maxSlope = -(limits.MaxSlopeFraction ?? 0);
 
-                    if (limits.MinSlopeFraction != null)
+                    if (limits.MaxSlopeFraction != null)
                     {
                         addRow(lpsolve_constr_types.GE, spacing * maxSlope - diff);
-                        if (limits.MaxSlopeFraction != null)
+                        if (limits.MinSlopeFraction != null)
                         {
                             addRange(spacing * (maxSlope - minSlope));
                         }
                     }
-                    else if (limits.MaxSlopeFraction != null)
+                    else if (limits.MinSlopeFraction != null)
                     {
-                        addRow(lpsolve_constr_types.LE, spacing * maxSlope - diff);
+                        addRow(lpsolve_constr_types.LE, spacing * minSlope - diff);
                     }
 
                     setProgress(0.03 + 0.47 * i / upDowns.Count);

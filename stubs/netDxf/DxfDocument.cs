@@ -187,8 +187,9 @@ namespace netDxf
                         pair(0, "ELLIPSE");
                         common(el);
                         point(10, el.Center);
-                        point(11, el.MajorAxis);
-                        num(40, el.Ratio);
+                        var length = Math.Sqrt(el.MajorAxisDirection.X * el.MajorAxisDirection.X + el.MajorAxisDirection.Y * el.MajorAxisDirection.Y);
+                        point(11, new Vector3(el.MajorAxisDirection.X / length * el.MajorAxis / 2, el.MajorAxisDirection.Y / length * el.MajorAxis / 2, 0));
+                        num(40, el.MinorAxis / el.MajorAxis);
                         num(41, el.StartParameter);
                         num(42, el.EndParameter);
                         break;
@@ -380,11 +381,14 @@ namespace netDxf
                         entity = new Circle { Center = vector(record, 10), Radius = number(record, 40) };
                         break;
                     case "ELLIPSE":
+                        var axis = vector(record, 11);
+                        var major = 2 * Math.Sqrt(axis.X * axis.X + axis.Y * axis.Y);
                         entity = new Ellipse
                         {
                             Center = vector(record, 10),
-                            MajorAxis = vector(record, 11),
-                            Ratio = number(record, 40),
+                            MajorAxisDirection = axis,
+                            MajorAxis = major,
+                            MinorAxis = major * number(record, 40),
                             StartParameter = number(record, 41),
                             EndParameter = value(record, 42) == null ? 2 * Math.PI : number(record, 42)
                         };

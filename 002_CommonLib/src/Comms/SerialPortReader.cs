@@ -560,6 +560,9 @@ namespace CommonLib.Comms
 			if (IsReadingByteMessage != false)
 			{
 				_cachedByteData.AddRange(data);
+				// Data that no parser knows is kept no longer than the largest block, so the cache can't grow without bound
+				if (_cachedByteData.Count > _blockLimitMax)
+					_cachedByteData.RemoveRange(0, _cachedByteData.Count - _blockLimitMax);
 				// Try and parse the data the first time we ge a result
 				var bytes = Em38Mk2Message.TryParse(_cachedByteData).Cast<ISerialMessage>().ToList();
 				if (bytes.Any())

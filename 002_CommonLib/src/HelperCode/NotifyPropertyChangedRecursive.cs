@@ -150,6 +150,7 @@ namespace CommonLib.HelperCode
                     //Next, if this is an INotifyCollectionChanged, it can't be a Recursive one, so listen to collection
                     if (valueToSubscribeTo is INotifyCollectionChanged npc && !_collectionListeners.ContainsKey(npc))
                     {
+                        var items = (valueToSubscribeTo as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
                         NotifyCollectionChangedEventHandler handler = (sender, e) =>
                         {
                             //just reinvoke this property has been changed
@@ -159,13 +160,16 @@ namespace CommonLib.HelperCode
                             invokePropertyChangedRecursive(sender, thisName, propertyName);//propertyName == { eg KnownCircuits }
 
                             //unsubscribe from oldItems
-                            foreach (var oldItem in e.OldItems ?? new List<object>())
+                            var reset = e.Action == NotifyCollectionChangedAction.Reset;
+                            foreach (var oldItem in (reset ? items : e.OldItems) ?? new List<object>())
                             {
                                 //we're remove [], but it doesn't matter, cause we only need to unsubscribe from our PropertyChanged event
                                 unsubscribe(oldItem, propertyName + "[]");
                             }
+                            var current = (valueToSubscribeTo as IEnumerable)?.Cast<object>().ToList() ?? new List<object>();
+                            items = current;
                             //subscribe to newItems
-                            foreach (var newItem in e.NewItems ?? new List<object>())
+                            foreach (var newItem in (reset ? current : e.NewItems) ?? new List<object>())
                             {
                                 subscribe(newItem, propertyName + "[]");
                             }

@@ -746,8 +746,8 @@ namespace ImportExportLib.ReprojectionHelpers {
                             "Your units are not recognized?");
                     }
 
-                    double x = this.LocalBenchmarkEasting * elev_factor;
-                    double y = this.LocalBenchmarkNorthing * elev_factor;
+                    double x = Units.AnyLengthUnits2Meters(this.PlanarUnits, this.LocalBenchmarkEasting);
+                    double y = Units.AnyLengthUnits2Meters(this.PlanarUnits, this.LocalBenchmarkNorthing);
 
                     // choose a projection
                     string proj = null;

@@ -271,10 +271,12 @@ namespace MapLib
                 
 
                 var indexPoints = loopOldIndices[i].ToList();
+                var holes = Enumerable.Range(0, loopPolygons.Count).Where(k => holePolygons[k] == null && loopPolygons[i].Contains(loopPolygons[k]))
+                    .Select(k => loopOldIndices[k].ToList()).ToArray();
 
                 foreach (var tri in Triangulate2d(
                     point => vector3dToPoint(mesh.GetVertex(point)),
-                    indexPoints))
+                    indexPoints, holes))
                     mesh.AppendTriangle(tri.v1, tri.v3, tri.v2);
             }
         }
@@ -294,12 +296,34 @@ namespace MapLib
 
         public static IEnumerable<(int v1, int v2, int v3)> Triangulate2d(Func<int, Point> getPoint, List<int> outline, params List<int>[] holes)
         {
+            bridgeHoles(getPoint, outline, holes);
             List<(int v1, int v2, int v3)> ret = new List<(int v1, int v2, int v3)>();
             while (outline.Count > 3)
                 ret.Add(pop2dEar(getPoint, outline));
             if (outline.Count == 3)
                 ret.Add((outline[0], outline[1], outline[2]));
             return ret;
+        }
+
+        /// <summary>Joins each hole, wound against the outline, into the outline: a bridge runs from the hole's rightmost
+        /// vertex to the nearest outline vertex that it reaches without crossing an edge, round the hole and back.</summary>
+        internal static void bridgeHoles(Func<int, Point> getPoint, List<int> outline, List<int>[] holes)
+        {
+            bool crosses(Point a, Point b, Point c, Point d) =>
+                Vector.CrossProduct(b - a, c - a) * Vector.CrossProduct(b - a, d - a) < 0
+                && Vector.CrossProduct(d - c, a - c) * Vector.CrossProduct(d - c, b - c) < 0;
+            IEnumerable<(Point a, Point b)> edges(List<int> ring) => ring.Select((v, k) => (getPoint(v), getPoint(ring[(k + 1) % ring.Count])));
+
+            foreach (var hole in holes.OrderByDescending(h => h.Max(v => getPoint(v).X)))
+            {
+                var start = hole.IndexOf(hole.OrderByDescending(v => getPoint(v).X).First());
+                var from = getPoint(hole[start]);
+                var blocking = edges(outline).Concat(holes.SelectMany(edges)).ToList();
+                var to = Enumerable.Range(0, outline.Count)
+                    .Where(k => !blocking.Any(e => crosses(from, getPoint(outline[k]), e.a, e.b)))
+                    .OrderBy(k => (getPoint(outline[k]) - from).LengthSquared).First();
+                outline.InsertRange(to + 1, hole.Skip(start).Concat(hole.Take(start + 1)).Append(outline[to]));
+            }
         }
 
         internal static (int v1, int v2, int v3) pop2dEar(Func<int, Point> getPoint, List<int> outline)

@@ -398,13 +398,14 @@ namespace MapLib
                 var sumx2 = 0.0;
                 var sumy = 0.0;
                 var sumxy = 0.0;
-                var n = nstep + 1;
+                var n = 0;
                 for (int i = 0; i <= nstep; i++)
                 {
                     var dist = i * step;
                     var z = GetRasterValueClosestQuad(raster, utm1 + dist * vec);
                     if (z != raster.NullValue)
                     {
+                        n++;
                         sumx += dist;
                         sumx2 += dist * dist;
                         sumy += z;
@@ -412,7 +413,7 @@ namespace MapLib
                     }
                 }
 
-                if (n * sumx2 != sumx)
+                if (n * sumx2 != sumx * sumx)
                 {
                     gr = -(n * sumxy - sumx * sumy) / ((n * sumx2 - sumx * sumx));
                 }
@@ -3309,7 +3310,7 @@ namespace MapLib
                 for (var j = 0; j < max2; j++)
                 {
                     var val1 = grid1[i, j];
-                    if (val1 != nullValue)
+                    if (val1 != nullValue && grid2[i, j] != rasterStore2.NullValue)
                     {
                         grid[i, j] = val1 - grid2[i, j];
                     }

@@ -135,11 +135,14 @@ namespace netDxf.Entities
 
         public Vector3 Center { get; set; }
 
-        /// <summary>The end of the major axis, relative to the center.</summary>
-        internal Vector3 MajorAxis { get; set; }
+        /// <summary>The direction of the major axis, as the end of it relative to the center.</summary>
+        internal Vector3 MajorAxisDirection { get; set; }
 
-        /// <summary>Minor axis length over major axis length.</summary>
-        internal double Ratio { get; set; }
+        /// <summary>The length of the whole major axis.</summary>
+        public double MajorAxis { get; set; }
+
+        /// <summary>The length of the whole minor axis.</summary>
+        public double MinorAxis { get; set; }
 
         /// <summary>Radians; 0 and 2π for a whole ellipse.</summary>
         internal double StartParameter { get; set; }
@@ -158,11 +161,13 @@ namespace netDxf.Entities
             var whole = Math.Abs(end - StartParameter - 2 * Math.PI) < 1e-9;
             var polyline = new LwPolyline { Color = Color, Layer = Layer, IsClosed = whole, Elevation = Center.Z };
             var count = whole ? precision : precision - 1;
+            var length = Math.Sqrt(MajorAxisDirection.X * MajorAxisDirection.X + MajorAxisDirection.Y * MajorAxisDirection.Y);
+            var (ux, uy) = (MajorAxisDirection.X / length, MajorAxisDirection.Y / length);
             for (var i = 0; i < precision; i++)
             {
                 var t = StartParameter + (end - StartParameter) * i / count;
-                var x = Center.X + Math.Cos(t) * MajorAxis.X - Math.Sin(t) * MajorAxis.Y * Ratio;
-                var y = Center.Y + Math.Cos(t) * MajorAxis.Y + Math.Sin(t) * MajorAxis.X * Ratio;
+                var x = Center.X + (Math.Cos(t) * ux * MajorAxis - Math.Sin(t) * uy * MinorAxis) / 2;
+                var y = Center.Y + (Math.Cos(t) * uy * MajorAxis + Math.Sin(t) * ux * MinorAxis) / 2;
                 polyline.Vertexes.Add(new LwPolylineVertex(new Vector2(x, y), 0));
             }
             return polyline;

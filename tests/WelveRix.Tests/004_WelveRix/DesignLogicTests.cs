@@ -294,7 +294,8 @@ namespace WelveRix.Tests.WelveRix
             Assert.Equal(0, added.X, 9);
             Assert.Equal(15, added.Y, 9);
             Assert.Equal(8.5, added.Z, 9);
-            Assert.Null(new ExtendDrainLogic { Drain = new DrainLine() }.ExtendDrain()); // a drain without points yet
+            MessageBoxHelper.IsInTest = true; // its message is shown, not raised
+            Assert.Null(new ExtendDrainLogic { Drain = new DrainLine(), Distance = 5 }.ExtendDrain()); // a drain without points yet
         }
 
         [Fact]

@@ -41,6 +41,35 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.True(new FileInfo(path).Length > 100, format);
         }
 
+        /// <summary>The closed solid of a surface with a hole in it has no open edge: its bottom leaves the hole open as the top does.</summary>
+        [Fact]
+        public void ClosedStlOfASurfaceWithAHoleHasNoOpenEdge()
+        {
+            var path = TempFile("solid.stl");
+            var surface = Plane();
+            for (int c = 8; c < 12; c++)
+                for (int r = 3; r < 7; r++)
+                    surface.Grid[c, r] = surface.NullValue;
+            var stl = (STL_Export)Export<STL_Export>();
+            (stl.CloseSolid, stl.TriangulationQuality) = (true, 100);
+            Assert.True(stl.Export(path, new[] { surface }, utmZone: Zone, utmNS: NS));
+
+            var edges = new System.Collections.Generic.Dictionary<string, int>();
+            using (var reader = new BinaryReader(File.OpenRead(path)))
+            {
+                reader.ReadBytes(80);
+                for (var facets = reader.ReadUInt32(); facets > 0; facets--)
+                {
+                    reader.ReadBytes(12);
+                    var corners = Enumerable.Range(0, 3).Select(_ => string.Join(",", Enumerable.Range(0, 3).Select(__ => System.Math.Round(reader.ReadSingle(), 2)))).ToArray();
+                    reader.ReadUInt16();
+                    foreach (var key in Enumerable.Range(0, 3).Select(k => string.Join("|", new[] { corners[k], corners[(k + 1) % 3] }.OrderBy(c => c))))
+                        edges[key] = (edges.TryGetValue(key, out var n) ? n : 0) + 1;
+                }
+            }
+            Assert.All(edges, e => Assert.Equal(2, e.Value));
+        }
+
         /// <summary>The prescription's zones share out every cell of the surface, its lowest ones too.</summary>
         [Fact]
         public void PrescriptionZonesCoverTheWholeSurface()

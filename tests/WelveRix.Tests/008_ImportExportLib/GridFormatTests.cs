@@ -44,6 +44,26 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.Equal(expected, surface.GetElevation(new System.Windows.Point(Origin.X + 11, Origin.Y + 9)).Value, 2);
         }
 
+        /// <summary>In longitudes and latitudes, each value is the surface's at the centre of its cell.</summary>
+        [Fact]
+        public void EsriAsciiInLatLonHoldsTheValueAtEachCellsCentre()
+        {
+            var path = TempFile("surface.asc");
+            var export = (ESRI_ASCII_Export)Export<ESRI_ASCII_Export>();
+            (export.ExportInLatLonOrUtm, export.ExportAsCornerOrCenterOfExtent) = (true, true);
+            Assert.True(export.Export(path, new[] { Plane() }, utmZone: Zone, utmNS: NS));
+
+            var words = File.ReadAllText(path).Split(new[] { ' ', '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
+            double number(int index) => double.Parse(words[index], System.Globalization.CultureInfo.InvariantCulture);
+            var (columns, cellSize) = ((int)number(1), number(9));
+            var extent = new System.Windows.Rect(Origin.X, Origin.Y, 40, 20).ConvertToLL(Zone, NS);
+            foreach (var (i, j) in new[] { (0, 0), (10, 4) })
+            {
+                var centre = CoordsConvert.ConvertLlToUtm(new System.Windows.Point(number(5) + cellSize * (i + 0.5), extent.Bottom - cellSize * (j + 0.5)), Zone, NS);
+                Assert.Equal(PlaneZ(centre.X - Origin.X, centre.Y - Origin.Y), number(12 + j * columns + i), 2);
+            }
+        }
+
         [Theory]
         [InlineData(typeof(FieldLevelII_QuareNo_TMX_Export))]
         [InlineData(typeof(FieldLevelII_QuareNo_FMX_Export))]

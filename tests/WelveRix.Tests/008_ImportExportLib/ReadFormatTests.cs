@@ -111,6 +111,24 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.Equal(PlaneZ(11, 9), results.Rasters.First().Raster.GetElevation(inProjectZone).Value, 1);
         }
 
+        /// <summary>A DXF circle and ellipse of the file's 56 S, read into a project of the next zone, keep their centre and size.</summary>
+        [Fact]
+        public async Task DxfCircleAndEllipseAreReadWhereTheyAreDrawn()
+        {
+            var path = TempFile("shapes.dxf");
+            var centre = At(20, 10, 0);
+            string entity(string type, string size) => FormattableString.Invariant($"0\n{type}\n8\nShapes\n10\n{centre.X}\n20\n{centre.Y}\n30\n0\n{size}");
+            await landXmlChosen(); // the shared panel left in its UTM mode at another zone: the zone picked in it is read
+            File.WriteAllText(path, "0\nSECTION\n2\nENTITIES\n" + entity("CIRCLE", "40\n5\n") + entity("ELLIPSE", "11\n5\n21\n0\n31\n0\n40\n0.5\n") + "0\nENDSEC\n0\nEOF\n");
+            var import = ImportFactory.GetImportForFile(path);
+
+            var results = await Import(import, path, pixelSize: 1, afterScan: i => PickProjection(i, Zone), project: new LorvaLioProjectVariablesV2 { UtmZone = 55, UtmNS = NS });
+            var inProjectZone = CoordsConvert.ConvertLlToUtm(ToLatLon(20, 10), 55, NS);
+            var distances = results.PointLayers.Select(l => l.Points.Single().Select(p => Math.Sqrt(Math.Pow(p.X - inProjectZone.X, 2) + Math.Pow(p.Y - inProjectZone.Y, 2))).ToList()).ToList();
+            Assert.All(distances[0], d => Assert.Equal(5, d, 1));
+            Assert.Equal((5, 2.5), (Math.Round(distances[1].Max(), 1), Math.Round(distances[1].Min(), 1)));
+        }
+
         /// <summary>An Esri ASCII grid with dot decimals is read in a comma culture, and so is one the export wrote in that culture.</summary>
         [Theory]
         [InlineData(".")]
@@ -192,9 +210,18 @@ namespace WelveRix.Tests.ImportExportLibTests
             Assert.IsType<TelviTroDesign_Import>(import);
             Assert.EndsWith("*" + import.Extension, import.FileDialogFilter);
 
-            var results = await Import(import, path);
-            Assert.Equal(PlaneZ(20, 20), ValueAt(results.Rasters.Single(r => r.RasterType == SurfaceLayerTypesV2.WorkingDataPlaneOfBestFit).Raster, 20, 20).Value, 1);
-            Assert.Equal(0.3, ValueAt(results.Rasters.Single(r => r.RasterType == SurfaceLayerTypesV2.WorkingDataCutFill).Raster, 20, 20).Value, 2);
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE"); // the file's dot decimals in a comma culture
+            try
+            {
+                var results = await Import(import, path);
+                Assert.Equal(PlaneZ(20, 20), ValueAt(results.Rasters.Single(r => r.RasterType == SurfaceLayerTypesV2.WorkingDataPlaneOfBestFit).Raster, 20, 20).Value, 1);
+                Assert.Equal(0.3, ValueAt(results.Rasters.Single(r => r.RasterType == SurfaceLayerTypesV2.WorkingDataCutFill).Raster, 20, 20).Value, 2);
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         }
 
         /// <summary>An XYZ export's existing and proposed elevations become the source and target surfaces; a file without a valid data line is refused with a message.</summary>

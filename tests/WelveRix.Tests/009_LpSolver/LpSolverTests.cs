@@ -104,11 +104,14 @@ namespace WelveRix.Tests.LpSolver
             Assert.Equal(1.2 * edit.Where(e => e > 0).Sum(), -edit.Where(e => e < 0).Sum(), 6);
         }
 
-        [Fact]
-        public void OptimizeDrainKeepsDepthAndSlopes()
+        [Theory]
+        [InlineData(0.1, 1.0)]
+        [InlineData(0.1, null)]
+        [InlineData(null, 1.0)]
+        public void OptimizeDrainKeepsDepthAndSlopes(double? minSlopePerCent, double? maxSlopePerCent)
         {
             var ground = new[] { new Point(0, 10.0), new Point(10, 10.2), new Point(25, 9.9), new Point(30, 10.1), new Point(45, 9.6) };
-            var limits = new DrainOptimizerLimits { MinDepthM = 0.3, OptimumDepthM = 0.5, MinSlopePerCent = 0.1, MaxSlopePerCent = 1 };
+            var limits = new DrainOptimizerLimits { MinDepthM = 0.3, OptimumDepthM = 0.5, MinSlopePerCent = minSlopePerCent, MaxSlopePerCent = maxSlopePerCent };
 
             double[] edit = new lpsolver().OptimizeDrain(ground, limits, out bool optimal);
 
@@ -117,7 +120,7 @@ namespace WelveRix.Tests.LpSolver
             Assert.All(edit, e => Assert.True(e <= -0.3 + Tol));
             Assert.Contains(edit, e => Math.Abs(e + 0.5) < Tol);
             for (int i = 1; i < design.Length; i++)
-                Assert.InRange((design[i - 1].Y - design[i].Y) / (design[i].X - design[i - 1].X), 0.001 - Tol, 0.01 + Tol);
+                Assert.InRange((design[i - 1].Y - design[i].Y) / (design[i].X - design[i - 1].X), (minSlopePerCent ?? double.NegativeInfinity) / 100 - Tol, (maxSlopePerCent ?? double.PositiveInfinity) / 100 + Tol);
         }
     }
 }

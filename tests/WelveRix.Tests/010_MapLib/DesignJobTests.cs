@@ -250,5 +250,21 @@ namespace WelveRix.Tests.MapLib
             // a sweep design asked for an import alone balances at a ratio of 1
             Assert.Equal(0, global::MapLib.Design_Tools.SweepDesign.Apply(Raster(4, 4, 1, (x, y) => 10), Array.Empty<global::MapLib.Design_Tools.SweepLine>(), importExport: 100).cutVolumeM3);
         }
+
+        /// <summary>A sweep profile's nodes, once replaced (its node list cleared), no longer change the profile; its new nodes do.</summary>
+        [Fact]
+        public void ReplacedSweepNodesNoLongerChangeTheProfile()
+        {
+            var profile = new global::MapLib.Design_Tools.SweepProfile(new Point(-2, 0), new Point(2, 0));
+            var replaced = profile.Nodes[0];
+            profile.ReplaceNodesWith(new[] { new Point(-3, 0), new Point(3, 0) });
+            var changes = new List<string>();
+            profile.PropertyChangedRecursive += (sender, names) => changes.Add(names);
+
+            replaced.X = -1;
+            Assert.Empty(changes);
+            profile.Nodes[0].X = -4;
+            Assert.NotEmpty(changes);
+        }
     }
 }

@@ -48,6 +48,22 @@ namespace WelveRix.Tests.MapLib
             Assert.Throws<GridSizeException>(() => GridHelpers.VerifyGridSizes(raster.Envelope, shifted));
         }
 
+        /// <summary>A null cell of either surface is left out: it is null in their difference, and no sample of an average grade.</summary>
+        [Fact]
+        public void NullCellsAreLeftOutOfDifferencesAndGrades()
+        {
+            var first = Raster(20, 3, 1, (x, y) => 100 + 0.02 * x);
+            var second = Raster(20, 3, 1, (x, y) => x >= 10 ? Null : 99);
+
+            var difference = RasterMorphs.createDifferenceMap(first, second);
+            Assert.Equal(1, difference.Grid[0, 1], 9);
+            Assert.Equal(difference.NullValue, difference.Grid[15, 1]);
+
+            var e = second.Envelope;
+            var grade = Raster(20, 3, 1, (x, y) => x >= 10 ? Null : 100 + 0.02 * x).GetAverageGradeFraction(new Point(e.X + 0.5, e.Y + 1.5), new Point(e.X + 19.5, e.Y + 1.5));
+            Assert.Equal(-0.02, grade, 6);
+        }
+
         [Fact]
         public void QuantizedCellsTakeTheMeanOfTheirClass()
         {

@@ -60,10 +60,15 @@ namespace WelveRix.Views.Windows
 
             // A due time of zero makes the first check run right away. Each tick first stops the
             // timer with Change(-1, -1), so a slow query cannot overlap the next tick. It then
-            // restarts the timer with the one-second period in finally.
+            // restarts the timer with the one-second period in finally. Both changes and Closed's
+            // dispose take the timer's lock, so no change reaches a disposed timer.
             _updateStatusTimer = new Timer(state =>
             {
-                _updateStatusTimer.Change(-1, -1);
+                lock (_updateStatusTimer)
+                {
+                    if (_isDisposed) return;
+                    _updateStatusTimer.Change(-1, -1);
+                }
                 try
                 {
                     updateStatusOnUI();
@@ -77,8 +82,9 @@ namespace WelveRix.Views.Windows
                 finally
                 {
                     // Once Closed has disposed the timer, it must not be restarted.
-                    if (!_isDisposed)
-                        _updateStatusTimer.Change(_updateStatusTimerPeriod, _updateStatusTimerPeriod);
+                    lock (_updateStatusTimer)
+                        if (!_isDisposed)
+                            _updateStatusTimer.Change(_updateStatusTimerPeriod, _updateStatusTimerPeriod);
                 }
             }, null, Timeout.InfiniteTimeSpan, _updateStatusTimerPeriod);
             // Started only once assigned, as the first tick reads _updateStatusTimer.
@@ -86,8 +92,11 @@ namespace WelveRix.Views.Windows
 
             Closed += (s, e) =>
             {
-                _updateStatusTimer.Dispose();
-                _isDisposed = true;
+                lock (_updateStatusTimer)
+                {
+                    _updateStatusTimer.Dispose();
+                    _isDisposed = true;
+                }
             };
         }
 
@@ -135,11 +144,11 @@ namespace WelveRix.Views.Windows
                 using (BusyIndicationStatus.Start(_("Downloading support package (~4MB)"), allowCancel: true))
                 {
                     // Status checks stop during download and installation. They restart at once
-                    // afterwards unless the window has been closed in the meantime.
+                    // afterwards, also after a failure or cancel, unless the window has been closed
+                    // in the meantime.
                     _updateStatusTimer.Change(-1, -1);
                     await AnydeskHelpers.DownloadAndInstall(BusyIndicationStatus.ProgressChangedEventHandler);
                     BusyIndicationStatus.BusyIndicatorText = _("Finishing up");
-                    if(!_isDisposed) _updateStatusTimer.Change(TimeSpan.Zero, _updateStatusTimerPeriod);
                 }
             }
             catch (Win32Exception ex) when (ex.NativeErrorCode == 1223) // cancelled
@@ -157,6 +166,10 @@ namespace WelveRix.Views.Windows
                 TrackException(ex);
                 MessageBoxHelper.ShowNonblocking(_("There was an error setting up the remote support. Please try again.") + Environment.NewLine 
                     + _("Error message: ") + ex.Message);
+            }
+            finally
+            {
+                if (!_isDisposed) _updateStatusTimer.Change(TimeSpan.Zero, _updateStatusTimerPeriod);
             }
         }
 

@@ -20,7 +20,8 @@ namespace WelveRix.Tests.Comms
         private static (SerialPortReader, GPSManager) NewManager()
         {
             var sensorPort = new SerialPortReader();
-            return (sensorPort, new GPSManager(new SerialPortReader(), sensorPort));
+            // its own configuration: a project opened by a test beside this one turns the shared one's sensor off
+            return (sensorPort, new GPSManager(new SerialPortReader(), sensorPort, new GPSManager.GPSConfiguration { IsUsingSensor = true, SensorMode = SensorLoggingMode.DualEm1S }));
         }
 
         [Fact]
