@@ -92,6 +92,8 @@ namespace g3
             _outer = outer;
         }
 
+        public IReadOnlyList<Polygon2d> Holes => _holes;
+
         public void AddHole(Polygon2d hole, bool bCheckContainment = true)
         {
             if (bCheckContainment && !_outer.Contains(hole))

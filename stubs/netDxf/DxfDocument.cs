@@ -187,8 +187,7 @@ namespace netDxf
                         pair(0, "ELLIPSE");
                         common(el);
                         point(10, el.Center);
-                        var length = Math.Sqrt(el.MajorAxisDirection.X * el.MajorAxisDirection.X + el.MajorAxisDirection.Y * el.MajorAxisDirection.Y);
-                        point(11, new Vector3(el.MajorAxisDirection.X / length * el.MajorAxis / 2, el.MajorAxisDirection.Y / length * el.MajorAxis / 2, 0));
+                        point(11, new Vector3(el.MajorAxisDirection.X * el.MajorAxis / 2, el.MajorAxisDirection.Y * el.MajorAxis / 2, 0));
                         num(40, el.MinorAxis / el.MajorAxis);
                         num(41, el.StartParameter);
                         num(42, el.EndParameter);
@@ -386,7 +385,7 @@ namespace netDxf
                         entity = new Ellipse
                         {
                             Center = vector(record, 10),
-                            MajorAxisDirection = axis,
+                            MajorAxisDirection = new Vector3(axis.X * 2 / major, axis.Y * 2 / major, 0),
                             MajorAxis = major,
                             MinorAxis = major * number(record, 40),
                             StartParameter = number(record, 41),

@@ -271,8 +271,7 @@ namespace MapLib
                 
 
                 var indexPoints = loopOldIndices[i].ToList();
-                var holes = Enumerable.Range(0, loopPolygons.Count).Where(k => holePolygons[k] == null && loopPolygons[i].Contains(loopPolygons[k]))
-                    .Select(k => loopOldIndices[k].ToList()).ToArray();
+                var holes = holePolygons[i].Holes.Select(hole => loopOldIndices[loopPolygons.IndexOf(hole)].ToList()).ToArray();
 
                 foreach (var tri in Triangulate2d(
                     point => vector3dToPoint(mesh.GetVertex(point)),

@@ -135,7 +135,7 @@ namespace netDxf.Entities
 
         public Vector3 Center { get; set; }
 
-        /// <summary>The direction of the major axis, as the end of it relative to the center.</summary>
+        /// <summary>The direction of the major axis, as a unit vector.</summary>
         internal Vector3 MajorAxisDirection { get; set; }
 
         /// <summary>The length of the whole major axis.</summary>
@@ -161,8 +161,7 @@ namespace netDxf.Entities
             var whole = Math.Abs(end - StartParameter - 2 * Math.PI) < 1e-9;
             var polyline = new LwPolyline { Color = Color, Layer = Layer, IsClosed = whole, Elevation = Center.Z };
             var count = whole ? precision : precision - 1;
-            var length = Math.Sqrt(MajorAxisDirection.X * MajorAxisDirection.X + MajorAxisDirection.Y * MajorAxisDirection.Y);
-            var (ux, uy) = (MajorAxisDirection.X / length, MajorAxisDirection.Y / length);
+            var (ux, uy) = (MajorAxisDirection.X, MajorAxisDirection.Y);
             for (var i = 0; i < precision; i++)
             {
                 var t = StartParameter + (end - StartParameter) * i / count;
